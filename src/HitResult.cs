@@ -1,0 +1,16 @@
+/// <summary>
+/// Result of a spell hitting a single target.
+/// </summary>
+public class HitResult
+{
+    /// <summary>
+    /// The unit the spell was cast at, as exposed to Lua.
+    /// </summary>
+    public BattleUnitLua target;
+    /// <summary>Whether the attack hit.</summary>
+    public bool hit;
+    /// <summary>Whether the attack was a critical hit.</summary>
+    public bool crit;
+    /// <summary>Damage dealt to the target.</summary>
+    public int damage;
+}
