@@ -116,6 +116,8 @@ public class ActionInstance
     public Dictionary<string, DynValue> persistentVariables = new Dictionary<string, DynValue>();
 
     public readonly HashSet<BattleUnit> HiddenMissShown = new HashSet<BattleUnit>();
+    /// <summary>Units that strikes of this action did not reach.</summary>
+    public readonly HashSet<BattleUnit> missedTargets = new HashSet<BattleUnit>();
 
     public string GetDisplayName()
     {
@@ -189,6 +191,8 @@ public class ActionInstance
         targets = units != null ? units.ToList() : new List<BattleUnit>();
     }
 
+    public void SetTargets(params BattleUnit[] units) => SetTargets((IEnumerable<BattleUnit>)units);
+
     // An undeclared or negative rpCost falls back to 100.
     private int GetPowerSafe() => (Source as ActionHeader)?.Json.power ?? 0;
     /// <summary>
@@ -223,7 +227,7 @@ public class ActionInstance
         return inst;
     }
 
-    public static ActionInstance FromAbilityForDescription(ActionHeader header, BaseMember member)
+    public static ActionInstance FromAbilityForDescription(ActionHeader header, BaseMember member = null)
     {
         if (header == null) return null;
         if (member != null) return FromAbility(header, member);

@@ -145,7 +145,7 @@ public class ActorTargetSelector : MonoBehaviour, ITargetSelector
             // on the action that was being aimed.
             if (c.currentUnit is BattlePlayer player && BattleStage.ViewFor(player) != null)
             {
-                BattleView.Instance.ShowCommandMenu(player, forceCenter: true);
+                BattleView.Instance.ShowCommandMenu(player, forceFocus: true);
                 if (c.currentAction != null)
                     BattleView.Instance.CommandMenuRoot.GetComponent<CommandMenu>()
                         .FocusCommandButton(c.currentAction.Id);

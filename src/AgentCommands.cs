@@ -16,7 +16,7 @@ public static class AgentCommands
     /// Default keeps the text to the run line and the party; full adds the bag
     /// and relics. The JSON always carries all of it.
     /// </remarks>
-    public static void AppendRun(AgentDecision d, bool full, bool derived = false)
+    public static void AppendRun(AgentDecision d, bool full = false, bool derived = false)
     {
         // Without a running expedition there is nothing to print, and d.State is left as it was.
         var state = ExpeditionState.Instance;

@@ -34,6 +34,10 @@ public sealed class AgentOption
     [Newtonsoft.Json.JsonProperty("reason", NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
     public string Reason;
 
+    /// <summary>A warning beside the option (why it is not recommended); unlike a reason, it leaves the option open.</summary>
+    [Newtonsoft.Json.JsonProperty("note", NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
+    public string Note;
+
     /// <summary>
     /// Named handles into whatever this option points at: ids a client can act
     /// on without reading the label.
@@ -189,7 +193,7 @@ public sealed class AgentDecision
     public Func<string, AgentApplyResult, System.Collections.IEnumerator> RunCommand;
 
     public AgentOption Add(string label, Func<AgentApplyResult, System.Collections.IEnumerator> apply,
-        string detail = null, string reason = null, JObject data = null)
+        string detail = null, string reason = null, JObject data = null, string note = null)
     {
         var option = new AgentOption
         {
@@ -198,6 +202,7 @@ public sealed class AgentDecision
             Detail = detail,
             Disabled = reason != null,
             Reason = reason,
+            Note = note,
             Data = data,
             Apply = apply
         };
@@ -247,6 +252,7 @@ public sealed class AgentDecision
             // Disabled options stay in the list so ids match positions, with the reason beside
             // them.
             if (o.Disabled) sb.Append(" (unavailable: ").Append(o.Reason).Append(')');
+            if (!string.IsNullOrEmpty(o.Note)) sb.Append(" (").Append(o.Note).Append(')');
             sb.Append('\n');
         }
         if (Commands != null && Commands.Count > 0)

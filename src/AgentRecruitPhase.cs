@@ -48,8 +48,8 @@ public sealed class AgentRecruitPhase : AgentPhase
 
     public static void BuildChoice(AgentDecision d, IReadOnlyList<PartyMember> offers, System.Func<int, IEnumerator> accept)
     {
-        // The run summary here is written without the map.
-        AgentCommands.AppendRun(d, withMap: false);
+        // The run summary here is the short one: the run line and the party.
+        AgentCommands.AppendRun(d);
         d.Body.Append("Recruit camp. One of these joins the party (benched if the fighting slots are full; swap them in on the map).\n");
         d.Prompt = "Choose who joins:";
         for (int i = 0; i < offers.Count; i++)

@@ -570,7 +570,7 @@ public sealed class AgentSession : IDisposable
 
     // Every observation reply carries "obs" (the decision) and "message" (what the game wrote); "unchanged" marks a
     // decision that is the same as last time.
-    private string DecisionReply(string error, string message, bool unchanged = false)
+    private string DecisionReply(string error, string message = null, bool unchanged = false)
     {
         // ok is false exactly when an error is given; the message and the decision still go along
         // with it.

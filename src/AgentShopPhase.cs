@@ -66,7 +66,7 @@ public sealed class AgentShopPhase : AgentPhase
             string reason = AgentDescribe.Kind(row.ItemId) == "keyitem" && state.HasKeyItem(row.ItemId) ? "you already have one"
                 : row.Price > state.Gold ? $"costs {row.Price}, you have {state.Gold}" : null;
             d.Add($"Buy {row.Item?.displayName ?? row.ItemId} for {row.Price}g", r => buy(captured, r),
-                detail: AgentDescribe.ItemText(row.ItemId), notRecommended: reason,
+                detail: AgentDescribe.ItemText(row.ItemId), note: reason,
                 data: new JObject { ["kind"] = "buy", ["item"] = row.ItemId, ["price"] = row.Price });
         }
 

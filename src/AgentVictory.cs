@@ -99,7 +99,7 @@ public sealed class AgentRewardsPhase : AgentPhase
             // Copying the loop variable gives each option's lambda its own sigil id.
             var keep = sigil;
             d.Add(text, r => pick(keep, m?.Name + " learned " + AgentDescribe.Plain(text)),
-                j: new JObject { ["sigil"] = sigil, ["type"] = passive != null ? "passive" : "active" });
+                data: new JObject { ["sigil"] = sigil, ["type"] = passive != null ? "passive" : "active" });
         }
         if (reroll != null)
         {
@@ -244,7 +244,7 @@ public sealed class AgentFieldSessionPhase : AgentPhase
                 d.Add($"{m.Name}: {AgentDescribe.JobName(m)} -> {job.GetDisplayName()} JL{job.jobLevel}",
                       r => changeJob(member, target, r),
                       note: mastered ? "mastered (closed for good)" : null,
-                      j: new JObject
+                      data: new JObject
                       {
                           ["member"] = m.Name, ["job"] = job.jobId, ["jobLevel"] = job.jobLevel,
                           ["pool"] = new JArray((job.GetHeader()?.passives ?? new List<string>())

@@ -168,7 +168,7 @@ public class AscensionPicker : MonoBehaviour
         {
             navigator.SetHoverTargets(navTargets);
             if (cursorButton != null)
-                navigator.ForceHover(cursorButton, immediate: true);
+                navigator.ForceHover(cursorButton);
         }
     }
 

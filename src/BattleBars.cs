@@ -561,7 +561,7 @@ public static class BattleUnitHover
             if (display.CurrentUnit == unit)
                 display.Unlock();
             else
-                display.Lock(unit, force: true);
+                display.Lock(unit, suppressInitialRightClick: true);
             return;
         }
 

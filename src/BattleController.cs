@@ -107,6 +107,12 @@ public class BattleController : MonoBehaviour, IBattleController, IBattleState, 
         return m;
     }
 
+    /// <summary>The member whose level-up comes next, if any.</summary>
+    public PartyMember queuedLevelUp => _leveledMembers.Count > 0 ? _leveledMembers[0] : null;
+
+    /// <summary>The member whose job level-up comes next, if any.</summary>
+    public PartyMember queuedLevelUpBook => _jobLeveledMembers.Count > 0 ? _jobLeveledMembers[0] : null;
+
     public PartyMember TakeNextLevelUp()
     {
         if (_leveledMembers.Count == 0) return null;
@@ -367,6 +373,33 @@ public class BattleController : MonoBehaviour, IBattleController, IBattleState, 
                 }
             }
         }
+    }
+
+    /// <summary>What ApplyStatusesToUnits reports: whether every status landed.</summary>
+    public sealed class StatusApplyResponse
+    {
+        public bool Success;
+    }
+
+    /// <summary>
+    /// Applies each status to its unit in turn, the acting unit being the applier (a silent one
+    /// shows no combat text), then reports whether each unit carries its status afterwards.
+    /// </summary>
+    public IEnumerator ApplyStatusesToUnits(List<(BattleUnit unit, StatusInstance status, bool silent)> applications,
+        Action<StatusApplyResponse> onDone)
+    {
+        bool allLanded = true;
+        foreach (var (unit, status, silent) in applications)
+        {
+            if (unit == null || status == null)
+            {
+                allLanded = false;
+                continue;
+            }
+            yield return unit.member.BattleApplyStatus(status, unit, currentUnit ?? unit, !silent);
+            if (!unit.member.HasStatus(status.Header.Json.id)) allLanded = false;
+        }
+        onDone?.Invoke(new StatusApplyResponse { Success = allLanded });
     }
 
     public void SetBattleVar(string key, DynValue value)
@@ -2786,7 +2819,7 @@ public class BattleController : MonoBehaviour, IBattleController, IBattleState, 
 
     private void ApplyXpAndFireLevelUps(PartyMember m, int xpGain)
     {
-        xpGain = LuaPassiveHooks.ModifyXpGain(m, xpGain, battleReward: true);
+        xpGain = LuaPassiveHooks.ModifyXpGain(m, xpGain, includeRunEffects: true);
         int currentLevel = m.Level;
         m.Exp += xpGain;
 
@@ -3190,6 +3223,8 @@ public class BattleController : MonoBehaviour, IBattleController, IBattleState, 
         IMMUNE,
         MAGIC,
         HEAL,
-        TRUE
+        TRUE,
+        // Not chosen by the strike: the attacker's own hit type decides.
+        DEFAULT
     }
 }

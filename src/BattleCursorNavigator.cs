@@ -406,7 +406,7 @@ public class BattleCursorNavigator : MonoBehaviour
                 inputModule.enabled = false;
             }
             UsingKeyboard = true;
-            CursorModeService.RequestKeyboardMode(hidePointer: false);
+            CursorModeService.RequestKeyboardMode(ignoreNextMouseMove: false);
             ClearMouseHover();
 
             var next = FindTarget(navDir.Value);
@@ -912,7 +912,7 @@ public class BattleCursorNavigator : MonoBehaviour
         else
             EventSystem.current?.SetSelectedGameObject(null);
         currentHover = t;
-        CursorModeService.RequestKeyboardMode(hidePointer: false);
+        CursorModeService.RequestKeyboardMode(ignoreNextMouseMove: false);
         // A UI Button that is already selected will not fire OnSelect again,
         // and a non-selectable target never does. Call OnHovered manually in
         // those cases so the highlight updates.
@@ -960,7 +960,7 @@ public class BattleCursorNavigator : MonoBehaviour
         SyncInputState();
 
         if (inputModule != null) inputModule.enabled = false;
-        CursorModeService.RequestKeyboardMode(hidePointer: true);
+        CursorModeService.RequestKeyboardMode(ignoreNextMouseMove: true);
         // Keep keyboard-hover transitions mouse-neutral.
         if (t != currentHover) ClearMouseHover();
         UsingKeyboard = true;

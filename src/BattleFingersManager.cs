@@ -46,7 +46,7 @@ public class BattleFingersManager : MonoBehaviour {
         Instance = this;
     }
 
-    public BattleFinger ShowFinger(Transform trans, RectTransform rect, bool isWorld, bool isGrey, ActionInstance action, bool isWorldMenu = false, string overWriteText = "", Color? colorOverride = null) {
+    public BattleFinger ShowFinger(Transform trans, RectTransform rect, bool isWorld = false, bool isGrey = false, ActionInstance action = null, bool isWorldMenu = false, string overWriteText = "", Color? colorOverride = null) {
         Transform parentRoot = isWorld ? (isWorldMenu ? worldMenuFingerRoot : worldFingerRoot) : screenFingerRoot;
         GameObject prefab = isWorld ? worldFingerPrefab : screenFingerPrefab;
 
@@ -87,7 +87,7 @@ public class BattleFingersManager : MonoBehaviour {
     /// a line from the caster to that unit, or a loop when the caster is the
     /// unit itself.
     /// </summary>
-    public BattleFinger ShowIntent(BattleUnit target, ActionInstance action, Color? color) {
+    public BattleFinger ShowIntent(BattleUnit target, ActionInstance action, Color? color = null) {
         // Returns null when the caster's intent is hidden, so callers must expect no finger.
         if (Sunglasses.HidesIntentOf(action?.caster)) return null;
 

@@ -293,7 +293,7 @@ public class BattleHoverPrompts : MonoBehaviour
         {
             icon = InputIconLibrary.GetIconForAction(
                 KeyBindingManager.GameAction.Cancel,
-                fallbackToController: controller);
+                preferController: controller);
         }
         else
         {

@@ -199,7 +199,7 @@ public static class BattleHudStyle
         var personality = inspect.Find("Main/Inspect Entry/Personality") as RectTransform;
         // Indent is given the Personality lookup even when it may be null; the anchored position
         // below is changed only after a null check.
-        NesWindow.Indent(personality, leftInset: 0f, rightInset: 28f);
+        NesWindow.Indent(personality, left: 0f, right: 28f);
         if (personality != null)
             personality.anchoredPosition -= new Vector2(0f, 24f);
 
@@ -207,7 +207,7 @@ public static class BattleHudStyle
             name.anchoredPosition -= new Vector2(0f, 8f);
 
         foreach (string path in new[] { "Stats", "Passives", "Statuses" })
-            NesWindow.Wrap(inspect.Find(path) as RectTransform, inset: 0f);
+            NesWindow.Wrap(inspect.Find(path) as RectTransform, outset: 0f);
 
         // Headers indented like the section lists and moved down from the border.
         foreach (string path in new[]
@@ -250,15 +250,15 @@ public static class BattleHudStyle
             fieldMenus.offsetMin += new Vector2(0f, 12f);
             lowerRight.offsetMax -= new Vector2(0f, 12f);
         }
-        NesWindow.Wrap(fieldMenus, inset: 0f);
-        NesWindow.Wrap(lowerRight, inset: 0f);
+        NesWindow.Wrap(fieldMenus, outset: 0f);
+        NesWindow.Wrap(lowerRight, outset: 0f);
         if (fieldMenus != null)
             foreach (FieldMenuMainButton button in fieldMenus.GetComponentsInChildren<FieldMenuMainButton>(true))
             {
                 var buttonAsComponent = (Component)button;
                 if (buttonAsComponent.TryGetComponent(out Image backdrop))
                     backdrop.color = Color.clear;
-                NesWindow.Indent(buttonAsComponent.transform.Find("Text"), leftInset: 8f, rightInset: 0f);
+                NesWindow.Indent(buttonAsComponent.transform.Find("Text"), left: 8f, right: 0f);
             }
     }
 

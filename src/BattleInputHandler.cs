@@ -217,12 +217,11 @@ public class BattleInputHandler : MonoBehaviour {
         BattleCursorNavigator navigator = BattleCursorNavigator.Instance;
         if (navigator == null)
             return;
-        // Locks before moving the cursor; anchorCursor is false because the cursor is placed
-        // explicitly here.
-        display.Lock(hovered, anchorCursor: false);
+        // Locks before moving the cursor, which is placed explicitly here.
+        display.Lock(hovered);
         navigator.SetHoverTargets(targets);
         // Targets are not empty, so index 0 exists.
-        navigator.ForceHover(targets[0] as IHoverTarget, playSound: true);
+        navigator.ForceHover(targets[0] as IHoverTarget);
     }
 
     // --- Scene Cleanup ---

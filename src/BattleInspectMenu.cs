@@ -109,7 +109,7 @@ public class BattleInspectMenu : MonoBehaviour
             ? display.CurrentUnit : null);
         if (view == null)
             return;
-        BattleCursorNavigator.Instance?.ForceHover(view, restoreTargets: true);
+        BattleCursorNavigator.Instance?.ForceHover(view);
     }
 
     /// <summary>
@@ -385,6 +385,6 @@ public class BattleInspectMenu : MonoBehaviour
         MonoBehaviour initial = columns.FirstOrDefault()
             ?? targets.FirstOrDefault();
         if (initial != null)
-            navigator.ForceHover(initial, restoreTargets: true);
+            navigator.ForceHover(initial);
     }
 }

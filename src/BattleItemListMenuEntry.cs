@@ -72,8 +72,7 @@ public class BattleItemListMenuEntry : MonoBehaviour,
         HoverStateOwnerGuard.Claim(HoverScope, this);
         BattleFingersManager.Instance.ClearAllFingers();
         currentFinger = BattleFingersManager.Instance.ShowFinger(
-            transform, fingerAnchor,
-            alignRightEdge: false
+            transform, fingerAnchor
         );
         currentFinger?.NudgeRight(36f);
 

@@ -678,8 +678,7 @@ public abstract class BattleLua : ExpeditionLua
                     kill = false
                 });
                 LogMiss(caster, target);
-                EpithetTracker.OnMissed(casterUnit);
-                MetaProgression.OnMissed(casterUnit);
+                EpithetTracker.OnMiss(casterUnit, target.Source);
                 if (targetable)
                 {
                     if (target.Source.PendingAction != null)
@@ -725,8 +724,120 @@ public abstract class BattleLua : ExpeditionLua
                 damage = damage,
                 kill = damage >= target.Source.getHP() || killLast
             });
+            yield return HitLanded(caster, target, hitResultList[hitResultList.Count - 1], hitType, ownerAction, physical, isProc);
         }
         finishCallback(hitResultList);
+    }
+
+    // Runs the named hook of the unit's own statuses in the background, with (unit, other,
+    // status): each status's return goes to onEach as it comes, and onDone gets them all. The
+    // striker's BeforeHit (once per hitAttempt) is such a hook; its returns are
+    // (ignoreDefense, critBonus) or a table of the two.
+    private static void RunOnHitStatus(BattleUnit unit, string hookName, BattleUnit other,
+        Action<StatusInstance, DynValue> onEach, Action<List<DynValue>> onDone)
+    {
+        LuaExecutor.Instance.Run(RunOnHitStatusSteps(unit, hookName, other, onEach, onDone));
+    }
+
+    private static IEnumerator RunOnHitStatusSteps(BattleUnit unit, string hook, BattleUnit other,
+        Action<StatusInstance, DynValue> onEach, Action<List<DynValue>> onDone)
+    {
+        List<DynValue> results = new List<DynValue>();
+        foreach (StatusInstance inst in unit.member.GetAllActiveStatuses().ToList())
+        {
+            if (!inst.IsHookRegistered(hook)) continue;
+            DynValue fn = inst.GetHookFunction(hook);
+            if (fn.Type != DataType.Function) continue;
+            Script owner = inst.Header.Script;
+            DynValue result = DynValue.Nil;
+            yield return LuaExecutor.Instance.RunLua(fn, owner, r => result = r ?? DynValue.Nil, null,
+                DynValue.FromObject(owner, ToLua(unit)), DynValue.FromObject(owner, ToLua(other)),
+                DynValue.FromObject(owner, new StatusLua(inst)));
+            onEach(inst, result);
+            results.Add(result);
+        }
+        onDone(results);
+    }
+
+    // The rest of a landed strike: the damage hooks settle its damage, the target takes it, and
+    // the log, the hit animation, the hit hooks, the caster's on-hit procs and a fall follow.
+    private IEnumerator HitLanded(BattleUnitLua caster, BattleUnitLua target, HitResult hit,
+        BattleController.HitType hitType, ActionLua ownerAction, bool physical, bool isProc)
+    {
+        BattleUnit attacker = caster.Source;
+        BattleUnit victim = target.Source;
+        ActionInstance action = ownerAction?.instance;
+        if (hitType == BattleController.HitType.DEFAULT) hitType = attacker.GetAttackingHitType();
+        hit.hitType = hitType;
+
+        int damage = hit.damage;
+        if (NullifiesDamage(victim))
+        {
+            damage = 0;
+        }
+        else
+        {
+            BattleLog.Resolving++;
+            yield return LuaHookDispatcher.CalculateDamage(caster, target, damage, hitType != BattleController.HitType.MAGIC, d => damage = d);
+            BattleLog.Resolving--;
+        }
+
+        float hpBefore = victim.CurrHP;
+        float barrierBefore = victim.barrier;
+        victim.HPBeforeLastHit = hpBefore;
+        victim.TakeDamage(damage);
+        hit.damage = damage;
+        hit.kill = hpBefore >= 1f && !victim.IsAlive();
+        LogHit(caster, target, damage, hitType, hit.crit, Mathf.Max(0f, barrierBefore - victim.barrier));
+        EpithetTracker.OnHit(attacker, victim, damage, hpBefore, this is StatusLua, action);
+        MetaProgression.OnHitLanded(attacker, victim, hit.crit);
+
+        BattleController battle = BattleController.Instance;
+        if (battle != null) yield return battle.Presenter.PlayHitAnimation(victim, 0.5f, damage, hitType, hit.crit);
+
+        string type = hitType.ToString().ToLowerInvariant();
+        yield return LuaHookDispatcher.Run("onHit", attacker, victim, damage, hit.crit);
+        yield return LuaHookDispatcher.Run("onHit", attacker, victim, damage, hit.crit, action, type);
+        yield return LuaHookDispatcher.Run("onHitTaken", victim, attacker, damage, hit.crit, action, type);
+        if (battle != null)
+        {
+            IEnumerable<BattleUnit> side = victim.IsEnemy ? battle.enemyUnits.Cast<BattleUnit>() : battle.playerUnits.Cast<BattleUnit>();
+            foreach (BattleUnit ally in side.Where(u => u != victim && u.IsAlive() && !u.IsRemovedFromBattle).ToList())
+                yield return LuaHookDispatcher.Run("onAllyHitTaken", ally, victim, damage, hit.crit, action, type);
+        }
+        if (hit.crit) yield return LuaHookDispatcher.Run("onCrit", attacker, victim, damage);
+
+        foreach (IEnumerator proc in ApplyOnHitEffects(caster, target, true, isProc, false, physical, hit.crit))
+            yield return proc;
+
+        if (hit.kill) yield return Fell(attacker, victim, damage - Mathf.CeilToInt(hpBefore));
+    }
+
+    // A unit struck down: its death, allies' and foes' hooks and the killer's, then the battle
+    // takes it out, unless a hook brought it back.
+    private static IEnumerator Fell(BattleUnit killer, BattleUnit victim, int overflow)
+    {
+        BattleController battle = BattleController.Instance;
+        if (battle == null || victim.HasDied) yield break;
+
+        yield return LuaHookDispatcher.Run("onDeath", victim);
+        IEnumerable<BattleUnit> allies = victim.IsEnemy ? battle.enemyUnits.Cast<BattleUnit>() : battle.playerUnits.Cast<BattleUnit>();
+        IEnumerable<BattleUnit> foes = victim.IsEnemy ? battle.playerUnits.Cast<BattleUnit>() : battle.enemyUnits.Cast<BattleUnit>();
+        foreach (BattleUnit ally in allies.Where(u => u != victim && u.IsAlive() && !u.IsRemovedFromBattle).ToList())
+            yield return LuaHookDispatcher.Run("onAllyDeath", ally, victim, killer);
+        foreach (BattleUnit foe in foes.Where(u => u.IsAlive() && !u.IsRemovedFromBattle).ToList())
+            yield return LuaHookDispatcher.Run("onEnemyDeath", foe, victim, killer);
+        if (killer != null)
+        {
+            yield return LuaCoreHooks.OnFatal(new BattleUnitLua(killer), new BattleUnitLua(victim), overflow);
+            yield return LuaHookDispatcher.Run("onFatal", killer, victim, (float)overflow);
+            yield return LuaCoreHooks.OnKill(new BattleUnitLua(killer), new BattleUnitLua(victim), overflow);
+            yield return LuaHookDispatcher.Run("onKill", killer, victim, (float)overflow);
+        }
+
+        if (victim.IsAlive()) yield break;
+        battle.KillUnit(victim);
+        yield return battle.HandleDeathAndContinue(victim);
     }
 
     public DynValue heal(float amount, BattleUnitLua caster, List<BattleUnitLua> targets, bool skipDead = true, bool isProc = false, bool allowCrit = false)

@@ -165,7 +165,7 @@ public static class BattleStage
 	/// Transform HUD elements follow for a unit's anchor. When the stage draws through a camera
 	/// other than the HUD camera, this is a proxy kept at the same screen position in HUD space.
 	/// </summary>
-	public static Transform HudAnchor(BattleUnit unit, BattleAnchor anchor)
+	public static Transform HudAnchor(BattleUnit unit, BattleAnchor anchor = BattleAnchor.Root)
 	{
 		var view = ViewOrRemainsFor(unit);
 		if (view == null) return null;

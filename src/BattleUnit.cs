@@ -1,5 +1,7 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using MoonSharp.Interpreter;
 using UnityEngine;
 
 /// <summary>
@@ -32,7 +34,7 @@ public abstract class BattleUnit
 
     public void MarkOffStage() => IsOffStage = true;
     public bool HasRemains { get; private set; }
-    public (int row, int column)? RemainsSlot { get; private set; }
+    public (int Row, int Column)? RemainsSlot { get; private set; }
 
     public void LeaveRemains() => HasRemains = true;
     public void LayRemains(int row, int column) => RemainsSlot = (row, column);
@@ -352,7 +354,7 @@ public abstract class BattleUnit
 
     public void SwitchRow()
     {
-        if (Position != null && Position.Side == Side.player)
+        if (Position != null && Position.Side == Side.Player)
         {
             // Only player units swap rows, toggling between row 0 and row 1; enemy rows stay
             // fixed.
@@ -685,6 +687,135 @@ public abstract class BattleUnit
         }
 
         return false;
+    }
+
+    // ─── Strikes (hitAttempt) ──────────────────────────────────────────────
+
+    /// <summary>The party member behind the unit (none for an enemy).</summary>
+    public PartyMember PartyMemberBase => member as PartyMember;
+
+    /// <summary>The unit's id in this battle, as hit logs print it.</summary>
+    public int BattleUnitId => UnitID;
+
+    public float getHP() => CurrHP;
+
+    /// <summary>The action this unit is carrying out now (set while its script runs).</summary>
+    public ActionInstance PendingAction { get; internal set; }
+
+    /// <summary>1 while it is this unit's own turn, 0 otherwise.</summary>
+    public float unitTurn => BattleController.Instance != null && ReferenceEquals(BattleController.Instance.currentUnit, this) ? 1f : 0f;
+
+    /// <summary>Remains left on the field can be struck.</summary>
+    public bool IsHitRemains => BattleTargeting.IsRemains(this);
+
+    /// <summary>A living unit standing in the fight can be struck.</summary>
+    public bool IsUnitTouchable => IsAlive() && !IsRemovedFromBattle && !IsOffStage;
+
+    // The strike being resolved against this unit, from BattleAttack until the next one.
+    private BattleAttackResult incomingAttack;
+
+    /// <summary>Who a strike of this unit aimed at <paramref name="target"/> reaches: the target
+    /// itself while it is still in the fight, else nobody.</summary>
+    public BattleUnit GetAttackTargetUnit(BattleUnit target)
+        => target != null && !target.IsRemovedFromBattle ? target : null;
+
+    /// <summary>The hit type of this unit's own strikes: magic while it carries out a spell,
+    /// physical otherwise.</summary>
+    public BattleController.HitType GetAttackingHitType()
+        => PendingAction?.Type == ActionType.Spell ? BattleController.HitType.MAGIC : BattleController.HitType.PHYSICAL;
+
+    /// <summary>
+    /// Opens a strike of this unit at <paramref name="defender"/>: the defender learns of it (for
+    /// its hit roll and damage), a defender hidden from targeting can't be struck, the BeforeAttack
+    /// hooks have their say, and then the defender's beforeHit hooks. A BeforeAttack hook that
+    /// returns false, or a table with miss = true, makes the strike miss; a table's hitType names
+    /// the strike's hit type. beforeHit may make the strike ignore defense and change its crit
+    /// chance.
+    /// </summary>
+    public IEnumerator BattleAttack(BattleUnit defender, BattleAttackResult result, IEnumerator beforeAttack, bool runHooks)
+    {
+        result.Attacker = this;
+        result.Defender = defender;
+        defender.incomingAttack = result;
+        result.isMissTable = defender.member.GetAllActiveStatuses()
+            .Any(s => s.battleVariables.TryGetValue("hide_targeting", out DynValue hidden) && hidden.CastToBool());
+
+        if (!runHooks) yield break;
+        if (beforeAttack != null) while (beforeAttack.MoveNext())
+        {
+            if (beforeAttack.Current is System.Tuple<BattleUnit, DynValue> said)
+            {
+                DynValue ask = said.Item2;
+                if (ask.Type == DataType.Boolean && !ask.Boolean) result.MissAttack = true;
+                if (ask.Type == DataType.Table)
+                {
+                    if (ask.Table.Get("miss").CastToBool()) result.MissAttack = true;
+                    DynValue hitType = ask.Table.Get("hitType");
+                    if (hitType.Type == DataType.String
+                        && System.Enum.TryParse(hitType.String.ToUpperInvariant(), out BattleController.HitType named))
+                        result.HitType = named;
+                }
+                continue;
+            }
+            yield return beforeAttack.Current;
+        }
+
+        yield return LuaHookDispatcher.BeforeHit(BattleUnitLua.For(this), BattleUnitLua.For(defender), result.IgnoreHitType, 0f, mods =>
+        {
+            result.IgnoreHitType = mods.IgnoreDefense;
+            result.CritBonus = mods.CritBonus;
+        });
+    }
+
+    /// <summary>
+    /// This unit's hit roll against <paramref name="attacker"/>'s strike (the one opened by
+    /// BattleAttack when no result is given): the core's checkMagicHit for magic strikes,
+    /// checkPhysicalHit for the rest. An evaded strike shows its miss and runs onDodge.
+    /// </summary>
+    public IEnumerator RollDodge(BattleUnit attacker, BattleAttackResult result = null)
+    {
+        result ??= incomingAttack ?? new BattleAttackResult { Attacker = attacker, Defender = this };
+        result.isDodgeAttempted = true;
+        BattleController.HitType type = result.HitType == BattleController.HitType.DEFAULT
+            ? attacker.GetAttackingHitType()
+            : result.HitType;
+        BattleUnitLua striker = BattleUnitLua.For(attacker);
+        BattleUnitLua self = BattleUnitLua.For(this);
+        bool hit = type == BattleController.HitType.MAGIC
+            ? LuaCombatRules.CheckMagicHit(striker, self)
+            : LuaCombatRules.CheckPhysicalHit(striker, self);
+        result.Result = hit ? BattleAttackResult.Landed : BattleAttackResult.Missed;
+        if (hit) yield break;
+
+        if (BattleController.Instance != null)
+            yield return BattleController.Instance.Presenter.ShowMissText(this);
+        yield return LuaHookDispatcher.Run("onDodge", attacker, this);
+    }
+
+    /// <summary>
+    /// The damage a landed strike of <paramref name="power"/> deals this unit before the damage
+    /// hooks: a crit multiplies the power by the attacker's critstrength, then the core's
+    /// physical or magic damage-taken rule applies this unit's defense (unless the strike ignores
+    /// it); true damage is the power itself. Nothing is taken yet.
+    /// </summary>
+    public int BattleDamage(float power, BattleController.HitType hitType, BattleUnit caster, ActionLua action, bool crit)
+    {
+        if (crit && caster != null) power *= caster.GetFinalStat("critstrength");
+        if (hitType == BattleController.HitType.DEFAULT && caster != null) hitType = caster.GetAttackingHitType();
+        bool ignoreDefense = incomingAttack != null && ReferenceEquals(incomingAttack.Attacker, caster) && incomingAttack.IgnoreHitType;
+
+        switch (hitType)
+        {
+            case BattleController.HitType.TRUE:
+                return Mathf.Max(1, (int)power);
+            case BattleController.HitType.MAGIC:
+                return LuaCombatRules.CalculateMagicDamageTaken(action, power, BattleUnitLua.For(this), ignoreDefense);
+            case BattleController.HitType.PHYSICAL:
+            case BattleController.HitType.DEFAULT:
+                return LuaCombatRules.CalculatePhysicalDamageTaken(action, power, BattleUnitLua.For(this), ignoreDefense);
+            default:
+                return 0;
+        }
     }
 
     public BattleUnit Clone()

@@ -237,7 +237,7 @@ public class InfoBoxController : MonoBehaviour
     [SerializeField] private float shrinkDelay = 0.25f;
 
     private SmoothScaler scaler;
-    private Coroutine hideRoutine;
+    private UnityEngine.Coroutine hideRoutine;
 
     private string lockedMessage;
     private string hoverMessage;

@@ -37,9 +37,7 @@ public class CommandButton : MonoBehaviour, IHoverTarget, IPointerEnterHandler, 
 
         currentFinger = BattleFingersManager.Instance.ShowFinger(
             transform,
-            fingerAnchor,
-            facingRight: true,
-            stacked: false
+            fingerAnchor
         );
 
         // While a lesson locks input, its hint replaces the normal descriptions and no forecast is

@@ -241,7 +241,7 @@ public class CommandListMenu : MonoBehaviour
             // Listed abilities must be both active and learned, and not flagged as hidden from the
             // action screen.
             if (!action.member.isActive || !action.member.learned) continue;
-            if (action.member.Source.Json.hideFromActionScreen) continue;
+            if ((action.member.Source as ActionHeader)?.Json.hideFromActionScreen == true) continue;
             yield return action;
         }
     }

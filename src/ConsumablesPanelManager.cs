@@ -325,7 +325,7 @@ public class ConsumablesPanelManager : MonoBehaviour
             if (target != null && !CursorModeService.IsMouseMode)
             {
                 CursorModeService.RequestKeyboardMode(true);
-                navigator.ForceHover(target, playSound: false);
+                navigator.ForceHover(target);
             }
         }
     }
@@ -368,7 +368,7 @@ public class ConsumablesPanelManager : MonoBehaviour
             entry.FingerAnchor,
             false,
             new Vector2(20f, 0f),
-            label: selectedConsumableHeader?.Json?.displayName);
+            actionLabel: selectedConsumableHeader?.Json?.displayName);
 
         entry.SetSelectionHighlight(true);
     }
@@ -571,7 +571,7 @@ public class ConsumablesPanelManager : MonoBehaviour
 
         if (resetTarget != null)
         {
-            navigator.ForceHover(resetTarget, playSound: false);
+            navigator.ForceHover(resetTarget);
         }
     }
 

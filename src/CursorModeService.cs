@@ -406,7 +406,7 @@ public static class CursorModeService {
     /// <summary>
     /// Explicitly request keyboard/gamepad mode. 
     /// </summary>
-    public static void RequestKeyboardMode(bool ignoreNextMouseMove) {
+    public static void RequestKeyboardMode(bool ignoreNextMouseMove = false) {
         EnsureWatcher();
         if (watcher == null) return;
 

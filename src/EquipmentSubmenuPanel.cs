@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using UderTaleOfLua.Data;
 
 /// <summary>
 /// Side submenu that slides in from the left and lists the items the selected party member can
@@ -309,7 +308,7 @@ public class EquipmentSubmenuPanel : MonoBehaviour
         if (navigator == null)
             yield break;
 
-        navigator.ForceHover(target, playSound: true);
+        navigator.ForceHover(target);
     }
 
     public void Clear()

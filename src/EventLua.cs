@@ -103,7 +103,7 @@ public class EventLua : ExpeditionLua
 
         // The screen reports a 0-based index. Adding 1 gives the Lua convention, so the first
         // button yields 1.
-        return BlockAndReturn(done => Host.PresentDetailedChoiceRoutine(prompt, entries, done),
+        return BlockAndReturn<int>(done => Host.PresentDetailedChoiceRoutine(prompt, entries, done),
             i => DynValue.NewNumber(i + 1));
     }
 
@@ -131,7 +131,7 @@ public class EventLua : ExpeditionLua
             return DynValue.Nil;
         }
 
-        return BlockAndReturn(done => Host.PresentDetailedChoiceRoutine(prompt, entries, done),
+        return BlockAndReturn<int>(done => Host.PresentDetailedChoiceRoutine(prompt, entries, done),
             i => i >= 0 && i < members.Count ? DynValue.FromObject(script, members[i]) : DynValue.Nil);
     }
 
@@ -163,7 +163,7 @@ public class EventLua : ExpeditionLua
             return DynValue.NewNumber(1);
         }
 
-        return BlockAndReturn(done => Host.PresentDetailedChoiceRoutine(prompt, entries, done),
+        return BlockAndReturn<int>(done => Host.PresentDetailedChoiceRoutine(prompt, entries, done),
             i => DynValue.NewNumber(i + 1));
     }
 
@@ -197,7 +197,7 @@ public class EventLua : ExpeditionLua
             return DynValue.NewNumber(1);
         }
 
-        return BlockAndReturn(done => Host.PresentDetailedChoiceRoutine(prompt, entries, done),
+        return BlockAndReturn<int>(done => Host.PresentDetailedChoiceRoutine(prompt, entries, done),
             i => DynValue.NewNumber(i + 1));
     }
 

@@ -429,7 +429,7 @@ public class EventScreenController : MonoBehaviour, IEventHost
         menu.BeginStatAllocationSession(member);
         menu.Open();
         menu.EmulateClickPartyMember(member);
-        menu.OnMenuStateRequested(FieldMenu.FieldMenuState.Status, blockAllSkillTabs: true);
+        menu.OnMenuStateRequested(FieldMenu.FieldMenuState.Status);
         // The wait ends when the menu closes or is destroyed, and done is then always true.
         while (menu != null && menu.gameObject.activeInHierarchy)
         {
@@ -543,7 +543,7 @@ public class EventScreenController : MonoBehaviour, IEventHost
 
         // A queued fight starts only after the close callback has run, so it
         // follows the event rather than being chained inside it.
-        if (!string.IsNullOrEmpty(fight) && !Map.MapPlayerTracker.EnterBattle(fight, back: true))
+        if (!string.IsNullOrEmpty(fight) && !Map.MapPlayerTracker.EnterBattle(fight))
         {
             Debug.LogWarning($"[EventScreenController] Couldn't start the queued fight '{fight}' (no map up).");
         }
@@ -982,7 +982,7 @@ public class EventScreenController : MonoBehaviour, IEventHost
             flavorRect.anchorMin = new Vector2(flavorRect.anchorMin.x, 0.78f);
             flavorRect.anchorMax = new Vector2(flavorRect.anchorMax.x, 0.895f);
             flavorText.margin = new Vector4(24f, 8f, 24f, 8f);
-            RectTransform backdrop = NesWindow.WrapBeside(flavorRect);
+            Image backdrop = NesWindow.WrapBeside(flavorRect);
             backdrop?.GetComponent<NesFrameFollower>()?.HideWhenEmpty(flavorText);
         }
         titleText.characterSpacing = 6f;
@@ -1287,7 +1287,7 @@ public class EventScreenController : MonoBehaviour, IEventHost
         // The layer starts one full height below its home, so it begins fully off screen.
         slideLayer.anchoredPosition = Vector2.down * distance;
 
-        TransitionSounds.PlaySlide(shown: true);
+        TransitionSounds.PlaySlide(coming: true);
         yield return AnimateSlide(slideLayer.anchoredPosition, Vector2.zero, springy: true);
 
         slideCanvasGroup.interactable = true;

@@ -167,8 +167,7 @@ public class FieldMenu : MonoBehaviour, INavigationRouter
         slayMapBlurBackdrop = ScreenSnapshotBlur.CreateFullScreenBackdrop(
             transform,
             slayMapBlurTexture,
-            "SlayMap Field Menu Blur",
-            weatherEffect: false);
+            "SlayMap Field Menu Blur");
     }
 
     private void PromoteToOwnCanvas()
@@ -683,7 +682,7 @@ public class FieldMenu : MonoBehaviour, INavigationRouter
                 break;
 
             case FieldMenuState.Passives:
-                GetPanel<PassivesPanel>(state)?.DisplayPassives(member, interactive: !IsReadOnlyInspect);
+                GetPanel<PassivesPanel>(state)?.DisplayPassives(member, allowInteraction: !IsReadOnlyInspect);
                 GetPanel<DerivedStatsPanel>(state)?.DisplayDerivedStats(member);
                 break;
 
@@ -1302,7 +1301,7 @@ public class FieldMenu : MonoBehaviour, INavigationRouter
                     CoreStatEntry entry = hoverTarget as CoreStatEntry;
                     if (entry != null && entry.BaseStatKey == preferredCoreStatKey)
                     {
-                        cursorNavigator.ForceHover(entry, highlightOnly: false);
+                        cursorNavigator.ForceHover(entry);
                         return;
                     }
                 }
@@ -1446,7 +1445,7 @@ public class FieldMenu : MonoBehaviour, INavigationRouter
                 break;
 
             case FieldMenuState.Passives:
-                GetPanel<PassivesPanel>(currentState)?.DisplayPassives(member, interactive: !IsReadOnlyInspect);
+                GetPanel<PassivesPanel>(currentState)?.DisplayPassives(member, allowInteraction: !IsReadOnlyInspect);
                 GetPanel<DerivedStatsPanel>(currentState)?.DisplayDerivedStats(member);
                 break;
 
@@ -1503,7 +1502,7 @@ public class FieldMenu : MonoBehaviour, INavigationRouter
                 ? keep
                 : GetPanel<JobsPanel>(FieldMenuState.Jobs)?.EquippedEntry;
         if (chosen != null)
-            cursorNavigator.ForceHover(chosen, highlightOnly: false);
+            cursorNavigator.ForceHover(chosen);
     }
 
     // Routes the cursor between the member's portrait, name button and epithet
@@ -1539,7 +1538,7 @@ public class FieldMenu : MonoBehaviour, INavigationRouter
         if (onNameButton && horizontal)
         {
             next = direction.x > 0f
-                ? (epithetButton != null ? (IHoverTarget)epithetButton : portrait)
+                ? (epithetButton != null ? (IHoverTarget)epithetButton : (IHoverTarget)portrait)
                 : null;
             return true;
         }
@@ -1960,7 +1959,7 @@ public class FieldMenu : MonoBehaviour, INavigationRouter
         {
             if (!cursorNavigator.HoverTargets.Contains(pvcButton))
                 cursorNavigator.AddHoverTarget(pvcButton);
-            cursorNavigator.ForceHover(pvcButton, highlightOnly: false);
+            cursorNavigator.ForceHover(pvcButton);
             return;
         }
 
@@ -2000,7 +1999,7 @@ public class FieldMenu : MonoBehaviour, INavigationRouter
         FieldMenuMainButton target = preferred.GetComponent<FieldMenuMainButton>();
         if (cursorNavigator != null && target != null)
         {
-            cursorNavigator.ForceHover(target, highlightOnly: false);
+            cursorNavigator.ForceHover(target);
         }
         else if (EventSystem.current != null)
         {
@@ -2226,7 +2225,7 @@ public class FieldMenu : MonoBehaviour, INavigationRouter
         {
             if (!cursorNavigator.HoverTargets.Contains(target))
                 cursorNavigator.AddHoverTarget(target);
-            cursorNavigator.ForceHover(target, highlightOnly: true);
+            cursorNavigator.ForceHover(target);
         }
         else
         {

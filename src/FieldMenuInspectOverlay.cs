@@ -92,8 +92,7 @@ public sealed class FieldMenuInspectOverlay : MonoBehaviour
                 "Field Menu Inspect Blur",
                 BlurSortingOrder,
                 blurTexture,
-                raycast: true,
-                blocksPointer: true);
+                blocksRaycasts: true);
             MoveToScreen(blurCanvasObject, screen);
         }
 

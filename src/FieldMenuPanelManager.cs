@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using UderTaleOfLua.Data;
 
 /// <summary>
 /// Maps each menu state to its set of sub-panels. It tracks at most one shown panel per PanelType.

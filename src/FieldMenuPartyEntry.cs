@@ -285,7 +285,7 @@ public class FieldMenuPartyEntry :
 
         FieldMenu menu = FieldMenu.For(this);
 
-        if (menu.currentState == FieldMenu.MenuState.PartySelect)
+        if (menu.currentState == FieldMenu.FieldMenuState.Main)
         {
             menu.OpenMemberSheet(this);
             return;
@@ -339,7 +339,7 @@ public class FieldMenuPartyEntry :
         var fieldMenu = FieldMenu.For(this);
         // Dragging only happens while the party is being selected, and only if the list supplied a
         // drag canvas.
-        if (fieldMenu.currentState != FieldMenu.MenuState.PartySelect) return;
+        if (fieldMenu.currentState != FieldMenu.FieldMenuState.Main) return;
         if (fieldMenu.IsReadOnlyInspect) return;
         // Reordering the roster is a roster edit - a read-only inspection has no
         // roster to reorder, so the drag is simply ignored.

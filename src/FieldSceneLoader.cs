@@ -206,7 +206,7 @@ public class FieldSceneLoader : MonoBehaviour
                 entities.RemoveAll(o => (o.x == entry.x && o.y == entry.y) || (o.x == exit.x && o.y == exit.y));
             }
             foreach (var obj in entities)
-                FloorController.Instance.SpawnFieldObject(obj, saveToDb: false, initiallyVisible: true);
+                FloorController.Instance.SpawnFieldObject(obj);
         }
         else if (!string.IsNullOrEmpty(state.customEditorMap))
         {
@@ -255,7 +255,7 @@ public class FieldSceneLoader : MonoBehaviour
 
             foreach (var obj in roomObjects)
             {
-                FloorController.Instance.SpawnFieldObject(obj, saveToDb: false, initiallyVisible: true);
+                FloorController.Instance.SpawnFieldObject(obj);
             }
         }
 
@@ -728,8 +728,8 @@ public class FieldSceneLoader : MonoBehaviour
         // Spawn tile-defined objects hidden; fog of war reveals them per room.
         foreach (var obj in context.objectSpawns)
         {
-            // Spawned hidden; the fog controller reveals them per room.
-            var instance = FloorController.Instance.SpawnFieldObject(obj, saveToDb: false, initiallyVisible: false);
+            // The fog controller hides it while its room is undiscovered and reveals it per room.
+            var instance = FloorController.Instance.SpawnFieldObject(obj);
             var actor = RoomView.Instance.GetActorFor(instance);
 
             // Room index containing this tile, used for per-room fog visibility.

@@ -34,7 +34,7 @@ public class FloorController : MonoBehaviour
     private bool _clearedFired = false;
     public List<MapFile.RoomRect> mapRooms = new List<MapFile.RoomRect>();
     private HashSet<int> _clearedRooms = new HashSet<int>();
-    private Dictionary<int, Coroutine> _pendingRoomClear = new Dictionary<int, Coroutine>();
+    private Dictionary<int, UnityEngine.Coroutine> _pendingRoomClear = new Dictionary<int, UnityEngine.Coroutine>();
 
     /// <summary>
     /// int.MinValue is used because -1 is a real "no room" result, so the first step always

@@ -58,13 +58,13 @@ public class GameOverWindow : MonoBehaviour
         // The pack's own run-summary screen, when it replaces the built-in one.
         if (UiGame.PackReplaces("runsummary")) {
             window.packScreen = UiGame.OpenRunSummary(report,
-                relaunch: () => window.Launch(retrySeed, ascension, retryTutorial, retryLeader),
-                newRun: () => window.NewRun(newRunAscension),
-                menu: () => {
+                onRetrySeed: () => window.Launch(retrySeed, ascension, retryTutorial, retryLeader),
+                onNewRun: () => window.NewRun(newRunAscension),
+                onMainMenu: () => {
                     window.Teardown();
                     RunLauncher.ReturnToMainMenu();
                 },
-                parent: go.transform);
+                owner: go.transform);
             // A null pack screen means the pack could not open it, so the built-in screen is still
             // needed.
             if (window.packScreen != null) return; // Otherwise fall through to the built-in screen.
@@ -73,11 +73,11 @@ public class GameOverWindow : MonoBehaviour
         // Built-in run-summary screen.
         window.screen = go.AddComponent<RunSummaryScreen>();
         window.screen.Build(report,
-            relaunch: () => window.Launch(retrySeed, ascension, retryTutorial, retryLeader),
+            onRetrySeed: () => window.Launch(retrySeed, ascension, retryTutorial, retryLeader),
             // A FRESH run, not a retry.
-            newRun: () => window.NewRun(newRunAscension),
+            onNewRun: () => window.NewRun(newRunAscension),
             // Return to the main menu.
-            menu: () => { window.Teardown(); RunLauncher.ReturnToMainMenu(); });
+            onMainMenu: () => { window.Teardown(); RunLauncher.ReturnToMainMenu(); });
     }
 
     // A fresh run; on decline the modal stays up and is rearmed.
@@ -86,8 +86,8 @@ public class GameOverWindow : MonoBehaviour
         // Launch passes a null seed and null tutorial here, so a fresh run never reuses this run's
         // seed or tutorial flag.
         NewRunFlow.Begin(3100, defaultAscension,
-            onChoice: (level, leader) => Launch(null, level, null, leader),
-            onDeclined: () => {
+            onLaunch: (level, leader) => Launch(null, level, null, leader),
+            onCancelled: () => {
                 if (screen != null) screen.Rearm();
                 if (packScreen != null) UiGame.RearmRunSummary();
             });
@@ -98,7 +98,7 @@ public class GameOverWindow : MonoBehaviour
         // Torn down first so the singleton is cleared before the new run starts and could show a
         // report of its own.
         Teardown();
-        RunLauncher.BeginRun(countRun: true, resumeSeed: seed, ascension: ascension, tutorial: tutorial, chosenLeader: leader);
+        RunLauncher.BeginRun(launchSlayMap: true, forcedSeed: seed, ascension: ascension, tutorial: tutorial, leaderJob: leader);
     }
 
     void Teardown()

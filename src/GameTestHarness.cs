@@ -40,7 +40,7 @@ public static class HarnessTitleOptions
 		if (!ctx.Passed) yield break;
 
 		CursorModeService.RequestKeyboardMode(true);
-		ProfileService.AddMetaUnlocks(new[] { "job:guardian", "sigil:gear_mastery" }, record: false);
+		ProfileService.AddMetaUnlocks(new[] { "job:guardian", "sigil:gear_mastery" }, reveal: false);
 		ProfileService.SetDeedCount("crits", 10);
 		ProfileService.SetJobMastery("warrior", 120);
 		ProfileService.MarkTutorialComplete();

@@ -81,7 +81,7 @@ public static class HarnessAbilityGreyout
         IEnumerator AttackAndLeave()
         {
             var unit = bc.currentUnit;
-            yield return HarnessFlows.ActivateBattleCommand(ctx, "DEF", ensureHover: true);
+            yield return HarnessFlows.ActivateBattleCommand(ctx, "DEF");
             // Also ends when the unit stops taking its turn, so the wait does not hang when the
             // same unit acts again; it fails after 10 seconds.
             yield return ctx.WaitUntil(() => bc.currentUnit != unit || !bc.isTakingTurn, 10f, unit.UnitName + " DEFs");

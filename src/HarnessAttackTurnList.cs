@@ -15,7 +15,7 @@ public static class HarnessAttackTurnList
 
     public static IEnumerator Scenario(HarnessContext ctx)
     {
-        yield return HarnessFlows.StartNewRun(ctx, Seed, battleSceneIndex: 0);
+        yield return HarnessFlows.StartNewRun(ctx, Seed);
         if (!ctx.Passed) yield break;
 
         yield return HarnessFlows.EnterFormation(ctx, "six_goblins");

@@ -20,7 +20,7 @@ public static class HarnessBreathTakerDelegator
         // The party is replaced after the run starts, so the seeded run does not decide the
         // members.
         ExpeditionState.Instance.party =
-            PartyProgressionSimulator.CreatePartyThroughFloor(4, 4, seed: null);
+            PartyProgressionSimulator.CreatePartyThroughFloor(4, 4);
         var members = ExpeditionState.Instance.party.PartyMembers.Take(4).ToList();
         var delegatorMember = members[0];
 

@@ -163,6 +163,59 @@ public static class HarnessConjurer
             yield return ctx.Press(KeyBindingManager.GameAction.Confirm, 3);
     }
 
+    // ——— 0. The Conjurer's familiars -------------------------------------------------
+
+    /// <summary>
+    /// The familiars and the spells they channel are all in the data; an Imp at the Conjurer's
+    /// side follows an Attack with a hit of its own, and goes off on the spells it channels.
+    /// </summary>
+    public static IEnumerator Scenario(HarnessContext ctx)
+    {
+        yield return HarnessFlows.StartNewRun(ctx, Seed, 0);
+        if (!ctx.Passed) yield break;
+        MasterSettings.Instance.gameplayOptions.instantEnemyTurns = true;
+
+        var db = GameDatabase.Instance;
+        var missing = Familiars.Where(id => db.GetStatus(id) == null)
+            .Concat(ChannelSpells.Where(id => db.GetAction(id) == null)).ToList();
+        ctx.Check(missing.Count == 0, "every familiar and every spell they channel is in the data", string.Join(", ", missing));
+
+        var state = ExpeditionState.Instance;
+        state.party = PartyProgressionSimulator.CreatePartyThroughFloor(4, 4, null);
+        var member = state.party.PartyMembers[0];
+        member.LearnActive("fireball");
+        member.CurrHP = member.GetFinalStat("maxhp");
+        member.CurrMP = member.GetFinalStat("maxmp");
+
+        yield return HarnessFlows.EnterFormation(ctx, "six_goblins");
+        if (!ctx.Passed) yield break;
+        yield return HarnessFlows.WaitForPlayerTurn(ctx);
+        if (!ctx.Passed) yield break;
+        var bc = BattleController.Instance;
+        var conj = bc.playerUnits.Cast<BattleUnit>().First(u => u.member == member);
+        var foe = bc.enemyUnits.First(e => e.IsAlive() && !e.IsRemovedFromBattle);
+        foe.AddBattleModifier("maxhp", 50000f, StatModifierType.Flat, "harness");
+        foe.CurrHP = foe.MaxHP;
+
+        yield return Run(ctx, bc, conj.member.BattleApplyStatus(new StatusInstance(db.GetStatus("imp")), conj, conj),
+            "an Imp joins the Conjurer");
+        ctx.Check(Find(conj, "imp") != null, "the Imp is at the Conjurer's side", Describe(Find(conj, "imp")));
+        ctx.Log($"the Imp stays {Stacks(conj, "imp")} turn(s)");
+
+        int index = BattleLog.Entries.Count;
+        yield return HarnessFlows.Act(ctx, conj, "attack", foe);
+        var (attack, imp, crit) = AttackThenImp(index, conj);
+        ctx.Check(attack > 0 && imp > 0, "the Imp follows the Attack with a hit of its own",
+            $"attack {attack}, imp {imp}{(crit ? ", a crit" : "")}\n{LogSince(index)}");
+
+        index = BattleLog.Entries.Count;
+        conj.CurrMP = conj.GetFinalStat("maxmp");
+        yield return HarnessFlows.Act(ctx, conj, "fireball", foe);
+        string spell = db.GetAction("fireball").Json.displayName;
+        ctx.Check(ImpSetsOff(index, conj, spell), $"the Imp goes off on {spell}", LogSince(index));
+        yield return ctx.Screenshot("conjurer_imp");
+    }
+
     // ——— 1. A command that isn't cast twice, and one that is -------------------------
 
     public static IEnumerator Doublecast(HarnessContext ctx)

@@ -444,7 +444,7 @@ public static class HarnessCorpseExplosion
                 // condition, so DEF isn't spent needlessly.
                 if (done()) break;
                 yield return ctx.Wait(0.3f);
-                yield return HarnessFlows.ActivateBattleCommand(ctx, "DEF", requireMainKeyboard: true);
+                yield return HarnessFlows.ActivateBattleCommand(ctx, "DEF");
                 if (Broke(ctx)) yield break;
                 yield return ctx.WaitUntil(() => !HarnessFlows.IsPlayerTurn() || bc.IsTargetSelecting,
                                            5, "DEF takes the turn");

@@ -186,7 +186,7 @@ public static class HarnessDamageEstimates
             // caster and target.
             foreach (var r in BattleIntentReadouts.Shown)
             {
-                if (r.Kind != BattleIntentReadouts.Kind.Damage) continue;
+                if (r.Kind != BattleIntentReadouts.ReadoutKind.Damage) continue;
                 if (!shownLines.TryGetValue(r.Caster, out var perTarget))
                 {
                     shownLines[r.Caster] = perTarget = new Dictionary<BattleUnit, Range>();

@@ -168,8 +168,7 @@ public static class HarnessEffectIconFade
         // Locking onto the member.
         UnitStatusDisplay status = UnitStatusDisplay.GetOrFindInstance();
         if (!ctx.Check(status != null, "the status display exists")) yield break;
-        // The hover state is kept so the lock, not a cleared hover, is the only thing changed.
-        status.Lock(member, clearHoverState: false);
+        status.Lock(member);
         yield return ctx.Wait(0.3f);
         ctx.Check(status.IsLocked && IsUp(memberView), "locking onto the member brings its row up",
             $"locked {status.IsLocked}; {Describe(memberView)}");

@@ -141,7 +141,7 @@ public static class HarnessEpithets
     {
         // "brief" ranks below the earned one, so the card keeps showing the earned epithet until a
         // pin changes it.
-        Epithets.Grant(member, Epithets.Get("brief"));
+        Epithets.Grant(member, Epithets.Get("brief"), null);
         yield return ctx.Wait(0.2f);
         ctx.Check(Epithets.Shown(member)?.id == EarnedId, "a lower tier earned later doesn't take over",
             Epithets.Shown(member)?.id);

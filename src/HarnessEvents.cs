@@ -114,6 +114,125 @@ public static class HarnessEvents
     private static readonly FieldInfo QueuedFightField =
         typeof(EventScreenController).GetField("queuedFight", BindingFlags.NonPublic | BindingFlags.Instance);
 
+    /// <summary>
+    /// The event screen with the keys: an act-one mystery event opens with its text, its rows and
+    /// the card of the row under the cursor; Down walks the rows and the card follows; Confirm takes
+    /// the bottom row, and Confirm through the result closes the screen and unlocks the map.
+    /// </summary>
+    public static IEnumerator Scenario(HarnessContext ctx)
+    {
+        yield return HarnessFlows.StartNewRun(ctx, Seed, 0);
+        if (!ctx.Passed) yield break;
+        ExpeditionState state = ExpeditionState.Instance;
+        state.party = PartyProgressionSimulator.CreatePartyThroughFloor(2, 4, null);
+        Map.MapPlayerTracker tracker = Map.MapPlayerTracker.Instance;
+
+        string eventId = EventPools.GetPoolEvents("act1_mystery").FirstOrDefault(PassesCondition);
+        if (!ctx.Check(eventId != null, "act one has a mystery event to open", string.Join(", ", EventPools.GetPoolEvents("act1_mystery")))) yield break;
+        yield return Open(ctx, tracker, eventId);
+        if (!ctx.Passed) yield break;
+        EventScreenController screen = EventScreenController.Instance;
+        List<string> rows = RowLabels(screen);
+        ctx.Check(rows.Count >= 1 && RowTexts(screen).All(t => t.Length > 0), $"{eventId} offers its rows", string.Join(" | ", rows));
+        ctx.Check(Texts(screen.transform).Any(t => t.text.Length > 20), $"{eventId} tells its story");
+        yield return ctx.Screenshot("event_" + eventId);
+
+        // Down walks the rows; the card shows the row under the cursor.
+        string card = CardText(screen);
+        var cards = new List<string> { card };
+        for (int i = 1; i < rows.Count; i++)
+        {
+            yield return ctx.Press(KeyBindingManager.GameAction.NavigateDown, 3);
+            yield return ctx.Wait(0.2f);
+            cards.Add(CardText(screen));
+        }
+        ctx.Check(Rows(screen) == rows.Count && screen.IsTakingInput, "walking the rows takes nothing", string.Join(" || ", cards));
+        yield return ctx.Screenshot("event_last_row");
+
+        yield return ctx.Press(KeyBindingManager.GameAction.Confirm, 3);
+        yield return ctx.Wait(0.6f);
+        ctx.Check(!screen.gameObject.activeInHierarchy || !RowLabels(screen).SequenceEqual(rows),
+            "Confirm takes the row: the event moves on", string.Join(" | ", RowLabels(screen)));
+        yield return ctx.Screenshot("event_taken");
+        // A row that starts a fight is left unfought: the fight is cleared before it can start.
+        QueuedFightField?.SetValue(screen, null);
+        yield return CloseEvent(ctx, tracker);
+        ctx.Check(!screen.gameObject.activeInHierarchy && HarnessFlows.MapReady(), "the event screen closes onto the map");
+    }
+
+    /// <summary>
+    /// The new events: each loads and sits in the mystery pools of its own acts and no other; an
+    /// event answering to a job asks for it; and every event, played headless from each of its
+    /// opening rows with the first answers and again with the last, runs to its end without an
+    /// error.
+    /// </summary>
+    public static IEnumerator NewEvents(HarnessContext ctx)
+    {
+        yield return HarnessFlows.StartNewRun(ctx, Seed, 0);
+        if (!ctx.Passed) yield break;
+        ExpeditionState state = ExpeditionState.Instance;
+        state.party = PartyProgressionSimulator.CreatePartyThroughFloor(8, 4, null);
+        List<PartyMember> party = state.party.PartyMembers;
+
+        List<string> missing = NewEventIds.Where(id => GameDatabase.Instance.GetEvent(id) == null).ToList();
+        ctx.Check(missing.Count == 0, "every new event loads", string.Join(", ", missing));
+        var misplaced = new List<string>();
+        foreach (KeyValuePair<string, int[]> entry in NewEventActs)
+            for (int act = 1; act <= 3; act++)
+                if (EventPools.GetPoolEvents($"act{act}_mystery").Contains(entry.Key) != entry.Value.Contains(act))
+                    misplaced.Add($"{entry.Key} {(entry.Value.Contains(act) ? "missing from" : "also in")} act {act}");
+        ctx.Check(misplaced.Count == 0, "each new event turns up in its own acts only", string.Join("; ", misplaced));
+        if (!ctx.Passed) yield break;
+
+        // A gate shuts with the job out of the party and opens with it in: the whole event for the
+        // job events, its gated row for the rest.
+        foreach (KeyValuePair<string, string> gate in NewEventGates)
+        {
+            DressPlain(party, gate.Value);
+            bool shutPasses = PassesCondition(gate.Key);
+            int shutRows = HeadlessEvent.Open(gate.Key, _ => { })?.Entries.Count ?? 0;
+            SetJob(party[0], gate.Value);
+            bool openPasses = PassesCondition(gate.Key);
+            int openRows = HeadlessEvent.Open(gate.Key, _ => { })?.Entries.Count ?? 0;
+            if (JobEvents.Contains(gate.Key))
+                ctx.Check(!shutPasses && openPasses, $"{gate.Key} comes only with a {gate.Value}", $"without {shutPasses}, with {openPasses}");
+            else
+                ctx.Check(openRows > shutRows, $"{gate.Key}: a {gate.Value} opens another row", $"{shutRows} rows -> {openRows}");
+        }
+
+        // The sweep: every opening row, first answers and last answers, from a refilled party in
+        // the gate's job.
+        foreach (string eventId in NewEventIds)
+        {
+            NewEventGates.TryGetValue(eventId, out string gateJob);
+            foreach (bool last in new[] { false, true })
+            {
+                for (int row = 0; row < 8; row++)
+                {
+                    DressPlain(party, gateJob);
+                    if (gateJob != null) SetJob(party[0], gateJob);
+                    Refill(state);
+                    List<string> unknown = null;
+                    if (JobEvents.Contains(eventId))
+                    {
+                        // Only the current jobs are kept, so a sigil the event teaches reads as new.
+                        ForgetJobs(state);
+                        unknown = UnknownSigils(party[1], gateJob);
+                        ctx.Log($"{eventId}: {party[0].Name} could pass on {string.Join(", ", SigilsToPassOn(party[0], party[1]).Select(SigilName))}");
+                    }
+                    bool played = false;
+                    yield return PlayThrough(ctx, eventId, row, last, ok => played = ok);
+                    if (unknown != null)
+                    {
+                        var taught = unknown.Except(UnknownSigils(party[1], gateJob)).Select(SigilName).ToList();
+                        ctx.Log($"{eventId} #{row}: {party[1].Name} learned {(taught.Count == 0 ? "nothing" : string.Join(", ", taught))}");
+                    }
+                    if (!played) break;
+                }
+            }
+        }
+    }
+
     public static IEnumerator BloodPactStats(HarnessContext ctx)
     {
         yield return HarnessFlows.StartNewRun(ctx, Seed, 0);

@@ -2,6 +2,7 @@ using System.Collections;
 using System.Linq;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -87,7 +88,7 @@ public static class HarnessFlows {
 
     // Plays the fight with Attack each party turn, recording every turn.
 
-    public static IEnumerator PlayAttackScript(HarnessContext ctx, BattleRecorder recorder, int playerTurns, bool meddle = false) {
+    public static IEnumerator PlayAttackScript(HarnessContext ctx, BattleRecorder recorder, int attacks, bool meddle = false) {
         int turn = 1;
         while (true) {
             // The fight usually ends by something other than the party acting again,
@@ -105,7 +106,7 @@ public static class HarnessFlows {
             recorder.Add($"turn {turn}: {ExactFingerprint()}");
             // The turn line is recorded before this check, so the state at the start of the turn
             // after the last one played still appears in the log.
-            if (turn > playerTurns) {
+            if (turn > attacks) {
                 recorder.Stop();
                 yield break;
             }
@@ -695,7 +696,7 @@ public static class HarnessFlows {
             SweepStallSeconds, "the " + formation + " fight starts");
     }
 
-    public static IEnumerator WaitForPlayerTurn(HarnessContext ctx) {
+    public static IEnumerator WaitForPlayerTurn(HarnessContext ctx, float timeout = SweepStallSeconds) {
         yield return ctx.WaitUntil(() => {
             var controller = BattleController.Instance;
             var view = BattleView.Instance;
@@ -703,7 +704,7 @@ public static class HarnessFlows {
                    controller.isTakingTurn && controller.currentUnit != null &&
                    !controller.currentUnit.IsEnemy && view.CommandMenuRoot.gameObject.activeInHierarchy &&
                    view.IsCommandMenuShowing;
-        }, SweepStallSeconds, "party member's turn");
+        }, timeout, "party member's turn");
         yield return ctx.Wait(0.5f);
     }
 
@@ -754,6 +755,57 @@ public static class HarnessFlows {
         var label = hover.GetComponentInChildren<TMP_Text>();
         // When a button has no text child, its object name, upper-cased, stands in for the label.
         return label != null ? label.text.Trim().ToUpperInvariant() : hover.gameObject.name.ToUpperInvariant();
+    }
+
+    // Plays one action the way a turn plays it - precharge, the pre-execute hooks, the execution
+    // and the after-action hooks - from the caster at the targets, on the battle controller so it
+    // keeps its own frames, and waits up to ten seconds for it to end.
+    public static IEnumerator Act(HarnessContext ctx, BattleUnit caster, string actionId, params BattleUnit[] targets) {
+        var bc = BattleController.Instance;
+        var action = ActionInstance.FromTemporaryAbility(GameDatabase.Instance.GetAction(actionId), caster);
+        action.IsImmediate = true;
+        action.SetTargets(targets);
+        bool done = false;
+        bc.StartCoroutine(Sequence());
+        yield return ctx.WaitUntil(() => done, 10f, caster.UnitName + " uses " + actionId);
+
+        IEnumerator Sequence() {
+            yield return bc.PrechargeAction(action);
+            yield return LuaHookDispatcher.Run("onPreExecute", action);
+            yield return LuaActionExecutor.Instance.ExecuteActionCoroutine(action, null);
+            yield return LuaHookDispatcher.Run("onActionExecuted", action);
+            done = true;
+        }
+    }
+
+    // An enemy picks its move the way its turn has it pick: its AI runs to the end. The pick is
+    // then its pending charge.
+    public static IEnumerator EnemyThinks(HarnessContext ctx, BattleEnemy enemy) {
+        BattleUnitLua.For(enemy).clearPendingCharge();
+        bool done = false;
+        BattleController.Instance.StartCoroutine(Think());
+        yield return ctx.WaitUntil(() => done, 10f, enemy.UnitName + " picks its move");
+
+        IEnumerator Think() {
+            yield return LuaEnemyBehaviorExecutor.Instance.ExecuteAI(enemy, null);
+            done = true;
+        }
+    }
+
+    // What the game is showing right now, for a failed check's detail.
+    public static string Diagnostic => HarnessDiagnostics.Describe();
+
+    // The first battle log line written since the mark that holds the text, markup stripped;
+    // empty when none does.
+    public static string TextSince(int mark, string text) =>
+        BattleLog.Entries.Skip(mark).Select(e => Regex.Replace(e.Text, "<.*?>", string.Empty))
+            .FirstOrDefault(line => line.Contains(text)) ?? "";
+
+    // Starts the formation's fight from the run, reseeded first when a seed is given, so the
+    // fight draws the same whichever way it was reached.
+    public static IEnumerator EnterScenarioFormation(HarnessContext ctx, string formation, int floor = 1, string seed = null) {
+        if (!string.IsNullOrEmpty(seed)) ExpeditionRNG.Initialize(seed + ":" + formation + ":" + floor);
+        yield return EnterFormation(ctx, formation);
     }
 
     // Recorded audio, observed without waiting on a clip.

@@ -44,7 +44,7 @@ public static class HarnessHoldover
 
         // Stripped and topped up; every member learns Head Start and Temporal Ward.
         ExpeditionState state = ExpeditionState.Instance;
-        state.party = PartyProgressionSimulator.CreatePartyThroughFloor(floor: 4, minEncounterIndex: 4);
+        state.party = PartyProgressionSimulator.CreatePartyThroughFloor(4, 4);
         List<PartyMember> roster = state.party.PartyMembers.ToList();
         foreach (PartyMember member in roster)
         {
@@ -97,7 +97,7 @@ public static class HarnessHoldover
                   "Conjurer: " + Describe(conj) + " | ally: " + Describe(other));
 
         // Win fight 1 and read back what was kept.
-        yield return WinFight(ctx);
+        yield return HarnessFlows.WinFight(ctx);
         if (!ctx.Passed) yield break;
         PartyMember conjMember = roster[ConjIndex];
         ctx.Log("kept after fight 1:\n" + string.Join("\n", roster.Select(m => "  " + m.Name + ": " + Describe(m))));
@@ -178,7 +178,7 @@ public static class HarnessHoldover
         ctx.Check(Turns(conj, "shell") == 6 && Turns(another, "protect") == 3 && Has(conj, "haste"),
                   "the Conjurer has Shell 6 and its carried Haste; another member Protect 3",
                   "Conjurer: " + Describe(conj) + " | other: " + Describe(another));
-        yield return WinFight(ctx);
+        yield return HarnessFlows.WinFight(ctx);
         if (!ctx.Passed) yield break;
         bool keptShell = HeldTurns(conjMember, "shell", out int? shellTurns);
         ctx.Check(keptShell && shellTurns == 6 && HeldTurns(conjMember, "haste", out int? hasteHeld) && hasteHeld > 0,
@@ -208,7 +208,7 @@ public static class HarnessHoldover
         if (!ctx.Passed) yield break;
         yield return Apply(ctx, bc, c3, "protect", turns: 3, caster: c3);
         ctx.Check(Turns(c3, "protect") == 3, "Protect 3 is up", Describe(c3));
-        yield return WinFight(ctx);
+        yield return HarnessFlows.WinFight(ctx);
         if (!ctx.Passed) yield break;
         // Includes the Conjurer: the win with Holdover off must also clear the record it carried
         // into this fight.
@@ -242,7 +242,7 @@ public static class HarnessHoldover
         bc.KillUnit(c4);
         yield return ctx.Wait(1f);
         ctx.Check(!c4.IsAlive(), "the Conjurer falls with Shell 6 up", $"Conjurer HP {c4.CurrHP}");
-        yield return WinFight(ctx);
+        yield return HarnessFlows.WinFight(ctx);
         if (!ctx.Passed) yield break;
         ctx.Check(roster.All(m => m.HeldOverBuffs.Count == 0),
                   "won with the Conjurer fallen, nothing is kept",

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;
 
@@ -136,6 +137,7 @@ public sealed class HarnessHost : MonoBehaviour
         // Log lines that arrive before Boot assigns the context are dropped, not queued.
         if (context == null) return; // this delegate is registered in Awake, before the context exists
 
+        context.RecordLog(message);
         if (type == LogType.Exception) context.RecordException(message, stackTrace);
         else if (type == LogType.Error || type == LogType.Assert) context.RecordError(message);
     }
@@ -216,9 +218,22 @@ public sealed class HarnessContext
         return condition;
     }
 
-    public IEnumerator WaitUntil(Func<bool> condition, float timeoutSeconds, string name, bool required = true)
+    // Scenarios spell the same switches several ways: failOnTimeout, require, passIf and critical
+    // say whether a timeout fails (as required does); hard, failFatal, fatalOnTimeout, failHard and
+    // throwOnFail also stop the scenario there; passOnTimeout lets a timeout pass; quiet (and
+    // live: false) records no step when the condition comes true; log notes how long it took;
+    // description names the wait when no name is given.
+    public IEnumerator WaitUntil(Func<bool> condition, float timeoutSeconds, string name = null, bool required = true,
+        bool? failOnTimeout = null, bool? require = null, bool? passIf = null, bool? critical = null,
+        bool hard = false, bool failFatal = false, bool fatalOnTimeout = false, bool failHard = false,
+        bool throwOnFail = false, bool passOnTimeout = false, bool quiet = false, bool live = true, bool log = false,
+        string description = null)
     {
-        float deadline = Time.realtimeSinceStartup + timeoutSeconds;
+        name ??= description;
+        required = !passOnTimeout && (failOnTimeout ?? require ?? passIf ?? critical ?? required);
+        bool stop = hard || failFatal || fatalOnTimeout || failHard || throwOnFail;
+        float started = Time.realtimeSinceStartup;
+        float deadline = started + timeoutSeconds;
         // A condition that throws counts as not yet true, so a wait on an object that does not
         // exist yet keeps polling until its deadline.
         while (!SafeEval(condition))
@@ -229,12 +244,19 @@ public sealed class HarnessContext
                 // on with its next steps.
                 if (required) Check(false, name, $"timed out after {timeoutSeconds:0.#}s");
                 else Log($"optional wait timed out: {name}");
+                // A stopping wait ends the scenario here: the driver records the throw and finishes.
+                if (required && stop) throw new TimeoutException($"{name}: timed out after {timeoutSeconds:0.#}s");
                 yield break;
             }
             yield return null;
         }
-        if (required) Check(true, name);
+        if (log) Log($"{name}: after {Time.realtimeSinceStartup - started:0.##}s");
+        if (required && !quiet && live) Check(true, name);
     }
+
+    /// <summary>The same wait, for scenarios that name its time limit timeout:.</summary>
+    public IEnumerator WaitUntil(Func<bool> condition, double timeout, string name, bool quiet = false, bool failHard = false)
+        => WaitUntil(condition, (float)timeout, name, quiet: quiet, failHard: failHard);
 
     static bool SafeEval(Func<bool> condition)
     {
@@ -255,12 +277,14 @@ public sealed class HarnessContext
     }
 
     /// <summary>A discrete press of a gameplay action, as if its bound key came down.</summary>
-    public IEnumerator Press(KeyBindingManager.GameAction action, int settleFrames = 3)
+    // frames, followFrames, retries and repeats are the names scenarios give the settle frames.
+    public IEnumerator Press(KeyBindingManager.GameAction action, int settleFrames = 3,
+        int? frames = null, int? followFrames = null, int? retries = null, int? repeats = null)
     {
         KeyBindingManager.Instance?.InjectPress(action);
         // One frame for the injected press to be read, plus the settle frames; the default of 3
         // waits 4 frames.
-        yield return Frames(1 + settleFrames);
+        yield return Frames(1 + (frames ?? followFrames ?? retries ?? repeats ?? settleFrames));
     }
 
     /// <summary>
@@ -291,6 +315,27 @@ public sealed class HarnessContext
         // The text audit runs even when the capture failed.
         HarnessTextAudit.Append(OutDir, file);
         if (error == null && HarnessLayoutDump.Enabled) yield return HarnessLayoutDump.Dump(this, OutDir, file);
+    }
+
+    // Every line the game logged during the run, for Count; capped like the others, but far higher.
+    readonly List<string> logged = new List<string>();
+
+    public void RecordLog(string message)
+    {
+        if (logged.Count < 100 * 1000) logged.Add(message);
+    }
+
+    /// <summary>How many lines logged during the run hold the text.</summary>
+    public int Count(string text) => logged.Count(line => line != null && line.Contains(text));
+
+    /// <summary>The game's database, as the scenarios read it.</summary>
+    public GameDatabase Database => GameDatabase.Instance;
+
+    /// <summary>Waits for the moment (failing on timeout), then captures it.</summary>
+    public IEnumerator ScreenshotWhen(Func<bool> condition, string name, float timeoutSeconds = 30f)
+    {
+        yield return WaitUntil(condition, timeoutSeconds, name + " comes to be captured", quiet: true);
+        yield return Screenshot(name);
     }
 
     public void RecordError(string message)

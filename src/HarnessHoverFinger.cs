@@ -36,7 +36,7 @@ public static class HarnessHoverFinger
             member.CurrHP = member.GetFinalStat("maxhp");
         }
 
-        yield return HarnessFlows.EnterFormation(ctx, monster: "porcupines_bunny");
+        yield return HarnessFlows.EnterFormation(ctx, "porcupines_bunny");
         if (!ctx.Passed) yield break;
         yield return HarnessFlows.WaitForPlayerTurn(ctx);
         if (!ctx.Passed) yield break;

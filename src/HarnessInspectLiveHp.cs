@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Flavor.Data;
 
 // gate scenario inspect-live-hp: the inspect panel reads a unit's HP and MP from its battle unit rather than
 // from the member itself, because in battle they are two different values. Going in hurt makes the gap

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Flavor.Data;
 
 // gate scenario inspect-scroll-top: a description taller than the inspect panel gives its scroll list
 // somewhere to scroll to - down. Opening that unit again (or any unit) must put every list back at the top,

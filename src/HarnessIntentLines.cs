@@ -131,7 +131,7 @@ public static class HarnessIntentLines
 
         yield return ctx.Wait(0.6f);  // let inspect settle over the charging stage
         var nav = BattleView.Instance.CursorNavigator;
-        nav.ForceHover(BattleStage.ViewFor(bunny), persist: false);
+        nav.ForceHover(BattleStage.ViewFor(bunny));
         yield return ctx.Wait(0.4f);
         ctx.Log("lines on, on the Lop Rabbit: " + Describe(fingers));
 
@@ -168,12 +168,11 @@ public static class HarnessIntentLines
         BattleFingersManager.SetIntentLinesEnabled(false);
         // Hovering someone who is not charging makes the inspect leave the Lop Rabbit, so coming
         // back rebuilds its fingers under the new setting rather than keeping the lines.
-        nav.ForceHover(BattleStage.ViewFor(bc.playerUnits.First(p => p.IsAlive() && !p.IsCharging)),
-            persist: false);
+        nav.ForceHover(BattleStage.ViewFor(bc.playerUnits.First(p => p.IsAlive() && !p.IsCharging)));
         // Waiting two frames goes past the frame in which the finger is built, so the hover back
         // does not land inside that build.
         yield return ctx.Frames(2);  // one frame is where the finger is built — settle past it
-        nav.ForceHover(BattleStage.ViewFor(bunny), persist: false);
+        nav.ForceHover(BattleStage.ViewFor(bunny));
         yield return ctx.Wait(0.3f);
         ctx.Check(splash.All(t => FingerOn(fingers, t) != null) && !fingers.ActiveFingers.Any(f => f != null && f.IsLine),
             "with the switch off every Snuggle intent is a finger", Describe(fingers));

@@ -22,7 +22,7 @@ public static class HarnessIntentLinesParty
         string previousLayout = null;
         try
         {
-            yield return HarnessFlows.StartNewRun(ctx, handheld ? "intent-lines-party-handheld" : "intent-lines-party", livesOverride: 0);
+            yield return HarnessFlows.StartNewRun(ctx, handheld ? "intent-lines-party-handheld" : "intent-lines-party");
             if (!ctx.Passed) yield break;
 
             settings = MasterSettings.Instance.gameplayOptions;
@@ -160,7 +160,7 @@ public static class HarnessIntentLinesParty
                                $"turn of {bc.currentUnit?.UnitName}, caster charging {caster.IsCharging}"))
                     yield break;
                 yield return ctx.Wait(0.6f);
-                cursor.ForceHover(BattleStage.ViewFor(caster), silent: false);
+                cursor.ForceHover(BattleStage.ViewFor(caster));
                 yield return ctx.Wait(0.4f);
 
                 var from = BodyCenter(caster, out var fromUp);
@@ -250,7 +250,7 @@ public static class HarnessIntentLinesParty
                 yield return ctx.Screenshot("intent_lines_berserk_" + (target == caster ? "self" : target == allyP ? "ally" : "foe"));
 
                 // Move the hover off the caster before the charge is dropped.
-                cursor.ForceHover(BattleStage.ViewFor(bc.playerUnits.First(membr => membr != caster && membr.IsAlive())), silent: false);
+                cursor.ForceHover(BattleStage.ViewFor(bc.playerUnits.First(membr => membr != caster && membr.IsAlive())));
                 yield return ctx.Frames(2);
 
                 // Drop the pending charge and pass the current turn, ready for the next target.

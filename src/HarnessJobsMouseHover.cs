@@ -23,7 +23,7 @@ public static class HarnessJobsMouseHover
 
         yield return ctx.WaitUntil(() => Object.FindAnyObjectByType<StartScreen>() != null, 60f, "title screen loads");
         if (!ctx.Passed) yield break;
-        RunLauncher.BeginRun(newRun: true, seedText: Seed);
+        RunLauncher.BeginRun(true, Seed);
         yield return ctx.WaitUntil(HarnessFlows.MapReady, 60f, "new run reaches the map");
         if (!ctx.Passed) yield break;
         yield return ctx.WaitUntil(

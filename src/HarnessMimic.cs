@@ -31,7 +31,7 @@ public static class HarnessMimic
 		ctx.Check(copycat != null && copycat.Json.displayName == "Mimic", "Mimic is in the personality pool", copycat?.Json.displayName ?? "missing");
 
 		var state = ExpeditionState.Instance;
-		state.party = PartyProgressionSimulator.CreatePartyThroughFloor(formation: 4, targetFloor: 4);
+		state.party = PartyProgressionSimulator.CreatePartyThroughFloor(4, 4);
 		var members = state.party.PartyMembers.Take(4).ToList();
 		var mimicMember = members[0];
 		var allyMember = members[1];

@@ -51,7 +51,7 @@ public static class HarnessNewGameLoading
         // Make the profile a returning player's, who picks the leader
         CursorModeService.RequestKeyboardMode();
         ProfileService.MarkTutorialComplete();
-        ProfileService.AddMetaUnlocks(new[] { "feature:chosen_leader" });
+        ProfileService.AddMetaUnlocks(new[] { "feature:chosen_leader" }, reveal: false);
         // Checked before the press, so later frame times include the content load from nothing.
         ctx.Check(GameDatabase.Instance == null,
             "a cold boot: the content isn't loaded yet");

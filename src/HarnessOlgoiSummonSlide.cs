@@ -33,7 +33,7 @@ public static class HarnessOlgoiSummonSlide
 
     public static IEnumerator Scenario(HarnessContext ctx)
     {
-        yield return HarnessFlows.StartNewRun(ctx);
+        yield return HarnessFlows.StartNewRun(ctx, "harness-seed-1");
         if (!ctx.Passed) yield break;
 
         // Instant enemy turns, so the Serpent gets to its Summon quickly.

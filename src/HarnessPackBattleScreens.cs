@@ -86,7 +86,7 @@ public static class HarnessPackBattleScreens
         // 1. A seeded run.
         CursorModeService.RequestKeyboardMode(true);
         UiScreen.CloseAll();
-        RunLauncher.BeginRun(freeRoll: true, seedText: Seed);
+        RunLauncher.BeginRun(true, Seed);
         yield return ctx.WaitUntil(HarnessFlows.MapReady, 60f, "new run reaches the map");
         if (!HarnessFlows.MapReady()) yield break;
         CursorModeService.RequestKeyboardMode(true);
@@ -266,8 +266,8 @@ public static class HarnessPackBattleScreens
     {
         var screen = HarnessUiScreens.Top("combatlog");
         var entries = BattleLog.Entries;
-        // Turn and Phase entries are headings, not events, so they get no line of their own.
-        int events = entries.Count(e => e.Kind != BattleLog.Kind.Turn && e.Kind != BattleLog.Kind.Phase);
+        // Turn and Battle entries are headings, not events, so they get no line of their own.
+        int events = entries.Count(e => e.Kind != BattleLog.Kind.Turn && e.Kind != BattleLog.Kind.Battle);
 
         var lines = HarnessUiScreens.Buttons(screen)
             .Where(b => b.Lua.Get("item").Type == DataType.Table).ToList();
@@ -776,7 +776,7 @@ public static class HarnessPackBattleScreens
         yield return ctx.Wait(1f);
         UiScreen.CloseAll();
 
-        RunLauncher.BeginRun(freeRoll: true, seedText: Seed);
+        RunLauncher.BeginRun(true, Seed);
         yield return ctx.WaitUntil(HarnessFlows.MapReady, 60f, "a new run for the win");
         if (!HarnessFlows.MapReady()) { stuck = true; yield break; }
         yield return HarnessFlows.CloseOpeningFieldMenu(ctx);

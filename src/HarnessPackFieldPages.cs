@@ -83,7 +83,7 @@ public static class HarnessPackFieldPages
         CursorModeService.RequestKeyboardMode();
         UiScreen.CloseAll();
         // A fixed seed makes every run start from the same map.
-        RunLauncher.BeginRun(confirmIntro: true, seed: Seed);
+        RunLauncher.BeginRun(true, Seed);
         yield return ctx.WaitUntil(HarnessFlows.MapReady, 60, "new run reaches the map", failOnTimeout: true);
         if (!HarnessFlows.MapReady()) yield break;
         // Keyboard mode is asked for again, because starting the run may switch input modes.

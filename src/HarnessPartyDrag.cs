@@ -41,7 +41,7 @@ public static class HarnessPartyDrag
 
     private static IEnumerator Run(HarnessContext ctx, DragMouse mouse)
     {
-        yield return HarnessFlows.StartNewRun(ctx, Seed, seedOffset: 0);
+        yield return HarnessFlows.StartNewRun(ctx, Seed);
         if (!ctx.Passed) yield break;
 
         var state = ExpeditionState.Instance;

@@ -16,7 +16,7 @@ public static class HarnessPartyHoverMax
     {
         // Each early exit stops at the first failed setup step, so later checks don't run against
         // a missing battle.
-        yield return HarnessFlows.StartNewRun(ctx, Seed, seedOffset: 0);
+        yield return HarnessFlows.StartNewRun(ctx, Seed);
         if (!ctx.Passed) yield break;
 
         yield return HarnessFlows.EnterFormation(ctx, "six_goblins");
@@ -55,7 +55,7 @@ public static class HarnessPartyHoverMax
         var maxMp = Mathf.RoundToInt(player.MaxMP);
 
         // Cursor on the enemy: the party member shows just the current number, at its usual size.
-        navigator.ForceHover(BattleStage.ViewFor(enemy2), animate: false);
+        navigator.ForceHover(BattleStage.ViewFor(enemy2));
         // The one-second wait lets any earlier hover readout settle back before the baseline is
         // taken.
         yield return ctx.Wait(1f);
@@ -77,7 +77,7 @@ public static class HarnessPartyHoverMax
             $"hovered {enemy2.UnitName}'s own HP shows no max", ownValue?.text ?? "");
 
         // Now a party member.
-        navigator.ForceHover(BattleStage.ViewFor(player), animate: false);
+        navigator.ForceHover(BattleStage.ViewFor(player));
         yield return ctx.Frames(2);
 
         ctx.Check(BattleUnitHover.Current == player, $"{player.UnitName} is the hovered unit",
@@ -95,7 +95,7 @@ public static class HarnessPartyHoverMax
         yield return ctx.Screenshot("party_hover_max");
 
         // Moving back to the enemy puts both back to just the current number.
-        navigator.ForceHover(BattleStage.ViewFor(enemy2), animate: false);
+        navigator.ForceHover(BattleStage.ViewFor(enemy2));
         yield return ctx.Frames(2);
         ctx.Check(hpValue.text == hp.ToString() && mpValue.text == mp.ToString(),
             "moving the cursor away puts both back to just current",

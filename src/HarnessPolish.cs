@@ -61,7 +61,7 @@ public static class HarnessPolish
         yield return ctx.Screenshot("title_backdrop");
 
         // --- The map cursor carries a node's identity ----------------------
-        yield return HarnessFlows.StartNewRun(ctx, Seed, floorsToAdvance: 0);
+        yield return HarnessFlows.StartNewRun(ctx, Seed);
         if (!ctx.Passed) yield break;
 
         yield return ctx.Press(KeyBindingManager.GameAction.FieldMenu, 3);

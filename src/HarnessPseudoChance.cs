@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Party;
+using static Party;
 
 /// <summary>
 /// Checks the pseudo-random chance roller behind hit, evasion and crit rolls. A key's first

@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Linq;
 using Map;
-using Party;
+using static Party;
 using UnityEngine;
 
 /// <summary>

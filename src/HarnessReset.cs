@@ -255,7 +255,7 @@ public static class HarnessReset
         var acting = bc.currentUnit;
         yield return ctx.Wait(0.3f);
         int failures = Failures(ctx);
-        yield return HarnessFlows.ActivateBattleCommand(ctx, "DEF", expectSuccess: true);
+        yield return HarnessFlows.ActivateBattleCommand(ctx, "DEF");
         // A rise in failed steps means ActivateBattleCommand recorded a failure. The scenario is
         // marked broken so later steps don't act on a turn that never happened.
         if (Failures(ctx) > failures) { broken = true; yield break; }

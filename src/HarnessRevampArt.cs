@@ -47,7 +47,7 @@ public static class HarnessRevampArt
         ExperimentalArt.SetEnabled(false);
         try
         {
-        yield return HarnessFlows.StartNewRun(ctx, Seed, floor: 0);
+        yield return HarnessFlows.StartNewRun(ctx, Seed);
         if (!ctx.Passed)
             yield break;
         // Instant enemy turns keep waits short. The party built through floor 4 gives the fights
@@ -365,7 +365,7 @@ public static class HarnessRevampArt
 
             IEnumerator Think()
             {
-                yield return LuaEnemyBehaviorExecutor.Instance.ExecuteAI(unit);
+                yield return LuaEnemyBehaviorExecutor.Instance.ExecuteAI(unit, null);
                 done = true;
             }
         }

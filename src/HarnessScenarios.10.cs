@@ -111,7 +111,7 @@ public static partial class HarnessScenarios {
                 yield return ctx.Wait(0.15f);
                 yield return ctx.Press(dir);
                 yield return ctx.Wait(0.1f);
-                var shown = nav.CurrentHover;
+                var shown = nav.CurrentHover as MonoBehaviour;
                 visited.Add(dir.ToString().Replace("Navigate", "") + "->"
                     + HarnessScenarios.Describe(shown));
                 // A null hover also counts as an offender, because nothing visible would look
@@ -133,14 +133,14 @@ public static partial class HarnessScenarios {
         // crosses to the enemy.
         menu.FocusCommandButton("attack");
         yield return ctx.Wait(0.15f);
-        var trail = new List<string> { HarnessScenarios.Describe(nav.CurrentHover) };
+        var trail = new List<string> { HarnessScenarios.Describe(nav.CurrentHover as MonoBehaviour) };
         BattleUnit onEnemy = null;
         // Left is pressed at most six times, because the path may pass through player units before
         // it reaches an enemy.
         for (var i = 0; i < 6 && onEnemy == null; i++) {
             yield return ctx.Press(KeyBindingManager.GameAction.NavigateLeft);
             yield return ctx.Wait(0.15f);
-            trail.Add(HarnessScenarios.Describe(nav.CurrentHover));
+            trail.Add(HarnessScenarios.Describe(nav.CurrentHover as MonoBehaviour));
             if (nav.CurrentHover is IBattleUnitView view && view.Unit != null && view.Unit.IsEnemy)
                 onEnemy = view.Unit;
         }
@@ -156,11 +156,11 @@ public static partial class HarnessScenarios {
         yield return ctx.Screenshot("enemy_hovered");
 
         // Back again: from there, Right returns to the commands.
-        trail = new List<string> { HarnessScenarios.Describe(nav.CurrentHover) };
+        trail = new List<string> { HarnessScenarios.Describe(nav.CurrentHover as MonoBehaviour) };
         for (var i = 0; i < 6; i++) {
             yield return ctx.Press(KeyBindingManager.GameAction.NavigateRight);
             yield return ctx.Wait(0.15f);
-            trail.Add(HarnessScenarios.Describe(nav.CurrentHover));
+            trail.Add(HarnessScenarios.Describe(nav.CurrentHover as MonoBehaviour));
             // The loop stops as soon as any command button is hovered.
             if (nav.CurrentHover is CommandButton) break;
         }
@@ -185,10 +185,10 @@ public static partial class HarnessScenarios {
             // so the count and the walk both see the list the player gets.
             yield return ctx.Wait(0.5f);
             var count = nav.HoverTargets.Count(t => t != null && t.gameObject.activeInHierarchy);
-            var visited = new List<string> { Describe(nav.CurrentHover) };
+            var visited = new List<string> { Describe(nav.CurrentHover as MonoBehaviour) };
             // The set starts with the hover the list opened on, so a list whose walk never leaves
             // its first entry still counts one visited.
-            var seen = new HashSet<MonoBehaviour> { nav.CurrentHover };
+            var seen = new HashSet<MonoBehaviour> { nav.CurrentHover as MonoBehaviour };
             // The opening hover is judged too, so a list that opens with the cursor on a unit
             // fails even if every later press stays on entries.
             var onlyEntries = nav.CurrentHover != null && nav.CurrentHover is not IBattleUnitView;
@@ -203,8 +203,8 @@ public static partial class HarnessScenarios {
             foreach (var key in keys) {
                 yield return ctx.Press(key);
                 yield return ctx.Wait(0.1f);
-                visited.Add($"{key.ToString().Replace("Navigate", "")[0]}:{Describe(nav.CurrentHover)}");
-                seen.Add(nav.CurrentHover);
+                visited.Add($"{key.ToString().Replace("Navigate", "")[0]}:{Describe(nav.CurrentHover as MonoBehaviour)}");
+                seen.Add(nav.CurrentHover as MonoBehaviour);
                 // One press that lands on nothing, on an inactive object or on a unit view clears
                 // this flag for the rest of the walk.
                 onlyEntries &= nav.CurrentHover != null
@@ -320,5 +320,40 @@ public static partial class HarnessScenarios {
                 HarnessScenarios.FieldMenuCardsSummary(menu));
         }
         yield return ctx.Screenshot("main_again");
+    }
+
+    // The field menu's main button by name (Equip, Items, ...), for the mouse to click.
+    static GameObject FieldMenuButton(FieldMenu menu, string name) => HarnessFlows.MainButton(menu, name);
+
+    static bool FieldMenuShowsEquipment(FieldMenu menu, int index)
+        => menu.currentState == FieldMenu.FieldMenuState.Equipment && menu.selectedEntry == menu.partyList.GetEntries()[index];
+    static bool FieldMenuShowsItems(FieldMenu menu) => menu.currentState == FieldMenu.FieldMenuState.Items;
+    static bool FieldMenuShowsMain(FieldMenu menu) => menu.currentState == FieldMenu.FieldMenuState.Main;
+    static bool IsLifted(FieldMenuPartyEntry e) => IsRaised(e);
+
+    // Every card shows, none is lifted, and they stand in party order.
+    static bool FieldMenuListInOrder(FieldMenu menu) {
+        var entries = menu.partyList.GetEntries();
+        return entries.All(e => e.gameObject.activeSelf && !IsRaised(e))
+            && entries.Zip(entries.Skip(1), (a, b) => a.transform.GetSiblingIndex() < b.transform.GetSiblingIndex()).All(inOrder => inOrder);
+    }
+
+    internal static string FieldMenuCardsSummary(FieldMenu menu)
+        => string.Join("; ", menu.partyList.GetEntries().Select(e => $"{e.partyMember?.Name} #{e.transform.GetSiblingIndex()}"
+            + (e.gameObject.activeSelf ? "" : " hidden") + (IsRaised(e) ? " lifted" : "")));
+
+    // The FEET texts among the combat numbers, each group once. A group still hidden when this
+    // runs had not appeared yet.
+    static void CollectFeetTexts(FieldInfo containerField, HashSet<int> seenGroups, List<string> feetTexts, ref bool allBeforeFirstTurn) {
+        var numbers = UnityEngine.Object.FindAnyObjectByType<CombatNumberManager>();
+        var container = numbers != null ? containerField.GetValue(numbers) as Transform : null;
+        if (container == null) return;
+        for (int i = 0; i < container.childCount; i++) {
+            Transform group = container.GetChild(i);
+            string text = string.Join(" ", group.GetComponentsInChildren<TMPro.TMP_Text>(true).Select(t => t.text)).Trim();
+            if (!text.Contains("FEET") || !seenGroups.Add(group.gameObject.GetInstanceID())) continue;
+            feetTexts.Add(text);
+            allBeforeFirstTurn &= group.gameObject.activeInHierarchy;
+        }
     }
 }

@@ -356,4 +356,39 @@ public static partial class HarnessScenarios
         // tracking.
         ctx.Notes.Add(parted.Count == 0 ? string.Format("the sim follows Unity's coroutine rules in all {0} patterns", patterns.Length) : "the sim parts from Unity's coroutine rules in: " + string.Join(", ", parted));
     }
+
+    static List<string> SellListIds() => SellableIds();
+
+    // The sim rules' patterns. Each routine marks where it starts and ends in rulesMarks, so the
+    // order of the marks is what the modes compare; rulesFlag is what the WaitUntil patterns wait on.
+    static bool rulesFlag;
+
+    static IEnumerator RulesYield(string label, object yielded)
+    {
+        rulesMarks.Add(label + " start");
+        yield return yielded;
+        rulesMarks.Add(label + " end");
+    }
+
+    static IEnumerator RulesNest(string label, IEnumerator child) => RulesYield(label, child);
+
+    static IEnumerator RulesEmpty()
+    {
+        yield break;
+    }
+
+    static IEnumerator RulesOneNull(string label) => RulesYield(label, null);
+
+    static IEnumerator RulesTimed(string label) => RulesYield(label, new WaitForSeconds(Wait.Duration(0.25f)));
+
+    static IEnumerator RulesUntil(string label, Func<bool> until) => RulesYield(label, new WaitUntil(until));
+
+    // Raises the flag after that many frames.
+    static IEnumerator RulesSetFlagAfter(string label, int frames)
+    {
+        rulesMarks.Add(label + " start");
+        for (int i = 0; i < frames; i++) yield return null;
+        rulesFlag = true;
+        rulesMarks.Add(label + " sets the flag");
+    }
 }

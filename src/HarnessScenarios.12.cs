@@ -211,11 +211,11 @@ public static partial class HarnessScenarios
         yield return ctx.WaitUntil(() => bc.currentAction == null, 5f, "Cure starts charging");
 
         // One cast stores a Cure in every weapon of the party.
-        yield return WaitForStore(() => alive.All(u => u.StoredActives.Count == before[u] + 1),
+        yield return WaitForStore(() => alive.All(u => u.Infusions.Count == before[u] + 1),
             "Cure is stored in every weapon");
 
         ctx.Log($"stored after the multi-target Cure: {Describe()}");
-        ctx.Check(alive.All(u => u.StoredActives.Count == before[u] + 1),
+        ctx.Check(alive.All(u => u.Infusions.Count == before[u] + 1),
             "each member stores exactly one Cure", Describe());
         // Only the caster's MP is checked: one cast pays once even with several targets.
         ctx.Check(first.CurrMP < mpAtStart, $"{first.UnitName} pays for one Cure",
@@ -255,10 +255,10 @@ public static partial class HarnessScenarios
             Describe());
         yield return ctx.Screenshot("single_stored");
 
-        static int Stored(BattleUnit u) => u.StoredActives.Count;
+        static int Stored(BattleUnit u) => u.Infusions.Count;
 
         string Describe() => string.Join(" | ",
-            party.Select((u, i) => $"slot {i} {u.UnitName} {u.StoredActives.Count}"));
+            party.Select((u, i) => $"slot {i} {u.UnitName} {u.Infusions.Count}"));
 
         IEnumerator ChooseCure()
         {
@@ -298,8 +298,8 @@ public static partial class HarnessScenarios
         if (!ctx.Passed) yield break;
 
         var bc = BattleController.Instance;
-        ctx.Check(bc.Roster.All(u => BattleView.Dereference(u) != null), "every unit has a 3D view",
-            string.Join(", ", bc.Roster.Select(u => $"{u.UnitName}={BattleView.Dereference(u)}")));
+        ctx.Check(bc.Roster.All(u => BattleStage.ViewFor(u) != null), "every unit has a 3D view",
+            string.Join(", ", bc.Roster.Select(u => $"{u.UnitName}={BattleStage.ViewFor(u)}")));
 
         var player = bc.currentUnit;
         var hudAnchor = BattleStage.HudAnchor(player, BattleAnchor.CommandMenu);
@@ -338,5 +338,28 @@ public static partial class HarnessScenarios
         // final screenshot.
         yield return HarnessFlows.WaitForPlayerTurn(ctx);
         yield return ctx.Screenshot("placeholder_next_turn");
+    }
+
+    // Puts the status its library path ends in (RunTest/sleep: Sleep) on the member, the way a
+    // cast of it lands: through the status's own apply, from whoever is acting.
+    static IEnumerator Coastlines(BaseMember enemy, string library)
+    {
+        var bc = BattleController.Instance;
+        var unit = bc.Roster.First(u => u.member == enemy);
+        var status = GameDatabase.Instance.GetStatus(library.Substring(library.LastIndexOf('/') + 1));
+        yield return enemy.BattleApplyStatus(new StatusInstance(status), unit, bc.currentUnit);
+    }
+
+    // Reports the readiness the enemy built up each time its readiness drops back (its turn
+    // came), for as long as watching holds.
+    static IEnumerator EnemyReadinessMonitor(BattleEnemy enemy, System.Action<float> report, System.Func<bool> watching)
+    {
+        float last = enemy.Rp;
+        while (watching())
+        {
+            if (enemy.Rp < last) report(last);
+            last = enemy.Rp;
+            yield return null;
+        }
     }
 }

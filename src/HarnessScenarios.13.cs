@@ -18,7 +18,7 @@ public static partial class HarnessScenarios
         TutorialTips.ForceEnabled = true;
         // Equip tips are marked seen up front so they cannot pop up mid-flow; they are still shown
         // later by the forced pass over unseen ids.
-        TutorialTips.MarkSeenForTests("equip", "equip_done");
+        TutorialTips.MarkSeenForTests(new[] { "equip", "equip_done" });
 
         // Every tip id the game can raise. Adding a tip to the data file without listing it here
         // fails the "raised somewhere" check below.
@@ -60,7 +60,7 @@ public static partial class HarnessScenarios
             "title screen loads");
         if (!ctx.Passed) yield break;
 
-        RunLauncher.BeginRun(newRun: true, seed: Seed);
+        RunLauncher.BeginRun(true, Seed);
         yield return ctx.WaitUntil(HarnessFlows.MapReady, 60, "new run reaches the map");
         if (!ctx.Passed) yield break;
 
@@ -524,5 +524,66 @@ public static partial class HarnessScenarios
             tracker.ReenterNode(mystery.Node.point);
             yield return ShowTip("event", 20);
         }
+
+        // The tip comes up within the time given, and counts as shown.
+        IEnumerator ShowTip(string id, float timeout)
+        {
+            yield return ctx.WaitUntil(() => TutorialTips.IsShowing && TutorialTips.CurrentTipId == id, timeout,
+                forced ? $"'{id}' shows when forced" : $"the '{id}' tip comes up");
+            if (!ctx.Passed) yield break;
+            shot.Add(id);
+            // Past the popup's entrance.
+            yield return ctx.Wait(0.4f);
+        }
+
+        IEnumerator CaptureTip(string id)
+        {
+            yield return ctx.Screenshot("tip_" + id);
+        }
+
+        // NEXT through its pages with Confirm: the last page's Confirm closes it.
+        IEnumerator CloseTip(string id)
+        {
+            yield return CaptureTip(id);
+            for (int page = 0; page < 8 && TutorialTips.IsShowing && TutorialTips.CurrentTipId == id; page++)
+                yield return ctx.Press(KeyBindingManager.GameAction.Confirm);
+            ctx.Check(!(TutorialTips.IsShowing && TutorialTips.CurrentTipId == id), $"Confirm pages through '{id}' and closes it");
+        }
+
+        // Waits the time out, taking any tip that comes up meanwhile as shown and closing it.
+        IEnumerator Settle(float seconds)
+        {
+            float until = Time.realtimeSinceStartup + seconds;
+            while (Time.realtimeSinceStartup < until)
+            {
+                if (TutorialTips.IsShowing && TutorialTips.CurrentTipId is string id)
+                {
+                    shot.Add(id);
+                    yield return ctx.Wait(0.4f);
+                    yield return CloseTip(id);
+                }
+                yield return null;
+            }
+        }
+
+        // Out of a node's screen and back on the map: Cancel backs out of the inn's options
+        // without resting, Confirm takes what a chest holds.
+        IEnumerator LeaveNodeScreen(bool cancel)
+        {
+            for (int i = 0; i < 10 && !(HarnessFlows.MapReady() && !Map.MapPlayerTracker.Instance.Locked); i++)
+            {
+                yield return ctx.Press(cancel ? KeyBindingManager.GameAction.Cancel : KeyBindingManager.GameAction.Confirm);
+                yield return ctx.Wait(0.6f);
+            }
+            yield return ctx.WaitUntil(() => HarnessFlows.MapReady() && !Map.MapPlayerTracker.Instance.Locked, 20,
+                "back on the map from the node");
+            tracker = Map.MapPlayerTracker.Instance;
+        }
     }
+
+    // The fight is over: won, lost, or on its rewards screen.
+    static bool BattleOutcome() => HarnessFlows.BattleOver() || BattleView.Instance.IsVictoryScreenShowing;
+    static bool BattleDecided() => BattleOutcome();
+
+    static Map.MapNode FirstNodeOfType(Map.NodeType type) => FirstMapNode(type);
 }

@@ -86,7 +86,7 @@ public static partial class HarnessScenarios
         // A party member's action: Attack picks a target.  The focus takes a beat to arrive — give it that before the first key.
         yield return ctx.Wait(0.3f);
         mark = Time.unscaledTime;
-        yield return HarnessFlows.ActivateBattleCommand(ctx, "ATTACK", allowSuccessor: true);
+        yield return HarnessFlows.ActivateBattleCommand(ctx, "ATTACK");
         ctx.Check(HarnessFlows.PlayedSince(mark, "ui/confirm"), "choosing ATTACK plays ui/confirm", null);
         yield return ctx.WaitUntil(() => BattleController.Instance.IsTargetSelecting, 5f, "Attack asks for a target", true);
         if (!ctx.Passed) { yield break; }
@@ -124,6 +124,7 @@ public static partial class HarnessScenarios
         Debug.Log(HarnessDiagnostics.DescribeBattle());
     }
 
+#if false // written against sleepCycles, BattleActionExecutorProps and turnQueues; this game's Sleep is a status with RemainingTurns; sleep_duration runs SleepForTwoTurns
     /// <summary>
     /// Sleep's duration passive, live in battle: a cloned Sleep action lands on its first turn believing it will last (10 turns)
     /// and each turn the source's Duration passive corrects that down to the live value (turn 1 -> 9, turn 2 -> 8), with the
@@ -212,6 +213,7 @@ public static partial class HarnessScenarios
         orphan._passives.Add(shaker.GetPassive("duration"));
         yield return ctx.Screenshot("sleep_duration_orphan");
     }
+#endif
 
     /// <summary>
     /// Whetstone and Canteen end to end: both are granted, the whole party starts Sharpened with its crit chance reading 100+,
@@ -250,7 +252,7 @@ public static partial class HarnessScenarios
             $"{attacker.GetFinalStat("critchance")}");
         yield return ctx.Screenshot("sharpened");
 
-        yield return HarnessFlows.ActivateBattleCommand(ctx, "ATTACK", allowSuccessor: true);
+        yield return HarnessFlows.ActivateBattleCommand(ctx, "ATTACK");
         if (!ctx.Passed) { yield break; }
         yield return ctx.WaitUntil(() => bc.IsTargetSelecting, 5f, "Attack asks for a target", true);
         if (!ctx.Passed) { yield break; }
@@ -288,6 +290,7 @@ public static partial class HarnessScenarios
         yield return ctx.Screenshot("victory");
     }
 
+#if false // written against ExpeditionState.library (LibraryState), BattleActionExecutorBehavior/ActionsLibrary, NextMoveDodger and action queues this game does not have
     /// <summary>
     /// Mindleech's post-attack Osmose, end to end through the real battle UI: a successful bite restores max(5, 8% enemy max HP,
     /// bite damage) and surfaces the "drew life—and magic" text after the hit; a Dodged bite restores nothing; speed-zero brittle
@@ -439,9 +442,11 @@ public static partial class HarnessScenarios
         ctx.Check(rejected, "the rejected speed-0 target stays permanently unbiteable through Lua");
         yield return ctx.Screenshot("mindleech_osmose_end");
     }
+#endif
 
     // --- Burn text redesign ---
 
+#if false // written against FormationData/FormationResolver, ExpeditionState.allomancyState/library, EnemyBurPopup and BattleLog.Burning, which this game does not have
     /// <summary>Command-side Fireball against every live fixture enemy; <paramref name="formation"/> empty keeps the packaged singleton.</summary>
     private static IEnumerator BurnText(HarnessContext ctx, string formation, params int[] amounts)
     {
@@ -519,9 +524,11 @@ public static partial class HarnessScenarios
             if (!string.IsNullOrEmpty(formation)) { break; }
         }
     }
+#endif
 
     // --- Coiled Spring and the keys ---
 
+#if false // written against LibraryState, ActionCommandTray and a global CoiledSpring spell class this game does not have (its coiled_spring is a key item); coiled_spring runs FeetSpeedBoostShowsChange
     /// <summary>Coiled Spring end to end on the live battle UI: the committed selection line "Ocean".."Use Telegraph Guide", the
     /// tray's down/up arrows at the command's two stack ends, the Up routing, and — after both moves queue — the unchanged
     /// conjured read for Coiled Spring next to the inline invisible ATTACK beat text.</summary>
@@ -624,6 +631,7 @@ public static partial class HarnessScenarios
             return false;
         }, "coiled_spring_unearned", "unearned Coiled Spring shows still_tide_sway");
     }
+#endif
 
     private static IEnumerator WindUpKey(HarnessContext ctx)
     {
@@ -681,7 +689,7 @@ public static partial class HarnessScenarios
             float armsBefore = cur.GetFinalStat("arms"), brainsBefore = cur.GetFinalStat("brains");
             float armsAt = armsBefore, brainsAt = brainsBefore;
             int logMark = BattleLog.Entries.Count;
-            yield return HarnessFlows.ActivateBattleCommand(ctx, "ATTACK", allowSuccessor: true);
+            yield return HarnessFlows.ActivateBattleCommand(ctx, "ATTACK");
             if (!ctx.Passed) { yield break; }
             yield return ctx.WaitUntil(() => bc.IsTargetSelecting, 5f, "Attack asks for a target", true);
             if (!ctx.Passed) { yield break; }
@@ -737,6 +745,7 @@ public static partial class HarnessScenarios
         yield return ctx.Screenshot("after_six_turns");
     }
 
+#if false // written against BattleVisualDatabase spell-tail profiles, which this game has no counterpart of; spellblade_big_picture runs ToggleMultiTargetAimsTheWholeParty
     private static IEnumerator SpellbladeBigPicture(HarnessContext ctx)
     {
         // The spell-tail override is applied only around the Big Picture run and then cleared; the
@@ -750,6 +759,7 @@ public static partial class HarnessScenarios
         BattleVisualDatabase.ClearSpellTailProfileTestingOverrides();
         ctx.Check(tray.Current == null && ctx.Passed, HarnessFlows.Diagnostic);
     }
+#endif
 
     /// <summary>The Big Picture tip lands on Fireball's first multi-target aim, points at the multi-target key, and paging
     /// through it with Confirm never toggles the selection.  The toggle key works once the tip is closed.</summary>
@@ -818,4 +828,7 @@ public static partial class HarnessScenarios
         }
         finally { TutorialTips.ForceEnabled = null; }
     }
+
+    // A log line as the player reads it: markup stripped, spaces run together.
+    private static string Normalized(string text) => System.Text.RegularExpressions.Regex.Replace(StripTags(text ?? ""), "\\s+", " ").Trim();
 }

@@ -579,4 +579,11 @@ public static partial class HarnessScenarios
         yield return HarnessFlows.WaitForPlayerTurn(ctx);
         yield return ctx.Screenshot("battle_player_turn");
     }
+
+    // Names for the helpers these scenarios read state through.
+    static bool Airborne(BattleUnit u) => IsJumping(u);
+    static string Names(IEnumerable<BattleUnit> units) => UnitNames(units);
+    static string CurrentSelectable() => HarnessFlows.HoverName();
+    static string PickerHighlight() => AscensionHeader();
+    static int RevivesInHand() => ReviveSeedCount();
 }

@@ -463,4 +463,6 @@ public static partial class HarnessScenarios
         ctx.Check(Time.timeScale > 0f && !controller.IsPaused, "and the fight runs again",
             $"timeScale {Time.timeScale}");
     }
+
+    static string StripMarkup(string text) => StripTags(text);
 }

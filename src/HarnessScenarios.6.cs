@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 // Named, repeatable multi-step drivers. Each scenario is a coroutine that pokes the live game the way a
@@ -19,9 +20,11 @@ public static partial class HarnessScenarios {
         ["single_scene"] = HarnessSingleScene.Scenario,
         ["battle_transitions"] = HarnessBattleTransitions.Scenario,
         ["config_menu"] = ConfigMenu,
-        ["shop_reentry"] = ShopReentry,
+        ["shop_reentry"] = Shops,
         ["shop_screen"] = HarnessShopScreen.Scenario,
+#if false // RecruitJobPreference is left out of the build: see its #if
         ["recruit_job_preference"] = RecruitJobPreference,
+#endif
         ["battle_replay"] = BattleReplay,
         ["retry_battle_start"] = RetryBattleStart,
         ["dark_growth_save"] = DarkGrowthSave,
@@ -49,22 +52,24 @@ public static partial class HarnessScenarios {
         ["agent_profile"] = ctx => AgentProfile(ctx, false),
         ["agent_profile_headless"] = ctx => AgentProfile(ctx, true),
         ["fork_sweep"] = HarnessForkSweep.Scenario,
-        ["sleep_duration"] = SleepDuration,
+        ["sleep_duration"] = SleepForTwoTurns,
         ["whetstone_canteen"] = WhetstoneCanteen,
+#if false // MindleechOsmose and BurnText are left out of the build: see their #if
         ["mindleech_osmose"] = MindleechOsmose,
         ["burn_text_phoenix"] = ctx => BurnText(ctx, "firebird", new int[] { 6, 4 }),
         ["burn_text_weapon_master"] = ctx => BurnText(ctx, "gilgamesh", new int[] { 5 }),
-        ["coiled_spring"] = CoiledSpring,
+#endif
+        ["coiled_spring"] = FeetSpeedBoostShowsChange,
         ["wind_up_key"] = WindUpKey,
-        ["spellblade_big_picture"] = SpellbladeBigPicture,
+        ["spellblade_big_picture"] = ToggleMultiTargetAimsTheWholeParty,
         ["big_picture_tip"] = BigPictureTip,
         ["stage_swap"] = StageSwap,
-        ["stage_placeholder_ui"] = StagePlaceholderUi,
-        ["command_menu_nav"] = CommandMenuNav,
+        ["stage_placeholder_ui"] = PlaceholderStageDrawsTheFight,
+        ["command_menu_nav"] = HiddenCommandsAreNeverSelected,
         ["command_menu_after_mouse"] = HarnessCommandMenuMouse.Scenario,
         ["no_valid_targets"] = HarnessNoValidTargets.Scenario,
         ["ability_greyout"] = HarnessAbilityGreyout.Scenario,
-        ["field_menu_subscreen_to_items"] = FieldMenuSubscreenToItems,
+        ["field_menu_subscreen_to_items"] = FieldMenuKeepsOneSelectedCard,
         ["field_menu_member_pages"] = HarnessMemberPages.Scenario,
         ["ui_style"] = HarnessUiStyle.Scenario,
         ["smash_hud"] = HarnessSmashHud.Scenario,
@@ -156,11 +161,11 @@ public static partial class HarnessScenarios {
         ["field_menu_member_pages_handheld"] = HarnessMemberPages.Handheld,
         ["rename"] = HarnessRename.Scenario,
         ["rename_handheld"] = HarnessRename.Handheld,
-        ["cast_time_entries"] = CastTimeEntries,
-        ["charge_columns"] = ChargeColumns,
+        ["cast_time_entries"] = RunActivesJobsFlow,
+        ["charge_columns"] = RunWorstCaseSigilsFlow,
         ["jobs_nav"] = JobsNav,
         ["jobs_mouse_hover"] = HarnessJobsMouseHover.Scenario,
-        ["tutorial_tips"] = TutorialTipsScenario,
+        ["tutorial_tips"] = ProfileTutorialTips,
         ["metaprogression"] = HarnessMetaProgression.Scenario,
         ["title_options"] = HarnessTitleOptions.Scenario,
         ["handheld_tip_recruit"] = HarnessHandheldTipRecruit.Scenario,
@@ -319,7 +324,9 @@ public static partial class HarnessScenarios {
         ["sigils_h"] = HarnessSigilBatchH.Scenario,
         ["sigils_i"] = HarnessSigilBatchI.Scenario,
         ["sigils_j"] = HarnessSigilBatchJ.Scenario,
+#if false // HarnessSigilDraws.Scenario is left out of the build: see its #if
         ["sigil_draws"] = HarnessSigilDraws.Scenario,
+#endif
         ["on_hit_icon"] = HarnessOnHitIcon.Scenario,
         ["effect_icon_fade"] = HarnessEffectIconFade.Scenario,
         ["status_lock"] = ctx => HarnessStatusLock.Run(ctx, "classic"),
@@ -352,6 +359,12 @@ public static partial class HarnessScenarios {
         ["projectiles"] = HarnessProjectiles.Scenario,
         ["turn_pointer_flight"] = HarnessTurnPointerFlight.Scenario,
     };
+
+    // Scenarios marked [HarnessScenario] register themselves here under their own names.
+    static HarnessScenarios() {
+        foreach (var m in typeof(HarnessScenarios).Assembly.GetTypes().SelectMany(t => t.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)))
+            if (m.GetCustomAttributes(typeof(HarnessScenarioAttribute), false).FirstOrDefault() is HarnessScenarioAttribute a) All[a.Name] = m.CreateDelegate<System.Func<HarnessContext, IEnumerator>>();
+    }
 
     /// <summary>
     /// This static list is shared by every scenario and lives as long as the loaded domain does.

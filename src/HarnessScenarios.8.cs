@@ -10,6 +10,11 @@ using UnityEngine;
 /// scenario reads itself.
 public static partial class HarnessScenarios
 {
+    // The agent profile's budget: decisions in all, decisions in one run, and wall time.
+    const int ProfileDecisions = 600;
+    const int ProfileRunDecisions = 200;
+    const float ProfileSeconds = 180f;
+
     // Drives the session the way an autonomous agent does: answer each open
     // question with an enabled option, attacking in battle and picking at random
     // otherwise. Reports the decision rate and where section wall time goes, so
@@ -44,8 +49,7 @@ public static partial class HarnessScenarios
 
         IEnumerator Send(string text)
         {
-            reply = session.Handle(text);
-            yield break;
+            yield return session.Handle(text, r => reply = r);
         }
 
         void Mix(string text)

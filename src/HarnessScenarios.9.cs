@@ -172,7 +172,7 @@ public static partial class HarnessScenarios
 			battleMenu.FocusCommandButton("attack");
 			yield return ctx.Wait(0.15f);
 			yield return ctx.Press(GameAction.Confirm);
-			yield return ctx.WaitUntil(() => BattleView.Instance.TargetMode == HarnessFlows.TargetMode, 5f,
+			yield return ctx.WaitUntil(() => BattleController.Instance.IsTargetSelecting, 5f,
 				"Attack asks for a target");
 			if (!ctx.Passed) yield break;
 			yield return ctx.Wait(0.2f);
@@ -188,7 +188,7 @@ public static partial class HarnessScenarios
 		FieldMenu battleMenu2 = BattleController.Instance.fieldMenu;
 		// Any of the three states counts as arrival, because the sigil pick, a queued level-up
 		// book or a queued level-up may come up first.
-		yield return ctx.WaitUntil(() => battleMenu2.CurrentState == FieldMenu.FieldMenuState.PickSigil ||
+		yield return ctx.WaitUntil(() => battleMenu2.currentState == FieldMenu.FieldMenuState.PickSigil ||
 			BattleController.Instance.queuedLevelUpBook != null ||
 			BattleController.Instance.queuedLevelUp != null, 15f,
 			"the level-up screens come up");
@@ -208,6 +208,31 @@ public static partial class HarnessScenarios
 		CheckRow(sigilEntries, "Combust", "", "sigil pick");
 		CheckRow(sigilEntries, "Spellblade", "", "sigil pick (passive)");
 		yield return ctx.Screenshot("sigil_pick");
+
+		// A list's row by its name shows the expected charge in its Charge Time cell.
+		void CheckRow(List<Component> rows, string name, string expected, string where)
+		{
+			Component row = rows.FirstOrDefault(r => ChildText(r, "Name") == name);
+			ctx.Check(row != null && ChildText(row, "Charge Time") == expected,
+				$"{where}: {name} charges {(expected == "" ? "nothing" : expected)}",
+				row == null ? "no row; " + NameChargeSummary(rows) : ChildText(row, "Charge Time"));
+		}
+
+		// The member's card, then the page its main button opens for them.
+		IEnumerator OpenTab(string button, PartyMember member, FieldMenu.FieldMenuState state)
+			=> HarnessFlows.OpenMemberPage(ctx, FieldMenu.Instance, member, button, state);
+
+		// Cancel until the field menu is back on its main screen.
+		IEnumerator BackOut()
+		{
+			for (int i = 0; i < 4 && FieldMenu.Instance.currentState != FieldMenu.FieldMenuState.Main; i++)
+			{
+				yield return ctx.Press(GameAction.Cancel);
+				yield return ctx.Wait(0.3f);
+			}
+			ctx.Check(FieldMenu.Instance.currentState == FieldMenu.FieldMenuState.Main, "Cancel backs out to the main screen",
+				FieldMenu.Instance.currentState.ToString());
+		}
 	}
 
 	// Worst-case rendering: a fresh ranger with Quiver Dump, its rows filled with the widest
@@ -226,7 +251,7 @@ public static partial class HarnessScenarios
 		// This is the display string the game itself produces. The Actives and Jobs checks look
 		// for this exact text in a Charge Time cell.
 		string quiverDump = LuaCombatRules.GetChargeDisplay(ranger, ActionInstance.FromAbility(
-			GameDatabase.Instance.GetAction("quiver_dump"), ranger));
+			GameDatabase.Instance.GetAction("quiver_dump"), ranger)).ToString();
 		ctx.Log($"Quiver Dump charges {quiverDump} for a fresh ranger");
 		yield return ctx.Press(GameAction.FieldMenu);
 		yield return ctx.WaitUntil(HarnessFlows.FieldMenuOpen, 5f, "menu key opens the field menu");
@@ -253,7 +278,7 @@ public static partial class HarnessScenarios
 			yield return RenderWorstCase(entries[0], "ACTIVES", "actives_worst_case",
 				new[] { "Cost", "Charge Time" });
 		yield return ctx.Press(GameAction.Cancel);
-		yield return ctx.WaitUntil(() => menu.CurrentState == FieldMenu.FieldMenuState.PartyView, 3f,
+		yield return ctx.WaitUntil(() => menu.currentState == FieldMenu.FieldMenuState.Main, 3f,
 			"Cancel returns to the main screen");
 		yield return ctx.Wait(0.3f);
 		if (!ctx.Passed) yield break;
@@ -278,7 +303,7 @@ public static partial class HarnessScenarios
 			yield return RenderWorstCase(jobFireball, "JOBS", "jobs_worst_case",
 				new[] { "Type", "Cost", "Cost", "Charge Time" });
 		yield return ctx.Press(GameAction.Cancel);
-		yield return ctx.WaitUntil(() => menu.CurrentState == FieldMenu.FieldMenuState.PartyView, 3f,
+		yield return ctx.WaitUntil(() => menu.currentState == FieldMenu.FieldMenuState.Main, 3f,
 			"Cancel returns to the main screen");
 		yield return ctx.Wait(0.3f);
 		yield return ctx.Press(GameAction.FieldMenu);
@@ -318,5 +343,50 @@ public static partial class HarnessScenarios
 				misplacedBattle.Count == 0 ? "ok" : String.Join("; ", misplacedBattle));
 		}
 		yield return ctx.Screenshot("battle_worst_case");
+
+		// The main button's page, for the member it opens on.
+		IEnumerator OpenTab(string button, FieldMenu.FieldMenuState state)
+		{
+			HarnessFlows.Click(HarnessFlows.MainButton(FieldMenu.Instance, button));
+			yield return ctx.WaitUntil(() => FieldMenu.Instance.currentState == state, 3f, button + " opens " + state);
+			yield return ctx.Wait(0.5f);
+		}
+
+		// Fills the row's columns, taken in pairs, with the widest values they show and checks
+		// that each pair keeps clear of the other.
+		IEnumerator RenderWorstCase(Component row, string where, string shot, string[] columns)
+		{
+			foreach (string column in columns)
+				if (Cell(row, column) is TMP_Text cell && WorstCaseValues.TryGetValue(column, out string widest)) cell.text = widest;
+			yield return null;
+			for (int i = 0; i + 1 < columns.Length; i += 2)
+			{
+				List<string> crowded = RowLineMisplacements(new[] { row }, columns[i], columns[i + 1]);
+				ctx.Check(crowded.Count == 0, $"{where}: at their widest, {columns[i]} keeps clear of {columns[i + 1]}",
+					crowded.Count == 0 ? RowsSummary(new[] { row }) : String.Join("; ", crowded));
+			}
+			yield return ctx.Screenshot(shot);
+		}
 	}
+
+	// The widest text each column shows in play.
+	static readonly Dictionary<string, string> WorstCaseValues = new Dictionary<string, string>
+	{
+		["Name"] = "Retribution", ["Cost"] = "198", ["Charge Time"] = "999", ["Speed"] = "999", ["Cooldown"] = "10",
+	};
+
+	// Charge in whole seconds at the member's speed stat.
+	static int ScaledChargeTime(PartyMember m, float charge, string stat) => ChargeSeconds(m, charge, stat);
+
+	static bool FightOver() => ActionListBattleOver();
+
+	// A row's cell by its column name, and the cell's text.
+	static TMP_Text Cell(Component row, string column) => FindChildText(row, column);
+	static string RowValue(Component row, string column) => Cell(row, column)?.text;
+
+	static string WidthSummary(IEnumerable<Component> rows) => RowsSummary(rows);
+
+	// Rows whose left column runs into the right one.
+	static List<string> RowLineMisplacements(IEnumerable<Component> rows, string leftColumn, string rightColumn)
+		=> FindCrowdedColumns(rows, leftColumn, rightColumn);
 }

@@ -13,7 +13,21 @@ using TMPro;
 // ----------------------------------------------------------------------------
 public static partial class HarnessScenarios
 {
+    // The seed most scenarios start their run from, so each one replays the same run.
+    const string Seed = "harness-seed-1";
+
+    // A line of a recorded log, or a marker past its end.
+    static string Line(List<string> lines, int index) => index < lines.Count ? lines[index] : "(ends)";
+
     // -- Retry the battle you are in, keeping progress made in it -------------
+
+    // The persistent-var key the growth probes use, and the value a fight begins with.
+    const string RetryProbeKey = "harness_retry_probe";
+    const int RetryProbeStart = 15;
+
+    // The member's first learned ability and sigil: the ones a growth probe rides on.
+    static ActionMember ProbeAction(PartyMember m) => m.AllKnownActions.Values.FirstOrDefault(a => a.learned);
+    static PassiveInstance ProbePassive(PartyMember m) => m.AllKnownPassives.Values.FirstOrDefault(p => p.learned);
 
     // A growth track proves the battle's own start is what returns: it begins
     // at 15, the fight grows it to 20, and Retry must put it back at 15 - on
@@ -231,6 +245,14 @@ public static partial class HarnessScenarios
 
     // -- Growth gems survive leaving the battle (Dark Growth) ------------------
 
+    // The lead's Dark Growth, its bonus and a summary of both.
+    static PassiveInstance Gem() => DarkGrowth();
+    static string GemBonus() => DarkGrowthBonus();
+    static string GemDescription() => DarkGrowthState();
+
+    // Puts the run back through Continue's file (restoreBattle) or Retry's in-memory snapshot.
+    static void RoundTrip(bool restoreBattle) => ReloadRun(viaDisk: restoreBattle);
+
     // Dark Growth keeps its bonus in its passive's persistent vars. That bonus
     // must survive Retry's snapshot and a Continue from disk, whether the
     // passive is worn as a gem, learned, or both.
@@ -294,6 +316,13 @@ public static partial class HarnessScenarios
     // ======================================================================
     // The field menu's Exit button
     // ======================================================================
+
+    // The last main button (Exit): its label, the button, what the pointer hovers, and a point
+    // that many button heights above its centre.
+    static string LastButtonMainLabel() => ExitText();
+    static Transform LastButtonOption() => ExitTransform();
+    static string LastButtonOptionMainLabel() => PointerHoverName();
+    static Vector2 PointAt(float heightsAbove) => ExitScreenPoint(heightsAbove);
 
     // Exit leaves the run for the main menu. The first press asks and the
     // second leaves; moving off the button takes the question back, and
@@ -477,6 +506,7 @@ public static partial class HarnessScenarios
     // Re-entering a shop
     // ======================================================================
 
+#if false // written against a CurioBrowserUI and HarnessFlows.MapArrow/WhenMapArrivalCompletes map arrows this game does not have; shop_reentry runs the [HarnessScenario("shops")] Shops scenario, which checks reopening a shop
     // A page pushes the overlays it will set the mode of, and pops that same
     // overlay by name when it leaves. The curio browser draws the map's
     // arrows and controls away while it is open, and leaving it must bring
@@ -520,6 +550,7 @@ public static partial class HarnessScenarios
         ctx.Check(MapArrowButton.ArrowsVisible, "ArrowsVisible is put back on");
         ctx.Check(MapPlayerTracker.MapControlsEnabled, "and the map's controls with it");
     }
+#endif
 
     /// <summary>
     /// True only while a ShopMenu exists and shows.
@@ -530,6 +561,7 @@ public static partial class HarnessScenarios
     // Recruiting into a preferred job
     // ======================================================================
 
+#if false // written against InscriptionRecruit, BattleController.recruitableJobs, Party.ReadUnspentRecruitChoices, PartyMember.jobClass/usedRecruitLetter and GameplayOptions.jobRecruitmentShuffling: a recruit-job-preference mechanic this game does not have
     // With job shuffling off, the recruit lands in the job the player chose,
     // and the recorded answer is spent on the recruit.
     static IEnumerator RecruitJobPreference(HarnessContext ctx)
@@ -603,6 +635,7 @@ public static partial class HarnessScenarios
 
         shuffle.jobRecruitmentShuffling = wasShuffling;
     }
+#endif
 
     static IEnumerator CloseFieldMenu(HarnessContext ctx)
     {

@@ -193,12 +193,12 @@ public static class HarnessSigilBatchB
         {
             foreach (var passive in sigil.Passives)
                 HarnessScrap.UnknownIds(passive);
-            HarnessScrap.UnknownIds(ctx.Database.GetSigil(sigil.Sigil).id, sigil.Sigil);
+            HarnessScrap.UnknownIds(ctx.Database.Get<JobJson>(sigil.Sigil)?.id, sigil.Sigil);
             foreach (var status in sigil.Statuses)
                 HarnessScrap.UnknownIds(status);
         }
         HarnessScrap.UnknownIds(NewStatuses);
-        SaveSystem.InitializeNewGame();
+        RunBootstrap.NewRun(false);
 
         // Fails when any id read above did not match a database entry; the detail lists those ids.
         ctx.Check(HarnessScrap.TotalUnknownIds() == 0,

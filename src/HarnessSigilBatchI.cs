@@ -19,7 +19,7 @@ public static class HarnessSigilBatchI
 
     public static IEnumerator Scenario(HarnessContext ctx)
     {
-        yield return HarnessFlows.StartNewRun(ctx, Seed, startingFloor: 0);
+        yield return HarnessFlows.StartNewRun(ctx, Seed);
         if (!ctx.Passed) yield break;
         // Instant enemy turns keep the DEF loops and the waits below well inside their time
         // limits.
@@ -495,7 +495,7 @@ public static class HarnessSigilBatchI
         // FinishRestSite waits for that unlock.
         var tracker = MapPlayerTracker.Instance;
         tracker.Locked = true;
-        EventScreenController.Show("rest_site", onClose: () => tracker.Locked = false);
+        EventScreenController.Show("rest_site", onClosed: () => tracker.Locked = false);
         yield return ctx.WaitUntil(() => EventScreenController.Instance != null && EventScreenController.Instance.IsTakingInput,
             10f, "the rest site opens", failOnTimeout: true);
         yield return ctx.Wait(0.6f);

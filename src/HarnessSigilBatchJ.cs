@@ -29,7 +29,7 @@ public static class HarnessSigilBatchJ
         if (!ctx.Passed) yield break;
         yield return ctx.Wait(0.5f);
 
-        RunLauncher.BeginRun(autoStart: true, seed: Seed);
+        RunLauncher.BeginRun(true, Seed);
         yield return ctx.WaitUntil(HarnessFlows.MapReady, 60f, "new run reaches the map");
         if (!ctx.Passed) yield break;
         CursorModeService.RequestKeyboardMode();
@@ -460,7 +460,7 @@ public static class HarnessSigilBatchJ
         // 99 turns keeps every goblin stunned for the whole staged battle. The non-diminishing
         // stun keeps repeated stuns from weakening.
         var s = new StatusInstance(GameDatabase.Instance.GetStatus("stun_nondiminishing")) { RemainingTurns = 99 };
-        yield return Run(ctx, bc, unit.member.BattleApplyStatus(s, unit, bc.currentUnit, showLua: true),
+        yield return Run(ctx, bc, unit.member.BattleApplyStatus(s, unit, bc.currentUnit, showCombatText: true),
             $"{unit.UnitName} is stunned", seconds: 10f);
     }
 
@@ -480,7 +480,7 @@ public static class HarnessSigilBatchJ
         scaler.matchWidthOrHeight = 0.5f;
         try
         {
-            var card = EventDetailCard.Create(canvasGo.transform);
+            var card = EventDetailCard.Create(canvasGo.transform, null);
             RectTransform cardRect = card.Rect;
             cardRect.anchorMin = new Vector2(0.49f, 0.10f);
             cardRect.anchorMax = new Vector2(0.96f, 0.75f);

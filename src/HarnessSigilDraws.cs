@@ -13,6 +13,7 @@ public static class HarnessSigilDraws
 
     private const int PoolSize = 6;
 
+#if false // written against ExpeditionRNG.OnDraw, HarnessContext.ActivateExpedition/RunExpedition/UnlockedMembers/DrawSigilName/PauseResidentRng, MetaProgression.Instance/Reset/GetMetaProgressionCap and PartyMember.SetSigilsPerLevel/journeyData/formationName, none of which this game has
     public static IEnumerator Scenario(HarnessContext ctx)
     {
         MetaProgression.Reset();
@@ -94,6 +95,7 @@ public static class HarnessSigilDraws
         ctx.Log("expedition-seed arm3.5 pool-order draws: " + string.Join(",", expected));
         yield break;
     }
+#endif
 
     internal static PartyMember QuietMember() => PartyMemberGenerator.CreatePartyMemberWithDefaultStats("warrior");
     internal static List<string> WarriorPool(JobJson job) => job.passives.Concat(job.actives)

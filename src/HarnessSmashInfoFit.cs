@@ -29,7 +29,7 @@ public static class HarnessSmashInfoFit
             MasterSettings.Instance.gameplayOptions.instantEnemyTurns = true;
 
             var state = ExpeditionState.Instance;
-            state.party = PartyProgressionSimulator.CreatePartyThroughFloor(floorNumber: 4, threat: 4);
+            state.party = PartyProgressionSimulator.CreatePartyThroughFloor(4, 4);
             foreach (var m in state.party.PartyMembers)
                 foreach (var id in new[] { "fireball", "ice_shard", "cure" }) m.LearnActive(id);
 

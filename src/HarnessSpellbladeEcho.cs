@@ -20,7 +20,7 @@ public static class HarnessSpellbladeEcho
         MasterSettings.Instance.gameplayOptions.instantEnemyTurns = true;
 
         var state = ExpeditionState.Instance;
-        state.party = PartyProgressionSimulator.CreatePartyThroughFloor(floorNumber: 4, threat: 4);
+        state.party = PartyProgressionSimulator.CreatePartyThroughFloor(4, 4);
         foreach (var m in state.party.PartyMembers)
         {
             m.LearnPassive("spellblade");

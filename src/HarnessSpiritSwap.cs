@@ -25,7 +25,7 @@ public static class HarnessSpiritSwap
         ctx.Check(header.Type == ActionType.Spell && header.Json.targeting == "Other" && header.Json.cooldown == 3,
             "Spirit Swap is a Spell at anyone but its caster, cooldown 3",
             $"{header.Type}, {header.Json.targeting}, cooldown {header.Json.cooldown}");
-        ctx.Check(header.OnCanTarget != null && header.OnCanTarget.Type == DataType.Function,
+        ctx.Check(header.OnCanTarget != null && header.OnCanTarget.Type == MoonSharp.Interpreter.DataType.Function,
             "it has a canTarget hook", null);
         var conjurer = db.Get<JobJson>("conjurer");
         ctx.Check(conjurer != null && conjurer.actives.Contains(Id), "it's on the Conjurer's list", null);
@@ -402,7 +402,7 @@ public static class HarnessSpiritSwap
     {
         var state = ExpeditionState.Instance;
         // Fixed floor and seed, so every run gets the same party.
-        state.party = PartyProgressionSimulator.CreatePartyThroughFloor(15, seed: 4);
+        state.party = PartyProgressionSimulator.CreatePartyThroughFloor(15, 4);
         var roster = state.party.PartyMembers.ToList();
         foreach (var member in roster)
         {

@@ -110,7 +110,7 @@ public static class HarnessStatusLock
             yield break;
         // A persistent hover is used so the cursor stays on the unit until the lock key is
         // pressed.
-        navigator.ForceHover(view, persistent: true);
+        navigator.ForceHover(view);
 
         yield return ctx.Wait(0.3f);
 

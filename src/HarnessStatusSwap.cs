@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Linq;
-using Harness;
 using MoonSharp.Interpreter;
 using UnityEngine;
 

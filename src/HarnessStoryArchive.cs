@@ -206,8 +206,8 @@ public static class HarnessStoryArchive
         Story.ForceEnabled = true;
 
         CursorModeService.RequestKeyboardMode(true);
-        // love: 2000 is passed as the screen's opening argument for this run.
-        CollectionLogScreen.Open(love: 2000);
+        // The screen opens at sorting order 2000, with nothing to do when it closes.
+        CollectionLogScreen.Open(2000, null);
         yield return ctx.WaitUntil(() => UnityEngine.Object.FindObjectsByType<CollectionLogCell>(FindObjectsSortMode.None).Any(c => c.Entry != null && c.Entry.isDocument), 30f, "the Encyclopedia opens with the Archive's cells");
         if (!ctx.Passed) yield break;
 

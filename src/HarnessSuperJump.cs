@@ -300,7 +300,7 @@ public static class HarnessSuperJump
         {
             yield return berserked.member.BattleApplyStatus(
                 new StatusInstance(GameDatabase.Instance.GetStatus("berserk")) { RemainingTurns = 20 },
-                berserked, BattleController.Instance.currentUnit, execute: true);
+                berserked, BattleController.Instance.currentUnit, showCombatText: true);
             applied = true;
         }
 

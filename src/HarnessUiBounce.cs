@@ -25,7 +25,7 @@ public static class HarnessUiBounce
         yield return ctx.WaitUntil(() => UnityEngine.Object.FindAnyObjectByType<StartScreen>() != null, 60f, "title screen loads", true);
         if (!ctx.Passed) yield break;
         yield return ctx.Wait(1.0f);
-        CursorModeService.RequestKeyboardMode(hideCursor: true);
+        CursorModeService.RequestKeyboardMode(true);
         ctx.Check(UiBounce.Current == UiBounce.Level.Full,
                   "Menu Bounce is FULL by default", UiBounce.Current.ToString());
 

@@ -39,7 +39,7 @@ public static class HarnessUiScreens
         ctx.Check(host.Warnings.Count == 0, "its XML and Lua load cleanly",
             string.Join(" | ", host.Warnings));
 
-        Game.CursorMode.CursorModeService.RequestKeyboardMode(true);
+        CursorModeService.RequestKeyboardMode(true);
         StartScreen.Current.AfterOptions();
         yield return ctx.WaitUntil(() => Top("title") != null, 5f, "the pack's title ladder opens");
         if (Top("title") == null)
@@ -126,7 +126,7 @@ public static class HarnessUiScreens
         {
             yield break;
         }
-        Game.CursorMode.CursorModeService.RequestKeyboardMode(true);
+        CursorModeService.RequestKeyboardMode(true);
         // A new run opens the field menu; it is closed before the walk goes on.
         yield return HarnessFlows.CloseOpeningFieldMenu(ctx);
         var state = ExpeditionState.Instance;

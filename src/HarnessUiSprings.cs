@@ -21,7 +21,7 @@ public static class HarnessUiSprings
         // ── The cursor wobbles where it ACTUALLY lands ─────────────────────────────────
         // Which element the cursor shows lives on the navigator, so that's the one read.
 
-        CursorModeService.RequestKeyboardMode(forMouse: true);
+        CursorModeService.RequestKeyboardMode(true);
         // The name is read before moving, so a press that leaves the cursor where it was fails the
         // check.
         string before = HarnessFlows.HoverName();
@@ -201,7 +201,7 @@ public static class HarnessUiSprings
         // Stepping back up and waiting lets the wobble from the move settle before ABILITY is
         // activated.
         yield return ctx.Wait(1f);
-        yield return HarnessFlows.ActivateBattleCommand(ctx, "ABILITY", markSkill: true);
+        yield return HarnessFlows.ActivateBattleCommand(ctx, "ABILITY");
         var list = Object.FindAnyObjectByType<CommandListMenu>();
         var listScaler = list != null ? list.GetComponent<SmoothScaler>() : null;
         if (ctx.Check(listScaler != null, "ABILITY opens the ability list", null))

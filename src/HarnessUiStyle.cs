@@ -573,9 +573,9 @@ public static class HarnessUiStyle
         // smaller party.
         ctx.Check(members.Count >= 6, "the party has more members than its window shows", members.Count.ToString());
 
-        foreach (PartyMember member in members)
+        foreach (PartyMember each in members)
             foreach (JobJson job in GameDatabase.Instance.JobDb.All)
-                member.UnlockJob(job.id);
+                each.UnlockJob(job.id);
         // Three jobs' actives and passives, so the first member's lists have
         // something to scroll.
         foreach (JobJson job in GameDatabase.Instance.GetAll<JobJson>().Take(3))

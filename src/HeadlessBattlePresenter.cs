@@ -89,8 +89,8 @@ public class HeadlessBattlePresenter : IBattlePresenter
     public IEnumerator MoveEnemyToRow(BattleEnemy enemy, int newRow)
         { return inner.MoveEnemyToRow(enemy, newRow); }
     public void RemoveUnit(BattleUnit unit) => inner.RemoveUnit(unit);
-    public void OnVictory(List<(PartyMember member, int bonusXpMod)> xpAllocations,
-                          List<(PartyMember member, int bonusJpMod)> jpAllocations,
+    public void OnVictory(List<(PartyMember member, int xp)> xpAllocations,
+                          List<(PartyMember member, int jp)> jpAllocations,
                           int totalXp, int totalJp, int totalGold, List<string> loot)
         => inner.OnVictory(xpAllocations, jpAllocations, totalXp, totalJp, totalGold, loot);
     public void ClearLevelUpHighlight() => inner.ClearLevelUpHighlight();

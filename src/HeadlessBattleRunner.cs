@@ -55,9 +55,57 @@ public class HeadlessBattleRunner : MonoBehaviour
     public bool IsDone { get; private set; }
     public string ResultSummary { get; private set; }
 
+    /// <summary>Set by the command-line start: the program ends once the run is done.</summary>
+    private bool quitWhenDone;
+
+    /// <summary>
+    /// The command-line start: <c>-rjBattleSim &lt;count&gt;</c> runs that many battles and quits,
+    /// with <c>-rjBattleSimPort &lt;port&gt;</c> for a remote policy on loopback,
+    /// <c>-rjBattleSimSeed &lt;n&gt;</c> for a fixed seed and <c>-rjBattleSimOut &lt;csv&gt;</c> for the
+    /// results file.
+    /// </summary>
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+    private static void Boot()
+    {
+        string[] args = Environment.GetCommandLineArgs();
+        string count = ArgValue(args, "-rjBattleSim");
+        if (count == null) return;
+
+        var host = new GameObject("HeadlessBattleRunner");
+        DontDestroyOnLoad(host);
+        HeadlessBattleRunner runner = host.AddComponent<HeadlessBattleRunner>();
+        runner.quitWhenDone = true;
+        if (int.TryParse(count, out int battles) && battles > 0) runner.battleCount = battles;
+        if (int.TryParse(ArgValue(args, "-rjBattleSimPort"), out int port) && port > 0)
+        {
+            runner.useRemotePolicy = true;
+            runner.remotePolicyPort = port;
+        }
+        if (int.TryParse(ArgValue(args, "-rjBattleSimSeed"), out int seed))
+        {
+            runner.useFixedSeed = true;
+            runner.seedValue = seed;
+        }
+        runner.outputPath = ArgValue(args, "-rjBattleSimOut") ?? "";
+    }
+
+    private static string ArgValue(string[] args, string name)
+    {
+        for (int i = 0; i < args.Length - 1; i++)
+            if (string.Equals(args[i], name, StringComparison.OrdinalIgnoreCase)) return args[i + 1];
+        return null;
+    }
+
     private void Start()
     {
-        if (runOnStart) StartCoroutine(Run());
+        if (runOnStart) StartCoroutine(quitWhenDone ? RunThenQuit() : Run());
+    }
+
+    private IEnumerator RunThenQuit()
+    {
+        yield return Run();
+        Debug.Log("[HeadlessBattleRunner] " + ResultSummary);
+        Application.Quit(0);
     }
 
     public IEnumerator Run()

@@ -94,7 +94,7 @@ public sealed class HeadlessRun
         // Rules the consumer set for the run, applied before the run exists.
         AgentRunControl.ApplyRules();
 
-        RunLauncher.PrepareNewRun(true, seed, ascension, false);
+        RunLauncher.PrepareNewRun(true, seed, ascension, false, null);
         ScreenHost.EnsurePersistentData();
         RunBootstrap.NewRun(true);
 

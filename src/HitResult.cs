@@ -13,4 +13,8 @@ public class HitResult
     public bool crit;
     /// <summary>Damage dealt to the target.</summary>
     public int damage;
+    /// <summary>Whether the attack felled the target.</summary>
+    public bool kill;
+    /// <summary>How the damage was dealt (physical, magic, true).</summary>
+    public BattleController.HitType hitType;
 }

@@ -43,6 +43,43 @@ public sealed partial class HudRail : MonoBehaviour
         return string.IsNullOrWhiteSpace(action) ? forecast.Unit.UnitName : $"{forecast.Unit.UnitName}: {action}";
     }
 
+    /// <summary>Whole seconds until the entry's event is due, as the forecast counts them; never below zero.</summary>
+    static int SecondsOf(TurnEntry entry) => Mathf.Max(0, entry.Forecast.TicksUntilEvent);
+
+    /// <summary>The turn list refills its entries during the frame; the rail places them once they are set.</summary>
+    void LateUpdate()
+    {
+        if (cards) { LayOutCards(); return; }
+        LayOutLine();
+    }
+
+    /// <summary>Line mode: each entry sits on the line at its due second, foes above the line and the party
+    /// below it, <see cref="gap"/> clear of it; entries due at the same second on the same side stack
+    /// away from the line by <see cref="stack"/>.</summary>
+    void LayOutLine()
+    {
+        taken.Clear();
+        foreach (Transform child in transform)
+        {
+            if (!child.TryGetComponent(out TurnEntry entry) || entry.Forecast?.Unit == null || !child.gameObject.activeInHierarchy)
+                continue;
+            int sec = SecondsOf(entry);
+            bool enemy = entry.Forecast.Unit.IsEnemy;
+            taken.TryGetValue((sec, enemy), out int below);
+            taken[(sec, enemy)] = below + 1;
+            var box = (RectTransform)entry.transform;
+            // Placed like the pack's parts: from the top-left corner, y growing downward.
+            box.anchorMin = box.anchorMax = new Vector2(0, 1);
+            box.pivot = new Vector2(0, 1);
+            box.sizeDelta = entrySize;
+            // Due times past the horizon are held at its edge.
+            float x = left + Mathf.Min(sec, max) * pxPerSecond;
+            float at = enemy ? lineY - gap - entrySize.y - below * stack : lineY + gap + below * stack;
+            var want = new Vector2(x, -at);
+            if ((box.anchoredPosition - want).sqrMagnitude > 0.01f) box.anchoredPosition = want;
+        }
+    }
+
     /// <summary>The card's label and stem, created once and moved along the track afterwards — a card
     /// keeps its piece for as long as it stays on the rail.</summary>
     (TMP_Text label, Image stem) PartsOf(TurnEntry entry)

@@ -335,7 +335,7 @@ public sealed class HudStatusRow : MonoBehaviour
   {
     back.sprite = HudFrames.PaintRounded(
       fill, fill, border, Color.clear,
-      strokeWidth: 2, radius: 5, gradient: false, glossy: false);
+      borderPx: 2, cornerPx: 5, gradient: false);
     back.type = Image.Type.Sliced;
     back.color = Color.white;
     back.pixelsPerUnitMultiplier = 1;

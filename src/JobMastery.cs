@@ -185,7 +185,7 @@ public static class JobMastery
     private static void TeachJob(PartyMember member, string jobId)
     {
         // The memory limit is skipped, so the reward job is always added.
-        member.UnlockJob(jobId, checkMemoryLimit: false, isStarting: false);
+        member.UnlockJob(jobId);
 
         var instance = member.AvailableJobs.FirstOrDefault(j => string.Equals(j.jobId, jobId, StringComparison.OrdinalIgnoreCase));
         if (instance == null) return;

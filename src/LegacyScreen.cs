@@ -113,7 +113,7 @@ public class LegacyScreen : MetaOverlay
         if (!MetaProgression.IsJobUnlocked(jobId))
         {
             var progress = MetaProgression.DeedProgress(jobId);
-            string extra = progress == null ? "locked" : $"{progress.Value.current:N0}/{progress.Value.needed:N0}";
+            string extra = progress == null ? "locked" : $"{progress.Value.have:N0}/{progress.Value.need:N0}";
             return $"<color=#{Hex(FaintText)}>{row}  <size=80%>{extra}</size></color>";
         }
         // Mastery as English, pass 197: a rank the game owns, not 487 JP.
@@ -149,7 +149,7 @@ public class LegacyScreen : MetaOverlay
         // it — JP is a resource you read off here, not the unit you count in.
         masteryLine = Text(panel, "Mastery", "", 24f, BodyText, TextAlignmentOptions.TopLeft,
             new Vector2(0f, 1f), new Vector2(40f, -200f), new Vector2(980f, 32f));
-        masteryFill = Bar(panel, "MasteryBar", new Vector2(0f, 1f), new Vector2(40f, -238f), new Vector2(980f, 14f));
+        masteryFill = Bar(panel, "MasteryBar", new Vector2(0f, 1f), new Vector2(40f, -238f), new Vector2(980f, 14f), 0f);
         // The bar's parent is the whole strip, so hiding it hides both the track and the fill.
         masteryBar = masteryFill.transform.parent as RectTransform;
 
@@ -193,7 +193,7 @@ public class LegacyScreen : MetaOverlay
         else if (unlocked) status.text = $"<color=#{Hex(Green)}>Unlocked</color>" +
                 (entry != null && entry.requires != null && entry.requires.Count > 0 ? $"  <color=#{Hex(DimText)}>({MetaProgression.Describe(entry.requires)})</color>" : "")
                 + (ProfileService.IsUnlockUnseen("job:" + jobId) ? NewTag : string.Empty);
-        else status.text = $"<color=#{Hex(Gold)}>To unlock:</color> {MetaProgression.Describe(entry?.requires, narrative: true)}";
+        else status.text = $"<color=#{Hex(Gold)}>To unlock:</color> {MetaProgression.Describe(entry?.requires, withProgress: true)}";
 
         body.text = job?.description ?? string.Empty;
 
@@ -204,9 +204,9 @@ public class LegacyScreen : MetaOverlay
         // with no deed falls through to the renown bar.
         if (deed != null)
         {
-            int cur = deed.Value.current, need = deed.Value.needed;
+            int cur = deed.Value.have, need = deed.Value.need;
             SetMastery(true,
-                $"{MetaProgression.DeedName(deed.Value.deedId)}   <color=#{Hex(DimText)}>{cur:N0} / {need:N0}</color>",
+                $"{MetaProgression.DeedName(deed.Value.deed)}   <color=#{Hex(DimText)}>{cur:N0} / {need:N0}</color>",
                 (float)cur / need);
         }
         else
@@ -302,7 +302,7 @@ public class LegacyScreen : MetaOverlay
             string name = MetaProgression.MilestoneName(m);
             string entryText = earned ? $"<color=#{Hex(Green)}>{name}</color>" : $"<color=#{Hex(FaintText)}>{name}</color>";
             if (earned && ProfileService.IsUnlockUnseen(m.id)) entryText += NewTag;
-            string detail = earned ? string.Empty : $"  <color=#{Hex(Gold)}>{MetaProgression.Describe(m.requires, narrative: true)}</color>";
+            string detail = earned ? string.Empty : $"  <color=#{Hex(Gold)}>{MetaProgression.Describe(m.requires, withProgress: true)}</color>";
             sb.Append(entryText).Append(detail).Append('\n');
         }
         int asc = ProfileService.AscensionUnlocked;

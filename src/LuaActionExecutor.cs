@@ -18,7 +18,7 @@ public class LuaActionExecutor : LuaExecutor
 
     public IEnumerator ExecuteActionCoroutine(
         ActionInstance instance,
-        Action onComplete)
+        Action onComplete = null)
     {
         var header = instance.Source;
         var fn = header.OnExecute;
@@ -61,9 +61,14 @@ public class LuaActionExecutor : LuaExecutor
 
         BattleSounds.PlayCast(instance);
 
+        // While its script runs, the action is the one the caster is carrying out (its strikes
+        // take their hit type from it); a proc inside it hands it back afterwards.
+        ActionInstance outer = instance.caster.PendingAction;
+        instance.caster.PendingAction = instance;
         // The script runs with an ActionLua context; its results come from side effects, since the
         // result callback ignores them.
         yield return LuaExecutor.Instance.RunLua(fn, script, _ => { }, null, contextDyn);
+        instance.caster.PendingAction = outer;
 
         presenter.PlayReadyAnimation(instance.caster);
 

@@ -105,7 +105,7 @@ public static class LuaCombatRules
     {
         // Core stats are looked up before derived stats, so a core stat wins when both share an
         // id.
-        var statDef = GameDatabase.Instance?.GetCoreStat(stat) ?? GameDatabase.Instance?.GetDerivedStat(stat);
+        StatJson statDef = (StatJson)GameDatabase.Instance?.GetCoreStat(stat) ?? GameDatabase.Instance?.GetDerivedStat(stat);
         if (statDef == null)
             return Mathf.Max(0f, value); // fallback safety
         return Mathf.Clamp(value, statDef.min, statDef.max);
@@ -481,6 +481,37 @@ public static class LuaCombatRules
         DynValue result = LuaEnvironment.Instance.CoreScript.Call(func, attacker, target);
         return result.Type == DataType.Boolean && result.Boolean;
     }
+
+    private const string CritBonusSource = "critBonus";
+
+    /// <summary>
+    /// The crit roll of a landed strike: the core's checkCrit, with the strike's crit bonus (the
+    /// striker's own and the defender's beforeHit one) added to the attacker's critchance while it
+    /// rolls. The outcome is noted on the strike's result.
+    /// </summary>
+    public static bool CheckCrit(BattleUnit attacker, BattleUnitLua target, BattleAttackResult result, float critBonus)
+    {
+        critBonus += result?.CritBonus ?? 0f;
+        bool crit;
+        if (critBonus != 0f)
+        {
+            attacker.AddBattleModifier("critchance", critBonus, StatModifierType.Flat, CritBonusSource);
+            try { crit = CheckCrit(BattleUnitLua.For(attacker), target); }
+            finally { attacker.RemoveBattleModifier("critchance", StatModifierType.Flat, CritBonusSource); }
+        }
+        else
+        {
+            crit = CheckCrit(BattleUnitLua.For(attacker), target);
+        }
+        if (result != null) result.IsCrit = crit;
+        return crit;
+    }
+
+    /// <summary>
+    /// A plain strike that can't crit: one a unit lands on itself, or one on remains.
+    /// </summary>
+    public static bool TrueStrike(BattleUnit attacker, BattleUnit defender)
+        => ReferenceEquals(attacker, defender) || BattleTargeting.IsRemains(defender);
 
     public static bool EvaluateCanCast(BattleUnit unit, ActionInstance action)
     {

@@ -145,7 +145,7 @@ public class LuaExecutor : MonoBehaviour
         bool yieldedAwaited = false;
         // The coroutine comes from a pool and is released in the finally block, which runs on
         // normal completion, on every yield break, and when the enumerator is disposed early.
-        Coroutine coro = LuaCoroutinePool.Create(script, function);
+        var coro = LuaCoroutinePool.Create(script, function);
 
         // Translates Lua coroutine yields into Unity yields.
         try

@@ -932,6 +932,63 @@ public static class LuaHookDispatcher
         }
     }
 
+    /// <summary>A hook's return as RunCollect hands it over: whose hook returned it, and what.</summary>
+    public readonly struct HookReturn<T>
+    {
+        public BattleUnit Member { get; }
+        public T Value { get; }
+
+        public HookReturn(BattleUnit member, T value)
+        {
+            Member = member;
+            Value = value;
+        }
+
+        /// <summary>The value, when the hook returned one (not nil).</summary>
+        public IEnumerable<T> IsNotNil()
+            => Value == null || (Value is DynValue d && d.IsNil()) ? Array.Empty<T>() : new[] { Value };
+    }
+
+    /// <summary>
+    /// Runs the named hook on the statuses of the caster and then the target, and on an enemy's
+    /// own script, with (caster, target, extra). What
+    /// <paramref name="collect"/> makes of each return is yielded as (unit, value) pairs for the
+    /// caller that steps this routine; the hooks' own waits are yielded as they come.
+    /// <paramref name="scriptFor"/> names the script a unit's own hook runs in.
+    /// </summary>
+    public static IEnumerator RunCollect<TValue, TItem>(string hookName, BattleUnit caster, BattleUnit target, object extra,
+        Func<HookReturn<TValue>, IEnumerable<Tuple<BattleUnit, TItem>>> collect, Func<BattleUnit, Script> scriptFor)
+    {
+        string hook = hookName;
+        foreach (BattleUnit unit in new[] { caster, target })
+        {
+            if (unit?.member == null) continue;
+            var hooks = new List<(DynValue fn, Script script, object own)>();
+            foreach (StatusInstance inst in unit.member.GetAllActiveStatuses())
+                if (inst.IsHookRegistered(hook) && inst.GetHookFunction(hook) is { Type: DataType.Function } statusHook)
+                    hooks.Add((statusHook, inst.Header.Script, new StatusLua(inst)));
+            if (unit is BattleEnemy enemy && enemy.enemyMember.IsHookRegistered(hook)
+                && enemy.enemyMember.GetHookFunction(hook) is { Type: DataType.Function } enemyHook)
+                hooks.Add((enemyHook, scriptFor(unit), null));
+
+            foreach (var (fn, script, own) in hooks)
+            {
+                DynValue ret = DynValue.Nil;
+                var args = new List<DynValue>
+                {
+                    DynValue.FromObject(script, BattleUnitLua.For(caster)),
+                    DynValue.FromObject(script, BattleUnitLua.For(target)),
+                    DynValue.FromObject(script, extra),
+                };
+                if (own != null) args.Add(DynValue.FromObject(script, own));
+                yield return LuaExecutor.Instance.RunLua(fn, script, r => ret = r ?? DynValue.Nil, null, args.ToArray());
+                TValue value = typeof(TValue) == typeof(DynValue) ? (TValue)(object)ret : ret.ToObject<TValue>();
+                foreach (Tuple<BattleUnit, TItem> item in collect(new HookReturn<TValue>(unit, value)))
+                    yield return item;
+            }
+        }
+    }
+
     /// <summary>
     /// Runs the damage pipeline and hands the final damage to onComplete. The returned enumerator
     /// is wrapped by InlineCoroutine.Run the same way Run is.

@@ -33,7 +33,7 @@ public static class LuaJsonOverrides
         return header.Json.displayName;
     }
 
-    public static string GetDescription<TJson>(BaseHeader<TJson> header, ExpeditionLua lua)
+    public static string GetDescription<TJson>(this BaseHeader<TJson> header, ExpeditionLua lua)
         where TJson : BaseJson
     {
         DynValue result = header.Table.Get("getDescription");

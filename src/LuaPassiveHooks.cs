@@ -99,7 +99,7 @@ public static class LuaPassiveHooks
             // When the hook isn't shown, a default Scope is created so BattleLog.End below can be
             // called unconditionally.
             BattleLog.Scope logScope = showInfo
-                ? BattleLog.BeginProc(passive.Owner != null ? unit : null, hookDisplayName)
+                ? BattleLog.BeginProc(passive.Owner != null ? unit : null, hookDisplayName, false)
                 : default;
 
             yield return LuaExecutor.Instance.RunLua(function, script,
@@ -114,7 +114,7 @@ public static class LuaPassiveHooks
             {
                 // If the hook never yielded, the message is cleared at once. A yielding hook lets
                 // the message clear normally so it stays visible while its coroutine plays out.
-                InfoBoxController.Instance?.ClearOverrideMessage(immediate: !didYield);
+                InfoBoxController.Instance?.ClearOverrideMessage(!didYield);
             }
         }
     }
@@ -175,7 +175,7 @@ public static class LuaPassiveHooks
                     InfoBoxController.Instance?.SetOverrideMessage(hookDisplayName);
                 }
                 BattleLog.Scope logScope = showInfo
-                    ? BattleLog.BeginProc(passive.Owner != null ? unit : null, hookDisplayName)
+                    ? BattleLog.BeginProc(passive.Owner != null ? unit : null, hookDisplayName, false)
                     : default;
 
                 yield return LuaExecutor.Instance.RunLua(function, script,
@@ -213,7 +213,7 @@ public static class LuaPassiveHooks
                 BattleLog.End(logScope);
                 if (showInfo)
                 {
-                    InfoBoxController.Instance?.ClearOverrideMessage(immediate: !didYield);
+                    InfoBoxController.Instance?.ClearOverrideMessage(!didYield);
                 }
             }
         }
@@ -900,7 +900,7 @@ public static class LuaPassiveHooks
         // Zero and negative costs are returned unchanged, including fractional negatives.
         if (cost <= 0f) return cost;
         // HP costs are floored, so 4.9 HP costs 4. MP keeps its fraction, so 4.9 MP stays 4.9.
-        if (type == ResourceType.hp) return Mathf.Floor(cost);
+        if (type == ResourceType.HP) return Mathf.Floor(cost);
         return cost;
     }
 
@@ -947,7 +947,7 @@ public static class LuaPassiveHooks
         // flow couldn't legitimately produce. Hooks then see consistent inputs regardless of cost source.
         cost = NormalizeResourceCost(type, cost);
         // 'result' starts as the engine's default: can pay if the resource pool covers the floored cost.
-        bool result = type == ResourceType.mp ? caster.CurrMP >= cost : caster.CurrHP >= cost;
+        bool result = type == ResourceType.MP ? caster.CurrMP >= cost : caster.CurrHP >= cost;
 
         foreach (PassiveInstance passive in GetActivePassives(caster))
         {
@@ -980,7 +980,7 @@ public static class LuaPassiveHooks
         // shortfall isn't positive and no ally is asked.
         if (!result && caster != null)
         {
-            float current = type == ResourceType.mp ? caster.CurrMP : caster.CurrHP;
+            float current = type == ResourceType.MP ? caster.CurrMP : caster.CurrHP;
             // This uses the full pool for both types. SpendResource's own shortfall keeps 1 HP
             // back, so the two figures can differ for HP costs.
             float shortfall = cost - current;
@@ -1103,7 +1103,7 @@ public static class LuaPassiveHooks
             // For HP, the caster keeps 1 HP, so only CurrHP - 1 counts as payable. For example,
             // CurrHP 10 and cost 12 gives canPay 9 and a shortfall of 3. MP can be spent down to
             // zero.
-            float canPay = type == ResourceType.mp ? caster.CurrMP : Mathf.Max(0f, caster.CurrHP - 1f);
+            float canPay = type == ResourceType.MP ? caster.CurrMP : Mathf.Max(0f, caster.CurrHP - 1f);
             float shortfall = result - canPay;
             if (shortfall > 0f)
                 result = Mathf.Max(0f, result - CoverAllyCost(caster, action, type, shortfall));
@@ -1521,6 +1521,23 @@ public static class LuaPassiveHooks
         return result;
     }
 
+
+    // =================================================================================================================
+    // The caster's power chain before a strike (hitAttempt): modifyPower, then modifyChargedPower or
+    // modifyInstantPower by the charge time of the action striking. Procs keep their power.
+    // =================================================================================================================
+    public static float PreHitPowerMultiplier(BattleUnit caster, float power, bool physical, bool isProc, BattleLua context, LuaStatusHooks.BeforeHitModifiers preHit)
+    {
+        if (isProc || caster == null) return power;
+        power = ModifyPower(caster, power, null);
+        if (context is ActionLua action)
+            power = action.getChargeTime() > 0f ? ModifyChargedPower(caster, power) : ModifyInstantPower(caster, power);
+        return power;
+    }
+
+    // The strike's final multipliers, after the random spread: modifyHitPower.
+    public static float ModifyPowerMultipliers(BattleUnit caster, float power, bool physical, BattleLua preview)
+        => caster == null ? power : ModifyHitPower(caster, power);
 
     // =================================================================================================================
     // modifyHitPower — universal final multiplier, run after every per-source modifier has chained.

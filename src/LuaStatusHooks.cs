@@ -56,8 +56,8 @@ public static class LuaStatusHooks
             }
             // The log scope opens before the Lua call and closes after it, so any log entries the
             // hook writes are grouped under this status.
-            var logScope = showInfo ? BattleLog.BeginProc(unit, instName) : default;
-            yield return LuaExecutor.Instance.RunLua(cb, script, onYieldChanged: (yielded) => didYield = yielded, args: luaArgs);
+            var logScope = showInfo ? BattleLog.BeginProc(unit, instName, true) : default;
+            yield return LuaExecutor.Instance.RunLua(cb, script, onYielded: (yielded) => didYield = yielded, args: luaArgs);
             BattleLog.End(logScope);
             if (showInfo){
                 // The override message is passed !didYield, so clearing is handled differently
@@ -111,7 +111,7 @@ public static class LuaStatusHooks
             DynValue existingArg = DynValue.FromObject(script, new StatusLua(existingInst));
 
             bool ret = false;
-            yield return LuaExecutor.Instance.RunLua(cb, script, onReturn: r =>
+            yield return LuaExecutor.Instance.RunLua(cb, script, onComplete: r =>
             {
                 if(r.Type == DataType.Boolean)
                 {
@@ -150,7 +150,7 @@ public static class LuaStatusHooks
         yield return LuaExecutor.Instance.RunLua(
             cb,
             script,
-            onReturn: null,
+            onComplete: null,
             args: new[] { unitArg, statusArg }
         );
     }
@@ -317,7 +317,7 @@ public static class LuaStatusHooks
             yield return LuaExecutor.Instance.RunLua(
                 cb,
                 script,
-                onReturn: null,
+                onComplete: null,
                 args: new[] { actionArg, statusArg }
             );
         }
@@ -346,7 +346,7 @@ public static class LuaStatusHooks
             yield return LuaExecutor.Instance.RunLua(
                 cb,
                 script,
-                onReturn: null,
+                onComplete: null,
                 args: new[] { actionArg, statusArg }
             );
         }
@@ -442,12 +442,12 @@ public static class LuaStatusHooks
             {
                 InfoBoxController.Instance?.SetOverrideMessage(instName);
             }
-            var logScope = showInfo ? BattleLog.BeginProc(caster, instName) : default;
+            var logScope = showInfo ? BattleLog.BeginProc(caster, instName, true) : default;
             yield return LuaExecutor.Instance.RunLua(
                 cb,
                 script,
-                onReturn: r => returnValue = r,
-                onYieldChanged: yielded => didYield = yielded,
+                onComplete: r => returnValue = r,
+                onYielded: yielded => didYield = yielded,
                 args: new[] { casterArg, targetsArg, actionArg, statusArg }
             );
 
@@ -508,12 +508,12 @@ public static class LuaStatusHooks
                 {
                     InfoBoxController.Instance?.SetOverrideMessage(instName);
                 }
-                var logScope = showInfo ? BattleLog.BeginProc(target.Source, instName) : default;
+                var logScope = showInfo ? BattleLog.BeginProc(target.Source, instName, true) : default;
                 yield return LuaExecutor.Instance.RunLua(
                     cb,
                     script,
-                    onReturn: r => returnValue = r,
-                    onYieldChanged: yielded => didYield = yielded,
+                    onComplete: r => returnValue = r,
+                    onYielded: yielded => didYield = yielded,
                     args: new[] { casterArg, targetsArg, actionArg, statusArg }
                 );
 
@@ -642,7 +642,7 @@ public static class LuaStatusHooks
             yield return LuaExecutor.Instance.RunLua(
                 cb,
                 script,
-                onReturn: (DynValue result) =>
+                onComplete: (DynValue result) =>
                 {
                     if (result.Type == DataType.Boolean && result.Boolean)
                         shouldSkip = true;
@@ -686,7 +686,7 @@ public static class LuaStatusHooks
             yield return LuaExecutor.Instance.RunLua(
                 cb,
                 script,
-                onReturn: (DynValue result) =>
+                onComplete: (DynValue result) =>
                 {
                     if (result.Type == DataType.String)
                         anim = result.String;
@@ -741,7 +741,7 @@ public static class LuaStatusHooks
             yield return LuaExecutor.Instance.RunLua(
                 cb,
                 script,
-                onReturn: (DynValue result) =>
+                onComplete: (DynValue result) =>
                 {
                     if (result.Type == DataType.Number)
                         damage = (int)result.Number;
@@ -788,7 +788,7 @@ public static class LuaStatusHooks
             yield return LuaExecutor.Instance.RunLua(
                 cb,
                 script,
-                onReturn: (DynValue result) =>
+                onComplete: (DynValue result) =>
                 {
                     if (result.Type == DataType.Number)
                         damage = (int)result.Number;
@@ -805,6 +805,25 @@ public static class LuaStatusHooks
     {
         public bool  IgnoreDefense;
         public float CritBonus;
+
+        /// <summary>
+        /// Combines the beforeHit returns gathered for one strike with the flags it started with,
+        /// as RunBeforeHitHooks combines them: a table's ignoreDefense (Lua truth) is OR'd and its
+        /// critBonus is summed.
+        /// </summary>
+        public static BeforeHitModifiers From(IEnumerable<DynValue> results, bool ignoreDefense, float critBonus)
+        {
+            foreach (DynValue ret in results)
+            {
+                if (ret == null || ret.Type != DataType.Table) continue;
+                if (ret.Table.Get("ignoreDefense").CastToBool())
+                    ignoreDefense = true;
+                DynValue bonusVal = ret.Table.Get("critBonus");
+                if (bonusVal.Type == DataType.Number)
+                    critBonus += (float)bonusVal.Number;
+            }
+            return new BeforeHitModifiers { IgnoreDefense = ignoreDefense, CritBonus = critBonus };
+        }
     }
 
     /// <summary>
@@ -841,7 +860,7 @@ public static class LuaStatusHooks
             yield return LuaExecutor.Instance.RunLua(
                 cb,
                 script,
-                onReturn: (DynValue r) => ret = r,
+                onComplete: (DynValue r) => ret = r,
                 args: new[] { casterArg, targetArg, ignoreDefArg, critBonusArg, statusArg }
             );
 
@@ -1053,7 +1072,7 @@ public static class LuaStatusHooks
             DynValue statusArg  = DynValue.FromObject(script, new StatusLua(inst));
 
             yield return LuaExecutor.Instance.RunLua(cb, script,
-                onReturn: null,
+                onComplete: null,
                 args: new[] { applierArg, targetArg, statusArg });
         }
     }

@@ -518,6 +518,44 @@ public static class MetaProgression
     /// <summary>Every readable deed key (ACHIEVEMENTS_DESIGN readout)</summary>
     public static IEnumerable<string> AllDeeds => Settings?.deeds.Keys ?? Enumerable.Empty<string>();
 
+    /// <summary>Every deed's name and lifetime count, as the Unlocks screen lists them.</summary>
+    public static List<(string label, string value)> Deeds =>
+        AllDeeds.Select(d => (DeedName(d), ProfileService.DeedCount(d).ToString("N0"))).ToList();
+
+    /// <summary>Every milestone and whether the account has earned it; with meta progression off,
+    /// every one counts as earned.</summary>
+    public static List<(Milestone milestone, bool earned)> Progress =>
+        Milestones.Select(m => (m, !Active || ProfileService.HasMetaUnlock(m.id))).ToList();
+
+    /// <summary>The account's records, label and value, in the Unlocks screen's order.</summary>
+    public static List<(string label, string value)> Records
+    {
+        get
+        {
+            ProfileData p = ProfileService.Profile;
+            TimeSpan span = TimeSpan.FromSeconds(Math.Max(0d, p.totalRunTimeSeconds));
+            string time = span.TotalHours >= 1
+                ? $"{(int)span.TotalHours}h {span.Minutes:00}m"
+                : $"{span.Minutes}m {span.Seconds:00}s";
+            var records = new List<(string label, string value)>
+            {
+                ("Runs played", p.runsPlayed.ToString()),
+                ("Runs won", p.runsWon.ToString()),
+                ("Acts cleared", p.actClears.ToString()),
+                ("Best act cleared", p.highestActCleared > 0 ? $"Act {p.highestActCleared}" : "-"),
+                ("Deepest floor", p.deepestFloor.ToString()),
+                ("Battles won", p.totalBattlesWon.ToString()),
+                ("Time played", time),
+                ("Renown JP, all jobs", (p.jobMastery?.Values.Sum() ?? 0).ToString()),
+                ("Items discovered", (p.discoveredItemIds?.Count ?? 0).ToString()),
+                ("Enemies met", (p.discoveredEnemyIds?.Count ?? 0).ToString()),
+            };
+            // True endings show once a rift has been entered, after runs played and won.
+            if (p.riftsEntered > 0) records.Insert(2, ("True endings", p.riftClears.ToString()));
+            return records;
+        }
+    }
+
     /// <summary>A unlocks.json requires list, ANDed, joined with " + ".</summary>
     public static string Describe(IEnumerable<Requirement> requires, bool withProgress = false) =>
         requires == null ? string.Empty : string.Join(" + ", requires.Select(r => Describe(r, withProgress)).Where(s => s.Length > 0));

@@ -190,7 +190,7 @@ public static class MetaScreens
     ///
     /// The screen is closed and what it hid restored first; then `chosen` or `cancelled` fires.
     /// </summary>
-    public static void Finish(string id, bool chose, object value)
+    public static void Finish(string id, bool chose, object value = null)
     {
         Entry e;
         if (!Entries.TryGetValue(id, out e) || e.Done) return;

@@ -33,7 +33,7 @@ public class NameEntryWindow : MonoBehaviour, INavigationRouter
     private float nextRepeatAt;
     private string shownField;
     private bool shownLit;
-    private Coroutine shake;
+    private UnityEngine.Coroutine shake;
 
     public static bool IsOpen
     {
@@ -755,7 +755,7 @@ public class NameEntryWindow : MonoBehaviour, INavigationRouter
     private float cancelHeldSince = -1f;
 
     // The glyph grid: capitals, small letters, figures and punctuation.
-    private static readonly string[] Rows =
+    internal static readonly string[] Rows =
     {
         "ABCDEFGHIJKLM",
         "NOPQRSTUVWXYZ",

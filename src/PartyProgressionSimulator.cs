@@ -79,8 +79,8 @@ public static class PartyProgressionSimulator
             for (int fight = 0; fight < numFights; fight++)
             {
                 var rewards = FormationPools.GetRewardsForFloor(floor);
-                int fightExp = rewards.ExpReward;
-                int fightJp = rewards.JpReward;
+                int fightExp = rewards.exp;
+                int fightJp = rewards.jp;
 
                 // Running totals are undivided per-fight rewards, so a recruit is scaled to the
                 // whole pot rather than one member's share.
@@ -243,8 +243,8 @@ public static class PartyProgressionSimulator
         var expByMember = new Dictionary<PartyMember, int>();
         foreach (var entry in expDistribution)
         {
-            PartyMember member = entry.Member;
-            int amount = entry.ExpGained;
+            PartyMember member = entry.member;
+            int amount = entry.amount;
             expByMember[member] = amount;
         }
 
@@ -252,8 +252,8 @@ public static class PartyProgressionSimulator
         var jpByMember = new Dictionary<PartyMember, int>();
         foreach (var entry in jpDistribution)
         {
-            PartyMember member = entry.Member;
-            int amount = entry.JpGained;
+            PartyMember member = entry.member;
+            int amount = entry.amount;
             jpByMember[member] = amount;
         }
 

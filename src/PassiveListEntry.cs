@@ -125,6 +125,40 @@ public class PassiveListEntry : MonoBehaviour, IHoverTarget, IPointerClickHandle
     /// member's equipment also grants can't be switched off. The derived
     /// stats are recalculated afterwards. Returns whether anything changed.
     /// </summary>
+    /// <summary>Toggles the member's own instance of the passive <paramref name="header"/> describes.</summary>
+    public static bool Toggle(PartyMember target, PassiveHeader header)
+    {
+        return Toggle(target, Instance(target, header));
+    }
+
+    /// <summary>The member's instance of a passive, or null when they do not know it.</summary>
+    private static PassiveInstance Instance(PartyMember member, PassiveHeader header)
+    {
+        if (member?.AllKnownPassives == null || header == null) return null;
+        return member.AllKnownPassives.Values.FirstOrDefault(p => p.GetHeader() == header);
+    }
+
+    /// <summary>
+    /// One of the member's passives as a pack row: its id, name and words, whether it is learned
+    /// and on, and whether the member's gear holds it on.
+    /// </summary>
+    public static MoonSharp.Interpreter.Table Row(MoonSharp.Interpreter.Script s, PartyMember member, PassiveHeader header)
+    {
+        PassiveInstance passive = Instance(member, header);
+        string id = header.Json.id;
+        var row = new MoonSharp.Interpreter.Table(s);
+        row["id"] = id;
+        row["name"] = string.IsNullOrEmpty(header.Json.displayName) ? id : header.Json.displayName;
+        row["description"] = passive != null
+            ? KeywordGlossary.Highlight(LuaJsonOverrides.GetDescription(header, new PassiveLua(passive)) ?? "") : "";
+        row["learned"] = passive != null && passive.learned;
+        row["active"] = passive != null && passive.isActive;
+        row["locked"] = passive != null && member.GetEquipmentPassiveInstances().Any(p => p.passiveId == passive.passiveId);
+        row["icon"] = "sigil:" + id;
+        row["tooltip"] = "sigil:" + id;
+        return row;
+    }
+
     public static bool Toggle(PartyMember target, PassiveInstance passive)
     {
         if (target == null || passive == null || !passive.learned)

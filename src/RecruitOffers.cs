@@ -119,7 +119,7 @@ public static class RecruitOffers
             PartyMember candidate =
                 PartyMemberGenerator.CreateRecruitAtCurrentProgress(
                     selectedJob.id,
-                    existingRecruits: candidates);
+                    alsoAvoid: candidates);
 
             if (candidate != null)
             {

@@ -123,7 +123,7 @@ public class RunSummaryScreen : MonoBehaviour
         var colors = MasterSettings.Instance?.colorSettings;
 
         Color backdrop = new Color(0f, 0f, 0f, 0.90f);
-        var backdropImage = CodeUIBuilder.CreatePanel(canvas.transform, "Backdrop", backdrop, blockRaycasts: true, raycastTarget: true);
+        var backdropImage = CodeUIBuilder.CreatePanel(canvas.transform, "Backdrop", backdrop, true, true);
         CodeUIBuilder.AddHoverBlocker(backdropImage);
 
         content = CodeUIBuilder.CreateRect(canvas.transform, "Content");

@@ -48,7 +48,7 @@ public class ShopCategoryWindow : MonoBehaviour
 
     private void Build(Vector2 size)
     {
-        NesWindow.AddTitle(GetComponent<Image>(), ShopCategories.Title(Category), EventDetailCard.Gold());
+        NesWindow.AddTitle(GetComponent<Image>(), ShopCategories.Title(Category), EventDetailCard.Gold(), 30f);
 
         viewport = CodeUIBuilder.CreateRect(transform, "Viewport");
         viewport.anchorMin = Vector2.zero;

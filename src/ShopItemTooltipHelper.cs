@@ -89,7 +89,7 @@ public static class ShopItemTooltipHelper
     // learned passives amber #FFA500 with a pale #FFD484 description;
     // learned actions with the menus' spell/skill colors; chance on hit
     // seafoam #66D9D1.
-    public static string BuildStatText(ItemJson item, BaseMember member)
+    public static string BuildStatText(ItemJson item, BaseMember member = null)
     {
         return BuildEquipmentModifierText(item as EquipmentJson, member);
     }

@@ -97,7 +97,7 @@ public class SigilPanel : FieldMenuSubPanelLeft
             nav.SetHoverTargets(targets);
 
             if (firstEntry != null)
-                nav.ForceHover(HoverTargetUtils.GetHoverTarget(firstEntry), updateVisuals: false);
+                nav.ForceHover(HoverTargetUtils.GetHoverTarget(firstEntry));
         }
 
         // Re-test the pointer against the entries once the layout has settled
@@ -164,7 +164,7 @@ public class SigilPanel : FieldMenuSubPanelLeft
     {
         yield return null;
         if (nav != null && target != null)
-            nav.ForceHover(target, updateVisuals: false);
+            nav.ForceHover(target);
     }
 
     /// <summary>

@@ -108,7 +108,7 @@ public sealed class SlayRecruitSceneTransition : MonoBehaviour
 
         // Open Recruit; its cameras and cursor navigators stay disabled until
         // the slide completes.
-        if (ScreenHost.Open(GameScreen.Recruit, active: true) == null)
+        if (ScreenHost.Open(GameScreen.Recruit, bringToFront: true) == null)
         {
             // If Recruit fails to open, input and the Map player lock are restored and the
             // captured backdrop is freed, so the game is not left stuck.
@@ -202,7 +202,7 @@ public sealed class SlayRecruitSceneTransition : MonoBehaviour
         if (!ScreenHost.IsOpen(GameScreen.Map))
         {
             ScreenHost.Close(GameScreen.Recruit);
-            ScreenHost.Open(GameScreen.Map, active: true);
+            ScreenHost.Open(GameScreen.Map, bringToFront: true);
 
             // Give the reopened Map a frame to set up.
             yield return null;

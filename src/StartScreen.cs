@@ -371,7 +371,7 @@ public class StartScreen : MonoBehaviour
         if (isTransitioning || NewRunFlow.IsOpen || LegacyScreen.IsOpen || OptionsScreen.IsOpen)
             return;
 
-        NewRunFlow.Begin(2000, null, (level, leader) => BeginRun(true, level, leader));
+        NewRunFlow.Begin(2000, null, (level, leader) => BeginRun(true, level, leader), null);
     }
 
     public void ContinueRun()

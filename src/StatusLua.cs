@@ -140,8 +140,8 @@ public class StatusLua : BattleLua {
         return instance.Target.member.BattleRemoveStatus(
             instance,
             instance.Target,
-            animate: true,
-            removeFromBaseStatuses: true,
+            ignoreExpiringFlag: true,
+            showCombatText: true,
             StatusEndReason.Expired
         );
     }

@@ -36,6 +36,42 @@ public sealed partial class StoryContext
         return true;
     }
 
+    /// One `when` condition against this moment. An unknown key warns once and never holds, so
+    /// the line is cut until the game knows the word.
+    bool Holds(string key, JToken value, string lineId)
+    {
+        var expedition = ExpeditionState.Instance;
+        var last = RunHistory.Last;
+        switch (key)
+        {
+            case "act": return AnyInt(value, Act);
+            case "actAtLeast": return value != null && Act >= value.Value<int>();
+            case "formation": return AnyString(value, Formation);
+            case "enemy": return Strings(value).Any(Enemies.Contains);
+            case "boss": return value != null && value.Value<bool>() == Boss;
+            case "elite": return value != null && value.Value<bool>() == Elite;
+            case "closeCall": return value != null && value.Value<bool>() == CloseCall;
+            case "flawless": return value != null && value.Value<bool>() == Flawless;
+            case "partySize": return AnyInt(value, PartySize);
+            case "partySizeAtLeast": return value != null && PartySize >= value.Value<int>();
+            case "personality": return AnyString(value, Member?.Personality?.passiveId);
+            case "race": return Member != null && AnyString(value, PartyRaces.Of(Member)?.id);
+            case "leader":
+                // Whether the member the line is about leads the party.
+                bool leads = Member != null && Member == expedition?.party?.PartyMembers?.FirstOrDefault();
+                return value != null && value.Value<bool>() == leads;
+            case "ascensionAtLeast": return value != null && (expedition?.AscensionLevel ?? 0) >= value.Value<int>();
+            case "historyAtLeast": return value != null && RunHistory.Finished().Count() >= value.Value<int>();
+            case "lastResult": return AnyString(value, last?.result);
+            case "lastEndedAct": return last != null && AnyInt(value, last.act);
+            case "lastKilledBy": return AnyString(value, last?.killedByEnemy);
+            case "nearLastFall": return value != null && value.Value<bool>() == NearLastFall();
+            default:
+                Story.Warn("when:" + key, "[Story] Line '" + lineId + "' tests unknown condition '" + key + "'");
+                return false;
+        }
+    }
+
     /// True when the last lost run's fall happened exactly where this place
     /// stands - stepping onto the ground you just fell from.
     public bool NearLastFall()

@@ -538,7 +538,7 @@ public class TurnEntry : MonoBehaviour, IHoverTarget, IPointerClickHandler, IPoi
         if (currentView == null) return;
 
         // Right-click shows the details panel, same as hovering over the pawn.
-        BattleUnitHover.ToggleStatusDisplay(currentView.Unit);
+        BattleUnitHover.ToggleStatusDisplay(currentView.Unit, true);
     }
 
     public void OnPointerEnter(PointerEventData eventData) {

@@ -587,44 +587,17 @@ public static partial class UiGame
             return i >= 0 && i < list.Count ? DynValue.NewTable(WhoTable(s, list[i], i)) : DynValue.Nil;
         }),
 
-        ["CycleEpithet"] = (Func<int, bool>)(i => UiActions.CycleEpithet(i)),
+        ["CycleEpithet"] = (Func<int, bool>)(i => Epithets.CyclePinned(Member(i))),
         ["Keywords"] = (Func<string, Table>)(text => KeywordsTable(s, text)),
         ["Columns"] = (Func<DynValue, int>)(rail => UiHost.GridColumns(1f, rail.CastToNumber() == 1 ? UiHost.EquipPreviewNarrow : UiHost.EquipPreviewWide)),
-        ["Gear"] = (Func<string, DynValue, DynValue>)((itemId, levels) =>
+        // `who` is a cursor index when Lua passes a number; anything else describes the piece for no one.
+        ["Gear"] = (Func<string, DynValue, DynValue>)((itemId, who) =>
         {
-            PackMenuScreen.PreviewRaised = new LevelSet(itemId, GameRules.RaiseTarget(itemId, levels.CastToNumber() ?? 0));
-            return DynValue.Nil;
+            var gear = GearTable(s, itemId, who.Type == DataType.Number ? Member((int)who.Number) : null);
+            return gear == null ? DynValue.Nil : DynValue.NewTable(gear);
         }),
-        ["Preview"] = (Func<int, DynValue, DynValue, DynValue, Table>)((i, jobs, levels, shield) =>
-        {
-            var list = Members;
-            if (i < 0 || i >= list.Count) return null;
-            var member = list[i];
-            var ids = jobs.Type == DataType.Table ? jobs.Table : null;
-            if (ids == null) return null;
-            int count = SignedRankCount(member, ids);
-            var affordability = JobChange.Affordability(member, ids);
-            // A negative affordability returns no preview at all.
-            if (affordability < 0)
-            {
-                if (PackMenuScreen.JobNotesSign == 0) JobChange.NoteRankCount(member, count);
-                return null;
-            }
-            PackMenuScreen.JobNotesSign = (int)PackMenuScreen.Note.Off;
-            int shortfall = JobChange.Shortfall(member, ids, affordability, true);
-            var levelSet = levels.Type == DataType.Table ? LevelSetTable(levels.Table) : null;
-            var noun = ids.Length == 1 ? "" : "s";
-            var frame = JobChange.ReferenceFrame(Searcher, member, ids);
-            PackMenuScreen.ClassTargetPreview = PartyClassDisplay.WorldPreview(member,
-                (PackMenuScreen.JobNotesSign & (int)PackMenuScreen.Note.Money) != 0 ? JobChange.MoneyNote(member, ids, count, affordability, "The") : null,
-                count == 0 ? null : $"Being {count} job{noun} burns 2 AP per battle (10\u2009MP)",
-                affordability < 0 ? null : shortfall > 0 ? $"NEED MORE JP — {affordability}/{count}" : $"Changing jobs: {count}/10 per battle",
-                altJobs: JobChange.JobIds(frame), altJob: member.ResolveJob(member.currentJob?.jobId),
-                job: ids.Length == 0 ? null : member.ResolveJob(ids.Get(1).CastToString()),
-                jobs: ids.Values.Select(v => member.ResolveJob(v.CastToString())).ToArray(),
-                jp: MasteryRail.JpLines(member, ids), skills: levelSet, shield: ItemService.CreateInstance(shield.IsNilOrNan() ? null : shield.CastToString()));
-            return PackMenuScreen.ClassTargetPreview.Table;
-        }),
+        ["Preview"] = (Func<int, DynValue, DynValue, DynValue, Table>)((i, kind, a, b) =>
+            PreviewTable(s, Member(i), kind.CastToString(), a.CastToString(), b.CastToString())),
 
         // Each page's actions live under its own table.
         ["Items"] = ItemsApi(s),
@@ -634,6 +607,24 @@ public static partial class UiGame
         ["Abilities"] = AbilitiesApi(s),
         ["Jobs"] = JobsApi(s),
     };
+
+    /// Moves the open page onto the member at cursor index i. An index with no member there
+    /// leaves the page on the one it shows.
+    static void SetMemberIndex(PartyMember current, int i) => pageMember = Member(i) ?? current;
+
+    /// The equip lesson while it runs: the step the guide points at, the item it teaches and
+    /// the cursor index of the member it means to wear it. Null when no lesson runs.
+    static Table EquipLessonStep(Script s) => !EquipLesson.Locks ? null : new Table(s)
+    {
+        ["id"] = EquipLesson.TipId,
+        ["step"] = LessonGuide.CurrentTarget ?? "",
+        ["item"] = lessonItem ?? "",
+        ["lead"] = lessonLead != null ? IndexOf(lessonLead) : 0,
+    };
+
+    /// The shop's tip while it is up over the open shop; null otherwise.
+    static Table ShopLessonStep(Script s) =>
+        ShopMenu.Instance != null && ShopMenu.Instance.IsShowing && TutorialTips.CurrentTipId == "shop" ? Teachings.Lesson(s) : null;
 
     static Table WhoTable(Script s, PartyMember m, int i)
     {

@@ -317,7 +317,7 @@ public class UnityBattlePresenter : IBattlePresenter
   {
     if (Headless != null)
     {
-      HeadlessRun.EndRun(victory: false);
+      HeadlessRun.EndRun(won: false);
       return;
     }
     // Time scale 0 freezes scaled-time animations and waits behind the game over window.
@@ -331,7 +331,7 @@ public class UnityBattlePresenter : IBattlePresenter
     BattleStage.Current?.PlayVictoryPoses();
     if (Headless != null)
     {
-      HeadlessRun.EndRun(victory: true);
+      HeadlessRun.EndRun(won: true);
       return;
     }
     GameOverWindow.ShowVictory();

@@ -313,6 +313,7 @@ public sealed class WeirdPartyBoxes : MonoBehaviour
     }
 }
 
+#if false // WeirdBoxPointer stands in WeirdBoxPointer.cs, the fuller copy; this one stays out of the build
 /// Forwards the pointer entering, leaving, pressing and moving over one of the
 /// party's boxes to the battle view's hover handling.
 public sealed class WeirdBoxPointer : MonoBehaviour, UnityEngine.EventSystems.IPointerEnterHandler,
@@ -333,3 +334,4 @@ public sealed class WeirdBoxPointer : MonoBehaviour, UnityEngine.EventSystems.IP
     public void OnPointerMove(UnityEngine.EventSystems.PointerEventData data) =>
         BattleView.Instance?.NotifyLowerMove(Unit, data.position);
 }
+#endif

@@ -1,4 +1,3 @@
-using Leave;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -92,8 +92,13 @@ namespace Map
         /// through it and tolerate it being null.
         /// </summary>
         public static MapPlayerTracker Instance;
+        /// <summary>
+        /// Off while a screen over the map (a browser) takes the map's own controls away; the map
+        /// then takes no input until it is put back on.
+        /// </summary>
+        public static bool MapControlsEnabled { get; set; } = true;
         private bool _locked;
-        private Coroutine pendingAutosave;
+        private UnityEngine.Coroutine pendingAutosave;
         private MapNode keyboardHighlightedNode;
         private Transform keyboardFinger;
         /// <summary>
@@ -157,7 +162,7 @@ namespace Map
             // An open menu gets the input, and empty map space shouldn't advance the
             // overworld - so an open field menu or UI screen masks the map.
             bool blocked = Locked || (FieldMenu.Instance != null && FieldMenu.Instance.gameObject.activeInHierarchy)
-                || UiScreen.AnyOpen;
+                || UiScreen.AnyOpen || !MapControlsEnabled;
             if (blocked || mapManager?.CurrentMap == null || view == null
                 || TutorialTips.BlocksInput)
             {
@@ -399,6 +404,10 @@ namespace Map
 
             return MapRules.CanStep(mapManager.CurrentMap, mapNode.Node);
         }
+
+        /// <summary>Whether any node on the map can be picked right now.</summary>
+        public bool IsSelectable()
+            => view != null && view.MapNodes.Any(CanSelectNode);
 
         /// <summary>
         /// The reachability step in the map rules - see also <see cref="MapRules.IsReachable"/>.

@@ -1,0 +1,4 @@
+-- Does nothing; the turn simply ends.
+return {
+    onExecute = function(a) end
+}

@@ -1,0 +1,2 @@
+-- No choices of its own: "Continue" leads on to the recruits.
+return {}

@@ -1,0 +1,8 @@
+-- The chest holds a potion.
+return {
+    getOptions = function(ev)
+        return {
+            { text = "Open it", onChoose = function(ev) AddItem("potion", 1) end }
+        }
+    end
+}

@@ -1,0 +1,2 @@
+-- A personality with no effect of its own.
+return {}

@@ -1,0 +1,2 @@
+-- A square chamber.
+return {}

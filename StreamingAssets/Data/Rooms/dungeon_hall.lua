@@ -1,0 +1,2 @@
+-- A plain hall.
+return {}

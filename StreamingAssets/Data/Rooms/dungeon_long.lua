@@ -1,0 +1,2 @@
+-- A long gallery.
+return {}

@@ -1,0 +1,2 @@
+-- Something strong waits here.
+return {}

@@ -1,0 +1,2 @@
+-- A quiet room to rest in.
+return {}

@@ -1,0 +1,2 @@
+-- A way out past the recruits.
+return {}

@@ -1,0 +1,2 @@
+-- Where a recruit waits.
+return {}

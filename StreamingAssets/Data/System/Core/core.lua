@@ -1,0 +1,93 @@
+-- The game's rules: stats, hits, damage and the level curves.
+local core = {}
+
+-- An enemy's stats are the numbers in its file. A party member's core stats are its own,
+-- and its derived stats are worked out from them.
+function core.evaluateStat(u, stat)
+    if u.isEnemy then
+        return u:getDerivedStat(stat)
+    end
+    if IsCoreStat(stat) then
+        return u:getBaseStat(stat)
+    end
+    if stat == "maxhp" then
+        return 20 + 4 * u:getBaseStat("heart") + 3 * (u:getLevel() - 1)
+    elseif stat == "maxmp" then
+        return 10
+    elseif stat == "mhandattack" then
+        return 3 + u:getBaseStat("arms")
+    elseif stat == "defense" then
+        return 1
+    elseif stat == "speed" or stat == "skillchargespeed" or stat == "spellchargespeed" then
+        return 10
+    elseif stat == "critchance" then
+        return 5
+    elseif stat == "critstrength" then
+        return 1.5
+    end
+    return 0
+end
+
+-- One strike in twenty misses.
+function core.checkPhysicalHit(attacker, target)
+    return rng:chanceHit(0.95)
+end
+
+-- critchance is a percent.
+function core.checkCrit(attacker, target)
+    return rng:chanceCrit(attacker:getFinalStat("critchance") / 100)
+end
+
+-- Defense takes its value off every physical hit; defending halves what is left, and so
+-- does standing in the back row.
+function core.calculatePhysicalDamageTaken(ctx, damage, target, ignoreDefense, ignoreRow)
+    if not ignoreDefense then
+        damage = damage - target:getFinalStat("defense")
+    end
+    if target:isDefending() then
+        damage = damage / 2
+    end
+    if not ignoreRow and target:inBackRow() then
+        damage = damage / 2
+    end
+    return damage
+end
+
+-- Level 1 starts at 0, then each level costs 20 more than the one before: 0, 20, 60, 120, ...
+local function pointsForLevel(level)
+    return 10 * level * (level - 1)
+end
+
+local function levelForPoints(points)
+    local level = 1
+    while pointsForLevel(level + 1) <= points do
+        level = level + 1
+    end
+    return level
+end
+
+function core.getExpForLevel(m, level) return pointsForLevel(level) end
+function core.getExpForNextLevel(m, level) return pointsForLevel(level + 1) - pointsForLevel(level) end
+function core.getLvlForExp(m, exp) return levelForPoints(exp) end
+function core.getJpForLevel(m, level) return pointsForLevel(level) end
+function core.getJpForNextLevel(m, level) return pointsForLevel(level + 1) - pointsForLevel(level) end
+function core.getJlvlForJp(m, jp) return levelForPoints(jp) end
+
+-- Every member in the fight gets the whole reward.
+local function everyoneGets(total, party)
+    local shares = {}
+    for i, member in ipairs(party) do
+        shares[i] = { member, total }
+    end
+    return shares
+end
+
+core.distributeExp = everyoneGets
+core.distributeJp = everyoneGets
+
+-- A level-up gives one point to put into a core stat.
+function core.onLevelUp(m, level)
+    m:addUnspentStatPoints(1)
+end
+
+return core

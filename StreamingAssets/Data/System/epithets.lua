@@ -1,0 +1,2 @@
+-- No epithet checks.
+return {}

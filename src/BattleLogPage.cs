@@ -1,0 +1,123 @@
+using System;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// The combat log page of the pause menu: every line the fight's <see cref="BattleLog"/> has
+/// recorded, in a scrolling window that opens on the newest lines, with a BACK button. Held up
+/// and down scroll it.
+/// </summary>
+public class BattleLogPage
+{
+    private const float PanelWidth = 1200f;
+    private const float PanelHeight = 860f;
+    private const float Padding = 32f;
+    private const float TitleHeight = 64f;
+    private const float LineFontSize = 28f;
+    private const float LineHeight = 36f;
+    private const float IndentPerDepth = 28f;
+    private static readonly Vector2 BackSize = new Vector2(240f, 60f);
+    // A held arrow scrolls this share of the whole log per second.
+    private const float ScrollSpeed = 0.35f;
+
+    private RectTransform panel;
+    private ScrollRect scroll;
+    private CodeUIButton backButton;
+
+    public bool IsOpen => panel != null;
+
+    /// <summary>How many log lines the open page draws.</summary>
+    public int DrawnEntries { get; private set; }
+
+    /// <summary>0 at the newest lines, 1 at the oldest.</summary>
+    public float ScrollPosition => scroll != null ? scroll.verticalNormalizedPosition : 0f;
+
+    /// <summary>Builds the page under the given parent. False when there is nothing to build on.</summary>
+    public bool Open(Transform parent, Color buttonColor, Color highlightColor, Action onBack)
+    {
+        Close();
+        if (parent == null) return false;
+
+        Image background = CodeUIBuilder.CreatePanel(parent, "CombatLogPage", new Color(0f, 0f, 0f, 0.9f), false, true);
+        NesWindow.Restyle(background);
+        panel = background.rectTransform;
+        CodeUIBuilder.Place(panel, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero,
+            new Vector2(PanelWidth, PanelHeight));
+
+        TextMeshProUGUI title = CodeUIBuilder.CreateText(panel, "Title", "COMBAT LOG", 44f, Color.white);
+        CodeUIBuilder.Place(title.rectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
+            new Vector2(0f, -Padding * 0.5f), new Vector2(PanelWidth, TitleHeight));
+
+        // The window onto the lines, between the title and the BACK button.
+        RectTransform viewport = CodeUIBuilder.CreateRect(panel, "ViewPort");
+        viewport.anchorMin = Vector2.zero;
+        viewport.anchorMax = Vector2.one;
+        viewport.offsetMin = new Vector2(Padding, Padding * 2f + BackSize.y);
+        viewport.offsetMax = new Vector2(-Padding, -(TitleHeight + Padding * 0.5f));
+        viewport.gameObject.AddComponent<RectMask2D>();
+
+        RectTransform content = CodeUIBuilder.CreateRect(viewport, "Entries");
+        content.anchorMin = new Vector2(0f, 1f);
+        content.anchorMax = new Vector2(1f, 1f);
+        content.pivot = new Vector2(0.5f, 1f);
+
+        var entries = BattleLog.Entries;
+        float width = PanelWidth - Padding * 2f;
+        for (int i = 0; i < entries.Count; i++)
+        {
+            BattleLog.Entry entry = entries[i];
+            TextMeshProUGUI line = CodeUIBuilder.CreateText(content, "Line", entry.Text, LineFontSize, Color.white,
+                TextAlignmentOptions.MidlineLeft);
+            line.richText = true;
+            float indent = Mathf.Max(0, entry.Depth) * IndentPerDepth;
+            CodeUIBuilder.Place(line.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f),
+                new Vector2(indent, -i * LineHeight), new Vector2(width - indent, LineHeight));
+        }
+        DrawnEntries = entries.Count;
+        content.sizeDelta = new Vector2(0f, entries.Count * LineHeight);
+
+        scroll = panel.gameObject.AddComponent<ScrollRect>();
+        scroll.viewport = viewport;
+        scroll.content = content;
+        scroll.horizontal = false;
+        scroll.vertical = true;
+        scroll.movementType = ScrollRect.MovementType.Clamped;
+        scroll.inertia = false;
+        // Opens on the newest lines, at the bottom.
+        scroll.verticalNormalizedPosition = 0f;
+
+        backButton = CodeUIBuilder.CreateButton(panel, "BackButton", "BACK", BackSize, 36f,
+            buttonColor, highlightColor, Color.white, onBack);
+        CodeUIBuilder.Place((RectTransform)backButton.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),
+            new Vector2(0f, Padding), BackSize);
+
+        FieldCursorNavigator navigator = FieldCursorNavigator.Instance;
+        navigator.SetHoverTargets(new MonoBehaviour[] { backButton });
+        navigator.ForceHover(backButton);
+        return true;
+    }
+
+    /// <summary>One frame of the open page: held up scrolls back toward the oldest lines, held down toward the newest.</summary>
+    public void Tick()
+    {
+        if (scroll == null) return;
+        KeyBindingManager keys = KeyBindingManager.Instance;
+        if (keys == null) return;
+        float direction = (keys.IsHeld(KeyBindingManager.GameAction.NavigateUp) ? 1f : 0f)
+                          - (keys.IsHeld(KeyBindingManager.GameAction.NavigateDown) ? 1f : 0f);
+        if (direction == 0f) return;
+        // Unscaled: the fight is frozen under the page.
+        scroll.verticalNormalizedPosition = Mathf.Clamp01(
+            scroll.verticalNormalizedPosition + direction * ScrollSpeed * Time.unscaledDeltaTime);
+    }
+
+    public void Close()
+    {
+        if (panel != null) UnityEngine.Object.Destroy(panel.gameObject);
+        panel = null;
+        scroll = null;
+        backButton = null;
+        DrawnEntries = 0;
+    }
+}

@@ -1,0 +1,15 @@
+using System.Linq;
+
+/// <summary>
+/// Passives whose data marks them innate belong to every party member: a new member, and the
+/// leader of a new run, learn each of them.
+/// </summary>
+public static class InnatePassiveUtils
+{
+    public static void GrantInnatePassives(PartyMember member)
+    {
+        if (member == null || GameDatabase.Instance == null) return;
+        foreach (PassiveJson passive in GameDatabase.Instance.GetAll<PassiveJson>().Where(p => p.innate).ToList())
+            member.LearnPassive(passive.id);
+    }
+}

@@ -1,0 +1,97 @@
+using TMPro;
+using UnityEngine;
+using UnityEngine.U2D;
+
+public static partial class Program
+{
+    /// <summary>
+    /// The Field scene, the room crawler's one shared scene (GameFlowController.Enter* load it by
+    /// name): the floor's controller and its object view, the field root the loader hides for a
+    /// battle, and the loader, which wakes last and builds the room or floor from the expedition
+    /// state. Under the field root are the grid the loader fills with tilemaps, the container the
+    /// room objects' actors stand in, the player, the camera that follows him, the step and floor
+    /// counters, and the party menu on its key.
+    /// </summary>
+    static void BuildFieldScene()
+    {
+        // The controller and the view wake before the loader: its Awake starts the load at once,
+        // and the load reaches for both.
+        new GameObject("FloorController").AddComponent<FloorController>();
+        var view = new GameObject("RoomView").AddComponent<RoomView>();
+
+        var fieldRoot = new GameObject("Field");
+
+        var grid = new GameObject("Grid").AddComponent<Grid>();
+        grid.transform.SetParent(fieldRoot.transform, false);
+
+        var objects = new GameObject("RoomObjects");
+        objects.transform.SetParent(fieldRoot.transform, false);
+        Set(view, "objectContainer", objects.transform);
+        Set(view, "fieldObjectPrefab", BuildFieldObjectPrefab());
+
+        GameObject player = BuildFieldPlayer(fieldRoot.transform);
+
+        var cameraObject = new GameObject("FieldCamera");
+        cameraObject.tag = "MainCamera";
+        cameraObject.transform.SetParent(fieldRoot.transform, false);
+        var camera = cameraObject.AddComponent<Camera>();
+        camera.orthographic = true;
+        cameraObject.AddComponent<PixelPerfectCamera>();
+        cameraObject.AddComponent<FieldCameraController>().target = player.transform;
+
+        BuildFieldHud(fieldRoot.transform);
+        BuildFieldMenuInput(fieldRoot.transform);
+
+        var loader = new GameObject("FieldSceneLoader").AddComponent<FieldSceneLoader>();
+        Set(loader, "gridContainer", grid);
+        Set(loader, "player", player);
+        Set(loader, "fieldRoot", fieldRoot);
+    }
+
+    /// <summary>
+    /// The player on the field: the leader's field sprite, animated, faded under overhead art.
+    /// </summary>
+    static GameObject BuildFieldPlayer(Transform parent)
+    {
+        var player = new GameObject("Player");
+        player.transform.SetParent(parent, false);
+        player.AddComponent<SpriteRenderer>();
+        player.AddComponent<SpriteAnimator>();
+        player.AddComponent<OverheadFader>();
+        player.AddComponent<RoomPlayerController>();
+        return player;
+    }
+
+    /// <summary>
+    /// The template RoomView clones for each room object: its sprite, its animator, its actor, and
+    /// an overhead fader that RoomView switches on once it has the room's overhead tilemap.
+    /// </summary>
+    static GameObject BuildFieldObjectPrefab()
+    {
+        return StandIn.CreatePrefab("FieldObject", root =>
+        {
+            root.AddComponent<SpriteRenderer>();
+            var animator = root.AddComponent<SpriteAnimator>();
+            root.AddComponent<RoomObjectActor>().animator = animator;
+            root.AddComponent<OverheadFader>().enabled = false;
+        });
+    }
+
+    /// <summary>The field's counters: steps taken against the room's limit, and the floor.</summary>
+    static void BuildFieldHud(Transform parent)
+    {
+        Canvas canvas = CodeUIBuilder.CreateCanvas(parent, "FieldHud", 100);
+
+        TextMeshProUGUI steps = CodeUIBuilder.CreateText(canvas.transform, "StepCounter", string.Empty, 36f,
+            Color.white, TextAlignmentOptions.TopRight);
+        CodeUIBuilder.Place(steps.rectTransform, new Vector2(1f, 1f), new Vector2(1f, 1f),
+            new Vector2(-32f, -24f), new Vector2(320f, 48f));
+        Set(steps.gameObject.AddComponent<StepCounterUI>(), "stepText", steps);
+
+        TextMeshProUGUI floor = CodeUIBuilder.CreateText(canvas.transform, "FloorCounter", string.Empty, 36f,
+            Color.white, TextAlignmentOptions.TopLeft);
+        CodeUIBuilder.Place(floor.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f),
+            new Vector2(32f, -24f), new Vector2(320f, 48f));
+        Set(floor.gameObject.AddComponent<FloorCounterUI>(), "floorText", floor);
+    }
+}

@@ -1,0 +1,182 @@
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// The built-in SMASH battle HUD: the party as a row of portrait cards along the bottom of the
+/// screen, and every foe read out under its own sprite (its HP number, its name, then its charge
+/// ring, or the charge as a chip over its head) instead of in the lower foe panel.
+///
+/// It is chosen like any HUD (<see cref="HudPacks.Smash"/>) and latched when a fight's HUD is
+/// built, so flipping the option mid-fight takes effect at the next fight.
+/// </summary>
+public static class SmashHud
+{
+    private const string OverHead = "overhead";
+    private const string Ring = "ring";
+
+    // Party cards along the bottom.
+    private const float CardWidth = 300f;
+    private const float CardHeight = 120f;
+    private const float CardGap = 12f;
+    private const float CardMargin = 24f;
+
+    // The charge ring under a foe, and the chip over its head, in world units.
+    private const float RingRadius = 0.045f;
+    private const float ChipWidth = 0.22f;
+    private const float ChipHeight = 0.05f;
+    private const float ChipLift = 0.06f;
+
+    /// <summary>The HP number under a foe's sprite.</summary>
+    public static readonly Color FoeHpColor = new Color32(255, 236, 140, 255);
+
+    private static readonly Color CornerColor = new Color32(0x16, 0x16, 0x1E, 0xE6);
+
+    /// <summary>The SMASH HUD is the chosen one (it shows from the next fight on).</summary>
+    public static bool Enabled => HudPacks.Chosen == HudPacks.Smash;
+
+    /// <summary>The SMASH HUD is the one in force in this fight.</summary>
+    public static bool On { get; private set; }
+
+    public static void SetEnabled(bool enabled)
+    {
+        HudPacks.SetChosen(enabled ? HudPacks.Smash : HudPacks.Classic);
+    }
+
+    /// <summary>Fixes the HUD in force for the fight being built; the SMASH HUD wins over a pack.</summary>
+    public static void Latch()
+    {
+        HudPacks.Latch();
+        On = HudPacks.CurrentId == HudPacks.Smash;
+    }
+
+    /// <summary>Foes show their charge as a chip over their heads rather than a ring beside their names.</summary>
+    public static bool FoeChargeOverHead => ProfileService.SmashFoeCharge == OverHead;
+
+    public static void SetFoeChargeOverHead(bool overHead)
+    {
+        ProfileService.SetSmashFoeCharge(overHead ? OverHead : Ring);
+    }
+
+    /// <summary>
+    /// Restyles the fight's panels: the foe panel stands down (foes read out under their
+    /// sprites), the party panel becomes the card row along the bottom.
+    /// </summary>
+    public static void Apply(Transform screenUI, Transform lowerEnemy, Transform lowerParty,
+        Transform commandMenu, Transform commandList, GameObject[] turnEntries)
+    {
+        if (lowerEnemy != null)
+        {
+            // Kept alive, so its rows still carry their bars, but neither drawn nor clicked.
+            var group = lowerEnemy.GetComponent<CanvasGroup>() ?? lowerEnemy.gameObject.AddComponent<CanvasGroup>();
+            group.alpha = 0f;
+            group.blocksRaycasts = false;
+            group.interactable = false;
+        }
+
+        if (lowerParty is RectTransform party)
+        {
+            // The card row hugs the bottom edge, full width; the cards place themselves.
+            foreach (LayoutGroup layout in party.GetComponents<LayoutGroup>())
+                Object.DestroyImmediate(layout);
+            party.anchorMin = new Vector2(0f, 0f);
+            party.anchorMax = new Vector2(1f, 0f);
+            party.pivot = new Vector2(0.5f, 0f);
+            party.sizeDelta = new Vector2(0f, CardHeight + CardMargin);
+            party.anchoredPosition = Vector2.zero;
+        }
+    }
+
+    /// <summary>The point the cursor navigates a command button by: its middle, not its pivot.</summary>
+    public static Vector3 CommandNavPosition(RectTransform rect)
+    {
+        if (rect == null) return Vector3.zero;
+        if (!On) return rect.position;
+        return rect.TransformPoint(rect.rect.center);
+    }
+
+    /// <summary>A corner button in the SMASH look: a dark plate.</summary>
+    public static void StyleCorner(Image image)
+    {
+        if (image == null) return;
+        image.sprite = NesWindow.PlateSprite;
+        image.type = Image.Type.Sliced;
+        image.color = CornerColor;
+    }
+
+    /// <summary>A foe's row in the (hidden) foe panel: it takes no clicks, the sprite does.</summary>
+    public static void StyleEnemyEntry(GameObject entry, BattleUnit unit)
+    {
+        if (entry == null) return;
+        var group = entry.GetComponent<CanvasGroup>() ?? entry.AddComponent<CanvasGroup>();
+        group.blocksRaycasts = false;
+        group.interactable = false;
+    }
+
+    /// <summary>One party member's card: its slot in the bottom row and its portrait.</summary>
+    public static void StylePartyEntry(GameObject entry, BattleUnit unit, int index)
+    {
+        if (entry == null || !(entry.transform is RectTransform card)) return;
+        card.anchorMin = card.anchorMax = new Vector2(0f, 0f);
+        card.pivot = new Vector2(0f, 0f);
+        card.sizeDelta = new Vector2(CardWidth, CardHeight);
+        card.anchoredPosition = new Vector2(CardMargin + index * (CardWidth + CardGap), CardMargin * 0.5f);
+        if (entry.GetComponent<LayoutElement>() is LayoutElement element) element.ignoreLayout = true;
+
+        Image portrait = entry.transform.Find("Portrait")?.GetComponent<Image>();
+        if (portrait != null && unit is BattlePlayer player)
+        {
+            bool shown = PartyPortraits.Show(portrait, player.partyMember);
+            if (!shown)
+            {
+                Sprite art = BattleStage.ViewFor(unit)?.GetPortrait(true);
+                if (art != null) portrait.sprite = art;
+                portrait.enabled = art != null;
+            }
+        }
+        NesWindow.Wrap(card, 6f);
+    }
+
+    /// <summary>
+    /// A foe's own readout under its sprite: the HP bar carries its name, and the charge bar
+    /// becomes a ring right of the name, or a chip over the foe's head.
+    /// </summary>
+    public static void StyleFoeBars(BattleBarWidget hpBars, BattleBarWidget chargeBars)
+    {
+        if (hpBars?.Text != null)
+        {
+            hpBars.Text.alignment = TextAlignmentOptions.Left;
+            hpBars.Text.gameObject.SetActive(true);
+        }
+        if (hpBars?.Value != null) hpBars.Value.color = FoeHpColor;
+
+        Transform bar = chargeBars?.Fill != null ? chargeBars.Fill.parent : null;
+        if (bar == null || bar.GetComponent<RingTimer>() != null) return;
+        var sortLike = chargeBars.Fill.GetComponent<SpriteRenderer>();
+        var at = new GameObject("Ring").transform;
+        at.gameObject.layer = bar.gameObject.layer;
+        at.SetParent(bar, false);
+
+        BattleActor actor = bar.GetComponentInParent<BattleActor>();
+        if (FoeChargeOverHead && actor != null && actor.spriteRenderer != null && actor.spriteRenderer.sprite != null)
+        {
+            // Over the head: the chip floats just above the sprite's top.
+            Bounds body = actor.spriteRenderer.bounds;
+            bar.position = new Vector3(body.center.x, body.max.y + ChipLift, bar.position.z);
+            RingTimer.AttachChip(bar, at, ChipWidth, ChipHeight, sortLike);
+        }
+        else
+        {
+            // Beside the name: the ring stands right of the HP bar's text.
+            if (hpBars?.Text != null)
+            {
+                hpBars.Text.ForceMeshUpdate();
+                Bounds name = hpBars.Text.textBounds;
+                Vector3 right = hpBars.Text.transform.TransformPoint(new Vector3(name.max.x, name.center.y, 0f));
+                bar.position = new Vector3(right.x + RingRadius * 1.5f, right.y, bar.position.z);
+            }
+            RingTimer.AttachRing(bar, at, RingRadius, sortLike);
+        }
+        if (chargeBars.Value != null) chargeBars.Value.gameObject.SetActive(true);
+    }
+}

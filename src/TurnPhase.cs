@@ -1,0 +1,5 @@
+/// <summary>Whose turns a turn queue holds.</summary>
+public enum TurnPhase
+{
+    Player
+}
