@@ -29,10 +29,10 @@ public class EnemyHeader : BaseHeader<EnemyJson>
             Debug.LogWarning($"[EnemyHeader] Enemy '{json.id}' has no valid onEnemyTurn()");
 
         // A missing hook is allowed; only a non-function value is reported.
-        if (OnLoad != null && OnLoad.Type != DataType.Function)
+        if (!OnLoad.IsNil() && OnLoad.Type != DataType.Function)
             Debug.LogWarning($"[EnemyHeader] Enemy '{json.id}' has invalid onLoad()");
 
-        if (OnBattleStart != null && OnBattleStart.Type != DataType.Function)
+        if (!OnBattleStart.IsNil() && OnBattleStart.Type != DataType.Function)
             Debug.LogWarning($"[EnemyHeader] Enemy '{json.id}' has invalid onBattleStart()");
     }
 }

@@ -12,7 +12,7 @@ public class FormationHeader : BaseHeader<FormationJson>
     public FormationHeader(FormationJson json, Script script, Table table)
         : base(json, script, table)
     {
-        if (OnBattleStart != null && OnBattleStart.Type != DataType.Function)
+        if (!OnBattleStart.IsNil() && OnBattleStart.Type != DataType.Function)
             Debug.LogWarning($"[FormationHeader] Formation '{json.id}' has invalid onBattleStart()");
     }
 }
