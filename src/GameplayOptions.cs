@@ -38,7 +38,7 @@ public class GameplayOptions
     public string uiLayout = "desktop";
     /// <summary>Menu bounce: "full", "less" or "off".</summary>
     public string uiBounce = "full";
-    /// <summary>Controller prompts: "auto", "xbox" or "playstation".</summary>
+    /// <summary>Controller prompts: "auto" or a <see cref="GamepadInput.IconStyle"/> name, lower case.</summary>
     public string controllerIcons = "auto";
     public bool showStepCounter = true;
     public bool showProgressBars = true;

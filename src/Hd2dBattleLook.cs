@@ -3,7 +3,7 @@ using System.IO;
 using UnityEngine;
 
 /// <summary>
-/// The HD-2D treatment of the sprite battle: the flat backdrop is handed to a perspective camera
+/// The depth treatment of the sprite battle: the flat backdrop is handed to a perspective camera
 /// that films it as a set under the battle camera, each unit gets its floor shadows, and the view
 /// leans toward whoever's side is acting and pushes in on the acting unit. Every venue brings its
 /// own look (<see cref="Hd2dLooks"/>). Disabling the component, or another stage taking over,

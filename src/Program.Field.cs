@@ -1,5 +1,6 @@
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.U2D;
 
 public static partial class Program
@@ -10,10 +11,15 @@ public static partial class Program
     /// battle, and the loader, which wakes last and builds the room or floor from the expedition
     /// state. Under the field root are the grid the loader fills with tilemaps, the container the
     /// room objects' actors stand in, the player, the camera that follows him, the step and floor
-    /// counters, and the party menu on its key.
+    /// counters, and the party menu on its key. The scene replaces the Game scene, so it brings its
+    /// own event system for the menus.
     /// </summary>
     static void BuildFieldScene()
     {
+        var events = new GameObject("EventSystem");
+        events.AddComponent<EventSystem>();
+        events.AddComponent<StandaloneInputModule>();
+
         // The controller and the view wake before the loader: its Awake starts the load at once,
         // and the load reaches for both.
         new GameObject("FloorController").AddComponent<FloorController>();

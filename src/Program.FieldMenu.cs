@@ -35,9 +35,11 @@ public static partial class Program
     /// <summary>
     /// Builds the field menu under <paramref name="parent"/> and returns it, closed. It is built
     /// as a prefab part, so its button wiring travels with every copy of the screen that holds
-    /// it and nothing in it wakes before the screen is opened.
+    /// it and nothing in it wakes before the screen is opened. Only the battle's copy carries the
+    /// victory prompts (<paramref name="victoryPanels"/>): a field menu answers Back itself only
+    /// when it has no level-up panel, as the map's and the rooms' do.
     /// </summary>
-    static FieldMenu BuildFieldMenu(Transform parent)
+    static FieldMenu BuildFieldMenu(Transform parent, bool victoryPanels = false)
     {
         FieldMenu menu = null;
         GameObject canvasRoot = StandIn.CreateUIPrefab("FieldMenuCanvas", root =>
@@ -51,13 +53,13 @@ public static partial class Program
             scaler.referenceResolution = CodeUIBuilder.ReferenceResolution;
             scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.Shrink;
             root.AddComponent<GraphicRaycaster>();
-            menu = BuildFieldMenuBody((RectTransform)root.transform, canvas);
+            menu = BuildFieldMenuBody((RectTransform)root.transform, canvas, victoryPanels);
         });
         canvasRoot.transform.SetParent(parent, false);
         return menu;
     }
 
-    static FieldMenu BuildFieldMenuBody(RectTransform canvas, Canvas rootCanvas)
+    static FieldMenu BuildFieldMenuBody(RectTransform canvas, Canvas rootCanvas, bool victoryPanels)
     {
         RectTransform menuRect = CodeUIBuilder.CreateRect(canvas, "FieldMenu");
         CodeUIBuilder.Stretch(menuRect);
@@ -146,15 +148,20 @@ public static partial class Program
         tooltipDisplayer.textComponent = tooltipText;
         tooltipPanel.gameObject.SetActive(false);
 
-        GameObject levelUp = FieldMenuPrompt(lowerRight, "LevelUp Panel", "LEVEL UP!", "Spend the stat points on the Status page.");
-        GameObject jobLevelUp = FieldMenuPrompt(lowerRight, "JobLevelUp Panel", "JOB LEVEL UP!", "Pick a sigil to learn.");
-        GameObject continuePanel = FieldMenuPrompt(lowerRight, "Continue Panel", "ALL SET", string.Empty);
-        Image continueButton = CodeUIBuilder.CreatePanel(continuePanel.transform, "ContinueButton", new Color(1f, 1f, 1f, 0f), false, true);
-        CodeUIBuilder.Place(continueButton.rectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 60f), new Vector2(300f, 64f));
-        TextMeshProUGUI continueLabel = CodeUIBuilder.CreateText(continueButton.transform, "Label", "CONTINUE", 34f, Color.white);
-        CodeUIBuilder.Stretch(continueLabel.rectTransform);
-        continueButton.gameObject.AddComponent<HoverSelectable>();
-        continueButton.gameObject.AddComponent<PostVictoryContinueButton>();
+        GameObject levelUp = null, jobLevelUp = null, continuePanel = null, continueButton = null;
+        if (victoryPanels)
+        {
+            levelUp = FieldMenuPrompt(lowerRight, "LevelUp Panel", "LEVEL UP!", "Spend the stat points on the Status page.");
+            jobLevelUp = FieldMenuPrompt(lowerRight, "JobLevelUp Panel", "JOB LEVEL UP!", "Pick a sigil to learn.");
+            continuePanel = FieldMenuPrompt(lowerRight, "Continue Panel", "ALL SET", string.Empty);
+            Image continuePlate = CodeUIBuilder.CreatePanel(continuePanel.transform, "ContinueButton", new Color(1f, 1f, 1f, 0f), false, true);
+            CodeUIBuilder.Place(continuePlate.rectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 60f), new Vector2(300f, 64f));
+            TextMeshProUGUI continueLabel = CodeUIBuilder.CreateText(continuePlate.transform, "Label", "CONTINUE", 34f, Color.white);
+            CodeUIBuilder.Stretch(continueLabel.rectTransform);
+            continuePlate.gameObject.AddComponent<HoverSelectable>();
+            continuePlate.gameObject.AddComponent<PostVictoryContinueButton>();
+            continueButton = continuePlate.gameObject;
+        }
 
         // ---- the pages ----
         var bindings = new List<StatePanelBinding>();
@@ -316,7 +323,7 @@ public static partial class Program
         Set(fieldMenu, "levelUpPanel", levelUp);
         Set(fieldMenu, "jobLevelUpPanel", jobLevelUp);
         Set(fieldMenu, "postVictoryContinuePanel", continuePanel);
-        Set(fieldMenu, "postVictoryContinueButton", continueButton.gameObject);
+        Set(fieldMenu, "postVictoryContinueButton", continueButton);
         background.transform.SetAsFirstSibling();
         return fieldMenu;
     }

@@ -170,7 +170,9 @@ public static partial class Program
             Set(info, "textDisplayer", displayer);
 
             RecruitSlayMenu card = BuildRecruitCard(root.transform, statRow, readOnlyRow, passiveRow, abilityRow);
-            var cardController = card.gameObject.AddComponent<RecruitSlayMenuController>();
+            // The controller sits above the card, not on it: the scene clones the card for the
+            // second offer and gives the clone a controller of its own.
+            var cardController = root.AddComponent<RecruitSlayMenuController>();
             Set(cardController, "recruitMenu", card);
 
             var scene = root.AddComponent<SlayRecruitSceneController>();

@@ -13,6 +13,13 @@ public static partial class Program
 {
     public static int Main(string[] args)
     {
+        // The stand-in always reports batch mode; the plain game is still the player's window, which
+        // keeps its profile and applies its unlocks. Harness, agent and batch-simulation runs stay headless.
+        if (!Array.Exists(args, a => a is "-rjHarness" or "-rjAgent" or "-rjBattleSim"))
+        {
+            ProfileService.ForceRecordInBatchMode = true;
+            MetaProgression.ForceActive = true;
+        }
         Register();
         StandIn.RunInitializeHooks(typeof(Program).Assembly);
         return StandIn.Run("Game");
@@ -24,6 +31,7 @@ public static partial class Program
     public static void Register()
     {
         SceneManager.RegisterScene("Game", BuildGameScene);
+        SceneManager.RegisterScene("Field", BuildFieldScene);
         new KeyBindingManager().Initialize();
         RegisterUiResources();
         RegisterBattleResources();
@@ -34,6 +42,7 @@ public static partial class Program
         var events = new GameObject("EventSystem");
         events.AddComponent<EventSystem>();
         events.AddComponent<StandaloneInputModule>();
+        BuildDebugConsole();
 
         var host = new GameObject("ScreenHost");
         host.SetActive(false);

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// The victory screen as NES windows tiled up from the bottom of the screen: the totals window
+/// The victory screen as framed windows (<see cref="NesWindow"/>) tiled up from the bottom of the screen: the totals window
 /// over the party window over the spoils window, and the command window (Continue) beside the
 /// spoils window with their tops level. <see cref="Fit"/> sizes them to the rows of a victory.
 /// </summary>

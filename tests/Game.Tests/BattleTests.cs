@@ -1,49 +1,200 @@
+using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
+using Action = KeyBindingManager.GameAction;
 
 public class BattleTests
 {
-    readonly ITestOutputHelper log;
-    public BattleTests(ITestOutputHelper log) { this.log = log; }
+    [Fact]
+    public void FirstMapFightIsWonThroughTheScreenAndPaysTheParty()
+    {
+        StartRun();
+        VictoryLootPicker.ForceGate = true;
+        BattleController.ExtraDropsForTest = new System.Collections.Generic.List<string> { "consumable:potion" };
+        try
+        {
+            EnterFirstFight();
+            var party = ExpeditionState.Instance.party.PartyMembers.ToList();
+            int gold = ExpeditionState.Instance.Gold;
+            var exp = party.Select(m => m.Exp).ToList();
+            var jp = party.Select(m => m.currentJob.jobPoints).ToList();
+
+            while (WaitForTurn())
+            {
+                Command("ATTACK");
+                Assert.True(BattleController.Instance.IsTargetSelecting);
+                Press(Action.Confirm);
+                Until(() => !PlayerTurn);
+            }
+            // A slime pays 10 EXP, 10 JP and 10 gold; the drop waits in the loot picker.
+            Assert.True(Until(() => VictoryLootPicker.Active != null));
+            Assert.Equal(exp.Select(e => e + 10), party.Select(m => m.Exp));
+            Assert.Equal(jp.Select(p => p + 10), party.Select(m => m.currentJob.jobPoints));
+            Assert.Equal(gold + 10, ExpeditionState.Instance.Gold);
+
+            Press(Action.Confirm);              // held: the loot is not taken yet
+            Assert.True(ScreenHost.IsFront(GameScreen.Battle));
+            Press(Action.TakeAll);
+            Press(Action.Confirm);
+            Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && BattleController.Instance == null));
+            Assert.Contains(ExpeditionState.Instance.Inventory.GetAll(), s => s.itemId == "consumable:potion" && s.count == 1);
+        }
+        finally { VictoryLootPicker.ForceGate = null; }
+    }
 
     [Fact]
-    public void Explore()
+    public void AFightTheSideGivesUpIsLostAndShowsTheGameOverWindow()
+    {
+        StartRun();
+        EnterFirstFight();
+
+        while (WaitForTurn()) Command("STALL");
+
+        Assert.True(BattleController.Instance.playerUnits.All(p => !p.IsAlive()));
+        Assert.True(Until(() => GameOverWindow.IsShowing));
+    }
+
+    [Fact]
+    public void RetryFromThePauseMenuRestartsTheFightAsItWasEntered()
+    {
+        StartRun();
+        EnterFirstFight();
+        WaitForTurn();
+        var first = BattleController.Instance;
+        for (int i = 0; i < 3 && first.enemyUnits[0].CurrHP == first.enemyUnits[0].MaxHP; i++) Attack();
+        Assert.True(first.enemyUnits[0].CurrHP < first.enemyUnits[0].MaxHP);
+
+        Press(Action.FieldMenu, 10);
+        GameRun.Click("RetryButton");
+        GameRun.Frames(5);
+        GameRun.Click("ConfirmButton");
+
+        Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance != first
+                                && BattleController.Instance.battleInProgress));
+        var again = BattleController.Instance;
+        Assert.Equal(again.enemyUnits[0].MaxHP, again.enemyUnits[0].CurrHP);
+        Assert.All(again.playerUnits, p => Assert.Equal(p.MaxHP, p.CurrHP));
+    }
+
+    [Fact]
+    public void AStrikeLandsOnlyWhenTheCoreHitRuleSaysSoAndACritMultipliesItsPower()
+    {
+        StartRun();
+        EnterFirstFight();
+        WaitForTurn();
+        var hero = BattleController.Instance.currentUnit;
+        var slime = BattleController.Instance.enemyUnits[0];
+        var core = LuaEnvironment.Instance.CoreScript.Globals.Get("core").Table;
+        var hit = core.Get("checkPhysicalHit");
+        var crit = core.Get("checkCrit");
+        try
+        {
+            LuaEnvironment.Instance.CoreScript.DoString("core.checkPhysicalHit = function() return false end");
+            Attack();
+            Assert.Equal(slime.MaxHP, slime.CurrHP);
+
+            LuaEnvironment.Instance.CoreScript.DoString(
+                "core.checkPhysicalHit = function() return true end core.checkCrit = function() return true end");
+            Attack();
+            Assert.Equal(slime.MaxHP - (int)(hero.GetFinalStat("mhandattack") * hero.GetFinalStat("critstrength")), slime.CurrHP);
+        }
+        finally
+        {
+            core.Set("checkPhysicalHit", hit);
+            core.Set("checkCrit", crit);
+        }
+    }
+
+    [Fact]
+    public void HeadlessRunnerPlaysABatchWithItsRandomPolicyAndWritesTheCsv()
     {
         GameRun.Boot();
-        log.WriteLine($"btn={GameRun.Find("NewRunButton") != null} cur={StartScreen.Current != null} tut={MetaProgression.TutorialDue} lead={MetaProgression.CanChooseLeader}");
+        string csv = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-tests", System.IO.Path.GetRandomFileName() + ".csv");
+        var host = new GameObject("HeadlessBattleRunner");
+        var runner = host.AddComponent<HeadlessBattleRunner>();
+        runner.battleCount = 3;
+        runner.useFixedSeed = true;
+        runner.outputPath = csv;
+
+        Assert.True(Until(() => runner.IsDone, 60000));
+
+        var lines = System.IO.File.ReadAllLines(csv);
+        Assert.Equal("battle,victory,formation,survivors,party_hp_fraction,real_seconds", lines[0]);
+        Assert.Equal(3, lines.Length - 1);
+        Assert.All(runner.Results, r => Assert.Equal(r.Victory, r.SurvivingPlayers > 0));
+    }
+
+    // ---- as a player ----
+
+    static KeyBindingManager Keys => KeyBindingManager.Instance;
+
+    static void Press(Action action, int frames = 6)
+    {
+        Keys.InjectPress(action);
+        GameRun.Frames(frames);
+    }
+
+    static bool Until(Func<bool> done, int frames = 3000)
+    {
+        for (int i = 0; i < frames && !done(); i++) GameRun.Frames(1);
+        return done();
+    }
+
+    static void StartRun()
+    {
+        GameRun.Boot();
         GameRun.Click("NewRunButton");
-        log.WriteLine($"open={NewRunFlow.IsOpen} host={Object.FindObjectOfType<RunLauncherHost>() != null} dev={DevTools.Enabled}");
         GameRun.Frames(2);
         GameRun.Click("Level0");
-        log.WriteLine($"open={NewRunFlow.IsOpen} host={Object.FindObjectOfType<RunLauncherHost>() != null}");
-        for (int i = 0; i < 10; i++)
+        Assert.True(Until(() => FieldMenu.Instance != null && FieldMenu.Instance.gameObject.activeInHierarchy
+                                && Map.MapPlayerTracker.Instance != null));
+        GameRun.Frames(30);
+        Press(Action.FieldMenu, 30);
+        Assert.True(ScreenHost.IsFront(GameScreen.Map));
+    }
+
+    static void EnterFirstFight()
+    {
+        var node = Map.MapView.Instance.MapNodes
+            .Where(n => n.Node.point.y == 0 && n.Node.nodeType == Map.NodeType.MinorEnemy)
+            .OrderBy(n => n.Node.point.x).First();
+        GameRun.Click(node.gameObject);
+        Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
+    }
+
+    /// Waits for a party member's command menu; false once the fight is over.
+    static bool WaitForTurn()
+    {
+        Assert.True(Until(() => BattleOver || PlayerTurn));
+        return !BattleOver;
+    }
+
+    static bool BattleOver => BattleController.Instance == null || !BattleController.Instance.battleInProgress;
+
+    static bool PlayerTurn
+    {
+        get
         {
-            GameRun.Frames(30);
-            log.WriteLine($"{i}: map={ScreenHost.IsFront(GameScreen.Map)} ready={HarnessFlows.MapReady()} fm={HarnessFlows.FieldMenuOpen()} leader={LeaderPicker.IsOpen}");
-        }
-        var kb = KeyBindingManager.Instance;
-        kb.InjectPress(KeyBindingManager.GameAction.FieldMenu); GameRun.Frames(30);
-        log.WriteLine($"fm={HarnessFlows.FieldMenuOpen()} locked={Map.MapPlayerTracker.Instance?.Locked}");
-        var bottom = Map.MapView.Instance.MapNodes.Where(n => n.Node.point.y == 0 && n.Node.nodeType == Map.NodeType.MinorEnemy).OrderBy(n => n.Node.point.x).FirstOrDefault();
-        log.WriteLine("bottom " + (bottom == null ? "null" : bottom.Node.point.ToString()) + " form=" + ExpeditionState.Instance.currentFormation);
-        Map.MapPlayerTracker.Instance.SelectNode(bottom);
-        int turns = 0;
-        for (int f = 0; f < 20000 && turns < 40; f++)
-        {
-            GameRun.Frames(1);
             var bc = BattleController.Instance;
-            if (bc != null && !bc.battleInProgress && BattleSceneLoader.IsStarted) { log.WriteLine("over at " + f); break; }
-            if (!HarnessFlows.IsPlayerTurn()) continue;
-            turns++;
-            log.WriteLine($"f{f} turn {bc.currentUnit.UnitName} hover={Hover()} enemies=" + string.Join(",", bc.enemyUnits.Select(e => e.UnitName + ":" + e.CurrHP)) + " party=" + string.Join(",", bc.playerUnits.Select(e => e.UnitName + ":" + e.CurrHP)));
-            for (int k = 0; k < 8 && Hover() != "ATTACK"; k++) { kb.InjectPress(KeyBindingManager.GameAction.NavigateDown); GameRun.Frames(4); }
-            kb.InjectPress(KeyBindingManager.GameAction.Confirm); GameRun.Frames(10);
-            log.WriteLine($" after attack: targeting={bc.IsTargetSelecting} hover={Hover()}");
-            kb.InjectPress(KeyBindingManager.GameAction.Confirm); GameRun.Frames(10);
+            return bc != null && bc.isTakingTurn && bc.currentUnit != null && !bc.currentUnit.IsEnemy
+                   && BattleView.Instance.IsCommandMenuShowing;
         }
-        log.WriteLine($"front battle={ScreenHost.IsFront(GameScreen.Battle)} map={ScreenHost.IsFront(GameScreen.Map)} victory={BattleView.Instance?.IsVictoryScreenShowing}");
+    }
+
+    static void Attack()
+    {
+        Command("ATTACK");
+        Press(Action.Confirm);
+        Until(() => !PlayerTurn);
+        WaitForTurn();
+    }
+
+    static void Command(string label)
+    {
+        for (int i = 0; i < 8 && Hover() != label; i++) Press(Action.NavigateDown, 4);
+        Assert.Equal(label, Hover());
+        Press(Action.Confirm, 10);
     }
 
     static string Hover()

@@ -1,13 +1,13 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
+/// <summary>
+/// The map's stops as a player reaches them in a new run: an event, the store, the recruit camp,
+/// and the party menu's equipment page.
+/// </summary>
 public class FieldTests
 {
-    readonly ITestOutputHelper log;
-    public FieldTests(ITestOutputHelper log) { this.log = log; }
-
     [Fact]
     public void EventChoiceRunsItsLuaAndClosesBackToTheMap()
     {
@@ -18,24 +18,99 @@ public class FieldTests
 
         EventScreenController.Show("shrine", () => closed = true);
         GameRun.Frames(60);
-        var options = Options();
-        log.WriteLine("options " + string.Join("|", options.Select(o => o.name + ":" + o.GetComponentInChildren<TMPro.TMP_Text>()?.text)));
-        GameRun.Click(options[0].Button.gameObject);
-        for (int i = 0; i < 10 && !closed; i++)
-        {
-            GameRun.Frames(30);
-            var more = Options();
-            log.WriteLine($"{i} gold={state.Gold} closed={closed} opts={more.Length}");
-            if (more.Length > 0) GameRun.Click(more[0].Button.gameObject);
-        }
+        var options = Live<EventOptionEntry>();
+        Assert.Equal(2, options.Length);
+        GameRun.Click(options[0].Button.gameObject);   // "Take 10 gold"
+        GameRun.Frames(60);
 
         Assert.Equal(gold + 10, state.Gold);
         Assert.True(closed);
+        Assert.False(EventScreenController.Instance.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void ShopRefusesWhatCantBePaidThenBuysSellsAndLeaves()
+    {
+        StartRun();
+        var state = ExpeditionState.Instance;
+        bool hidden = false;
+        ShopMenu.Instance.Hidden += () => hidden = true;
+        ShopMenu.Instance.ShowForPool("act1_shop");
+        GameRun.Frames(5);
+
+        GameRun.Click("Row consumable:potion");
+        Assert.Equal(0, Held("consumable:potion"));
+
+        state.AddGold(20);
+        GameRun.Click("Row consumable:potion");
+        Assert.Equal(15, state.Gold);
+        Assert.Equal(1, Held("consumable:potion"));
+
+        GameRun.Click("SELL");
+        GameRun.Frames(2);
+        GameRun.Click("Row consumable:potion");
+        Assert.Equal(17, state.Gold);
+        Assert.Equal(0, Held("consumable:potion"));
+
+        GameRun.Click("EXIT");
+        Assert.True(hidden);
+        Assert.False(ShopMenu.Instance.IsShowing);
+    }
+
+    [Fact]
+    public void HiringAtTheRecruitCampAddsTheMemberAndReturnsToTheMap()
+    {
+        StartRun();
+        var party = ExpeditionState.Instance.party.PartyMembers;
+
+        GameFlowController.Instance.EnterSlayRecruit();
+        GameRun.Frames(120);
+        Assert.True(ScreenHost.IsFront(GameScreen.Recruit));
+        PartyMember offered = Live<RecruitSlayMenu>()[0].CurrentRecruit;
+        GameRun.Click("RecruitButton");
+        GameRun.Frames(60);
+
+        Assert.Equal(2, party.Count);
+        Assert.Equal(offered.Name, party[1].Name);
         Assert.True(ScreenHost.IsFront(GameScreen.Map));
     }
 
-    static EventOptionEntry[] Options() =>
-        Object.FindObjectsByType<EventOptionEntry>(FindObjectsSortMode.None).Where(e => e.gameObject.activeInHierarchy).ToArray();
+    [Fact]
+    public void BoughtArmourIsEquippedAndTakenOffInThePartyMenu()
+    {
+        StartRun();
+        var state = ExpeditionState.Instance;
+        PartyMember member = state.party.PartyMembers[0];
+        float maxHp = member.GetFinalStat("maxhp");
+        state.AddGold(10);
+        ShopMenu.Instance.ShowForPool("act1_shop");
+        GameRun.Frames(5);
+        GameRun.Click("Row chest:padded_vest");
+        GameRun.Click("EXIT");
+
+        // The run opens with the party menu up; the menu key closes it and opens it again.
+        Press(KeyBindingManager.GameAction.FieldMenu);
+        Press(KeyBindingManager.GameAction.FieldMenu);
+        GameRun.Click("Equip");
+        GameRun.Frames(30);
+        GameRun.Click(EquipmentPanel.Instance.chestDisplay.gameObject);
+        GameRun.Frames(30);
+        GameRun.Click(Live<UnequippedEquipmentEntry>().Single(e => e.Equipment?.GetScopedId() == "chest:padded_vest").gameObject);
+        GameRun.Frames(30);
+
+        Assert.Equal("chest:padded_vest", member.Chest);
+        Assert.Equal(0, Held("chest:padded_vest"));
+        Assert.Equal(maxHp + 5, member.GetFinalStat("maxhp"));
+
+        GameRun.Click(EquipmentPanel.Instance.chestDisplay.gameObject);
+        GameRun.Frames(30);
+        GameRun.Click(Live<UnequippedEquipmentEntry>().Single().gameObject);   // Remove
+        GameRun.Frames(30);
+
+        Assert.Null(member.Chest);
+        Assert.Equal(1, Held("chest:padded_vest"));
+        Assert.Equal(maxHp, member.GetFinalStat("maxhp"));
+    }
 
     static void StartRun()
     {
@@ -46,4 +121,16 @@ public class FieldTests
         GameRun.Frames(60);
         Assert.True(ScreenHost.IsFront(GameScreen.Map));
     }
+
+    static void Press(KeyBindingManager.GameAction action)
+    {
+        KeyBindingManager.Instance.InjectPress(action);
+        GameRun.Frames(30);
+    }
+
+    static T[] Live<T>() where T : Component =>
+        Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => c.gameObject.activeInHierarchy).ToArray();
+
+    static int Held(string id) =>
+        ExpeditionState.Instance.Inventory.GetAll().Where(s => s.itemId == id).Sum(s => s.count);
 }

@@ -18,6 +18,11 @@ static class GameRun
         Directory.CreateDirectory(dir);
         RunSaveService.DirectoryOverride = dir;
         ProfileService.DirectoryOverride = dir;
+        // The profile is read once a process; each test starts from its own fresh one.
+        typeof(ProfileService).GetMethod("ReloadForTests", System.Reflection.BindingFlags.Static |
+            System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+        // A fresh program: the session's auto-battle toggle starts off.
+        AutoBattle.Set(false);
         Program.Register();
         StandIn.RunInitializeHooks(typeof(Program).Assembly);
         return StandIn.Run("Game", frames);

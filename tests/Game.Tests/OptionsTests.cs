@@ -14,10 +14,10 @@ public class OptionsTests : System.IDisposable
         // A player's game records the profile and keeps its locks; the stand-in runs in batch mode.
         ProfileService.ForceRecordInBatchMode = true;
         MetaProgression.ForceActive = true;
-        GameRun.Boot();
-        // The profile is cached for the process; each test starts from its own fresh folder.
+        // The profile is cached for the process; each test reads its own fresh folder.
         typeof(ProfileService).GetMethod("ReloadForTests", BindingFlags.NonPublic | BindingFlags.Static)
             .Invoke(null, null);
+        GameRun.Boot();
         profileDir = ProfileService.DirectoryOverride;
     }
 
@@ -31,6 +31,12 @@ public class OptionsTests : System.IDisposable
     {
         string path = Path.Combine(profileDir, "profile.json");
         return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
+    }
+
+    /// The databases come up over frames the first time a screen needs them.
+    static void Until(System.Func<bool> done)
+    {
+        for (int i = 0; i < 3000 && !done(); i++) GameRun.Frames(1);
     }
 
     static void Back()
@@ -60,7 +66,7 @@ public class OptionsTests : System.IDisposable
         GameRun.Click("ScreenShake");
         Assert.Equal(!shake, BattleStage.ScreenShakeEnabled);
         Back();
-        Assert.Contains("\"screenShakeEnabled\": " + (!shake).ToString().ToLowerInvariant(), SavedProfile());
+        Assert.Contains("\"screenShakeEnabled\":" + (!shake).ToString().ToLowerInvariant(), SavedProfile());
 
         Back();
         Assert.False(OptionsScreen.IsOpen);
@@ -104,25 +110,49 @@ public class OptionsTests : System.IDisposable
     {
         Boot();
         GameRun.Click("CollectionButton");
-        GameRun.Frames(5);
+        Until(() => GameRun.Find("GridContent") != null);
+        Assert.NotNull(GameRun.Find("Cell_consumable:potion").transform.Find("Unknown"));
+        GameRun.Click("CloseButton");
+        GameRun.Frames(2);
 
-        Assert.NotNull(Object.FindObjectOfType<CollectionLogScreen>());
-        Assert.NotNull(GameRun.Find("GridContent"));
+        // Found on a later run: the next visit shows it.
+        ProfileService.NotifyItemAcquired("consumable:potion");
+        GameRun.Click("CollectionButton");
+        Until(() => GameRun.Find("GridContent") != null);
+        Assert.Null(GameRun.Find("Cell_consumable:potion").transform.Find("Unknown"));
+        Assert.NotNull(GameRun.Find("Cell_enemy:slime").transform.Find("Unknown"));
         GameRun.Click("CloseButton");
         GameRun.Frames(2);
         Assert.Null(Object.FindObjectOfType<CollectionLogScreen>());
     }
 
     [Fact]
-    public void UnlocksOpensTheLedgerOfJobs()
+    public void UnlocksShowsAMilestoneTheProfileEarnedAndMarksItSeen()
     {
         Boot();
-        GameRun.Click("LegacyButton");
-        GameRun.Frames(5);
+        // A run was played; the title, opened again as after a run, evaluates the goals.
+        ProfileService.NotifyRunStarted();
+        ScreenHost.Close(GameScreen.Title);
+        GameRun.Frames(1);
+        ScreenHost.Open(GameScreen.Title);
+        GameRun.Frames(2);
+        Assert.Contains("NEW", GameRun.Find("LegacyButton").GetComponent<CodeUIButton>().Label.text);
 
+        GameRun.Click("LegacyButton");
+        Until(() => GameRun.Find("Progress") != null);
         Assert.True(LegacyScreen.IsOpen);
-        Assert.NotNull(GameRun.Find("Progress"));
+        // The cursor goes down the jobs onto Acts & Features.
+        var header = GameRun.Find("Header").GetComponent<TMPro.TextMeshProUGUI>();
+        for (int i = 0; i < 5 && header.text != "ACTS & FEATURES"; i++)
+        {
+            KeyBindingManager.Instance.InjectPress(KeyBindingManager.GameAction.NavigateDown);
+            GameRun.Frames(2);
+        }
+        string list = GameRun.Find("Sigils").GetComponent<TMPro.TextMeshProUGUI>().text;
+        Assert.Matches("A Second Recruit</color>.*NEW", list);
+
         Back();
         Assert.False(LegacyScreen.IsOpen);
+        Assert.Equal("UNLOCKS", GameRun.Find("LegacyButton").GetComponent<CodeUIButton>().Label.text);
     }
 }

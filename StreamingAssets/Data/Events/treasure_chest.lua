@@ -2,7 +2,7 @@
 return {
     getOptions = function(ev)
         return {
-            { text = "Open it", onChoose = function(ev) AddItem("potion", 1) end }
+            { text = "Open it", onChoose = function(ev) AddItem("consumable:potion", 1) end }
         }
     end
 }

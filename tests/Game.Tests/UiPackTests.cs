@@ -1,0 +1,125 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// HUD packs: without one every screen is the game's own; a pack placed in
+/// StreamingAssets/Huds and chosen in Graphics options draws the title from its XML and Lua.
+public class UiPackTests : System.IDisposable
+{
+    const string PackId = "testtitle";
+    static string PackDir => Path.Combine(HudPacks.Root, PackId);
+
+    public UiPackTests()
+    {
+        HudPacks.SetChosen(null);
+        Rescan();
+    }
+
+    public void Dispose()
+    {
+        if (Directory.Exists(PackDir)) Directory.Delete(PackDir, true);
+        HudPacks.SetChosen(null);
+        Rescan();
+    }
+
+    /// The packs are read once per process, as at the game's start.
+    static void Rescan()
+    {
+        HudPacks.Reload();
+        UiHost.ReloadAll();
+    }
+
+    static void WritePack()
+    {
+        Directory.CreateDirectory(Path.Combine(PackDir, "ui"));
+        File.WriteAllText(Path.Combine(PackDir, "hud.json"),
+            "{ \"id\": \"" + PackId + "\", \"name\": \"Test Title\", \"screens\": { \"title\": \"ui/title.xml\" } }");
+        File.WriteAllText(Path.Combine(PackDir, "ui", "title.xml"), @"<Ui>
+  <Script file=""title.lua""/>
+  <Screen name=""title"">
+    <Frames>
+      <Frame name=""PackGreeting""><Layers><Layer><FontString name=""PackGreetingText""/></Layer></Layers></Frame>
+      <Button name=""PackNewRun"" text=""NEW RUN"">
+        <Size x=""200"" y=""60""/>
+        <Scripts><OnClick>PackTitle_NewRun()</OnClick></Scripts>
+      </Button>
+    </Frames>
+    <Scripts><OnLoad>PackTitle_Loaded()</OnLoad></Scripts>
+  </Screen>
+</Ui>");
+        File.WriteAllText(Path.Combine(PackDir, "ui", "title.lua"), @"
+function PackTitle_Loaded() PackGreetingText:SetText('from lua') end
+function PackTitle_NewRun() Game.Title.NewRun() end
+");
+    }
+
+    /// From the title: Options, Graphics, Battle HUD stepped (Classic, Smash, then the
+    /// installed pack), and back out.
+    static void ChoosePackInGraphics()
+    {
+        GameRun.Boot();
+        GameRun.Click("OptionsButton");
+        GameRun.Frames(2);
+        GameRun.Click("Graphics");
+        GameRun.Frames(2);
+        for (int i = 0; i < 3 && HudPacks.Chosen != PackId; i++)
+        {
+            GameRun.Click("BattleHud");
+            GameRun.Frames(5);
+        }
+        for (int i = 0; i < 2; i++)
+        {
+            KeyBindingManager.Instance.InjectPress(KeyBindingManager.GameAction.Cancel);
+            GameRun.Frames(2);
+        }
+    }
+
+    [Fact]
+    public void WithNoPackEveryScreenIsTheGamesOwn()
+    {
+        GameRun.Boot();
+
+        Assert.Null(UiHost.Current);
+        Assert.NotNull(GameRun.Find("NewRunButton"));
+        GameRun.Click("OptionsButton");
+        GameRun.Frames(2);
+        Assert.True(OptionsScreen.IsOpen);
+    }
+
+    [Fact]
+    public void APackChosenInGraphicsDrawsTheTitleAndItsButtonCallsTheGame()
+    {
+        WritePack();
+        Rescan();
+        ChoosePackInGraphics();
+        Assert.False(OptionsScreen.IsOpen);
+
+        Assert.Null(GameRun.Find("NewRunButton"));
+        Assert.Equal("from lua", GameRun.Find("PackGreetingText").GetComponent<TMPro.TextMeshProUGUI>().text);
+        GameRun.Click("PackNewRun");
+        GameRun.Frames(5);
+
+        Assert.True(NewRunFlow.IsOpen);
+    }
+
+    [Fact]
+    public void TheBattleUsesTheHudPackChosenInGraphics()
+    {
+        WritePack();
+        Rescan();
+        ChoosePackInGraphics();
+        GameRun.Click("PackNewRun");
+        GameRun.Frames(2);
+        GameRun.Click("Level0");
+        for (int i = 0; i < 600 && !ScreenHost.IsFront(GameScreen.Map); i++) GameRun.Frames(1);
+        GameRun.Frames(30);
+        var foe = Map.MapView.Instance.MapNodes.First(n => n.Node.point.y == 0 && n.Node.nodeType == Map.NodeType.MinorEnemy);
+        Map.MapPlayerTracker.Instance.SelectNode(foe);
+        for (int i = 0; i < 3000 && BattleView.Instance == null; i++) GameRun.Frames(1);
+        GameRun.Frames(5);
+
+        Assert.NotNull(BattleView.Instance);
+        Assert.Equal(PackId, PackBattleHud.Pack?.Id);
+    }
+}
