@@ -65,7 +65,7 @@ public sealed class AgentHost : MonoBehaviour
         AgentMode.Active = true;
         Wait.Instant = true;
         BattleSim.Active = true;
-        StandIn.Uncapped = true;
+        Application.targetFrameRate = -1;
         Application.runInBackground = true;
         Time.timeScale = AgentMode.TimeScale;
 
