@@ -1,0 +1,102 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using Action = KeyBindingManager.GameAction;
+
+public class LevelUpTests
+{
+    [Fact]
+    public void AVictoryThatLevelsAMemberOpensTheStatStepAndAPointSpentThereRaisesTheStat()
+    {
+        StartRun();
+        // As the lead would stand after one earlier slime: 10 EXP, level 2 comes at 20.
+        var hero = ExpeditionState.Instance.party.PartyMembers.First();
+        hero.Exp = 10;
+        EnterFirstFight();
+        while (WaitForTurn()) { Command("ATTACK"); Press(Action.Confirm); Until(() => !PlayerTurn); }
+
+        // Continue on the rewards: the lead's stat step opens on the Status page, cursor on a core stat.
+        Assert.True(Until(() => BattleOver));
+        Assert.Equal(2, hero.Level);
+        Assert.Equal(1, hero.UnspentStatPoints);
+        for (int i = 0; i < 10 && FieldMenu.Instance?.IsLevelUpPanelActive != true; i++) Press(Action.Confirm, 20);
+        Assert.Equal(FieldMenu.FieldMenuState.Status, FieldMenu.Instance.currentState);
+        var stat = Assert.IsType<CoreStatEntry>(FieldCursorNavigator.Instance.CurrentHover);
+        float before = hero.GetBaseStat(stat.BaseStatKey);
+        Assert.True(Until(() => !FieldMenu.Instance.IsAnimating));   // the player presses once the menu has settled
+        Press(Action.Confirm, 20);
+        Assert.Equal(0, hero.UnspentStatPoints);
+        Assert.Equal(before + 1, hero.GetBaseStat(stat.BaseStatKey));
+        Assert.False(FieldMenu.Instance.IsLevelUpPanelActive);
+
+        // All points in: the cursor moves to Continue, which takes the run back to the map.
+        Assert.IsType<PostVictoryContinueButton>(FieldCursorNavigator.Instance.CurrentHover);
+        Press(Action.Confirm, 20);
+        Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && BattleController.Instance == null));
+        Assert.Equal(before + 1, hero.GetBaseStat(stat.BaseStatKey));
+    }
+
+    static void Press(Action action, int frames = 6) { KeyBindingManager.Instance.InjectPress(action); GameRun.Frames(frames); }
+
+    static bool Until(Func<bool> done, int frames = 3000)
+    {
+        for (int i = 0; i < frames && !done(); i++) GameRun.Frames(1);
+        return done();
+    }
+
+    static void StartRun()
+    {
+        GameRun.Boot();
+        GameRun.Click("NewRunButton");
+        GameRun.Frames(2);
+        GameRun.Click("Level0");
+        Assert.True(Until(() => FieldMenu.Instance != null && FieldMenu.Instance.gameObject.activeInHierarchy
+                                && Map.MapPlayerTracker.Instance != null));
+        GameRun.Frames(30);
+        Press(Action.FieldMenu, 30);
+        Assert.True(ScreenHost.IsFront(GameScreen.Map));
+    }
+
+    static void EnterFirstFight()
+    {
+        var node = Map.MapView.Instance.MapNodes
+            .Where(n => n.Node.point.y == 0 && n.Node.nodeType == Map.NodeType.MinorEnemy)
+            .OrderBy(n => n.Node.point.x).First();
+        GameRun.Click(node.gameObject);
+        Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
+    }
+
+    static bool WaitForTurn()
+    {
+        Assert.True(Until(() => BattleOver || PlayerTurn));
+        return !BattleOver;
+    }
+
+    static bool BattleOver => BattleController.Instance == null || !BattleController.Instance.battleInProgress;
+
+    static bool PlayerTurn
+    {
+        get
+        {
+            var bc = BattleController.Instance;
+            return bc != null && bc.isTakingTurn && bc.currentUnit != null && !bc.currentUnit.IsEnemy
+                   && BattleView.Instance.IsCommandMenuShowing;
+        }
+    }
+
+    static void Command(string label)
+    {
+        for (int i = 0; i < 8 && Hover() != label; i++) Press(Action.NavigateDown, 4);
+        Assert.Equal(label, Hover());
+        Press(Action.Confirm, 10);
+    }
+
+    static string Hover()
+    {
+        var hover = BattleCursorNavigator.Instance?.CurrentHover as MonoBehaviour;
+        if (hover == null) return null;
+        var label = hover.GetComponentInChildren<TMPro.TMP_Text>();
+        return label != null ? label.text.Trim().ToUpperInvariant() : hover.gameObject.name.ToUpperInvariant();
+    }
+}
