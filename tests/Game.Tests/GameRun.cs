@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using Xunit;
 
 /// <summary>
 /// Starts the game the way Program.Main does, on the engine stand-in, with saves in a fresh folder,
@@ -41,4 +42,40 @@ static class GameRun
     }
 
     public static void Click(string name) => Click(Find(name));
+
+    public static void Press(KeyBindingManager.GameAction action, int frames = 6)
+    {
+        KeyBindingManager.Instance.InjectPress(action);
+        Frames(frames);
+    }
+
+    public static bool Until(System.Func<bool> done, int frames = 3000)
+    {
+        for (int i = 0; i < frames && !done(); i++) Frames(1);
+        return done();
+    }
+
+    /// Boot, NEW RUN, the ascension pick, and the party menu a new run opens on closed: the map.
+    public static void StartRun()
+    {
+        Boot();
+        Click("NewRunButton");
+        Frames(2);
+        Click("Level0");
+        Assert.True(Until(() => FieldMenu.Instance != null && FieldMenu.Instance.gameObject.activeInHierarchy
+                                && Map.MapPlayerTracker.Instance != null));
+        Frames(30);
+        Press(KeyBindingManager.GameAction.FieldMenu, 30);
+        Assert.True(ScreenHost.IsFront(GameScreen.Map));
+    }
+
+    /// Clicks the first row's leftmost fight on the map and waits for the battle.
+    public static void EnterFirstFight()
+    {
+        var node = Map.MapView.Instance.MapNodes
+            .Where(n => n.Node.point.y == 0 && n.Node.nodeType == Map.NodeType.MinorEnemy)
+            .OrderBy(n => n.Node.point.x).First();
+        Click(node.gameObject);
+        Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
+    }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static GameRun;
 using Action = KeyBindingManager.GameAction;
 
 public class LevelUpTests
@@ -35,36 +36,6 @@ public class LevelUpTests
         Press(Action.Confirm, 20);
         Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && BattleController.Instance == null));
         Assert.Equal(before + 1, hero.GetBaseStat(stat.BaseStatKey));
-    }
-
-    static void Press(Action action, int frames = 6) { KeyBindingManager.Instance.InjectPress(action); GameRun.Frames(frames); }
-
-    static bool Until(Func<bool> done, int frames = 3000)
-    {
-        for (int i = 0; i < frames && !done(); i++) GameRun.Frames(1);
-        return done();
-    }
-
-    static void StartRun()
-    {
-        GameRun.Boot();
-        GameRun.Click("NewRunButton");
-        GameRun.Frames(2);
-        GameRun.Click("Level0");
-        Assert.True(Until(() => FieldMenu.Instance != null && FieldMenu.Instance.gameObject.activeInHierarchy
-                                && Map.MapPlayerTracker.Instance != null));
-        GameRun.Frames(30);
-        Press(Action.FieldMenu, 30);
-        Assert.True(ScreenHost.IsFront(GameScreen.Map));
-    }
-
-    static void EnterFirstFight()
-    {
-        var node = Map.MapView.Instance.MapNodes
-            .Where(n => n.Node.point.y == 0 && n.Node.nodeType == Map.NodeType.MinorEnemy)
-            .OrderBy(n => n.Node.point.x).First();
-        GameRun.Click(node.gameObject);
-        Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
     }
 
     static bool WaitForTurn()

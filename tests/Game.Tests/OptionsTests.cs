@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -14,9 +13,6 @@ public class OptionsTests : System.IDisposable
         // A player's game records the profile and keeps its locks; the stand-in runs in batch mode.
         ProfileService.ForceRecordInBatchMode = true;
         MetaProgression.ForceActive = true;
-        // The profile is cached for the process; each test reads its own fresh folder.
-        typeof(ProfileService).GetMethod("ReloadForTests", BindingFlags.NonPublic | BindingFlags.Static)
-            .Invoke(null, null);
         GameRun.Boot();
         profileDir = ProfileService.DirectoryOverride;
     }

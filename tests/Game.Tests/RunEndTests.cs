@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static GameRun;
 using Action = KeyBindingManager.GameAction;
 
 /// <summary>
@@ -93,37 +94,4 @@ public class RunEndTests
             System.Reflection.BindingFlags.NonPublic).GetValue(FieldMenu.Instance) as FieldCursorNavigator)
             ?.CurrentHighlight as Component)?.name;
 
-    static void Press(Action action, int frames = 6)
-    {
-        KeyBindingManager.Instance.InjectPress(action);
-        GameRun.Frames(frames);
-    }
-
-    static bool Until(Func<bool> done, int frames = 3000)
-    {
-        for (int i = 0; i < frames && !done(); i++) GameRun.Frames(1);
-        return done();
-    }
-
-    static void StartRun()
-    {
-        GameRun.Boot();
-        GameRun.Click("NewRunButton");
-        GameRun.Frames(2);
-        GameRun.Click("Level0");
-        Assert.True(Until(() => FieldMenu.Instance != null && FieldMenu.Instance.gameObject.activeInHierarchy
-                                && Map.MapPlayerTracker.Instance != null));
-        GameRun.Frames(30);
-        Press(Action.FieldMenu, 30);
-        Assert.True(ScreenHost.IsFront(GameScreen.Map));
-    }
-
-    static void EnterFirstFight()
-    {
-        var node = Map.MapView.Instance.MapNodes
-            .Where(n => n.Node.point.y == 0 && n.Node.nodeType == Map.NodeType.MinorEnemy)
-            .OrderBy(n => n.Node.point.x).First();
-        GameRun.Click(node.gameObject);
-        Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
-    }
 }
