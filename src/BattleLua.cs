@@ -798,7 +798,7 @@ public abstract class BattleLua : ExpeditionLua
         string type = hitType.ToString().ToLowerInvariant();
         yield return LuaHookDispatcher.Run("onHit", attacker, victim, damage, hit.crit);
         yield return LuaHookDispatcher.Run("onHit", attacker, victim, damage, hit.crit, action, type);
-        yield return LuaHookDispatcher.Run("onHitTaken", victim, attacker, damage, hit.crit, action, type);
+        yield return LuaHookDispatcher.Run("onHitTaken", attacker, victim, damage, hit.crit, action, type);
         if (battle != null)
         {
             IEnumerable<BattleUnit> side = victim.IsEnemy ? battle.enemyUnits.Cast<BattleUnit>() : battle.playerUnits.Cast<BattleUnit>();

@@ -216,6 +216,8 @@ public static partial class HarnessScenarios
     [HarnessScenario("sim_rules", "Plays the same coroutine patterns under Unity and the battle sim and notes where their ordering parts.")]
     public static IEnumerator SimCoroutineRules(HarnessContext ctx)
     {
+        // The Lua executor is one of the persistent singletons, which the title doesn't stand up.
+        yield return LoadingScreen.StandUpPersistentData();
         LuaExecutor owner = LuaExecutor.Instance;
         (string Name, Func<IEnumerator>[] Routines)[] patterns = new (string, Func<IEnumerator>[])[]
         {

@@ -659,6 +659,14 @@ public static partial class HarnessScenarios
     // Left and Right, and the Graphics rows.
     static IEnumerator ConfigMenu(HarnessContext ctx)
     {
+        // The volume bars live in the profile, which a batch-mode run records only when forced.
+        ProfileService.ForceRecordInBatchMode = true;
+        try { yield return ConfigMenuBody(ctx); }
+        finally { ProfileService.ForceRecordInBatchMode = false; }
+    }
+
+    static IEnumerator ConfigMenuBody(HarnessContext ctx)
+    {
         yield return HarnessFlows.StartNewRun(ctx, Seed);
         if (!ctx.Passed) yield break;
         // Fixed starting volumes make the steps below predictable: 0.8 minus three tenths is 0.5,

@@ -59,6 +59,112 @@ public class BattleCommandTests
         }
     }
 
+    [Fact]
+    public void ItemDefendInspectAndMapPeekWorkInARunningFight()
+    {
+        StartRun();
+        // As the party would stand after a potion was picked up.
+        ExpeditionState.Instance.Inventory.Add("consumable:potion", 1);
+        EnterFirstFight();
+        Assert.True(WaitForTurn());
+        var bc = BattleController.Instance;
+        var hero = bc.currentUnit;
+
+        // INSPECT: a right click on a unit opens its inspect panel; a second one closes it.
+        var slime = (MonoBehaviour)BattleStage.ViewFor(bc.enemyUnits[0]);
+        RightClick(slime.gameObject);
+        Assert.True(BattleInspectMenu.Instance.gameObject.activeSelf && UnitStatusDisplay.Instance.CurrentUnit == bc.enemyUnits[0]);
+        RightClick(slime.gameObject);
+        Assert.True(Until(() => !UnitStatusDisplay.Instance.IsVisible, 120));
+
+        // The pause menu's MAP shows the run's map; Cancel goes back to the menu, RESUME to the fight.
+        Press(Action.FieldMenu, 10);
+        GameRun.Click("MapButton");
+        Frames(5);
+        Assert.Equal("Map", BattlePauseMenu.Instance.PageName);
+        Assert.NotNull(Find("MapPeek"));
+        Press(Action.Cancel, 10);
+        Assert.Equal("Main", BattlePauseMenu.Instance.PageName);
+        GameRun.Click("ResumeButton");
+        Assert.True(Until(() => !BattlePauseMenu.IsUp && PlayerTurn));
+
+        // ITEM: the potion heals the hero and leaves the bag.
+        hero.CurrHP -= 5;
+        float hp = hero.CurrHP;
+        Command("ITEM");
+        Command("POTION");
+        Assert.True(bc.IsTargetSelecting);
+        Press(Action.Confirm);
+        Assert.True(Until(() => !ExpeditionState.Instance.Inventory.GetAll().Any(s => s.itemId == "consumable:potion")));
+        Assert.Equal(hp + 5, hero.CurrHP);   // capped at max HP
+
+        // DEF: the hero guards until its next turn.
+        Assert.True(WaitForTurn());
+        Command("DEF");
+        Assert.True(Until(() => !PlayerTurn));
+        Assert.True(hero.IsDefending);
+    }
+
+    [Fact]
+    public void PauseMenuPartyPageMainMenuAndQuit()
+    {
+        StartRun();
+        EnterFirstFight();
+        Assert.True(WaitForTurn());
+
+        // PARTY shows the party over the board; Cancel comes back to the menu.
+        Press(Action.FieldMenu, 10);
+        GameRun.Click("PartyButton");
+        Frames(10);
+        Assert.Equal("Party", BattlePauseMenu.Instance.PageName);
+        Assert.True(FieldMenuInspectOverlay.Instance.IsOpen);
+        Press(Action.Cancel, 30);
+        Assert.True(Until(() => BattlePauseMenu.Instance.PageName == "Main"));
+
+        // MAIN MENU asks first; BACK keeps the fight, confirming returns to the title.
+        Tap("MainMenuButton");
+        Tap("BackButton");
+        Assert.Equal("Main", BattlePauseMenu.Instance.PageName);
+        Tap("MainMenuButton");
+        Tap("ConfirmButton");
+        Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Title) && BattleController.Instance == null));
+
+        // QUIT GAME, confirmed, ends the program's loop with exit code 0.
+        StartRun();
+        EnterFirstFight();
+        Assert.True(WaitForTurn());
+        Press(Action.FieldMenu, 10);
+        Tap("QuitButton");
+        GameRun.Click("ConfirmButton");
+        Assert.Equal(0, StandIn.ExitCode);
+        int frame = Time.frameCount;
+        Frames(5);
+        Assert.Equal(frame, Time.frameCount);   // the loop has stopped
+    }
+
+    [Fact]
+    public void AJobLevelGainedInAWonFightOffersASigilAndThePickIsLearned()
+    {
+        StartRun();
+        // The lead starts 5 JP short of job level 3; a slime pays 10.
+        var hero = ExpeditionState.Instance.party.PartyMembers.First();
+        Assert.Equal(2, hero.currentJob.jobLevel);
+        Assert.DoesNotContain(hero.GetAllLearnedPassives(), p => p.passiveId == "sturdy");   // the start never draws it
+        EnterFirstFight();
+        while (WaitForTurn()) { Command("ATTACK"); Press(Action.Confirm); Until(() => !PlayerTurn); }
+        Assert.Equal(3, hero.currentJob.jobLevel);
+
+        // Continue on the rewards opens the pick with the job's one unlearned sigil; choosing it teaches it.
+        for (int i = 0; i < 10 && FieldMenu.Instance?.currentState != FieldMenu.FieldMenuState.PickSigil; i++) Press(Action.Confirm, 20);
+        Assert.Equal(FieldMenu.FieldMenuState.PickSigil, FieldMenu.Instance.currentState);
+        Assert.True(Until(() => !FieldMenu.Instance.IsAnimating));
+        float maxHp = hero.GetFinalStat("maxhp");
+        Press(Action.Confirm, 20);
+        Assert.Contains(hero.GetAllLearnedPassives(), p => p.passiveId == "sturdy");
+        Assert.Equal(maxHp + 5, hero.GetFinalStat("maxhp"));
+        Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && BattleController.Instance == null));
+    }
+
     // ---- as a player (as in BattleTests) ----
 
     static bool WaitForTurn()
@@ -85,6 +191,12 @@ public class BattleCommandTests
         Assert.Equal(label, Hover());
         Press(Action.Confirm, 10);
     }
+
+    static void Tap(string button) { GameRun.Click(button); Frames(2); }
+
+    static void RightClick(GameObject go) =>
+        UnityEngine.EventSystems.ExecuteEvents.Execute(go, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current)
+            { button = UnityEngine.EventSystems.PointerEventData.InputButton.Right }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
 
     static string Hover()
     {

@@ -38,6 +38,9 @@ public class BattleTests
             Assert.True(ScreenHost.IsFront(GameScreen.Battle));
             Press(Action.TakeAll);
             Press(Action.Confirm);
+            // The leader's job level gained in the fight offers its sigil pick.
+            Assert.True(Until(() => FieldMenu.Instance?.currentState == FieldMenu.FieldMenuState.PickSigil && !FieldMenu.Instance.IsAnimating));
+            Press(Action.Confirm, 20);
             Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && BattleController.Instance == null));
             Assert.Contains(ExpeditionState.Instance.Inventory.GetAll(), s => s.itemId == "consumable:potion" && s.count == 1);
         }

@@ -29,6 +29,57 @@ public class FieldTests
     }
 
     [Fact]
+    public void TheRestSitesChangeJobsOpensTheJobsPageAndTheJobIsChanged()
+    {
+        GameRun.StartRun();
+        PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
+        string other = leader.currentJob.jobId == "fighter" ? "guardian" : "fighter";
+        leader.UnlockJob(other);
+
+        EventScreenController.Show("rest_site", () => { });
+        GameRun.Frames(60);
+        var options = Live<EventOptionEntry>();
+        Assert.Equal(2, options.Length);
+        GameRun.Click(options[1].Button.gameObject);   // "Change jobs"
+        Assert.True(GameRun.Until(() => FieldMenu.Instance?.IsJobSwitchSession == true
+                                        && FieldMenu.Instance.currentState == FieldMenu.FieldMenuState.Jobs));
+        GameRun.Frames(30);
+        GameRun.Click(Live<JobEntry>().Single(e => e.Job?.jobId == other).gameObject);
+        GameRun.Frames(10);
+
+        Assert.Equal(other, leader.currentJob.jobId);
+    }
+
+    [Fact]
+    public void WithStoryOnTheChestHandsTheNextDocumentToTheArchive()
+    {
+        GameRun.StartRun();
+        Story.ForceEnabled = true;
+        ProfileService.ForceRecordInBatchMode = true;   // as in the plain game: the archive is kept
+        try
+        {
+            var doc = Story.NextDocument(1);
+            string found = Story.SeriesInfo(doc.series).found;
+            bool closed = false;
+            EventScreenController.Show("treasure_chest", () => closed = true);
+            GameRun.Frames(60);
+            GameRun.Click(Live<EventOptionEntry>().Single().Button.gameObject);   // "Open it"
+            // The potion's line, then the document under its series' line; taking it ends the chest.
+            Assert.True(GameRun.Until(() => Live<TMPro.TMP_Text>().Any(t => t.text.Contains(found))));
+            Assert.True(GameRun.Until(() =>
+            {
+                if (EventScreenController.Instance.IsTakingInput)
+                    KeyBindingManager.Instance.InjectPress(KeyBindingManager.GameAction.Confirm);
+                return closed;
+            }));
+
+            Assert.True(ProfileService.HasDocument(doc.id));
+            Assert.Equal(1, Held("consumable:potion"));
+        }
+        finally { Story.ForceEnabled = null; ProfileService.ForceRecordInBatchMode = false; }
+    }
+
+    [Fact]
     public void ShopRefusesWhatCantBePaidThenBuysSellsAndLeaves()
     {
         StartRun();

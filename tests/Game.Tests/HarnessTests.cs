@@ -33,6 +33,23 @@ public class HarnessTests
         Assert.Equal(3, RunScenario(AppContext.BaseDirectory, "smoke").code);
     }
 
+    /// Run-flow scenarios: the coroutine rules the battle sim shares with the engine, the pause
+    /// menu over the level-up screens (PARTY opens the read-only field menu), the audio bars in Config.
+    [Theory]
+    [InlineData("sim_rules")]
+    [InlineData("victory_pause")]
+    [InlineData("config_menu")]
+    // Combat rules: a charge turns on whoever hits the enemy (the hit-taken hook), a charge at a
+    // member who has jumped misses, a charge moves on when its target falls.
+    [InlineData("saurian_hunt")]
+    [InlineData("hidden_target_miss")]
+    [InlineData("live_retarget")]
+    public void ScenarioPasses(string scenario)
+    {
+        var (code, results) = RunScenario(HarnessBuild.Value, scenario);
+        Assert.True(code == 0, results?.ToString() ?? "no results");
+    }
+
     static (int code, JObject results) RunScenario(string dir, string scenario)
     {
         string work = Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName());

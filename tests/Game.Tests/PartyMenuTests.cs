@@ -2,36 +2,172 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
+using static GameRun;
 
-/// <summary>The party menu's formation on the map: the reorder key moves a member between rows.</summary>
+/// <summary>
+/// The party menu as a player uses it in a run: the formation key, a job change (refused on the
+/// map, allowed at the inn), a rename, the tip the menu raises, and the equip lesson it hosts.
+/// </summary>
 public class PartyMenuTests
 {
     [Fact]
     public void ReorderKeyTwiceOnOneMemberMovesItToTheOtherRow()
     {
-        GameRun.Boot();
-        GameRun.Click("NewRunButton");
-        GameRun.Frames(2);
-        GameRun.Click("Level0");
-        GameRun.Frames(60);
+        StartRun();
         PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
         int row = leader.Position.Row;
 
-        // The run opens on the leader's Jobs page; the menu key closes it and opens the main page.
-        Press(KeyBindingManager.GameAction.FieldMenu);
-        Press(KeyBindingManager.GameAction.FieldMenu);
+        Press(KeyBindingManager.GameAction.FieldMenu, 30);
         // The cursor rests on the leader's row; the first press marks it, the second on the same row flips it.
-        EventSystem.current.SetSelectedGameObject(Object.FindObjectsByType<FieldMenuPartyEntry>(FindObjectsSortMode.None)
-            .Single(e => e.gameObject.activeInHierarchy && e.partyMember == leader).gameObject);
-        Press(KeyBindingManager.GameAction.ToggleFormation);
-        Press(KeyBindingManager.GameAction.ToggleFormation);
+        EventSystem.current.SetSelectedGameObject(Live<FieldMenuPartyEntry>().Single(e => e.partyMember == leader).gameObject);
+        Press(KeyBindingManager.GameAction.ToggleFormation, 30);
+        Press(KeyBindingManager.GameAction.ToggleFormation, 30);
 
         Assert.Equal(row == 1 ? 0 : 1, leader.Position.Row);
     }
 
-    static void Press(KeyBindingManager.GameAction action)
+    [Fact]
+    public void AJobIsChangedOnTheJobsPageOnlyAtTheInn()
     {
-        KeyBindingManager.Instance.InjectPress(action);
-        GameRun.Frames(30);
+        StartRun();
+        PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
+        string first = leader.currentJob.jobId;
+        string other = first == "fighter" ? "guardian" : "fighter";
+        leader.UnlockJob(other);
+
+        PickJob(other);             // on the map: the inn-only notice, no change
+        Assert.Equal(first, leader.currentJob.jobId);
+        Press(KeyBindingManager.GameAction.FieldMenu, 30);
+
+        GameFlowController.Instance.EnterInnRoom();
+        Assert.True(Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Field"));
+        Frames(30);
+        PickJob(other);
+        Assert.Equal(other, leader.currentJob.jobId);
     }
+
+    [Fact]
+    public void ANameTypedOnTheMembersNameLandsOnTheMember()
+    {
+        StartRun();
+        PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
+        Press(KeyBindingManager.GameAction.FieldMenu, 30);
+        Click("Status");
+        Frames(30);
+
+        Click(FieldMenu.Instance.NameButton.gameObject);
+        Frames(5);
+        // The window takes one press a frame: rub the old name out, type the new one, DONE.
+        var presses = Enumerable.Repeat(NameEntryWindow.BackButton, NameEntryWindow.CurrentText.Length)
+            .Concat("Bo".Select(NameEntryWindow.CellFor)).Append(NameEntryWindow.DoneButton);
+        foreach (GameObject key in presses.ToList()) { Click(key); Frames(1); }
+
+        Assert.False(NameEntryWindow.IsOpen);
+        Assert.Equal("Bo", leader.Name);
+    }
+
+    [Fact]
+    public void ThePartyMenuTipShowsOnTheMainPageOnceAndIsClosedByThePlayer()
+    {
+        // Tips on, and the profile kept, as in the plain game.
+        TutorialTips.ForceEnabled = true;
+        ProfileService.ForceRecordInBatchMode = true;
+        try
+        {
+            Boot();
+            Click("NewRunButton");
+            Frames(2);
+            Click("Level0");
+            // The run opens the party menu on the leader's Jobs page: the party tip comes first.
+            Assert.True(Until(() => TutorialTips.CurrentTipId == "party"));
+            Click("NextButton");    // GOT IT
+            Frames(30);
+            Press(KeyBindingManager.GameAction.FieldMenu, 30);      // closed
+            Press(KeyBindingManager.GameAction.FieldMenu, 30);      // the main page
+            Assert.True(Until(() => TutorialTips.CurrentTipId == "party_menu", 120));
+            Press(KeyBindingManager.GameAction.Cancel, 30);         // puts the tip away
+            Assert.False(TutorialTips.IsShowing);
+            Assert.True(FieldMenu.Instance.gameObject.activeInHierarchy);
+            Assert.True(ProfileService.HasSeenTutorialTip("party_menu"));
+
+            Press(KeyBindingManager.GameAction.FieldMenu, 30);
+            Press(KeyBindingManager.GameAction.FieldMenu, 30);
+            Assert.False(Until(() => TutorialTips.IsShowing, 120));
+        }
+        finally
+        {
+            TutorialTips.ResetSeen();
+            TutorialTips.ForceEnabled = null;
+            ProfileService.ForceRecordInBatchMode = false;
+        }
+    }
+
+    [Fact]
+    public void TheEquipLessonHoldsTheMenuOpenUntilTheBoughtGearIsWorn()
+    {
+        TutorialTips.ForceEnabled = true;
+        ProfileService.ForceRecordInBatchMode = true;
+        try
+        {
+            Boot();
+            Click("NewRunButton");
+            Frames(2);
+            Click("Level0");
+            Dismiss("party");
+            Press(KeyBindingManager.GameAction.FieldMenu, 30);
+            Dismiss("map");
+            PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
+            ExpeditionState.Instance.AddGold(10);
+            ShopMenu.Instance.ShowForPool("act1_shop");
+            Frames(2);
+            Click("Row chest:padded_vest");
+            Click("EXIT");
+
+            // Gear someone can wear is in the bag: the lesson's tip, then its guide points at the menu.
+            Dismiss("equip");
+            Assert.Equal("field_menu_button", LessonGuide.CurrentTarget);
+            Press(KeyBindingManager.GameAction.FieldMenu, 30);
+            Dismiss("party_menu");
+            Press(KeyBindingManager.GameAction.FieldMenu, 30);     // held open while the lesson runs
+            Assert.True(FieldMenu.Instance.gameObject.activeInHierarchy);
+            Click("Equip");
+            Frames(30);
+            Click(EquipmentPanel.Instance.chestDisplay.gameObject);
+            Frames(30);
+            Click(Live<UnequippedEquipmentEntry>().Single(e => e.Equipment?.GetScopedId() == "chest:padded_vest").gameObject);
+            Frames(30);
+
+            Assert.Equal("chest:padded_vest", leader.Chest);
+            Assert.True(ProfileService.HasSeenTutorialTip("equip"));
+            Assert.Null(LessonGuide.CurrentTarget);
+            Dismiss("equip_done");
+        }
+        finally
+        {
+            TutorialTips.ResetSeen();
+            TutorialTips.ForceEnabled = null;
+            ProfileService.ForceRecordInBatchMode = false;
+        }
+    }
+
+    /// Waits for the tip and puts it away with Cancel.
+    static void Dismiss(string tipId)
+    {
+        Assert.True(Until(() => TutorialTips.CurrentTipId == tipId, 600), "tip " + tipId + " (showing " + TutorialTips.CurrentTipId + ")");
+        Press(KeyBindingManager.GameAction.Cancel, 30);
+        Assert.False(TutorialTips.IsShowing);
+    }
+
+    /// Opens the party menu, its Jobs page on the leader, and clicks the job's card.
+    static void PickJob(string jobId)
+    {
+        Press(KeyBindingManager.GameAction.FieldMenu, 30);
+        Click("Jobs");
+        Frames(30);
+        Click(Live<JobEntry>().Single(e => e.Job?.jobId == jobId).gameObject);
+        Frames(10);
+    }
+
+    static T[] Live<T>() where T : Component =>
+        Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => c.gameObject.activeInHierarchy).ToArray();
 }

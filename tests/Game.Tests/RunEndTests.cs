@@ -7,8 +7,9 @@ using static GameRun;
 using Action = KeyBindingManager.GameAction;
 
 /// <summary>
-/// How a run ends and is left: the party wipe's game-over window, save and quit from the party
-/// menu, the developer console's commands, and the story's opening scene.
+/// How a run ends and is left: the party wipe's game-over window, the final boss's victory and the
+/// run summary's ways on, save and quit from the party menu and the battle's pause menu, the
+/// developer console's room and floor commands, and the story told along the way.
 /// </summary>
 public class RunEndTests
 {
@@ -51,6 +52,75 @@ public class RunEndTests
     }
 
     [Fact]
+    public void TheFinalBossFallWinsTheRunAndItsSummaryRetriesTheSeedOrStartsANewRun()
+    {
+        // The profile and the unlocks keep a run's end only outside batch mode, or with these hooks set.
+        ProfileService.ForceRecordInBatchMode = MetaProgression.ForceActive = true;
+        try
+        {
+            StartRun();
+            string seed = ExpeditionState.Instance.seed;
+            Console("battle king_slime");
+            Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
+            foreach (var enemy in BattleController.Instance.enemyUnits.ToList()) BattleController.Instance.KillUnit(enemy);
+
+            // The victory's pages are confirmed; back on the map the final act's clear ends the run.
+            Assert.True(Until(() => { if (!GameOverWindow.IsShowing) KeyBindingManager.Instance.InjectPress(Action.Confirm);
+                                      return GameOverWindow.IsShowing; }));
+            Assert.True(GameOverWindow.IsVictory);
+            Assert.Equal(1, ProfileService.Profile.runsWon);
+            Assert.True(Until(() => UnlockRevealScreen.IsOpen));
+            GameRun.Click("ContinueButton");
+            GameRun.Frames(30);
+            Assert.False(UnlockRevealScreen.IsOpen);
+
+            GameRun.Click("RetrySeedButton");
+            Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && !GameOverWindow.IsShowing));
+            Assert.Equal(seed, ExpeditionState.Instance.seed);
+
+            // A lost fight's summary offers a fresh run at the tier the win unlocked.
+            GameRun.Frames(30);
+            Press(Action.FieldMenu, 30);
+            EnterFirstFight();
+            Console("killmember 0");
+            Assert.True(Until(() => GameOverWindow.IsShowing));
+            GameRun.Frames(60);
+            GameRun.Click("NewRunButton");
+            GameRun.Frames(5);
+            GameRun.Click("Level1");
+            Assert.True(Until(() => !GameOverWindow.IsShowing && Map.MapPlayerTracker.Instance != null));
+            Assert.NotEqual(seed, ExpeditionState.Instance.seed);
+            Assert.Equal(1, ExpeditionState.Instance.AscensionLevel);
+        }
+        finally { ProfileService.ForceRecordInBatchMode = MetaProgression.ForceActive = false; }
+    }
+
+    [Fact]
+    public void MainMenuFromTheBattlesPauseMenuKeepsTheRunAndContinueOffersTheFightAgain()
+    {
+        StartRun();
+        string seed = ExpeditionState.Instance.seed;
+        EnterFirstFight();
+        var left = BattleController.Instance;
+
+        Press(Action.FieldMenu, 10);
+        GameRun.Click("MainMenuButton");
+        GameRun.Frames(5);
+        GameRun.Click("ConfirmButton");
+        Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Title)));
+
+        // The run comes back as it was saved on the way into the fight, and the fight starts anew.
+        GameRun.Click("ContinueButton");
+        Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && Map.MapPlayerTracker.Instance != null));
+        Assert.Equal(seed, ExpeditionState.Instance.seed);
+        Assert.Empty(ExpeditionState.Instance.currentSlayMap.path);
+        GameRun.Frames(30);
+        Press(Action.FieldMenu, 30);
+        EnterFirstFight();
+        Assert.NotSame(left, BattleController.Instance);
+    }
+
+    [Fact]
     public void TheConsoleLoadroomCommandOpensTheFieldSceneWithThatRoom()
     {
         StartRun();
@@ -64,7 +134,39 @@ public class RunEndTests
     }
 
     [Fact]
-    public void WithStoryOnANewRunOpensWithTheOpeningScene()
+    public void TheConsoleLoadfloorCommandOpensAFloorFromThePoolsItsRulesNameAndItsRoomsAreWalkedThrough()
+    {
+        StartRun();
+        Console("loadfloor 2");
+
+        // Two rooms from the dungeon pool, one from the fight pool and one exit, stitched into one map.
+        Assert.True(Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Field"
+                                && FloorController.Instance != null && FloorController.Instance.mapRooms.Count == 4));
+        var floor = ExpeditionState.Instance.currentFloor;
+        Assert.Equal(2, floor.roomIds.Count(r => r.StartsWith("dungeon_")));
+        Assert.Contains("elite_room", floor.roomIds);
+        Assert.Contains("recruit_exit", floor.roomIds);
+
+        // The player walks, a cell a step, to the nearest cell of another room.
+        var field = FloorController.Instance;
+        var player = UnityEngine.Object.FindObjectOfType<RoomPlayerController>();
+        Vector2Int Cell() => (Vector2Int)field.collisionTilemap.WorldToCell(player.transform.position);
+        int start = field.GetRoomIndexFromMap(Cell());
+        var path = PathToAnotherRoom(field, Cell(), start);
+        Assert.NotNull(path);
+        foreach (Vector2Int step in path)
+        {
+            Vector2Int d = step - Cell();
+            Input.HeldAxes["Horizontal"] = d.x;
+            Input.HeldAxes["Vertical"] = d.y;
+            Assert.True(Until(() => Cell() == step && !player.isMoving, 120), "stuck at " + Cell());
+        }
+        Input.HeldAxes.Clear();
+        Assert.NotEqual(start, field.GetRoomIndexFromMap(Cell()));
+    }
+
+    [Fact]
+    public void WithStoryOnANewRunOpensWithTheOpeningSceneTheActCardAndTheNarratorAndTheBossSpeaks()
     {
         Story.ForceEnabled = true;
         try
@@ -74,6 +176,27 @@ public class RunEndTests
             GameRun.Frames(2);
             GameRun.Click("Level0");
             Assert.True(Until(() => ScenePlayer.CurrentScene == "opening"));
+            string title = null, subtitle = null;
+            Assert.True(Until(() =>
+            {
+                if (ActTitleCard.IsUp) { title = ActTitleCard.Title; subtitle = ActTitleCard.Subtitle; }
+                else KeyBindingManager.Instance.InjectPress(Action.Confirm);
+                return title != null;
+            }));
+            Assert.Equal(("Act I", "Eden"), (title, subtitle));
+            Assert.True(Until(() => Narrator.LastLineId == "run_start.first"));
+            Assert.Contains("steps through the gate into Eden", Narrator.LastLine);
+
+            Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && !ActTitleCard.IsUp && !ScenePlayer.IsPlaying));
+            GameRun.Frames(30);
+            Console("battle king_slime");
+            Assert.True(Until(() => BattleDialogue.Line == "Who wanders into my enclosure?"));
+            Assert.True(Until(() => BattleController.Instance.battleInProgress && !BattleDialogue.IsOpen));
+            foreach (var enemy in BattleController.Instance.enemyUnits.ToList()) BattleController.Instance.KillUnit(enemy);
+            Assert.True(Until(() => BattleDialogue.Line == "The enclosure... is yours..."));
+            // The fall ends the run, and the narrator says so.
+            Assert.True(Until(() => { if (!GameOverWindow.IsShowing) KeyBindingManager.Instance.InjectPress(Action.Confirm);
+                                      return Narrator.LastLineId == "run_won.first"; }));
         }
         finally { Story.ForceEnabled = null; }
     }
@@ -87,6 +210,29 @@ public class RunEndTests
         typeof(DebugConsole).GetField("startCommands", System.Reflection.BindingFlags.Instance |
             System.Reflection.BindingFlags.NonPublic).SetValue(console, new List<string> { line });
         console.RunStartCommands();
+    }
+
+    /// The cells, in order, from one cell to the nearest walkable cell of another room.
+    static List<Vector2Int> PathToAnotherRoom(FloorController field, Vector2Int from, int room)
+    {
+        bool Open(Vector2Int c) => field.groundTilemaps.Any(t => t.HasTile((Vector3Int)c))
+            && !field.collisionTilemaps.Any(t => t.HasTile((Vector3Int)c)) && field.IsCellWalkable(c.x, c.y);
+        var came = new Dictionary<Vector2Int, Vector2Int> { [from] = from };
+        var todo = new Queue<Vector2Int>(new[] { from });
+        while (todo.Count > 0)
+        {
+            Vector2Int c = todo.Dequeue();
+            if (field.mapRooms.Select(r => new RectInt(r.x, r.y, r.width, r.height)).ToList()
+                    .FindIndex(r => r.Contains(c)) is int i && i >= 0 && i != room)
+            {
+                var path = new List<Vector2Int>();
+                for (; c != from; c = came[c]) path.Insert(0, c);
+                return path;
+            }
+            foreach (var n in new[] { c + Vector2Int.up, c + Vector2Int.down, c + Vector2Int.left, c + Vector2Int.right })
+                if (!came.ContainsKey(n) && Open(n)) { came[n] = c; todo.Enqueue(n); }
+        }
+        return null;
     }
 
     static string Highlighted() =>

@@ -1,4 +1,4 @@
--- Resting restores the whole party's HP and MP.
+-- Resting restores the whole party's HP and MP; where the inn's jobs are open, jobs can be changed.
 return {
     getOptions = function(ev)
         return {
@@ -6,7 +6,9 @@ return {
                 for _, member in ipairs(GetParty()) do
                     member:fullRestore()
                 end
-            end }
+            end },
+            { text = "Change jobs", condition = function(ev) return InnJobsOpen() end,
+              onChoose = function(ev) ev:OpenJobSwitch() end }
         }
     end
 }

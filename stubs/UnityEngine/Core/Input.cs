@@ -343,8 +343,10 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => false;
         public static bool GetMouseButtonUp(int button) => false;
         public static bool GetButtonDown(string name) => false;
-        public static float GetAxisRaw(string name) => 0f;
-        public static float GetAxis(string name) => 0f;
+        /// Axes held down, by name ("Horizontal", "Vertical"): no device here, so a host or test holds them.
+        public static readonly System.Collections.Generic.Dictionary<string, float> HeldAxes = new System.Collections.Generic.Dictionary<string, float>();
+        public static float GetAxisRaw(string name) => HeldAxes.TryGetValue(name, out float v) ? v : 0f;
+        public static float GetAxis(string name) => GetAxisRaw(name);
         public static string[] GetJoystickNames() => new string[0];
         public static bool anyKey => false;
         public static bool anyKeyDown => false;

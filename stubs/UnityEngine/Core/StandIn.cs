@@ -113,6 +113,7 @@ namespace UnityEngine
             Resources.ResetAll();
             Time.ResetAll();
             Application.ResetEvents();
+            Input.HeldAxes.Clear();
         }
         static void SafeDestroy(GameObject go)
         {

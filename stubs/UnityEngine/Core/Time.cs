@@ -48,8 +48,9 @@ namespace UnityEngine
 
         internal static void ResetAll()
         {
-            time = 0; deltaTime = 0; unscaledTime = 0; unscaledDeltaTime = 0; frameCount = 0;
-            s_TimeScale = 1f; s_LastFrameReal = -1; s_SimulatedReal = 0;
+            // The clocks run on, as in one process: the game's own statics hold deadlines on them.
+            deltaTime = 0; unscaledDeltaTime = 0; frameCount = 0;
+            s_TimeScale = 1f; s_LastFrameReal = -1;
             fixedDeltaTime = 0.02f; maximumDeltaTime = 1f / 3f;
         }
     }
