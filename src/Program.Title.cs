@@ -27,9 +27,9 @@ public static partial class Program
             RectTransform menu = CodeUIBuilder.CreateRect(root.transform, "Menu");
             CodeUIBuilder.Stretch(menu);
 
-            GameObject newRun = TitleButton(menu, "NewRunButton", "NEW RUN",
+            GameObject newRun = TitleButton(menu, "Slay Map", "NEW RUN",
                 () => StartScreen.Current?.StartSlayMapRun());
-            GameObject continueRun = TitleButton(menu, "ContinueButton", "CONTINUE",
+            GameObject continueRun = TitleButton(menu, "Continue", "CONTINUE",
                 () => StartScreen.Current?.ContinueRun());
             // Continue sits above New Run on the ladder.
             continueRun.transform.SetAsFirstSibling();
@@ -38,6 +38,11 @@ public static partial class Program
             Set(start, "uiGroup", group);
             Set(start, "newRunButtonObject", newRun);
             Set(start, "continueButtonObject", continueRun);
+
+            // The hand that points at the ladder row the cursor is on; it is drawn in the title's
+            // canvas.
+            var pointers = root.AddComponent<FieldMenuPointerManager>();
+            Set(pointers, "pointerPrefab", MenuFingerPrefab());
         });
     }
 
@@ -60,6 +65,32 @@ public static partial class Program
         button.targetGraphic = hit;
         button.onClick.AddListener(onClick);
         hit.gameObject.AddComponent<FieldMenuTooltipTarget>();
+        hit.gameObject.AddComponent<HoverSelectable>();
         return hit.gameObject;
+    }
+
+    /// <summary>
+    /// The menu hand FieldMenuPointerManager clones: a finger image, the CanvasGroup it fades,
+    /// and the hidden "Action" words beside it.
+    /// </summary>
+    static GameObject MenuFingerPrefab()
+    {
+        return Prefab(StandIn.CreateUIPrefab("MenuFinger", root =>
+        {
+            var rect = (RectTransform)root.transform;
+            rect.sizeDelta = new Vector2(48f, 48f);
+            var group = root.AddComponent<CanvasGroup>();
+            Image finger = CodeUIBuilder.CreatePanel(rect, "Finger", Color.white, true, false);
+            TextMeshProUGUI words = CodeUIBuilder.CreateText(rect, "Action", string.Empty, 26f, Color.white,
+                TextAlignmentOptions.Left);
+            CodeUIBuilder.Place(words.rectTransform, new Vector2(1f, 0.5f), new Vector2(0f, 0.5f), new Vector2(8f, 0f),
+                new Vector2(320f, 40f));
+            words.gameObject.SetActive(false);
+            var pointer = root.AddComponent<FieldMenuPointer>();
+            Set(pointer, "canvasGroup", group);
+            Set(pointer, "pointerImage", finger);
+            Set(pointer, "actionRoot", words.gameObject);
+            Set(pointer, "actionText", words);
+        }));
     }
 }

@@ -131,6 +131,8 @@ public class TutorialTipPopup : MonoBehaviour
     {
         if (!open)
         {
+            // Queued tips wait out the interrupt lesson's held turn (the abilities tip its list would raise).
+            if (InterruptLesson.Locks) return;
             TutorialTips.Pending next = TutorialTips.TakeNext();
             if (next != null) Present(next);
             return;

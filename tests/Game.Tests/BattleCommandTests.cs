@@ -154,12 +154,14 @@ public class BattleCommandTests
         while (WaitForTurn()) { Command("ATTACK"); Press(Action.Confirm); Until(() => !PlayerTurn); }
         Assert.Equal(3, hero.currentJob.jobLevel);
 
-        // Continue on the rewards opens the pick with the job's one unlearned sigil; choosing it teaches it.
+        // Continue on the rewards opens the pick with the job's unlearned sigils; choosing Sturdy teaches it.
         for (int i = 0; i < 10 && FieldMenu.Instance?.currentState != FieldMenu.FieldMenuState.PickSigil; i++) Press(Action.Confirm, 20);
         Assert.Equal(FieldMenu.FieldMenuState.PickSigil, FieldMenu.Instance.currentState);
         Assert.True(Until(() => !FieldMenu.Instance.IsAnimating));
         float maxHp = hero.GetFinalStat("maxhp");
-        Press(Action.Confirm, 20);
+        GameRun.Click(UnityEngine.Object.FindObjectsByType<SigilEntry>(FindObjectsSortMode.None)
+            .Single(e => e.isActiveAndEnabled && e.SigilId == "sturdy").gameObject);
+        Frames(20);
         Assert.Contains(hero.GetAllLearnedPassives(), p => p.passiveId == "sturdy");
         Assert.Equal(maxHp + 5, hero.GetFinalStat("maxhp"));
         Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && BattleController.Instance == null));

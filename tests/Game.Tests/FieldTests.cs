@@ -166,7 +166,7 @@ public class FieldTests
     static void StartRun()
     {
         GameRun.Boot();
-        GameRun.Click("NewRunButton");
+        GameRun.Click("Slay Map");
         GameRun.Frames(2);
         GameRun.Click("Level0");
         GameRun.Frames(60);

@@ -59,7 +59,7 @@ static class GameRun
     public static void StartRun()
     {
         Boot();
-        Click("NewRunButton");
+        Click("Slay Map");
         Frames(2);
         Click("Level0");
         Assert.True(Until(() => FieldMenu.Instance != null && FieldMenu.Instance.gameObject.activeInHierarchy

@@ -40,10 +40,12 @@ public class HarnessTests
     [InlineData("victory_pause")]
     [InlineData("config_menu")]
     // Combat rules: a charge turns on whoever hits the enemy (the hit-taken hook), a charge at a
-    // member who has jumped misses, a charge moves on when its target falls.
+    // member who has jumped misses, a charge moves on when its target falls, a spell cast on the
+    // whole party under instant enemy turns.
     [InlineData("saurian_hunt")]
     [InlineData("hidden_target_miss")]
     [InlineData("live_retarget")]
+    [InlineData("party_wide_cast")]
     public void ScenarioPasses(string scenario)
     {
         var (code, results) = RunScenario(HarnessBuild.Value, scenario);

@@ -6,7 +6,8 @@ using static GameRun;
 
 /// <summary>
 /// The party menu as a player uses it in a run: the formation key, a job change (refused on the
-/// map, allowed at the inn), a rename, the tip the menu raises, and the equip lesson it hosts.
+/// map, allowed at the inn), a rename, the tip the menu raises, the equip lesson it hosts, and the
+/// battle's interrupt lesson.
 /// </summary>
 public class PartyMenuTests
 {
@@ -75,7 +76,7 @@ public class PartyMenuTests
         try
         {
             Boot();
-            Click("NewRunButton");
+            Click("Slay Map");
             Frames(2);
             Click("Level0");
             // The run opens the party menu on the leader's Jobs page: the party tip comes first.
@@ -110,7 +111,7 @@ public class PartyMenuTests
         try
         {
             Boot();
-            Click("NewRunButton");
+            Click("Slay Map");
             Frames(2);
             Click("Level0");
             Dismiss("party");
@@ -149,6 +150,67 @@ public class PartyMenuTests
             ProfileService.ForceRecordInBatchMode = false;
         }
     }
+
+    [Fact]
+    public void TheInterruptLessonPointsAtAbilityBashAndTheCasterAndEndsWhenTheChargeIsBrokenOff()
+    {
+        TutorialTips.ForceEnabled = true;
+        ProfileService.ForceRecordInBatchMode = true;
+        try
+        {
+            Boot();
+            Click("Slay Map");
+            Frames(2);
+            Click("Level0");
+            Dismiss("party");
+            Press(KeyBindingManager.GameAction.FieldMenu, 30);
+            Dismiss("map");
+            ExpeditionState.Instance.party.PartyMembers[0].LearnActive("bash");   // as a sigil pick teaches it
+            Assert.True(Map.MapPlayerTracker.EnterBattle("hexer"));
+            Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
+            var bc = BattleController.Instance;
+            BattleUnit hexer = bc.enemyUnits.Single();
+
+            // Other tips are put away and party turns pass on DEF until a party turn finds the Fireball charging.
+            for (int i = 0; i < 40 && TutorialTips.CurrentTipId != "interrupts"; i++)
+            {
+                Frames(30);
+                if (TutorialTips.IsShowing && TutorialTips.CurrentTipId != "interrupts") Press(KeyBindingManager.GameAction.Cancel, 30);
+                else if (PlayerTurn && !TutorialTips.HasPending && !InterruptLesson.IsCastingSpell(hexer))
+                {
+                    BattleView.Instance.CommandMenuRoot.GetComponent<CommandMenu>().FocusCommandButton("defend");
+                    Press(KeyBindingManager.GameAction.Confirm, 10);
+                }
+            }
+            Assert.True(InterruptLesson.IsCastingSpell(hexer) && bc.currentUnit is BattlePlayer);
+            Dismiss("interrupts");
+
+            // Its close starts the lesson: the guide points at ABILITY, the Bash row, then the caster.
+            Frames(30);
+            Assert.Equal("command_ability@left", LessonGuide.CurrentTarget);
+            Press(KeyBindingManager.GameAction.Confirm, 30);
+            Assert.Equal("interrupt_rows@left", LessonGuide.CurrentTarget);     // the list's own tip waits
+            Press(KeyBindingManager.GameAction.Confirm, 30);
+            Assert.Equal("spell_casters@up", LessonGuide.CurrentTarget);
+            Press(KeyBindingManager.GameAction.Confirm);
+
+            // Bash breaks the charge off: the lesson lets go, counted done, and its follow-up tip comes.
+            Assert.True(Until(() => !InterruptLesson.Active, 600));
+            Assert.Null(hexer.PendingCharge);
+            Assert.Null(LessonGuide.CurrentTarget);
+            Assert.True(ProfileService.HasSeenTutorialTip("interrupts"));
+            Dismiss("interrupt_done");
+        }
+        finally
+        {
+            TutorialTips.ResetSeen();
+            TutorialTips.ForceEnabled = null;
+            ProfileService.ForceRecordInBatchMode = false;
+        }
+    }
+
+    static bool PlayerTurn => BattleController.Instance is { isTakingTurn: true, currentUnit: BattlePlayer }
+                              && BattleView.Instance.IsCommandMenuShowing;
 
     /// Waits for the tip and puts it away with Cancel.
     static void Dismiss(string tipId)

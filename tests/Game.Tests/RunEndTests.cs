@@ -9,7 +9,7 @@ using Action = KeyBindingManager.GameAction;
 /// <summary>
 /// How a run ends and is left: the party wipe's game-over window, the final boss's victory and the
 /// run summary's ways on, save and quit from the party menu and the battle's pause menu, the
-/// developer console's room and floor commands, and the story told along the way.
+/// developer console opened on its key and its commands, and the story told along the way.
 /// </summary>
 public class RunEndTests
 {
@@ -27,7 +27,7 @@ public class RunEndTests
         GameRun.Frames(60);
         GameRun.Click("MainMenuButton");
         Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Title) && !GameOverWindow.IsShowing));
-        Assert.Null(GameRun.Find("ContinueButton"));
+        Assert.Null(GameRun.Find("Continue"));
     }
 
     [Fact]
@@ -45,7 +45,7 @@ public class RunEndTests
         Press(Action.Confirm);
         Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Title)));
 
-        GameRun.Click("ContinueButton");
+        GameRun.Click("Continue");
         Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && Map.MapPlayerTracker.Instance != null));
         Assert.Equal(seed, ExpeditionState.Instance.seed);
         Assert.Equal(gold, ExpeditionState.Instance.Gold);
@@ -110,7 +110,7 @@ public class RunEndTests
         Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Title)));
 
         // The run comes back as it was saved on the way into the fight, and the fight starts anew.
-        GameRun.Click("ContinueButton");
+        GameRun.Click("Continue");
         Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && Map.MapPlayerTracker.Instance != null));
         Assert.Equal(seed, ExpeditionState.Instance.seed);
         Assert.Empty(ExpeditionState.Instance.currentSlayMap.path);
@@ -172,7 +172,7 @@ public class RunEndTests
         try
         {
             GameRun.Boot();
-            GameRun.Click("NewRunButton");
+            GameRun.Click("Slay Map");
             GameRun.Frames(2);
             GameRun.Click("Level0");
             Assert.True(Until(() => ScenePlayer.CurrentScene == "opening"));
@@ -201,6 +201,55 @@ public class RunEndTests
         finally { Story.ForceEnabled = null; }
     }
 
+    [Fact]
+    public void TheConsoleOpensOnItsKeyAndItsCommandsSetGoldGiveItemsRecruitHealAndOpenAnEvent()
+    {
+        StartRun();
+        var run = ExpeditionState.Instance;
+        Key(KeyCode.BackQuote);
+        Assert.True(DebugConsole.Instance.isOpen && GameRun.Find("ConsolePanel") != null);
+
+        Submit("givemoney 25");
+        Assert.Equal(25, run.Gold);
+        Submit("setmoney 40");
+        Assert.Equal(40, run.Gold);
+        Submit("giveitem consumable:potion 3");
+        Assert.Equal(3, run.Inventory.GetAll().Single(s => s.itemId == "consumable:potion").count);
+        Submit("addkeyitem old_key");
+        Assert.True(run.HasKeyItem("old_key"));
+
+        // The recruit joins one column right of the party, with its job unlocked.
+        int column = run.party.PartyMembers.Max(m => m.Position.Column) + 1;
+        Submit("recruit guardian");
+        var recruit = run.party.PartyMembers.Last();
+        Assert.Equal((2, "guardian", column), (run.party.PartyMembers.Count, recruit.currentJob.jobId, recruit.Position.Column));
+        Assert.Contains(recruit.AvailableJobs, j => j.jobId == "guardian");
+
+        Submit("partyhp1");
+        Assert.All(run.party.PartyMembers, m => Assert.Equal(1, m.CurrHP));
+        Submit("healparty");
+        Assert.All(run.party.PartyMembers, m => Assert.Equal(Mathf.FloorToInt(m.GetFinalStat("maxhp")), m.CurrHP));
+
+        // An event opens over the locked map; the console's key closes the console to play it.
+        Submit("event rest_site");
+        Key(KeyCode.BackQuote);
+        Assert.False(DebugConsole.Instance.isOpen || GameRun.Find("ConsolePanel") != null);
+        Assert.True(Map.MapPlayerTracker.Instance.Locked);
+        Assert.True(Until(() => EventScreenController.Instance != null && EventScreenController.Instance.gameObject.activeInHierarchy));
+    }
+
+    [Fact]
+    public void TheConsoleAnswersAnUnknownCommandAndABadAmountAndChangesNothing()
+    {
+        StartRun();
+        Key(KeyCode.BackQuote);
+        Submit("teleport home");
+        Assert.EndsWith("Unknown command: teleport", ConsoleLog());
+        Submit("givemoney lots");
+        Assert.EndsWith("Invalid amount.", ConsoleLog());
+        Assert.Equal(0, ExpeditionState.Instance.Gold);
+    }
+
     // ---- as a player ----
 
     /// Runs one line in the developer console, as its start-command list does.
@@ -211,6 +260,26 @@ public class RunEndTests
             System.Reflection.BindingFlags.NonPublic).SetValue(console, new List<string> { line });
         console.RunStartCommands();
     }
+
+    /// Presses a key on the next frame: the console reads its keys straight from the keyboard.
+    static void Key(KeyCode key)
+    {
+        Input.PressedOnFrame[key] = Time.frameCount + 1;
+        GameRun.Frames(1);
+    }
+
+    /// Types a line into the open console's input field and presses Return.
+    static void Submit(string line)
+    {
+        GameRun.Frames(1);
+        var field = DebugConsole.Instance.GetComponentInChildren<TMPro.TMP_InputField>();
+        Assert.True(field.isFocused);
+        field.text = line;
+        Key(KeyCode.Return);
+    }
+
+    static string ConsoleLog() =>
+        DebugConsole.Instance.GetComponentsInChildren<TMPro.TMP_Text>().Single(t => t.name == "Log").text;
 
     /// The cells, in order, from one cell to the nearest walkable cell of another room.
     static List<Vector2Int> PathToAnotherRoom(FloorController field, Vector2Int from, int room)

@@ -42,7 +42,7 @@ public class RunTests
         RunLauncher.ReturnToMainMenu();
         GameRun.Frames(60);
         Assert.True(ScreenHost.IsFront(GameScreen.Title));
-        GameRun.Click("ContinueButton");
+        GameRun.Click("Continue");
         GameRun.Frames(120);
 
         Assert.True(ScreenHost.IsFront(GameScreen.Map));
@@ -235,7 +235,7 @@ public class RunTests
     /// The title's NEW RUN, through the ascension pick when the profile offers one.
     static void StartNewRunFromTitle()
     {
-        GameRun.Click("NewRunButton");
+        GameRun.Click("Slay Map");
         GameRun.Frames(5);
         if (AscensionPicker.IsOpen) GameRun.Click("Level0");
         GameRun.Frames(300);

@@ -81,7 +81,7 @@ function PackTitle_NewRun() Game.Title.NewRun() end
         GameRun.Boot();
 
         Assert.Null(UiHost.Current);
-        Assert.NotNull(GameRun.Find("NewRunButton"));
+        Assert.NotNull(GameRun.Find("Slay Map"));
         GameRun.Click("OptionsButton");
         GameRun.Frames(2);
         Assert.True(OptionsScreen.IsOpen);
@@ -95,7 +95,7 @@ function PackTitle_NewRun() Game.Title.NewRun() end
         ChoosePackInGraphics();
         Assert.False(OptionsScreen.IsOpen);
 
-        Assert.Null(GameRun.Find("NewRunButton"));
+        Assert.Null(GameRun.Find("Slay Map"));
         Assert.Equal("from lua", GameRun.Find("PackGreetingText").GetComponent<TMPro.TextMeshProUGUI>().text);
         GameRun.Click("PackNewRun");
         GameRun.Frames(5);

@@ -336,7 +336,9 @@ namespace UnityEngine
     {
         public static bool GetKey(KeyCode key) => false;
         public static bool GetKey(string name) => false;
-        public static bool GetKeyDown(KeyCode key) => false;
+        /// Keys pressed, by the frame they go down on (no device here, so a host or test presses them).
+        public static readonly System.Collections.Generic.Dictionary<KeyCode, int> PressedOnFrame = new System.Collections.Generic.Dictionary<KeyCode, int>();
+        public static bool GetKeyDown(KeyCode key) => PressedOnFrame.TryGetValue(key, out int f) && f == Time.frameCount;
         public static bool GetKeyDown(string name) => false;
         public static bool GetKeyUp(KeyCode key) => false;
         public static bool GetMouseButton(int button) => false;

@@ -114,6 +114,7 @@ namespace UnityEngine
             Time.ResetAll();
             Application.ResetEvents();
             Input.HeldAxes.Clear();
+            Input.PressedOnFrame.Clear();
         }
         static void SafeDestroy(GameObject go)
         {
