@@ -12,7 +12,7 @@ public class BattleTests
     {
         StartRun();
         VictoryLootPicker.ForceGate = true;
-        BattleController.ExtraDropsForTest = new System.Collections.Generic.List<string> { "consumable:potion" };
+        BattleController.ExtraDropsForTest = new System.Collections.Generic.List<string> { "consumable:potion", "chest:padded_vest" };
         try
         {
             EnterFirstFight();
@@ -34,15 +34,19 @@ public class BattleTests
             Assert.Equal(jp.Select(p => p + 10), party.Select(m => m.currentJob.jobPoints));
             Assert.Equal(gold + 10, ExpeditionState.Instance.Gold);
 
-            Press(Action.Confirm);              // held: the loot is not taken yet
-            Assert.True(ScreenHost.IsFront(GameScreen.Battle));
+            var rows = VictoryLootPicker.Active.Rows;
+            Assert.True(Until(() => rows.Count == 2));
+            GameRun.Click(rows[0].gameObject);  // a row clicked is taken; the other waits for TAKE ALL
+            Assert.True(rows[0].Taken && !rows[1].Taken);
             Press(Action.TakeAll);
+            Assert.True(rows[1].Taken && ScreenHost.IsFront(GameScreen.Battle));
             Press(Action.Confirm);
             // The leader's job level gained in the fight offers its sigil pick.
             Assert.True(Until(() => FieldMenu.Instance?.currentState == FieldMenu.FieldMenuState.PickSigil && !FieldMenu.Instance.IsAnimating));
             Press(Action.Confirm, 20);
             Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && BattleController.Instance == null));
             Assert.Contains(ExpeditionState.Instance.Inventory.GetAll(), s => s.itemId == "consumable:potion" && s.count == 1);
+            Assert.Contains(ExpeditionState.Instance.Inventory.GetAll(), s => s.itemId == "chest:padded_vest" && s.count == 1);
         }
         finally { VictoryLootPicker.ForceGate = null; }
     }
