@@ -6,7 +6,7 @@ using static GameRun;
 
 /// <summary>
 /// The party menu as a player uses it in a run: the formation key, a job change (refused on the
-/// map, allowed at the inn), a rename, the tip the menu raises, the equip lesson it hosts, and the
+/// map, allowed at the inn), a rename, a potion used on the Items page, the tip the menu raises, the equip lesson it hosts, and the
 /// battle's interrupt lesson.
 /// </summary>
 public class PartyMenuTests
@@ -65,6 +65,26 @@ public class PartyMenuTests
 
         Assert.False(NameEntryWindow.IsOpen);
         Assert.Equal("Bo", leader.Name);
+    }
+
+    [Fact]
+    public void APotionPickedOnTheItemsPageHealsTheMemberPickedAndLeavesTheBag()
+    {
+        StartRun();
+        PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
+        ExpeditionState.Instance.Inventory.Add("consumable:potion", 1);
+        leader.CurrHP = 1;
+
+        Press(KeyBindingManager.GameAction.FieldMenu, 30);
+        Click("Items");
+        Frames(30);
+        Click(Live<ConsumableListEntry>().Single(e => e.ItemSlot.itemId == "consumable:potion").gameObject);
+        Frames(5);
+        Click(Live<ConsumablePartyEntry>().Single(e => e.Member == leader).gameObject);
+        Frames(30);
+
+        Assert.Equal(11, leader.CurrHP);
+        Assert.Equal(0, ExpeditionState.Instance.Inventory.GetAll().Where(s => s.itemId == "consumable:potion").Sum(s => s.count));
     }
 
     [Fact]
