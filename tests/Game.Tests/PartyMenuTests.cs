@@ -124,113 +124,101 @@ public class PartyMenuTests
     }
 
     [Fact]
-    public void TheEquipLessonHoldsTheMenuOpenUntilTheBoughtGearIsWorn()
+    public void TheEquipLessonHoldsTheMenuOpenUntilTheBoughtGearIsWorn() => InARunWithTips(() =>
     {
-        TutorialTips.ForceEnabled = true;
-        ProfileService.ForceRecordInBatchMode = true;
-        try
-        {
-            Boot();
-            Click("Slay Map");
-            Frames(2);
-            Click("Level0");
-            Dismiss("party");
-            Press(KeyBindingManager.GameAction.FieldMenu, 30);
-            Dismiss("map");
-            PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
-            ExpeditionState.Instance.AddGold(10);
-            ShopMenu.Instance.ShowForPool("act1_shop");
-            Frames(2);
-            Click("Row chest:padded_vest");
-            Click("EXIT");
+        PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
+        ExpeditionState.Instance.AddGold(10);
+        ShopMenu.Instance.ShowForPool("act1_shop");
+        Frames(2);
+        Click("Row chest:padded_vest");
+        Click("EXIT");
 
-            // Gear someone can wear is in the bag: the lesson's tip, then its guide points at the menu.
-            Dismiss("equip");
-            Assert.Equal("field_menu_button", LessonGuide.CurrentTarget);
-            Press(KeyBindingManager.GameAction.FieldMenu, 30);
-            Dismiss("party_menu");
-            Press(KeyBindingManager.GameAction.FieldMenu, 30);     // held open while the lesson runs
-            Assert.True(FieldMenu.Instance.gameObject.activeInHierarchy);
-            Click("Equip");
-            Frames(30);
-            Click(EquipmentPanel.Instance.chestDisplay.gameObject);
-            Frames(30);
-            Click(Live<UnequippedEquipmentEntry>().Single(e => e.Equipment?.GetScopedId() == "chest:padded_vest").gameObject);
-            Frames(30);
+        // Gear someone can wear is in the bag: the lesson's tip, then its guide points at the menu.
+        Dismiss("equip");
+        Assert.Equal("field_menu_button", LessonGuide.CurrentTarget);
+        Press(KeyBindingManager.GameAction.FieldMenu, 30);
+        Dismiss("party_menu");
+        Press(KeyBindingManager.GameAction.FieldMenu, 30);     // held open while the lesson runs
+        Assert.True(FieldMenu.Instance.gameObject.activeInHierarchy);
+        Click("Equip");
+        Frames(30);
+        Click(EquipmentPanel.Instance.chestDisplay.gameObject);
+        Frames(30);
+        Click(Live<UnequippedEquipmentEntry>().Single(e => e.Equipment?.GetScopedId() == "chest:padded_vest").gameObject);
+        Frames(30);
 
-            Assert.Equal("chest:padded_vest", leader.Chest);
-            Assert.True(ProfileService.HasSeenTutorialTip("equip"));
-            Assert.Null(LessonGuide.CurrentTarget);
-            Dismiss("equip_done");
-        }
-        finally
-        {
-            TutorialTips.ResetSeen();
-            TutorialTips.ForceEnabled = null;
-            ProfileService.ForceRecordInBatchMode = false;
-        }
-    }
+        Assert.Equal("chest:padded_vest", leader.Chest);
+        Assert.True(ProfileService.HasSeenTutorialTip("equip"));
+        Assert.Null(LessonGuide.CurrentTarget);
+        Dismiss("equip_done");
+    });
 
     [Fact]
-    public void TheInterruptLessonPointsAtAbilityBashAndTheCasterAndEndsWhenTheChargeIsBrokenOff()
+    public void TheInterruptLessonPointsAtAbilityBashAndTheCasterAndEndsWhenTheChargeIsBrokenOff() => InARunWithTips(() =>
     {
-        TutorialTips.ForceEnabled = true;
-        ProfileService.ForceRecordInBatchMode = true;
-        try
+        ExpeditionState.Instance.party.PartyMembers[0].LearnActive("bash");   // as a sigil pick teaches it
+        Assert.True(Map.MapPlayerTracker.EnterBattle("hexer"));
+        Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
+        var bc = BattleController.Instance;
+        BattleUnit hexer = bc.enemyUnits.Single();
+
+        // Other tips are put away and party turns pass on DEF until a party turn finds the Fireball charging.
+        for (int i = 0; i < 40 && TutorialTips.CurrentTipId != "interrupts"; i++)
         {
-            Boot();
-            Click("Slay Map");
-            Frames(2);
-            Click("Level0");
-            Dismiss("party");
-            Press(KeyBindingManager.GameAction.FieldMenu, 30);
-            Dismiss("map");
-            ExpeditionState.Instance.party.PartyMembers[0].LearnActive("bash");   // as a sigil pick teaches it
-            Assert.True(Map.MapPlayerTracker.EnterBattle("hexer"));
-            Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
-            var bc = BattleController.Instance;
-            BattleUnit hexer = bc.enemyUnits.Single();
-
-            // Other tips are put away and party turns pass on DEF until a party turn finds the Fireball charging.
-            for (int i = 0; i < 40 && TutorialTips.CurrentTipId != "interrupts"; i++)
-            {
-                Frames(30);
-                if (TutorialTips.IsShowing && TutorialTips.CurrentTipId != "interrupts") Press(KeyBindingManager.GameAction.Cancel, 30);
-                else if (PlayerTurn && !TutorialTips.HasPending && !InterruptLesson.IsCastingSpell(hexer))
-                {
-                    BattleView.Instance.CommandMenuRoot.GetComponent<CommandMenu>().FocusCommandButton("defend");
-                    Press(KeyBindingManager.GameAction.Confirm, 10);
-                }
-            }
-            Assert.True(InterruptLesson.IsCastingSpell(hexer) && bc.currentUnit is BattlePlayer);
-            Dismiss("interrupts");
-
-            // Its close starts the lesson: the guide points at ABILITY, the Bash row, then the caster.
             Frames(30);
-            Assert.Equal("command_ability@left", LessonGuide.CurrentTarget);
-            Press(KeyBindingManager.GameAction.Confirm, 30);
-            Assert.Equal("interrupt_rows@left", LessonGuide.CurrentTarget);     // the list's own tip waits
-            Press(KeyBindingManager.GameAction.Confirm, 30);
-            Assert.Equal("spell_casters@up", LessonGuide.CurrentTarget);
-            Press(KeyBindingManager.GameAction.Confirm);
+            if (TutorialTips.IsShowing && TutorialTips.CurrentTipId != "interrupts") Press(KeyBindingManager.GameAction.Cancel, 30);
+            else if (PlayerTurn && !TutorialTips.HasPending && !InterruptLesson.IsCastingSpell(hexer))
+            {
+                BattleView.Instance.CommandMenuRoot.GetComponent<CommandMenu>().FocusCommandButton("defend");
+                Press(KeyBindingManager.GameAction.Confirm, 10);
+            }
+        }
+        Assert.True(InterruptLesson.IsCastingSpell(hexer) && bc.currentUnit is BattlePlayer);
+        Dismiss("interrupts");
 
-            // Bash breaks the charge off: the lesson lets go, counted done, and its follow-up tip comes.
-            Assert.True(Until(() => !InterruptLesson.Active, 600));
-            Assert.Null(hexer.PendingCharge);
-            Assert.Null(LessonGuide.CurrentTarget);
-            Assert.True(ProfileService.HasSeenTutorialTip("interrupts"));
-            Dismiss("interrupt_done");
-        }
-        finally
-        {
-            TutorialTips.ResetSeen();
-            TutorialTips.ForceEnabled = null;
-            ProfileService.ForceRecordInBatchMode = false;
-        }
-    }
+        // Its close starts the lesson: the guide points at ABILITY, the Bash row, then the caster.
+        Frames(30);
+        Assert.Equal("command_ability@left", LessonGuide.CurrentTarget);
+        Press(KeyBindingManager.GameAction.Confirm, 30);
+        Assert.Equal("interrupt_rows@left", LessonGuide.CurrentTarget);     // the list's own tip waits
+        Press(KeyBindingManager.GameAction.Confirm, 30);
+        Assert.Equal("spell_casters@up", LessonGuide.CurrentTarget);
+        Press(KeyBindingManager.GameAction.Confirm);
+
+        // Bash breaks the charge off: the lesson lets go, counted done, and its follow-up tip comes.
+        Assert.True(Until(() => !InterruptLesson.Active, 600));
+        Assert.Null(hexer.PendingCharge);
+        Assert.Null(LessonGuide.CurrentTarget);
+        Assert.True(ProfileService.HasSeenTutorialTip("interrupts"));
+        Dismiss("interrupt_done");
+    });
 
     static bool PlayerTurn => BattleController.Instance is { isTakingTurn: true, currentUnit: BattlePlayer }
                               && BattleView.Instance.IsCommandMenuShowing;
+
+    /// Tips on and the profile kept, as in the plain game; a new run past its first two tips, then the body.
+    static void InARunWithTips(System.Action body)
+    {
+        TutorialTips.ForceEnabled = true;
+        ProfileService.ForceRecordInBatchMode = true;
+        try
+        {
+            Boot();
+            Click("Slay Map");
+            Frames(2);
+            Click("Level0");
+            Dismiss("party");
+            Press(KeyBindingManager.GameAction.FieldMenu, 30);
+            Dismiss("map");
+            body();
+        }
+        finally
+        {
+            TutorialTips.ResetSeen();
+            TutorialTips.ForceEnabled = null;
+            ProfileService.ForceRecordInBatchMode = false;
+        }
+    }
 
     /// Waits for the tip and puts it away with Cancel.
     static void Dismiss(string tipId)
