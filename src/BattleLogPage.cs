@@ -23,7 +23,6 @@ public class BattleLogPage
 
     private RectTransform panel;
     private ScrollRect scroll;
-    private CodeUIButton backButton;
 
     public bool IsOpen => panel != null;
 
@@ -45,17 +44,9 @@ public class BattleLogPage
         CodeUIBuilder.Place(panel, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero,
             new Vector2(PanelWidth, PanelHeight));
 
-        TextMeshProUGUI title = CodeUIBuilder.CreateText(panel, "Title", "COMBAT LOG", 44f, Color.white);
-        CodeUIBuilder.Place(title.rectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
-            new Vector2(0f, -Padding * 0.5f), new Vector2(PanelWidth, TitleHeight));
-
         // The window onto the lines, between the title and the BACK button.
-        RectTransform viewport = CodeUIBuilder.CreateRect(panel, "ViewPort");
-        viewport.anchorMin = Vector2.zero;
-        viewport.anchorMax = Vector2.one;
-        viewport.offsetMin = new Vector2(Padding, Padding * 2f + BackSize.y);
-        viewport.offsetMax = new Vector2(-Padding, -(TitleHeight + Padding * 0.5f));
-        viewport.gameObject.AddComponent<RectMask2D>();
+        RectTransform viewport = CodeUIBuilder.CreateTitledViewport(panel, "COMBAT LOG", PanelWidth, Padding,
+            TitleHeight, BackSize.y);
 
         RectTransform content = CodeUIBuilder.CreateRect(viewport, "Entries");
         content.anchorMin = new Vector2(0f, 1f);
@@ -77,47 +68,20 @@ public class BattleLogPage
         DrawnEntries = entries.Count;
         content.sizeDelta = new Vector2(0f, entries.Count * LineHeight);
 
-        scroll = panel.gameObject.AddComponent<ScrollRect>();
-        scroll.viewport = viewport;
-        scroll.content = content;
-        scroll.horizontal = false;
-        scroll.vertical = true;
-        scroll.movementType = ScrollRect.MovementType.Clamped;
-        scroll.inertia = false;
         // Opens on the newest lines, at the bottom.
-        scroll.verticalNormalizedPosition = 0f;
-
-        backButton = CodeUIBuilder.CreateButton(panel, "BackButton", "BACK", BackSize, 36f,
-            buttonColor, highlightColor, Color.white, onBack);
-        CodeUIBuilder.Place((RectTransform)backButton.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),
-            new Vector2(0f, Padding), BackSize);
-
-        FieldCursorNavigator navigator = FieldCursorNavigator.Instance;
-        navigator.SetHoverTargets(new MonoBehaviour[] { backButton });
-        navigator.ForceHover(backButton);
+        scroll = CodeUIBuilder.AddScrollAndBack(panel, viewport, content, 0f, Padding, BackSize,
+            buttonColor, highlightColor, onBack);
         return true;
     }
 
     /// <summary>One frame of the open page: held up scrolls back toward the oldest lines, held down toward the newest.</summary>
-    public void Tick()
-    {
-        if (scroll == null) return;
-        KeyBindingManager keys = KeyBindingManager.Instance;
-        if (keys == null) return;
-        float direction = (keys.IsHeld(KeyBindingManager.GameAction.NavigateUp) ? 1f : 0f)
-                          - (keys.IsHeld(KeyBindingManager.GameAction.NavigateDown) ? 1f : 0f);
-        if (direction == 0f) return;
-        // Unscaled: the fight is frozen under the page.
-        scroll.verticalNormalizedPosition = Mathf.Clamp01(
-            scroll.verticalNormalizedPosition + direction * ScrollSpeed * Time.unscaledDeltaTime);
-    }
+    public void Tick() => CodeUIBuilder.ScrollByHeldKeys(scroll, ScrollSpeed);
 
     public void Close()
     {
         if (panel != null) UnityEngine.Object.Destroy(panel.gameObject);
         panel = null;
         scroll = null;
-        backButton = null;
         DrawnEntries = 0;
     }
 }

@@ -56,16 +56,8 @@ public class BattleMapPeek
         CodeUIBuilder.Place(window, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero,
             new Vector2(PanelWidth, PanelHeight));
 
-        TextMeshProUGUI title = CodeUIBuilder.CreateText(window, "Title", "MAP", 44f, Color.white);
-        CodeUIBuilder.Place(title.rectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
-            new Vector2(0f, -Padding * 0.5f), new Vector2(PanelWidth, TitleHeight));
-
-        RectTransform viewport = CodeUIBuilder.CreateRect(window, "ViewPort");
-        viewport.anchorMin = Vector2.zero;
-        viewport.anchorMax = Vector2.one;
-        viewport.offsetMin = new Vector2(Padding, Padding * 2f + BackSize.y);
-        viewport.offsetMax = new Vector2(-Padding, -(TitleHeight + Padding * 0.5f));
-        viewport.gameObject.AddComponent<RectMask2D>();
+        RectTransform viewport = CodeUIBuilder.CreateTitledViewport(window, "MAP", PanelWidth, Padding,
+            TitleHeight, BackSize.y);
 
         RectTransform content = CodeUIBuilder.CreateRect(viewport, "Nodes");
         content.anchorMin = new Vector2(0.5f, 0f);
@@ -73,24 +65,9 @@ public class BattleMapPeek
         content.pivot = new Vector2(0.5f, 0f);
         DrawMap(content, map, highlightColor);
 
-        scroll = window.gameObject.AddComponent<ScrollRect>();
-        scroll.viewport = viewport;
-        scroll.content = content;
-        scroll.horizontal = false;
-        scroll.vertical = true;
-        scroll.movementType = ScrollRect.MovementType.Clamped;
-        scroll.inertia = false;
         // Opens on where the party stands: the walked part of the map.
-        scroll.verticalNormalizedPosition = WalkedShare(map);
-
-        CodeUIButton back = CodeUIBuilder.CreateButton(window, "BackButton", "BACK", BackSize, 36f,
-            buttonColor, highlightColor, Color.white, onBack);
-        CodeUIBuilder.Place((RectTransform)back.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),
-            new Vector2(0f, Padding), BackSize);
-
-        FieldCursorNavigator navigator = FieldCursorNavigator.Instance;
-        navigator.SetHoverTargets(new MonoBehaviour[] { back });
-        navigator.ForceHover(back);
+        scroll = CodeUIBuilder.AddScrollAndBack(window, viewport, content, WalkedShare(map), Padding, BackSize,
+            buttonColor, highlightColor, onBack);
         return true;
     }
 
@@ -158,17 +135,7 @@ public class BattleMapPeek
     }
 
     /// <summary>One frame of the open peek: held up scrolls toward the boss, held down back toward the start.</summary>
-    public void Tick()
-    {
-        if (scroll == null) return;
-        KeyBindingManager keys = KeyBindingManager.Instance;
-        if (keys == null) return;
-        float direction = (keys.IsHeld(KeyBindingManager.GameAction.NavigateUp) ? 1f : 0f)
-                          - (keys.IsHeld(KeyBindingManager.GameAction.NavigateDown) ? 1f : 0f);
-        if (direction == 0f) return;
-        scroll.verticalNormalizedPosition = Mathf.Clamp01(
-            scroll.verticalNormalizedPosition + direction * ScrollSpeed * Time.unscaledDeltaTime);
-    }
+    public void Tick() => CodeUIBuilder.ScrollByHeldKeys(scroll, ScrollSpeed);
 
     public void Close()
     {

@@ -198,6 +198,71 @@ public static class CodeUIBuilder
     }
 
     /// <summary>
+    /// Titles a window and returns the masked viewport between the title and the row of its BACK
+    /// button, for the content the window scrolls.
+    /// </summary>
+    public static RectTransform CreateTitledViewport(RectTransform window, string title, float width,
+        float padding, float titleHeight, float backHeight)
+    {
+        TextMeshProUGUI text = CreateText(window, "Title", title, 44f, Color.white);
+        Place(text.rectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
+            new Vector2(0f, -padding * 0.5f), new Vector2(width, titleHeight));
+
+        RectTransform viewport = CreateRect(window, "ViewPort");
+        viewport.anchorMin = Vector2.zero;
+        viewport.anchorMax = Vector2.one;
+        viewport.offsetMin = new Vector2(padding, padding * 2f + backHeight);
+        viewport.offsetMax = new Vector2(-padding, -(titleHeight + padding * 0.5f));
+        viewport.gameObject.AddComponent<RectMask2D>();
+        return viewport;
+    }
+
+    /// <summary>
+    /// Lets the window scroll its content up and down in the viewport, clamped and without
+    /// inertia, from the given position (0 at the bottom, 1 at the top); then adds the window's
+    /// BACK button and puts the cursor on it, the only thing to hover.
+    /// </summary>
+    public static ScrollRect AddScrollAndBack(RectTransform window, RectTransform viewport, RectTransform content,
+        float position, float padding, Vector2 backSize, Color buttonColor, Color highlightColor, Action onBack)
+    {
+        ScrollRect scroll = window.gameObject.AddComponent<ScrollRect>();
+        scroll.viewport = viewport;
+        scroll.content = content;
+        scroll.horizontal = false;
+        scroll.vertical = true;
+        scroll.movementType = ScrollRect.MovementType.Clamped;
+        scroll.inertia = false;
+        scroll.verticalNormalizedPosition = position;
+
+        CodeUIButton back = CreateButton(window, "BackButton", "BACK", backSize, 36f,
+            buttonColor, highlightColor, Color.white, onBack);
+        Place((RectTransform)back.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),
+            new Vector2(0f, padding), backSize);
+
+        FieldCursorNavigator navigator = FieldCursorNavigator.Instance;
+        navigator.SetHoverTargets(new MonoBehaviour[] { back });
+        navigator.ForceHover(back);
+        return scroll;
+    }
+
+    /// <summary>
+    /// One frame of a scrolling window: held up scrolls toward the top, held down toward the
+    /// bottom, by the given share of the whole a second. Unscaled: what opened the window may be
+    /// frozen under it.
+    /// </summary>
+    public static void ScrollByHeldKeys(ScrollRect scroll, float speed)
+    {
+        if (scroll == null) return;
+        KeyBindingManager keys = KeyBindingManager.Instance;
+        if (keys == null) return;
+        float direction = (keys.IsHeld(KeyBindingManager.GameAction.NavigateUp) ? 1f : 0f)
+                          - (keys.IsHeld(KeyBindingManager.GameAction.NavigateDown) ? 1f : 0f);
+        if (direction == 0f) return;
+        scroll.verticalNormalizedPosition = Mathf.Clamp01(
+            scroll.verticalNormalizedPosition + direction * speed * Time.unscaledDeltaTime);
+    }
+
+    /// <summary>
     /// Makes a backdrop catch the pointer and keep it: hovers stop at it, so what lies
     /// beneath the screen is not hovered through it.
     /// </summary>
