@@ -493,14 +493,7 @@ public static partial class Program
     {
         return StandIn.CreateUIPrefab("DerivedStatEntry", root =>
         {
-            MenuRow(root, MenuRowHeight);
-            Image background = CodeUIBuilder.CreatePanel(root.transform, "Background", new Color(1f, 1f, 1f, 0f), true, false);
-            TextMeshProUGUI name = MenuText(root.transform, "Name", string.Empty, MenuFontSize, TextAlignmentOptions.Left,
-                Vector2.zero, new Vector2(0.7f, 1f), 16f);
-            TextMeshProUGUI value = MenuText(root.transform, "Value", string.Empty, MenuFontSize, TextAlignmentOptions.Right,
-                new Vector2(0.7f, 0f), Vector2.one, 0f, 16f);
-            root.AddComponent<HoverSelectable>();
-            FieldMenuTooltipTarget tooltip = root.AddComponent<FieldMenuTooltipTarget>();
+            var (background, name, value, tooltip) = NameValueRow(root, MenuRowHeight, "Value");
             var entry = root.AddComponent<DerivedStatEntry>();
             Set(entry, "statNameText", name);
             Set(entry, "valueText", value);
@@ -514,14 +507,7 @@ public static partial class Program
     {
         return StandIn.CreateUIPrefab("JobEntry", root =>
         {
-            MenuRow(root, 60f);
-            Image background = CodeUIBuilder.CreatePanel(root.transform, "Background", new Color(1f, 1f, 1f, 0f), true, false);
-            TextMeshProUGUI name = MenuText(root.transform, "Name", string.Empty, MenuFontSize, TextAlignmentOptions.Left,
-                Vector2.zero, new Vector2(0.7f, 1f), 16f);
-            TextMeshProUGUI level = MenuText(root.transform, "Level", string.Empty, MenuFontSize, TextAlignmentOptions.Right,
-                new Vector2(0.7f, 0f), Vector2.one, 0f, 16f);
-            root.AddComponent<HoverSelectable>();
-            root.AddComponent<FieldMenuTooltipTarget>();
+            var (background, name, level, _) = NameValueRow(root, 60f, "Level");
             var entry = root.AddComponent<JobEntry>();
             Set(entry, "jobNameText", name);
             Set(entry, "levelText", level);

@@ -25,6 +25,23 @@ public static partial class Program
         return label;
     }
 
+    /// <summary>
+    /// A two-column row: a clear Background that takes the pointer, Name on the left and the value
+    /// text (named valueName) on the right, hoverable, with a tooltip target.
+    /// </summary>
+    static (Image background, TextMeshProUGUI name, TextMeshProUGUI value, FieldMenuTooltipTarget tooltip)
+        NameValueRow(GameObject root, float height, string valueName)
+    {
+        MenuRow(root, height);
+        Image background = CodeUIBuilder.CreatePanel(root.transform, "Background", new Color(1f, 1f, 1f, 0f), true, false);
+        TextMeshProUGUI name = MenuText(root.transform, "Name", string.Empty, MenuFontSize, TextAlignmentOptions.Left,
+            Vector2.zero, new Vector2(0.7f, 1f), 16f);
+        TextMeshProUGUI value = MenuText(root.transform, valueName, string.Empty, MenuFontSize, TextAlignmentOptions.Right,
+            new Vector2(0.7f, 0f), Vector2.one, 0f, 16f);
+        root.AddComponent<HoverSelectable>();
+        return (background, name, value, root.AddComponent<FieldMenuTooltipTarget>());
+    }
+
     /// <summary>A row's root: its height for the layout, a clear background that takes the pointer.</summary>
     static GameObject MenuRow(GameObject root, float height)
     {
@@ -48,14 +65,7 @@ public static partial class Program
     {
         return StandIn.CreateUIPrefab("CoreStatEntry", root =>
         {
-            MenuRow(root, MenuRowHeight);
-            Image background = CodeUIBuilder.CreatePanel(root.transform, "Background", new Color(1f, 1f, 1f, 0f), true, false);
-            TextMeshProUGUI name = MenuText(root.transform, "Name", string.Empty, MenuFontSize, TextAlignmentOptions.Left,
-                Vector2.zero, new Vector2(0.7f, 1f), 16f);
-            TextMeshProUGUI value = MenuText(root.transform, "Value", string.Empty, MenuFontSize, TextAlignmentOptions.Right,
-                new Vector2(0.7f, 0f), Vector2.one, 0f, 16f);
-            root.AddComponent<HoverSelectable>();
-            root.AddComponent<FieldMenuTooltipTarget>();
+            var (background, name, value, _) = NameValueRow(root, MenuRowHeight, "Value");
             var entry = root.AddComponent<CoreStatEntry>();
             Set(entry, "statNameText", name);
             Set(entry, "valueText", value);
@@ -71,17 +81,10 @@ public static partial class Program
     {
         return StandIn.CreateUIPrefab("ReadOnlyRow", root =>
         {
-            MenuRow(root, MenuRowHeight);
-            CodeUIBuilder.CreatePanel(root.transform, "Background", new Color(1f, 1f, 1f, 0f), true, false);
-            TextMeshProUGUI name = MenuText(root.transform, "Name", string.Empty, MenuFontSize, TextAlignmentOptions.Left,
-                Vector2.zero, new Vector2(0.7f, 1f), 16f);
+            TextMeshProUGUI name = NameValueRow(root, MenuRowHeight, "Value").name;
             name.enableAutoSizing = true;
             name.fontSizeMin = MenuFontSize * 0.6f;
             name.fontSizeMax = MenuFontSize;
-            MenuText(root.transform, "Value", string.Empty, MenuFontSize, TextAlignmentOptions.Right,
-                new Vector2(0.7f, 0f), Vector2.one, 0f, 16f);
-            root.AddComponent<HoverSelectable>();
-            root.AddComponent<FieldMenuTooltipTarget>();
         });
     }
 
