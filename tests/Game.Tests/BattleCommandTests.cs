@@ -167,44 +167,11 @@ public class BattleCommandTests
         Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && BattleController.Instance == null));
     }
 
-    // ---- as a player (as in BattleTests) ----
-
-    static bool WaitForTurn()
-    {
-        Assert.True(Until(() => BattleOver || PlayerTurn));
-        return !BattleOver;
-    }
-
-    static bool BattleOver => BattleController.Instance == null || !BattleController.Instance.battleInProgress;
-
-    static bool PlayerTurn
-    {
-        get
-        {
-            var bc = BattleController.Instance;
-            return bc != null && bc.isTakingTurn && bc.currentUnit != null && !bc.currentUnit.IsEnemy
-                   && BattleView.Instance.IsCommandMenuShowing;
-        }
-    }
-
-    static void Command(string label)
-    {
-        for (int i = 0; i < 10 && Hover() != label; i++) Press(Action.NavigateDown, 4);
-        Assert.Equal(label, Hover());
-        Press(Action.Confirm, 10);
-    }
+    // ---- as a player ----
 
     static void Tap(string button) { GameRun.Click(button); Frames(2); }
 
     static void RightClick(GameObject go) =>
         UnityEngine.EventSystems.ExecuteEvents.Execute(go, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current)
             { button = UnityEngine.EventSystems.PointerEventData.InputButton.Right }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
-
-    static string Hover()
-    {
-        var hover = BattleCursorNavigator.Instance?.CurrentHover as MonoBehaviour;
-        if (hover == null) return null;
-        var label = hover.GetComponentInChildren<TMPro.TMP_Text>();
-        return label != null ? label.text.Trim().ToUpperInvariant() : hover.gameObject.name.ToUpperInvariant();
-    }
 }

@@ -137,45 +137,11 @@ public class BattleTests
 
     static KeyBindingManager Keys => KeyBindingManager.Instance;
 
-    /// Waits for a party member's command menu; false once the fight is over.
-    static bool WaitForTurn()
-    {
-        Assert.True(Until(() => BattleOver || PlayerTurn));
-        return !BattleOver;
-    }
-
-    static bool BattleOver => BattleController.Instance == null || !BattleController.Instance.battleInProgress;
-
-    static bool PlayerTurn
-    {
-        get
-        {
-            var bc = BattleController.Instance;
-            return bc != null && bc.isTakingTurn && bc.currentUnit != null && !bc.currentUnit.IsEnemy
-                   && BattleView.Instance.IsCommandMenuShowing;
-        }
-    }
-
     static void Attack()
     {
         Command("ATTACK");
         Press(Action.Confirm);
         Until(() => !PlayerTurn);
         WaitForTurn();
-    }
-
-    static void Command(string label)
-    {
-        for (int i = 0; i < 8 && Hover() != label; i++) Press(Action.NavigateDown, 4);
-        Assert.Equal(label, Hover());
-        Press(Action.Confirm, 10);
-    }
-
-    static string Hover()
-    {
-        var hover = BattleCursorNavigator.Instance?.CurrentHover as MonoBehaviour;
-        if (hover == null) return null;
-        var label = hover.GetComponentInChildren<TMPro.TMP_Text>();
-        return label != null ? label.text.Trim().ToUpperInvariant() : hover.gameObject.name.ToUpperInvariant();
     }
 }

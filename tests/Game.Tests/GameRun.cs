@@ -78,4 +78,42 @@ static class GameRun
         Click(node.gameObject);
         Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
     }
+
+    // ---- in a fight ----
+
+    /// Waits for a party member's command menu; false once the fight is over.
+    public static bool WaitForTurn()
+    {
+        Assert.True(Until(() => BattleOver || PlayerTurn));
+        return !BattleOver;
+    }
+
+    public static bool BattleOver => BattleController.Instance == null || !BattleController.Instance.battleInProgress;
+
+    public static bool PlayerTurn
+    {
+        get
+        {
+            var bc = BattleController.Instance;
+            return bc != null && bc.isTakingTurn && bc.currentUnit != null && !bc.currentUnit.IsEnemy
+                   && BattleView.Instance.IsCommandMenuShowing;
+        }
+    }
+
+    /// Moves the battle cursor down to the entry with that label and confirms it.
+    public static void Command(string label)
+    {
+        for (int i = 0; i < 8 && Hover() != label; i++) Press(KeyBindingManager.GameAction.NavigateDown, 4);
+        Assert.Equal(label, Hover());
+        Press(KeyBindingManager.GameAction.Confirm, 10);
+    }
+
+    /// The label of what the battle cursor rests on.
+    public static string Hover()
+    {
+        var hover = BattleCursorNavigator.Instance?.CurrentHover as MonoBehaviour;
+        if (hover == null) return null;
+        var label = hover.GetComponentInChildren<TMPro.TMP_Text>();
+        return label != null ? label.text.Trim().ToUpperInvariant() : hover.gameObject.name.ToUpperInvariant();
+    }
 }

@@ -37,37 +37,4 @@ public class LevelUpTests
         Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && BattleController.Instance == null));
         Assert.Equal(before + 1, hero.GetBaseStat(stat.BaseStatKey));
     }
-
-    static bool WaitForTurn()
-    {
-        Assert.True(Until(() => BattleOver || PlayerTurn));
-        return !BattleOver;
-    }
-
-    static bool BattleOver => BattleController.Instance == null || !BattleController.Instance.battleInProgress;
-
-    static bool PlayerTurn
-    {
-        get
-        {
-            var bc = BattleController.Instance;
-            return bc != null && bc.isTakingTurn && bc.currentUnit != null && !bc.currentUnit.IsEnemy
-                   && BattleView.Instance.IsCommandMenuShowing;
-        }
-    }
-
-    static void Command(string label)
-    {
-        for (int i = 0; i < 8 && Hover() != label; i++) Press(Action.NavigateDown, 4);
-        Assert.Equal(label, Hover());
-        Press(Action.Confirm, 10);
-    }
-
-    static string Hover()
-    {
-        var hover = BattleCursorNavigator.Instance?.CurrentHover as MonoBehaviour;
-        if (hover == null) return null;
-        var label = hover.GetComponentInChildren<TMPro.TMP_Text>();
-        return label != null ? label.text.Trim().ToUpperInvariant() : hover.gameObject.name.ToUpperInvariant();
-    }
 }
