@@ -13,6 +13,7 @@ public static partial class Program
         var root = new GameObject("MapScreen");
 
         var cameraObject = new GameObject("MapCamera");
+        cameraObject.tag = "MainCamera";
         cameraObject.transform.SetParent(root.transform, false);
         cameraObject.transform.localPosition = new Vector3(0f, 0f, -10f);
         var camera = cameraObject.AddComponent<Camera>();

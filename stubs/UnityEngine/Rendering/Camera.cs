@@ -38,19 +38,14 @@ namespace UnityEngine
         // Draws the camera's view once; nothing is drawn here.
         public void Render() { }
 
-        // The first enabled camera tagged MainCamera; when none is tagged, the first enabled camera.
+        // The first enabled camera tagged MainCamera, or null when none is.
         public static Camera main
         {
             get
             {
-                Camera first = null;
                 foreach (var c in FindObjectsByType<Camera>(FindObjectsSortMode.None))
-                {
-                    if (!c.isActiveAndEnabled) continue;
-                    if (c.CompareTag("MainCamera")) return c;
-                    if (first == null) first = c;
-                }
-                return first;
+                    if (c.isActiveAndEnabled && c.CompareTag("MainCamera")) return c;
+                return null;
             }
         }
 
