@@ -253,41 +253,4 @@ namespace UnityEngine
             return c;
         }
     }
-
-    // The image file helpers Unity offers as extension methods on Texture2D.
-    public static class ImageConversion
-    {
-        public static byte[] EncodeToPNG(this Texture2D tex)
-        {
-            if (tex == null) throw new ArgumentNullException(nameof(tex));
-            return ImageCodec.EncodePng(tex.width, tex.height, tex.GetPixels32(), tex.format != TextureFormat.RGB24 && tex.format != TextureFormat.R8);
-        }
-
-        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality)
-        {
-            if (tex == null) throw new ArgumentNullException(nameof(tex));
-            return ImageCodec.EncodeJpg(tex.width, tex.height, tex.GetPixels32(), quality);
-        }
-
-        // Reads a PNG (pixels) or a JPEG (its size; the pixels come back blank) into the texture.
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
-        {
-            if (tex == null) throw new ArgumentNullException(nameof(tex));
-            if (data == null || data.Length == 0) return false;
-            if (ImageCodec.TryDecodePng(data, out int w, out int h, out Color32[] pixels))
-                tex.Replace(w, h, pixels, TextureFormat.RGBA32);
-            else if (ImageCodec.TryReadJpgSize(data, out w, out h))
-            {
-                var blank = new Color32[w * h];
-                for (int i = 0; i < blank.Length; i++) blank[i] = new Color32(0, 0, 0, 255);
-                tex.Replace(w, h, blank, TextureFormat.RGB24);
-            }
-            else
-                return false;
-            if (markNonReadable) tex.MarkNonReadable();
-            return true;
-        }
-    }
 }
