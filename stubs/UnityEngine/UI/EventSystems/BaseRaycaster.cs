@@ -15,11 +15,8 @@ namespace UnityEngine.EventSystems
 
         public abstract Camera eventCamera { get; }
 
-        /// <summary>Orders raycasters that draw on top of each other (e.g. a sorting order).</summary>
-        public virtual int sortOrderPriority => int.MinValue;
-
-        /// <summary>Orders raycasters by the order they are drawn in.</summary>
-        public virtual int renderOrderPriority => int.MinValue;
+        /// <summary>The sorting order of an overlay canvas, drawn over every camera; else the lowest.</summary>
+        internal virtual int OverlayOrder => int.MinValue;
 
         protected override void OnEnable()
         {
@@ -49,9 +46,6 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public override int sortOrderPriority => int.MinValue;
-        public override int renderOrderPriority => int.MinValue;
-
         public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
         {
             var cam = eventCamera;
@@ -68,7 +62,6 @@ namespace UnityEngine.EventSystems
                     module = this,
                     distance = hits[i].distance,
                     screenPosition = eventData.position,
-                    displayIndex = 0,
                     index = resultAppendList.Count,
                     sortingLayer = 0,
                     sortingOrder = 0,
@@ -98,7 +91,6 @@ namespace UnityEngine.EventSystems
                     distance = Vector3.Distance(cam.transform.position, collider.transform.position),
                     worldPosition = world,
                     screenPosition = eventData.position,
-                    displayIndex = 0,
                     index = resultAppendList.Count,
                     sortingLayer = renderer != null ? renderer.sortingLayerID : 0,
                     sortingOrder = renderer != null ? renderer.sortingOrder : 0,

@@ -4,174 +4,108 @@ using System.Collections.Generic;
 namespace UnityEngine.EventSystems
 {
     /// <summary>
-    /// Holds the selection and runs the input module each frame. The first enabled event system is
-    /// the current one.
+    /// Holds the selection and runs an input module each frame. The event system enabled first
+    /// is the current one.
     /// </summary>
     public class EventSystem : UIBehaviour
     {
-        private static readonly List<EventSystem> s_EventSystems = new List<EventSystem>();
+        static readonly List<EventSystem> s_Enabled = new List<EventSystem>();
 
-        [SerializeField] private GameObject m_FirstSelected;
-        [SerializeField] private bool m_sendNavigationEvents = true;
-        [SerializeField] private int m_DragThreshold = 10;
+        GameObject m_Selected;
+        bool m_Selecting;
+        BaseInputModule m_Running;
 
-        private GameObject m_CurrentSelected;
-        private bool m_SelectionGuard;
-        private BaseInputModule m_CurrentInputModule;
-        private readonly List<BaseInputModule> m_SystemInputModules = new List<BaseInputModule>();
+        public static EventSystem current => s_Enabled.Count > 0 ? s_Enabled[0] : null;
 
-        public static EventSystem current
-        {
-            get => s_EventSystems.Count > 0 ? s_EventSystems[0] : null;
-            set
-            {
-                int index = s_EventSystems.IndexOf(value);
-                if (index > 0)
-                {
-                    s_EventSystems.RemoveAt(index);
-                    s_EventSystems.Insert(0, value);
-                }
-            }
-        }
-
-        public bool sendNavigationEvents { get => m_sendNavigationEvents; set => m_sendNavigationEvents = value; }
-        public int pixelDragThreshold { get => m_DragThreshold; set => m_DragThreshold = value; }
-        public GameObject firstSelectedGameObject { get => m_FirstSelected; set => m_FirstSelected = value; }
-        public GameObject currentSelectedGameObject => m_CurrentSelected;
-        public BaseInputModule currentInputModule => m_CurrentInputModule;
-        public bool alreadySelecting => m_SelectionGuard;
-        public bool isFocused => true;
-
-        /// <summary>Collects the input modules on this object again.</summary>
-        public void UpdateModules()
-        {
-            m_SystemInputModules.Clear();
-            foreach (var module in GetComponents<BaseInputModule>())
-            {
-                if (module != null && module.IsActive())
-                    m_SystemInputModules.Add(module);
-            }
-        }
+        public bool sendNavigationEvents { get; set; } = true;
+        public GameObject currentSelectedGameObject => m_Selected;
 
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
 
         /// <summary>
-        /// Makes the object the selection: the old one gets OnDeselect, the new one OnSelect.
-        /// Selecting again while a selection is under way is refused.
+        /// The old selection gets OnDeselect, the new one OnSelect. A selection asked for from
+        /// inside those handlers is refused.
         /// </summary>
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
+        public void SetSelectedGameObject(GameObject selected, BaseEventData data)
         {
-            if (m_SelectionGuard)
+            if (m_Selecting)
             {
                 Debug.LogError("Attempting to select " + selected + " while already selecting an object.");
                 return;
             }
-
-            m_SelectionGuard = true;
+            if (selected == m_Selected) return;
+            m_Selecting = true;
             try
             {
-                if (selected == m_CurrentSelected) return;
-                ExecuteEvents.Execute(m_CurrentSelected, pointer, ExecuteEvents.deselectHandler);
-                m_CurrentSelected = selected;
-                ExecuteEvents.Execute(m_CurrentSelected, pointer, ExecuteEvents.selectHandler);
+                ExecuteEvents.Execute(m_Selected, data, ExecuteEvents.deselectHandler);
+                m_Selected = selected;
+                ExecuteEvents.Execute(m_Selected, data, ExecuteEvents.selectHandler);
             }
-            finally
-            {
-                m_SelectionGuard = false;
-            }
+            finally { m_Selecting = false; }
         }
 
-        /// <summary>
-        /// Asks every enabled raycaster what lies under the pointer, nearest first: higher sort
-        /// order first, then the graphic drawn last, then the nearest.
-        /// </summary>
+        /// <summary>Everything under the pointer that the enabled raycasters hit, the front-most first.</summary>
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
             foreach (var raycaster in BaseRaycaster.s_Raycasters.ToArray())
-            {
-                if (raycaster == null || !raycaster.IsActive()) continue;
-                raycaster.Raycast(eventData, raycastResults);
-            }
-            raycastResults.Sort(RaycastComparer);
+                if (raycaster != null && raycaster.IsActive()) raycaster.Raycast(eventData, raycastResults);
+            raycastResults.Sort(FrontFirst);
         }
 
-        private static int RaycastComparer(RaycastResult lhs, RaycastResult rhs)
+        // Between raycasters: the camera drawn later, then the overlay canvas sorted higher. Then the
+        // higher sorting layer and order, the graphic drawn later on the same canvas, the nearer
+        // hit, and the order they were found in.
+        static int FrontFirst(RaycastResult a, RaycastResult b)
         {
-            if (lhs.module != rhs.module)
+            if (a.module != b.module)
             {
-                var lhsCam = lhs.module != null ? lhs.module.eventCamera : null;
-                var rhsCam = rhs.module != null ? rhs.module.eventCamera : null;
-                if (lhsCam != null && rhsCam != null && lhsCam.depth != rhsCam.depth)
-                    return rhsCam.depth.CompareTo(lhsCam.depth);
-                int lp = lhs.module != null ? lhs.module.sortOrderPriority : int.MinValue;
-                int rp = rhs.module != null ? rhs.module.sortOrderPriority : int.MinValue;
-                if (lp != rp) return rp.CompareTo(lp);
-                lp = lhs.module != null ? lhs.module.renderOrderPriority : int.MinValue;
-                rp = rhs.module != null ? rhs.module.renderOrderPriority : int.MinValue;
-                if (lp != rp) return rp.CompareTo(lp);
+                Camera ca = a.module != null ? a.module.eventCamera : null, cb = b.module != null ? b.module.eventCamera : null;
+                if (ca != null && cb != null && ca.depth != cb.depth) return cb.depth.CompareTo(ca.depth);
+                int order = Overlay(b).CompareTo(Overlay(a));
+                if (order != 0) return order;
             }
-            if (lhs.sortingLayer != rhs.sortingLayer) return rhs.sortingLayer.CompareTo(lhs.sortingLayer);
-            if (lhs.sortingOrder != rhs.sortingOrder) return rhs.sortingOrder.CompareTo(lhs.sortingOrder);
-            if (lhs.depth != rhs.depth && lhs.module != null && lhs.module == rhs.module)
-                return rhs.depth.CompareTo(lhs.depth);
-            if (lhs.distance != rhs.distance) return lhs.distance.CompareTo(rhs.distance);
-            return lhs.index.CompareTo(rhs.index);
+            if (a.sortingLayer != b.sortingLayer) return b.sortingLayer.CompareTo(a.sortingLayer);
+            if (a.sortingOrder != b.sortingOrder) return b.sortingOrder.CompareTo(a.sortingOrder);
+            if (a.module != null && a.module == b.module && a.depth != b.depth) return b.depth.CompareTo(a.depth);
+            if (a.distance != b.distance) return a.distance.CompareTo(b.distance);
+            return a.index.CompareTo(b.index);
         }
 
-        /// <summary>True when the mouse pointer is over an object of the UI.</summary>
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(PointerInputModule.kMouseLeftId);
+        static int Overlay(RaycastResult r) => r.module != null ? r.module.OverlayOrder : int.MinValue;
 
-        public bool IsPointerOverGameObject(int pointerId)
-            => m_CurrentInputModule != null && m_CurrentInputModule.IsPointerOverGameObject(pointerId);
+        /// <summary>True when the mouse is over an object of the UI.</summary>
+        public bool IsPointerOverGameObject() => m_Running != null && m_Running.PointerIsOverSomething;
 
         protected override void OnEnable()
         {
             base.OnEnable();
-            if (!s_EventSystems.Contains(this)) s_EventSystems.Add(this);
+            if (!s_Enabled.Contains(this)) s_Enabled.Add(this);
         }
 
         protected override void OnDisable()
         {
-            if (m_CurrentInputModule != null)
-            {
-                m_CurrentInputModule.DeactivateModule();
-                m_CurrentInputModule = null;
-            }
-            s_EventSystems.Remove(this);
+            Run(null);
+            s_Enabled.Remove(this);
             base.OnDisable();
         }
 
-        /// <summary>
-        /// Each frame the current event system picks the first of its modules that wants to run
-        /// and lets it process the input.
-        /// </summary>
+        // The current event system runs the first enabled module on its object.
         protected virtual void Update()
         {
             if (current != this) return;
+            BaseInputModule module = null;
+            foreach (var m in GetComponents<BaseInputModule>())
+                if (m.IsActive()) { module = m; break; }
+            Run(module);
+            if (m_Running != null) m_Running.Process();
+        }
 
-            UpdateModules();
-            foreach (var module in m_SystemInputModules)
-                module.UpdateModule();
-
-            BaseInputModule next = null;
-            foreach (var module in m_SystemInputModules)
-            {
-                if (module.IsModuleSupported() && module.ShouldActivateModule())
-                {
-                    next = module;
-                    break;
-                }
-            }
-
-            if (next != m_CurrentInputModule)
-            {
-                if (m_CurrentInputModule != null) m_CurrentInputModule.DeactivateModule();
-                m_CurrentInputModule = next;
-                if (m_CurrentInputModule != null) m_CurrentInputModule.ActivateModule();
-            }
-
-            if (m_CurrentInputModule != null) m_CurrentInputModule.Process();
+        void Run(BaseInputModule module)
+        {
+            if (module == m_Running) return;
+            if (m_Running != null) m_Running.Stopped();
+            m_Running = module;
         }
     }
 }

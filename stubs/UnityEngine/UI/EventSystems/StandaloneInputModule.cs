@@ -1,222 +1,220 @@
 // A plain stand-in for Unity's UI package, written for this game; not Unity's code.
+using System.Collections.Generic;
+
 namespace UnityEngine.EventSystems
 {
     /// <summary>
-    /// The mouse and keyboard/pad module: each frame it sends the selected object its update,
-    /// move, submit and cancel events (when the event system sends navigation events), then the
-    /// mouse's hover, press, click, drag and scroll events.
+    /// The mouse, keyboard and pad module. Each frame: the selected object gets its update event,
+    /// then (while the event system sends navigation) a move, submit or cancel from the keys, then
+    /// the mouse's hover, press, click, drag and wheel events.
     /// </summary>
-    [AddComponentMenu("Event/Standalone Input Module")]
-    public class StandaloneInputModule : PointerInputModule
+    public class StandaloneInputModule : BaseInputModule
     {
-        [SerializeField] private string m_HorizontalAxis = "Horizontal";
-        [SerializeField] private string m_VerticalAxis = "Vertical";
-        [SerializeField] private string m_SubmitButton = "Submit";
-        [SerializeField] private string m_CancelButton = "Cancel";
-        [SerializeField] private float m_InputActionsPerSecond = 10;
-        [SerializeField] private float m_RepeatDelay = 0.5f;
+        const float FirstRepeat = 0.5f;     // a held direction moves again after this long...
+        const float NextRepeats = 0.1f;     // ...then this often
+        const float DoubleClickTime = 0.3f;
+        const float DragStart = 10f;        // pixels a pressed pointer moves before it drags
 
-        private float m_PrevActionTime;
-        private Vector2 m_LastMoveVector;
-        private int m_ConsecutiveMoveCount;
+        BaseInput m_Keys;
+        // One record per mouse button (left, right, middle); the left one also keeps the hover.
+        PointerEventData[] m_Mouse;
+        readonly GameObject[] m_LastPressed = new GameObject[3];
+        MoveDirection m_Held = MoveDirection.None;
+        float m_NextMove;
 
-        public string horizontalAxis { get => m_HorizontalAxis; set => m_HorizontalAxis = value; }
-        public string verticalAxis { get => m_VerticalAxis; set => m_VerticalAxis = value; }
-        public string submitButton { get => m_SubmitButton; set => m_SubmitButton = value; }
-        public string cancelButton { get => m_CancelButton; set => m_CancelButton = value; }
-        public float inputActionsPerSecond { get => m_InputActionsPerSecond; set => m_InputActionsPerSecond = value; }
-        public float repeatDelay { get => m_RepeatDelay; set => m_RepeatDelay = value; }
+        /// <summary>A device read in place of UnityEngine.Input (the harness's hands).</summary>
+        public BaseInput inputOverride { get; set; }
 
-        public override void ActivateModule()
+        BaseInput Device
         {
-            base.ActivateModule();
-            var toSelect = eventSystem.currentSelectedGameObject;
-            if (toSelect == null) toSelect = eventSystem.firstSelectedGameObject;
-            eventSystem.SetSelectedGameObject(toSelect, GetBaseEventData());
-        }
-
-        public override void DeactivateModule()
-        {
-            base.DeactivateModule();
-            ClearSelection();
-        }
-
-        public override void Process()
-        {
-            bool usedEvent = SendUpdateEventToSelectedObject();
-            if (eventSystem.sendNavigationEvents)
+            get
             {
-                if (!usedEvent) usedEvent |= SendMoveEventToSelectedObject();
-                if (!usedEvent) SendSubmitEventToSelectedObject();
+                if (inputOverride != null) return inputOverride;
+                if (m_Keys == null) m_Keys = gameObject.AddComponent<BaseInput>();
+                return m_Keys;
             }
-            if (input.mousePresent) ProcessMouseEvent();
         }
 
-        protected bool SendSubmitEventToSelectedObject()
+        // The pointer leaves whatever it was over and the selection is dropped.
+        internal override void Stopped()
         {
-            if (eventSystem.currentSelectedGameObject == null) return false;
-            var data = GetBaseEventData();
-            if (input.GetButtonDown(m_SubmitButton))
-                ExecuteEvents.Execute(eventSystem.currentSelectedGameObject, data, ExecuteEvents.submitHandler);
-            if (input.GetButtonDown(m_CancelButton))
-                ExecuteEvents.Execute(eventSystem.currentSelectedGameObject, data, ExecuteEvents.cancelHandler);
+            if (m_Mouse != null)
+                foreach (var p in m_Mouse) Hover(p, null);
+            m_Mouse = null;
+            eventSystem.SetSelectedGameObject(null);
+        }
+
+        internal override bool PointerIsOverSomething => m_Mouse != null && m_Mouse[0].pointerEnter != null;
+
+        internal override void Process()
+        {
+            var es = eventSystem;
+            bool used = Send(es.currentSelectedGameObject, ExecuteEvents.updateSelectedHandler);
+            if (es.sendNavigationEvents && !used && !Navigate())
+            {
+                if (Device.GetButtonDown("Submit")) Send(es.currentSelectedGameObject, ExecuteEvents.submitHandler);
+                if (Device.GetButtonDown("Cancel")) Send(es.currentSelectedGameObject, ExecuteEvents.cancelHandler);
+            }
+            if (Device.mousePresent) ProcessMouse();
+        }
+
+        bool Send<T>(GameObject target, ExecuteEvents.EventFunction<T> handler) where T : IEventSystemHandler
+        {
+            if (target == null) return false;
+            var data = new BaseEventData(eventSystem);
+            ExecuteEvents.Execute(target, data, handler);
             return data.used;
         }
 
-        private Vector2 GetRawMoveVector()
+        // A direction sends a move to the selection when first pushed, and again while held.
+        bool Navigate()
         {
-            var move = new Vector2(input.GetAxisRaw(m_HorizontalAxis), input.GetAxisRaw(m_VerticalAxis));
-            if (input.GetButtonDown(m_HorizontalAxis))
-            {
-                if (move.x < 0) move.x = -1f;
-                if (move.x > 0) move.x = 1f;
-            }
-            if (input.GetButtonDown(m_VerticalAxis))
-            {
-                if (move.y < 0) move.y = -1f;
-                if (move.y > 0) move.y = 1f;
-            }
-            return move;
-        }
-
-        /// <summary>
-        /// Sends a move for the axes: at once when they are pushed, again after the repeat delay
-        /// while held the same way, then at the actions-per-second rate.
-        /// </summary>
-        protected bool SendMoveEventToSelectedObject()
-        {
-            float time = Time.unscaledTime;
-            Vector2 movement = GetRawMoveVector();
-            if (Mathf.Approximately(movement.x, 0f) && Mathf.Approximately(movement.y, 0f))
-            {
-                m_ConsecutiveMoveCount = 0;
-                return false;
-            }
-
-            bool similarDir = Vector2.Dot(movement, m_LastMoveVector) > 0;
-            if (similarDir && m_ConsecutiveMoveCount > 0)
-            {
-                float wait = m_ConsecutiveMoveCount == 1 ? m_RepeatDelay : 1f / m_InputActionsPerSecond;
-                if (time < m_PrevActionTime + wait) return false;
-            }
-
-            var axisEventData = GetAxisEventData(movement.x, movement.y, 0.6f);
-            if (axisEventData.moveDir == MoveDirection.None)
-            {
-                m_ConsecutiveMoveCount = 0;
-                return false;
-            }
-
-            ExecuteEvents.Execute(eventSystem.currentSelectedGameObject, axisEventData, ExecuteEvents.moveHandler);
-            if (!similarDir) m_ConsecutiveMoveCount = 0;
-            m_ConsecutiveMoveCount++;
-            m_PrevActionTime = time;
-            m_LastMoveVector = movement;
-            return axisEventData.used;
-        }
-
-        protected bool SendUpdateEventToSelectedObject()
-        {
-            if (eventSystem.currentSelectedGameObject == null) return false;
-            var data = GetBaseEventData();
-            ExecuteEvents.Execute(eventSystem.currentSelectedGameObject, data, ExecuteEvents.updateSelectedHandler);
+            var axes = new Vector2(Device.GetAxisRaw("Horizontal"), Device.GetAxisRaw("Vertical"));
+            var dir = DirectionOf(axes);
+            if (dir == MoveDirection.None) { m_Held = MoveDirection.None; return false; }
+            float now = Time.unscaledTime;
+            if (dir == m_Held && now < m_NextMove) return false;
+            m_NextMove = now + (dir == m_Held ? NextRepeats : FirstRepeat);
+            m_Held = dir;
+            var data = new AxisEventData(eventSystem) { moveVector = axes, moveDir = dir };
+            ExecuteEvents.Execute(eventSystem.currentSelectedGameObject, data, ExecuteEvents.moveHandler);
             return data.used;
         }
 
-        protected void ProcessMouseEvent() => ProcessMouseEvent(0);
-
-        protected void ProcessMouseEvent(int id)
+        // The stronger axis, once it is pushed at least half way.
+        static MoveDirection DirectionOf(Vector2 v)
         {
-            var mouseData = GetMousePointerEventData(id);
-            var leftButtonData = mouseData.GetButtonState(PointerEventData.InputButton.Left).eventData;
+            if (Mathf.Abs(v.x) >= Mathf.Abs(v.y))
+                return v.x >= 0.5f ? MoveDirection.Right : v.x <= -0.5f ? MoveDirection.Left : MoveDirection.None;
+            return v.y >= 0.5f ? MoveDirection.Up : v.y <= -0.5f ? MoveDirection.Down : MoveDirection.None;
+        }
 
-            ProcessMousePress(leftButtonData);
-            ProcessMove(leftButtonData.buttonData);
-            ProcessDrag(leftButtonData.buttonData);
+        // ---- the mouse ----
 
-            ProcessMousePress(mouseData.GetButtonState(PointerEventData.InputButton.Right).eventData);
-            ProcessDrag(mouseData.GetButtonState(PointerEventData.InputButton.Right).eventData.buttonData);
-            ProcessMousePress(mouseData.GetButtonState(PointerEventData.InputButton.Middle).eventData);
-            ProcessDrag(mouseData.GetButtonState(PointerEventData.InputButton.Middle).eventData.buttonData);
-
-            if (!Mathf.Approximately(leftButtonData.buttonData.scrollDelta.sqrMagnitude, 0.0f))
+        void ProcessMouse()
+        {
+            var es = eventSystem;
+            Vector2 at = Device.mousePosition;
+            if (m_Mouse == null)
             {
-                var scrollHandler = ExecuteEvents.GetEventHandler<IScrollHandler>(leftButtonData.buttonData.pointerCurrentRaycast.gameObject);
-                ExecuteEvents.ExecuteHierarchy(scrollHandler, leftButtonData.buttonData, ExecuteEvents.scrollHandler);
+                m_Mouse = new PointerEventData[3];
+                for (int b = 0; b < 3; b++)
+                    m_Mouse[b] = new PointerEventData(es) { button = (PointerEventData.InputButton)b, position = at };
+            }
+            var left = m_Mouse[0];
+            var hits = new List<RaycastResult>();
+            es.RaycastAll(new PointerEventData(es) { position = at }, hits);
+            var top = hits.Find(h => h.gameObject != null);
+            foreach (var p in m_Mouse)
+            {
+                p.Reset();
+                p.delta = at - p.position;
+                p.position = at;
+                p.scrollDelta = Device.mouseScrollDelta;
+                p.pointerCurrentRaycast = top;
+                if (p != left) p.pointerEnter = left.pointerEnter;
+            }
+
+            for (int b = 0; b < 3; b++)
+            {
+                PressAndRelease(m_Mouse[b], b);
+                if (b == 0) Hover(left, top.gameObject);
+                Drag(m_Mouse[b]);
+            }
+            if (left.scrollDelta != Vector2.zero)
+                ExecuteEvents.ExecuteHierarchy(top.gameObject, left, ExecuteEvents.scrollHandler);
+        }
+
+        // Moves the hover to the target: what the pointer left (the old target and its parents) gets
+        // OnPointerExit, what it came into OnPointerEnter; a moving pointer sends OnPointerMove.
+        static void Hover(PointerEventData p, GameObject target)
+        {
+            bool moving = p.delta != Vector2.zero;
+            if (target != null && target == p.pointerEnter)
+            {
+                if (moving)
+                    foreach (var go in p.hovered.ToArray()) ExecuteEvents.Execute(go, p, ExecuteEvents.pointerMoveHandler);
+                return;
+            }
+            var now = new List<GameObject>();
+            for (var t = target != null ? target.transform : null; t != null; t = t.parent) now.Add(t.gameObject);
+            foreach (var go in p.hovered.ToArray())
+                if (!now.Contains(go)) ExecuteEvents.Execute(go, p, ExecuteEvents.pointerExitHandler);
+            var before = new List<GameObject>(p.hovered);
+            p.hovered.Clear();
+            p.pointerEnter = target;
+            foreach (var go in now)
+            {
+                p.hovered.Add(go);
+                if (before.Contains(go)) continue;
+                ExecuteEvents.Execute(go, p, ExecuteEvents.pointerEnterHandler);
+                if (moving) ExecuteEvents.Execute(go, p, ExecuteEvents.pointerMoveHandler);
             }
         }
 
-        /// <summary>
-        /// A press sends OnPointerDown up from the object under the pointer and remembers who
-        /// handles the click and the drag; the release sends OnPointerUp, then OnPointerClick when
-        /// the pointer is still over the same click handler, and ends a drag with drop/end-drag.
-        /// </summary>
-        protected void ProcessMousePress(MouseButtonEventData data)
+        // A press goes up from the object under the pointer to the first that takes it; letting go
+        // over the same clickable object clicks it.
+        void PressAndRelease(PointerEventData p, int button)
         {
-            var pointerEvent = data.buttonData;
-            var currentOverGo = pointerEvent.pointerCurrentRaycast.gameObject;
-
-            if (data.PressedThisFrame())
+            var es = eventSystem;
+            var over = p.pointerCurrentRaycast.gameObject;
+            if (Device.GetMouseButtonDown(button))
             {
-                pointerEvent.eligibleForClick = true;
-                pointerEvent.delta = Vector2.zero;
-                pointerEvent.dragging = false;
-                pointerEvent.useDragThreshold = true;
-                pointerEvent.pressPosition = pointerEvent.position;
-                pointerEvent.pointerPressRaycast = pointerEvent.pointerCurrentRaycast;
+                p.eligibleForClick = true;
+                p.delta = Vector2.zero;
+                p.dragging = false;
+                p.useDragThreshold = true;
+                p.pressPosition = p.position;
+                p.pointerPressRaycast = p.pointerCurrentRaycast;
+                // Pressing anything but the selection (or what selects it) drops the selection.
+                if (ExecuteEvents.GetEventHandler<ISelectHandler>(over) != es.currentSelectedGameObject)
+                    es.SetSelectedGameObject(null, p);
 
-                DeselectIfSelectionChanged(currentOverGo, pointerEvent);
-
-                var newPressed = ExecuteEvents.ExecuteHierarchy(currentOverGo, pointerEvent, ExecuteEvents.pointerDownHandler);
-                var newClick = ExecuteEvents.GetEventHandler<IPointerClickHandler>(currentOverGo);
-                if (newPressed == null) newPressed = newClick;
-
-                float time = Time.unscaledTime;
-                if (newPressed == pointerEvent.lastPress && time - pointerEvent.clickTime < 0.3f)
-                    ++pointerEvent.clickCount;
-                else
-                    pointerEvent.clickCount = 1;
-
-                pointerEvent.pointerPress = newPressed;
-                pointerEvent.rawPointerPress = currentOverGo;
-                pointerEvent.pointerClick = newClick;
-                pointerEvent.clickTime = time;
-
-                pointerEvent.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(currentOverGo);
-                if (pointerEvent.pointerDrag != null)
-                    ExecuteEvents.Execute(pointerEvent.pointerDrag, pointerEvent, ExecuteEvents.initializePotentialDrag);
+                var clickable = ExecuteEvents.GetEventHandler<IPointerClickHandler>(over);
+                var pressed = ExecuteEvents.ExecuteHierarchy(over, p, ExecuteEvents.pointerDownHandler);
+                if (pressed == null) pressed = clickable;
+                float now = Time.unscaledTime;
+                p.clickCount = pressed == m_LastPressed[button] && now - p.clickTime < DoubleClickTime ? p.clickCount + 1 : 1;
+                p.clickTime = now;
+                m_LastPressed[button] = pressed;
+                p.pointerPress = pressed;
+                p.pointerClick = clickable;
+                p.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(over);
+                if (p.pointerDrag != null) ExecuteEvents.Execute(p.pointerDrag, p, ExecuteEvents.initializePotentialDrag);
             }
+            if (!Device.GetMouseButtonUp(button)) return;
 
-            if (data.ReleasedThisFrame())
-                ReleaseMouse(pointerEvent, currentOverGo);
+            ExecuteEvents.Execute(p.pointerPress, p, ExecuteEvents.pointerUpHandler);
+            if (p.eligibleForClick && p.pointerClick != null && p.pointerClick == ExecuteEvents.GetEventHandler<IPointerClickHandler>(over))
+                ExecuteEvents.Execute(p.pointerClick, p, ExecuteEvents.pointerClickHandler);
+            bool dragged = p.dragging && p.pointerDrag != null;
+            if (dragged) ExecuteEvents.ExecuteHierarchy(over, p, ExecuteEvents.dropHandler);
+            p.eligibleForClick = false;
+            p.pointerPress = null;
+            p.pointerClick = null;
+            if (dragged) ExecuteEvents.Execute(p.pointerDrag, p, ExecuteEvents.endDragHandler);
+            p.dragging = false;
+            p.pointerDrag = null;
         }
 
-        private void ReleaseMouse(PointerEventData pointerEvent, GameObject currentOverGo)
+        // A pressed pointer that has moved far enough starts a drag; from then on the press no
+        // longer clicks and the drag object follows each move.
+        void Drag(PointerEventData p)
         {
-            ExecuteEvents.Execute(pointerEvent.pointerPress, pointerEvent, ExecuteEvents.pointerUpHandler);
-
-            var pointerClickHandler = ExecuteEvents.GetEventHandler<IPointerClickHandler>(currentOverGo);
-            if (pointerEvent.pointerClick != null && pointerEvent.pointerClick == pointerClickHandler && pointerEvent.eligibleForClick)
-                ExecuteEvents.Execute(pointerEvent.pointerClick, pointerEvent, ExecuteEvents.pointerClickHandler);
-            if (pointerEvent.pointerDrag != null && pointerEvent.dragging)
-                ExecuteEvents.ExecuteHierarchy(currentOverGo, pointerEvent, ExecuteEvents.dropHandler);
-
-            pointerEvent.eligibleForClick = false;
-            pointerEvent.pointerPress = null;
-            pointerEvent.rawPointerPress = null;
-            pointerEvent.pointerClick = null;
-
-            if (pointerEvent.pointerDrag != null && pointerEvent.dragging)
-                ExecuteEvents.Execute(pointerEvent.pointerDrag, pointerEvent, ExecuteEvents.endDragHandler);
-
-            pointerEvent.dragging = false;
-            pointerEvent.pointerDrag = null;
-
-            if (currentOverGo != pointerEvent.pointerEnter)
+            if (p.pointerDrag == null || p.delta == Vector2.zero) return;
+            if (!p.dragging)
             {
-                HandlePointerExitAndEnter(pointerEvent, null);
-                HandlePointerExitAndEnter(pointerEvent, currentOverGo);
+                if (p.useDragThreshold && (p.position - p.pressPosition).magnitude < DragStart) return;
+                ExecuteEvents.Execute(p.pointerDrag, p, ExecuteEvents.beginDragHandler);
+                p.dragging = true;
             }
+            if (p.pointerPress != p.pointerDrag)
+            {
+                ExecuteEvents.Execute(p.pointerPress, p, ExecuteEvents.pointerUpHandler);
+                p.eligibleForClick = false;
+                p.pointerPress = null;
+            }
+            ExecuteEvents.Execute(p.pointerDrag, p, ExecuteEvents.dragHandler);
         }
     }
 }

@@ -26,17 +26,15 @@ namespace UnityEngine.UI
 
         private Canvas canvas => GetComponent<Canvas>();
 
-        public override int sortOrderPriority
+        internal override int OverlayOrder
         {
             get
             {
                 var c = canvas;
                 if (c != null && c.rootCanvas.renderMode == RenderMode.ScreenSpaceOverlay) return SortCanvas(c).sortingOrder;
-                return base.sortOrderPriority;
+                return int.MinValue;
             }
         }
-
-        public override int renderOrderPriority => base.renderOrderPriority;
 
         /// <summary>No camera for an overlay canvas (or a screen-space one without a camera), else the canvas's camera or the main one.</summary>
         public override Camera eventCamera
@@ -99,7 +97,6 @@ namespace UnityEngine.UI
                     module = this,
                     distance = distance,
                     screenPosition = pointerPosition,
-                    displayIndex = 0,
                     index = resultAppendList.Count,
                     depth = depth,
                     sortingLayer = SortCanvas(c).sortingLayerID,

@@ -112,28 +112,8 @@ namespace UnityEngine.UI
             }
         }
 
-        /// <summary>Places the child at pos from the left (x) or top (y) edge, keeping its size.</summary>
-        protected void SetChildAlongAxis(RectTransform rect, int axis, float pos)
-            => SetChildAlongAxisWithScale(rect, axis, pos, 1f);
-
-        protected void SetChildAlongAxisWithScale(RectTransform rect, int axis, float pos, float scaleFactor)
-        {
-            if (rect == null) return;
-            Place(rect, axis, pos, rect.sizeDelta[axis], scaleFactor);
-        }
-
-        /// <summary>Places the child at pos from the left (x) or top (y) edge with the given size.</summary>
-        protected void SetChildAlongAxis(RectTransform rect, int axis, float pos, float size)
-            => SetChildAlongAxisWithScale(rect, axis, pos, size, 1f);
-
-        protected void SetChildAlongAxisWithScale(RectTransform rect, int axis, float pos, float size, float scaleFactor)
-        {
-            if (rect == null) return;
-            Place(rect, axis, pos, size, scaleFactor);
-        }
-
         /// <summary>Anchors the child to the parent's left or top edge and sets size and inset.</summary>
-        internal static void Place(RectTransform rect, int axis, float inset, float size, float scaleFactor)
+        internal static void Place(RectTransform rect, int axis, float inset, float size)
         {
             Vector2 anchorMin = rect.anchorMin, anchorMax = rect.anchorMax;
             Vector2 sizeDelta = rect.sizeDelta, position = rect.anchoredPosition, pivot = rect.pivot;
@@ -142,14 +122,14 @@ namespace UnityEngine.UI
                 anchorMin.x = 0f;
                 anchorMax.x = 0f;
                 sizeDelta.x = size;
-                position.x = inset + size * pivot.x * scaleFactor;
+                position.x = inset + size * pivot.x;
             }
             else
             {
                 anchorMin.y = 1f;
                 anchorMax.y = 1f;
                 sizeDelta.y = size;
-                position.y = -inset - size * (1f - pivot.y) * scaleFactor;
+                position.y = -inset - size * (1f - pivot.y);
             }
             rect.anchorMin = anchorMin;
             rect.anchorMax = anchorMax;

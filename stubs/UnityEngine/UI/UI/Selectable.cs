@@ -5,85 +5,46 @@ using UnityEngine.EventSystems;
 namespace UnityEngine.UI
 {
     /// <summary>
-    /// Base of the controls: interactable or not (canvas groups above can forbid it), a
-    /// selection state from the pointer and the selection (normal, highlighted, pressed,
-    /// selected, disabled) shown by tinting the target graphic, and navigation to the next
-    /// selectable when moved.
+    /// Base of the controls. It may be used or not (a canvas group above can forbid it), shows
+    /// whether it is hovered, held or selected by tinting its graphic, and hands the selection
+    /// to the nearest control in the direction of a move.
     /// </summary>
-    [AddComponentMenu("UI/Selectable")]
     public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler,
         IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
 
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
 
-        private static readonly List<Selectable> s_Selectables = new List<Selectable>();
+        static readonly List<Selectable> s_Live = new List<Selectable>();
 
-        [SerializeField] private Navigation m_Navigation = Navigation.defaultNavigation;
-        [SerializeField] private Transition m_Transition = Transition.ColorTint;
-        [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
-        [SerializeField] private Graphic m_TargetGraphic;
-        [SerializeField] private bool m_Interactable = true;
+        Transition m_Transition = Transition.ColorTint;
+        ColorBlock m_Colors = ColorBlock.defaultColorBlock;
+        Graphic m_Graphic;
+        bool m_Interactable = true;
+        bool m_Hovered, m_Held, m_Selected;
 
-        private bool isPointerInside;
-        private bool isPointerDown;
-        private bool hasSelection;
-
-        public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
-        public static int allSelectableCount => s_Selectables.Count;
-
-        public Navigation navigation
-        {
-            get => m_Navigation;
-            set
-            {
-                if (m_Navigation.Equals(value)) return;
-                m_Navigation = value;
-                OnSetProperty();
-            }
-        }
+        public Navigation navigation { get; set; } = Navigation.defaultNavigation;
 
         public Transition transition
         {
             get => m_Transition;
-            set
-            {
-                if (m_Transition == value) return;
-                m_Transition = value;
-                OnSetProperty();
-            }
+            set { if (m_Transition != value) { m_Transition = value; ShowState(); } }
         }
 
         public ColorBlock colors
         {
             get => m_Colors;
-            set
-            {
-                if (m_Colors.Equals(value)) return;
-                m_Colors = value;
-                OnSetProperty();
-            }
+            set { if (!m_Colors.Equals(value)) { m_Colors = value; ShowState(); } }
         }
 
         public Graphic targetGraphic
         {
-            get => m_TargetGraphic;
-            set
-            {
-                if (m_TargetGraphic == value) return;
-                m_TargetGraphic = value;
-                OnSetProperty();
-            }
+            get => m_Graphic;
+            set { if (m_Graphic != value) { m_Graphic = value; ShowState(); } }
         }
 
-        public Image image
-        {
-            get => m_TargetGraphic as Image;
-            set => targetGraphic = value;
-        }
-
-        /// <summary>Turning it off also drops the selection when this object has it.</summary>
+        /// <summary>Turning it off also takes the selection away from it.</summary>
         public bool interactable
         {
             get => m_Interactable;
@@ -91,238 +52,138 @@ namespace UnityEngine.UI
             {
                 if (m_Interactable == value) return;
                 m_Interactable = value;
-                if (!m_Interactable && EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject)
-                    EventSystem.current.SetSelectedGameObject(null);
-                OnSetProperty();
+                var es = EventSystem.current;
+                if (!value && es != null && es.currentSelectedGameObject == gameObject) es.SetSelectedGameObject(null);
+                ShowState();
             }
         }
 
-        protected SelectionState currentSelectionState
-        {
-            get
-            {
-                if (!IsInteractable()) return SelectionState.Disabled;
-                if (isPointerDown) return SelectionState.Pressed;
-                if (hasSelection) return SelectionState.Selected;
-                if (isPointerInside) return SelectionState.Highlighted;
-                return SelectionState.Normal;
-            }
-        }
-
-        protected Selectable() { }
+        protected SelectionState currentSelectionState =>
+            !IsInteractable() ? SelectionState.Disabled
+            : m_Held ? SelectionState.Pressed
+            : m_Selected ? SelectionState.Selected
+            : m_Hovered ? SelectionState.Highlighted
+            : SelectionState.Normal;
 
         protected override void Awake()
         {
-            if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>();
+            if (m_Graphic == null) m_Graphic = GetComponent<Graphic>();
         }
 
         protected override void OnEnable()
         {
-            base.OnEnable();
-            if (!s_Selectables.Contains(this)) s_Selectables.Add(this);
-            if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject)
-                hasSelection = true;
-            isPointerDown = false;
+            s_Live.Add(this);
+            var es = EventSystem.current;
+            m_Selected = es != null && es.currentSelectedGameObject == gameObject;
+            m_Held = false;
             DoStateTransition(currentSelectionState, true);
         }
 
+        // A control switched off forgets the pointer and the selection, and its graphic goes back to white.
         protected override void OnDisable()
         {
-            s_Selectables.Remove(this);
-            InstantClearState();
-            base.OnDisable();
+            s_Live.Remove(this);
+            m_Hovered = m_Held = m_Selected = false;
+            if (m_Transition == Transition.ColorTint) Tint(Color.white, true);
         }
 
-        private void OnSetProperty()
-        {
-            if (!IsActive()) return;
-            DoStateTransition(currentSelectionState, false);
-        }
-
-        /// <summary>True when it is interactable and no enabled canvas group above forbids it.</summary>
+        /// <summary>False when switched off, or when an enabled canvas group above forbids it.</summary>
         public virtual bool IsInteractable()
         {
             if (!m_Interactable) return false;
             for (var t = transform; t != null; t = t.parent)
             {
-                bool stop = false;
+                bool last = false;
                 foreach (var group in t.GetComponents<CanvasGroup>())
                 {
                     if (!group.enabled) continue;
                     if (!group.interactable) return false;
-                    if (group.ignoreParentGroups) stop = true;
+                    last |= group.ignoreParentGroups;
                 }
-                if (stop) break;
+                if (last) break;
             }
             return true;
         }
 
-        protected virtual void InstantClearState()
+        void ShowState()
         {
-            isPointerInside = false;
-            isPointerDown = false;
-            hasSelection = false;
-            if (m_Transition == Transition.ColorTint) StartColorTween(Color.white, true);
+            if (IsActive()) DoStateTransition(currentSelectionState, false);
         }
 
-        /// <summary>Shows the state: with the colour-tint transition the target graphic fades to its colour.</summary>
+        /// <summary>With the colour-tint transition, the graphic fades to the state's colour.</summary>
         protected virtual void DoStateTransition(SelectionState state, bool instant)
         {
-            if (!gameObject.activeInHierarchy) return;
-            Color tintColor;
-            switch (state)
-            {
-                case SelectionState.Normal: tintColor = m_Colors.normalColor; break;
-                case SelectionState.Highlighted: tintColor = m_Colors.highlightedColor; break;
-                case SelectionState.Pressed: tintColor = m_Colors.pressedColor; break;
-                case SelectionState.Selected: tintColor = m_Colors.selectedColor; break;
-                case SelectionState.Disabled: tintColor = m_Colors.disabledColor; break;
-                default: tintColor = Color.black; break;
-            }
-            if (m_Transition == Transition.ColorTint)
-                StartColorTween(tintColor * m_Colors.colorMultiplier, instant);
+            if (!gameObject.activeInHierarchy || m_Transition != Transition.ColorTint) return;
+            Color c = state == SelectionState.Highlighted ? m_Colors.highlightedColor
+                : state == SelectionState.Pressed ? m_Colors.pressedColor
+                : state == SelectionState.Selected ? m_Colors.selectedColor
+                : state == SelectionState.Disabled ? m_Colors.disabledColor
+                : m_Colors.normalColor;
+            Tint(c * m_Colors.colorMultiplier, instant);
         }
 
-        private void StartColorTween(Color targetColor, bool instant)
+        void Tint(Color c, bool instant)
         {
-            if (m_TargetGraphic == null) return;
-            m_TargetGraphic.CrossFadeColor(targetColor, instant ? 0f : m_Colors.fadeDuration, true, true);
+            if (m_Graphic != null) m_Graphic.CrossFadeColor(c, instant ? 0f : m_Colors.fadeDuration, true, true);
         }
 
-        protected bool IsHighlighted() => IsActive() && IsInteractable() && isPointerInside && !isPointerDown && !hasSelection;
-
-        protected bool IsPressed() => IsActive() && IsInteractable() && isPointerDown;
-
-        private void EvaluateAndTransitionToSelectionState()
+        void Changed()
         {
-            if (!IsActive() || !IsInteractable()) return;
-            DoStateTransition(currentSelectionState, false);
-        }
-
-        /// <summary>Makes this the event system's selection.</summary>
-        public virtual void Select()
-        {
-            if (EventSystem.current == null || EventSystem.current.alreadySelecting) return;
-            EventSystem.current.SetSelectedGameObject(gameObject);
+            if (IsActive() && IsInteractable()) DoStateTransition(currentSelectionState, false);
         }
 
         public virtual void OnPointerDown(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
-            if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
-                EventSystem.current.SetSelectedGameObject(gameObject, eventData);
-            isPointerDown = true;
-            EvaluateAndTransitionToSelectionState();
+            var es = EventSystem.current;
+            if (IsInteractable() && navigation.mode != Navigation.Mode.None && es != null) es.SetSelectedGameObject(gameObject, eventData);
+            m_Held = true;
+            Changed();
         }
 
         public virtual void OnPointerUp(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
-            isPointerDown = false;
-            EvaluateAndTransitionToSelectionState();
+            m_Held = false;
+            Changed();
         }
 
-        public virtual void OnPointerEnter(PointerEventData eventData)
-        {
-            isPointerInside = true;
-            EvaluateAndTransitionToSelectionState();
-        }
+        public virtual void OnPointerEnter(PointerEventData eventData) { m_Hovered = true; Changed(); }
+        public virtual void OnPointerExit(PointerEventData eventData) { m_Hovered = false; Changed(); }
+        public virtual void OnSelect(BaseEventData eventData) { m_Selected = true; Changed(); }
+        public virtual void OnDeselect(BaseEventData eventData) { m_Selected = false; Changed(); }
 
-        public virtual void OnPointerExit(PointerEventData eventData)
-        {
-            isPointerInside = false;
-            EvaluateAndTransitionToSelectionState();
-        }
-
-        public virtual void OnSelect(BaseEventData eventData)
-        {
-            hasSelection = true;
-            EvaluateAndTransitionToSelectionState();
-        }
-
-        public virtual void OnDeselect(BaseEventData eventData)
-        {
-            hasSelection = false;
-            EvaluateAndTransitionToSelectionState();
-        }
-
-        /// <summary>Passes the selection to the selectable in the move's direction.</summary>
         public virtual void OnMove(AxisEventData eventData)
         {
-            switch (eventData.moveDir)
-            {
-                case MoveDirection.Right: Navigate(eventData, FindSelectableOnRight()); break;
-                case MoveDirection.Up: Navigate(eventData, FindSelectableOnUp()); break;
-                case MoveDirection.Left: Navigate(eventData, FindSelectableOnLeft()); break;
-                case MoveDirection.Down: Navigate(eventData, FindSelectableOnDown()); break;
-            }
+            var dir = eventData.moveDir == MoveDirection.Left ? Vector2.left
+                : eventData.moveDir == MoveDirection.Right ? Vector2.right
+                : eventData.moveDir == MoveDirection.Up ? Vector2.up
+                : eventData.moveDir == MoveDirection.Down ? Vector2.down : Vector2.zero;
+            if (dir == Vector2.zero || navigation.mode == Navigation.Mode.None) return;
+            var next = Nearest(dir);
+            if (next != null && EventSystem.current != null) EventSystem.current.SetSelectedGameObject(next.gameObject, eventData);
         }
 
-        private void Navigate(AxisEventData eventData, Selectable sel)
+        // The usable control ahead in the direction whose centre is closest, a step sideways counting
+        // twice as far as a step ahead.
+        Selectable Nearest(Vector2 dir)
         {
-            if (sel != null && sel.IsActive()) eventData.selectedObject = sel.gameObject;
-        }
-
-        public virtual Selectable FindSelectableOnLeft()
-        {
-            if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnLeft;
-            if ((m_Navigation.mode & Navigation.Mode.Horizontal) != 0) return FindSelectable(transform.rotation * Vector3.left);
-            return null;
-        }
-
-        public virtual Selectable FindSelectableOnRight()
-        {
-            if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnRight;
-            if ((m_Navigation.mode & Navigation.Mode.Horizontal) != 0) return FindSelectable(transform.rotation * Vector3.right);
-            return null;
-        }
-
-        public virtual Selectable FindSelectableOnUp()
-        {
-            if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnUp;
-            if ((m_Navigation.mode & Navigation.Mode.Vertical) != 0) return FindSelectable(transform.rotation * Vector3.up);
-            return null;
-        }
-
-        public virtual Selectable FindSelectableOnDown()
-        {
-            if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnDown;
-            if ((m_Navigation.mode & Navigation.Mode.Vertical) != 0) return FindSelectable(transform.rotation * Vector3.down);
-            return null;
-        }
-
-        /// <summary>
-        /// The navigable selectable lying most nearly in the direction (in world space): the best
-        /// has the largest projection on the direction over its squared distance.
-        /// </summary>
-        public Selectable FindSelectable(Vector3 dir)
-        {
-            dir = dir.normalized;
-            Vector3 pos = Center(this);
-            float maxScore = float.NegativeInfinity;
+            Vector2 from = Centre(this);
             Selectable best = null;
-            foreach (var sel in s_Selectables)
+            float bestCost = float.MaxValue;
+            foreach (var other in s_Live)
             {
-                if (sel == this || sel == null) continue;
-                if (!sel.IsInteractable() || sel.navigation.mode == Navigation.Mode.None) continue;
-                Vector3 myVector = Center(sel) - pos;
-                float dot = Vector3.Dot(dir, myVector);
-                if (dot <= 0) continue;
-                float score = dot / myVector.sqrMagnitude;
-                if (score > maxScore)
-                {
-                    maxScore = score;
-                    best = sel;
-                }
+                if (other == this || !other.IsInteractable() || other.navigation.mode == Navigation.Mode.None) continue;
+                Vector2 offset = Centre(other) - from;
+                float ahead = Vector2.Dot(offset, dir);
+                if (ahead <= 0f) continue;
+                float cost = ahead + 2f * Mathf.Abs(offset.x * dir.y - offset.y * dir.x);
+                if (cost < bestCost) { bestCost = cost; best = other; }
             }
             return best;
         }
 
-        private static Vector3 Center(Selectable sel)
-        {
-            var rt = sel.transform as RectTransform;
-            if (rt == null) return sel.transform.position;
-            return rt.TransformPoint(rt.rect.center);
-        }
+        static Vector2 Centre(Selectable s)
+            => s.transform is RectTransform rt ? (Vector2)rt.TransformPoint(rt.rect.center) : (Vector2)s.transform.position;
     }
 }

@@ -3,85 +3,39 @@ using System;
 
 namespace UnityEngine.UI
 {
-    /// <summary>How a selectable passes the selection on when moved: not at all, or to the nearest in a direction.</summary>
+    /// <summary>Whether a move can take the selection to or from a selectable.</summary>
     [Serializable]
-    public struct Navigation : IEquatable<Navigation>
+    public struct Navigation
     {
-        [Flags]
-        public enum Mode
-        {
-            None = 0,
-            Horizontal = 1,
-            Vertical = 2,
-            Automatic = 3,
-            Explicit = 4,
-        }
+        public enum Mode { None, Automatic }
 
-        [SerializeField] private Mode m_Mode;
-        [SerializeField] private bool m_WrapAround;
-        [SerializeField] private Selectable m_SelectOnUp;
-        [SerializeField] private Selectable m_SelectOnDown;
-        [SerializeField] private Selectable m_SelectOnLeft;
-        [SerializeField] private Selectable m_SelectOnRight;
+        public Mode mode { get; set; }
 
-        public Mode mode { get => m_Mode; set => m_Mode = value; }
-        public bool wrapAround { get => m_WrapAround; set => m_WrapAround = value; }
-        public Selectable selectOnUp { get => m_SelectOnUp; set => m_SelectOnUp = value; }
-        public Selectable selectOnDown { get => m_SelectOnDown; set => m_SelectOnDown = value; }
-        public Selectable selectOnLeft { get => m_SelectOnLeft; set => m_SelectOnLeft = value; }
-        public Selectable selectOnRight { get => m_SelectOnRight; set => m_SelectOnRight = value; }
-
-        public static Navigation defaultNavigation => new Navigation { m_Mode = Mode.Automatic, m_WrapAround = false };
-
-        public bool Equals(Navigation other)
-            => mode == other.mode && wrapAround == other.wrapAround
-               && selectOnUp == other.selectOnUp && selectOnDown == other.selectOnDown
-               && selectOnLeft == other.selectOnLeft && selectOnRight == other.selectOnRight;
-
-        public override bool Equals(object obj) => obj is Navigation other && Equals(other);
-
-        public override int GetHashCode() => HashCode.Combine(m_Mode, m_WrapAround);
+        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
-    /// <summary>The tint of each selection state of a selectable, and how fast it fades.</summary>
+    /// <summary>The tint of each state of a selectable, and how long the tint takes to fade.</summary>
     [Serializable]
-    public struct ColorBlock : IEquatable<ColorBlock>
+    public struct ColorBlock
     {
-        [SerializeField] private Color m_NormalColor;
-        [SerializeField] private Color m_HighlightedColor;
-        [SerializeField] private Color m_PressedColor;
-        [SerializeField] private Color m_SelectedColor;
-        [SerializeField] private Color m_DisabledColor;
-        [SerializeField] private float m_ColorMultiplier;
-        [SerializeField] private float m_FadeDuration;
+        public Color normalColor { get; set; }
+        public Color highlightedColor { get; set; }
+        public Color pressedColor { get; set; }
+        public Color selectedColor { get; set; }
+        public Color disabledColor { get; set; }
+        public float colorMultiplier { get; set; }
+        public float fadeDuration { get; set; }
 
-        public Color normalColor { get => m_NormalColor; set => m_NormalColor = value; }
-        public Color highlightedColor { get => m_HighlightedColor; set => m_HighlightedColor = value; }
-        public Color pressedColor { get => m_PressedColor; set => m_PressedColor = value; }
-        public Color selectedColor { get => m_SelectedColor; set => m_SelectedColor = value; }
-        public Color disabledColor { get => m_DisabledColor; set => m_DisabledColor = value; }
-        public float colorMultiplier { get => m_ColorMultiplier; set => m_ColorMultiplier = value; }
-        public float fadeDuration { get => m_FadeDuration; set => m_FadeDuration = value; }
-
+        // Near-white states, a half-clear disabled state, a tenth of a second to fade.
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
-            m_NormalColor = new Color32(255, 255, 255, 255),
-            m_HighlightedColor = new Color32(245, 245, 245, 255),
-            m_PressedColor = new Color32(200, 200, 200, 255),
-            m_SelectedColor = new Color32(245, 245, 245, 255),
-            m_DisabledColor = new Color32(200, 200, 200, 128),
-            m_ColorMultiplier = 1.0f,
-            m_FadeDuration = 0.1f,
+            normalColor = Color.white,
+            highlightedColor = new Color32(245, 245, 245, 255),
+            pressedColor = new Color32(200, 200, 200, 255),
+            selectedColor = new Color32(245, 245, 245, 255),
+            disabledColor = new Color32(200, 200, 200, 128),
+            colorMultiplier = 1f,
+            fadeDuration = 0.1f,
         };
-
-        public bool Equals(ColorBlock other)
-            => normalColor == other.normalColor && highlightedColor == other.highlightedColor
-               && pressedColor == other.pressedColor && selectedColor == other.selectedColor
-               && disabledColor == other.disabledColor && colorMultiplier == other.colorMultiplier
-               && fadeDuration == other.fadeDuration;
-
-        public override bool Equals(object obj) => obj is ColorBlock other && Equals(other);
-
-        public override int GetHashCode() => HashCode.Combine(m_NormalColor, m_HighlightedColor, m_PressedColor, m_SelectedColor, m_DisabledColor);
     }
 }
