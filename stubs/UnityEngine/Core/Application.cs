@@ -32,7 +32,6 @@ namespace UnityEngine
                 return s_ProductName;
             }
         }
-        public static string companyName => Entry.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company ?? "";
         public static string version
         {
             get
@@ -57,12 +56,10 @@ namespace UnityEngine
                 return p;
             }
         }
-        public static string temporaryCachePath => Path.Combine(Path.GetTempPath(), productName);
 
         public static bool isBatchMode => true;
         public static bool isEditor => false;
         public static bool isPlaying => true;
-        public static bool isFocused => true;
         public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = 60;
         public static RuntimePlatform platform =>

@@ -103,14 +103,13 @@ namespace UnityEngine
         {
             if (s_Fields.TryGetValue(t, out var f)) return f;
             var list = new List<FieldInfo>();
-            bool engineType = t.Assembly == typeof(Object).Assembly;
             for (var k = t; k != null && !s_Bookkeeping.Contains(k); k = k.BaseType)
             {
                 bool stubType = k.Assembly == typeof(Object).Assembly;
                 foreach (var fi in k.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (typeof(Delegate).IsAssignableFrom(fi.FieldType)) continue;
-                    if (stubType || StandIn.CloneAllFields || IsSerialized(fi)) list.Add(fi);
+                    if (stubType || IsSerialized(fi)) list.Add(fi);
                 }
             }
             f = list.ToArray();

@@ -28,7 +28,6 @@ namespace UnityEngine.Events
             if (i >= 0) m_Runtime.RemoveAt(i);
         }
         public void RemoveAllListeners() => m_Runtime.Clear();
-        public int GetPersistentEventCount() => m_Persistent.Count;
 
         protected Delegate[] Listeners()
         {
@@ -70,21 +69,6 @@ namespace UnityEngine.Events
             foreach (UnityAction<T0> a in Listeners())
             {
                 a(arg0);
-            }
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public UnityEvent() { }
-        public void AddListener(UnityAction<T0, T1> call) => AddDelegate(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => RemoveDelegate(call);
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            foreach (UnityAction<T0, T1> a in Listeners())
-            {
-                a(arg0, arg1);
             }
         }
     }

@@ -335,20 +335,15 @@ namespace UnityEngine
     public static class Input
     {
         public static bool GetKey(KeyCode key) => false;
-        public static bool GetKey(string name) => false;
         /// Keys pressed, by the frame they go down on (no device here, so a host or test presses them).
         public static readonly System.Collections.Generic.Dictionary<KeyCode, int> PressedOnFrame = new System.Collections.Generic.Dictionary<KeyCode, int>();
         public static bool GetKeyDown(KeyCode key) => PressedOnFrame.TryGetValue(key, out int f) && f == Time.frameCount;
-        public static bool GetKeyDown(string name) => false;
-        public static bool GetKeyUp(KeyCode key) => false;
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;
         public static bool GetMouseButtonUp(int button) => false;
-        public static bool GetButtonDown(string name) => false;
         /// Axes held down, by name ("Horizontal", "Vertical"): no device here, so a host or test holds them.
         public static readonly System.Collections.Generic.Dictionary<string, float> HeldAxes = new System.Collections.Generic.Dictionary<string, float>();
         public static float GetAxisRaw(string name) => HeldAxes.TryGetValue(name, out float v) ? v : 0f;
-        public static float GetAxis(string name) => GetAxisRaw(name);
         public static string[] GetJoystickNames() => new string[0];
         public static bool anyKey => false;
         public static bool anyKeyDown => false;

@@ -79,7 +79,6 @@ namespace UnityEngine
             if (obj is Transform) { Debug.LogError("Destroying the transform component is not permitted."); return; }
             StandIn.DestroyNow(obj);
         }
-        public static void DestroyObject(Object obj) => Destroy(obj);
 
         // Called for plain objects (assets) when destroyed; GameObject and Component override the work.
         internal virtual void DestroyInternal() { m_Destroyed = true; }
@@ -90,18 +89,9 @@ namespace UnityEngine
             if (!IsAlive(go)) return;
             SceneManagement.SceneManager.MoveToDontDestroy(go.transform.root.gameObject);
         }
-
-        // ---- cloning ----
-        public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Instantiate(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Instantiate(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Instantiate(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Instantiate(original, parent, true, position, rotation);
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Instantiate(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Instantiate(original, parent, worldPositionStays, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Instantiate(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Instantiate(original, parent, true, position, rotation);
 
         // Makes a copy of a plain (non-scene) object such as a material or a scriptable object.
         internal virtual Object CloneAsset()
@@ -139,26 +129,12 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => Live<T>(false).FirstOrDefault();
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => Live<T>(includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => Live<T>(false).ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Live<T>(includeInactive).ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => Live<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => Live<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Sorted(Live<T>(false), sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => Sorted(Live<T>(inactive == FindObjectsInactive.Include), sortMode);
         static T[] Sorted<T>(IEnumerable<T> e, FindObjectsSortMode m) where T : Object
             => m == FindObjectsSortMode.InstanceID ? e.OrderBy(o => o.GetInstanceID()).ToArray() : e.ToArray();
-
-        public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
-        public static Object FindObjectOfType(Type type, bool includeInactive)
-        {
-            foreach (var go in StandIn.AllSceneObjects())
-            {
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                if (type.IsInstanceOfType(go)) return go;
-                foreach (var c in go.m_Components) if (type.IsInstanceOfType(c) && IsAlive(c)) return c;
-            }
-            return null;
-        }
     }
 }

@@ -9,7 +9,6 @@ namespace UnityEngine
         float m_X, m_Y, m_W, m_H;
         public Rect(float x, float y, float width, float height) { m_X = x; m_Y = y; m_W = width; m_H = height; }
         public Rect(Vector2 position, Vector2 size) { m_X = position.x; m_Y = position.y; m_W = size.x; m_H = size.y; }
-        public Rect(Rect r) { this = r; }
         public static Rect zero => new Rect(0, 0, 0, 0);
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
         public float x { get => m_X; set => m_X = value; }
@@ -40,20 +39,15 @@ namespace UnityEngine
     {
         int m_X, m_Y, m_W, m_H;
         public RectInt(int x, int y, int width, int height) { m_X = x; m_Y = y; m_W = width; m_H = height; }
-        public RectInt(Vector2Int position, Vector2Int size) { m_X = position.x; m_Y = position.y; m_W = size.x; m_H = size.y; }
         public int x { get => m_X; set => m_X = value; }
         public int y { get => m_Y; set => m_Y = value; }
         public int width { get => m_W; set => m_W = value; }
         public int height { get => m_H; set => m_H = value; }
         public Vector2Int position { get => new Vector2Int(m_X, m_Y); set { m_X = value.x; m_Y = value.y; } }
-        public Vector2Int size { get => new Vector2Int(m_W, m_H); set { m_W = value.x; m_H = value.y; } }
-        public Vector2 center => new Vector2(m_X + m_W / 2f, m_Y + m_H / 2f);
         public int xMin { get => Math.Min(m_X, m_X + m_W); set { int o = xMax; m_X = value; m_W = o - m_X; } }
         public int yMin { get => Math.Min(m_Y, m_Y + m_H); set { int o = yMax; m_Y = value; m_H = o - m_Y; } }
         public int xMax { get => Math.Max(m_X, m_X + m_W); set => m_W = value - m_X; }
         public int yMax { get => Math.Max(m_Y, m_Y + m_H); set => m_H = value - m_Y; }
-        public Vector2Int min => new Vector2Int(xMin, yMin);
-        public Vector2Int max => new Vector2Int(xMax, yMax);
         public bool Contains(Vector2Int p) => p.x >= xMin && p.y >= yMin && p.x < xMax && p.y < yMax;
         public bool Overlaps(RectInt o) => o.xMin < xMax && o.xMax > xMin && o.yMin < yMax && o.yMax > yMin;
         public bool Equals(RectInt o) => m_X == o.m_X && m_Y == o.m_Y && m_W == o.m_W && m_H == o.m_H;
@@ -74,9 +68,6 @@ namespace UnityEngine
         public void SetMinMax(Vector3 mn, Vector3 mx) { m_Extents = (mx - mn) * 0.5f; m_Center = mn + m_Extents; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
-        public void Expand(float amount) { m_Extents += new Vector3(amount, amount, amount) * 0.5f; }
-        public bool Contains(Vector3 p) { Vector3 a = min, b = max; return p.x >= a.x && p.y >= a.y && p.z >= a.z && p.x <= b.x && p.y <= b.y && p.z <= b.z; }
-        public bool Intersects(Bounds o) { Vector3 a = min, b = max, c = o.min, d = o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
         public static bool operator ==(Bounds a, Bounds b) => a.m_Center == b.m_Center && a.m_Extents == b.m_Extents;
         public static bool operator !=(Bounds a, Bounds b) => !(a == b);
         public bool Equals(Bounds o) => m_Center.Equals(o.m_Center) && m_Extents.Equals(o.m_Extents);
@@ -89,20 +80,13 @@ namespace UnityEngine
     {
         Vector3Int m_Position, m_Size;
         public BoundsInt(Vector3Int position, Vector3Int size) { m_Position = position; m_Size = size; }
-        public BoundsInt(int x, int y, int z, int sx, int sy, int sz) { m_Position = new Vector3Int(x, y, z); m_Size = new Vector3Int(sx, sy, sz); }
-        public Vector3Int position { get => m_Position; set => m_Position = value; }
         public Vector3Int size { get => m_Size; set => m_Size = value; }
-        public int x { get => m_Position.x; set => m_Position.x = value; }
-        public int y { get => m_Position.y; set => m_Position.y = value; }
-        public int z { get => m_Position.z; set => m_Position.z = value; }
         public int xMin => Math.Min(m_Position.x, m_Position.x + m_Size.x);
         public int yMin => Math.Min(m_Position.y, m_Position.y + m_Size.y);
         public int zMin => Math.Min(m_Position.z, m_Position.z + m_Size.z);
         public int xMax => Math.Max(m_Position.x, m_Position.x + m_Size.x);
         public int yMax => Math.Max(m_Position.y, m_Position.y + m_Size.y);
         public int zMax => Math.Max(m_Position.z, m_Position.z + m_Size.z);
-        public Vector3Int min => new Vector3Int(xMin, yMin, zMin);
-        public Vector3Int max => new Vector3Int(xMax, yMax, zMax);
         public bool Contains(Vector3Int p) => p.x >= xMin && p.y >= yMin && p.z >= zMin && p.x < xMax && p.y < yMax && p.z < zMax;
         public bool Equals(BoundsInt o) => m_Position == o.m_Position && m_Size == o.m_Size;
         public override bool Equals(object o) => o is BoundsInt b && Equals(b);

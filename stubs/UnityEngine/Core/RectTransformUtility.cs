@@ -47,8 +47,6 @@ namespace UnityEngine
             return p.x >= r.xMin + offset.x && p.y >= r.yMin + offset.y && p.x <= r.xMax - offset.z && p.y <= r.yMax - offset.w;
         }
 
-        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
-
         // The box around child's rect and its descendants' rects, in root's local space.
         public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
         {

@@ -25,7 +25,6 @@ namespace UnityEngine
         static string Norm(string path) => (path ?? "").Replace('\\', '/').Trim('/');
 
         public static void Register(string path, Object obj) { s_Objects[Norm(path)] = obj; }
-        public static void Register(string path, Func<Object> factory) { s_Factories[Norm(path)] = factory; }
 
         static Object Get(string path)
         {
@@ -49,7 +48,6 @@ namespace UnityEngine
         }
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type systemTypeInstance)
         {
             var found = As(Get(path), systemTypeInstance);
@@ -68,24 +66,6 @@ namespace UnityEngine
             s_Placeholders[key] = p;
             return p;
         }
-
-        public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
-        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
-        public static Object[] LoadAll(string path, Type systemTypeInstance)
-        {
-            string dir = Norm(path);
-            string prefix = dir.Length == 0 ? "" : dir + "/";
-            foreach (var k in s_Factories.Keys.ToList())
-                if (k.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || k.Equals(dir, StringComparison.OrdinalIgnoreCase)) Get(k);
-            return s_Objects
-                .Where(p => p.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || p.Key.Equals(dir, StringComparison.OrdinalIgnoreCase))
-                .OrderBy(p => p.Key, StringComparer.Ordinal)
-                .Select(p => As(p.Value, systemTypeInstance))
-                .Where(o => o != null)
-                .ToArray();
-        }
-
-        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
 
         internal static IEnumerable<Object> AllRegistered() => s_Objects.Values.Where(o => Object.IsAlive(o) && !(o is GameObject)).ToList();
 

@@ -15,13 +15,9 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         internal SceneManager.SceneData Data => SceneManager.Get(m_Handle);
         public string name => Data?.name;
-        public string path => Data == null ? null : "Assets/Scenes/" + Data.name + ".unity";
-        public int buildIndex => Data?.buildIndex ?? -1;
         public bool isLoaded => Data?.isLoaded ?? false;
-        public int rootCount => Data?.roots.Count ?? 0;
         public bool IsValid() => Data != null;
         public GameObject[] GetRootGameObjects() => Data == null ? new GameObject[0] : Data.roots.Where(Object.IsAlive).ToArray();
-        public void GetRootGameObjects(List<GameObject> roots) { roots.Clear(); roots.AddRange(GetRootGameObjects()); }
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
         public bool Equals(Scene o) => m_Handle == o.m_Handle;
@@ -124,27 +120,11 @@ namespace UnityEngine.SceneManagement
         }
 
         public static int sceneCount => s_Loaded.Count;
-        public static int loadedSceneCount => s_Loaded.Count;
-        public static int sceneCountInBuildSettings => s_Registered.Count;
         public static Scene GetActiveScene() => new Scene(Active.handle);
-        public static bool SetActiveScene(Scene scene)
-        {
-            var d = Get(scene.handle);
-            if (d == null || !d.isLoaded || d == s_Ddol) return false;
-            var old = Active;
-            s_Active = d;
-            if (old != d) activeSceneChanged?.Invoke(new Scene(old.handle), scene);
-            return true;
-        }
         public static Scene GetSceneAt(int index) => new Scene(s_Loaded[index].handle);
         public static Scene GetSceneByName(string name)
         {
             var d = s_Loaded.FirstOrDefault(s => s.name == name);
-            return new Scene(d?.handle ?? 0);
-        }
-        public static Scene GetSceneByBuildIndex(int index)
-        {
-            var d = s_Loaded.FirstOrDefault(s => s.buildIndex == index);
             return new Scene(d?.handle ?? 0);
         }
 
@@ -157,16 +137,8 @@ namespace UnityEngine.SceneManagement
             d.roots.Add(go);
         }
 
-        static string NameOf(int buildIndex)
-        {
-            if (buildIndex < 0 || buildIndex >= s_Registered.Count) throw new ArgumentException("Scene with build index " + buildIndex + " couldn't be loaded because it has not been registered.");
-            return s_Registered[buildIndex].Key;
-        }
-
         // Loading completes at the start of the next frame, as in Unity.
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(NameOf(sceneBuildIndex), LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadScene(NameOf(sceneBuildIndex), mode);
         public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
             if (!IsRegistered(sceneName)) { Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been registered."); return; }
@@ -174,8 +146,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(NameOf(sceneBuildIndex), LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => LoadSceneAsync(NameOf(sceneBuildIndex), mode);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
             if (!IsRegistered(sceneName)) { Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been registered."); return null; }
@@ -185,7 +155,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             var d = Get(scene.handle);
@@ -287,12 +256,6 @@ namespace UnityEngine
         public bool isDone => m_Done;
         public float progress => m_Progress;
         public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_Done) value?.Invoke(this); else m_Completed += value; }
-            remove { m_Completed -= value; }
-        }
         Action<AsyncOperation> m_Completed;
 
         internal void SetProgress(float p) => m_Progress = p;

@@ -28,11 +28,6 @@ namespace UnityEngine
         public static int height => s_Height;
         public static float dpi => 96f;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static bool fullScreen
-        {
-            get => fullScreenMode != FullScreenMode.Windowed;
-            set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed;
-        }
         public static Resolution currentResolution => new Resolution { width = s_Width, height = s_Height, refreshRateRatio = Rate };
         public static Resolution[] resolutions => new[]
         {
@@ -46,8 +41,6 @@ namespace UnityEngine
             if (height > 0) s_Height = height;
             fullScreenMode = mode;
         }
-        public static void SetResolution(int width, int height, bool fullscreen) =>
-            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
     }
 
     public static class Cursor

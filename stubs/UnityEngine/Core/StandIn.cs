@@ -16,8 +16,6 @@ namespace UnityEngine
         public static bool Uncapped { get; set; }
         // When above zero, every frame advances the clocks by this many seconds instead of the real elapsed time.
         public static float SimulatedFrameTime { get; set; }
-        // Instantiate copies the fields Unity serializes (public or [SerializeField]); when true, every field.
-        public static bool CloneAllFields { get; set; }
         // The code given to Application.Quit, once it was called.
         public static int? ExitCode => s_QuitRequested ? s_ExitCode : (int?)null;
         // Raised after LateUpdate each frame, where Unity would render (canvases hook in here).
@@ -157,8 +155,6 @@ namespace UnityEngine
 
         // True while CreatePrefab's build runs.
         public static bool BuildingPrefab => s_PrefabMode > 0;
-
-        public static bool IsPrefab(GameObject go) => go != null && go.transform.root.gameObject.m_PrefabAsset;
 
         // ---------------- frame ----------------
 

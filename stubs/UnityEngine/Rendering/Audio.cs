@@ -14,7 +14,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -49,46 +48,15 @@ namespace UnityEngine
         double m_StartedAt = -1;
         float m_StartTime;
         bool m_Paused;
-        float m_PausedAt;
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public bool ignoreListenerPause { get; set; }
 
         static double Now => AudioSettings.dspTime;
-
-        float Elapsed => m_Paused ? m_PausedAt : m_StartTime + (float)((Now - m_StartedAt) * Math.Abs(pitch));
-
-        public bool isPlaying
-        {
-            get
-            {
-                if (m_StartedAt < 0 || m_Paused || clip == null) return false;
-                if (loop) return true;
-                return Elapsed < clip.length;
-            }
-        }
-
-        public float time
-        {
-            get
-            {
-                if (m_StartedAt < 0 || clip == null) return 0f;
-                float t = Elapsed;
-                if (loop && clip.length > 0f) t %= clip.length;
-                return Math.Min(t, clip.length);
-            }
-            set
-            {
-                if (m_Paused) m_PausedAt = value;
-                else { m_StartTime = value; m_StartedAt = m_StartedAt < 0 ? -1 : Now; }
-            }
-        }
 
         public void Play()
         {
@@ -96,29 +64,11 @@ namespace UnityEngine
             m_StartTime = 0f;
             m_StartedAt = Now;
         }
-
-        public void Stop()
-        {
-            m_Paused = false;
-            m_StartedAt = -1;
-        }
-
-        public void Pause()
-        {
-            if (m_StartedAt < 0 || m_Paused) return;
-            m_PausedAt = Elapsed;
-            m_Paused = true;
-        }
-
-        // One-shots play over whatever the source is playing and change none of its state.
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 
     public sealed class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 
     public static class AudioSettings

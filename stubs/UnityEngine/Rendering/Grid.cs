@@ -23,8 +23,6 @@ namespace UnityEngine
                 s.y != 0f ? (int)Math.Floor(localPosition.y / s.y) : 0,
                 s.z != 0f ? (int)Math.Floor(localPosition.z / s.z) : 0);
         }
-
-        public Vector3 CellToWorld(Vector3Int cellPosition) => transform.TransformPoint(CellToLocal(cellPosition));
         public Vector3Int WorldToCell(Vector3 worldPosition) => LocalToCell(transform.InverseTransformPoint(worldPosition));
     }
 

@@ -14,11 +14,6 @@ namespace UnityEngine
             { "Default", 0 }, { "TransparentFX", 1 }, { "Ignore Raycast", 2 }, { "Water", 4 }, { "UI", 5 },
         };
 
-        public int value { get; set; }
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
-
         public static int NameToLayer(string layerName)
             => layerName != null && Builtin.TryGetValue(layerName, out int layer) ? layer : -1;
 
@@ -30,7 +25,6 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
         public float distance { get; internal set; }
         public Vector3 point { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public class Collider : Component

@@ -23,8 +23,6 @@ namespace UnityEngine
         public int height { get; set; }
         public int depthBufferBits { get; set; }
         public RenderTextureFormat colorFormat { get; set; }
-
-        public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0) { }
         public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits)
         {
             this.width = width; this.height = height;
@@ -38,8 +36,6 @@ namespace UnityEngine
         public int depth { get; set; }
         bool m_Created;
         internal bool m_Temporary;
-
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             m_Width = width; m_Height = height;
@@ -66,9 +62,6 @@ namespace UnityEngine
 
         // Temporary textures are pooled by size and format, as the callers expect of GetTemporary.
         static readonly List<RenderTexture> s_Pool = new List<RenderTexture>();
-
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
         {
             for (int i = 0; i < s_Pool.Count; i++)
@@ -107,7 +100,6 @@ namespace UnityEngine
     {
         // Clears the active render target; nothing is drawn here.
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth) { }
     }
 
     public static class ScreenCapture

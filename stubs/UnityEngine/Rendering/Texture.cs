@@ -72,12 +72,6 @@ namespace UnityEngine
             throw new NotSupportedException("Can't set the size of a Texture2D; use Reinitialize.");
         }
 
-        public bool Reinitialize(int width, int height) { Allocate(width, height); return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            this.format = format; Allocate(width, height); return true;
-        }
-
         public bool isReadable => m_Readable;
 
         static Texture2D s_White, s_Black;
@@ -91,18 +85,6 @@ namespace UnityEngine
                     for (int i = 0; i < s_White.m_Pixels32.Length; i++) s_White.m_Pixels32[i] = new Color32(255, 255, 255, 255);
                 }
                 return s_White;
-            }
-        }
-        public static Texture2D blackTexture
-        {
-            get
-            {
-                if (!IsAlive(s_Black))
-                {
-                    s_Black = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityBlack", hideFlags = HideFlags.HideAndDontSave };
-                    for (int i = 0; i < s_Black.m_Pixels32.Length; i++) s_Black.m_Pixels32[i] = new Color32(0, 0, 0, 255);
-                }
-                return s_Black;
             }
         }
 
@@ -142,22 +124,6 @@ namespace UnityEngine
         Color Get(int i) => m_PixelsF != null ? m_PixelsF[i] : (Color)m_Pixels32[i];
         Color32 Get32(int i) => m_PixelsF != null ? (Color32)m_PixelsF[i] : m_Pixels32[i];
 
-        int Index(int x, int y)
-        {
-            // Out-of-range reads follow the wrap mode, as sampling would.
-            if (wrapMode == TextureWrapMode.Repeat)
-            {
-                x %= m_Width; if (x < 0) x += m_Width;
-                y %= m_Height; if (y < 0) y += m_Height;
-            }
-            else
-            {
-                x = Math.Clamp(x, 0, m_Width - 1);
-                y = Math.Clamp(y, 0, m_Height - 1);
-            }
-            return y * m_Width + x;
-        }
-
         void CheckBlock(int x, int y, int w, int h, int length)
         {
             if (x < 0 || y < 0 || w < 0 || h < 0 || x + w > m_Width || y + h > m_Height)
@@ -165,15 +131,11 @@ namespace UnityEngine
             if (length < w * h)
                 throw new ArgumentException("Array size must be at least width*height");
         }
-
-        public Color GetPixel(int x, int y) => Get(Index(x, y));
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
             Put(y * m_Width + x, color);
         }
-
-        public Color[] GetPixels() => GetPixels(0, 0, m_Width, m_Height);
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
             CheckBlock(x, y, blockWidth, blockHeight, blockWidth * blockHeight);

@@ -47,13 +47,6 @@ namespace UnityEngine.Tilemaps
         public TileBase GetTile(Vector3Int position) => m_Tiles.TryGetValue(position, out var t) && t != null ? t : null;
         public bool HasTile(Vector3Int position) => GetTile(position) != null;
 
-        public void ClearAllTiles()
-        {
-            m_Tiles.Clear();
-            m_Origin = default;
-            m_Size = default;
-        }
-
         public Vector3Int size => m_Size;
         public BoundsInt cellBounds => new BoundsInt(m_Origin, m_Size);
 

@@ -7,7 +7,6 @@ namespace UnityEngine.EventSystems
     /// </summary>
     public class BaseInput : UIBehaviour
     {
-        public virtual string compositionString => Input.inputString;
         public virtual bool mousePresent => Input.mousePresent;
         public virtual Vector2 mousePosition => Input.mousePosition;
         public virtual Vector2 mouseScrollDelta => Input.mouseScrollDelta;

@@ -21,7 +21,5 @@ namespace UnityEngine.EventSystems
 
         /// <summary>Called by the layout code when the RectTransform's size has changed.</summary>
         protected virtual void OnRectTransformDimensionsChange() { }
-
-        internal void NotifyRectTransformDimensionsChange() => OnRectTransformDimensionsChange();
     }
 }

@@ -44,12 +44,8 @@ namespace TMPro
 
         public FaceInfo faceInfo { get => m_FaceInfo; set => m_FaceInfo = value; }
         public int atlasPadding { get => m_AtlasPadding; set => m_AtlasPadding = value; }
-        public int atlasWidth => m_AtlasWidth;
-        public int atlasHeight => m_AtlasHeight;
-        public GlyphRenderMode atlasRenderMode => m_AtlasRenderMode;
         public AtlasPopulationMode atlasPopulationMode { get => m_AtlasPopulationMode; set => m_AtlasPopulationMode = value; }
         public bool isMultiAtlasTexturesEnabled { get => m_IsMultiAtlasTexturesEnabled; set => m_IsMultiAtlasTexturesEnabled = value; }
-        public Font sourceFontFile => m_SourceFontFile;
 
         /// <summary>A font asset made from a font: named after it, with its own material.</summary>
         public static TMP_FontAsset CreateFontAsset(Font font, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode,

@@ -105,11 +105,6 @@ namespace TMPro
     /// <summary>The rebuild queue of world-space (non-canvas) texts; canvas texts use the UI's queue.</summary>
     public class TMP_UpdateManager
     {
-        private static TMP_UpdateManager s_Instance;
-
-        private readonly List<TMP_Text> m_GraphicRebuildQueue = new List<TMP_Text>();
-
-        public static TMP_UpdateManager instance => s_Instance ??= new TMP_UpdateManager();
     }
 
     /// <summary>A child mesh a TMP text uses for characters from another font or material.</summary>

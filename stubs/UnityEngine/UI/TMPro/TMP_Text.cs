@@ -276,8 +276,6 @@ namespace TMPro
             }
             return m_preferredValues;
         }
-
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(m_text, width, height, false);
         public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity, false);
         public Vector2 GetPreferredValues(string text, float width, float height) => GetPreferredValues(text, width, height, false);
 
@@ -341,8 +339,6 @@ namespace TMPro
                 if ((flags & TMP_VertexDataUpdateFlags.Vertices) != 0 && meshInfo.vertices != null) meshInfo.mesh.vertices = meshInfo.vertices;
             }
         }
-
-        public virtual void UpdateVertexData() => UpdateVertexData(TMP_VertexDataUpdateFlags.All);
 
         public override void Rebuild(CanvasUpdate update)
         {

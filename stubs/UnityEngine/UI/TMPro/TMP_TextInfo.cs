@@ -11,7 +11,6 @@ namespace TMPro
         public uint unicode { get; set; }
         public Glyph glyph { get; set; }
         public uint glyphIndex { get; set; }
-        public float scale { get; set; } = 1f;
     }
 
     /// <summary>One laid-out character: where it sits and the quad its glyph covers, in the text's local space.</summary>
@@ -48,7 +47,6 @@ namespace TMPro
         public int characterCount;
         public int visibleCharacterCount;
         public int spaceCount;
-        public int wordCount;
         public int firstCharacterIndex;
         public int firstVisibleCharacterIndex;
         public int lastCharacterIndex;

@@ -66,7 +66,6 @@ namespace TMPro
             public float width;
             public float maxSize;
             public float baseline;
-            public float offsetX;
         }
 
         internal sealed class Result

@@ -58,9 +58,6 @@ namespace UnityEngine.UI
         public static void RegisterCanvasElementForGraphicRebuild(ICanvasElement element)
             => instance.InternalRegisterCanvasElementForGraphicRebuild(element);
 
-        public static bool TryRegisterCanvasElementForGraphicRebuild(ICanvasElement element)
-            => instance.InternalRegisterCanvasElementForGraphicRebuild(element);
-
         public static void UnRegisterCanvasElementForRebuild(ICanvasElement element)
         {
             var registry = instance;

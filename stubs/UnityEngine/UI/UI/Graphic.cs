@@ -228,10 +228,6 @@ namespace UnityEngine.UI
         /// <summary>The rect of the graphic (no pixel snapping here).</summary>
         public Rect GetPixelAdjustedRect() => rectTransform.rect;
 
-        public Vector2 PixelAdjustPoint(Vector2 point) => point;
-
-        public virtual void SetNativeSize() { }
-
         /// <summary>
         /// True unless a canvas group above stops raycasts or a raycast filter above (a mask)
         /// rejects the point. A nested canvas that overrides sorting ends the walk.
@@ -293,9 +289,6 @@ namespace UnityEngine.UI
             }
             m_ColorTween = StartCoroutine(ColorTween(renderer, start, target, duration, ignoreTimeScale));
         }
-
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
-            => CrossFadeColor(new Color(1f, 1f, 1f, alpha), duration, ignoreTimeScale, true, false);
 
         private void StopColorTween()
         {

@@ -12,9 +12,6 @@ namespace UnityEngine.UI
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public enum OriginHorizontal { Left, Right }
         public enum OriginVertical { Bottom, Top }
-        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
-        public enum Origin180 { Bottom, Left, Top, Right }
-        public enum Origin360 { Bottom, Right, Top, Left }
 
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private Type m_Type = Type.Simple;
@@ -22,9 +19,7 @@ namespace UnityEngine.UI
         [SerializeField] private bool m_FillCenter = true;
         [SerializeField] private FillMethod m_FillMethod = FillMethod.Radial360;
         [SerializeField] private float m_FillAmount = 1.0f;
-        [SerializeField] private bool m_FillClockwise = true;
         [SerializeField] private int m_FillOrigin;
-        [SerializeField] private bool m_UseSpriteMesh;
         [SerializeField] private float m_PixelsPerUnitMultiplier = 1.0f;
 
         private Sprite m_OverrideSprite;
@@ -40,18 +35,6 @@ namespace UnityEngine.UI
             }
         }
 
-        /// <summary>A sprite shown instead of the sprite (e.g. a sprite-swap transition), or null.</summary>
-        public Sprite overrideSprite
-        {
-            get => activeSprite;
-            set
-            {
-                if (m_OverrideSprite == value) return;
-                m_OverrideSprite = value;
-                SetAllDirty();
-            }
-        }
-
         private Sprite activeSprite => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite;
 
         public Type type { get => m_Type; set { if (m_Type != value) { m_Type = value; SetVerticesDirty(); } } }
@@ -59,9 +42,6 @@ namespace UnityEngine.UI
         public bool fillCenter { get => m_FillCenter; set { if (m_FillCenter != value) { m_FillCenter = value; SetVerticesDirty(); } } }
         public FillMethod fillMethod { get => m_FillMethod; set { if (m_FillMethod != value) { m_FillMethod = value; SetVerticesDirty(); m_FillOrigin = 0; } } }
         public float fillAmount { get => m_FillAmount; set { float v = Mathf.Clamp01(value); if (m_FillAmount != v) { m_FillAmount = v; SetVerticesDirty(); } } }
-        public bool fillClockwise { get => m_FillClockwise; set { if (m_FillClockwise != value) { m_FillClockwise = value; SetVerticesDirty(); } } }
-        public int fillOrigin { get => m_FillOrigin; set { if (m_FillOrigin != value) { m_FillOrigin = value; SetVerticesDirty(); } } }
-        public bool useSpriteMesh { get => m_UseSpriteMesh; set { if (m_UseSpriteMesh != value) { m_UseSpriteMesh = value; SetVerticesDirty(); } } }
         public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); }
 
         /// <summary>Sprite pixels per canvas unit: the sprite's pixels per unit over the reference 100, times the multiplier.</summary>
@@ -74,8 +54,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public bool hasBorder => activeSprite != null && activeSprite.border.sqrMagnitude > 0f;
-
         public override Texture mainTexture
         {
             get
@@ -83,17 +61,6 @@ namespace UnityEngine.UI
                 if (activeSprite != null && activeSprite.texture != null) return activeSprite.texture;
                 return base.mainTexture;
             }
-        }
-
-        /// <summary>Sizes the rect to the sprite's pixel size over pixelsPerUnit.</summary>
-        public override void SetNativeSize()
-        {
-            if (activeSprite == null) return;
-            float w = activeSprite.rect.width / pixelsPerUnit;
-            float h = activeSprite.rect.height / pixelsPerUnit;
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(w, h);
-            SetAllDirty();
         }
 
         public virtual void CalculateLayoutInputHorizontal() { }

@@ -28,8 +28,6 @@ namespace UnityEngine.UI
 
         public Graphic graphic => GetComponent<Graphic>();
 
-        public virtual bool MaskEnabled() => IsActive() && graphic != null;
-
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera)
         {
             if (!isActiveAndEnabled) return true;

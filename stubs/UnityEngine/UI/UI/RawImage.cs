@@ -32,16 +32,5 @@ namespace UnityEngine.UI
         }
 
         public override Texture mainTexture => m_Texture != null ? m_Texture : base.mainTexture;
-
-        /// <summary>Sizes the rect to the texture's pixels times the UV rect.</summary>
-        public override void SetNativeSize()
-        {
-            var tex = mainTexture;
-            if (tex == null) return;
-            int w = Mathf.RoundToInt(tex.width * uvRect.width);
-            int h = Mathf.RoundToInt(tex.height * uvRect.height);
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(w, h);
-        }
     }
 }

@@ -17,14 +17,11 @@ namespace UnityEngine.UI
         private static readonly HashSet<MaskableGraphic> s_Clipped = new HashSet<MaskableGraphic>();
 
         [SerializeField] private Vector4 m_Padding;
-        [SerializeField] private Vector2Int m_Softness;
 
         public RectTransform rectTransform => transform as RectTransform;
 
         /// <summary>Insets of the clip rect: x left, y bottom, z right, w top.</summary>
         public Vector4 padding { get => m_Padding; set => m_Padding = value; }
-
-        public Vector2Int softness { get => m_Softness; set => m_Softness = value; }
 
         /// <summary>The clip rect in the mask's local space.</summary>
         public Rect canvasRect

@@ -71,21 +71,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public int numberOfSteps
-        {
-            get => m_NumberOfSteps;
-            set
-            {
-                if (m_NumberOfSteps == value) return;
-                m_NumberOfSteps = value;
-                Set(m_Value, true);
-                UpdateVisuals();
-            }
-        }
-
         public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         private void Set(float input, bool sendCallback)
         {

@@ -15,7 +15,6 @@ namespace UnityEngine.UI
         public VertexHelper() { }
 
         public int currentVertCount => m_Positions.Count;
-        public int currentIndexCount => m_Indices.Count;
 
         public void Clear()
         {
