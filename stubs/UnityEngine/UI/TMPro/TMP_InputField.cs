@@ -13,7 +13,6 @@ namespace TMPro
     /// backspace deletes before it, and Return submits and ends the edit. The text is shown in the
     /// text component.
     /// </summary>
-    [AddComponentMenu("UI/TextMeshPro - Input Field")]
     public class TMP_InputField : Selectable, IUpdateSelectedHandler, IPointerClickHandler, ISubmitHandler
     {
         [Serializable] public class SubmitEvent : UnityEvent<string> { }

@@ -105,6 +105,9 @@ namespace TMPro
     /// <summary>The rebuild queue of world-space (non-canvas) texts; canvas texts use the UI's queue.</summary>
     public class TMP_UpdateManager
     {
+        // The game reads these two through reflection by name (WeirdLook); nothing makes the instance.
+        private static TMP_UpdateManager s_Instance;
+        private readonly List<TMP_Text> m_GraphicRebuildQueue = new List<TMP_Text>();
     }
 
     /// <summary>A child mesh a TMP text uses for characters from another font or material.</summary>

@@ -5,7 +5,6 @@ using UnityEngine.UI;
 namespace TMPro
 {
     /// <summary>A TMP text on a canvas; it reports its preferred size to the layout.</summary>
-    [AddComponentMenu("UI/TextMeshPro - Text (UI)")]
     [RequireComponent(typeof(RectTransform))]
     [RequireComponent(typeof(CanvasRenderer))]
     public class TextMeshProUGUI : TMP_Text, ILayoutElement

@@ -6,52 +6,34 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    /// <summary>
-    /// A selectable that invokes onClick when clicked with the left button or submitted, while it
-    /// is active and interactable.
-    /// </summary>
-    [AddComponentMenu("UI/Button")]
+    /// <summary>A control that runs onClick when clicked with the left button or submitted, while it can be used.</summary>
     public class Button : Selectable, IPointerClickHandler, ISubmitHandler
     {
         [Serializable]
         public class ButtonClickedEvent : UnityEvent { }
 
-        [SerializeField] private ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
-        protected Button() { }
-
-        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
-
-        private void Press()
-        {
-            if (!IsActive() || !IsInteractable()) return;
-            m_OnClick.Invoke();
-        }
+        bool Usable => IsActive() && IsInteractable();
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            Press();
+            if (eventData.button == PointerEventData.InputButton.Left && Usable) onClick.Invoke();
         }
 
-        /// <summary>Clicks, and shows the pressed state for the fade duration.</summary>
+        // A submit clicks, and the button looks pressed for as long as its tint takes to fade.
         public virtual void OnSubmit(BaseEventData eventData)
         {
-            Press();
-            if (!IsActive() || !IsInteractable()) return;
+            if (!Usable) return;
+            onClick.Invoke();
+            if (!Usable) return;
             DoStateTransition(SelectionState.Pressed, false);
-            StartCoroutine(OnFinishSubmit());
+            StartCoroutine(LetGo());
         }
 
-        private IEnumerator OnFinishSubmit()
+        IEnumerator LetGo()
         {
-            float fadeTime = colors.fadeDuration;
-            float elapsedTime = 0f;
-            while (elapsedTime < fadeTime)
-            {
-                elapsedTime += Time.unscaledDeltaTime;
-                yield return null;
-            }
+            yield return new WaitForSecondsRealtime(colors.fadeDuration);
             DoStateTransition(currentSelectionState, false);
         }
     }

@@ -8,7 +8,6 @@ namespace UnityEngine.UI
     /// reference resolution, or a physical size) and sets it on the canvas, then fits the
     /// screen-space canvas to the screen (FitToScreen).
     /// </summary>
-    [AddComponentMenu("Layout/Canvas Scaler")]
     [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : UIBehaviour
     {
@@ -21,7 +20,7 @@ namespace UnityEngine.UI
         [SerializeField] protected float m_ScaleFactor = 1;
         [SerializeField] protected Vector2 m_ReferenceResolution = new Vector2(800, 600);
         [SerializeField] protected ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
-        [Range(0, 1)] [SerializeField] protected float m_MatchWidthOrHeight = 0;
+        [SerializeField] protected float m_MatchWidthOrHeight = 0;
         [SerializeField] protected Unit m_PhysicalUnit = Unit.Points;
         [SerializeField] protected float m_FallbackScreenDPI = 96;
         [SerializeField] protected float m_DefaultSpriteDPI = 96;

@@ -1,160 +1,111 @@
 // A plain stand-in for Unity's UI package, written for this game; not Unity's code.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.UI
 {
-    /// <summary>The stages of a canvas update.</summary>
-    public enum CanvasUpdate
-    {
-        Prelayout = 0,
-        Layout = 1,
-        PostLayout = 2,
-        PreRender = 3,
-        LatePreRender = 4,
-        MaxUpdateValue = 5,
-    }
+    /// <summary>The steps of a canvas update that an element is rebuilt in.</summary>
+    public enum CanvasUpdate { Layout, PostLayout, PreRender }
 
-    /// <summary>An element that the canvas update rebuilds (a layout root or a graphic).</summary>
+    /// <summary>What the canvas update rebuilds: a layout tree or a graphic.</summary>
     public interface ICanvasElement
     {
         void Rebuild(CanvasUpdate executing);
         Transform transform { get; }
         void LayoutComplete();
-        void GraphicUpdateComplete();
         bool IsDestroyed();
     }
 
     /// <summary>
-    /// The queues of layouts and graphics waiting to be rebuilt. Once a frame, when the canvases
-    /// are about to be drawn, the dirty layouts are rebuilt (parents first), then the dirty
-    /// graphics, and the queues are emptied.
+    /// What waits to be rebuilt. Once a frame, before the canvases would be drawn, the queued
+    /// layouts are rebuilt (those nearest the root first), then the queued graphics; a layout
+    /// queued during the layout step waits for the next frame.
     /// </summary>
     public class CanvasUpdateRegistry
     {
-        private static CanvasUpdateRegistry s_Instance;
+        static CanvasUpdateRegistry s_Registry;
 
-        private bool m_PerformingLayoutUpdate;
-        private bool m_PerformingGraphicUpdate;
+        readonly List<ICanvasElement> m_Layouts = new List<ICanvasElement>();
+        // The game reads this one through reflection by name (WeirdLook).
+        readonly List<ICanvasElement> m_GraphicRebuildQueue = new List<ICanvasElement>();
+        readonly HashSet<ICanvasElement> m_LayoutQueued = new HashSet<ICanvasElement>(), m_GraphicQueued = new HashSet<ICanvasElement>();
+        bool m_LayingOut, m_Drawing;
 
-        private readonly List<ICanvasElement> m_LayoutRebuildQueue = new List<ICanvasElement>();
-        private readonly List<ICanvasElement> m_GraphicRebuildQueue = new List<ICanvasElement>();
-        private readonly HashSet<ICanvasElement> m_LayoutQueued = new HashSet<ICanvasElement>();
-        private readonly HashSet<ICanvasElement> m_GraphicQueued = new HashSet<ICanvasElement>();
+        CanvasUpdateRegistry() { Canvas.willRenderCanvases += Update; }
 
-        protected CanvasUpdateRegistry()
-        {
-            Canvas.willRenderCanvases += PerformUpdate;
-        }
-
-        public static CanvasUpdateRegistry instance => s_Instance ??= new CanvasUpdateRegistry();
+        public static CanvasUpdateRegistry instance => s_Registry ??= new CanvasUpdateRegistry();
 
         public static void RegisterCanvasElementForLayoutRebuild(ICanvasElement element)
-            => instance.InternalRegisterCanvasElementForLayoutRebuild(element);
-
-        public static bool TryRegisterCanvasElementForLayoutRebuild(ICanvasElement element)
-            => instance.InternalRegisterCanvasElementForLayoutRebuild(element);
+        {
+            var r = instance;
+            if (element != null && !r.m_LayingOut && r.m_LayoutQueued.Add(element)) r.m_Layouts.Add(element);
+        }
 
         public static void RegisterCanvasElementForGraphicRebuild(ICanvasElement element)
-            => instance.InternalRegisterCanvasElementForGraphicRebuild(element);
+        {
+            var r = instance;
+            if (element != null && !r.m_Drawing && r.m_GraphicQueued.Add(element)) r.m_GraphicRebuildQueue.Add(element);
+        }
 
         public static void UnRegisterCanvasElementForRebuild(ICanvasElement element)
         {
-            var registry = instance;
-            if (!registry.m_PerformingLayoutUpdate && registry.m_LayoutQueued.Remove(element))
-                registry.m_LayoutRebuildQueue.Remove(element);
-            if (!registry.m_PerformingGraphicUpdate && registry.m_GraphicQueued.Remove(element))
-                registry.m_GraphicRebuildQueue.Remove(element);
+            var r = instance;
+            if (!r.m_LayingOut && r.m_Layouts.Remove(element)) r.m_LayoutQueued.Remove(element);
+            if (!r.m_Drawing && r.m_GraphicRebuildQueue.Remove(element)) r.m_GraphicQueued.Remove(element);
         }
 
-        public static bool IsRebuildingLayout() => instance.m_PerformingLayoutUpdate;
-        public static bool IsRebuildingGraphics() => instance.m_PerformingGraphicUpdate;
+        public static bool IsRebuildingLayout() => instance.m_LayingOut;
+        public static bool IsRebuildingGraphics() => instance.m_Drawing;
 
-        private bool InternalRegisterCanvasElementForLayoutRebuild(ICanvasElement element)
+        static bool Alive(ICanvasElement e) => e != null && !e.IsDestroyed() && !(e is Object o && o == null);
+
+        static int Depth(Transform t)
         {
-            // Layouts dirtied while the layout is being rebuilt are not queued again.
-            if (element == null || m_PerformingLayoutUpdate) return false;
-            if (!m_LayoutQueued.Add(element)) return false;
-            m_LayoutRebuildQueue.Add(element);
-            return true;
+            int depth = 0;
+            for (var p = t != null ? t.parent : null; p != null; p = p.parent) depth++;
+            return depth;
         }
 
-        private bool InternalRegisterCanvasElementForGraphicRebuild(ICanvasElement element)
-        {
-            if (element == null || m_PerformingGraphicUpdate) return false;
-            if (!m_GraphicQueued.Add(element)) return false;
-            m_GraphicRebuildQueue.Add(element);
-            return true;
-        }
-
-        private static bool IsValid(ICanvasElement element)
-        {
-            if (element == null || element.IsDestroyed()) return false;
-            if (element is Object unityObject && unityObject == null) return false;
-            return true;
-        }
-
-        private static int ParentCount(Transform t)
-        {
-            int count = 0;
-            for (var p = t != null ? t.parent : null; p != null; p = p.parent) count++;
-            return count;
-        }
-
-        /// <summary>Rebuilds the dirty layouts, clips to the rect masks, then rebuilds the dirty graphics.</summary>
-        private void PerformUpdate()
+        void Update()
         {
             LayoutRebuilder.MarkChangedLayouts();
 
-            m_PerformingLayoutUpdate = true;
+            m_LayingOut = true;
             try
             {
-                var layouts = new List<ICanvasElement>();
-                foreach (var element in m_LayoutRebuildQueue)
-                    if (IsValid(element)) layouts.Add(element);
-                layouts.Sort((a, b) => ParentCount(a.transform).CompareTo(ParentCount(b.transform)));
-                for (int stage = (int)CanvasUpdate.Prelayout; stage <= (int)CanvasUpdate.PostLayout; stage++)
-                    foreach (var element in layouts) Run(element, (CanvasUpdate)stage);
-                foreach (var element in layouts) element.LayoutComplete();
+                var layouts = m_Layouts.Where(Alive).OrderBy(e => Depth(e.transform)).ToList();
+                foreach (var step in new[] { CanvasUpdate.Layout, CanvasUpdate.PostLayout })
+                    foreach (var e in layouts) Run(e, step);
+                foreach (var e in layouts) e.LayoutComplete();
             }
             finally
             {
-                m_LayoutRebuildQueue.Clear();
                 m_LayoutQueued.Clear();
-                m_PerformingLayoutUpdate = false;
+                m_Layouts.Clear();
+                m_LayingOut = false;
             }
 
             Graphic.NotifyResizedGraphics();
             RectMask2D.PerformClipping();
 
-            m_PerformingGraphicUpdate = true;
+            m_Drawing = true;
             try
             {
-                var graphics = new List<ICanvasElement>();
-                foreach (var element in m_GraphicRebuildQueue)
-                    if (IsValid(element)) graphics.Add(element);
-                for (int stage = (int)CanvasUpdate.PreRender; stage < (int)CanvasUpdate.MaxUpdateValue; stage++)
-                    foreach (var element in graphics) Run(element, (CanvasUpdate)stage);
-                foreach (var element in graphics) element.GraphicUpdateComplete();
+                foreach (var e in m_GraphicRebuildQueue.Where(Alive).ToList()) Run(e, CanvasUpdate.PreRender);
             }
             finally
             {
-                m_GraphicRebuildQueue.Clear();
                 m_GraphicQueued.Clear();
-                m_PerformingGraphicUpdate = false;
+                m_GraphicRebuildQueue.Clear();
+                m_Drawing = false;
             }
         }
 
-        private static void Run(ICanvasElement element, CanvasUpdate stage)
+        static void Run(ICanvasElement element, CanvasUpdate step)
         {
-            try
-            {
-                if (IsValid(element)) element.Rebuild(stage);
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
-            }
+            try { if (Alive(element)) element.Rebuild(step); }
+            catch (Exception e) { Debug.LogException(e); }
         }
     }
 }

@@ -3,60 +3,49 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    /// <summary>Sizes its own RectTransform to the min or preferred size of its layout elements.</summary>
-    [AddComponentMenu("Layout/Content Size Fitter")]
+    /// <summary>Sizes its own RectTransform, on each axis it fits, to the preferred size of its layout elements.</summary>
     [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour, ILayoutSelfController, IWatchedLayout
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize }
 
-        [SerializeField] protected FitMode m_HorizontalFit = FitMode.Unconstrained;
-        [SerializeField] protected FitMode m_VerticalFit = FitMode.Unconstrained;
+        FitMode m_Horizontal, m_Vertical;
 
-        private int m_LastSignature;
+        public FitMode horizontalFit { get => m_Horizontal; set { if (m_Horizontal != value) { m_Horizontal = value; Dirty(); } } }
+        public FitMode verticalFit { get => m_Vertical; set { if (m_Vertical != value) { m_Vertical = value; Dirty(); } } }
 
-        public FitMode horizontalFit { get => m_HorizontalFit; set { if (m_HorizontalFit != value) { m_HorizontalFit = value; SetDirty(); } } }
-        public FitMode verticalFit { get => m_VerticalFit; set { if (m_VerticalFit != value) { m_VerticalFit = value; SetDirty(); } } }
+        RectTransform Rect => transform as RectTransform;
 
-        private RectTransform rectTransform => transform as RectTransform;
-
-        RectTransform IWatchedLayout.watchedRect => rectTransform;
-        int IWatchedLayout.lastSignature { get => m_LastSignature; set => m_LastSignature = value; }
-        void IWatchedLayout.MarkLayoutDirty() => SetDirty();
+        RectTransform IWatchedLayout.watchedRect => Rect;
+        int IWatchedLayout.lastSignature { get; set; }
+        void IWatchedLayout.MarkLayoutDirty() => Dirty();
 
         protected override void OnEnable()
         {
-            base.OnEnable();
             LayoutRebuilder.Watch(this);
-            SetDirty();
+            Dirty();
         }
 
         protected override void OnDisable()
         {
             LayoutRebuilder.Unwatch(this);
-            LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
-            base.OnDisable();
+            LayoutRebuilder.MarkLayoutForRebuild(Rect);
         }
 
-        protected override void OnRectTransformDimensionsChange() => SetDirty();
+        protected override void OnRectTransformDimensionsChange() => Dirty();
 
-        public virtual void SetLayoutHorizontal() => HandleSelfFittingAlongAxis(0);
+        public virtual void SetLayoutHorizontal() => Fit(0, m_Horizontal);
+        public virtual void SetLayoutVertical() => Fit(1, m_Vertical);
 
-        public virtual void SetLayoutVertical() => HandleSelfFittingAlongAxis(1);
-
-        private void HandleSelfFittingAlongAxis(int axis)
+        void Fit(int axis, FitMode mode)
         {
-            FitMode fitting = axis == 0 ? horizontalFit : verticalFit;
-            if (fitting == FitMode.Unconstrained) return;
-            var rect = rectTransform;
-            float size = fitting == FitMode.MinSize ? LayoutUtility.GetMinSize(rect, axis) : LayoutUtility.GetPreferredSize(rect, axis);
-            rect.SetSizeWithCurrentAnchors((RectTransform.Axis)axis, size);
+            if (mode == FitMode.PreferredSize)
+                Rect.SetSizeWithCurrentAnchors((RectTransform.Axis)axis, LayoutUtility.GetPreferredSize(Rect, axis));
         }
 
-        protected void SetDirty()
+        void Dirty()
         {
-            if (!IsActive()) return;
-            LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
+            if (IsActive()) LayoutRebuilder.MarkLayoutForRebuild(Rect);
         }
     }
 }

@@ -193,7 +193,6 @@ namespace UnityEngine.UI
 
         public virtual void LayoutComplete() { }
 
-        public virtual void GraphicUpdateComplete() { }
 
         /// <summary>Builds the mesh: OnPopulateMesh, then every enabled IMeshModifier on the object.</summary>
         protected virtual void UpdateGeometry()

@@ -10,7 +10,6 @@ namespace UnityEngine.UI
     /// refuses, front-most (drawn last) first. Graphics of nested canvases belong to those
     /// canvases' raycasters.
     /// </summary>
-    [AddComponentMenu("Event/Graphic Raycaster")]
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {

@@ -5,7 +5,6 @@ namespace UnityEngine.UI
     /// Shows a sprite (nothing is drawn here): it keeps the sprite and how it is drawn (simple,
     /// sliced, tiled, filled), reports the sprite's size to the layout, and sets its native size.
     /// </summary>
-    [AddComponentMenu("UI/Image")]
     public class Image : MaskableGraphic, ILayoutElement
     {
         public enum Type { Simple, Sliced, Tiled, Filled }

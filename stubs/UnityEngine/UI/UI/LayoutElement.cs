@@ -4,51 +4,35 @@ using UnityEngine.EventSystems;
 namespace UnityEngine.UI
 {
     /// <summary>
-    /// Overrides the sizes a layout group reads for its object (negative = not set), or takes the
-    /// object out of layout.
+    /// Gives a layout group the sizes of its object (a negative size is left to others), or takes
+    /// the object out of layout. Any change lays the layout out again.
     /// </summary>
     [RequireComponent(typeof(RectTransform))]
     public class LayoutElement : UIBehaviour, ILayoutElement, ILayoutIgnorer
     {
-        [SerializeField] private bool m_IgnoreLayout = false;
-        [SerializeField] private float m_MinWidth = -1;
-        [SerializeField] private float m_MinHeight = -1;
-        [SerializeField] private float m_PreferredWidth = -1;
-        [SerializeField] private float m_PreferredHeight = -1;
-        [SerializeField] private float m_FlexibleWidth = -1;
-        [SerializeField] private float m_FlexibleHeight = -1;
-        [SerializeField] private int m_LayoutPriority = 1;
+        bool m_Ignore;
+        float m_MinW = -1, m_MinH = -1, m_PrefW = -1, m_PrefH = -1, m_FlexW = -1, m_FlexH = -1;
 
-        public virtual bool ignoreLayout { get => m_IgnoreLayout; set { if (m_IgnoreLayout != value) { m_IgnoreLayout = value; SetDirty(); } } }
-        public virtual float minWidth { get => m_MinWidth; set { if (m_MinWidth != value) { m_MinWidth = value; SetDirty(); } } }
-        public virtual float minHeight { get => m_MinHeight; set { if (m_MinHeight != value) { m_MinHeight = value; SetDirty(); } } }
-        public virtual float preferredWidth { get => m_PreferredWidth; set { if (m_PreferredWidth != value) { m_PreferredWidth = value; SetDirty(); } } }
-        public virtual float preferredHeight { get => m_PreferredHeight; set { if (m_PreferredHeight != value) { m_PreferredHeight = value; SetDirty(); } } }
-        public virtual float flexibleWidth { get => m_FlexibleWidth; set { if (m_FlexibleWidth != value) { m_FlexibleWidth = value; SetDirty(); } } }
-        public virtual float flexibleHeight { get => m_FlexibleHeight; set { if (m_FlexibleHeight != value) { m_FlexibleHeight = value; SetDirty(); } } }
-        public virtual int layoutPriority { get => m_LayoutPriority; set { if (m_LayoutPriority != value) { m_LayoutPriority = value; SetDirty(); } } }
+        public bool ignoreLayout { get => m_Ignore; set => Change(ref m_Ignore, value); }
+        public float minWidth { get => m_MinW; set => Change(ref m_MinW, value); }
+        public float minHeight { get => m_MinH; set => Change(ref m_MinH, value); }
+        public float preferredWidth { get => m_PrefW; set => Change(ref m_PrefW, value); }
+        public float preferredHeight { get => m_PrefH; set => Change(ref m_PrefH, value); }
+        public float flexibleWidth { get => m_FlexW; set => Change(ref m_FlexW, value); }
+        public float flexibleHeight { get => m_FlexH; set => Change(ref m_FlexH, value); }
+        public int layoutPriority => 1;
 
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public virtual void CalculateLayoutInputVertical() { }
+        public void CalculateLayoutInputHorizontal() { }
+        public void CalculateLayoutInputVertical() { }
 
-        protected override void OnEnable()
+        void Change<T>(ref T field, T value)
         {
-            base.OnEnable();
-            SetDirty();
+            if (Equals(field, value)) return;
+            field = value;
+            if (IsActive()) LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform);
         }
 
-        protected override void OnDisable()
-        {
-            SetDirty(true);
-            base.OnDisable();
-        }
-
-        protected void SetDirty() => SetDirty(false);
-
-        private void SetDirty(bool disabling)
-        {
-            if (!disabling && !IsActive()) return;
-            LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform);
-        }
+        protected override void OnEnable() => LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform);
+        protected override void OnDisable() => LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform);
     }
 }

@@ -1,6 +1,7 @@
 // A plain stand-in for Unity's UI package, written for this game; not Unity's code.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.UI
 {
@@ -13,121 +14,80 @@ namespace UnityEngine.UI
     }
 
     /// <summary>
-    /// Lays out a tree of RectTransforms: first every layout element works out its sizes (children
-    /// before parents) and the controllers set the widths (parents before children), then the same
-    /// for the heights.
+    /// Lays out a tree of RectTransforms, one axis after the other, widths first: the layout
+    /// elements work out their sizes (children before their group), then the controllers set
+    /// sizes and places (parents before children, each rect's self-fitters before its groups).
     /// </summary>
     public class LayoutRebuilder : ICanvasElement
     {
-        private static readonly List<IWatchedLayout> s_Watched = new List<IWatchedLayout>();
+        static readonly List<IWatchedLayout> s_Watched = new List<IWatchedLayout>();
 
-        private readonly RectTransform m_ToRebuild;
+        readonly RectTransform m_Root;
 
-        private LayoutRebuilder(RectTransform root) { m_ToRebuild = root; }
+        LayoutRebuilder(RectTransform root) { m_Root = root; }
 
-        public Transform transform => m_ToRebuild;
+        // ---- a queued rebuild of one tree, for the canvas update ----
 
-        public bool IsDestroyed() => m_ToRebuild == null;
-
-        public void Rebuild(CanvasUpdate executing)
-        {
-            if (executing == CanvasUpdate.Layout) RebuildNow(m_ToRebuild);
-        }
-
+        public Transform transform => m_Root;
+        public bool IsDestroyed() => m_Root == null;
+        public void Rebuild(CanvasUpdate executing) { if (executing == CanvasUpdate.Layout) ForceRebuildLayoutImmediate(m_Root); }
         public void LayoutComplete() { }
 
-        public void GraphicUpdateComplete() { }
-
-        public override bool Equals(object obj) => obj is LayoutRebuilder other && other.m_ToRebuild == m_ToRebuild;
-
-        public override int GetHashCode() => m_ToRebuild != null ? m_ToRebuild.GetHashCode() : 0;
-
-        public override string ToString() => "(Layout Rebuilder for) " + m_ToRebuild;
+        // One queued rebuild per root.
+        public override bool Equals(object obj) => obj is LayoutRebuilder other && other.m_Root == m_Root;
+        public override int GetHashCode() => m_Root != null ? m_Root.GetHashCode() : 0;
 
         /// <summary>Lays out the tree under the rect at once.</summary>
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) => RebuildNow(layoutRoot);
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
+        {
+            if (layoutRoot == null) return;
+            for (int axis = 0; axis < 2; axis++)
+            {
+                Measure(layoutRoot, axis);
+                Control(layoutRoot, axis);
+            }
+        }
 
         /// <summary>
-        /// Queues the layout that the rect belongs to for the next canvas update: the topmost of
-        /// the layout groups directly above it, or the rect itself when it controls a layout.
+        /// Queues for the next canvas update the layout the rect takes part in: from the rect up
+        /// through the layout groups right above it, the topmost; nothing when that is the rect and
+        /// it controls no layout.
         /// </summary>
         public static void MarkLayoutForRebuild(RectTransform rect)
         {
-            if (rect == null || rect.gameObject == null) return;
-            var layoutRoot = rect;
-            while (true)
-            {
-                var parent = layoutRoot.parent as RectTransform;
-                if (!HasEnabled<ILayoutGroup>(parent)) break;
-                layoutRoot = parent;
-            }
-            if (layoutRoot == rect && !HasEnabled<ILayoutController>(layoutRoot)) return;
-            CanvasUpdateRegistry.TryRegisterCanvasElementForLayoutRebuild(new LayoutRebuilder(layoutRoot));
+            if (rect == null) return;
+            var root = rect;
+            while (root.parent is RectTransform parent && Has<ILayoutGroup>(parent)) root = parent;
+            if (root == rect && !Has<ILayoutController>(rect)) return;
+            CanvasUpdateRegistry.RegisterCanvasElementForLayoutRebuild(new LayoutRebuilder(root));
         }
 
-        private static void RebuildNow(RectTransform root)
-        {
-            if (root == null || root.gameObject == null) return;
-            PerformLayoutCalculation(root, e => e.CalculateLayoutInputHorizontal());
-            PerformLayoutControl(root, e => e.SetLayoutHorizontal());
-            PerformLayoutCalculation(root, e => e.CalculateLayoutInputVertical());
-            PerformLayoutControl(root, e => e.SetLayoutVertical());
-        }
-
-        private static void PerformLayoutControl(RectTransform rect, Action<ILayoutController> action)
+        // A group's children are measured before the group (only a group reads its children).
+        static void Measure(RectTransform rect, int axis)
         {
             if (rect == null) return;
-            var controllers = Enabled<ILayoutController>(rect);
-            // A rect without controllers ends the walk: controllers further down are their own roots.
-            if (controllers.Count == 0) return;
-
-            // Self-fitters go first, so the groups place the children in the rect's final size.
-            foreach (var c in controllers)
-                if (c is ILayoutSelfController) action(c);
-            foreach (var c in controllers)
-                if (!(c is ILayoutSelfController)) action(c);
-
-            for (int i = 0; i < rect.childCount; i++)
-                PerformLayoutControl(rect.GetChild(i) as RectTransform, action);
+            if (Has<ILayoutGroup>(rect))
+                for (int i = 0; i < rect.childCount; i++) Measure(rect.GetChild(i) as RectTransform, axis);
+            foreach (var e in Live<ILayoutElement>(rect))
+                if (axis == 0) e.CalculateLayoutInputHorizontal(); else e.CalculateLayoutInputVertical();
         }
 
-        private static void PerformLayoutCalculation(RectTransform rect, Action<ILayoutElement> action)
+        // A rect without controllers ends the walk: controllers further down are roots of their own.
+        static void Control(RectTransform rect, int axis)
         {
             if (rect == null) return;
-            var elements = Enabled<ILayoutElement>(rect);
-            // Children are measured first, but only under a layout group, which reads them.
-            if (HasEnabled<ILayoutGroup>(rect))
-            {
-                for (int i = 0; i < rect.childCount; i++)
-                    PerformLayoutCalculation(rect.GetChild(i) as RectTransform, action);
-            }
-            foreach (var e in elements) action(e);
+            var controllers = Live<ILayoutController>(rect);
+            if (controllers.Length == 0) return;
+            foreach (var c in controllers.OrderBy(c => c is ILayoutSelfController ? 0 : 1))
+                if (axis == 0) c.SetLayoutHorizontal(); else c.SetLayoutVertical();
+            for (int i = 0; i < rect.childCount; i++) Control(rect.GetChild(i) as RectTransform, axis);
         }
 
-        private static List<T> Enabled<T>(RectTransform rect) where T : class
-        {
-            var result = new List<T>();
-            if (rect == null) return result;
-            foreach (var component in rect.GetComponents<Component>())
-            {
-                if (!(component is T t)) continue;
-                if (component is Behaviour behaviour && !behaviour.isActiveAndEnabled) continue;
-                result.Add(t);
-            }
-            return result;
-        }
+        // The rect's components of the kind that are alive and, when they can be, enabled.
+        static T[] Live<T>(RectTransform rect) where T : class
+            => rect.GetComponents<Component>().Where(c => c is T && (!(c is Behaviour b) || b.isActiveAndEnabled)).Cast<T>().ToArray();
 
-        private static bool HasEnabled<T>(RectTransform rect) where T : class
-        {
-            if (rect == null) return false;
-            foreach (var component in rect.GetComponents<Component>())
-            {
-                if (!(component is T)) continue;
-                if (component is Behaviour behaviour && !behaviour.isActiveAndEnabled) continue;
-                return true;
-            }
-            return false;
-        }
+        static bool Has<T>(RectTransform rect) where T : class => Live<T>(rect).Length > 0;
 
         // ---- change watch: sizes and children that changed without telling the layout ----
 

@@ -4,56 +4,37 @@ using System;
 namespace UnityEngine.UI
 {
     /// <summary>
-    /// Reads a RectTransform's layout sizes from its enabled ILayoutElement components: the one
-    /// with the highest layout priority wins, the largest value among equals; negative values are
-    /// ignored.
+    /// The layout sizes of a RectTransform, read from its enabled layout elements: of those that
+    /// give a value (a negative one gives none), the ones of the highest priority decide, the
+    /// largest value among them winning; 0 when none gives one. The preferred size is never below
+    /// the minimum.
     /// </summary>
     public static class LayoutUtility
     {
-        public static float GetMinSize(RectTransform rect, int axis) => axis == 0 ? GetMinWidth(rect) : GetMinHeight(rect);
-        public static float GetPreferredSize(RectTransform rect, int axis) => axis == 0 ? GetPreferredWidth(rect) : GetPreferredHeight(rect);
-        public static float GetFlexibleSize(RectTransform rect, int axis) => axis == 0 ? GetFlexibleWidth(rect) : GetFlexibleHeight(rect);
+        public static float GetMinSize(RectTransform rect, int axis) => Read(rect, e => axis == 0 ? e.minWidth : e.minHeight);
 
-        public static float GetMinWidth(RectTransform rect) => GetLayoutProperty(rect, e => e.minWidth, 0);
-        public static float GetPreferredWidth(RectTransform rect)
-            => Mathf.Max(GetLayoutProperty(rect, e => e.minWidth, 0), GetLayoutProperty(rect, e => e.preferredWidth, 0));
-        public static float GetFlexibleWidth(RectTransform rect) => GetLayoutProperty(rect, e => e.flexibleWidth, 0);
+        public static float GetPreferredSize(RectTransform rect, int axis)
+            => Mathf.Max(GetMinSize(rect, axis), Read(rect, e => axis == 0 ? e.preferredWidth : e.preferredHeight));
 
-        public static float GetMinHeight(RectTransform rect) => GetLayoutProperty(rect, e => e.minHeight, 0);
-        public static float GetPreferredHeight(RectTransform rect)
-            => Mathf.Max(GetLayoutProperty(rect, e => e.minHeight, 0), GetLayoutProperty(rect, e => e.preferredHeight, 0));
-        public static float GetFlexibleHeight(RectTransform rect) => GetLayoutProperty(rect, e => e.flexibleHeight, 0);
+        public static float GetFlexibleSize(RectTransform rect, int axis) => Read(rect, e => axis == 0 ? e.flexibleWidth : e.flexibleHeight);
 
-        public static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue)
-            => GetLayoutProperty(rect, property, defaultValue, out _);
+        public static float GetPreferredHeight(RectTransform rect) => GetPreferredSize(rect, 1);
 
-        public static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue, out ILayoutElement source)
+        static float Read(RectTransform rect, Func<ILayoutElement, float> value)
         {
-            source = null;
-            if (rect == null) return 0;
-            float value = defaultValue;
-            int maxPriority = int.MinValue;
-            foreach (var component in rect.GetComponents<Component>())
+            if (rect == null) return 0f;
+            float best = 0f;
+            int? priority = null;
+            foreach (var c in rect.GetComponents<Component>())
             {
-                if (!(component is ILayoutElement element)) continue;
-                if (component is Behaviour behaviour && !behaviour.isActiveAndEnabled) continue;
-                int priority = element.layoutPriority;
-                if (priority < maxPriority) continue;
-                float prop = property(element);
-                if (prop < 0) continue;
-                if (priority > maxPriority)
-                {
-                    value = prop;
-                    maxPriority = priority;
-                    source = element;
-                }
-                else if (prop > value)
-                {
-                    value = prop;
-                    source = element;
-                }
+                if (!(c is ILayoutElement e) || (c is Behaviour b && !b.isActiveAndEnabled)) continue;
+                float v = value(e);
+                if (v < 0f) continue;
+                int p = e.layoutPriority;
+                if (priority == null || p > priority) { priority = p; best = v; }
+                else if (p == priority && v > best) best = v;
             }
-            return value;
+            return best;
         }
     }
 }

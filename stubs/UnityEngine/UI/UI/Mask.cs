@@ -7,7 +7,6 @@ namespace UnityEngine.UI
     /// Clips its children to the shape of its graphic. Nothing is drawn here; the mask keeps
     /// whether its own graphic shows, and pointer hits outside its rect are refused.
     /// </summary>
-    [AddComponentMenu("UI/Mask")]
     [RequireComponent(typeof(RectTransform))]
     public class Mask : UIBehaviour, ICanvasRaycastFilter
     {

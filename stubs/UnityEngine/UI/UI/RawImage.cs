@@ -2,7 +2,6 @@
 namespace UnityEngine.UI
 {
     /// <summary>Shows a texture (nothing is drawn here): it keeps the texture and its UV rect.</summary>
-    [AddComponentMenu("UI/Raw Image")]
     public class RawImage : MaskableGraphic
     {
         [SerializeField] private Texture m_Texture;

@@ -9,7 +9,6 @@ namespace UnityEngine.UI
     /// maskable graphics under it that lie wholly outside the clip rect are culled; pointer hits
     /// outside it are refused.
     /// </summary>
-    [AddComponentMenu("UI/Rect Mask 2D")]
     [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour, ICanvasRaycastFilter
     {

@@ -264,6 +264,5 @@ namespace UnityEngine.UI
 
         public virtual void LayoutComplete() => m_LaidOut = true;
 
-        public virtual void GraphicUpdateComplete() { }
     }
 }

@@ -5,10 +5,9 @@ using UnityEngine.Events;
 namespace UnityEngine.UI
 {
     /// <summary>
-    /// A bar with a handle: value (0..1, optionally in steps) places the handle within its
-    /// parent, size is the handle's share of the bar, and onValueChanged reports changes.
+    /// A bar with a handle: the value (0 to 1) places the handle along the bar in its direction,
+    /// the size is the handle's share of the bar, and a changed value is reported.
     /// </summary>
-    [AddComponentMenu("UI/Scrollbar")]
     [RequireComponent(typeof(RectTransform))]
     public class Scrollbar : Selectable
     {
@@ -17,100 +16,53 @@ namespace UnityEngine.UI
         [Serializable]
         public class ScrollEvent : UnityEvent<float> { }
 
-        [SerializeField] private RectTransform m_HandleRect;
-        [SerializeField] private Direction m_Direction = Direction.LeftToRight;
-        [SerializeField] private float m_Value;
-        [SerializeField] private float m_Size = 0.2f;
-        [SerializeField] private int m_NumberOfSteps = 0;
-        [SerializeField] private ScrollEvent m_OnValueChanged = new ScrollEvent();
+        RectTransform m_Handle;
+        Direction m_Direction;
+        float m_Value, m_Size = 0.2f;
 
-        protected Scrollbar() { }
+        public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
 
-        public RectTransform handleRect
-        {
-            get => m_HandleRect;
-            set
-            {
-                if (m_HandleRect == value) return;
-                m_HandleRect = value;
-                UpdateVisuals();
-            }
-        }
-
-        public Direction direction
-        {
-            get => m_Direction;
-            set
-            {
-                if (m_Direction == value) return;
-                m_Direction = value;
-                UpdateVisuals();
-            }
-        }
+        public RectTransform handleRect { get => m_Handle; set { m_Handle = value; PlaceHandle(); } }
+        public Direction direction { get => m_Direction; set { m_Direction = value; PlaceHandle(); } }
 
         public float value
         {
-            get
+            get => m_Value;
+            set
             {
-                float val = m_Value;
-                if (m_NumberOfSteps > 1) val = Mathf.Round(val * (m_NumberOfSteps - 1)) / (m_NumberOfSteps - 1);
-                return val;
+                float v = Mathf.Clamp01(value);
+                if (v == m_Value) return;
+                m_Value = v;
+                PlaceHandle();
+                onValueChanged.Invoke(v);
             }
-            set => Set(value, true);
         }
 
         public float size
         {
             get => m_Size;
-            set
-            {
-                float v = Mathf.Clamp01(value);
-                if (m_Size == v) return;
-                m_Size = v;
-                UpdateVisuals();
-            }
-        }
-
-        public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-
-        private void Set(float input, bool sendCallback)
-        {
-            float currentValue = m_Value;
-            m_Value = Mathf.Clamp01(input);
-            if (currentValue == value) return;
-            UpdateVisuals();
-            if (sendCallback) m_OnValueChanged.Invoke(value);
+            set { m_Size = Mathf.Clamp01(value); PlaceHandle(); }
         }
 
         protected override void OnEnable()
         {
             base.OnEnable();
-            UpdateVisuals();
+            PlaceHandle();
         }
 
-        private int axis => (m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft) ? 0 : 1;
-
-        private bool reverseValue => m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom;
-
-        /// <summary>Anchors the handle over its share of the parent at the value.</summary>
-        private void UpdateVisuals()
+        // The handle spans its share of the bar; the value slides it from the bar's start to its end.
+        void PlaceHandle()
         {
-            if (m_HandleRect == null) return;
-            Vector2 anchorMin = Vector2.zero;
-            Vector2 anchorMax = Vector2.one;
-            float movement = Mathf.Clamp01(value) * (1 - size);
-            if (reverseValue)
-            {
-                anchorMin[axis] = 1 - movement - size;
-                anchorMax[axis] = 1 - movement;
-            }
-            else
-            {
-                anchorMin[axis] = movement;
-                anchorMax[axis] = movement + size;
-            }
-            m_HandleRect.anchorMin = anchorMin;
-            m_HandleRect.anchorMax = anchorMax;
+            if (m_Handle == null) return;
+            int axis = m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft ? 0 : 1;
+            bool backwards = m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom;
+            float from = m_Value * (1f - m_Size);
+            if (backwards) from = 1f - from - m_Size;
+            Vector2 min = Vector2.zero, max = Vector2.one;
+            min[axis] = from;
+            max[axis] = from + m_Size;
+            m_Handle.anchorMin = min;
+            m_Handle.anchorMax = max;
         }
     }
 }

@@ -5,56 +5,49 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    /// <summary>
-    /// An on/off switch: a left click or a submit flips isOn and invokes onValueChanged; its
-    /// check graphic shows while on.
-    /// </summary>
-    [AddComponentMenu("UI/Toggle")]
+    /// <summary>An on/off switch: a left click or a submit flips isOn and reports it; the check graphic shows while on.</summary>
     public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
     {
         [Serializable]
         public class ToggleEvent : UnityEvent<bool> { }
 
-        [SerializeField] public Graphic graphic;
-        [SerializeField] private bool m_IsOn;
+        public Graphic graphic;
         public ToggleEvent onValueChanged = new ToggleEvent();
+        bool m_On;
 
-        protected Toggle() { }
-
-        public bool isOn
-        {
-            get => m_IsOn;
-            set => Set(value, true);
-        }
+        public bool isOn { get => m_On; set => Set(value, true); }
 
         public void SetIsOnWithoutNotify(bool value) => Set(value, false);
 
-        private void Set(bool value, bool sendCallback)
+        void Set(bool value, bool report)
         {
-            if (m_IsOn == value) return;
-            m_IsOn = value;
-            if (graphic != null) graphic.canvasRenderer.SetAlpha(m_IsOn ? 1f : 0f);
-            if (sendCallback) onValueChanged.Invoke(m_IsOn);
+            if (m_On == value) return;
+            m_On = value;
+            ShowCheck();
+            if (report) onValueChanged.Invoke(m_On);
+        }
+
+        void ShowCheck()
+        {
+            if (graphic != null) graphic.canvasRenderer.SetAlpha(m_On ? 1f : 0f);
         }
 
         protected override void OnEnable()
         {
             base.OnEnable();
-            if (graphic != null) graphic.canvasRenderer.SetAlpha(m_IsOn ? 1f : 0f);
+            ShowCheck();
         }
 
-        private void InternalToggle()
+        void Flip()
         {
-            if (!IsActive() || !IsInteractable()) return;
-            isOn = !isOn;
+            if (IsActive() && IsInteractable()) isOn = !isOn;
         }
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            InternalToggle();
+            if (eventData.button == PointerEventData.InputButton.Left) Flip();
         }
 
-        public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
+        public virtual void OnSubmit(BaseEventData eventData) => Flip();
     }
 }
