@@ -16,44 +16,44 @@ namespace TMPro
     {
         private static readonly Dictionary<(int, char), TMP_TextElement> s_Elements = new Dictionary<(int, char), TMP_TextElement>();
 
-        [SerializeField] protected string m_text = string.Empty;
-        [SerializeField] protected TMP_FontAsset m_fontAsset;
-        [SerializeField] protected Material m_sharedMaterial;
-        [SerializeField] protected float m_fontSize = 36;
-        [SerializeField] protected float m_fontSizeBase = 36;
-        [SerializeField] protected float m_fontSizeMin = 18;
-        [SerializeField] protected float m_fontSizeMax = 72;
-        [SerializeField] protected bool m_enableAutoSizing;
-        [SerializeField] protected FontStyles m_fontStyle = FontStyles.Normal;
-        [SerializeField] protected TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
-        [SerializeField] protected float m_characterSpacing;
-        [SerializeField] protected float m_lineSpacing;
-        [SerializeField] protected Vector4 m_margin = Vector4.zero;
-        [SerializeField] protected int m_maxVisibleCharacters = 99999;
-        [SerializeField] protected TextOverflowModes m_overflowMode = TextOverflowModes.Overflow;
-        [SerializeField] protected TextWrappingModes m_TextWrappingMode = TextWrappingModes.Normal;
-        [SerializeField] protected bool m_isRichText = true;
-        [SerializeField] protected bool m_overrideHtmlColors;
-        [SerializeField] protected Color32 m_outlineColor = new Color32(0, 0, 0, 255);
-        [SerializeField] protected float m_outlineWidth;
+        [SerializeField] protected string _text = string.Empty;
+        [SerializeField] protected TMP_FontAsset _font;
+        [SerializeField] protected Material _material;
+        [SerializeField] protected float _size = 36;
+        [SerializeField] protected float _baseSize = 36;
+        [SerializeField] protected float _autoSizeMin = 18;
+        [SerializeField] protected float _autoSizeMax = 72;
+        [SerializeField] protected bool _autoSize;
+        [SerializeField] protected FontStyles _style = FontStyles.Normal;
+        [SerializeField] protected TextAlignmentOptions _alignment = TextAlignmentOptions.TopLeft;
+        [SerializeField] protected float _characterSpacing;
+        [SerializeField] protected float _lineSpacing;
+        [SerializeField] protected Vector4 _margin = Vector4.zero;
+        [SerializeField] protected int _maxVisible = 99999;
+        [SerializeField] protected TextOverflowModes _overflow = TextOverflowModes.Overflow;
+        [SerializeField] protected TextWrappingModes _wrapping = TextWrappingModes.Normal;
+        [SerializeField] protected bool _richText = true;
+        [SerializeField] protected bool _ignoreColorTags;
+        [SerializeField] protected Color32 _outlineColor = new Color32(0, 0, 0, 255);
+        [SerializeField] protected float _outlineWidth;
 
-        protected TMP_TextInfo m_textInfo;
-        protected bool m_havePropertiesChanged = true;
-        protected bool m_isAwake;
-        private bool m_isTextOverflowing;
-        private bool m_isTextTruncated;
-        private int m_preferredKey;
-        private Vector2 m_preferredValues;
+        protected TMP_TextInfo _info;
+        protected bool _dirty = true;
+        protected bool _awake;
+        private bool _overflowing;
+        private bool _truncated;
+        private int _preferredFor;
+        private Vector2 _preferred;
 
         /// <summary>The text; setting it lays the text out again at the next canvas update.</summary>
         public virtual string text
         {
-            get => m_text;
+            get => _text;
             set
             {
-                if (m_text == value) return;
-                m_text = value ?? string.Empty;
-                m_havePropertiesChanged = true;
+                if (_text == value) return;
+                _text = value ?? string.Empty;
+                _dirty = true;
                 SetVerticesDirty();
                 SetLayoutDirty();
             }
@@ -61,12 +61,12 @@ namespace TMPro
 
         public TMP_FontAsset font
         {
-            get => m_fontAsset;
+            get => _font;
             set
             {
-                if (m_fontAsset == value) return;
-                m_fontAsset = value;
-                if (m_fontAsset != null) m_sharedMaterial = m_fontAsset.material;
+                if (_font == value) return;
+                _font = value;
+                if (_font != null) _material = _font.material;
                 Changed();
                 SetMaterialDirty();
             }
@@ -75,12 +75,12 @@ namespace TMPro
         /// <summary>The material of the font that the text renders with.</summary>
         public virtual Material fontSharedMaterial
         {
-            get => m_sharedMaterial != null ? m_sharedMaterial : m_fontAsset != null ? m_fontAsset.material : null;
+            get => _material != null ? _material : _font != null ? _font.material : null;
             set
             {
-                if (m_sharedMaterial == value) return;
-                m_sharedMaterial = value;
-                m_havePropertiesChanged = true;
+                if (_material == value) return;
+                _material = value;
+                _dirty = true;
                 SetMaterialDirty();
             }
         }
@@ -88,63 +88,63 @@ namespace TMPro
         /// <summary>The size in points; with auto-sizing, the size the last layout chose.</summary>
         public float fontSize
         {
-            get => m_fontSize;
+            get => _size;
             set
             {
-                if (m_fontSize == value && m_fontSizeBase == value) return;
-                m_fontSize = value;
-                if (!m_enableAutoSizing) m_fontSizeBase = m_fontSize;
+                if (_size == value && _baseSize == value) return;
+                _size = value;
+                if (!_autoSize) _baseSize = _size;
                 Changed();
             }
         }
 
-        public float fontSizeMin { get => m_fontSizeMin; set { if (m_fontSizeMin != value) { m_fontSizeMin = value; Changed(); } } }
-        public float fontSizeMax { get => m_fontSizeMax; set { if (m_fontSizeMax != value) { m_fontSizeMax = value; Changed(); } } }
-        public bool enableAutoSizing { get => m_enableAutoSizing; set { if (m_enableAutoSizing != value) { m_enableAutoSizing = value; Changed(); } } }
-        public FontStyles fontStyle { get => m_fontStyle; set { if (m_fontStyle != value) { m_fontStyle = value; Changed(); } } }
+        public float fontSizeMin { get => _autoSizeMin; set { if (_autoSizeMin != value) { _autoSizeMin = value; Changed(); } } }
+        public float fontSizeMax { get => _autoSizeMax; set { if (_autoSizeMax != value) { _autoSizeMax = value; Changed(); } } }
+        public bool enableAutoSizing { get => _autoSize; set { if (_autoSize != value) { _autoSize = value; Changed(); } } }
+        public FontStyles fontStyle { get => _style; set { if (_style != value) { _style = value; Changed(); } } }
 
         public TextAlignmentOptions alignment
         {
-            get => m_textAlignment;
-            set { if (m_textAlignment != value) { m_textAlignment = value; Changed(); } }
+            get => _alignment;
+            set { if (_alignment != value) { _alignment = value; Changed(); } }
         }
 
         public HorizontalAlignmentOptions horizontalAlignment
         {
-            get => (HorizontalAlignmentOptions)((int)m_textAlignment & 0xFF);
-            set => alignment = (TextAlignmentOptions)((int)value | ((int)m_textAlignment & 0xFF00));
+            get => (HorizontalAlignmentOptions)((int)_alignment & 0xFF);
+            set => alignment = (TextAlignmentOptions)((int)value | ((int)_alignment & 0xFF00));
         }
 
         public VerticalAlignmentOptions verticalAlignment
         {
-            get => (VerticalAlignmentOptions)((int)m_textAlignment & 0xFF00);
-            set => alignment = (TextAlignmentOptions)((int)value | ((int)m_textAlignment & 0xFF));
+            get => (VerticalAlignmentOptions)((int)_alignment & 0xFF00);
+            set => alignment = (TextAlignmentOptions)((int)value | ((int)_alignment & 0xFF));
         }
 
         /// <summary>Extra space between characters, in hundredths of an em.</summary>
-        public float characterSpacing { get => m_characterSpacing; set { if (m_characterSpacing != value) { m_characterSpacing = value; Changed(); } } }
+        public float characterSpacing { get => _characterSpacing; set { if (_characterSpacing != value) { _characterSpacing = value; Changed(); } } }
 
         /// <summary>Extra space between lines, in hundredths of an em.</summary>
-        public float lineSpacing { get => m_lineSpacing; set { if (m_lineSpacing != value) { m_lineSpacing = value; Changed(); } } }
+        public float lineSpacing { get => _lineSpacing; set { if (_lineSpacing != value) { _lineSpacing = value; Changed(); } } }
 
         /// <summary>Insets of the text area: x left, y top, z right, w bottom.</summary>
-        public virtual Vector4 margin { get => m_margin; set { if (m_margin != value) { m_margin = value; Changed(); } } }
+        public virtual Vector4 margin { get => _margin; set { if (_margin != value) { _margin = value; Changed(); } } }
 
-        public int maxVisibleCharacters { get => m_maxVisibleCharacters; set { if (m_maxVisibleCharacters != value) { m_maxVisibleCharacters = value; m_havePropertiesChanged = true; SetVerticesDirty(); } } }
-        public TextOverflowModes overflowMode { get => m_overflowMode; set { if (m_overflowMode != value) { m_overflowMode = value; Changed(); } } }
-        public TextWrappingModes textWrappingMode { get => m_TextWrappingMode; set { if (m_TextWrappingMode != value) { m_TextWrappingMode = value; Changed(); } } }
+        public int maxVisibleCharacters { get => _maxVisible; set { if (_maxVisible != value) { _maxVisible = value; _dirty = true; SetVerticesDirty(); } } }
+        public TextOverflowModes overflowMode { get => _overflow; set { if (_overflow != value) { _overflow = value; Changed(); } } }
+        public TextWrappingModes textWrappingMode { get => _wrapping; set { if (_wrapping != value) { _wrapping = value; Changed(); } } }
 
         /// <summary>Wrapping on (Normal) or off (NoWrap).</summary>
         public bool enableWordWrapping
         {
-            get => m_TextWrappingMode == TextWrappingModes.Normal || m_TextWrappingMode == TextWrappingModes.PreserveWhitespace;
+            get => _wrapping == TextWrappingModes.Normal || _wrapping == TextWrappingModes.PreserveWhitespace;
             set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
         }
 
-        public bool richText { get => m_isRichText; set { if (m_isRichText != value) { m_isRichText = value; Changed(); } } }
-        public bool overrideColorTags { get => m_overrideHtmlColors; set { if (m_overrideHtmlColors != value) { m_overrideHtmlColors = value; m_havePropertiesChanged = true; SetVerticesDirty(); } } }
-        public Color32 outlineColor { get => m_outlineColor; set { m_outlineColor = value; SetMaterialDirty(); } }
-        public float outlineWidth { get => m_outlineWidth; set { if (m_outlineWidth != value) { m_outlineWidth = value; SetMaterialDirty(); } } }
+        public bool richText { get => _richText; set { if (_richText != value) { _richText = value; Changed(); } } }
+        public bool overrideColorTags { get => _ignoreColorTags; set { if (_ignoreColorTags != value) { _ignoreColorTags = value; _dirty = true; SetVerticesDirty(); } } }
+        public Color32 outlineColor { get => _outlineColor; set { _outlineColor = value; SetMaterialDirty(); } }
+        public float outlineWidth { get => _outlineWidth; set { if (_outlineWidth != value) { _outlineWidth = value; SetMaterialDirty(); } } }
 
         public float alpha
         {
@@ -164,7 +164,7 @@ namespace TMPro
             set
             {
                 if (base.color == value) return;
-                m_havePropertiesChanged = true;
+                _dirty = true;
                 base.color = value;
             }
         }
@@ -174,16 +174,16 @@ namespace TMPro
         {
             get
             {
-                if (m_textInfo == null || m_textInfo.textComponent != this) m_textInfo = new TMP_TextInfo(this);
-                return m_textInfo;
+                if (_info == null || _info.textComponent != this) _info = new TMP_TextInfo(this);
+                return _info;
             }
         }
 
         /// <summary>True when the last layout did not fit the text area (or part was cut).</summary>
-        public bool isTextOverflowing => m_isTextOverflowing;
+        public bool isTextOverflowing => _overflowing;
 
         /// <summary>True when the last layout cut characters off (ellipsis or truncate).</summary>
-        public bool isTextTruncated => m_isTextTruncated;
+        public bool isTextTruncated => _truncated;
 
         /// <summary>The box of the laid-out characters (origin to advance, descender to ascender), in local space.</summary>
         public Bounds textBounds
@@ -226,7 +226,7 @@ namespace TMPro
 
         private void Changed()
         {
-            m_havePropertiesChanged = true;
+            _dirty = true;
             SetVerticesDirty();
             SetLayoutDirty();
         }
@@ -234,14 +234,14 @@ namespace TMPro
         protected override void Awake()
         {
             base.Awake();
-            m_isAwake = true;
-            if (m_fontAsset == null) m_fontAsset = TMP_Settings.defaultFontAsset;
-            if (m_sharedMaterial == null && m_fontAsset != null) m_sharedMaterial = m_fontAsset.material;
+            _awake = true;
+            if (_font == null) _font = TMP_Settings.defaultFontAsset;
+            if (_material == null && _font != null) _material = _font.material;
         }
 
         protected override void OnRectTransformDimensionsChange()
         {
-            m_havePropertiesChanged = true;
+            _dirty = true;
             base.OnRectTransformDimensionsChange();
         }
 
@@ -259,22 +259,22 @@ namespace TMPro
         public Vector2 GetPreferredValues()
         {
             var hash = new System.HashCode();
-            hash.Add(m_text);
-            hash.Add(m_enableAutoSizing ? m_fontSizeMax : m_fontSizeBase);
-            hash.Add(m_fontStyle);
-            hash.Add(m_characterSpacing);
-            hash.Add(m_lineSpacing);
-            hash.Add(m_TextWrappingMode);
-            hash.Add(m_isRichText);
-            hash.Add(m_margin);
+            hash.Add(_text);
+            hash.Add(_autoSize ? _autoSizeMax : _baseSize);
+            hash.Add(_style);
+            hash.Add(_characterSpacing);
+            hash.Add(_lineSpacing);
+            hash.Add(_wrapping);
+            hash.Add(_richText);
+            hash.Add(_margin);
             hash.Add(rectTransform.rect.width);
             int key = hash.ToHashCode();
-            if (key != m_preferredKey || key == 0)
+            if (key != _preferredFor || key == 0)
             {
-                m_preferredValues = GetPreferredValues(m_text, float.PositiveInfinity, float.PositiveInfinity, true);
-                m_preferredKey = key;
+                _preferred = GetPreferredValues(_text, float.PositiveInfinity, float.PositiveInfinity, true);
+                _preferredFor = key;
             }
-            return m_preferredValues;
+            return _preferred;
         }
         public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity, false);
         public Vector2 GetPreferredValues(string text, float width, float height) => GetPreferredValues(text, width, height, false);
@@ -286,10 +286,10 @@ namespace TMPro
         /// </summary>
         private Vector2 GetPreferredValues(string value, float width, float height, bool own)
         {
-            var settings = CurrentSettings(m_enableAutoSizing ? m_fontSizeMax : m_fontSizeBase);
+            var settings = CurrentSettings(_autoSize ? _autoSizeMax : _baseSize);
             var chars = TMP_TextLayout.Parse(value, settings);
-            float marginX = m_margin.x + m_margin.z;
-            float marginY = m_margin.y + m_margin.w;
+            float marginX = _margin.x + _margin.z;
+            float marginY = _margin.y + _margin.w;
 
             float widthLimit = own ? float.PositiveInfinity : width;
             if (float.IsNaN(widthLimit) || widthLimit <= 0f) widthLimit = float.PositiveInfinity;
@@ -306,13 +306,13 @@ namespace TMPro
         private TMP_TextLayout.Settings CurrentSettings(float size) => new TMP_TextLayout.Settings
         {
             fontSize = size,
-            fontStyle = m_fontStyle,
+            fontStyle = _style,
             color = color,
-            richText = m_isRichText,
-            characterSpacing = m_characterSpacing,
-            lineSpacing = m_lineSpacing,
+            richText = _richText,
+            characterSpacing = _characterSpacing,
+            lineSpacing = _lineSpacing,
             wrap = enableWordWrapping,
-            overflow = m_overflowMode,
+            overflow = _overflow,
             horizontal = horizontalAlignment,
             vertical = verticalAlignment,
         };
@@ -320,8 +320,8 @@ namespace TMPro
         /// <summary>Lays the text out now (an inactive text only with ignoreActiveState).</summary>
         public virtual void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
-            m_havePropertiesChanged = true;
-            if (!m_isAwake || (!IsActive() && !ignoreActiveState)) return;
+            _dirty = true;
+            if (!_awake || (!IsActive() && !ignoreActiveState)) return;
             GenerateTextMesh();
         }
 
@@ -342,7 +342,7 @@ namespace TMPro
 
         public override void Rebuild(CanvasUpdate update)
         {
-            if (update == CanvasUpdate.PreRender && m_havePropertiesChanged && m_isAwake && IsActive())
+            if (update == CanvasUpdate.PreRender && _dirty && _awake && IsActive())
                 GenerateTextMesh();
             base.Rebuild(update);
         }
@@ -356,27 +356,27 @@ namespace TMPro
         /// </summary>
         protected void GenerateTextMesh()
         {
-            m_havePropertiesChanged = false;
+            _dirty = false;
             var info = textInfo;
             info.Clear();
 
             Rect rect = rectTransform.rect;
-            float width = rect.width - m_margin.x - m_margin.z;
-            float height = rect.height - m_margin.y - m_margin.w;
+            float width = rect.width - _margin.x - _margin.z;
+            float height = rect.height - _margin.y - _margin.w;
 
-            if (m_enableAutoSizing)
-                m_fontSize = AutoSize(width, height);
+            if (_autoSize)
+                _size = AutoSize(width, height);
             else
-                m_fontSize = m_fontSizeBase;
+                _size = _baseSize;
 
-            var settings = CurrentSettings(m_fontSize);
-            var chars = TMP_TextLayout.Parse(m_text, settings);
+            var settings = CurrentSettings(_size);
+            var chars = TMP_TextLayout.Parse(_text, settings);
             var layout = TMP_TextLayout.Layout(chars, width, height, settings, true);
-            m_isTextOverflowing = layout.overflowing;
-            m_isTextTruncated = layout.truncated;
+            _overflowing = layout.overflowing;
+            _truncated = layout.truncated;
 
             // Vertical placement of the block of lines.
-            float top = rect.yMax - m_margin.y;
+            float top = rect.yMax - _margin.y;
             switch (settings.vertical)
             {
                 case VerticalAlignmentOptions.Middle:
@@ -385,7 +385,7 @@ namespace TMPro
                     top -= (height - layout.height) * 0.5f;
                     break;
                 case VerticalAlignmentOptions.Bottom:
-                    top = rect.yMin + m_margin.w + layout.height;
+                    top = rect.yMin + _margin.w + layout.height;
                     break;
                 case VerticalAlignmentOptions.Baseline:
                     top = rect.center.y + (layout.lines.Count > 0 ? -layout.lines[0].baseline : 0f);
@@ -394,15 +394,15 @@ namespace TMPro
 
             int count = layout.chars.Count;
             EnsureCapacity(info, count, layout.lines.Count);
-            int pointSize = m_fontAsset != null && m_fontAsset.faceInfo.pointSize > 0
-                ? Mathf.RoundToInt(m_fontAsset.faceInfo.pointSize) : TMP_FontAsset.DefaultPointSize;
+            int pointSize = _font != null && _font.faceInfo.pointSize > 0
+                ? Mathf.RoundToInt(_font.faceInfo.pointSize) : TMP_FontAsset.DefaultPointSize;
             var material = fontSharedMaterial;
 
             int visibleCount = 0;
             for (int l = 0; l < layout.lines.Count; l++)
             {
                 var line = layout.lines[l];
-                float offsetX = rect.xMin + m_margin.x;
+                float offsetX = rect.xMin + _margin.x;
                 switch (settings.horizontal)
                 {
                     case HorizontalAlignmentOptions.Center:
@@ -443,7 +443,7 @@ namespace TMPro
                         index = i,
                         elementType = TMP_TextElementType.Character,
                         textElement = Element(pointSize, p.c.character),
-                        fontAsset = m_fontAsset,
+                        fontAsset = _font,
                         material = material,
                         materialReferenceIndex = 0,
                         pointSize = size,
@@ -454,7 +454,7 @@ namespace TMPro
                         ascender = baseline + TMP_TextLayout.Ascender * size,
                         descender = baseline + TMP_TextLayout.Descender * size,
                         scale = scale,
-                        color = m_overrideHtmlColors ? (Color32)color : p.c.color,
+                        color = _ignoreColorTags ? (Color32)color : p.c.color,
                         style = p.c.style,
                         isVisible = p.visible,
                         vertexIndex = visibleCount * 4,
@@ -500,13 +500,13 @@ namespace TMPro
             bool Fits(float size)
             {
                 var settings = CurrentSettings(size);
-                var chars = TMP_TextLayout.Parse(m_text, settings);
+                var chars = TMP_TextLayout.Parse(_text, settings);
                 var layout = TMP_TextLayout.Layout(chars, width, height, settings, false);
                 return layout.height <= height + 0.01f && !layout.brokeInsideWord
                        && (settings.wrap || layout.width <= width + 0.01f);
             }
 
-            float min = Mathf.Min(m_fontSizeMin, m_fontSizeMax), max = m_fontSizeMax;
+            float min = Mathf.Min(_autoSizeMin, _autoSizeMax), max = _autoSizeMax;
             if (Fits(max)) return max;
             if (!Fits(min)) return min;
             for (int i = 0; i < 12 && max - min > 0.05f; i++)
@@ -610,7 +610,7 @@ namespace TMPro
                 meshInfo.uvs0[v + 2] = new Vector2(1, 1);
                 meshInfo.uvs0[v + 3] = new Vector2(1, 0);
                 var vertexColor = c.color;
-                if (i >= m_maxVisibleCharacters) vertexColor.a = 0;
+                if (i >= _maxVisible) vertexColor.a = 0;
                 for (int k = 0; k < 4; k++) meshInfo.colors32[v + k] = vertexColor;
                 int t = v / 4 * 6;
                 meshInfo.triangles[t] = v;

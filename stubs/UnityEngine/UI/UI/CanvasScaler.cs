@@ -4,127 +4,61 @@ using UnityEngine.EventSystems;
 namespace UnityEngine.UI
 {
     /// <summary>
-    /// Works out the scale factor of a root canvas from the screen size (constant pixel size, a
-    /// reference resolution, or a physical size) and sets it on the canvas, then fits the
-    /// screen-space canvas to the screen (FitToScreen).
+    /// Sets the scale factor of its root screen-space canvas, at once when a setting changes and
+    /// every frame: a fixed factor, or one that follows the screen against a reference resolution
+    /// (the width's and the height's ratios blended, or the larger of them). Then it fits the
+    /// canvas to the screen.
     /// </summary>
     [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
-        public enum Unit { Centimeters, Millimeters, Inches, Points, Picas }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight, Shrink }
+        public enum Unit { Points }
 
-        [SerializeField] private ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;
-        [SerializeField] protected float m_ReferencePixelsPerUnit = 100;
-        [SerializeField] protected float m_ScaleFactor = 1;
-        [SerializeField] protected Vector2 m_ReferenceResolution = new Vector2(800, 600);
-        [SerializeField] protected ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
-        [SerializeField] protected float m_MatchWidthOrHeight = 0;
-        [SerializeField] protected Unit m_PhysicalUnit = Unit.Points;
-        [SerializeField] protected float m_FallbackScreenDPI = 96;
-        [SerializeField] protected float m_DefaultSpriteDPI = 96;
-        [SerializeField] protected float m_DynamicPixelsPerUnit = 1;
+        ScaleMode m_Mode;
+        float m_Factor = 1f, m_Match;
+        Vector2 m_Reference = new Vector2(800, 600);
+        ScreenMatchMode m_MatchMode;
 
-        public ScaleMode uiScaleMode { get => m_UiScaleMode; set { m_UiScaleMode = value; Handle(); } }
-        public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
-        public float scaleFactor { get => m_ScaleFactor; set { m_ScaleFactor = Mathf.Max(0.01f, value); Handle(); } }
-        public Vector2 referenceResolution
-        {
-            get => m_ReferenceResolution;
-            set
-            {
-                m_ReferenceResolution = value;
-                const float k_MinimumResolution = 0.00001f;
-                if (m_ReferenceResolution.x > -k_MinimumResolution && m_ReferenceResolution.x < k_MinimumResolution)
-                    m_ReferenceResolution.x = k_MinimumResolution * Mathf.Sign(m_ReferenceResolution.x);
-                if (m_ReferenceResolution.y > -k_MinimumResolution && m_ReferenceResolution.y < k_MinimumResolution)
-                    m_ReferenceResolution.y = k_MinimumResolution * Mathf.Sign(m_ReferenceResolution.y);
-                Handle();
-            }
-        }
-        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set { m_ScreenMatchMode = value; Handle(); } }
-        public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set { m_MatchWidthOrHeight = value; Handle(); } }
-        public Unit physicalUnit { get => m_PhysicalUnit; set { m_PhysicalUnit = value; Handle(); } }
-        public float fallbackScreenDPI { get => m_FallbackScreenDPI; set => m_FallbackScreenDPI = value; }
-        public float defaultSpriteDPI { get => m_DefaultSpriteDPI; set => m_DefaultSpriteDPI = Mathf.Max(1, value); }
-        public float dynamicPixelsPerUnit { get => m_DynamicPixelsPerUnit; set => m_DynamicPixelsPerUnit = value; }
+        public ScaleMode uiScaleMode { get => m_Mode; set { m_Mode = value; Apply(); } }
+        public float scaleFactor { get => m_Factor; set { m_Factor = Mathf.Max(0.01f, value); Apply(); } }
+        public Vector2 referenceResolution { get => m_Reference; set { m_Reference = value; Apply(); } }
+        public ScreenMatchMode screenMatchMode { get => m_MatchMode; set { m_MatchMode = value; Apply(); } }
+        public float matchWidthOrHeight { get => m_Match; set { m_Match = value; Apply(); } }
 
-        protected CanvasScaler() { }
+        // Held for the game to read and copy; the scale doesn't use them.
+        public float referencePixelsPerUnit { get; set; } = 100f;
+        public Unit physicalUnit { get; set; }
+        public float fallbackScreenDPI { get; set; } = 96f;
+        public float defaultSpriteDPI { get; set; } = 96f;
+        public float dynamicPixelsPerUnit { get; set; } = 1f;
 
-        protected override void OnEnable()
-        {
-            base.OnEnable();
-            Handle();
-        }
+        protected override void OnEnable() => Apply();
 
         protected override void OnDisable()
         {
             var canvas = GetComponent<Canvas>();
-            if (canvas != null) SetScaleFactor(canvas, 1);
-            base.OnDisable();
+            if (canvas != null) Scale(canvas, 1f);
         }
 
-        protected virtual void Update() => Handle();
+        protected virtual void Update() => Apply();
 
-        /// <summary>Applies the scale to a root canvas; world-space and nested canvases are left alone.</summary>
-        protected virtual void Handle()
+        // Only a root canvas drawn in screen space is scaled.
+        void Apply()
         {
             if (!isActiveAndEnabled) return;
             var canvas = GetComponent<Canvas>();
             if (canvas == null || !canvas.isRootCanvas || canvas.renderMode == RenderMode.WorldSpace) return;
-            switch (m_UiScaleMode)
-            {
-                case ScaleMode.ConstantPixelSize: SetScaleFactor(canvas, m_ScaleFactor); break;
-                case ScaleMode.ScaleWithScreenSize: HandleScaleWithScreenSize(canvas); break;
-                case ScaleMode.ConstantPhysicalSize: HandleConstantPhysicalSize(canvas); break;
-            }
+            if (m_Mode == ScaleMode.ConstantPixelSize) { Scale(canvas, m_Factor); return; }
+            float w = Screen.width / m_Reference.x, h = Screen.height / m_Reference.y;
+            Scale(canvas, m_MatchMode == ScreenMatchMode.Shrink ? Mathf.Max(w, h)
+                : Mathf.Pow(w, 1f - m_Match) * Mathf.Pow(h, m_Match));
         }
 
-        private void HandleScaleWithScreenSize(Canvas canvas)
+        static void Scale(Canvas canvas, float factor)
         {
-            var screenSize = new Vector2(Screen.width, Screen.height);
-            float scale = 0;
-            switch (m_ScreenMatchMode)
-            {
-                case ScreenMatchMode.MatchWidthOrHeight:
-                {
-                    // Averaged on a log scale, so halfway between x2 and x0.5 is x1.
-                    float logWidth = (float)System.Math.Log(screenSize.x / m_ReferenceResolution.x, 2);
-                    float logHeight = (float)System.Math.Log(screenSize.y / m_ReferenceResolution.y, 2);
-                    float logWeightedAverage = Mathf.Lerp(logWidth, logHeight, m_MatchWidthOrHeight);
-                    scale = Mathf.Pow(2, logWeightedAverage);
-                    break;
-                }
-                case ScreenMatchMode.Expand:
-                    scale = Mathf.Min(screenSize.x / m_ReferenceResolution.x, screenSize.y / m_ReferenceResolution.y);
-                    break;
-                case ScreenMatchMode.Shrink:
-                    scale = Mathf.Max(screenSize.x / m_ReferenceResolution.x, screenSize.y / m_ReferenceResolution.y);
-                    break;
-            }
-            SetScaleFactor(canvas, scale);
-        }
-
-        private void HandleConstantPhysicalSize(Canvas canvas)
-        {
-            float dpi = Screen.dpi;
-            float currentDpi = dpi == 0 ? m_FallbackScreenDPI : dpi;
-            float targetDPI = 1;
-            switch (m_PhysicalUnit)
-            {
-                case Unit.Centimeters: targetDPI = 2.54f; break;
-                case Unit.Millimeters: targetDPI = 25.4f; break;
-                case Unit.Inches: targetDPI = 1; break;
-                case Unit.Points: targetDPI = 72; break;
-                case Unit.Picas: targetDPI = 6; break;
-            }
-            SetScaleFactor(canvas, currentDpi / targetDPI);
-        }
-
-        private static void SetScaleFactor(Canvas canvas, float scaleFactor)
-        {
-            if (canvas.scaleFactor != scaleFactor) canvas.scaleFactor = scaleFactor;
+            if (canvas.scaleFactor != factor) canvas.scaleFactor = factor;
             FitToScreen(canvas);
         }
 

@@ -21,8 +21,6 @@ namespace UnityEngine.UI
         [SerializeField] private int m_FillOrigin;
         [SerializeField] private float m_PixelsPerUnitMultiplier = 1.0f;
 
-        private Sprite m_OverrideSprite;
-
         public Sprite sprite
         {
             get => m_Sprite;
@@ -34,7 +32,7 @@ namespace UnityEngine.UI
             }
         }
 
-        private Sprite activeSprite => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite;
+        private Sprite activeSprite => m_Sprite;
 
         public Type type { get => m_Type; set { if (m_Type != value) { m_Type = value; SetVerticesDirty(); } } }
         public bool preserveAspect { get => m_PreserveAspect; set { if (m_PreserveAspect != value) { m_PreserveAspect = value; SetVerticesDirty(); } } }
