@@ -124,7 +124,7 @@ public static partial class HarnessScenarios
         Debug.Log(HarnessDiagnostics.DescribeBattle());
     }
 
-#if false // written against sleepCycles, BattleActionExecutorProps and turnQueues; this game's Sleep is a status with RemainingTurns; sleep_duration runs SleepForTwoTurns
+#if false // written against sleepCycles, BattleActionExecutorProps and turnQueues; this game's Sleep is a status with RemainingTurns
     /// <summary>
     /// Sleep's duration passive, live in battle: a cloned Sleep action lands on its first turn believing it will last (10 turns)
     /// and each turn the source's Duration passive corrects that down to the live value (turn 1 -> 9, turn 2 -> 8), with the
@@ -528,7 +528,7 @@ public static partial class HarnessScenarios
 
     // --- Coiled Spring and the keys ---
 
-#if false // written against LibraryState, ActionCommandTray and a global CoiledSpring spell class this game does not have (its coiled_spring is a key item); coiled_spring runs FeetSpeedBoostShowsChange
+#if false // written against LibraryState, ActionCommandTray and a global CoiledSpring spell class this game does not have (its coiled_spring is a key item)
     /// <summary>Coiled Spring end to end on the live battle UI: the committed selection line "Ocean".."Use Telegraph Guide", the
     /// tray's down/up arrows at the command's two stack ends, the Up routing, and — after both moves queue — the unchanged
     /// conjured read for Coiled Spring next to the inline invisible ATTACK beat text.</summary>
@@ -745,7 +745,7 @@ public static partial class HarnessScenarios
         yield return ctx.Screenshot("after_six_turns");
     }
 
-#if false // written against BattleVisualDatabase spell-tail profiles, which this game has no counterpart of; spellblade_big_picture runs ToggleMultiTargetAimsTheWholeParty
+#if false // written against BattleVisualDatabase spell-tail profiles, which this game has no counterpart of
     private static IEnumerator SpellbladeBigPicture(HarnessContext ctx)
     {
         // The spell-tail override is applied only around the Big Picture run and then cleared; the

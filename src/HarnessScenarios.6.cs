@@ -20,7 +20,9 @@ public static partial class HarnessScenarios {
         ["single_scene"] = HarnessSingleScene.Scenario,
         ["battle_transitions"] = HarnessBattleTransitions.Scenario,
         ["config_menu"] = ConfigMenu,
-        ["shop_reentry"] = Shops,
+#if false // ShopReentry is left out of the build: see its #if
+        ["shop_reentry"] = ShopReentry,
+#endif
         ["shop_screen"] = HarnessShopScreen.Scenario,
 #if false // RecruitJobPreference is left out of the build: see its #if
         ["recruit_job_preference"] = RecruitJobPreference,
@@ -52,16 +54,22 @@ public static partial class HarnessScenarios {
         ["agent_profile"] = ctx => AgentProfile(ctx, false),
         ["agent_profile_headless"] = ctx => AgentProfile(ctx, true),
         ["fork_sweep"] = HarnessForkSweep.Scenario,
-        ["sleep_duration"] = SleepForTwoTurns,
+#if false // SleepDuration is left out of the build: see its #if
+        ["sleep_duration"] = SleepDuration,
+#endif
         ["whetstone_canteen"] = WhetstoneCanteen,
 #if false // MindleechOsmose and BurnText are left out of the build: see their #if
         ["mindleech_osmose"] = MindleechOsmose,
         ["burn_text_phoenix"] = ctx => BurnText(ctx, "firebird", new int[] { 6, 4 }),
         ["burn_text_weapon_master"] = ctx => BurnText(ctx, "gilgamesh", new int[] { 5 }),
 #endif
-        ["coiled_spring"] = FeetSpeedBoostShowsChange,
+#if false // CoiledSpring is left out of the build: see its #if
+        ["coiled_spring"] = CoiledSpring,
+#endif
         ["wind_up_key"] = WindUpKey,
-        ["spellblade_big_picture"] = ToggleMultiTargetAimsTheWholeParty,
+#if false // SpellbladeBigPicture is left out of the build: see its #if
+        ["spellblade_big_picture"] = SpellbladeBigPicture,
+#endif
         ["big_picture_tip"] = BigPictureTip,
         ["stage_swap"] = StageSwap,
         ["stage_placeholder_ui"] = PlaceholderStageDrawsTheFight,

@@ -506,7 +506,7 @@ public static partial class HarnessScenarios
     // Re-entering a shop
     // ======================================================================
 
-#if false // written against a CurioBrowserUI and HarnessFlows.MapArrow/WhenMapArrivalCompletes map arrows this game does not have; shop_reentry runs the [HarnessScenario("shops")] Shops scenario, which checks reopening a shop
+#if false // written against a CurioBrowserUI and HarnessFlows.MapArrow/WhenMapArrivalCompletes map arrows this game does not have
     // A page pushes the overlays it will set the mode of, and pops that same
     // overlay by name when it leaves. The curio browser draws the map's
     // arrows and controls away while it is open, and leaving it must bring
