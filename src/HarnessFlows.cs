@@ -2,7 +2,6 @@ using System.Collections;
 using System.Linq;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -696,7 +695,7 @@ public static class HarnessFlows {
             SweepStallSeconds, "the " + formation + " fight starts");
     }
 
-    public static IEnumerator WaitForPlayerTurn(HarnessContext ctx, float timeout = SweepStallSeconds) {
+    public static IEnumerator WaitForPlayerTurn(HarnessContext ctx) {
         yield return ctx.WaitUntil(() => {
             var controller = BattleController.Instance;
             var view = BattleView.Instance;
@@ -704,7 +703,7 @@ public static class HarnessFlows {
                    controller.isTakingTurn && controller.currentUnit != null &&
                    !controller.currentUnit.IsEnemy && view.CommandMenuRoot.gameObject.activeInHierarchy &&
                    view.IsCommandMenuShowing;
-        }, timeout, "party member's turn");
+        }, SweepStallSeconds, "party member's turn");
         yield return ctx.Wait(0.5f);
     }
 
@@ -790,22 +789,6 @@ public static class HarnessFlows {
             yield return LuaEnemyBehaviorExecutor.Instance.ExecuteAI(enemy, null);
             done = true;
         }
-    }
-
-    // What the game is showing right now, for a failed check's detail.
-    public static string Diagnostic => HarnessDiagnostics.Describe();
-
-    // The first battle log line written since the mark that holds the text, markup stripped;
-    // empty when none does.
-    public static string TextSince(int mark, string text) =>
-        BattleLog.Entries.Skip(mark).Select(e => Regex.Replace(e.Text, "<.*?>", string.Empty))
-            .FirstOrDefault(line => line.Contains(text)) ?? "";
-
-    // Starts the formation's fight from the run, reseeded first when a seed is given, so the
-    // fight draws the same whichever way it was reached.
-    public static IEnumerator EnterScenarioFormation(HarnessContext ctx, string formation, int floor = 1, string seed = null) {
-        if (!string.IsNullOrEmpty(seed)) ExpeditionRNG.Initialize(seed + ":" + formation + ":" + floor);
-        yield return EnterFormation(ctx, formation);
     }
 
     // Recorded audio, observed without waiting on a clip.

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;
 
@@ -137,7 +136,6 @@ public sealed class HarnessHost : MonoBehaviour
         // Log lines that arrive before Boot assigns the context are dropped, not queued.
         if (context == null) return; // this delegate is registered in Awake, before the context exists
 
-        context.RecordLog(message);
         if (type == LogType.Exception) context.RecordException(message, stackTrace);
         else if (type == LogType.Error || type == LogType.Assert) context.RecordError(message);
     }
@@ -317,26 +315,8 @@ public sealed class HarnessContext
         if (error == null && HarnessLayoutDump.Enabled) yield return HarnessLayoutDump.Dump(this, OutDir, file);
     }
 
-    // Every line the game logged during the run, for Count; capped like the others, but far higher.
-    readonly List<string> logged = new List<string>();
-
-    public void RecordLog(string message)
-    {
-        if (logged.Count < 100 * 1000) logged.Add(message);
-    }
-
-    /// <summary>How many lines logged during the run hold the text.</summary>
-    public int Count(string text) => logged.Count(line => line != null && line.Contains(text));
-
     /// <summary>The game's database, as the scenarios read it.</summary>
     public GameDatabase Database => GameDatabase.Instance;
-
-    /// <summary>Waits for the moment (failing on timeout), then captures it.</summary>
-    public IEnumerator ScreenshotWhen(Func<bool> condition, string name, float timeoutSeconds = 30f)
-    {
-        yield return WaitUntil(condition, timeoutSeconds, name + " comes to be captured", quiet: true);
-        yield return Screenshot(name);
-    }
 
     public void RecordError(string message)
     {

@@ -92,11 +92,6 @@ namespace Map
         /// through it and tolerate it being null.
         /// </summary>
         public static MapPlayerTracker Instance;
-        /// <summary>
-        /// Off while a screen over the map (a browser) takes the map's own controls away; the map
-        /// then takes no input until it is put back on.
-        /// </summary>
-        public static bool MapControlsEnabled { get; set; } = true;
         private bool _locked;
         private UnityEngine.Coroutine pendingAutosave;
         private MapNode keyboardHighlightedNode;
@@ -162,7 +157,7 @@ namespace Map
             // An open menu gets the input, and empty map space shouldn't advance the
             // overworld - so an open field menu or UI screen masks the map.
             bool blocked = Locked || (FieldMenu.Instance != null && FieldMenu.Instance.gameObject.activeInHierarchy)
-                || UiScreen.AnyOpen || !MapControlsEnabled;
+                || UiScreen.AnyOpen;
             if (blocked || mapManager?.CurrentMap == null || view == null
                 || TutorialTips.BlocksInput)
             {

@@ -1,5 +1,0 @@
-/// <summary>Whose turns a turn queue holds.</summary>
-public enum TurnPhase
-{
-    Player
-}
