@@ -515,25 +515,100 @@ public class BattleUnitLua : BattleLua
         View?.RefreshAppearance();
     }
 
-    public DynValue getMainhand() => EquipmentIn(player => player.partyMember.Mainhand);
-    public DynValue getOffhand() => EquipmentIn(player => player.partyMember.Offhand);
-    public DynValue getChest() => EquipmentIn(player => player.partyMember.Chest);
-    public DynValue getHelmet() => EquipmentIn(player => player.partyMember.Helmet);
-    public DynValue getRelicA() => EquipmentIn(player => player.partyMember.RelicA);
-    public DynValue getRelicB() => EquipmentIn(player => player.partyMember.RelicB);
-
-    // Nil for an enemy, an empty slot or an id the database doesn't hold.
-    private DynValue EquipmentIn(System.Func<BattlePlayer, string> slot)
+    public DynValue getMainhand()
     {
         if (!(Source is BattlePlayer player))
             return DynValue.Nil;
 
-        string eqId = slot(player);
+        string eqId = player.partyMember.Mainhand;
         if (string.IsNullOrEmpty(eqId))
             return DynValue.Nil;
 
         var eq = GameDatabase.Instance.Get<EquipmentJson>(eqId);
-        return eq == null ? DynValue.Nil : UserData.Create(new EquipmentLua(eq));
+        if (eq == null)
+            return DynValue.Nil;
+
+        return UserData.Create(new EquipmentLua(eq));
+    }
+
+    public DynValue getOffhand()
+    {
+        if (!(Source is BattlePlayer player))
+            return DynValue.Nil;
+
+        string eqId = player.partyMember.Offhand;
+        if (string.IsNullOrEmpty(eqId))
+            return DynValue.Nil;
+
+        var eq = GameDatabase.Instance.Get<EquipmentJson>(eqId);
+        if (eq == null)
+            return DynValue.Nil;
+
+        return UserData.Create(new EquipmentLua(eq));
+    }
+
+    public DynValue getChest()
+    {
+        if (!(Source is BattlePlayer player))
+            return DynValue.Nil;
+
+        string eqId = player.partyMember.Chest;
+        if (string.IsNullOrEmpty(eqId))
+            return DynValue.Nil;
+
+        var eq = GameDatabase.Instance.Get<EquipmentJson>(eqId);
+        if (eq == null)
+            return DynValue.Nil;
+
+        return UserData.Create(new EquipmentLua(eq));
+    }
+
+    public DynValue getHelmet()
+    {
+        if (!(Source is BattlePlayer player))
+            return DynValue.Nil;
+
+        string eqId = player.partyMember.Helmet;
+        if (string.IsNullOrEmpty(eqId))
+            return DynValue.Nil;
+
+        var eq = GameDatabase.Instance.Get<EquipmentJson>(eqId);
+        if (eq == null)
+            return DynValue.Nil;
+
+        return UserData.Create(new EquipmentLua(eq));
+    }
+    
+    public DynValue getRelicA()
+    {
+        if (!(Source is BattlePlayer player))
+            return DynValue.Nil;
+
+        string eqId = player.partyMember.RelicA;
+        if (string.IsNullOrEmpty(eqId))
+            return DynValue.Nil;
+
+        var eq = GameDatabase.Instance.Get<EquipmentJson>(eqId);
+        if (eq == null)
+            return DynValue.Nil;
+
+        return UserData.Create(new EquipmentLua(eq));
+    }
+    
+    public DynValue getRelicB()
+    {
+        if (!(Source is BattlePlayer player))
+            return DynValue.Nil;
+
+        string eqId = player.partyMember.RelicB;
+        if (string.IsNullOrEmpty(eqId))
+            return DynValue.Nil;
+
+        var eq = GameDatabase.Instance.Get<EquipmentJson>(eqId);
+        if (eq == null)
+            return DynValue.Nil;
+
+        return UserData.Create(new EquipmentLua(eq));
     }
 
     public void playAnimation(string name, float speed = 1f)

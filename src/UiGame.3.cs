@@ -590,6 +590,43 @@ public static partial class UiGame
         ["CycleEpithet"] = (Func<int, bool>)(i => Epithets.CyclePinned(Member(i))),
         ["Keywords"] = (Func<string, Table>)(text => KeywordsTable(s, text)),
         ["Columns"] = (Func<DynValue, int>)(rail => UiHost.GridColumns(1f, rail.CastToNumber() == 1 ? UiHost.EquipPreviewNarrow : UiHost.EquipPreviewWide)),
+#if false // written against PackMenuScreen, LevelSet, GameRules.RaiseTarget, SignedRankCount, JobChange, LevelSetTable, Searcher, PartyClassDisplay, PartyMember.ResolveJob, MasteryRail and ItemService, which this game does not have; the Gear and Preview entries after this block, on the GearTable and PreviewTable of UiGame.4.cs, are the ones built
+        ["Gear"] = (Func<string, DynValue, DynValue>)((itemId, levels) =>
+        {
+            PackMenuScreen.PreviewRaised = new LevelSet(itemId, GameRules.RaiseTarget(itemId, levels.CastToNumber() ?? 0));
+            return DynValue.Nil;
+        }),
+        ["Preview"] = (Func<int, DynValue, DynValue, DynValue, Table>)((i, jobs, levels, shield) =>
+        {
+            var list = Members;
+            if (i < 0 || i >= list.Count) return null;
+            var member = list[i];
+            var ids = jobs.Type == DataType.Table ? jobs.Table : null;
+            if (ids == null) return null;
+            int count = SignedRankCount(member, ids);
+            var affordability = JobChange.Affordability(member, ids);
+            // A negative affordability returns no preview at all.
+            if (affordability < 0)
+            {
+                if (PackMenuScreen.JobNotesSign == 0) JobChange.NoteRankCount(member, count);
+                return null;
+            }
+            PackMenuScreen.JobNotesSign = (int)PackMenuScreen.Note.Off;
+            int shortfall = JobChange.Shortfall(member, ids, affordability, true);
+            var levelSet = levels.Type == DataType.Table ? LevelSetTable(levels.Table) : null;
+            var noun = ids.Length == 1 ? "" : "s";
+            var frame = JobChange.ReferenceFrame(Searcher, member, ids);
+            PackMenuScreen.ClassTargetPreview = PartyClassDisplay.WorldPreview(member,
+                (PackMenuScreen.JobNotesSign & (int)PackMenuScreen.Note.Money) != 0 ? JobChange.MoneyNote(member, ids, count, affordability, "The") : null,
+                count == 0 ? null : $"Being {count} job{noun} burns 2 AP per battle (10\u2009MP)",
+                affordability < 0 ? null : shortfall > 0 ? $"NEED MORE JP — {affordability}/{count}" : $"Changing jobs: {count}/10 per battle",
+                altJobs: JobChange.JobIds(frame), altJob: member.ResolveJob(member.currentJob?.jobId),
+                job: ids.Length == 0 ? null : member.ResolveJob(ids.Get(1).CastToString()),
+                jobs: ids.Values.Select(v => member.ResolveJob(v.CastToString())).ToArray(),
+                jp: MasteryRail.JpLines(member, ids), skills: levelSet, shield: ItemService.CreateInstance(shield.IsNilOrNan() ? null : shield.CastToString()));
+            return PackMenuScreen.ClassTargetPreview.Table;
+        }),
+#endif
         // `who` is a cursor index when Lua passes a number; anything else describes the piece for no one.
         ["Gear"] = (Func<string, DynValue, DynValue>)((itemId, who) =>
         {
