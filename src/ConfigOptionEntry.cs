@@ -5,8 +5,7 @@ using UnityEngine.UI;
 
 /// <summary>
 /// One settings row: its name on the left and its current value on the right. Confirm (or a
-/// click) steps it forward; a row made adjustable also steps with Left and Right, and shows
-/// arrows round its value. Rows that only open something (a category, a reset) are not
+/// click) steps it forward; a row made adjustable also steps with Left and Right. Rows that only open something (a category, a reset) are not
 /// adjustable.
 /// </summary>
 [RequireComponent(typeof(RectTransform))]
@@ -75,12 +74,11 @@ public class ConfigOptionEntry : MonoBehaviour, IHoverTarget, IHorizontalAdjusta
         return entry;
     }
 
-    /// <summary>Reads the value again; left and right arrows frame it on an adjustable row.</summary>
+    /// <summary>Reads the value again.</summary>
     public void Refresh()
     {
         if (valueText == null) return;
-        string shown = value?.Invoke() ?? string.Empty;
-        valueText.text = adjustable && shown.Length > 0 ? "< " + shown + " >" : shown;
+        valueText.text = value?.Invoke() ?? string.Empty;
     }
 
     public void Adjust(int direction)
