@@ -12,13 +12,19 @@ public static partial class Program
     /// state. Under the field root are the grid the loader fills with tilemaps, the container the
     /// room objects' actors stand in, the player, the camera that follows him, the step and floor
     /// counters, and the party menu on its key. The scene replaces the Game scene, so it brings its
-    /// own event system for the menus.
+    /// own event system for the menus, and a screen host that opens a room's fights
+    /// (BattleSceneLoader.LoadBattle) over the hidden field; the host is disabled, as its Start
+    /// would open the title over the room.
     /// </summary>
     static void BuildFieldScene()
     {
         var events = new GameObject("EventSystem");
         events.AddComponent<EventSystem>();
         events.AddComponent<StandaloneInputModule>();
+
+        var screens = new GameObject("ScreenHost").AddComponent<ScreenHost>();
+        screens.enabled = false;
+        Set(screens, "battleScreen", BattleScreenPrefab());
 
         // The controller and the view wake before the loader: its Awake starts the load at once,
         // and the load reaches for both.

@@ -134,6 +134,24 @@ public class RunEndTests
     }
 
     [Fact]
+    public void AFightStartedInAFieldRoomOpensEndsAndTheRoomComesBack()
+    {
+        StartRun();
+        Console("loadroom elite_room");
+        Assert.True(Until(() => FieldSceneLoader.Instance != null && FieldSceneLoader.Instance.IsReady));
+
+        Console("battle slime_pair");
+        Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
+        Assert.False(GameRun.Find("Field") != null);
+        foreach (var enemy in BattleController.Instance.enemyUnits.ToList()) BattleController.Instance.KillUnit(enemy);
+
+        // The victory's pages are confirmed; the room is shown again with the player in it.
+        Assert.True(Until(() => { KeyBindingManager.Instance.InjectPress(Action.Confirm);
+                                  return !ScreenHost.IsOpen(GameScreen.Battle) && GameRun.Find("Field") != null; }));
+        Assert.NotNull(GameRun.Find("Player"));
+    }
+
+    [Fact]
     public void TheConsoleLoadfloorCommandOpensAFloorFromThePoolsItsRulesNameAndItsRoomsAreWalkedThrough()
     {
         StartRun();
