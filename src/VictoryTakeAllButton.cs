@@ -9,14 +9,14 @@ using UnityEngine.EventSystems;
 public class VictoryTakeAllButton : MonoBehaviour, IHoverTarget, IPointerClickHandler, ISubmitHandler
 {
     private const string Label = "TAKE ALL";
-    private const float Gap = 16f;
 
     private VictoryLootPicker picker;
     private BattleFinger finger;
 
     /// <summary>
-    /// Builds the button as a sibling of the continue button, the same size, on its
-    /// left, and registers it with hover navigation.
+    /// Builds the button as a sibling of the continue button, the same size, just before it (the
+    /// command window's layout stacks it over the continue button), and registers it with hover
+    /// navigation.
     /// </summary>
     public static VictoryTakeAllButton Create(VictoryLootPicker owner, RectTransform continueButton)
     {
@@ -25,8 +25,6 @@ public class VictoryTakeAllButton : MonoBehaviour, IHoverTarget, IPointerClickHa
         rect.anchorMax = continueButton.anchorMax;
         rect.pivot = continueButton.pivot;
         rect.sizeDelta = continueButton.sizeDelta;
-        float width = continueButton.rect.width > 0f ? continueButton.rect.width : continueButton.sizeDelta.x;
-        rect.anchoredPosition = continueButton.anchoredPosition - new Vector2(width + Gap, 0f);
         rect.SetSiblingIndex(continueButton.GetSiblingIndex());
 
         TMP_Text like = continueButton.GetComponentInChildren<TMP_Text>(true);

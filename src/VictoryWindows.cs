@@ -9,6 +9,8 @@ public class VictoryWindows : MonoBehaviour
 {
     private const float Margin = 24f;
     private const float Gap = 12f;
+    // How far each window's frame stands out from its panel.
+    private const float Outset = 12f;
     private const float Padding = 20f;
     private const float TotalsHeight = 64f;
     private const float PartyRowHeight = 72f;
@@ -41,7 +43,7 @@ public class VictoryWindows : MonoBehaviour
         windows.items = victory.Find("Item Panel") as RectTransform;
         windows.commands = victory.Find("Bottom Panel") as RectTransform;
         foreach (RectTransform panel in new[] { windows.totals, windows.party, windows.items, windows.commands })
-            NesWindow.Wrap(panel, 12f);
+            NesWindow.Wrap(panel, Outset);
         windows.Fit(0, 0);
     }
 
@@ -53,25 +55,31 @@ public class VictoryWindows : MonoBehaviour
         float full = width - Margin * 2f;
 
         float itemsHeight = Padding * 2f + Mathf.Max(MinLootRows, lootRows) * LootRowHeight;
-        float spoilsWidth = commands != null ? full - CommandWidth - Gap : full;
+        // Panels stand a gap apart frame to frame.
+        float step = Gap + Outset * 2f;
+        float spoilsWidth = commands != null ? full - CommandWidth - step : full;
         float y = Margin;
         Place(items, Margin, y, spoilsWidth, itemsHeight);
-        // The command window's top is level with the spoils window's.
-        Place(commands, Margin + spoilsWidth + Gap, y, CommandWidth, itemsHeight);
-        y += itemsHeight + Gap;
+        // The command window's top is level with the spoils window's; its layout sizes its height
+        // to the buttons it holds.
+        if (commands != null)
+            Place(commands, Margin + spoilsWidth + step, y + itemsHeight, CommandWidth, commands.sizeDelta.y, 1f);
+        y += itemsHeight + step;
 
         float partyHeight = Padding * 2f + Mathf.Max(1, partyRows) * PartyRowHeight;
         Place(party, Margin, y, full, partyHeight);
-        y += partyHeight + Gap;
+        y += partyHeight + step;
 
         Place(totals, Margin, y, full, TotalsHeight);
     }
 
-    private static void Place(RectTransform panel, float x, float y, float width, float height)
+    /// <summary>Places a panel from the root's bottom-left corner by its pivot: its bottom edge, or
+    /// its top edge with a pivot of 1.</summary>
+    private static void Place(RectTransform panel, float x, float y, float width, float height, float pivotY = 0f)
     {
         if (panel == null) return;
         panel.anchorMin = panel.anchorMax = Vector2.zero;
-        panel.pivot = Vector2.zero;
+        panel.pivot = new Vector2(0f, pivotY);
         panel.sizeDelta = new Vector2(width, height);
         panel.anchoredPosition = new Vector2(x, y);
     }
