@@ -90,14 +90,17 @@ public static class HarnessMouseClicks
 
     static IEnumerator OpeningPersonality(HarnessContext ctx, bool handheld)
     {
+        yield return ctx.WaitUntil(() => Object.FindAnyObjectByType<StartScreen>() != null, 60f, "title screen loads");
+        if (!ctx.Passed) yield break;
+        RunLauncher.BeginRun(true, Seed);
+        // The settings stand up with the run.
+        yield return ctx.WaitUntil(() => MasterSettings.Instance != null, 60f, "the run's settings stand up");
+        if (!ctx.Passed) yield break;
         var options = MasterSettings.Instance.gameplayOptions;
         string layout = options.uiLayout;
         if (handheld) options.uiLayout = "handheld";
         try
         {
-            yield return ctx.WaitUntil(() => Object.FindAnyObjectByType<StartScreen>() != null, 60f, "title screen loads");
-            if (!ctx.Passed) yield break;
-            RunLauncher.BeginRun(true, Seed);
             yield return ctx.WaitUntil(HarnessFlows.MapReady, 60f, "new run reaches the map");
             if (!ctx.Passed) yield break;
             yield return ctx.WaitUntil(HarnessFlows.FieldMenuOpen, 10f, "the run opens on the party menu");
@@ -169,14 +172,15 @@ public static class HarnessMouseClicks
         yield return MouseMode(ctx);
         CursorModeService.SimulatePointer(Center((RectTransform)buff.transform));
         yield return ctx.Frames(3);
-        var nav = BattleCursorNavigator.Instance;
-        ctx.Check(nav.CurrentHover as MonoBehaviour == buff, $"pointing at {buff.actionInstance.GetDisplayName()} hovers its row",
-            HarnessScenarios.Describe(nav.CurrentHover as MonoBehaviour));
+        // A resting pointer hovers through the row's HoverSelectable; the battle cursor only takes
+        // the pointer's target on a key press.
+        ctx.Check(PointerHover() == buff, $"pointing at {buff.actionInstance.GetDisplayName()} hovers its row",
+            HarnessScenarios.Describe(PointerHover()));
         var held = new List<string>();
         for (int i = 0; i < 30; i++)
         {
             yield return null;
-            if (nav.CurrentHover as MonoBehaviour != buff) held.Add($"f{i}: {HarnessScenarios.Describe(nav.CurrentHover as MonoBehaviour)}");
+            if (PointerHover() != buff) held.Add($"f{i}: {HarnessScenarios.Describe(PointerHover())}");
         }
         ctx.Check(held.Count == 0, "the hover stays on the row while the pointer rests", string.Join("; ", held.Take(8)));
         yield return ctx.Screenshot("ability_buff_hovered");
@@ -197,9 +201,8 @@ public static class HarnessMouseClicks
         var before = BattleUnitHover.Current;
         CursorModeService.SimulatePointer(Center((RectTransform)row.transform));
         yield return ctx.Frames(3);
-        var nav = BattleCursorNavigator.Instance;
-        ctx.Check(nav.CurrentHover as MonoBehaviour == row, "the pointer on the list hovers its row",
-            HarnessScenarios.Describe(nav.CurrentHover as MonoBehaviour));
+        ctx.Check(PointerHover() == row, "the pointer on the list hovers its row",
+            HarnessScenarios.Describe(PointerHover()));
         ctx.Check(BattleUnitHover.Current == before, "no unit under the list takes the hover", BattleUnitHover.Current?.UnitName ?? "none");
         yield return ctx.Screenshot("ability_over_unit");
         CursorModeService.SimulatePointer(null);
@@ -309,6 +312,8 @@ public static class HarnessMouseClicks
         yield return ctx.WaitUntil(() => BattleView.Instance.IsCommandListMenuShowing, 5f, "the ability list opens");
         yield return ctx.Wait(0.5f);
     }
+
+    static MonoBehaviour PointerHover() => HoverSelectable.PointerHover as MonoBehaviour;
 
     static List<BattleAbilityListMenuEntry> ListRows() =>
         Object.FindObjectsByType<BattleAbilityListMenuEntry>(FindObjectsSortMode.None)

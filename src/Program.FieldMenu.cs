@@ -485,6 +485,8 @@ public static partial class Program
             CodeUIBuilder.Stretch(button);
             button.gameObject.AddComponent<Button>().transition = Selectable.Transition.None;
             BuildMemberCardOn((RectTransform)root.transform, new Vector2(1400f, 160f));
+            // Pivoted at its top-left corner: the list slides its rows to (0, -row * pitch).
+            ((RectTransform)root.transform).pivot = new Vector2(0f, 1f);
         });
     }
 

@@ -191,7 +191,10 @@ public static partial class Program
             new Vector2(0f, 0.33f), new Vector2(0.6f, 0.66f), textLeft);
         TextMeshProUGUI personality = MenuText(card, "Personality", string.Empty, 26f, TextAlignmentOptions.Left,
             new Vector2(0f, 0f), new Vector2(0.6f, 0.33f), textLeft);
+        // The personality takes the pointer, through its selectable, for its tooltip.
+        personality.raycastTarget = true;
         personality.gameObject.AddComponent<PartyMemberPersonalityTooltip>();
+        personality.gameObject.AddComponent<HoverSelectable>();
 
         TextMeshProUGUI lvlHeader = MenuText(card, "Lvl Header", "LV", 26f, TextAlignmentOptions.Right,
             new Vector2(0.6f, 0.66f), new Vector2(0.72f, 1f));
