@@ -100,7 +100,13 @@ public static partial class Program
             new Vector2(-32f, -24f), new Vector2(320f, 48f));
         Set(steps.gameObject.AddComponent<StepCounterUI>(), "stepText", steps);
 
-        TextMeshProUGUI floor = CodeUIBuilder.CreateText(canvas.transform, "FloorCounter", string.Empty, 36f,
+        BuildFloorCounter(canvas.transform);
+    }
+
+    /// <summary>The floor counter (FloorCounterUI) in a HUD's top-left corner, the ascension before the floor.</summary>
+    static void BuildFloorCounter(Transform canvas)
+    {
+        TextMeshProUGUI floor = CodeUIBuilder.CreateText(canvas, "FloorCounter", string.Empty, 36f,
             Color.white, TextAlignmentOptions.TopLeft);
         CodeUIBuilder.Place(floor.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f),
             new Vector2(32f, -24f), new Vector2(320f, 48f));

@@ -6,7 +6,7 @@ public static partial class Program
     /// <summary>
     /// The map screen: the camera the map is seen through, the scroll that carries the map root,
     /// and on the root the view, the manager that loads or generates the run's map, and the
-    /// tracker that takes the player's picks.
+    /// tracker that takes the player's picks; the floor counter over it.
     /// </summary>
     static GameObject BuildMapPrefab()
     {
@@ -39,6 +39,7 @@ public static partial class Program
         tracker.mapManager = manager;
         tracker.view = view;
 
+        BuildFloorCounter(CodeUIBuilder.CreateCanvas(root.transform, "MapHud", 100).transform);
         BuildFieldMenuInput(root.transform);
         BuildShopMenu(root.transform);
         return root;
