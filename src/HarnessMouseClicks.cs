@@ -106,6 +106,8 @@ public static class HarnessMouseClicks
             yield return ctx.WaitUntil(HarnessFlows.FieldMenuOpen, 10f, "the run opens on the party menu");
             if (!ctx.Passed) yield break;
             yield return ctx.WaitUntil(() => !FieldMenu.Instance.IsAnimating, 5f, "the menu stops sliding");
+            // The cards settle into their rows a moment after the menu.
+            yield return ctx.Wait(0.6f);
             yield return MouseMode(ctx);
 
             var spot = PersonalitySpot(FieldMenu.Instance, ExpeditionState.Instance.party.PartyMembers[0]);
