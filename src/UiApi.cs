@@ -56,7 +56,7 @@ public static class UiApi
             if (name.Type == DataType.String) def.Attrs["name"] = name.String;
             if (templates.Type == DataType.String) def.Attrs["inherits"] = templates.String;
             def = def.Merged(host.Template, null);
-            var f = host.Build(def, pf != null ? pf.transform : null, pf, true);
+            var f = host.Build(def, pf != null ? pf.Content : null, pf, true);
             return DynValue.NewTable(f.Lua);
         });
         lua.Globals["ReleaseChildren"] = (Action<DynValue>)(h =>
