@@ -122,4 +122,44 @@ function PackTitle_NewRun() Game.Title.NewRun() end
         Assert.NotNull(BattleView.Instance);
         Assert.Equal(PackId, PackBattleHud.Pack?.Id);
     }
+    /// A shipped pack chosen in Graphics stays in the profile, and the title and the next battle
+    /// open in it.
+    [Fact]
+    public void AShippedPackChosenInGraphicsIsKeptAndTheTitleAndBattleOpenInIt()
+    {
+        ProfileService.ForceRecordInBatchMode = true;
+        try
+        {
+            GameRun.Boot();
+            GameRun.Click("OptionsButton");
+            GameRun.Frames(2);
+            GameRun.Click("Graphics");
+            GameRun.Frames(2);
+            for (int i = 0; i < 4 && HudPacks.Chosen != "16bit"; i++)
+            {
+                GameRun.Click("BattleHud");
+                GameRun.Frames(5);
+            }
+            Assert.Equal("16bit", ProfileService.BattleHudStyle);
+            for (int i = 0; i < 2; i++) GameRun.Press(KeyBindingManager.GameAction.Cancel, 3);
+
+            Assert.Equal("16bit", UiScreen.Opened("title")?.Host.PackId);
+            GameRun.Click(UiScreen.Opened("title").Root.GetComponentsInChildren<UiFrame>().First(f => f.Text?.text == "NEW RUN").gameObject);
+            GameRun.Frames(2);
+            GameRun.Click("Level0");
+            GameRun.Until(() => ScreenHost.IsFront(GameScreen.Map), 600);
+            GameRun.Frames(30);
+            var foe = Map.MapView.Instance.MapNodes.First(n => n.Node.point.y == 0 && n.Node.nodeType == Map.NodeType.MinorEnemy);
+            Map.MapPlayerTracker.Instance.SelectNode(foe);
+            GameRun.Until(() => BattleView.Instance != null);
+            GameRun.Frames(5);
+
+            Assert.Equal("16bit", PackBattleHud.Pack?.Id);
+        }
+        finally
+        {
+            HudPacks.SetChosen(null);
+            ProfileService.ForceRecordInBatchMode = false;
+        }
+    }
 }

@@ -21,7 +21,9 @@ function Options.ShowPage(id)
     return
   end
   for _, row in ipairs(Game.Options.Rows(id)) do
-    local b = UI.Button(OptionsRows, RowText(row), function(self) if not self.item.volume then Step(self, 1) end end, "PackRow")
+    local b = CreateFrame("Button", row.id, OptionsRows, "PackRow")
+    b:SetText(RowText(row))
+    b:SetScript("OnClick", function(self) if not self.item.volume then Step(self, 1) end end)
     b.item = row
     b.leftRight = Step
     table.insert(Options.rows, b)
