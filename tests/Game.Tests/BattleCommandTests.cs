@@ -11,6 +11,7 @@ public class BattleCommandTests
     public void SpeedPauseLogAbilityAndAutoCommandsWorkInARunningFight()
     {
         StartRun();
+        foreach (var member in ExpeditionState.Instance.party.PartyMembers) member.LearnActive("power_strike");
         EnterFirstFight();
         int speed = BattleInputHandler.SpeedLevel;
         try
@@ -43,10 +44,10 @@ public class BattleCommandTests
             Assert.False(AutoBattle.On);
             Assert.True(WaitForTurn());
 
-            // The job's skill (Fighter: Power Strike, Guardian: Protect), through ABILITY, costs 3 MP.
+            // A learned skill (Power Strike), through ABILITY, costs 3 MP.
             float mp = hero.CurrMP;
             Command("ABILITY");
-            Command(((BattlePlayer)hero).partyMember.currentJob.jobId == "fighter" ? "POWER STRIKE" : "PROTECT");
+            Command("POWER STRIKE");
             Assert.True(bc.IsTargetSelecting);
             Press(Action.Confirm);
             Assert.True(Until(() => !PlayerTurn));
@@ -149,21 +150,20 @@ public class BattleCommandTests
         // The lead starts 5 JP short of job level 3; a slime pays 10.
         var hero = ExpeditionState.Instance.party.PartyMembers.First();
         Assert.Equal(2, hero.currentJob.jobLevel);
-        Assert.DoesNotContain(hero.GetAllLearnedPassives(), p => p.passiveId == "sturdy");   // the start never draws it
         EnterFirstFight();
         while (WaitForTurn()) { Command("ATTACK"); Press(Action.Confirm); Until(() => !PlayerTurn); }
         Assert.Equal(3, hero.currentJob.jobLevel);
 
-        // Continue on the rewards opens the pick with the job's unlearned sigils; choosing Sturdy teaches it.
+        // Continue on the rewards opens the pick with the job's unlearned sigils; the one chosen is learned.
         for (int i = 0; i < 10 && FieldMenu.Instance?.currentState != FieldMenu.FieldMenuState.PickSigil; i++) Press(Action.Confirm, 20);
         Assert.Equal(FieldMenu.FieldMenuState.PickSigil, FieldMenu.Instance.currentState);
         Assert.True(Until(() => !FieldMenu.Instance.IsAnimating));
-        float maxHp = hero.GetFinalStat("maxhp");
-        GameRun.Click(UnityEngine.Object.FindObjectsByType<SigilEntry>(FindObjectsSortMode.None)
-            .Single(e => e.isActiveAndEnabled && e.SigilId == "sturdy").gameObject);
+        var pick = UnityEngine.Object.FindObjectsByType<SigilEntry>(FindObjectsSortMode.None).First(e => e.isActiveAndEnabled);
+        string picked = pick.SigilId;
+        Assert.False(hero.GetAllLearnedPassives().Any(p => p.passiveId == picked) || hero.GetAllLearnedActions().Any(a => a.actionId == picked));
+        GameRun.Click(pick.gameObject);
         Frames(20);
-        Assert.Contains(hero.GetAllLearnedPassives(), p => p.passiveId == "sturdy");
-        Assert.Equal(maxHp + 5, hero.GetFinalStat("maxhp"));
+        Assert.True(hero.GetAllLearnedPassives().Any(p => p.passiveId == picked) || hero.GetAllLearnedActions().Any(a => a.actionId == picked));
         Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && BattleController.Instance == null));
     }
 

@@ -33,7 +33,7 @@ public class FieldTests
     {
         GameRun.StartRun();
         PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
-        string other = leader.currentJob.jobId == "fighter" ? "guardian" : "fighter";
+        string other = leader.currentJob.jobId == "warrior" ? "guardian" : "warrior";
         leader.UnlockJob(other);
 
         EventScreenController.Show("rest_site", () => { });

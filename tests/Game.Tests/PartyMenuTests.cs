@@ -33,7 +33,7 @@ public class PartyMenuTests
         StartRun();
         PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
         string first = leader.currentJob.jobId;
-        string other = first == "fighter" ? "guardian" : "fighter";
+        string other = first == "warrior" ? "guardian" : "warrior";
         leader.UnlockJob(other);
 
         PickJob(other);             // on the map: the inn-only notice, no change

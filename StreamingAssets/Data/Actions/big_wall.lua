@@ -1,0 +1,9 @@
+-- Protect on every ally for 3 turns, for 6 MP.
+return {
+    getCost = function(a) return 6 end,
+    onExecute = function(a)
+        for _, t in ipairs(a:getChosenTargets()) do
+            a:applyStatus("protect", t, a.caster, 3)
+        end
+    end
+}

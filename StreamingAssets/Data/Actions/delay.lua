@@ -1,0 +1,2 @@
+-- Delay.
+return { onExecute = function(a) end }

@@ -1,0 +1,7 @@
+-- A strike at the caster's Attack on every foe.
+return {
+    getChargeTime = function(a) return 50 end,
+    onExecute = function(a)
+        coroutine.yield(a:hitAttempt(a.caster:getFinalStat("mhandattack"), { physical = true }, a.caster, a:getChosenTargets()))
+    end
+}

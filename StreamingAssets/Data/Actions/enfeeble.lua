@@ -1,0 +1,9 @@
+-- Weaken on one foe for 3 turns, for 3 MP.
+return {
+    getCost = function(a) return 3 end,
+    onExecute = function(a)
+        for _, t in ipairs(a:getChosenTargets()) do
+            a:applyStatus("weaken", t, a.caster, 3)
+        end
+    end
+}

@@ -1,0 +1,8 @@
+-- Focused on one ally.
+return {
+    onExecute = function(a)
+        for _, t in ipairs(a:getChosenTargets()) do
+            a:applyStatus("focused", t, a.caster, 1)
+        end
+    end
+}

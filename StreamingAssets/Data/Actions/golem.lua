@@ -1,0 +1,9 @@
+-- Calls the Golem to the caster's side for 5 turns, for 4 MP.
+return {
+    getCost = function(a) return 4 end,
+    onExecute = function(a)
+        for _, t in ipairs(a:getChosenTargets()) do
+            a:applyStatus("golem", t, a.caster, 5)
+        end
+    end
+}

@@ -1,0 +1,7 @@
+-- A quarter of the foe's HP, once a battle, for 6 MP.
+return {
+    getCost = function(a) return 6 end,
+    onExecute = function(a)
+        for _, t in ipairs(a:getChosenTargets()) do t:takeDamage(math.floor(t:getHP() / 4)) end
+    end
+}

@@ -1,0 +1,10 @@
+-- Haste on one ally for 3 turns, for 4 MP.
+return {
+    getCost = function(a) return 4 end,
+    getChargeTime = function(a) return 50 end,
+    onExecute = function(a)
+        for _, t in ipairs(a:getChosenTargets()) do
+            a:applyStatus("haste", t, a.caster, 3)
+        end
+    end
+}

@@ -1,0 +1,11 @@
+-- Brings a fallen ally back at 1 HP, for 6 MP.
+return {
+    getCost = function(a) return 6 end,
+    onExecute = function(a)
+        for _, t in ipairs(a:getChosenTargets()) do
+            if t:getHP() <= 0 then
+                a:heal(1, a.caster, { t }, false)
+            end
+        end
+    end
+}

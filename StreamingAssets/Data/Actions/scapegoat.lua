@@ -1,0 +1,9 @@
+-- Scapegoat on one foe for 2 turns, for 3 MP.
+return {
+    getCost = function(a) return 3 end,
+    onExecute = function(a)
+        for _, t in ipairs(a:getChosenTargets()) do
+            a:applyStatus("scapegoat", t, a.caster, 2)
+        end
+    end
+}

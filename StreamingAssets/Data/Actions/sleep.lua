@@ -1,0 +1,10 @@
+-- Sleep on one foe for 2 turns, for 4 MP.
+return {
+    getCost = function(a) return 4 end,
+    getChargeTime = function(a) return 50 end,
+    onExecute = function(a)
+        for _, t in ipairs(a:getChosenTargets()) do
+            a:applyStatus("sleep", t, a.caster, 2)
+        end
+    end
+}

@@ -1,0 +1,8 @@
+-- Snared on one foe for 2 turns.
+return {
+    onExecute = function(a)
+        for _, t in ipairs(a:getChosenTargets()) do
+            a:applyStatus("snared", t, a.caster, 2)
+        end
+    end
+}

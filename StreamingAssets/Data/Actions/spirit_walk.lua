@@ -1,0 +1,9 @@
+-- Spirit Walk on one ally for 2 turns, for 4 MP.
+return {
+    getCost = function(a) return 4 end,
+    onExecute = function(a)
+        for _, t in ipairs(a:getChosenTargets()) do
+            a:applyStatus("spirit_walk", t, a.caster, 2)
+        end
+    end
+}

@@ -1,0 +1,2 @@
+-- Status swap.
+return { onExecute = function(a) end }

@@ -1,0 +1,8 @@
+-- Vanished on the caster for 2 turns.
+return {
+    onExecute = function(a)
+        for _, t in ipairs(a:getChosenTargets()) do
+            a:applyStatus("vanished", t, a.caster, 2)
+        end
+    end
+}

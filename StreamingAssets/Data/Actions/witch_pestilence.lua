@@ -1,0 +1,9 @@
+-- Poison on every foe for 3 turns, for 6 MP.
+return {
+    getCost = function(a) return 6 end,
+    onExecute = function(a)
+        for _, t in ipairs(a:getChosenTargets()) do
+            a:applyStatus("poison", t, a.caster, 3)
+        end
+    end
+}

@@ -1,0 +1,7 @@
+-- A strike at twice the caster's Attack.
+return {
+    getChargeTime = function(a) return 40 end,
+    onExecute = function(a)
+        coroutine.yield(a:hitAttempt(2 * a.caster:getFinalStat("mhandattack"), { physical = true }, a.caster, a:getChosenTargets()))
+    end
+}

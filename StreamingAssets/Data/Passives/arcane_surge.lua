@@ -1,0 +1,8 @@
+-- Magic damage dealt +20%.
+return {
+    onCalculateStat = function(member, stat, self)
+        if stat == "outgoingmagicdamagepercent" then
+            return { flat = 20 }
+        end
+    end
+}

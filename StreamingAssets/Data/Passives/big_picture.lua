@@ -1,0 +1,2 @@
+-- Lets single-target spells be toggled onto a whole side.
+return {}

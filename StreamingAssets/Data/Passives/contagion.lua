@@ -1,0 +1,8 @@
+-- Magic damage dealt +10%.
+return {
+    onCalculateStat = function(member, stat, self)
+        if stat == "outgoingmagicdamagepercent" then
+            return { flat = 10 }
+        end
+    end
+}

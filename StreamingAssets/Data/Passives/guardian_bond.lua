@@ -1,0 +1,2 @@
+-- Shields allies.
+return {}

@@ -1,0 +1,8 @@
+-- Magic damage dealt +5%.
+return {
+    onCalculateStat = function(member, stat, self)
+        if stat == "outgoingmagicdamagepercent" then
+            return { flat = 5 }
+        end
+    end
+}

@@ -1,0 +1,8 @@
+-- Chance on Hit +10.
+return {
+    onCalculateStat = function(member, stat, self)
+        if stat == "chanceonhit" then
+            return { flat = 10 }
+        end
+    end
+}

@@ -1,0 +1,8 @@
+-- Attack +2.
+return {
+    onCalculateStat = function(member, stat, self)
+        if stat == "mhandattack" then
+            return { flat = 2 }
+        end
+    end
+}

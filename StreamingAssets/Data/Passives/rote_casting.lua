@@ -1,0 +1,2 @@
+-- Each cast of the same spell charges faster.
+return {}

@@ -1,0 +1,2 @@
+-- Halves magic damage taken.
+return {}

@@ -1,0 +1,2 @@
+-- Crits set off on-hit effects.
+return {}

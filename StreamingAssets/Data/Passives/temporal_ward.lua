@@ -1,0 +1,8 @@
+-- Speed +1.
+return {
+    onCalculateStat = function(member, stat, self)
+        if stat == "speed" then
+            return { flat = 1 }
+        end
+    end
+}

@@ -1,0 +1,2 @@
+-- Vespers.
+return {}

@@ -1,0 +1,2 @@
+-- Second Wind.
+return {}

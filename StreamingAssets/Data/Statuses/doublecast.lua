@@ -1,0 +1,2 @@
+-- The next spell is cast twice.
+return {}

@@ -1,0 +1,9 @@
+-- A Wisp at its bearer's side. One turn of it wears off at the end of each of its bearer's turns.
+return {
+    onBattleApplyStatus = function(applied, unit, applier, self)
+        self:registerHook("onTurnEnd")
+    end,
+    onTurnEnd = function(unit, self)
+        self:decrement()
+    end
+}
