@@ -8,7 +8,7 @@ return {
                 end
             end },
             { text = "Change jobs", condition = function(ev) return InnJobsOpen() end,
-              onChoose = function(ev) ev:OpenJobSwitch() end }
+              onChoose = function(ev) coroutine.yield(ev:OpenJobSwitch()) end }
         }
     end
 }

@@ -4,10 +4,10 @@ return {
         return {
             { text = "Open it", onChoose = function(ev)
                 AddItem("consumable:potion", 1)
-                ev:ShowResultText("You find a Potion.")
+                coroutine.yield(ev:ShowResultText("You find a Potion."))
                 local doc = FindDocument()
                 if doc then
-                    ev:ChooseOption(DocumentFoundText(doc), { { text = DocumentTitle(doc), description = DocumentBody(doc) } })
+                    coroutine.yield(ev:ChooseOption(DocumentFoundText(doc), { { text = DocumentTitle(doc), description = DocumentBody(doc) } }))
                     GiveDocument(doc)
                 end
             end }
