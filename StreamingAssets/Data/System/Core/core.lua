@@ -22,20 +22,26 @@ function core.evaluateStat(u, stat)
         return 10
     elseif stat == "critchance" then
         return 5
+    elseif stat == "physicalaccuracy" then
+        return 100
     elseif stat == "critstrength" then
         return 1.5
     end
     return 0
 end
 
--- One strike in twenty misses.
+-- A strike lands when the attacker's accuracy holds and the target doesn't evade; both are
+-- percents, rolled as pseudo chances so the odds even out over a fight.
 function core.checkPhysicalHit(attacker, target)
-    return rng:chanceHit(0.95)
+    if not rng:pseudoHit("accuracy", attacker:getFinalStat("physicalaccuracy") / 100, attacker) then
+        return false
+    end
+    return not rng:pseudoHit("evade", target:getFinalStat("physicalevade") / 100, target)
 end
 
 -- critchance is a percent.
 function core.checkCrit(attacker, target)
-    return rng:chanceCrit(attacker:getFinalStat("critchance") / 100)
+    return rng:pseudoCrit(attacker:getFinalStat("critchance") / 100, attacker)
 end
 
 -- Defense takes its value off every physical hit; defending halves what is left, and so
