@@ -43,6 +43,9 @@ public class HeadlessBattlePresenter : IBattlePresenter
         // Set before forwarding, so code driving the simulation sees input open as soon as the
         // turn begins.
         PlayerInputOpen = true;
+        // The command menu's Attack, Defend and Row stand among the member's actions, where a
+        // policy chooses, as the menu makes them when pressed.
+        foreach (var id in new[] { "attack", "defend", "row" }) player.GetOrCreateActionInstance(id);
         inner.OnPlayerTurnBegin(player);
     }
     /// <summary>
