@@ -1,7 +1,7 @@
 -- Bar Fight on one foe for 2 turns.
 return {
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
+        for t in a:getChosenTargets() do
             a:applyStatus("bar_fight", t, a.caster, 2)
         end
     end

@@ -2,6 +2,6 @@
 return {
     getCost = function(a) return 3 end,
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do t:addBarrier(10, a.caster) end
+        for t in a:getChosenTargets() do t:addBarrier(10, a.caster) end
     end
 }

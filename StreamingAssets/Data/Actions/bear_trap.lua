@@ -1,7 +1,7 @@
 -- Snared on one foe for 2 turns.
 return {
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
+        for t in a:getChosenTargets() do
             a:applyStatus("snared", t, a.caster, 2)
         end
     end

@@ -1,7 +1,7 @@
 -- Puts Berserk on the target for 3 turns.
 return {
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
+        for t in a:getChosenTargets() do
             a:applyStatus("berserk", t, a.caster, 3)
         end
     end

@@ -1,7 +1,7 @@
 -- Bleed on one foe for 3 turns.
 return {
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
+        for t in a:getChosenTargets() do
             a:applyStatus("bleed", t, a.caster, 3)
         end
     end

@@ -2,8 +2,8 @@
 return {
     getCost = function(a) return 3 end,
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
-            for _, s in ipairs(t:getBuffs()) do t:removeStatus(s:getId()) end
+        for t in a:getChosenTargets() do
+            for s in t:getBuffs() do t:removeStatus(s:getId()) end
         end
     end
 }

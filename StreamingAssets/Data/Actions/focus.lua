@@ -1,7 +1,7 @@
 -- Focused on one ally.
 return {
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
+        for t in a:getChosenTargets() do
             a:applyStatus("focused", t, a.caster, 1)
         end
     end

@@ -2,6 +2,6 @@
 return {
     getCost = function(a) return 6 end,
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do t:takeDamage(math.floor(t:getHP() / 4)) end
+        for t in a:getChosenTargets() do t:takeDamage(math.floor(t:getHP() / 4)) end
     end
 }

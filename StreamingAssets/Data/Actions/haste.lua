@@ -3,7 +3,7 @@ return {
     getCost = function(a) return 4 end,
     getChargeTime = function(a) return 50 end,
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
+        for t in a:getChosenTargets() do
             a:applyStatus("haste", t, a.caster, 3)
         end
     end

@@ -1,7 +1,7 @@
 -- Marks one foe for 3 turns.
 return {
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
+        for t in a:getChosenTargets() do
             a:applyStatus("marked", t, a.caster, 3)
         end
     end

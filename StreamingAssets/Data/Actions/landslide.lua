@@ -1,6 +1,6 @@
 -- A barrier of 5 on every ally.
 return {
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do t:addBarrier(5, a.caster) end
+        for t in a:getChosenTargets() do t:addBarrier(5, a.caster) end
     end
 }

@@ -2,7 +2,7 @@
 return {
     onExecute = function(a)
         local hp = math.floor(a.caster:getHP())
-        for _, t in ipairs(a:getChosenTargets()) do t:addBarrier(hp, a.caster) end
+        for t in a:getChosenTargets() do t:addBarrier(hp, a.caster) end
         a.caster:setCurrHP(1)
     end
 }

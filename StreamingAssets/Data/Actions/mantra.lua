@@ -3,6 +3,6 @@ return {
     getCost = function(a) return 2 end,
     onExecute = function(a)
         a:heal(5, a.caster, a:getChosenTargets())
-        for _, t in ipairs(a:getChosenTargets()) do t:gainMP(5) end
+        for t in a:getChosenTargets() do t:gainMP(5) end
     end
 }

@@ -1,7 +1,7 @@
 -- Playing Dead on the caster for 2 turns.
 return {
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
+        for t in a:getChosenTargets() do
             a:applyStatus("playing_dead", t, a.caster, 2)
         end
     end

@@ -2,7 +2,7 @@
 return {
     getCost = function(a) return 6 end,
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
+        for t in a:getChosenTargets() do
             if t:getHP() <= 0 then
                 a:heal(1, a.caster, { t }, false)
             end

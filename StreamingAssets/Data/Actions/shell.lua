@@ -2,7 +2,7 @@
 return {
     getCost = function(a) return 3 end,
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
+        for t in a:getChosenTargets() do
             a:applyStatus("shell", t, a.caster, 3)
         end
     end

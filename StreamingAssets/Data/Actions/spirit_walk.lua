@@ -2,7 +2,7 @@
 return {
     getCost = function(a) return 4 end,
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
+        for t in a:getChosenTargets() do
             a:applyStatus("spirit_walk", t, a.caster, 2)
         end
     end

@@ -1,7 +1,7 @@
 -- Stone Guard on one ally for 2 turns.
 return {
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
+        for t in a:getChosenTargets() do
             a:applyStatus("stone_guard", t, a.caster, 2)
         end
     end

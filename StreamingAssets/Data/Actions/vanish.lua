@@ -1,7 +1,7 @@
 -- Vanished on the caster for 2 turns.
 return {
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
+        for t in a:getChosenTargets() do
             a:applyStatus("vanished", t, a.caster, 2)
         end
     end

@@ -2,7 +2,7 @@
 return {
     getCost = function(a) return 6 end,
     onExecute = function(a)
-        for _, t in ipairs(a:getChosenTargets()) do
+        for t in a:getChosenTargets() do
             a:applyStatus("doom", t, a.caster, 5)
         end
     end

@@ -4,6 +4,6 @@ return {
         self:registerHook("onBattleStart")
     end,
     onBattleStart = function(unit, self)
-        for _, ally in ipairs(self:GetLivingAlliesOf(unit)) do self:applyStatus("regenerate", ally, unit, 1) end
+        for ally in self:GetLivingAlliesOf(unit) do self:applyStatus("regenerate", ally, unit, 1) end
     end
 }

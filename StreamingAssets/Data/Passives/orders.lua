@@ -4,7 +4,7 @@ return {
         self:registerHook("onBattleStart")
     end,
     onBattleStart = function(unit, self)
-        for _, ally in ipairs(self:GetLivingAlliesOf(unit)) do
+        for ally in self:GetLivingAlliesOf(unit) do
             ally:addBattleStatModifier({ stat = "mhandattack", type = "flat", value = 1 })
         end
     end
