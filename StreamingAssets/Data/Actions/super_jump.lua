@@ -1,8 +1,12 @@
--- Every ally in the fight starts charging a Jump.
+-- After a short wind-up, every living ally, the caster too, starts charging a Jump at the
+-- chosen foe.
 return {
+    getCost = function(a) return 6 end,
+    getChargeTime = function(a) return 20 end,
     onExecute = function(a)
-        for t in a:GetLivingAlliesOf(a.caster) do
-            a:StartChargingAction(t, "jump", { a:GetRandomEnemyOf(t) })
+        local target = a:getFirstTarget()
+        for ally in a:GetLivingAlliesOf(a.caster) do
+            a:StartChargingAction(ally, "jump", { target })
         end
     end
 }

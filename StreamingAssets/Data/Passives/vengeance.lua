@@ -1,9 +1,12 @@
--- Attack +1 for each hit taken in the battle.
+-- Paying HP for an ability adds a stack: +1 Arms until the battle ends.
 return {
     onApply = function(self)
-        self:registerHook("onHitTaken")
+        self:registerHook("onSpendResource")
     end,
-    onHitTaken = function(attacker, unit, damage, isCrit, action, hitType, self)
-        unit:addBattleStatModifier({ stat = "mhandattack", type = "flat", value = 1 })
+    onSpendResource = function(unit, action, kind, amount, self)
+        if kind == "hp" and amount > 0 then
+            unit:addBattleStatModifier({ stat = "arms", type = "flat", value = 1, source = "vengeance" })
+        end
+        return amount
     end
 }

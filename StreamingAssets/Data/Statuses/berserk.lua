@@ -1,10 +1,16 @@
--- Attack +50%. One turn of it wears off at the end of each of its bearer's turns.
+-- Attack +50%. Each of its bearer's turns goes to an attack on a random foe, and one turn
+-- of it wears off with each.
 return {
     onBattleApplyStatus = function(applied, unit, applier, self)
-        self:registerHook("onTurnEnd")
+        self:registerHook("onShouldSkipInput")
     end,
-    onTurnEnd = function(unit, self)
+    onShouldSkipInput = function(unit, self)
+        local foe = self:GetRandomEnemyOf(unit)
+        if foe then
+            coroutine.yield(self:executeImmediate(unit, "attack", { foe }))
+        end
         self:decrement()
+        return true
     end,
     onCalculateStat = function(member, stat, self)
         if stat == "mhandattack" then
