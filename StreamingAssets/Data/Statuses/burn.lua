@@ -1,10 +1,12 @@
--- Loses 3 HP at the end of each of its bearer's turns; one turn of it wears off each time.
+-- A moment after each of its bearer's turns ends, the fire deals 3 damage (a hit the bearer
+-- flinches at), and one turn of it wears off.
 return {
     onBattleApplyStatus = function(applied, unit, applier, self)
         self:registerHook("onTurnEnd")
     end,
     onTurnEnd = function(unit, self)
-        unit:takeDamage(3)
+        Wait.seconds(0.1)
+        coroutine.yield(self:hitAttempt(3, { ignoredefense = true, undodgeable = true }, unit, { unit }, true))
         self:decrement()
     end
 }
