@@ -1,8 +1,8 @@
--- Marks one foe for 3 turns.
+-- A mark of the caster's own on one foe, for the whole battle.
 return {
     onExecute = function(a)
         for t in a:getChosenTargets() do
-            a:applyStatus("marked", t, a.caster, 3)
+            a:applyStatus("hunters_mark", t, a.caster)
         end
     end
 }
