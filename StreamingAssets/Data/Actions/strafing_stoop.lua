@@ -1,0 +1,9 @@
+-- A swoop at the back row (row 1) after a wind-up: a strike at the caster's Attack on each
+-- unit in it.
+return {
+    getChargeTime = function(a) return 100 end,
+    strikesRow = function(a) return 1 end,
+    onExecute = function(a)
+        coroutine.yield(a:hitAttempt(a.caster:getFinalStat("mhandattack"), { physical = true }, a.caster, a:getChosenTargets()))
+    end
+}
