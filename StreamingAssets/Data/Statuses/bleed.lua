@@ -1,10 +1,11 @@
--- Loses 2 HP at the end of each of its bearer's turns; one turn of it wears off each time.
+-- A stack for each remaining turn: a hit on its bearer deals 1 more damage per stack, then
+-- one stack breaks.
 return {
     onBattleApplyStatus = function(applied, unit, applier, self)
-        self:registerHook("onTurnEnd")
+        self:registerHook("onHitTaken")
     end,
-    onTurnEnd = function(unit, self)
-        unit:takeDamage(2)
+    onHitTaken = function(attacker, unit, damage, isCrit, action, hitType, self)
+        unit:takeDamage(self:getStacks())
         self:decrement()
     end
 }
