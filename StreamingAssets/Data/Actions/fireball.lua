@@ -1,7 +1,7 @@
 -- A magic hit at twice the caster's Attack, for 4 MP, after a wind-up.
 return {
     getCost = function(a) return 4 end,
-    getChargeTime = function(a) return 100 end,
+    getChargeTime = function(a) return 75 end,
     onExecute = function(a)
         local power = 2 * a.caster:getFinalStat("mhandattack")
         coroutine.yield(a:hitAttempt(power, {}, a.caster, a:getChosenTargets()))
