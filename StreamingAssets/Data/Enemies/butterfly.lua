@@ -1,7 +1,7 @@
--- Lunges at a random member of the party.
+-- Sheds Scale Dust, a spell, over a random member of the party.
 return {
     onEnemyTurn = function(ai)
         local me = ai:getSelf()
-        ai:SetPendingAction(me, "lunge", { ai:GetRandomEnemyOf(me) })
+        ai:StartChargingAction(me, "scale_dust", { ai:GetRandomEnemyOf(me) })
     end
 }

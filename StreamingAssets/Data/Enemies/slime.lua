@@ -1,8 +1,7 @@
--- Lunges at a random member of the party: a charged strike, so instant enemy turns still leave
--- the party time to act.
+-- Winds up a Heavy Blow at a random member of the party.
 return {
     onEnemyTurn = function(ai)
         local me = ai:getSelf()
-        ai:StartChargingAction(me, "lunge", { ai:GetRandomEnemyOf(me) })
+        ai:StartChargingAction(me, "heavy_blow", { ai:GetRandomEnemyOf(me) })
     end
 }
