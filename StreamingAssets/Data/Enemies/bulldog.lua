@@ -2,6 +2,6 @@
 return {
     onEnemyTurn = function(ai)
         local me = ai:getSelf()
-        ai:StartChargingAction(me, "bite", { ai:GetRandomEnemyOf(me) })
+        ai:SetPendingAction(me, "bite", { ai:GetRandomEnemyOf(me) })
     end
 }

@@ -2,6 +2,6 @@
 return {
     onEnemyTurn = function(ai)
         local me = ai:getSelf()
-        ai:StartChargingAction(me, "scale_dust", { ai:GetRandomEnemyOf(me) })
+        ai:SetPendingAction(me, "scale_dust", { ai:GetRandomEnemyOf(me) })
     end
 }

@@ -2,6 +2,6 @@
 return {
     onEnemyTurn = function(ai)
         local me = ai:getSelf()
-        ai:StartChargingAction(me, "fireball", { ai:GetRandomEnemyOf(me) })
+        ai:SetPendingAction(me, "fireball", { ai:GetRandomEnemyOf(me) })
     end
 }

@@ -5,7 +5,7 @@ return {
         if #ai:GetLivingAlliesOf(me) < 2 then
             ai:SetPendingAction(me, "sting_chameleon_clone", { me })
         else
-            ai:StartChargingAction(me, "sting_chameleon_tongue", { ai:GetRandomEnemyOf(me) })
+            ai:SetPendingAction(me, "sting_chameleon_tongue", { ai:GetRandomEnemyOf(me) })
         end
     end
 }

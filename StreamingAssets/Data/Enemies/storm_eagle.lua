@@ -2,6 +2,6 @@
 return {
     onEnemyTurn = function(ai)
         local me = ai:getSelf()
-        ai:StartChargingAction(me, "heavy_blow", { ai:GetRandomEnemyOf(me) })
+        ai:SetPendingAction(me, "heavy_blow", { ai:GetRandomEnemyOf(me) })
     end
 }

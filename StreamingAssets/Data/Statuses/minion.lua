@@ -1,0 +1,2 @@
+-- A mark on summoned foes; the victory sums leave them out.
+return {}

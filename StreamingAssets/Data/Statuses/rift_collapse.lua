@@ -1,0 +1,2 @@
+-- A mark on the core once its last part has fallen.
+return {}

@@ -1,0 +1,2 @@
+-- A mark on a part the Rift called back.
+return {}
