@@ -41,7 +41,7 @@ public static partial class Program
             art.preserveAspect = true;
             Anchors(art.rectTransform, new Vector2(0.29f, 0.36f), new Vector2(0.71f, 0.76f));
 
-            TextMeshProUGUI flavor = CodeUIBuilder.CreateText(slide, "FlavorText", string.Empty, 34f, Color.white,
+            TextMeshProUGUI flavor = CodeUIBuilder.CreateText(slide, "Flavor Text", string.Empty, 34f, Color.white,
                 TextAlignmentOptions.Center);
             flavor.textWrappingMode = TextWrappingModes.Normal;
             flavor.richText = true;
