@@ -1,2 +1,26 @@
--- No epithet checks.
-return {}
+-- One check per epithet in epithets.json: each reads the moment's table (e.fight, e.me, e.run,
+-- e.hit, e.kill) and says whether the title is earned.
+return {
+    mostly_fine = function(e) return e.me.alive and e.me.hp > 0 and e.me.hp < 2 end,
+    brief = function(e) return e.me.startedFight and e.me.turns == 1 end,
+    giant_slayer = function(e) return e.kill.foe and e.fight.kind == 'boss' end,
+    elite_hunter = function(e) return e.kill.foe and e.fight.kind == 'elite' end,
+    untouched = function(e) return e.me.alive and e.me.turns >= 3 and e.me.hitsTaken == 0 end,
+    wall = function(e) return e.me.alive and e.me.hitsTaken >= 8 end,
+    medic = function(e) return e.me.healing >= 100 end,
+    heavy_hand = function(e) return e.hit.foe and e.hit.targetMaxHp > 0 and e.hit.damage >= e.hit.targetMaxHp / 2 end,
+    overkill = function(e) return e.hit.foe and not e.hit.minion and e.hit.damage >= 3 * math.max(1, e.hit.targetHp) end,
+    quick_hands = function(e) return e.me.items >= 3 end,
+    slippery = function(e) return e.me.evades >= 3 end,
+    rude = function(e) return e.me.interrupts >= 2 end,
+    sticky_fingered = function(e) return e.run.steals >= 3 end,
+    twice_born = function(e) return e.run.revived >= 2 end,
+    unlucky = function(e) return e.firstToFall and e.run.firstToFall >= 2 end,
+    angel = function(e) return e.run.revivesGiven >= 3 end,
+    avenger = function(e) return e.kill.foe and e.kill.felledAlly end,
+    patient = function(e) return e.kill.byStatus and e.run.statusKills >= 3 end,
+    reaper = function(e) return e.kill.foe and e.kill.actionKills >= 3 end,
+    last_standing = function(e) return e.me.alive and e.fight.fielded >= 3 and e.fight.standing == 1 end,
+    veteran = function(e) return e.run.actFights >= 10 end,
+    old_hand = function(e) return e.run.actFights >= 20 end
+}
