@@ -11,21 +11,25 @@ function core.evaluateStat(u, stat)
         return u:getBaseStat(stat)
     end
     if stat == "maxhp" then
-        return 20 + 4 * u:getBaseStat("heart") + 3 * (u:getLevel() - 1)
+        return 8 + 20 * u:getBaseStat("heart") + 3 * (u:getLevel() - 1)
     elseif stat == "maxmp" then
-        return 10
+        return 5 * u:getBaseStat("lungs")
     elseif stat == "mhandattack" then
-        return 3 + u:getBaseStat("arms")
-    elseif stat == "defense" then
-        return 1
+        return 3 * u:getBaseStat("arms")
+    elseif stat == "magicattack" then
+        return u:getBaseStat("brains")
+    elseif stat == "armor" then
+        return 4 * math.max(0, u:getBaseStat("bones") - 5)
+    elseif stat == "physicalevade" then
+        return u:getBaseStat("feet")
     elseif stat == "speed" or stat == "skillchargespeed" or stat == "spellchargespeed" then
         return 10
     elseif stat == "critchance" then
         return 5
-    elseif stat == "physicalaccuracy" then
-        return 100
     elseif stat == "critstrength" then
         return 1.5
+    elseif stat == "physicalaccuracy" then
+        return 100
     end
     return 0
 end
@@ -44,11 +48,11 @@ function core.checkCrit(attacker, target)
     return rng:pseudoCrit(attacker:getFinalStat("critchance") / 100, attacker)
 end
 
--- Defense takes its value off every physical hit; defending halves what is left, and so
+-- Armor takes its value off every physical hit; defending halves what is left, and so
 -- does standing in the back row.
 function core.calculatePhysicalDamageTaken(ctx, damage, target, ignoreDefense, ignoreRow)
     if not ignoreDefense then
-        damage = damage - target:getFinalStat("defense")
+        damage = damage - target:getFinalStat("armor")
     end
     if target:isDefending() then
         damage = damage / 2

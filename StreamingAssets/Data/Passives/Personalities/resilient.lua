@@ -1,0 +1,2 @@
+-- A personality; its part in the story and the events is read off its id.
+return {}
