@@ -142,10 +142,11 @@ public static class HarnessMouseClicks
         var member = ExpeditionState.Instance.party.PartyMembers[0];
         var spot = PersonalitySpot(menu, member);
         if (!ctx.Check(spot != null, $"{member.Name}'s card shows a personality")) yield break;
-        spot.OnHovered();
-        yield return ctx.Frames(2);
         string expected = LuaJsonOverrides.GetDescription<PassiveJson>(member.Personality.GetHeader(),
             new PassiveLua(new PassiveInstance { passiveId = member.Personality.passiveId }));
+        spot.OnHovered();
+        // The info box types its text out; the wait ends when it has all been typed.
+        yield return ctx.WaitUntil(() => StripTags(InfoText(menu)).Contains(StripTags(expected).Trim()), 3f, required: false);
         ctx.Check(InfoShown(menu) && StripTags(InfoText(menu)).Contains(StripTags(expected).Trim()),
             "the cursor on the personality shows its description", InfoText(menu));
         yield return ctx.Screenshot("personality_hovered");

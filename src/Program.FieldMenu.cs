@@ -267,6 +267,10 @@ public static partial class Program
         RectTransform jobsList = CodeUIBuilder.CreateRect(jobsLeft, "JobsList");
         CodeUIBuilder.Stretch(jobsList);
         RectTransform jobCells = FieldMenuGrid(jobsList, "Jobs", new Vector2(400f, 60f));
+        // A list of rows, one job to a row.
+        var jobGrid = jobCells.GetComponent<GridLayoutGroup>();
+        jobGrid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
+        jobGrid.constraintCount = 1;
         RectTransform jobsRight = CodeUIBuilder.CreateRect(jobs.transform, "Right");
         jobsRight.anchorMin = new Vector2(0.5f, 0f);
         jobsRight.anchorMax = Vector2.one;
@@ -485,6 +489,8 @@ public static partial class Program
             CodeUIBuilder.Stretch(button);
             button.gameObject.AddComponent<Button>().transition = Selectable.Transition.None;
             BuildMemberCardOn((RectTransform)root.transform, new Vector2(1400f, 160f));
+            // Pivot on the top-left corner: a card out of the layout sits at the list's top at (0, 0).
+            ((RectTransform)root.transform).pivot = new Vector2(0f, 1f);
         });
     }
 
@@ -507,7 +513,7 @@ public static partial class Program
     {
         return StandIn.CreateUIPrefab("JobEntry", root =>
         {
-            var (background, name, level, _) = NameValueRow(root, 60f, "Level");
+            var (background, name, level, _) = NameValueRow(root, 60f, "Level", false);
             var entry = root.AddComponent<JobEntry>();
             Set(entry, "jobNameText", name);
             Set(entry, "levelText", level);

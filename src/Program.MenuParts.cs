@@ -27,10 +27,11 @@ public static partial class Program
 
     /// <summary>
     /// A two-column row: a clear Background that takes the pointer, Name on the left and the value
-    /// text (named valueName) on the right, hoverable, with a tooltip target.
+    /// text (named valueName) on the right, hoverable, with a tooltip target unless the row is its
+    /// own hover target.
     /// </summary>
     static (Image background, TextMeshProUGUI name, TextMeshProUGUI value, FieldMenuTooltipTarget tooltip)
-        NameValueRow(GameObject root, float height, string valueName)
+        NameValueRow(GameObject root, float height, string valueName, bool tooltip = true)
     {
         MenuRow(root, height);
         Image background = CodeUIBuilder.CreatePanel(root.transform, "Background", new Color(1f, 1f, 1f, 0f), true, false);
@@ -39,7 +40,7 @@ public static partial class Program
         TextMeshProUGUI value = MenuText(root.transform, valueName, string.Empty, MenuFontSize, TextAlignmentOptions.Right,
             new Vector2(0.7f, 0f), Vector2.one, 0f, 16f);
         root.AddComponent<HoverSelectable>();
-        return (background, name, value, root.AddComponent<FieldMenuTooltipTarget>());
+        return (background, name, value, tooltip ? root.AddComponent<FieldMenuTooltipTarget>() : null);
     }
 
     /// <summary>A row's root: its height for the layout, a clear background that takes the pointer.</summary>
@@ -66,6 +67,8 @@ public static partial class Program
         return StandIn.CreateUIPrefab("CoreStatEntry", root =>
         {
             var (background, name, value, _) = NameValueRow(root, MenuRowHeight, "Value");
+            // The value spans the row, right-aligned, so the finger's gutter still leaves it room.
+            value.rectTransform.anchorMin = Vector2.zero;
             var entry = root.AddComponent<CoreStatEntry>();
             Set(entry, "statNameText", name);
             Set(entry, "valueText", value);
@@ -187,7 +190,7 @@ public static partial class Program
         float textLeft = size.y + 16f;
         TextMeshProUGUI nameText = MenuText(card, "Name", string.Empty, 36f, TextAlignmentOptions.Left,
             new Vector2(0f, 0.66f), new Vector2(0.6f, 1f), textLeft);
-        TextMeshProUGUI job = MenuText(card, "Job", string.Empty, 28f, TextAlignmentOptions.Left,
+        TextMeshProUGUI job = MenuText(card, "JobTitle", string.Empty, 28f, TextAlignmentOptions.Left,
             new Vector2(0f, 0.33f), new Vector2(0.6f, 0.66f), textLeft);
         TextMeshProUGUI personality = MenuText(card, "Personality", string.Empty, 26f, TextAlignmentOptions.Left,
             new Vector2(0f, 0f), new Vector2(0.6f, 0.33f), textLeft);
@@ -202,6 +205,8 @@ public static partial class Program
         TextMeshProUGUI jobLevel = MenuText(card, "JL", string.Empty, 28f, TextAlignmentOptions.Left,
             new Vector2(0.9f, 0.66f), new Vector2(1f, 1f), 6f, 12f);
         lvlHeader.color = jlHeader.color = NesWindow.Grey;
+        // The job title in the blue the jobs list marks the equipped job with.
+        job.color = new Color(0.6f, 0.8f, 1f, 1f);
         TextMeshProUGUI hp = MenuText(card, "HP", string.Empty, 28f, TextAlignmentOptions.Right,
             new Vector2(0.6f, 0.33f), new Vector2(1f, 0.66f), 0f, 12f);
         TextMeshProUGUI mp = MenuText(card, "MP", string.Empty, 28f, TextAlignmentOptions.Right,

@@ -166,7 +166,9 @@ namespace UnityEngine.EventSystems
 
             if (next != m_CurrentInputModule)
             {
-                if (m_CurrentInputModule != null) m_CurrentInputModule.DeactivateModule();
+                // A module switched off (as the game's cursor navigators do while they drive the
+                // selection themselves) leaves the selection where it is.
+                if (m_CurrentInputModule != null && next != null) m_CurrentInputModule.DeactivateModule();
                 m_CurrentInputModule = next;
                 if (m_CurrentInputModule != null) m_CurrentInputModule.ActivateModule();
             }
