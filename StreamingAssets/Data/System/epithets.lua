@@ -14,7 +14,7 @@ return {
     slippery = function(e) return e.me.evades >= 3 end,
     rude = function(e) return e.me.interrupts >= 2 end,
     sticky_fingered = function(e) return e.run.steals >= 3 end,
-    twice_born = function(e) return e.run.revived >= 2 end,
+    twice_revived = function(e) return e.run.revived >= 2 end,
     unlucky = function(e) return e.firstToFall and e.run.firstToFall >= 2 end,
     angel = function(e) return e.run.revivesGiven >= 3 end,
     avenger = function(e) return e.kill.foe and e.kill.felledAlly end,
