@@ -85,7 +85,8 @@ namespace UnityEngine.EventSystems
 
         protected override void OnDisable()
         {
-            Run(null);
+            if (m_Running != null) m_Running.Stopped();
+            m_Running = null;
             s_Enabled.Remove(this);
             base.OnDisable();
         }
@@ -101,10 +102,12 @@ namespace UnityEngine.EventSystems
             if (m_Running != null) m_Running.Process();
         }
 
+        // A module switched off (as the game's cursor navigators do while they drive the
+        // selection themselves) leaves the selection where it is.
         void Run(BaseInputModule module)
         {
             if (module == m_Running) return;
-            if (m_Running != null) m_Running.Stopped();
+            if (m_Running != null && module != null) m_Running.Stopped();
             m_Running = module;
         }
     }
