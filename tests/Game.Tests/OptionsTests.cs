@@ -139,13 +139,13 @@ public class OptionsTests : System.IDisposable
         Assert.True(LegacyScreen.IsOpen);
         // The cursor goes down the jobs onto Acts & Features.
         var header = GameRun.Find("Header").GetComponent<TMPro.TextMeshProUGUI>();
-        for (int i = 0; i < 5 && header.text != "ACTS & FEATURES"; i++)
+        for (int i = 0; i < 16 && header.text != "ACTS & FEATURES"; i++)
         {
             KeyBindingManager.Instance.InjectPress(KeyBindingManager.GameAction.NavigateDown);
             GameRun.Frames(2);
         }
         string list = GameRun.Find("Sigils").GetComponent<TMPro.TextMeshProUGUI>().text;
-        Assert.Matches("A Second Recruit</color>.*NEW", list);
+        Assert.Matches("Second Opinion</color>.*NEW", list);
 
         Back();
         Assert.False(LegacyScreen.IsOpen);
