@@ -1,16 +1,11 @@
--- Winds up a thrown weapon at a random member of the party. Every throw that lands drags the
--- target into the front row and adds a stack of Arsenal to the Weapon Master.
+-- Winds up a thrown weapon at a random member of the party. Every Weapon Throw that lands drags
+-- the target into the front row and adds a stack of Arsenal to the Weapon Master.
 return {
     onBattleStart = function(ai)
         ai:registerHook("onHit")
-        ai:registerHook("modifyChargeTime")
-    end,
-    modifyChargeTime = function(me, action, time)
-        if action:getId() == "weapon_throw" and time < 100 then return 100 end
-        return time
     end,
     onHit = function(me, target, damage, isCrit, action)
-        if action == nil or action:getId() ~= "weapon_throw" then return end
+        if action == nil or (action:getId() ~= "weapon_throw" and action:getId() ~= "master_throw") then return end
         action:applyStatus("arsenal", me, me, 1)
         if target:getRow() ~= 0 then
             coroutine.yield(target:setRow(0))
@@ -18,6 +13,6 @@ return {
     end,
     onEnemyTurn = function(ai)
         local me = ai:getSelf()
-        ai:SetPendingAction(me, "weapon_throw", { ai:GetRandomEnemyOf(me) })
+        ai:SetPendingAction(me, "master_throw", { ai:GetRandomEnemyOf(me) })
     end
 }

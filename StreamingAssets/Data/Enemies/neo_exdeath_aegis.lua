@@ -1,18 +1,11 @@
 -- Hurt to half or worse, it winds up Dispel on a member who carries a buff; otherwise a Heavy Blow.
 return {
-    onBattleStart = function(ai)
-        ai:registerHook("modifyChargeTime")
-    end,
-    modifyChargeTime = function(me, action, time)
-        if action:getId() == "dispel" and time < 40 then return 40 end
-        return time
-    end,
     onEnemyTurn = function(ai)
         local me = ai:getSelf()
         if me:getHPPercent() <= 0.5 then
             for u in ai:GetLivingEnemiesOf(me) do
                 if #u:getBuffs() > 0 then
-                    ai:SetPendingAction(me, "dispel", { u })
+                    ai:SetPendingAction(me, "aegis_dispel", { u })
                     return
                 end
             end

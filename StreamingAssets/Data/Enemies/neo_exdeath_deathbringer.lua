@@ -1,10 +1,15 @@
--- Winds up Doom on two members that carry none; with fewer than two to doom, a Heavy Blow.
+-- While no member of the party carries Doom, it winds up Doom on two of them; otherwise a Heavy
+-- Blow.
 return {
     onEnemyTurn = function(ai)
         local me = ai:getSelf()
         local marks = {}
         for u in ai:GetLivingEnemiesOf(me) do
-            if #marks < 2 and not u:hasStatus("doom") then table.insert(marks, u) end
+            if u:hasStatus("doom") then
+                ai:SetPendingAction(me, "heavy_blow", { ai:GetRandomEnemyOf(me) })
+                return
+            end
+            if #marks < 2 then table.insert(marks, u) end
         end
         if #marks == 2 then
             ai:SetPendingAction(me, "doom", marks)
