@@ -22,6 +22,8 @@ public static class HarnessUiScreens
     /// <paramref name="id"/> is the pack's folder, so a pack's own screens can be checked.</summary>
     public static IEnumerator Run(HarnessContext ctx, string id)
     {
+        // The Sound row's volume lives in the profile, which a batch-mode run records only when forced.
+        ProfileService.ForceRecordInBatchMode = true;
         yield return ctx.WaitUntil(() => StartScreen.Current != null, 60f, "title screen loads");
         if (!ctx.Passed)
         {

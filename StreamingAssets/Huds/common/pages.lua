@@ -16,7 +16,8 @@ local function N(v)
   return string.format("%.2f", v)
 end
 
-local function Describe(spec, who)
+-- A "kind:id" spec as the game describes it, one line after another ("" for none).
+function UI.Describe(spec, who)
   local d = Game.Describe(spec, who)
   if not d then return "" end
   local parts = { d.title }
@@ -25,6 +26,7 @@ local function Describe(spec, who)
   if d.text ~= "" then table.insert(parts, d.text) end
   return table.concat(parts, "\n")
 end
+local Describe = UI.Describe
 
 local function Say(text) page.root.Detail:SetText(text) end
 
