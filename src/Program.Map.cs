@@ -1,5 +1,6 @@
 using Map;
 using UnityEngine;
+using UnityEngine.UI;
 
 public static partial class Program
 {
@@ -42,6 +43,13 @@ public static partial class Program
 
         BuildFieldMenuInput(root.transform);
         BuildShopMenu(root.transform);
+
+        // The field menu key's on-screen twin, in the top-right corner: a plate with its glyph.
+        Canvas hud = CodeUIBuilder.CreateCanvas(root.transform, "MapHud", 10);
+        Image plate = CodeUIBuilder.CreatePanel(hud.transform, "FieldMenuButton", Color.black, false, true);
+        CodeUIBuilder.Place(plate.rectTransform, Vector2.one, Vector2.one, new Vector2(-24f, -24f), new Vector2(72f, 72f));
+        CodeUIBuilder.CreatePanel(plate.rectTransform, "Icon", Color.white, true, false);
+        plate.gameObject.AddComponent<FieldMenuButton>();
         return root;
     }
 }

@@ -138,7 +138,7 @@ public class TutorialTipPopup : MonoBehaviour
             return;
         }
 
-        if (Time.frameCount > openedFrame && packScreen == null && focusPushed)
+        if (Time.frameCount > openedFrame && (packScreen != null || focusPushed))
         {
             // The tip reads its keys as the modal owner: nothing beneath hears them meanwhile.
             using (KeyBindingManager.ReadAsModal())

@@ -146,7 +146,7 @@ public static partial class UiGame
         ["Jobs"]     = (Func<Table>)(() => JobGrid(s)),
         ["Job"]      = (Func<string, DynValue>)(id => GameDatabase.Instance != null
                          && MetaProgression.IsJobUnlocked(id)
-                         ? DynValue.NewTable(JobRow(s, id)) : DynValue.Nil),
+                         ? DynValue.NewTable(JobDetail(s, id)) : DynValue.Nil),
         ["Progress"] = (Func<Table>)(() => ProgressTable(s, MetaProgression.Progress)),
         ["Records"]  = (Func<Table>)(() => CameoGrid(s, MetaProgression.Records)),
         ["Deeds"]    = (Func<Table>)(() => CameoGrid(s, MetaProgression.Deeds)),
