@@ -38,13 +38,20 @@ namespace Map
             return glide;
         }
 
-        /// <summary>Eases toward centring a moving target; called every frame while the party walks.</summary>
+        /// <summary>Eases a moving target back toward the middle half of the screen; called every
+        /// frame while the party walks. Inside that half the map stays put under the walk.</summary>
         public void Follow(Vector3 target, float dt, float speed)
         {
             StopGlide();
-            transform.position += Offset(target) * (1f - Mathf.Exp(-speed * dt));
+            Camera cam = view != null ? view.ViewCamera : null;
+            Vector3 offset = Offset(target);
+            if (cam != null)
+                offset = new Vector3(Beyond(offset.x, cam.orthographicSize * cam.aspect * 0.5f), Beyond(offset.y, cam.orthographicSize * 0.5f), 0f);
+            transform.position += offset * (1f - Mathf.Exp(-speed * dt));
             Clamp();
         }
+
+        private static float Beyond(float offset, float slack) => Mathf.Sign(offset) * Mathf.Max(0f, Mathf.Abs(offset) - slack);
 
         private IEnumerator Glide(Vector3 world, float duration)
         {

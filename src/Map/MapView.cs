@@ -103,12 +103,13 @@ namespace Map
                 }
             }
 
+            // The scroll settles first, so the party is placed where the map then lies.
+            CenterOnParty();
             if (Party == null) Party = MapPartyWalker.Create(this, Tiles);
             Party?.PlaceAtRest(map);
 
             // The tiles were painted for the party's position already; only the nodes' states remain.
             SetAttainableNodes();
-            CenterOnParty();
         }
 
         private void ClearNodes()
