@@ -26,7 +26,6 @@ namespace UnityEngine
 
         public static int width => s_Width;
         public static int height => s_Height;
-        public static float dpi => 96f;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
         public static Resolution currentResolution => new Resolution { width = s_Width, height = s_Height, refreshRateRatio = Rate };
         public static Resolution[] resolutions => new[]
