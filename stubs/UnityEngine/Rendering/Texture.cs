@@ -74,7 +74,7 @@ namespace UnityEngine
 
         public bool isReadable => m_Readable;
 
-        static Texture2D s_White, s_Black;
+        static Texture2D s_White;
         public static Texture2D whiteTexture
         {
             get

@@ -14,10 +14,6 @@ namespace UnityEngine.UI
     public class GraphicRaycaster : BaseRaycaster
     {
 
-        [SerializeField] private bool m_IgnoreReversedGraphics = true;
-
-        protected GraphicRaycaster() { }
-
         private Canvas canvas => GetComponent<Canvas>();
 
         internal override int OverlayOrder
@@ -76,11 +72,9 @@ namespace UnityEngine.UI
             foreach (var (graphic, depth) in hits)
             {
                 var go = graphic.gameObject;
-                if (m_IgnoreReversedGraphics)
-                {
-                    Vector3 forward = cam == null ? Vector3.forward : cam.transform.forward;
-                    if (Vector3.Dot(forward, go.transform.rotation * Vector3.forward) <= 0) continue;
-                }
+                // A graphic turned away from the view is not hit.
+                Vector3 forward = cam == null ? Vector3.forward : cam.transform.forward;
+                if (Vector3.Dot(forward, go.transform.rotation * Vector3.forward) <= 0) continue;
                 float distance = 0;
                 Vector3 worldPosition = graphic.rectTransform.position;
                 if (cam != null)
