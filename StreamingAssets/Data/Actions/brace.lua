@@ -1,4 +1,4 @@
--- Defends, with Defense +3 until the caster's next turn.
+-- Defends, with Armor +3 until the caster's next turn.
 return {
     onExecute = function(a)
         a.caster:setDefending(true)

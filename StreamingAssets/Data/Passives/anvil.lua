@@ -1,7 +1,7 @@
--- Defense +1.
+-- Armor +1.
 return {
     onCalculateStat = function(member, stat, self)
-        if stat == "defense" then
+        if stat == "armor" then
             return { flat = 1 }
         end
     end

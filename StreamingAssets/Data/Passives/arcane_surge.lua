@@ -2,7 +2,7 @@
 return {
     onCalculateStat = function(member, stat, self)
         if stat == "outgoingmagicdamagepercent" then
-            return { flat = 20 }
+            return { flat = 0.2 }
         end
     end
 }

@@ -1,7 +1,7 @@
--- Defense +2.
+-- Armor +2.
 return {
     onCalculateStat = function(member, stat, self)
-        if stat == "defense" then
+        if stat == "armor" then
             return { flat = 2 }
         end
     end

@@ -1,7 +1,7 @@
--- Attack and Defense +1.
+-- Attack and Armor +1.
 return {
     onCalculateStat = function(member, stat, self)
-        if stat == "mhandattack" or stat == "defense" then
+        if stat == "mhandattack" or stat == "armor" then
             return { flat = 1 }
         end
     end

@@ -2,7 +2,7 @@
 return {
     onCalculateStat = function(member, stat, self)
         if stat == "outgoingmagicdamagepercent" then
-            return { flat = 5 }
+            return { flat = 0.05 }
         end
     end
 }

@@ -14,7 +14,7 @@ return {
     end,
     onCalculateStat = function(member, stat, self)
         if stat == "mhandattack" then
-            return { percent = 50 }
+            return { percent = 0.5 }
         end
     end
 }

@@ -1,4 +1,4 @@
--- Attack and Defense +2. One turn of it wears off at the end of each of its bearer's turns.
+-- Attack and Armor +2. One turn of it wears off at the end of each of its bearer's turns.
 return {
     onBattleApplyStatus = function(applied, unit, applier, self)
         self:registerHook("onTurnEnd")
@@ -7,7 +7,7 @@ return {
         self:decrement()
     end,
     onCalculateStat = function(member, stat, self)
-        if stat == "mhandattack" or stat == "defense" then
+        if stat == "mhandattack" or stat == "armor" then
             return { flat = 2 }
         end
     end

@@ -1,4 +1,4 @@
--- Defense +3. One turn of it wears off at the end of each of its bearer's turns.
+-- Armor +3. One turn of it wears off at the end of each of its bearer's turns.
 return {
     onBattleApplyStatus = function(applied, unit, applier, self)
         self:registerHook("onTurnEnd")
@@ -7,7 +7,7 @@ return {
         self:decrement()
     end,
     onCalculateStat = function(member, stat, self)
-        if stat == "defense" then
+        if stat == "armor" then
             return { flat = 3 }
         end
     end

@@ -4,7 +4,7 @@ return {
         self:registerHook("beforeHit")
         self:registerHook("onHitTaken")
     end,
-    beforeHit = function(caster, target, ignoreDefense, critBonus, self)
+    beforeHit = function(caster, target, ignoreArmor, critBonus, self)
         return { critBonus = 1000 }
     end,
     onHitTaken = function(attacker, unit, damage, isCrit, action, hitType, self)

@@ -8,7 +8,7 @@ return {
     end,
     onCalculateStat = function(member, stat, self)
         if stat == "incomingphysicaldamagepercent" then
-            return { flat = 25 }
+            return { flat = 0.25 }
         end
     end
 }

@@ -8,7 +8,7 @@ return {
     end,
     onCalculateStat = function(member, stat, self)
         if stat == "speed" then
-            return { percent = -50 }
+            return { percent = -0.5 }
         end
     end
 }

@@ -8,7 +8,7 @@ return {
     end,
     onCalculateStat = function(member, stat, self)
         if stat == "mhandattack" then
-            return { percent = -25 }
+            return { percent = -0.25 }
         end
     end
 }
