@@ -2,7 +2,6 @@
 namespace UnityEngine.UI
 {
     /// <summary>Shows a texture (nothing is drawn here): it keeps the texture and its UV rect.</summary>
-    [AddComponentMenu("UI/Raw Image")]
     public class RawImage : MaskableGraphic
     {
         [SerializeField] private Texture m_Texture;
@@ -32,16 +31,5 @@ namespace UnityEngine.UI
         }
 
         public override Texture mainTexture => m_Texture != null ? m_Texture : base.mainTexture;
-
-        /// <summary>Sizes the rect to the texture's pixels times the UV rect.</summary>
-        public override void SetNativeSize()
-        {
-            var tex = mainTexture;
-            if (tex == null) return;
-            int w = Mathf.RoundToInt(tex.width * uvRect.width);
-            int h = Mathf.RoundToInt(tex.height * uvRect.height);
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(w, h);
-        }
     }
 }
