@@ -39,8 +39,7 @@ public class FieldTests
         EventScreenController.Show("rest_site", () => { });
         GameRun.Frames(60);
         var options = Live<EventOptionEntry>();
-        Assert.Equal(2, options.Length);
-        GameRun.Click(options[1].Button.gameObject);   // "Change jobs"
+        GameRun.Click(options.Single(o => o.Label.text == "Change jobs").Button.gameObject);
         Assert.True(GameRun.Until(() => FieldMenu.Instance?.IsJobSwitchSession == true
                                         && FieldMenu.Instance.currentState == FieldMenu.FieldMenuState.Jobs));
         GameRun.Frames(30);
@@ -48,6 +47,21 @@ public class FieldTests
         GameRun.Frames(10);
 
         Assert.Equal(other, leader.currentJob.jobId);
+    }
+
+    [Fact]
+    public void HeadlessTheRestSitesChangeJobsWaitsOnTheJobChange()
+    {
+        GameRun.StartRun();
+        bool closed = false;
+        var ev = HeadlessEvent.Open("rest_site", _ => closed = true);
+        ev.Choose(ev.Entries.FindIndex(e => e.Label == "Change jobs"));
+        Assert.True(GameRun.Until(() => ev.PartyMenu != null));
+        Assert.True(ev.PartyMenu.JobSwitch);
+        GameRun.Frames(10);
+        Assert.False(closed);                          // the event holds while the job change is open
+        ev.PartyMenu.Close();
+        Assert.True(GameRun.Until(() => closed));
     }
 
     [Fact]
@@ -61,11 +75,19 @@ public class FieldTests
             var doc = Story.NextDocument(1);
             string found = Story.SeriesInfo(doc.series).found;
             bool closed = false;
+            Map.MapPlayerTracker.Instance.Locked = true;   // as the map does while an event is up
             EventScreenController.Show("treasure_chest", () => closed = true);
             GameRun.Frames(60);
-            GameRun.Click(Live<EventOptionEntry>().Single().Button.gameObject);   // "Open it"
+            GameRun.Click(Live<EventOptionEntry>().First(o => o.Label.text == "Open it").Button.gameObject);
             // The potion's line, then the document under its series' line; taking it ends the chest.
-            Assert.True(GameRun.Until(() => Live<TMPro.TMP_Text>().Any(t => t.text.Contains(found))));
+            Assert.True(GameRun.Until(() =>
+            {
+                if (Live<TMPro.TMP_Text>().Any(t => t.text.Contains(found))) return true;
+                if (EventScreenController.Instance.IsTakingInput)   // past the potion's line
+                    KeyBindingManager.Instance.InjectPress(KeyBindingManager.GameAction.Confirm);
+                return false;
+            }));
+            GameRun.Frames(5);                              // let go of Confirm, then take the document
             Assert.True(GameRun.Until(() =>
             {
                 if (EventScreenController.Instance.IsTakingInput)
