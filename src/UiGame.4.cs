@@ -219,7 +219,7 @@ public static partial class UiGame
         Inventory inv=ExpeditionState.Instance?.Inventory; if(inv==null)return t;
         // Inventory candidates are sorted by display name and then by id, so items with the same
         // name keep a stable order.
-        foreach((EquipmentJson item,int count,string id) in inv.GetAll().Where(x=>x!=null&&x.count>0).Select(x=>(GameDatabase.Instance.Get(x.itemId) as EquipmentJson,x.count,x.itemId)).Where(x=>x.Item1!=null).Where(x=>scopes.Contains(x.Item1.subType)).OrderBy(x=>x.Item1.displayName).ThenBy(x=>x.itemId).ToList())
+        foreach((EquipmentJson item,int count,string id) in inv.GetAll().Where(x=>x!=null&&x.count>0).Select(x=>(GameDatabase.Instance.Get(x.itemId) as EquipmentJson,x.count,x.itemId)).Where(x=>x.Item1!=null).Where(x=>scopes.Contains(x.Item1.scope)).OrderBy(x=>x.Item1.displayName).ThenBy(x=>x.itemId).ToList())
         { Table r=ItemTable(s,item); r["candidate"]=true; r["slot"]=slot; r["id"]=id; r["count"]=count; r["tooltip"]="item:"+id; t[n++]=r; }
         return t;
     }
