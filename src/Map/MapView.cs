@@ -53,6 +53,18 @@ namespace Map
             Instance = this;
         }
 
+        // The map's picture shows while its screen does: a map hidden under a fight is its root
+        // switched off.
+        private void OnEnable()
+        {
+            if (mapRoot != null) mapRoot.SetActive(true);
+        }
+
+        private void OnDisable()
+        {
+            if (mapRoot != null) mapRoot.SetActive(false);
+        }
+
         private void OnDestroy()
         {
             if (Instance == this) Instance = null;

@@ -82,7 +82,7 @@ public class BattleCommandTests
         GameRun.Click("MapButton");
         Frames(5);
         Assert.Equal("Map", BattlePauseMenu.Instance.PageName);
-        Assert.NotNull(Find("MapPeek"));
+        Assert.NotNull(Find("MapPage"));
         Press(Action.Cancel, 10);
         Assert.Equal("Main", BattlePauseMenu.Instance.PageName);
         GameRun.Click("ResumeButton");
