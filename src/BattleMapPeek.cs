@@ -40,7 +40,7 @@ public class BattleMapPeek
         shownHere = ScreenHost.IsOpen(GameScreen.Map) && !ScreenHost.IsVisible(GameScreen.Map);
         if (shownHere) ScreenHost.SetVisible(GameScreen.Map, true);
         scrollAt = view.Scroll != null ? view.Scroll.transform.localPosition : Vector3.zero;
-        picture = new RenderTexture(Mathf.Max(1, Screen.width), Mathf.Max(1, Screen.height), 24) { name = "Map Page" };
+        picture = new RenderTexture(Mathf.Max(1, Screen.width), Mathf.Max(1, Screen.height), 24, RenderTextureFormat.ARGB32) { name = "Map Page" };
         if (view.ViewCamera != null) view.ViewCamera.targetTexture = picture;
 
         Canvas canvas = CodeUIBuilder.CreateCanvas(parent, "MapPage", sortingOrder);
