@@ -228,33 +228,30 @@ namespace UnityEngine.UI
         public Rect GetPixelAdjustedRect() => rectTransform.rect;
 
         /// <summary>
-        /// True unless a canvas group above stops raycasts or a raycast filter above (a mask)
-        /// rejects the point. A nested canvas that overrides sorting ends the walk.
+        /// A hit counts unless, from the graphic up to the first canvas that sorts on its own, an
+        /// enabled canvas group stops raycasts (a group that ignores its parents' groups is the
+        /// last one asked) or an enabled raycast filter, such as a mask, turns the point down.
         /// </summary>
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
         {
             if (!isActiveAndEnabled) return false;
-            bool ignoreParentGroups = false;
+            bool groupsDone = false;
             for (var t = transform; t != null; t = t.parent)
             {
-                bool stop = false;
-                foreach (var component in t.GetComponents<Component>())
+                foreach (var c in t.GetComponents<Component>())
                 {
-                    if (component is Canvas c && c.enabled && c.overrideSorting) stop = true;
-                    if (component is CanvasGroup group)
+                    if (c is CanvasGroup group)
                     {
-                        if (!group.enabled || ignoreParentGroups) continue;
+                        if (!group.enabled || groupsDone) continue;
                         if (!group.blocksRaycasts) return false;
-                        if (group.ignoreParentGroups) ignoreParentGroups = true;
-                        continue;
+                        groupsDone = group.ignoreParentGroups;
                     }
-                    if (component is ICanvasRaycastFilter filter)
-                    {
-                        if (component is Behaviour b && !b.enabled) continue;
-                        if (!filter.IsRaycastLocationValid(sp, eventCamera)) return false;
-                    }
+                    else if (c is ICanvasRaycastFilter filter && !(c is Behaviour b && !b.enabled)
+                             && !filter.IsRaycastLocationValid(sp, eventCamera))
+                        return false;
                 }
-                if (stop) break;
+                var canvas = t.GetComponent<Canvas>();
+                if (canvas != null && canvas.enabled && canvas.overrideSorting) break;
             }
             return true;
         }
