@@ -101,7 +101,7 @@ public class PartyMenuTests
             Click("Level0");
             // The run opens the party menu on the leader's Jobs page: the party tip comes first.
             Assert.True(Until(() => TutorialTips.CurrentTipId == "party"));
-            Click("NextButton");    // GOT IT
+            for (int page = 0; page < 3; page++) { Click("NextButton"); Frames(10); }   // its pages, then GOT IT
             Frames(30);
             Press(KeyBindingManager.GameAction.FieldMenu, 30);      // closed
             Press(KeyBindingManager.GameAction.FieldMenu, 30);      // the main page

@@ -60,6 +60,7 @@ public class RunEndTests
         {
             StartRun();
             string seed = ExpeditionState.Instance.seed;
+            ExpeditionState.Instance.CurrentAct = ExpeditionState.Instance.RunFinalAct;   // the last act's boss
             Console("battle king_slime");
             Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
             foreach (var enemy in BattleController.Instance.enemyUnits.ToList()) BattleController.Instance.KillUnit(enemy);
@@ -189,6 +190,7 @@ public class RunEndTests
 
             Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && !ActTitleCard.IsUp && !ScenePlayer.IsPlaying));
             GameRun.Frames(30);
+            ExpeditionState.Instance.CurrentAct = ExpeditionState.Instance.RunFinalAct;   // the last act's boss
             Console("battle king_slime");
             Assert.True(Until(() => BattleDialogue.Line == "Who wanders into my enclosure?"));
             Assert.True(Until(() => BattleController.Instance.battleInProgress && !BattleDialogue.IsOpen));

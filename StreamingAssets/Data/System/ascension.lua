@@ -5,7 +5,9 @@ local championTraits = { "asc_vengeful", "asc_spellward", "asc_ironclad", "asc_m
 return {
     onBattleStart = function(f)
         local kind = GetEncounterKind()
-        for _, foe in ipairs(f:GetLivingEnemies()) do
+        local foes = f:GetLivingEnemies()
+        for i = 0, foes.Count - 1 do
+            local foe = foes[i]
             if AscensionHas("battle_fury") then
                 local most = 7
                 if kind == "elite" and AscensionHas("furious_elites") then most = 9 end
