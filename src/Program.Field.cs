@@ -12,13 +12,19 @@ public static partial class Program
     /// state. Under the field root are the grid the loader fills with tilemaps, the container the
     /// room objects' actors stand in, the player, the camera that follows him, the step and floor
     /// counters, and the party menu on its key. The scene replaces the Game scene, so it brings its
-    /// own event system for the menus.
+    /// own event system for the menus, and a screen host that opens a room's fights
+    /// (BattleSceneLoader.LoadBattle) over the hidden field; the host is disabled, as its Start
+    /// would open the title over the room.
     /// </summary>
     static void BuildFieldScene()
     {
         var events = new GameObject("EventSystem");
         events.AddComponent<EventSystem>();
         events.AddComponent<StandaloneInputModule>();
+
+        var screens = new GameObject("ScreenHost").AddComponent<ScreenHost>();
+        screens.enabled = false;
+        Set(screens, "battleScreen", BattleScreenPrefab());
 
         // The controller and the view wake before the loader: its Awake starts the load at once,
         // and the load reaches for both.
@@ -94,7 +100,13 @@ public static partial class Program
             new Vector2(-32f, -24f), new Vector2(320f, 48f));
         Set(steps.gameObject.AddComponent<StepCounterUI>(), "stepText", steps);
 
-        TextMeshProUGUI floor = CodeUIBuilder.CreateText(canvas.transform, "FloorCounter", string.Empty, 36f,
+        BuildFloorCounter(canvas.transform);
+    }
+
+    /// <summary>The floor counter (FloorCounterUI) in a HUD's top-left corner, the ascension before the floor.</summary>
+    static void BuildFloorCounter(Transform canvas)
+    {
+        TextMeshProUGUI floor = CodeUIBuilder.CreateText(canvas, "FloorCounter", string.Empty, 36f,
             Color.white, TextAlignmentOptions.TopLeft);
         CodeUIBuilder.Place(floor.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f),
             new Vector2(32f, -24f), new Vector2(320f, 48f));

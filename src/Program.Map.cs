@@ -1,18 +1,20 @@
 using Map;
 using UnityEngine;
+using UnityEngine.UI;
 
 public static partial class Program
 {
     /// <summary>
     /// The map screen: the camera the map is seen through, the scroll that carries the map root,
     /// and on the root the view, the manager that loads or generates the run's map, and the
-    /// tracker that takes the player's picks.
+    /// tracker that takes the player's picks; the floor counter over it.
     /// </summary>
     static GameObject BuildMapPrefab()
     {
         var root = new GameObject("MapScreen");
 
         var cameraObject = new GameObject("MapCamera");
+        cameraObject.tag = "MainCamera";
         cameraObject.transform.SetParent(root.transform, false);
         cameraObject.transform.localPosition = new Vector3(0f, 0f, -10f);
         var camera = cameraObject.AddComponent<Camera>();
@@ -39,8 +41,16 @@ public static partial class Program
         tracker.mapManager = manager;
         tracker.view = view;
 
+        BuildFloorCounter(CodeUIBuilder.CreateCanvas(root.transform, "MapHud", 100).transform);
         BuildFieldMenuInput(root.transform);
         BuildShopMenu(root.transform);
+
+        // The field menu key's on-screen twin, in the top-right corner: a plate with its glyph.
+        Canvas hud = CodeUIBuilder.CreateCanvas(root.transform, "MapHud", 10);
+        Image plate = CodeUIBuilder.CreatePanel(hud.transform, "FieldMenuButton", Color.black, false, true);
+        CodeUIBuilder.Place(plate.rectTransform, Vector2.one, Vector2.one, new Vector2(-24f, -24f), new Vector2(72f, 72f));
+        CodeUIBuilder.CreatePanel(plate.rectTransform, "Icon", Color.white, true, false);
+        plate.gameObject.AddComponent<FieldMenuButton>();
         return root;
     }
 }

@@ -53,6 +53,18 @@ namespace Map
             Instance = this;
         }
 
+        // The map's picture shows while its screen does: a map hidden under a fight is its root
+        // switched off.
+        private void OnEnable()
+        {
+            if (mapRoot != null) mapRoot.SetActive(true);
+        }
+
+        private void OnDisable()
+        {
+            if (mapRoot != null) mapRoot.SetActive(false);
+        }
+
         private void OnDestroy()
         {
             if (Instance == this) Instance = null;
@@ -103,12 +115,13 @@ namespace Map
                 }
             }
 
+            // The scroll settles first, so the party is placed where the map then lies.
+            CenterOnParty();
             if (Party == null) Party = MapPartyWalker.Create(this, Tiles);
             Party?.PlaceAtRest(map);
 
             // The tiles were painted for the party's position already; only the nodes' states remain.
             SetAttainableNodes();
-            CenterOnParty();
         }
 
         private void ClearNodes()

@@ -1,0 +1,8 @@
+-- Armor +1.
+return {
+    onCalculateStat = function(member, stat, self)
+        if stat == "armor" then
+            return { flat = 1 }
+        end
+    end
+}
