@@ -13,7 +13,7 @@ function Rewards_Draw(self)
   end
   local want
   for _, l in ipairs(Game.Rewards.Loot()) do
-    local label = l.id ~= "" and l.name or l.line
+    local label = (l.id ~= "" and l.name) or (l.line ~= "" and l.line) or l.id
     local b = UI.Button(self.Loot, label .. (l.taken and "   TAKEN" or ""), function(s) Game.Rewards.Take(s.index) end, "RewardLoot")
     b.index = l.index
     if l.tooltip ~= "" then b:SetTooltip(l.tooltip) end
