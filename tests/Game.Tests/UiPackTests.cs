@@ -145,7 +145,8 @@ function PackTitle_NewRun() Game.Title.NewRun() end
 
             Assert.Equal("16bit", UiScreen.Opened("title")?.Host.PackId);
             GameRun.Click(UiScreen.Opened("title").Root.GetComponentsInChildren<UiFrame>().First(f => f.Text?.text == "NEW RUN").gameObject);
-            GameRun.Frames(2);
+            // The pack's own Ascension picker opens once the databases are up.
+            GameRun.Until(() => GameRun.Find("Level0") != null, 600);
             GameRun.Click("Level0");
             GameRun.Until(() => ScreenHost.IsFront(GameScreen.Map), 600);
             GameRun.Frames(30);

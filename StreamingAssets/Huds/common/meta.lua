@@ -203,7 +203,9 @@ function Ascension_Show(self)
   local start = nil
   for _, t in ipairs(levels) do
     if t.unlocked then
-      local b = UI.Button(AscLevels, tostring(t.level), function(b) Game.Ascension.Choose(b.item.level) end, "PackLevel")
+      local b = CreateFrame("Button", "Level" .. t.level, AscLevels, "PackLevel")
+      b:SetText(tostring(t.level))
+      b:SetScript("OnClick", function(b) Game.Ascension.Choose(b.item.level) end)
       b.item = t
       b:SetScript("OnEnter", function(b) Asc_Describe(b.item.level, levels) end)
       if t.initial then start = b end
