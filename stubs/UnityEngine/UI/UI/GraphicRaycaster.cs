@@ -10,33 +10,21 @@ namespace UnityEngine.UI
     /// refuses, front-most (drawn last) first. Graphics of nested canvases belong to those
     /// canvases' raycasters.
     /// </summary>
-    [AddComponentMenu("Event/Graphic Raycaster")]
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
-
-        [SerializeField] private bool m_IgnoreReversedGraphics = true;
-        [SerializeField] private BlockingObjects m_BlockingObjects = BlockingObjects.None;
-
-        public bool ignoreReversedGraphics { get => m_IgnoreReversedGraphics; set => m_IgnoreReversedGraphics = value; }
-        public BlockingObjects blockingObjects { get => m_BlockingObjects; set => m_BlockingObjects = value; }
-
-        protected GraphicRaycaster() { }
 
         private Canvas canvas => GetComponent<Canvas>();
 
-        public override int sortOrderPriority
+        internal override int OverlayOrder
         {
             get
             {
                 var c = canvas;
                 if (c != null && c.rootCanvas.renderMode == RenderMode.ScreenSpaceOverlay) return SortCanvas(c).sortingOrder;
-                return base.sortOrderPriority;
+                return int.MinValue;
             }
         }
-
-        public override int renderOrderPriority => base.renderOrderPriority;
 
         /// <summary>No camera for an overlay canvas (or a screen-space one without a camera), else the canvas's camera or the main one.</summary>
         public override Camera eventCamera
@@ -84,11 +72,9 @@ namespace UnityEngine.UI
             foreach (var (graphic, depth) in hits)
             {
                 var go = graphic.gameObject;
-                if (m_IgnoreReversedGraphics)
-                {
-                    Vector3 forward = cam == null ? Vector3.forward : cam.transform.forward;
-                    if (Vector3.Dot(forward, go.transform.rotation * Vector3.forward) <= 0) continue;
-                }
+                // A graphic turned away from the view is not hit.
+                Vector3 forward = cam == null ? Vector3.forward : cam.transform.forward;
+                if (Vector3.Dot(forward, go.transform.rotation * Vector3.forward) <= 0) continue;
                 float distance = 0;
                 Vector3 worldPosition = graphic.rectTransform.position;
                 if (cam != null)
@@ -99,7 +85,6 @@ namespace UnityEngine.UI
                     module = this,
                     distance = distance,
                     screenPosition = pointerPosition,
-                    displayIndex = 0,
                     index = resultAppendList.Count,
                     depth = depth,
                     sortingLayer = SortCanvas(c).sortingLayerID,
