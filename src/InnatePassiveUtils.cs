@@ -2,7 +2,7 @@ using System.Linq;
 
 /// <summary>
 /// Passives whose data marks them innate belong to every party member: a new member, and the
-/// leader of a new run, learn each of them.
+/// leader of a new run, carry each of them, known and active but not counted as learned.
 /// </summary>
 public static class InnatePassiveUtils
 {
@@ -10,6 +10,9 @@ public static class InnatePassiveUtils
     {
         if (member == null || GameDatabase.Instance == null) return;
         foreach (PassiveJson passive in GameDatabase.Instance.GetAll<PassiveJson>().Where(p => p.innate).ToList())
+        {
             member.LearnPassive(passive.id);
+            member.AllKnownPassives[passive.id].learned = false;
+        }
     }
 }
