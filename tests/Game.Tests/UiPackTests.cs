@@ -122,6 +122,34 @@ function PackTitle_NewRun() Game.Title.NewRun() end
         Assert.NotNull(BattleView.Instance);
         Assert.Equal(PackId, PackBattleHud.Pack?.Id);
     }
+    /// The shipped pack's Equip page lists the bag's pieces of the slot's kind; Confirm on one wears it.
+    [Fact]
+    public void TheShippedPacksEquipPageWearsAPieceOfTheSlotsKindFromTheBag()
+    {
+        GameRun.StartRun();
+        HudPacks.SetChosen("16bit");
+        try
+        {
+            PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
+            ExpeditionState.Instance.Inventory.Add("relic:lucky_coin", 1);
+            Assert.True(UiGame.OpenPage("equip", leader));
+            GameRun.Frames(3);
+            GameRun.Click(PageButton("slot:relicA"));
+            GameRun.Frames(2);
+            GameRun.Click(PageButton("cand:relic:lucky_coin"));
+            GameRun.Frames(2);
+
+            Assert.Equal("relic:lucky_coin", leader.RelicA);
+        }
+        finally
+        {
+            UiGame.ClosePages();
+        }
+    }
+
+    static GameObject PageButton(string key) =>
+        UiGame.PageScreen.Root.GetComponentsInChildren<UiFrame>().First(f => f.Lua.Get("key").CastToString() == key).gameObject;
+
     /// A shipped pack chosen in Graphics stays in the profile, and the title and the next battle
     /// open in it.
     [Fact]
