@@ -47,6 +47,8 @@ public static partial class Program
         var host = new GameObject("ScreenHost");
         host.SetActive(false);
         var screens = host.AddComponent<ScreenHost>();
+        // The scene's one ear, live whatever screens come and go.
+        host.AddComponent<AudioListener>();
         Set(screens, "titleScreen", Prefab(BuildTitlePrefab()));
         Set(screens, "mapScreen", Prefab(BuildMapPrefab()));
         Set(screens, "recruitScreen", Prefab(BuildRecruitPrefab()));

@@ -34,9 +34,11 @@ public enum TargetingRule
     AllFrontRow,
     EntireRow,
     Corpse,
-    Friendlies,
-    Foes,
-    RandomMulti,
-    ChooseSpread,
-    AttackerMulti
+    // Other names that the multi-target toggle and its prompt read for the rules that widen to a
+    // whole side when toggled.
+    Friendlies = OptionalIncludingDead,
+    Foes = OptionalEnemy,
+    RandomMulti = OptionalIncludingDead,
+    ChooseSpread = OptionalAny,
+    AttackerMulti = OptionalEnemy
 }
