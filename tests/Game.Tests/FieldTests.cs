@@ -161,8 +161,7 @@ public class FieldTests
         GameRun.Click("Row chest:padded_vest");
         GameRun.Click("EXIT");
 
-        // The run opens with the party menu up; the menu key closes it and opens it again.
-        Press(KeyBindingManager.GameAction.FieldMenu);
+        // The menu key opens the party menu.
         Press(KeyBindingManager.GameAction.FieldMenu);
         GameRun.Click("Equip");
         GameRun.Frames(30);
@@ -185,15 +184,8 @@ public class FieldTests
         Assert.Equal(maxHp, member.GetFinalStat("maxhp"));
     }
 
-    static void StartRun()
-    {
-        GameRun.Boot();
-        GameRun.Click("Slay Map");
-        GameRun.Frames(2);
-        GameRun.Click("Level0");
-        GameRun.Frames(60);
-        Assert.True(ScreenHost.IsFront(GameScreen.Map));
-    }
+    // The run's opening party menu is closed before the test goes on, as on the map.
+    static void StartRun() => GameRun.StartRun();
 
     static void Press(KeyBindingManager.GameAction action)
     {
