@@ -86,6 +86,21 @@ public class BattleTests
     }
 
     [Fact]
+    public void TheFirstMapFightOutlastsTwoAttacksAndItsFoeStrikesBack()
+    {
+        StartRun();
+        EnterFirstFight();
+        WaitForTurn();
+        Attack();
+        Attack();
+
+        Assert.False(BattleOver);
+        var foe = BattleController.Instance.enemyUnits[0];
+        Assert.Contains(BattleLog.Entries, e => e.Kind == BattleLog.Kind.Action
+            && System.Text.RegularExpressions.Regex.Replace(e.Text, "<.*?>", "").StartsWith(foe.UnitName));
+    }
+
+    [Fact]
     public void AStrikeLandsOnlyWhenTheCoreHitRuleSaysSoAndACritMultipliesItsPower()
     {
         StartRun();
