@@ -163,4 +163,23 @@ function PackTitle_NewRun() Game.Title.NewRun() end
             ProfileService.ForceRecordInBatchMode = false;
         }
     }
+
+    /// In a shipped pack the menu key opens the pack's own pause menu over the frozen fight, and
+    /// its RESUME, where the cursor starts, lets the fight run on.
+    [Fact]
+    public void AShippedPacksPauseMenuFreezesTheFightAndResumeLetsItRunOn()
+    {
+        GameRun.StartRun();
+        HudPacks.SetChosen("16bit");
+        GameRun.EnterFirstFight();
+        GameRun.WaitForTurn();
+
+        GameRun.Press(KeyBindingManager.GameAction.FieldMenu, 10);
+        Assert.Equal("pause", UiScreen.Top?.Id);
+        Assert.Equal(0f, Time.timeScale);
+
+        GameRun.Press(KeyBindingManager.GameAction.Confirm, 10);
+        Assert.Null(UiScreen.Top);
+        Assert.True(Time.timeScale > 0f);
+    }
 }
