@@ -1,8 +1,11 @@
 // A plain stand-in for Unity's image file helpers, written for this game so it runs as a .NET program.
-// PNG and JPEG files are read by StbImageSharp and written by StbImageWriteSharp. A texture keeps its
-// bottom row first, a file its top row first, so rows are turned over on the way in and out.
+// PNG and JPEG files are read by StbImageSharp; JPEG is written by StbImageWriteSharp, PNG through the
+// platform's zlib (a screenshot in a frame costs milliseconds, as the engine's own does). A texture keeps
+// its bottom row first, a file its top row first, so rows are turned over on the way in and out.
 using System;
 using System.IO;
+using System.IO.Compression;
+using System.Runtime.InteropServices;
 using StbImageSharp;
 using StbImageWriteSharp;
 
@@ -40,18 +43,45 @@ namespace UnityEngine
             int w = tex.width, h = tex.height;
             var pixels = tex.GetPixels32();
             var bytes = new byte[w * h * 4];
+            // A Color32 is its four bytes r, g, b, a.
             for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
-                {
-                    var c = pixels[(h - 1 - y) * w + x];
-                    int i = (y * w + x) * 4;
-                    bytes[i] = c.r; bytes[i + 1] = c.g; bytes[i + 2] = c.b; bytes[i + 3] = c.a;
-                }
+                MemoryMarshal.AsBytes(pixels.AsSpan((h - 1 - y) * w, w)).CopyTo(bytes.AsSpan(y * w * 4));
             var file = new MemoryStream();
-            var writer = new ImageWriter();
-            if (quality < 0) writer.WritePng(bytes, w, h, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, file);
-            else writer.WriteJpg(bytes, w, h, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, file, quality);
+            if (quality < 0) return Png(bytes, w, h);
+            new ImageWriter().WriteJpg(bytes, w, h, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, file, quality);
             return file.ToArray();
+        }
+
+        // An 8-bit RGBA PNG: each row after a filter byte of 0 (none), deflated by zlib.
+        static byte[] Png(byte[] rgba, int w, int h)
+        {
+            var data = new MemoryStream();
+            using (var z = new ZLibStream(data, CompressionLevel.Fastest, true))
+                for (int y = 0; y < h; y++) { z.WriteByte(0); z.Write(rgba, y * w * 4, w * 4); }
+            var file = new MemoryStream();
+            file.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+            Chunk(file, "IHDR", new byte[] { (byte)(w >> 24), (byte)(w >> 16), (byte)(w >> 8), (byte)w,
+                (byte)(h >> 24), (byte)(h >> 16), (byte)(h >> 8), (byte)h, 8, 6, 0, 0, 0 });
+            Chunk(file, "IDAT", data.ToArray());
+            Chunk(file, "IEND", Array.Empty<byte>());
+            return file.ToArray();
+        }
+
+        // A PNG chunk: its length, type and body, and the CRC-32 of type and body.
+        static void Chunk(Stream file, string type, byte[] body)
+        {
+            var head = new byte[] { (byte)(body.Length >> 24), (byte)(body.Length >> 16), (byte)(body.Length >> 8),
+                (byte)body.Length, (byte)type[0], (byte)type[1], (byte)type[2], (byte)type[3] };
+            uint crc = 0xFFFFFFFF;
+            for (int i = 4; i < head.Length + body.Length; i++)
+            {
+                crc ^= i < head.Length ? head[i] : body[i - head.Length];
+                for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (uint)-(int)(crc & 1));
+            }
+            crc = ~crc;
+            file.Write(head);
+            file.Write(body);
+            file.Write(new byte[] { (byte)(crc >> 24), (byte)(crc >> 16), (byte)(crc >> 8), (byte)crc });
         }
     }
 }

@@ -148,6 +148,7 @@ namespace UnityEngine
 
         public Color32[] GetPixels32()
         {
+            if (m_PixelsF == null) return (Color32[])m_Pixels32.Clone();
             var result = new Color32[m_Width * m_Height];
             for (int i = 0; i < result.Length; i++) result[i] = Get32(i);
             return result;
@@ -178,14 +179,15 @@ namespace UnityEngine
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
-            int w = (int)source.width, h = (int)source.height;
-            for (int row = 0; row < h; row++)
-                for (int col = 0; col < w; col++)
-                {
-                    int px = destX + col, py = destY + row;
-                    if (px < 0 || py < 0 || px >= m_Width || py >= m_Height) continue;
-                    Put(py * m_Width + px, new Color(0f, 0f, 0f, 1f));
-                }
+            int from = Math.Max(destX, 0), to = Math.Min(destX + (int)source.width, m_Width);
+            for (int py = Math.Max(destY, 0); py < Math.Min(destY + (int)source.height, m_Height) && from < to; py++)
+            {
+                // The row's first pixel takes black as this format keeps it; the rest copy it.
+                int i = py * m_Width + from;
+                Put(i, new Color(0f, 0f, 0f, 1f));
+                if (m_PixelsF != null) Array.Fill(m_PixelsF, m_PixelsF[i], i + 1, to - from - 1);
+                else Array.Fill(m_Pixels32, m_Pixels32[i], i + 1, to - from - 1);
+            }
         }
 
         // Uploads to the graphics card in Unity; here the pixels are already where they are read from.
