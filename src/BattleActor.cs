@@ -562,6 +562,8 @@ public abstract class BattleActor : BattleUnitViewBase
         flashAmount = Mathf.Clamp01(strength);
         ApplyColor();
         float seconds = Wait.Duration(duration / AnimationSpeed);
+        // With instant waits the flash still takes its one frame, as the headless view's does.
+        if (seconds <= 0f) yield return null;
         // The flash fades out over its time rather than cutting off.
         for (float t = 0f; t < seconds; t += Time.deltaTime)
         {
