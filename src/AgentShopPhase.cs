@@ -17,15 +17,19 @@ public sealed class AgentShopPhase : AgentPhase
         return menu.View != null ? AgentPhase.State.Ready : AgentPhase.State.Settling;
     }
 
-    // Gold, the carried item count and the number of buy rows.
+    // Every trade attempt, as the headless shop counts them, so a refused buy is a new decision there
+    // and here alike.
+    private static int trades;
+
+    // Gold, the carried item count, the number of buy rows and the trades tried.
     public override string Signature
     {
         get
         {
             ExpeditionState state = ExpeditionState.Instance;
             // Gold, total carried count and buy row count together; a buy or sell changes at least
-            // the gold or the count.
-            return state.Gold + "|" + state.Inventory.GetAll().Sum(s => s.count) + "|" + BuyRows().Count;
+            // the gold or the count, and a refused buy the trades.
+            return state.Gold + "|" + state.Inventory.GetAll().Sum(s => s.count) + "|" + BuyRows().Count + "|" + trades;
         }
     }
 
@@ -90,6 +94,7 @@ public sealed class AgentShopPhase : AgentPhase
         int gold = state.Gold;
         string name = row.Item?.displayName ?? row.ItemId;
         ShopMenu.Instance.TryBuyItem(row.ItemId, row.Price, row.StockIndex);
+        trades++;
         // Waits one frame so the purchase can settle before gold is compared.
         yield return null;
         // Unchanged gold on a priced item counts as failure, reported with the shopkeeper's line;
@@ -104,6 +109,7 @@ public sealed class AgentShopPhase : AgentPhase
     {
         int gold = ExpeditionState.Instance.Gold;
         ShopMenu.Instance.TrySellItem(itemId);
+        trades++;
         yield return null;
         // The logged amount is the gold difference after one frame, whether or not the sale went
         // through.
