@@ -3,12 +3,13 @@
 -- the Rift's shards are offered, meditating takes the Water Shard in place of a rest.
 local Shard = "crystal_water"
 
-local function restore(hpShare, mpShare)
+local function restore(ev, hpShare, mpShare)
     for _, member in ipairs(GetParty()) do
         local maxHp, maxMp = member:getFinalStat("maxhp"), member:getFinalStat("maxmp")
         member:setCurrHP(math.floor(math.min(maxHp, member:getCurrHP() + maxHp * hpShare)))
         member:setCurrMP(math.floor(math.min(maxMp, member:getCurrMP() + maxMp * mpShare)))
     end
+    coroutine.yield(ev:ShowResultText("The party rests by the fire."))
 end
 
 local function shardOffered()
@@ -32,10 +33,10 @@ return {
         local shown = math.floor(share * 100 + 0.5)
         local options = {}
         if AscensionHas("hard_ground") then
-            table.insert(options, { text = "Rest for HP (+" .. shown .. "%)", onChoose = function(ev) restore(share, 0) end })
-            table.insert(options, { text = "Rest for MP (+" .. shown .. "%)", onChoose = function(ev) restore(0, share) end })
+            table.insert(options, { text = "Rest for HP (+" .. shown .. "%)", onChoose = function(ev) restore(ev, share, 0) end })
+            table.insert(options, { text = "Rest for MP (+" .. shown .. "%)", onChoose = function(ev) restore(ev, 0, share) end })
         else
-            table.insert(options, { text = "Rest here (+" .. shown .. "% HP and MP)", onChoose = function(ev) restore(share, share) end })
+            table.insert(options, { text = "Rest here (+" .. shown .. "% HP and MP)", onChoose = function(ev) restore(ev, share, share) end })
         end
         table.insert(options, { text = "Change jobs", condition = function(ev) return InnJobsOpen() end,
             onChoose = function(ev) coroutine.yield(ev:OpenJobSwitch()) end })
