@@ -6,7 +6,7 @@ using UnityEngine.UI;
 /// One learned ability in a member's ability list (the field menu's Actives page, a recruit's
 /// sigils): its name, its cost in HP or MP, its charge and whether it is a skill or a spell,
 /// read for that member. The cursor on it shows the ability's description. The row's parts
-/// are its serialized texts, or its child texts named Name, Cost, Charge and Type.
+/// are its serialized texts, or its child texts named Name, Cost, Charge Time and Type.
 /// </summary>
 [RequireComponent(typeof(RectTransform))]
 public class AbilityEntry : MonoBehaviour, IHoverTarget
@@ -69,7 +69,7 @@ public class AbilityEntry : MonoBehaviour, IHoverTarget
             {
                 case "Name": nameText ??= text; break;
                 case "Cost": costText ??= text; break;
-                case "Charge": chargeText ??= text; break;
+                case "Charge Time": chargeText ??= text; break;
                 case "Type": typeText ??= text; break;
             }
         }

@@ -534,7 +534,7 @@ public static partial class Program
                 new Vector2(0.55f, 0f), new Vector2(0.75f, 1f));
             TextMeshProUGUI cost = MenuText(root.transform, "Cost", string.Empty, MenuFontSize, TextAlignmentOptions.Right,
                 new Vector2(0.75f, 0f), new Vector2(0.87f, 1f));
-            TextMeshProUGUI charge = MenuText(root.transform, "Charge", string.Empty, MenuFontSize, TextAlignmentOptions.Right,
+            TextMeshProUGUI charge = MenuText(root.transform, "Charge Time", string.Empty, MenuFontSize, TextAlignmentOptions.Right,
                 new Vector2(0.87f, 0f), Vector2.one, 0f, 16f);
             root.AddComponent<HoverSelectable>();
             FieldMenuTooltipTarget tooltip = root.AddComponent<FieldMenuTooltipTarget>();
@@ -548,18 +548,20 @@ public static partial class Program
         });
     }
 
-    /// <summary>A sigil choice (SigilEntry): Name, Type and Cost on its background.</summary>
+    /// <summary>A sigil choice (SigilEntry): Name, Type, Cost and Charge Time on its background.</summary>
     static GameObject BuildSigilEntryPrefab()
     {
         return StandIn.CreateUIPrefab("SigilEntry", root =>
         {
             MenuRow(root, MenuRowHeight);
             MenuText(root.transform, "Name", string.Empty, MenuFontSize, TextAlignmentOptions.Left,
-                Vector2.zero, new Vector2(0.6f, 1f), 16f);
+                Vector2.zero, new Vector2(0.55f, 1f), 16f);
             MenuText(root.transform, "Type", string.Empty, MenuFontSize * 0.8f, TextAlignmentOptions.Left,
-                new Vector2(0.6f, 0f), new Vector2(0.8f, 1f));
+                new Vector2(0.55f, 0f), new Vector2(0.75f, 1f));
             MenuText(root.transform, "Cost", string.Empty, MenuFontSize, TextAlignmentOptions.Right,
-                new Vector2(0.8f, 0f), Vector2.one, 0f, 16f);
+                new Vector2(0.75f, 0f), new Vector2(0.87f, 1f));
+            MenuText(root.transform, "Charge Time", string.Empty, MenuFontSize, TextAlignmentOptions.Right,
+                new Vector2(0.87f, 0f), Vector2.one, 0f, 16f);
             root.AddComponent<HoverSelectable>();
             root.AddComponent<SigilEntry>();
         });

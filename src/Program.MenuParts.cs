@@ -121,7 +121,7 @@ public static partial class Program
                 new Vector2(0.55f, 0f), new Vector2(0.75f, 1f));
             MenuText(root.transform, "Cost", string.Empty, MenuFontSize, TextAlignmentOptions.Right,
                 new Vector2(0.75f, 0f), new Vector2(0.87f, 1f));
-            MenuText(root.transform, "Charge", string.Empty, MenuFontSize, TextAlignmentOptions.Right,
+            MenuText(root.transform, "Charge Time", string.Empty, MenuFontSize, TextAlignmentOptions.Right,
                 new Vector2(0.87f, 0f), Vector2.one, 0f, 16f);
             root.AddComponent<HoverSelectable>();
             root.AddComponent<AbilityEntry>();

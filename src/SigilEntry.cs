@@ -6,9 +6,9 @@ using UnityEngine.UI;
 
 /// <summary>
 /// One offer of the post-victory sigil pick: the sigil's name, whether it is a skill, a spell
-/// or a passive, and its cost; the cursor on it shows what it does, and Confirm or a click
+/// or a passive, its cost and its charge; the cursor on it shows what it does, and Confirm or a click
 /// learns it and goes on with the victory. The same row also serves as the re-roll line while
-/// re-roll charges remain. The row's parts are its child texts named Name, Type and Cost.
+/// re-roll charges remain. The row's parts are its child texts named Name, Type, Cost and Charge Time.
 /// </summary>
 [RequireComponent(typeof(HoverSelectable))]
 public class SigilEntry : MonoBehaviour, IHoverTarget, IPointerClickHandler
@@ -16,6 +16,7 @@ public class SigilEntry : MonoBehaviour, IHoverTarget, IPointerClickHandler
     private TextMeshProUGUI nameText;
     private TextMeshProUGUI typeText;
     private TextMeshProUGUI costText;
+    private TextMeshProUGUI chargeText;
     private Image background;
     private Color baseColor;
 
@@ -37,6 +38,7 @@ public class SigilEntry : MonoBehaviour, IHoverTarget, IPointerClickHandler
         string shown = offered?.SigilId ?? string.Empty;
         string kind = string.Empty;
         string cost = string.Empty;
+        string charge = string.Empty;
         Color fill = baseColor;
         Color kindColor = Color.white;
 
@@ -61,6 +63,8 @@ public class SigilEntry : MonoBehaviour, IHoverTarget, IPointerClickHandler
                 description = action.GetDescription(new ActionLua(instance));
                 int spend = (int)LuaCombatRules.GetCost(instance);
                 cost = spend > 0 ? spend.ToString() : string.Empty;
+                int speed = LuaCombatRules.GetChargeDisplay(member, instance);
+                charge = speed > 0 ? speed.ToString() : string.Empty;
                 bool skill = action.Type == ActionType.Skill;
                 kind = skill ? "Skill" : "Spell";
                 if (colors != null)
@@ -73,7 +77,7 @@ public class SigilEntry : MonoBehaviour, IHoverTarget, IPointerClickHandler
             }
         }
 
-        Show(shown, kind, kindColor, cost, fill);
+        Show(shown, kind, kindColor, cost, charge, fill);
     }
 
     /// <summary>The re-roll line: spends a charge for a fresh set of offers.</summary>
@@ -83,10 +87,10 @@ public class SigilEntry : MonoBehaviour, IHoverTarget, IPointerClickHandler
         sigil = null;
         reroll = onReroll;
         description = $"Roll new choices. {charges} re-roll{(charges == 1 ? string.Empty : "s")} left.";
-        Show("Re-roll", $"x{charges}", Color.white, string.Empty, baseColor);
+        Show("Re-roll", $"x{charges}", Color.white, string.Empty, string.Empty, baseColor);
     }
 
-    private void Show(string shown, string kind, Color kindColor, string cost, Color fill)
+    private void Show(string shown, string kind, Color kindColor, string cost, string charge, Color fill)
     {
         if (nameText != null) nameText.text = shown;
         if (typeText != null)
@@ -95,6 +99,7 @@ public class SigilEntry : MonoBehaviour, IHoverTarget, IPointerClickHandler
             typeText.color = kindColor;
         }
         if (costText != null) costText.text = cost;
+        if (chargeText != null) chargeText.text = charge;
         if (background != null) background.color = baseColor = fill;
     }
 
@@ -108,6 +113,7 @@ public class SigilEntry : MonoBehaviour, IHoverTarget, IPointerClickHandler
                 case "Name": nameText ??= text; break;
                 case "Type": typeText ??= text; break;
                 case "Cost": costText ??= text; break;
+                case "Charge Time": chargeText ??= text; break;
             }
         }
         if (nameText == null) nameText = GetComponentInChildren<TextMeshProUGUI>(true);
