@@ -62,7 +62,7 @@ public class Hd2dBattleLook : MonoBehaviour
     public Hd2dLook Look => look;
     public bool IsApplied => applied;
     public Camera EnvironmentCamera => environmentCamera;
-    public SpriteRenderer Foreground => foreground;
+    public SpriteRenderer Foreground => foreground != null && foreground.sprite != null ? foreground : null;
     public IReadOnlyList<Hd2dUnitShadow> Shadows => shadows;
 
     public float Lean { get; private set; }
