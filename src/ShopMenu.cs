@@ -82,6 +82,7 @@ public class ShopMenu : MonoBehaviour
         bool reopening = IsShowing;
         IsShowing = true;
         if (!reopening) UiSounds.Open();
+        TutorialTips.OnShopOpened();
 
         if (UiGame.PackReplaces("shop"))
         {

@@ -1,6 +1,7 @@
 -- A magic hit at one and a half times the caster's Attack, then arcs at half that into up to
 -- two other living foes, for 5 MP, after a wind-up.
 return {
+    sounds = { cast = "battle/thunder" },
     getCost = function(a) return 5 end,
     getChargeTime = function(a) return 40 end,
     onExecute = function(a)

@@ -1,5 +1,6 @@
 -- A magic hit at twice the caster's Attack, for 4 MP.
 return {
+    sounds = { cast = "battle/dark" },
     getCost = function(a) return 4 end,
     onExecute = function(a)
         coroutine.yield(a:hitAttempt(2 * a.caster:getFinalStat("mhandattack"), {}, a.caster, a:getChosenTargets()))

@@ -1,5 +1,6 @@
 -- A magic hit at twice the caster's Attack, for 4 MP, after a wind-up.
 return {
+    sounds = { cast = "battle/fireball", hit = "battle/fire_hit" },
     getCost = function(a) return 4 end,
     getChargeTime = function(a) return 75 end,
     onExecute = function(a)

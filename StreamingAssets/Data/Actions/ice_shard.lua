@@ -1,5 +1,6 @@
 -- A magic hit at twice the caster's Attack, for 4 MP.
 return {
+    sounds = { cast = "battle/ice" },
     getCost = function(a) return 4 end,
     getChargeTime = function(a) return 60 end,
     onExecute = function(a)

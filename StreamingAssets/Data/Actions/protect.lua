@@ -1,5 +1,6 @@
 -- Protect on one ally for 3 turns, for 3 MP.
 return {
+    sounds = { cast = "battle/protect" },
     getCost = function(a) return 3 end,
     onExecute = function(a)
         for t in a:getChosenTargets() do

@@ -1,5 +1,6 @@
 -- Sleep on one foe for 2 turns, for 4 MP.
 return {
+    sounds = { cast = "battle/sleep" },
     getCost = function(a) return 4 end,
     getChargeTime = function(a) return 50 end,
     onExecute = function(a)
