@@ -73,9 +73,9 @@ public static class BattleSounds
         try
         {
             DynValue require = core.Globals.Get("require");
-            if (require.Type == DataType.Function)
+            if (require.Type == DataType.Function || require.Type == DataType.ClrFunction)
             {
-                DynValue result = require.Function.Call(DynValue.NewString(DefaultsModule));
+                DynValue result = core.Call(require, DynValue.NewString(DefaultsModule));
                 if (result.Type == DataType.Table) defaults = result.Table;
             }
         }
