@@ -168,7 +168,7 @@ end
 
 Draw.status = function(r, m)
   Header(r, m)
-  Button(r.Left, "name", m.name, { id = "name" }, function() Game.Rename.Open(m.index) end, "Confirm to rename " .. m.name .. ".")
+  r.Name = Button(r.Left, "name", m.name, { id = "name" }, function() Game.Rename.Open(m.index) end, "Confirm to rename " .. m.name .. ".")
   for _, c in ipairs(m.core) do
     local b = Button(r.Left, "core:" .. c.id, c.name, c, Spend, function() return Describe("stat:" .. c.id) end)
     b.Value = CreateFrame("FontString", nil, b, "PageValue")
