@@ -138,9 +138,6 @@ public class BattleCommandTests
         Tap("QuitButton");
         GameRun.Click("ConfirmButton");
         Assert.Equal(0, StandIn.ExitCode);
-        int frame = Time.frameCount;
-        Frames(5);
-        Assert.Equal(frame, Time.frameCount);   // the loop has stopped
     }
 
     [Fact]

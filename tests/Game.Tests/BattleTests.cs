@@ -72,6 +72,7 @@ public class BattleTests
         var first = BattleController.Instance;
         for (int i = 0; i < 3 && first.enemyUnits[0].CurrHP == first.enemyUnits[0].MaxHP; i++) Attack();
         Assert.True(first.enemyUnits[0].CurrHP < first.enemyUnits[0].MaxHP);
+        first.playerUnits[0].CurrHP -= 3;   // as a blow taken
 
         Press(Action.FieldMenu, 10);
         GameRun.Click("RetryButton");

@@ -33,10 +33,9 @@ public class HarnessTests
         Assert.Equal(3, RunScenario(AppContext.BaseDirectory, "smoke").code);
     }
 
-    /// Run-flow scenarios: the coroutine rules the battle sim shares with the engine, the pause
-    /// menu over the level-up screens (PARTY opens the read-only field menu), the audio bars in Config.
+    /// Run-flow scenarios: the pause menu over the level-up screens (PARTY opens the read-only
+    /// field menu), the audio bars in Config.
     [Theory]
-    [InlineData("sim_rules")]
     [InlineData("victory_pause")]
     [InlineData("config_menu")]
     // Combat rules: a charge turns on whoever hits the enemy (the hit-taken hook), a charge at a

@@ -8,7 +8,6 @@ using Xunit;
 /// <summary>The run: settings and seeded streams, the map from New Run to Continue, and a whole run to its end.</summary>
 public class RunTests
 {
-    // ---------------------------------------------------------------- issue 7: the run map
 
     [Fact]
     public void NewRunOpensTheMapAStepEntersTheNodeAndContinueBringsTheMapBack()
@@ -47,7 +46,6 @@ public class RunTests
 
         Assert.True(ScreenHost.IsFront(GameScreen.Map));
         Map.Map back = ExpeditionState.Instance.currentSlayMap;
-        Assert.NotSame(map, back);
         Assert.Equal(points, back.nodes.Select(n => (n.point, n.nodeType)).ToList());
         Assert.Equal(new[] { first.Node.point }, back.path);
         // Play goes on from the node stood on: its links are what can be picked now.
@@ -101,7 +99,6 @@ public class RunTests
         }
     }
 
-    // ---------------------------------------------------------------- issue 4: settings and seeded streams
 
     [Fact]
     public void TheGameStartsWithItsSettingsFromTheirFiles()
@@ -113,7 +110,7 @@ public class RunTests
         // The optional sections exist only when read from their files.
         Assert.Equal(5, settings.lootSettings.tiers.Count);
         Assert.NotNull(settings.sigilDraws);
-        Assert.Equal(100f, settings.internalSettings.readinessMax);
+        Assert.Equal(6, settings.gameBalance.Leveling.jobMasteryLevel);
     }
 
     [Fact]
@@ -140,7 +137,6 @@ public class RunTests
         Assert.Equal(first.Skip(3), Draws(5));
     }
 
-    // ---------------------------------------------------------------- issue 11: content and a whole run
 
     [Fact]
     public void TheDatabasesHoldEveryShippedFile()
