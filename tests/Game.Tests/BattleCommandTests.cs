@@ -107,7 +107,7 @@ public class BattleCommandTests
     }
 
     [Fact]
-    public void PauseMenuPartyPageMainMenuAndQuit()
+    public void PauseMenuPartyPageAndQuit()
     {
         StartRun();
         EnterFirstFight();
@@ -122,51 +122,14 @@ public class BattleCommandTests
         Press(Action.Cancel, 30);
         Assert.True(Until(() => BattlePauseMenu.Instance.PageName == "Main"));
 
-        // MAIN MENU asks first; BACK keeps the fight, confirming returns to the title.
-        Tap("MainMenuButton");
-        Tap("BackButton");
-        Assert.Equal("Main", BattlePauseMenu.Instance.PageName);
-        Tap("MainMenuButton");
-        Tap("ConfirmButton");
-        Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Title) && BattleController.Instance == null));
-
         // QUIT GAME, confirmed, ends the program's loop with exit code 0.
-        StartRun();
-        EnterFirstFight();
-        Assert.True(WaitForTurn());
-        Press(Action.FieldMenu, 10);
-        Tap("QuitButton");
+        GameRun.Click("QuitButton");
+        Frames(2);
         GameRun.Click("ConfirmButton");
         Assert.Equal(0, StandIn.ExitCode);
     }
 
-    [Fact]
-    public void AJobLevelGainedInAWonFightOffersASigilAndThePickIsLearned()
-    {
-        StartRun();
-        // The lead starts 5 JP short of job level 3; a slime pays 10.
-        var hero = ExpeditionState.Instance.party.PartyMembers.First();
-        Assert.Equal(2, hero.currentJob.jobLevel);
-        EnterFirstFight();
-        while (WaitForTurn()) { Command("ATTACK"); Press(Action.Confirm); Until(() => !PlayerTurn); }
-        Assert.Equal(3, hero.currentJob.jobLevel);
-
-        // Continue on the rewards opens the pick with the job's unlearned sigils; the one chosen is learned.
-        for (int i = 0; i < 10 && FieldMenu.Instance?.currentState != FieldMenu.FieldMenuState.PickSigil; i++) Press(Action.Confirm, 20);
-        Assert.Equal(FieldMenu.FieldMenuState.PickSigil, FieldMenu.Instance.currentState);
-        Assert.True(Until(() => !FieldMenu.Instance.IsAnimating));
-        var pick = UnityEngine.Object.FindObjectsByType<SigilEntry>(FindObjectsSortMode.None).First(e => e.isActiveAndEnabled);
-        string picked = pick.SigilId;
-        Assert.False(hero.GetAllLearnedPassives().Any(p => p.passiveId == picked) || hero.GetAllLearnedActions().Any(a => a.actionId == picked));
-        GameRun.Click(pick.gameObject);
-        Frames(20);
-        Assert.True(hero.GetAllLearnedPassives().Any(p => p.passiveId == picked) || hero.GetAllLearnedActions().Any(a => a.actionId == picked));
-        Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && BattleController.Instance == null));
-    }
-
     // ---- as a player ----
-
-    static void Tap(string button) { GameRun.Click(button); Frames(2); }
 
     static void RightClick(GameObject go) =>
         UnityEngine.EventSystems.ExecuteEvents.Execute(go, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current)

@@ -8,13 +8,17 @@ using Action = KeyBindingManager.GameAction;
 public class BattleTests
 {
     [Fact]
-    public void FirstMapFightIsWonThroughTheScreenAndPaysTheParty()
+    public void FirstMapFightIsWonThroughTheScreenAndPaysThePartyItsLootALevelAndASigil()
     {
         StartRun();
         VictoryLootPicker.ForceGate = true;
         BattleController.ExtraDropsForTest = new System.Collections.Generic.List<string> { "consumable:potion", "chest:padded_vest" };
         try
         {
+            // As the lead would stand after one earlier slime: level 2 comes at 20 EXP; job level 3 is 5 JP away.
+            var hero = ExpeditionState.Instance.party.PartyMembers.First();
+            hero.Exp = 10;
+            Assert.Equal(2, hero.currentJob.jobLevel);
             EnterFirstFight();
             var party = ExpeditionState.Instance.party.PartyMembers.ToList();
             int gold = ExpeditionState.Instance.Gold;
@@ -33,6 +37,7 @@ public class BattleTests
             Assert.Equal(exp.Select(e => e + 10), party.Select(m => m.Exp));
             Assert.Equal(jp.Select(p => p + 10), party.Select(m => m.currentJob.jobPoints));
             Assert.Equal(gold + 10, ExpeditionState.Instance.Gold);
+            Assert.Equal((2, 1, 3), (hero.Level, hero.UnspentStatPoints, hero.currentJob.jobLevel));
 
             var rows = VictoryLootPicker.Active.Rows;
             Assert.True(Until(() => rows.Count == 2));
@@ -41,26 +46,35 @@ public class BattleTests
             Press(Action.TakeAll);
             Assert.True(rows[1].Taken && ScreenHost.IsFront(GameScreen.Battle));
             Press(Action.Confirm);
-            // The leader's job level gained in the fight offers its sigil pick.
+
+            // The job level offers the job's unlearned sigils; the one clicked is learned.
             Assert.True(Until(() => FieldMenu.Instance?.currentState == FieldMenu.FieldMenuState.PickSigil && !FieldMenu.Instance.IsAnimating));
+            var pick = Live<SigilEntry>().First(e => e.isActiveAndEnabled);
+            bool Learned() => hero.GetAllLearnedPassives().Any(p => p.passiveId == pick.SigilId)
+                              || hero.GetAllLearnedActions().Any(a => a.actionId == pick.SigilId);
+            Assert.False(Learned());
+            GameRun.Click(pick.gameObject);
+            Frames(20);
+            Assert.True(Learned());
+
+            // The level's stat step opens on the Status page, cursor on a core stat; a point spent raises it.
+            Assert.True(Until(() => FieldMenu.Instance.IsLevelUpPanelActive && !FieldMenu.Instance.IsAnimating));
+            Assert.Equal(FieldMenu.FieldMenuState.Status, FieldMenu.Instance.currentState);
+            var stat = Assert.IsType<CoreStatEntry>(FieldCursorNavigator.Instance.CurrentHover);
+            float before = hero.GetBaseStat(stat.BaseStatKey);
+            Press(Action.Confirm, 20);
+            Assert.Equal((0, before + 1), (hero.UnspentStatPoints, hero.GetBaseStat(stat.BaseStatKey)));
+            Assert.False(FieldMenu.Instance.IsLevelUpPanelActive);
+
+            // All points in: the cursor moves to Continue, which takes the run back to the map.
+            Assert.IsType<PostVictoryContinueButton>(FieldCursorNavigator.Instance.CurrentHover);
             Press(Action.Confirm, 20);
             Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && BattleController.Instance == null));
+            Assert.Equal(before + 1, hero.GetBaseStat(stat.BaseStatKey));
             Assert.Contains(ExpeditionState.Instance.Inventory.GetAll(), s => s.itemId == "consumable:potion" && s.count == 1);
             Assert.Contains(ExpeditionState.Instance.Inventory.GetAll(), s => s.itemId == "chest:padded_vest" && s.count == 1);
         }
         finally { VictoryLootPicker.ForceGate = null; }
-    }
-
-    [Fact]
-    public void AFightTheSideGivesUpIsLostAndShowsTheGameOverWindow()
-    {
-        StartRun();
-        EnterFirstFight();
-
-        while (WaitForTurn()) Command("STALL");
-
-        Assert.True(BattleController.Instance.playerUnits.All(p => !p.IsAlive()));
-        Assert.True(Until(() => GameOverWindow.IsShowing));
     }
 
     [Fact]

@@ -1,10 +1,10 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static GameRun;
 
 /// <summary>
-/// The map's stops as a player reaches them in a new run: an event, the store, the recruit camp,
-/// and the party menu's equipment page.
+/// The map's stops as a player reaches them in a new run: an event, the store, the recruit camp.
 /// </summary>
 public class FieldTests
 {
@@ -29,30 +29,9 @@ public class FieldTests
     }
 
     [Fact]
-    public void TheRestSitesChangeJobsOpensTheJobsPageAndTheJobIsChanged()
-    {
-        GameRun.StartRun();
-        PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
-        string other = leader.currentJob.jobId == "warrior" ? "guardian" : "warrior";
-        leader.UnlockJob(other);
-
-        EventScreenController.Show("rest_site", () => { });
-        GameRun.Frames(60);
-        var options = Live<EventOptionEntry>();
-        GameRun.Click(options.Single(o => o.Label.text == "Change jobs").Button.gameObject);
-        Assert.True(GameRun.Until(() => FieldMenu.Instance?.IsJobSwitchSession == true
-                                        && FieldMenu.Instance.currentState == FieldMenu.FieldMenuState.Jobs));
-        GameRun.Frames(30);
-        GameRun.Click(Live<JobEntry>().Single(e => e.Job?.jobId == other).gameObject);
-        GameRun.Frames(10);
-
-        Assert.Equal(other, leader.currentJob.jobId);
-    }
-
-    [Fact]
     public void HeadlessTheRestSitesChangeJobsWaitsOnTheJobChange()
     {
-        GameRun.StartRun();
+        StartRun();
         bool closed = false;
         var ev = HeadlessEvent.Open("rest_site", _ => closed = true);
         ev.Choose(ev.Entries.FindIndex(e => e.Label == "Change jobs"));
@@ -67,7 +46,7 @@ public class FieldTests
     [Fact]
     public void WithStoryOnTheChestHandsTheNextDocumentToTheArchive()
     {
-        GameRun.StartRun();
+        StartRun();
         Story.ForceEnabled = true;
         ProfileService.ForceRecordInBatchMode = true;   // as in the plain game: the archive is kept
         try
@@ -147,54 +126,6 @@ public class FieldTests
         Assert.Equal(offered.Name, party[1].Name);
         Assert.True(ScreenHost.IsFront(GameScreen.Map));
     }
-
-    [Fact]
-    public void BoughtArmourIsEquippedAndTakenOffInThePartyMenu()
-    {
-        StartRun();
-        var state = ExpeditionState.Instance;
-        PartyMember member = state.party.PartyMembers[0];
-        float maxHp = member.GetFinalStat("maxhp");
-        state.AddGold(10);
-        ShopMenu.Instance.ShowForPool("act1_shop");
-        GameRun.Frames(5);
-        GameRun.Click("Row chest:padded_vest");
-        GameRun.Click("EXIT");
-
-        // The menu key opens the party menu.
-        Press(KeyBindingManager.GameAction.FieldMenu);
-        GameRun.Click("Equip");
-        GameRun.Frames(30);
-        GameRun.Click(EquipmentPanel.Instance.chestDisplay.gameObject);
-        GameRun.Frames(30);
-        GameRun.Click(Live<UnequippedEquipmentEntry>().Single(e => e.Equipment?.GetScopedId() == "chest:padded_vest").gameObject);
-        GameRun.Frames(30);
-
-        Assert.Equal("chest:padded_vest", member.Chest);
-        Assert.Equal(0, Held("chest:padded_vest"));
-        Assert.Equal(maxHp + 5, member.GetFinalStat("maxhp"));
-
-        GameRun.Click(EquipmentPanel.Instance.chestDisplay.gameObject);
-        GameRun.Frames(30);
-        GameRun.Click(Live<UnequippedEquipmentEntry>().Single().gameObject);   // Remove
-        GameRun.Frames(30);
-
-        Assert.Null(member.Chest);
-        Assert.Equal(1, Held("chest:padded_vest"));
-        Assert.Equal(maxHp, member.GetFinalStat("maxhp"));
-    }
-
-    // The run's opening party menu is closed before the test goes on, as on the map.
-    static void StartRun() => GameRun.StartRun();
-
-    static void Press(KeyBindingManager.GameAction action)
-    {
-        KeyBindingManager.Instance.InjectPress(action);
-        GameRun.Frames(30);
-    }
-
-    static T[] Live<T>() where T : Component =>
-        Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => c.gameObject.activeInHierarchy).ToArray();
 
     static int Held(string id) =>
         ExpeditionState.Instance.Inventory.GetAll().Where(s => s.itemId == id).Sum(s => s.count);

@@ -10,9 +10,15 @@ using Xunit;
 /// </summary>
 static class GameRun
 {
-    public static int Boot(int frames = 10)
+    /// Errors and exceptions logged from the very start are added to errors when it is given.
+    public static int Boot(int frames = 10, System.Collections.Generic.List<string> errors = null)
     {
         StandIn.Reset();
+        if (errors != null)
+            Application.logMessageReceived += (message, trace, type) =>
+            {
+                if (type == LogType.Error || type == LogType.Exception) errors.Add(message);
+            };
         StandIn.Uncapped = true;
         StandIn.SimulatedFrameTime = 1f / 60f;
         string dir = Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName());
@@ -36,6 +42,10 @@ static class GameRun
         Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
             .Select(t => t.gameObject).FirstOrDefault(g => g.name == name && g.activeInHierarchy);
 
+    /// The live components of that type, inactive ones left out.
+    public static T[] Live<T>() where T : Component =>
+        Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => c.gameObject.activeInHierarchy).ToArray();
+
     public static void Click(GameObject go)
     {
         ExecuteEvents.Execute(go, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
@@ -55,13 +65,19 @@ static class GameRun
         return done();
     }
 
-    /// Boot, NEW RUN, the ascension pick, and the party menu a new run opens on closed: the map.
-    public static void StartRun()
+    /// The title's NEW RUN and the ascension pick.
+    public static void NewRun()
     {
-        Boot();
         Click("Slay Map");
         Frames(2);
         Click("Level0");
+    }
+
+    /// Boot, NEW RUN, the ascension pick, and the party menu a new run opens on closed: the map.
+    public static void StartRun(System.Collections.Generic.List<string> errors = null)
+    {
+        Boot(errors: errors);
+        NewRun();
         Assert.True(Until(() => FieldMenu.Instance != null && FieldMenu.Instance.gameObject.activeInHierarchy
                                 && Map.MapPlayerTracker.Instance != null));
         Frames(30);

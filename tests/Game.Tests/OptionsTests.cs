@@ -29,12 +29,6 @@ public class OptionsTests : System.IDisposable
         return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
     }
 
-    /// The databases come up over frames the first time a screen needs them.
-    static void Until(System.Func<bool> done)
-    {
-        for (int i = 0; i < 3000 && !done(); i++) GameRun.Frames(1);
-    }
-
     static void Back()
     {
         KeyBindingManager.Instance.InjectPress(KeyBindingManager.GameAction.Cancel);
@@ -106,7 +100,7 @@ public class OptionsTests : System.IDisposable
     {
         Boot();
         GameRun.Click("CollectionButton");
-        Until(() => GameRun.Find("GridContent") != null);
+        Assert.True(GameRun.Until(() => GameRun.Find("GridContent") != null));   // the databases come up over frames
         Assert.NotNull(GameRun.Find("Cell_consumable:potion").transform.Find("Unknown"));
         GameRun.Click("CloseButton");
         GameRun.Frames(2);
@@ -114,7 +108,7 @@ public class OptionsTests : System.IDisposable
         // Found on a later run: the next visit shows it.
         ProfileService.NotifyItemAcquired("consumable:potion");
         GameRun.Click("CollectionButton");
-        Until(() => GameRun.Find("GridContent") != null);
+        Assert.True(GameRun.Until(() => GameRun.Find("GridContent") != null));
         Assert.Null(GameRun.Find("Cell_consumable:potion").transform.Find("Unknown"));
         Assert.NotNull(GameRun.Find("Cell_enemy:slime").transform.Find("Unknown"));
         GameRun.Click("CloseButton");
@@ -135,7 +129,7 @@ public class OptionsTests : System.IDisposable
         Assert.Contains("NEW", GameRun.Find("LegacyButton").GetComponent<CodeUIButton>().Label.text);
 
         GameRun.Click("LegacyButton");
-        Until(() => GameRun.Find("Progress") != null);
+        Assert.True(GameRun.Until(() => GameRun.Find("Progress") != null));
         Assert.True(LegacyScreen.IsOpen);
         // The cursor goes down the jobs onto Acts & Features.
         var header = GameRun.Find("Header").GetComponent<TMPro.TextMeshProUGUI>();

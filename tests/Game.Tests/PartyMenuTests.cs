@@ -6,7 +6,8 @@ using static GameRun;
 
 /// <summary>
 /// The party menu as a player uses it in a run: the formation key, a job change (refused on the
-/// map, allowed at the inn), a rename, a potion used on the Items page, the tip the menu raises, the equip lesson it hosts, and the
+/// map, allowed at a rest site and the inn), a rename, a potion used on the Items page, the tip the menu raises, the equip lesson it hosts
+/// with the gear put on and taken off, and the
 /// battle's interrupt lesson.
 /// </summary>
 public class PartyMenuTests
@@ -28,7 +29,7 @@ public class PartyMenuTests
     }
 
     [Fact]
-    public void AJobIsChangedOnTheJobsPageOnlyAtTheInn()
+    public void AJobIsChangedOnTheJobsPageOnlyAtARestSiteOrTheInn()
     {
         StartRun();
         PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
@@ -40,11 +41,24 @@ public class PartyMenuTests
         Assert.Equal(first, leader.currentJob.jobId);
         Press(KeyBindingManager.GameAction.FieldMenu, 30);
 
+        // The rest site's Change jobs opens the Jobs page for the change.
+        EventScreenController.Show("rest_site", () => { });
+        Frames(60);
+        Click(Live<EventOptionEntry>().Single(o => o.Label.text == "Change jobs").Button.gameObject);
+        Assert.True(Until(() => FieldMenu.Instance?.IsJobSwitchSession == true
+                                && FieldMenu.Instance.currentState == FieldMenu.FieldMenuState.Jobs));
+        Frames(30);
+        Click(Live<JobEntry>().Single(e => e.Job?.jobId == other).gameObject);
+        Frames(10);
+        Assert.Equal(other, leader.currentJob.jobId);
+        Press(KeyBindingManager.GameAction.Cancel, 30);
+        Assert.False(FieldMenu.Instance?.IsJobSwitchSession == true);
+
         GameFlowController.Instance.EnterInnRoom();
         Assert.True(Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Field"));
         Frames(30);
-        PickJob(other);
-        Assert.Equal(other, leader.currentJob.jobId);
+        PickJob(first);
+        Assert.Equal(first, leader.currentJob.jobId);
     }
 
     [Fact]
@@ -96,9 +110,7 @@ public class PartyMenuTests
         try
         {
             Boot();
-            Click("Slay Map");
-            Frames(2);
-            Click("Level0");
+            NewRun();
             // The run opens the party menu on the leader's Jobs page: the party tip comes first.
             Assert.True(Until(() => TutorialTips.CurrentTipId == "party"));
             for (int page = 0; page < 3; page++) { Click("NextButton"); Frames(10); }   // its pages, then GOT IT
@@ -124,9 +136,10 @@ public class PartyMenuTests
     }
 
     [Fact]
-    public void TheEquipLessonHoldsTheMenuOpenUntilTheBoughtGearIsWorn() => InARunWithTips(() =>
+    public void TheEquipLessonHoldsTheMenuOpenUntilTheBoughtGearIsWornAndTheGearComesOffAgain() => InARunWithTips(() =>
     {
         PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
+        float maxHp = leader.GetFinalStat("maxhp");
         ExpeditionState.Instance.AddGold(10);
         ShopMenu.Instance.ShowForPool("act1_shop");
         Frames(2);
@@ -148,9 +161,18 @@ public class PartyMenuTests
         Frames(30);
 
         Assert.Equal("chest:padded_vest", leader.Chest);
+        Assert.Equal((0, maxHp + 5), (Held("chest:padded_vest"), leader.GetFinalStat("maxhp")));
         Assert.True(ProfileService.HasSeenTutorialTip("equip"));
         Assert.Null(LessonGuide.CurrentTarget);
         Dismiss("equip_done");
+
+        // The slot's Remove puts the vest back in the bag.
+        Click(EquipmentPanel.Instance.chestDisplay.gameObject);
+        Frames(30);
+        Click(Live<UnequippedEquipmentEntry>().Single().gameObject);
+        Frames(30);
+        Assert.Null(leader.Chest);
+        Assert.Equal((1, maxHp), (Held("chest:padded_vest"), leader.GetFinalStat("maxhp")));
     });
 
     [Fact]
@@ -204,9 +226,7 @@ public class PartyMenuTests
         try
         {
             Boot();
-            Click("Slay Map");
-            Frames(2);
-            Click("Level0");
+            NewRun();
             Dismiss("party");
             Press(KeyBindingManager.GameAction.FieldMenu, 30);
             Dismiss("map");
@@ -238,6 +258,6 @@ public class PartyMenuTests
         Frames(10);
     }
 
-    static T[] Live<T>() where T : Component =>
-        Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => c.gameObject.activeInHierarchy).ToArray();
+    static int Held(string id) =>
+        ExpeditionState.Instance.Inventory.GetAll().Where(s => s.itemId == id).Sum(s => s.count);
 }

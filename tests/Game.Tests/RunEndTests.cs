@@ -14,41 +14,21 @@ using Action = KeyBindingManager.GameAction;
 public class RunEndTests
 {
     [Fact]
-    public void APartyWipeEndsTheRunDeletesTheSaveAndTheMainMenuButtonLeadsToTheTitle()
+    public void AFightThePartyGivesUpIsLostEndsTheRunDeletesTheSaveAndTheMainMenuButtonLeadsToTheTitle()
     {
         StartRun();
         Assert.True(RunSaveService.HasSave());
         EnterFirstFight();
 
-        Console("killmember 0");
+        while (WaitForTurn()) Command("STALL");
 
+        Assert.True(BattleController.Instance.playerUnits.All(p => !p.IsAlive()));
         Assert.True(Until(() => GameOverWindow.IsShowing));
         Assert.False(RunSaveService.HasSave());
         GameRun.Frames(60);
         GameRun.Click("MainMenuButton");
         Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Title) && !GameOverWindow.IsShowing));
         Assert.Null(GameRun.Find("Continue"));
-    }
-
-    [Fact]
-    public void SaveAndQuitFromThePartyMenuReturnsToTheTitleAndContinueRestoresTheRun()
-    {
-        StartRun();
-        ExpeditionState.Instance.AddGold(7);
-        string seed = ExpeditionState.Instance.seed;
-        int gold = ExpeditionState.Instance.Gold;
-
-        Press(Action.FieldMenu, 30);
-        for (int i = 0; i < 12 && Highlighted() != "Exit"; i++) Press(Action.NavigateDown);
-        Assert.Equal("Exit", Highlighted());
-        Press(Action.Confirm);          // armed
-        Press(Action.Confirm);
-        Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Title)));
-
-        GameRun.Click("Continue");
-        Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && Map.MapPlayerTracker.Instance != null));
-        Assert.Equal(seed, ExpeditionState.Instance.seed);
-        Assert.Equal(gold, ExpeditionState.Instance.Gold);
     }
 
     [Fact]
@@ -60,7 +40,9 @@ public class RunEndTests
         {
             StartRun();
             string seed = ExpeditionState.Instance.seed;
-            ExpeditionState.Instance.CurrentAct = ExpeditionState.Instance.RunFinalAct;   // the last act's boss
+            // As for a player who has opened every act: the run is the whole adventure, and this is its last act's boss.
+            ExpeditionState.Instance.Meta.finalAct = 0;
+            ExpeditionState.Instance.CurrentAct = ExpeditionState.Instance.RunFinalAct;
             Console("battle king_slime");
             Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
             foreach (var enemy in BattleController.Instance.enemyUnits.ToList()) BattleController.Instance.KillUnit(enemy);
@@ -97,28 +79,26 @@ public class RunEndTests
     }
 
     [Fact]
-    public void MainMenuFromTheBattlesPauseMenuKeepsTheRunAndContinueOffersTheFightAgain()
+    public void MainMenuFromTheBattlesPauseMenuAsksFirstAndKeepsTheRunAsItStoodBeforeTheFight()
     {
         StartRun();
-        string seed = ExpeditionState.Instance.seed;
         EnterFirstFight();
-        var left = BattleController.Instance;
 
+        // MAIN MENU asks first; BACK keeps the fight, confirming returns to the title.
         Press(Action.FieldMenu, 10);
         GameRun.Click("MainMenuButton");
-        GameRun.Frames(5);
+        GameRun.Frames(2);
+        GameRun.Click("BackButton");
+        GameRun.Frames(2);
+        Assert.True(BattlePauseMenu.IsUp && BattlePauseMenu.Instance.PageName == "Main");
+        GameRun.Click("MainMenuButton");
+        GameRun.Frames(2);
         GameRun.Click("ConfirmButton");
-        Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Title)));
+        Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Title) && BattleController.Instance == null));
 
-        // The run comes back as it was saved on the way into the fight, and the fight starts anew.
-        GameRun.Click("Continue");
-        Assert.True(Until(() => ScreenHost.IsFront(GameScreen.Map) && Map.MapPlayerTracker.Instance != null));
-        Assert.Equal(seed, ExpeditionState.Instance.seed);
-        Assert.Empty(ExpeditionState.Instance.currentSlayMap.path);
-        GameRun.Frames(30);
-        Press(Action.FieldMenu, 30);
-        EnterFirstFight();
-        Assert.NotSame(left, BattleController.Instance);
+        // The title offers Continue; the save is the run as it stood on the way into the fight.
+        Assert.NotNull(GameRun.Find("Continue"));
+        Assert.Empty(RunSaveService.Load().Map.path);
     }
 
     [Fact]
@@ -191,9 +171,7 @@ public class RunEndTests
         try
         {
             GameRun.Boot();
-            GameRun.Click("Slay Map");
-            GameRun.Frames(2);
-            GameRun.Click("Level0");
+            NewRun();
             Assert.True(Until(() => ScenePlayer.CurrentScene == "opening"));
             string title = null, subtitle = null;
             Assert.True(Until(() =>
@@ -323,10 +301,5 @@ public class RunEndTests
         }
         return null;
     }
-
-    static string Highlighted() =>
-        ((typeof(FieldMenu).GetField("cursorNavigator", System.Reflection.BindingFlags.Instance |
-            System.Reflection.BindingFlags.NonPublic).GetValue(FieldMenu.Instance) as FieldCursorNavigator)
-            ?.CurrentHighlight as Component)?.name;
 
 }

@@ -10,10 +10,9 @@ public class RunTests
 {
 
     [Fact]
-    public void NewRunOpensTheMapAStepEntersTheNodeAndContinueBringsTheMapBack()
+    public void NewRunOpensTheMapAStepEntersTheNodeAndContinueAfterSaveAndQuitBringsTheRunBack()
     {
-        GameRun.Boot();
-        StartNewRunFromTitle();
+        GameRun.StartRun();
 
         Assert.True(ScreenHost.IsFront(GameScreen.Map));
         Map.Map map = ExpeditionState.Instance.currentSlayMap;
@@ -34,17 +33,22 @@ public class RunTests
         Assert.False(string.IsNullOrEmpty(ExpeditionState.Instance.currentFormation));
 
         WinTheFightAndReturnToMap();
-        // Back on the map, the run saves itself; the title's Continue reads that save.
         GameRun.Frames(30);
         var points = map.nodes.Select(n => (n.point, n.nodeType)).ToList();
+        string seed = ExpeditionState.Instance.seed;
+        int gold = ExpeditionState.Instance.Gold;
 
-        RunLauncher.ReturnToMainMenu();
-        GameRun.Frames(60);
-        Assert.True(ScreenHost.IsFront(GameScreen.Title));
+        // The party menu's Exit, confirmed, saves the run and returns to the title; Continue reads that save.
+        GameRun.Press(KeyBindingManager.GameAction.FieldMenu, 30);
+        for (int i = 0; i < 12 && Highlighted() != "Exit"; i++) GameRun.Press(KeyBindingManager.GameAction.NavigateDown);
+        Assert.Equal("Exit", Highlighted());
+        GameRun.Press(KeyBindingManager.GameAction.Confirm);          // armed
+        GameRun.Press(KeyBindingManager.GameAction.Confirm);
+        Assert.True(GameRun.Until(() => ScreenHost.IsFront(GameScreen.Title)));
         GameRun.Click("Continue");
-        GameRun.Frames(120);
+        Assert.True(GameRun.Until(() => ScreenHost.IsFront(GameScreen.Map) && MapPlayerTracker.Instance != null));
 
-        Assert.True(ScreenHost.IsFront(GameScreen.Map));
+        Assert.Equal((seed, gold), (ExpeditionState.Instance.seed, ExpeditionState.Instance.Gold));
         Map.Map back = ExpeditionState.Instance.currentSlayMap;
         Assert.Equal(points, back.nodes.Select(n => (n.point, n.nodeType)).ToList());
         Assert.Equal(new[] { first.Node.point }, back.path);
@@ -56,8 +60,7 @@ public class RunTests
     [Fact]
     public void TheSameSeedGivesTheSameMapAndTheGeneratorKeepsItsRules()
     {
-        GameRun.Boot();
-        StartNewRunFromTitle();
+        GameRun.StartRun();
         MapConfig shipped = MapRules.LoadConfig();
         string Shape(Map.Map m) => string.Join(";", m.nodes.Select(n => $"{n.point}{n.nodeType}>{string.Join(",", n.outgoing)}"));
 
@@ -141,8 +144,7 @@ public class RunTests
     [Fact]
     public void TheDatabasesHoldEveryShippedFile()
     {
-        GameRun.Boot();
-        StartNewRunFromTitle();
+        GameRun.StartRun();
 
         GameDatabase db = GameDatabase.Instance;
         var lookups = new Dictionary<string, System.Func<string, object>>
@@ -163,15 +165,12 @@ public class RunTests
     public void ANewRunFromTheTitleGoesThroughEveryKindOfNodeToTheEndOfTheRun()
     {
         var errors = new List<string>();
-        BootCapturingErrors(errors);
-        StartNewRunFromTitle();
+        GameRun.StartRun(errors);
         // The shop is the one room a map may lack: new runs are started until the map has one.
         for (int tries = 0; !ExpeditionState.Instance.currentSlayMap.nodes.Any(n => n.nodeType == NodeType.Store); tries++)
         {
             Assert.True(tries < 15, "no map with a shop");
-            RunLauncher.ReturnToMainMenu();
-            GameRun.Frames(60);
-            StartNewRunFromTitle();
+            GameRun.StartRun(errors);
         }
         AutoBattle.Set(true);
 
@@ -228,15 +227,6 @@ public class RunTests
 
     // ---------------------------------------------------------------- helpers
 
-    /// The title's NEW RUN, through the ascension pick when the profile offers one.
-    static void StartNewRunFromTitle()
-    {
-        GameRun.Click("Slay Map");
-        GameRun.Frames(5);
-        if (AscensionPicker.IsOpen) GameRun.Click("Level0");
-        GameRun.Frames(300);
-    }
-
     static void WinTheFightAndReturnToMap()
     {
         AutoBattle.Set(true);
@@ -272,22 +262,8 @@ public class RunTests
             .OrderByDescending(n => Unseen(n.Node)).First();
     }
 
-    /// GameRun.Boot with errors and exceptions logged from the very start collected.
-    static void BootCapturingErrors(List<string> errors)
-    {
-        StandIn.Reset();
-        Application.logMessageReceived += (message, trace, type) =>
-        {
-            if (type == LogType.Error || type == LogType.Exception) errors.Add(message);
-        };
-        StandIn.Uncapped = true;
-        StandIn.SimulatedFrameTime = 1f / 60f;
-        string dir = Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName());
-        Directory.CreateDirectory(dir);
-        RunSaveService.DirectoryOverride = dir;
-        ProfileService.DirectoryOverride = dir;
-        Program.Register();
-        StandIn.RunInitializeHooks(typeof(Program).Assembly);
-        StandIn.Run("Game", 10);
-    }
+    static string Highlighted() =>
+        ((typeof(FieldMenu).GetField("cursorNavigator", System.Reflection.BindingFlags.Instance |
+            System.Reflection.BindingFlags.NonPublic).GetValue(FieldMenu.Instance) as FieldCursorNavigator)
+            ?.CurrentHighlight as Component)?.name;
 }

@@ -9,8 +9,10 @@ public class TitleTests
         GameRun.Boot();
 
         Assert.True(ScreenHost.IsFront(GameScreen.Title));
+        // Without a HUD pack chosen the title is the game's own.
+        Assert.Null(UiHost.Current);
         Assert.NotNull(Object.FindObjectOfType<StartScreen>());
-        foreach (var button in new[] { "CollectionButton", "OptionsButton", "QuitButton" })
+        foreach (var button in new[] { "Slay Map", "CollectionButton", "OptionsButton", "QuitButton" })
             Assert.NotNull(GameRun.Find(button));
     }
 

@@ -3,8 +3,8 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// HUD packs: without one every screen is the game's own; a pack placed in
-/// StreamingAssets/Huds and chosen in Graphics options draws the title from its XML and Lua.
+/// HUD packs: a pack placed in StreamingAssets/Huds and chosen in Graphics options draws the
+/// title from its XML and Lua.
 public class UiPackTests : System.IDisposable
 {
     const string PackId = "testtitle";
@@ -73,18 +73,6 @@ function PackTitle_NewRun() Game.Title.NewRun() end
             KeyBindingManager.Instance.InjectPress(KeyBindingManager.GameAction.Cancel);
             GameRun.Frames(2);
         }
-    }
-
-    [Fact]
-    public void WithNoPackEveryScreenIsTheGamesOwn()
-    {
-        GameRun.Boot();
-
-        Assert.Null(UiHost.Current);
-        Assert.NotNull(GameRun.Find("Slay Map"));
-        GameRun.Click("OptionsButton");
-        GameRun.Frames(2);
-        Assert.True(OptionsScreen.IsOpen);
     }
 
     [Fact]
