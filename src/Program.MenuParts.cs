@@ -120,7 +120,7 @@ public static partial class Program
             MenuText(root.transform, "Type", string.Empty, MenuFontSize * 0.8f, TextAlignmentOptions.Left,
                 new Vector2(0.55f, 0f), new Vector2(0.75f, 1f));
             MenuText(root.transform, "Cost", string.Empty, MenuFontSize, TextAlignmentOptions.Right,
-                new Vector2(0.75f, 0f), new Vector2(0.87f, 1f));
+                new Vector2(0.75f, 0f), new Vector2(0.87f, 1f), 0f, 16f);
             MenuText(root.transform, "Charge Time", string.Empty, MenuFontSize, TextAlignmentOptions.Right,
                 new Vector2(0.87f, 0f), Vector2.one, 0f, 16f);
             root.AddComponent<HoverSelectable>();

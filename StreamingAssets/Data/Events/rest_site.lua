@@ -1,6 +1,7 @@
 -- A rest site. Arriving closes the wounds of the fallen. Resting restores a share of the party's
 -- HP and MP (on Hard Ground, HP or MP); where the inn's jobs are open, jobs can be changed; while
--- the Rift's shards are offered, meditating takes the Water Shard in place of a rest.
+-- the Rift's shards are offered, meditating takes the Water Shard in place of a rest. Leaving
+-- without a rest (moving on or meditating) strengthens the Asceticism holders.
 local Shard = "crystal_water"
 
 local function restore(hpShare, mpShare)
@@ -8,6 +9,21 @@ local function restore(hpShare, mpShare)
         local maxHp, maxMp = member:getFinalStat("maxhp"), member:getFinalStat("maxmp")
         member:setCurrHP(math.floor(math.min(maxHp, member:getCurrHP() + maxHp * hpShare)))
         member:setCurrMP(math.floor(math.min(maxMp, member:getCurrMP() + maxMp * mpShare)))
+    end
+end
+
+-- Asceticism: leaving without a rest raises each holder's base Arms and Feet by 1.
+local function abstain(ev)
+    local names = {}
+    for _, member in ipairs(GetParty()) do
+        if member:hasPassive("asceticism") then
+            member:addBaseStat("arms", 1)
+            member:addBaseStat("feet", 1)
+            table.insert(names, member:getName())
+        end
+    end
+    if #names > 0 then
+        coroutine.yield(ev:ShowResultText("Asceticism: " .. table.concat(names, ", ") .. " +1 Arms and +1 Feet."))
     end
 end
 
@@ -47,9 +63,10 @@ return {
                 onChoose = function(ev)
                     TakeShard(Shard)
                     coroutine.yield(ev:ShowResultText("In the stillness, the Water Shard settles into your hands."))
+                    abstain(ev)
                 end })
         end
-        table.insert(options, { text = "Continue on without resting" })
+        table.insert(options, { text = "Continue on without resting", onChoose = abstain })
         return options
     end
 }

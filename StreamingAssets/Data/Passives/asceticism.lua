@@ -1,8 +1,2 @@
--- Max HP +10.
-return {
-    onCalculateStat = function(member, stat, self)
-        if stat == "maxhp" then
-            return { flat = 10 }
-        end
-    end
-}
+-- Read by the rest site, which raises base Arms and Feet when its holder leaves without resting.
+return {}

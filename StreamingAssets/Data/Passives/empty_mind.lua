@@ -1,8 +1,8 @@
--- Magic Evade +10.
+-- Damage dealt, physical and magic, +10% for each of the holder's passives switched off.
 return {
     onCalculateStat = function(member, stat, self)
-        if stat == "magicevade" then
-            return { flat = 10 }
+        if stat == "outgoingphysicaldamagepercent" or stat == "outgoingmagicdamagepercent" then
+            return { flat = 0.1 * member:getSwitchedOffPassiveCount() }
         end
     end
 }

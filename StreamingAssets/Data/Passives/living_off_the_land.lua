@@ -1,8 +1,2 @@
--- Max HP +5.
-return {
-    onCalculateStat = function(member, stat, self)
-        if stat == "maxhp" then
-            return { flat = 5 }
-        end
-    end
-}
+-- Read by the Potion, which raises its drinker's lowest base stat.
+return {}

@@ -30,6 +30,8 @@ function core.evaluateStat(u, stat)
         return 1.5
     elseif stat == "physicalaccuracy" then
         return 100
+    elseif stat:find("damagepercent$") then
+        return 1
     end
     return 0
 end
