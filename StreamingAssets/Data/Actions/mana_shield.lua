@@ -1,7 +1,10 @@
--- A barrier on the caster worth twice its current MP, for 4 MP.
+-- Spends all the caster's MP on a barrier worth as much on the target.
 return {
-    getCost = function(a) return 4 end,
     onExecute = function(a)
-        a.caster:addBarrier(2 * a.caster:getMP(), a.caster)
+        local mp = a.caster:getMP()
+        a.caster:setCurrMP(0)
+        for t in a:getChosenTargets() do
+            t:addBarrier(mp, a.caster)
+        end
     end
 }

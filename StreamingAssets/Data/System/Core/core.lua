@@ -65,6 +65,15 @@ function core.calculatePhysicalDamageTaken(ctx, damage, target, ignoreDefense, i
     return damage
 end
 
+-- A magic hit is scaled by the target's Magic Damage Taken, less its resistance.
+function core.calculateMagicDamageTaken(ctx, damage, target, ignoreDefense, ignoreRow)
+    damage = damage * target:getFinalStat("incomingmagicdamagepercent")
+    if not ignoreDefense then
+        damage = damage - target:getFinalStat("resistance")
+    end
+    return damage
+end
+
 -- Level 1 starts at 0, then each level costs 20 more than the one before: 0, 20, 60, 120, ...
 local function pointsForLevel(level)
     return 10 * level * (level - 1)
