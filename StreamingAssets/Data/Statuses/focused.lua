@@ -1,4 +1,4 @@
--- Crit Chance +100. One turn of it wears off at the end of each of its bearer's turns.
+-- Crit Chance +20. One turn of it wears off at the end of each of its bearer's turns.
 return {
     onBattleApplyStatus = function(applied, unit, applier, self)
         self:registerHook("onTurnEnd")
@@ -8,7 +8,7 @@ return {
     end,
     onCalculateStat = function(member, stat, self)
         if stat == "critchance" then
-            return { flat = 100 }
+            return { flat = 20 }
         end
     end
 }
