@@ -1,4 +1,4 @@
--- Core stats doubled. One turn of it wears off at the end of each of its bearer's turns.
+-- Core stats doubled, and max HP raised as doubled Heart would raise it. One turn of it wears off at the end of each of its bearer's turns.
 local Core = { arms = true, heart = true, feet = true, brains = true, bones = true, lungs = true }
 
 return {
@@ -11,6 +11,8 @@ return {
     onCalculateStat = function(member, stat, self)
         if Core[stat] then
             return { multiplier = 2 }
+        elseif stat == "maxhp" then
+            return { flat = 20 * member:getBaseStat("heart") }
         end
     end
 }
