@@ -30,6 +30,8 @@ function core.evaluateStat(u, stat)
         return 1.5
     elseif stat == "physicalaccuracy" then
         return 100
+    elseif stat:find("damagepercent$") then
+        return 1
     end
     return 0
 end
@@ -59,6 +61,15 @@ function core.calculatePhysicalDamageTaken(ctx, damage, target, ignoreDefense, i
     end
     if not ignoreRow and target:inBackRow() then
         damage = damage / 2
+    end
+    return damage
+end
+
+-- A magic hit is scaled by the target's Magic Damage Taken, less its resistance.
+function core.calculateMagicDamageTaken(ctx, damage, target, ignoreDefense, ignoreRow)
+    damage = damage * target:getFinalStat("incomingmagicdamagepercent")
+    if not ignoreDefense then
+        damage = damage - target:getFinalStat("resistance")
     end
     return damage
 end
