@@ -20,6 +20,8 @@ public static partial class Program
         var camera = cameraObject.AddComponent<Camera>();
         camera.orthographic = true;
         camera.orthographicSize = 5f;
+        // The pointer finds the nodes through their 2D colliders.
+        cameraObject.AddComponent<UnityEngine.EventSystems.Physics2DRaycaster>();
 
         var scrollObject = new GameObject("MapScroll");
         scrollObject.transform.SetParent(root.transform, false);
@@ -50,6 +52,9 @@ public static partial class Program
         Image plate = CodeUIBuilder.CreatePanel(hud.transform, "FieldMenuButton", Color.black, false, true);
         CodeUIBuilder.Place(plate.rectTransform, Vector2.one, Vector2.one, new Vector2(-24f, -24f), new Vector2(72f, 72f));
         CodeUIBuilder.CreatePanel(plate.rectTransform, "Icon", Color.white, true, false);
+        // The key's prompt at the plate's lower-left corner.
+        Image prompt = CodeUIBuilder.CreatePanel(plate.rectTransform, "Prompt", Color.white);
+        CodeUIBuilder.Place(prompt.rectTransform, Vector2.zero, Vector2.zero, Vector2.zero, new Vector2(32f, 32f));
         plate.gameObject.AddComponent<FieldMenuButton>();
         return root;
     }

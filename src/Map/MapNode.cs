@@ -31,12 +31,15 @@ namespace Map
 
         public Node Node { get; private set; }
         public NodeStates State { get; private set; }
-        public bool IsHovered { get; private set; }
+        /// <summary>Whether the node looks hovered: the keys' cursor is on it, or the pointer is
+        /// over it while the mouse is in use.</summary>
+        public bool IsHovered => highlighted || (pointerOver && !CursorModeService.IsKeyboardMode);
         /// <summary>The icon's size against its resting size.</summary>
         public float IconScale { get; private set; } = 1f;
 
         private MapView view;
         private bool highlighted;
+        private bool pointerOver;
         private float breathClock;
         private Coroutine swirl;
         private float popScale = 1f;
@@ -188,12 +191,12 @@ namespace Map
 
         public void OnPointerEnter(PointerEventData eventData)
         {
-            IsHovered = true;
+            pointerOver = true;
         }
 
         public void OnPointerExit(PointerEventData eventData)
         {
-            IsHovered = false;
+            pointerOver = false;
         }
 
         public void OnPointerClick(PointerEventData eventData)
@@ -208,7 +211,7 @@ namespace Map
         private void OnDisable()
         {
             // An exit can be missed while hidden, so hover does not outlive it.
-            IsHovered = false;
+            pointerOver = false;
         }
 
         /// <summary>A thin ring, drawn once and shared by every node.</summary>
