@@ -24,15 +24,22 @@ public static class SimulatedInput
 
     public static void Hold(KeyCode key)
     {
+        key = AnyPad(key);
         // A second Hold of a held key keeps the original down frame.
         if (held.Add(key)) downFrame[key] = Time.frameCount + 1;
     }
     public static void Release(KeyCode key)
     {
+        key = AnyPad(key);
         // upFrame is set only if the key was held, so releasing an unheld key gives no up edge.
         if (held.Remove(key)) upFrame[key] = Time.frameCount + 1;
         downFrame.Remove(key);
     }
+    // A pad's own button (Joystick1Button0 and on, twenty to a pad) is held as the any-pad
+    // button that it reads as too.
+    private static KeyCode AnyPad(KeyCode key) =>
+        key >= KeyCode.Joystick1Button0 && key <= KeyCode.Joystick8Button19
+            ? KeyCode.JoystickButton0 + (key - KeyCode.Joystick1Button0) % 20 : key;
     public static void SetLeftStick(Vector2 value) { leftStick = value; }
     public static void SetRightStick(Vector2 value) { rightStick = value; }
     public static void SetDPad(Vector2 value) { dPad = value; }
