@@ -1,5 +1,6 @@
--- The chest holds a potion, and, while the story is on, the next document for the archive. While
--- the Rift's shards are offered, the Wind Shard can be taken instead, leaving the chest shut.
+-- The chest holds a potion and a padded vest, and, while the story is on, the next document for
+-- the archive. While the Rift's shards are offered, the Wind Shard can be taken instead, leaving
+-- the chest shut.
 local Shard = "crystal_wind"
 
 local function document(ev)
@@ -15,7 +16,8 @@ return {
         return {
             { text = "Open it", onChoose = function(ev)
                 AddItem("consumable:potion", 1)
-                coroutine.yield(ev:ShowResultText("You find a Potion."))
+                AddItem("chest:padded_vest", 1)
+                coroutine.yield(ev:ShowResultText("You find a Potion and a Padded Vest."))
                 document(ev)
             end },
             { text = "Take the Wind Shard", condition = function(ev) return RiftKnown() and not HasKeyItem(Shard) end,
