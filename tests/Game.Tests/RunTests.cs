@@ -47,6 +47,7 @@ public class RunTests
         Assert.True(GameRun.Until(() => ScreenHost.IsFront(GameScreen.Title)));
         GameRun.Click("Continue");
         Assert.True(GameRun.Until(() => ScreenHost.IsFront(GameScreen.Map) && MapPlayerTracker.Instance != null));
+        GameRun.Frames(60);
 
         Assert.Equal((seed, gold), (ExpeditionState.Instance.seed, ExpeditionState.Instance.Gold));
         Map.Map back = ExpeditionState.Instance.currentSlayMap;
