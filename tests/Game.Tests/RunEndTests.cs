@@ -8,7 +8,7 @@ using Action = KeyBindingManager.GameAction;
 
 /// <summary>
 /// How a run ends and is left: the party wipe's game-over window, the final boss's victory and the
-/// run summary's ways on, save and quit from the party menu and the battle's pause menu, the
+/// run summary's ways on, the battle's pause menu's Main Menu, the
 /// developer console opened on its key and its commands, and the story told along the way.
 /// </summary>
 public class RunEndTests

@@ -5,7 +5,7 @@ using Map;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The run: settings and seeded streams, the map from New Run to Continue, and a whole run to its end.</summary>
+/// <summary>The run: settings and seeded streams, the map from New Run to Save and Quit and Continue, and a whole run to its end.</summary>
 public class RunTests
 {
 
