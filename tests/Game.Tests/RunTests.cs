@@ -5,7 +5,7 @@ using Map;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The run: settings and seeded streams, the map from New Run to Continue, and a whole run to its end.</summary>
+/// <summary>The run: settings and seeded streams, the map from New Run to Save and Quit and Continue, and a whole run to its end.</summary>
 public class RunTests
 {
 
@@ -47,6 +47,7 @@ public class RunTests
         Assert.True(GameRun.Until(() => ScreenHost.IsFront(GameScreen.Title)));
         GameRun.Click("Continue");
         Assert.True(GameRun.Until(() => ScreenHost.IsFront(GameScreen.Map) && MapPlayerTracker.Instance != null));
+        GameRun.Frames(60);
 
         Assert.Equal((seed, gold), (ExpeditionState.Instance.seed, ExpeditionState.Instance.Gold));
         Map.Map back = ExpeditionState.Instance.currentSlayMap;
