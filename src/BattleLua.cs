@@ -793,6 +793,7 @@ public abstract class BattleLua : ExpeditionLua
         MetaProgression.OnHitLanded(attacker, victim, hit.crit);
 
         BattleController battle = BattleController.Instance;
+        BattleSounds.PlayHit(action);
         if (battle != null) yield return battle.Presenter.PlayHitAnimation(victim, 0.5f, damage, hitType, hit.crit);
 
         string type = hitType.ToString().ToLowerInvariant();

@@ -26,6 +26,8 @@ public static class BattleSounds
 
     public static void PlayMiss(ActionInstance action) => PlayFor(action, "miss");
 
+    public static void PlayHit(ActionInstance action) => PlayFor(action, "hit");
+
     /// <summary>
     /// Plays a sound named by a Lua value: a string is a sound id. Anything else, or an id no
     /// sound has, plays nothing. True when a sound played.

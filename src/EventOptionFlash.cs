@@ -10,8 +10,8 @@ using UnityEngine.UI;
 [RequireComponent(typeof(RectTransform))]
 public class EventOptionFlash : MonoBehaviour
 {
-    /// <summary>The crystal yellow of highlighted rows.</summary>
-    public static Color Crystal => new Color(1f, 0.93f, 0.45f, 1f);
+    /// <summary>The crystal blue of highlighted rows.</summary>
+    public static Color Crystal => new Color(0.45f, 0.85f, 1f, 1f);
 
     private const float BurstSeconds = 0.6f;
     private const float RestAlpha = 0.22f;

@@ -906,7 +906,7 @@ public class EventScreenController : MonoBehaviour, IEventHost
 
         if (data.Highlight)
         {
-            // Highlighted rows show in crystal yellow with a reveal flash.
+            // Highlighted rows show in crystal blue with a reveal flash.
             row.SetLabelColor(EventOptionFlash.Crystal);
             EventOptionFlash.Attach(row, data.ItemIds?.FirstOrDefault());
         }

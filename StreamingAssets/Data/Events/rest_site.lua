@@ -43,7 +43,7 @@ return {
             local last = ShardLastChance(Shard)
             table.insert(options, {
                 text = last and "Meditate (take the Water Shard, last chance!)" or "Meditate (take the Water Shard)",
-                highlight = last, selected = last,
+                item = "keyitem:" .. Shard, highlight = last, selected = last,
                 onChoose = function(ev)
                     TakeShard(Shard)
                     coroutine.yield(ev:ShowResultText("In the stillness, the Water Shard settles into your hands."))

@@ -11,14 +11,18 @@ namespace UnityEngine.UI
 
         AspectMode m_Mode;
         float m_Ratio = 1f;
+        Vector2 m_Room;
 
         public AspectMode aspectMode { get => m_Mode; set { m_Mode = value; Fit(); } }
         public float aspectRatio { get => m_Ratio; set { m_Ratio = value; Fit(); } }
 
         protected override void OnEnable() => Fit();
 
-        // The parent may change size at any time.
-        protected virtual void Update() => Fit();
+        // The parent may change size at any time; a fit only follows a change of its size.
+        protected virtual void Update()
+        {
+            if (transform.parent is RectTransform parent && parent.rect.size != m_Room) Fit();
+        }
 
         protected override void OnRectTransformDimensionsChange() => Fit();
 
@@ -31,6 +35,7 @@ namespace UnityEngine.UI
             var rect = (RectTransform)transform;
             var parent = rect.parent as RectTransform;
             Vector2 room = parent != null ? parent.rect.size : Vector2.zero;
+            m_Room = room;
             rect.anchorMin = Vector2.zero;
             rect.anchorMax = Vector2.one;
             rect.anchoredPosition = Vector2.zero;
