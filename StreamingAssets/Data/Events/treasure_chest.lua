@@ -18,7 +18,7 @@ return {
                 coroutine.yield(ev:ShowResultText("You find a Potion."))
                 document(ev)
             end },
-            { text = "Take the Wind Shard", condition = function(ev) return RiftKnown() and not HasKeyItem(Shard) end,
+            { text = "Take the Wind Shard instead", condition = function(ev) return RiftKnown() and not HasKeyItem(Shard) end,
               onChoose = function(ev)
                 TakeShard(Shard)
                 coroutine.yield(ev:ShowResultText("The Wind Shard hums on the lid. You take it and leave the chest shut."))
