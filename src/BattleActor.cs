@@ -179,6 +179,9 @@ public abstract class BattleActor : BattleUnitViewBase
 
         if (battleUnit is BattlePlayer player)
         {
+            // Each member breathes at its own point of the idle loop, so the party isn't in step.
+            int slot = ExpeditionState.Instance?.party?.PartyMembers?.IndexOf(player.partyMember) ?? 0;
+            if (animator != null) animator.loopPhase = Mathf.Repeat(0.3f * Mathf.Max(0, slot), 1f);
             RefreshSpriteForJob(player.partyMember?.currentJob?.jobId);
         }
         else if (battleUnit is BattleEnemy enemy && spriteRenderer != null)
