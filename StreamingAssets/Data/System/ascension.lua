@@ -1,5 +1,5 @@
 -- The battle side of the Ascension layers: Fury on every foe, and a Champion trait on elites
--- and bosses.
+-- and bosses. A burning elite's foes all Burn.
 local championTraits = { "asc_vengeful", "asc_spellward", "asc_ironclad", "asc_mana_thief", "resist", "asc_regenerating" }
 
 return {
@@ -8,6 +8,9 @@ return {
         local foes = f:GetLivingEnemies()
         for i = 0, foes.Count - 1 do
             local foe = foes[i]
+            if IsBurningFight() then
+                coroutine.yield(f:applyStatus("rift_burning", foe, foe, nil, true))
+            end
             if AscensionHas("battle_fury") then
                 local most = 7
                 if kind == "elite" and AscensionHas("furious_elites") then most = 9 end
