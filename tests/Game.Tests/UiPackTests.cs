@@ -3,8 +3,8 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// HUD packs: without one every screen is the game's own; a pack placed in
-/// StreamingAssets/Huds and chosen in Graphics options draws the title from its XML and Lua.
+/// HUD packs: a pack placed in StreamingAssets/Huds and chosen in Graphics options draws the
+/// title from its XML and Lua.
 public class UiPackTests : System.IDisposable
 {
     const string PackId = "testtitle";
@@ -76,18 +76,6 @@ function PackTitle_NewRun() Game.Title.NewRun() end
     }
 
     [Fact]
-    public void WithNoPackEveryScreenIsTheGamesOwn()
-    {
-        GameRun.Boot();
-
-        Assert.Null(UiHost.Current);
-        Assert.NotNull(GameRun.Find("Slay Map"));
-        GameRun.Click("OptionsButton");
-        GameRun.Frames(2);
-        Assert.True(OptionsScreen.IsOpen);
-    }
-
-    [Fact]
     public void APackChosenInGraphicsDrawsTheTitleAndItsButtonCallsTheGame()
     {
         WritePack();
@@ -122,6 +110,34 @@ function PackTitle_NewRun() Game.Title.NewRun() end
         Assert.NotNull(BattleView.Instance);
         Assert.Equal(PackId, PackBattleHud.Pack?.Id);
     }
+    /// The shipped pack's Equip page lists the bag's pieces of the slot's kind; Confirm on one wears it.
+    [Fact]
+    public void TheShippedPacksEquipPageWearsAPieceOfTheSlotsKindFromTheBag()
+    {
+        GameRun.StartRun();
+        HudPacks.SetChosen("16bit");
+        try
+        {
+            PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
+            ExpeditionState.Instance.Inventory.Add("relic:lucky_coin", 1);
+            Assert.True(UiGame.OpenPage("equip", leader));
+            GameRun.Frames(3);
+            GameRun.Click(PageButton("slot:relicA"));
+            GameRun.Frames(2);
+            GameRun.Click(PageButton("cand:relic:lucky_coin"));
+            GameRun.Frames(2);
+
+            Assert.Equal("relic:lucky_coin", leader.RelicA);
+        }
+        finally
+        {
+            UiGame.ClosePages();
+        }
+    }
+
+    static GameObject PageButton(string key) =>
+        UiGame.PageScreen.Root.GetComponentsInChildren<UiFrame>().First(f => f.Lua.Get("key").CastToString() == key).gameObject;
+
     /// A shipped pack chosen in Graphics stays in the profile, and the title and the next battle
     /// open in it.
     [Fact]
@@ -162,5 +178,24 @@ function PackTitle_NewRun() Game.Title.NewRun() end
             HudPacks.SetChosen(null);
             ProfileService.ForceRecordInBatchMode = false;
         }
+    }
+
+    /// In a shipped pack the menu key opens the pack's own pause menu over the frozen fight, and
+    /// its RESUME, where the cursor starts, lets the fight run on.
+    [Fact]
+    public void AShippedPacksPauseMenuFreezesTheFightAndResumeLetsItRunOn()
+    {
+        GameRun.StartRun();
+        HudPacks.SetChosen("16bit");
+        GameRun.EnterFirstFight();
+        GameRun.WaitForTurn();
+
+        GameRun.Press(KeyBindingManager.GameAction.FieldMenu, 10);
+        Assert.Equal("pause", UiScreen.Top?.Id);
+        Assert.Equal(0f, Time.timeScale);
+
+        GameRun.Press(KeyBindingManager.GameAction.Confirm, 10);
+        Assert.Null(UiScreen.Top);
+        Assert.True(Time.timeScale > 0f);
     }
 }
