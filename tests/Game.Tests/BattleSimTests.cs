@@ -27,5 +27,6 @@ public class BattleSimTests
         Assert.Equal(3, rows.Length - 1);
         // The party acts: a fight is won with members standing.
         Assert.Contains(rows.Skip(1), r => r.Split(',')[1] == "True" && int.Parse(r.Split(',')[3]) > 0);
+        Assert.All(runner.Results, r => Assert.Equal(r.Victory, r.SurvivingPlayers > 0));
     }
 }

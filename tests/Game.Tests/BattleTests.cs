@@ -144,28 +144,7 @@ public class BattleTests
         }
     }
 
-    [Fact]
-    public void HeadlessRunnerPlaysABatchWithItsRandomPolicyAndWritesTheCsv()
-    {
-        GameRun.Boot();
-        string csv = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-tests", System.IO.Path.GetRandomFileName() + ".csv");
-        var host = new GameObject("HeadlessBattleRunner");
-        var runner = host.AddComponent<HeadlessBattleRunner>();
-        runner.battleCount = 3;
-        runner.useFixedSeed = true;
-        runner.outputPath = csv;
-
-        Assert.True(Until(() => runner.IsDone, 60000));
-
-        var lines = System.IO.File.ReadAllLines(csv);
-        Assert.Equal("battle,victory,formation,survivors,party_hp_fraction,real_seconds", lines[0]);
-        Assert.Equal(3, lines.Length - 1);
-        Assert.All(runner.Results, r => Assert.Equal(r.Victory, r.SurvivingPlayers > 0));
-    }
-
     // ---- as a player ----
-
-    static KeyBindingManager Keys => KeyBindingManager.Instance;
 
     static void Attack()
     {
