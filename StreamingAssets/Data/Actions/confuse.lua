@@ -1,9 +1,9 @@
--- Confused on one foe for 2 turns, for 4 MP.
+-- Confused on one unit for 1 turn, for 4 MP.
 return {
     getCost = function(a) return 4 end,
     onExecute = function(a)
         for t in a:getChosenTargets() do
-            a:applyStatus("confused", t, a.caster, 2)
+            a:applyStatus("confused", t, a.caster, 1)
         end
     end
 }
