@@ -1,7 +1,7 @@
--- Attacks a random member of the party every turn.
+-- Winds up a Heavy Blow at a random member of the party every turn.
 return {
     onEnemyTurn = function(ai)
         local me = ai:getSelf()
-        ai:SetPendingAction(me, "attack", { ai:GetRandomEnemyOf(me) })
+        ai:SetPendingAction(me, "heavy_blow", { ai:GetRandomEnemyOf(me) })
     end
 }
