@@ -3,7 +3,10 @@
 local gates = require("gates")
 
 local function rareRelic()
-    local pool = GetItemPool("rare_relics")
+    local pool = {}
+    for _, id in ipairs(GetItemPool("rare")) do
+        if string.sub(id, 1, 6) == "relic:" then table.insert(pool, id) end
+    end
     if #pool == 0 then return nil end
     return pool[rng:nextInt(1, #pool + 1)]
 end
