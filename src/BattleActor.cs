@@ -179,6 +179,9 @@ public abstract class BattleActor : BattleUnitViewBase
 
         if (battleUnit is BattlePlayer player)
         {
+            // Each member breathes at its own point of the idle loop, so the party isn't in step.
+            int slot = ExpeditionState.Instance?.party?.PartyMembers?.IndexOf(player.partyMember) ?? 0;
+            if (animator != null) animator.loopPhase = Mathf.Repeat(0.3f * Mathf.Max(0, slot), 1f);
             RefreshSpriteForJob(player.partyMember?.currentJob?.jobId);
         }
         else if (battleUnit is BattleEnemy enemy && spriteRenderer != null)
@@ -562,6 +565,8 @@ public abstract class BattleActor : BattleUnitViewBase
         flashAmount = Mathf.Clamp01(strength);
         ApplyColor();
         float seconds = Wait.Duration(duration / AnimationSpeed);
+        // With instant waits the flash still takes its one frame, as the headless view's does.
+        if (seconds <= 0f) yield return null;
         // The flash fades out over its time rather than cutting off.
         for (float t = 0f; t < seconds; t += Time.deltaTime)
         {
