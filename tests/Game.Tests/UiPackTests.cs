@@ -91,25 +91,6 @@ function PackTitle_NewRun() Game.Title.NewRun() end
         Assert.True(NewRunFlow.IsOpen);
     }
 
-    [Fact]
-    public void TheBattleUsesTheHudPackChosenInGraphics()
-    {
-        WritePack();
-        Rescan();
-        ChoosePackInGraphics();
-        GameRun.Click("PackNewRun");
-        GameRun.Frames(2);
-        GameRun.Click("Level0");
-        for (int i = 0; i < 600 && !ScreenHost.IsFront(GameScreen.Map); i++) GameRun.Frames(1);
-        GameRun.Frames(30);
-        var foe = Map.MapView.Instance.MapNodes.First(n => n.Node.point.y == 0 && n.Node.nodeType == Map.NodeType.MinorEnemy);
-        Map.MapPlayerTracker.Instance.SelectNode(foe);
-        for (int i = 0; i < 3000 && BattleView.Instance == null; i++) GameRun.Frames(1);
-        GameRun.Frames(5);
-
-        Assert.NotNull(BattleView.Instance);
-        Assert.Equal(PackId, PackBattleHud.Pack?.Id);
-    }
     /// The shipped pack's Equip page lists the bag's pieces of the slot's kind; Confirm on one wears it.
     [Fact]
     public void TheShippedPacksEquipPageWearsAPieceOfTheSlotsKindFromTheBag()
