@@ -89,20 +89,25 @@ public class FieldTests
         ShopMenu.Instance.Hidden += () => hidden = true;
         ShopMenu.Instance.ShowForPool("act1_shop");
         GameRun.Frames(5);
+        // The stock is drawn from the pool's items: the first consumable stocked is bought and sold.
+        ShopRow Row(string itemId) => Live<ShopRow>().First(r => r.ItemId == itemId);
+        string id = Live<ShopRow>().First(r => r.ItemId.StartsWith("consumable:")).ItemId;
+        int price = Row(id).Price;
 
-        GameRun.Click("Row consumable:potion");
-        Assert.Equal(0, Held("consumable:potion"));
+        GameRun.Click(Row(id).gameObject);
+        Assert.Equal(0, Held(id));
 
-        state.AddGold(20);
-        GameRun.Click("Row consumable:potion");
-        Assert.Equal(15, state.Gold);
-        Assert.Equal(1, Held("consumable:potion"));
+        state.AddGold(price + 5);
+        GameRun.Click(Row(id).gameObject);
+        Assert.Equal(5, state.Gold);
+        Assert.Equal(1, Held(id));
 
         GameRun.Click("SELL");
         GameRun.Frames(2);
-        GameRun.Click("Row consumable:potion");
-        Assert.Equal(17, state.Gold);
-        Assert.Equal(0, Held("consumable:potion"));
+        int sellPrice = Row(id).Price;
+        GameRun.Click(Row(id).gameObject);
+        Assert.Equal(5 + sellPrice, state.Gold);
+        Assert.Equal(0, Held(id));
 
         GameRun.Click("EXIT");
         Assert.True(hidden);
