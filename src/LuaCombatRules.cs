@@ -25,7 +25,7 @@ public static class LuaCombatRules
         if (func.Type != DataType.Function)
             return 1;
 
-        DynValue result = L.CoreScript.Call(func, UserData.Create(context), dmg, UserData.Create(target), ignoreDefense, ignoreRow);
+        DynValue result = L.CoreScript.Call(func, DynValue.FromObject(L.CoreScript, context), dmg, UserData.Create(target), ignoreDefense, ignoreRow);
 
         // The cast truncates toward zero and the floor of 1 means a landed hit never deals 0 or
         // negative damage, so 0.9 becomes 1.
