@@ -715,9 +715,14 @@ public abstract class BattleUnit
     private BattleAttackResult incomingAttack;
 
     /// <summary>Who a strike of this unit aimed at <paramref name="target"/> reaches: the target
-    /// itself while it is still in the fight, else nobody.</summary>
+    /// itself while it is still in the fight, else nobody; a foe's strike at a Guarded target
+    /// reaches the one that guards it while that one stands.</summary>
     public BattleUnit GetAttackTargetUnit(BattleUnit target)
-        => target != null && !target.IsRemovedFromBattle ? target : null;
+    {
+        if (target == null || target.IsRemovedFromBattle) return null;
+        BattleUnit guard = target.member.GetAllActiveStatuses().FirstOrDefault(s => s.Header?.Id == "guarded")?.Applier;
+        return guard != null && guard.IsUnitTouchable && guard.IsEnemy != IsEnemy ? guard : target;
+    }
 
     /// <summary>The hit type of this unit's own strikes: magic while it carries out a spell,
     /// physical otherwise.</summary>

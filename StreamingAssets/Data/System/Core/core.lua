@@ -30,6 +30,8 @@ function core.evaluateStat(u, stat)
         return 1.5
     elseif stat == "physicalaccuracy" then
         return 100
+    elseif stat == "incomingmagicdamagepercent" then
+        return 1
     end
     return 0
 end
@@ -59,6 +61,16 @@ function core.calculatePhysicalDamageTaken(ctx, damage, target, ignoreDefense, i
     end
     if not ignoreRow and target:inBackRow() then
         damage = damage / 2
+    end
+    return damage
+end
+
+-- Magic passes armor by: the hit is multiplied by the target's Magic Damage Taken, and its
+-- resistance comes off what is left.
+function core.calculateMagicDamageTaken(ctx, damage, target, ignoreDefense, ignoreRow)
+    damage = damage * target:getFinalStat("incomingmagicdamagepercent")
+    if not ignoreDefense then
+        damage = damage - target:getFinalStat("resistance")
     end
     return damage
 end

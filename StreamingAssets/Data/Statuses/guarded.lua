@@ -1,0 +1,3 @@
+-- A foe's strike at the bearer reaches the one that guarded it while that one stands
+-- (BattleUnit.GetAttackTargetUnit).
+return {}
