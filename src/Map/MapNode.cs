@@ -11,7 +11,7 @@ namespace Map
     /// mouse pick it. Nodes that can be picked breathe; the one under the keyboard cursor grows and
     /// holds still.
     /// </summary>
-    public class MapNode : MonoBehaviour, IPointerDownHandler, IPointerEnterHandler, IPointerExitHandler
+    public class MapNode : MonoBehaviour, IPointerClickHandler, IPointerDownHandler, IPointerEnterHandler, IPointerExitHandler
     {
         private const float HighlightScale = 1.2f;
         private const float BreathAmount = 0.04f;      // swells up to 1 + 2 × this
@@ -196,7 +196,10 @@ namespace Map
             IsHovered = false;
         }
 
-        public void OnPointerDown(PointerEventData eventData)
+        // The press picks the node; the click that follows finds the map locked and does nothing.
+        public void OnPointerDown(PointerEventData eventData) => OnPointerClick(eventData);
+
+        public void OnPointerClick(PointerEventData eventData)
         {
             if (eventData != null && eventData.button != PointerEventData.InputButton.Left) return;
             MapPlayerTracker tracker = MapPlayerTracker.Instance;
