@@ -30,7 +30,7 @@ function core.evaluateStat(u, stat)
         return 1.5
     elseif stat == "physicalaccuracy" then
         return 100
-    elseif stat == "incomingmagicdamagepercent" then
+    elseif stat:find("damagepercent$") then
         return 1
     end
     return 0
@@ -65,8 +65,7 @@ function core.calculatePhysicalDamageTaken(ctx, damage, target, ignoreDefense, i
     return damage
 end
 
--- Magic passes armor by: the hit is multiplied by the target's Magic Damage Taken, and its
--- resistance comes off what is left.
+-- A magic hit is scaled by the target's Magic Damage Taken, less its resistance.
 function core.calculateMagicDamageTaken(ctx, damage, target, ignoreDefense, ignoreRow)
     damage = damage * target:getFinalStat("incomingmagicdamagepercent")
     if not ignoreDefense then
