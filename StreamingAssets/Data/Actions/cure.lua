@@ -2,6 +2,9 @@
 return {
     getCost = function(a) return 4 end,
     getChargeTime = function(a) return 100 end,
+    getTargetTooltip = function(a)
+        return "Healing: " .. math.floor(a:previewHealing(a:getCaster(), a:getFirstTarget(), 10))
+    end,
     onExecute = function(a)
         a:heal(10, a.caster, a:getChosenTargets())
     end
