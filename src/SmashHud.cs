@@ -20,6 +20,8 @@ public static class SmashHud
     private const float CardHeight = 120f;
     private const float CardGap = 12f;
     private const float CardMargin = 24f;
+    private const float CardPortrait = 96f;
+    private const float CardRow = 27f;
 
     // The charge ring under a foe, and the chip over its head, in world units.
     private const float RingRadius = 0.045f;
@@ -85,6 +87,27 @@ public static class SmashHud
             party.sizeDelta = new Vector2(0f, CardHeight + CardMargin);
             party.anchoredPosition = Vector2.zero;
         }
+
+        // Every turn-order row stands on a plate, and every command on a tile that is lit under
+        // the cursor.
+        if (turnEntries != null)
+            foreach (GameObject row in turnEntries)
+                if (row != null && row.transform.Find("ContentWrapper") is Transform content)
+                    AddPlate(content, "Plate");
+        if (commandMenu != null)
+            foreach (CommandButton command in commandMenu.GetComponentsInChildren<CommandButton>(true))
+                AddPlate(command.transform, "Tile").gameObject.AddComponent<SmashTile>().Command = command;
+    }
+
+    /// <summary>A flat dark plate behind the parent's other children, filling it.</summary>
+    private static SlantedPlate AddPlate(Transform parent, string name)
+    {
+        if (parent.Find(name)?.GetComponent<SlantedPlate>() is SlantedPlate existing) return existing;
+        SlantedPlate plate = SlantedPlate.AddBehind(parent, name);
+        plate.Slant = 0f;
+        plate.color = CornerColor;
+        plate.raycastTarget = false;
+        return plate;
     }
 
     /// <summary>The point the cursor navigates a command button by: its middle, not its pivot.</summary>
@@ -111,6 +134,7 @@ public static class SmashHud
         var group = entry.GetComponent<CanvasGroup>() ?? entry.AddComponent<CanvasGroup>();
         group.blocksRaycasts = false;
         group.interactable = false;
+        AddPlate(entry.transform, "Plate");
     }
 
     /// <summary>One party member's card: its slot in the bottom row and its portrait.</summary>
@@ -123,7 +147,18 @@ public static class SmashHud
         card.anchoredPosition = new Vector2(CardMargin + index * (CardWidth + CardGap), CardMargin * 0.5f);
         if (entry.GetComponent<LayoutElement>() is LayoutElement element) element.ignoreLayout = true;
 
-        Image portrait = entry.transform.Find("Portrait")?.GetComponent<Image>();
+        AddPlate(card, "Plate");
+        // The card: the portrait at its left, the name and the HP, MP and RP bars stacked beside it.
+        Image portrait = entry.transform.Find("Portrait")?.GetComponent<Image>()
+            ?? CodeUIBuilder.CreatePanel(card, "Portrait", Color.white, false, false);
+        portrait.preserveAspect = true;
+        portrait.raycastTarget = false;
+        CodeUIBuilder.Place(portrait.rectTransform, Vector2.zero, Vector2.zero, new Vector2(6f, 6f), new Vector2(CardPortrait, CardHeight - 12f));
+        float x = CardPortrait + 12f, width = CardWidth - x - 8f;
+        string[] rows = { "Name", "HP", "MP", "RP" };
+        for (int i = 0; i < rows.Length; i++)
+            CodeUIBuilder.Place(entry.transform.Find(rows[i]) as RectTransform, Vector2.zero, Vector2.zero,
+                new Vector2(x, CardHeight - 6f - (i + 1) * CardRow), new Vector2(width, CardRow - 4f));
         if (portrait != null && unit is BattlePlayer player)
         {
             bool shown = PartyPortraits.Show(portrait, player.partyMember);
@@ -134,7 +169,6 @@ public static class SmashHud
                 portrait.enabled = art != null;
             }
         }
-        NesWindow.Wrap(card, 6f);
     }
 
     /// <summary>
@@ -149,6 +183,9 @@ public static class SmashHud
             hpBars.Text.gameObject.SetActive(true);
         }
         if (hpBars?.Value != null) hpBars.Value.color = FoeHpColor;
+        // The HP reads as a number only: its bar's trough and fill are put away.
+        foreach (Transform part in new[] { hpBars?.Fill, hpBars?.Fill?.parent.Find("Container") })
+            if (part != null) part.gameObject.SetActive(false);
 
         Transform bar = chargeBars?.Fill != null ? chargeBars.Fill.parent : null;
         if (bar == null || bar.GetComponent<RingTimer>() != null) return;
@@ -177,6 +214,11 @@ public static class SmashHud
             }
             RingTimer.AttachRing(bar, at, RingRadius, sortLike);
         }
-        if (chargeBars.Value != null) chargeBars.Value.gameObject.SetActive(true);
+        if (chargeBars.Value != null)
+        {
+            // The countdown stands in the middle of its ring (or chip).
+            chargeBars.Value.transform.position = at.position;
+            chargeBars.Value.gameObject.SetActive(true);
+        }
     }
 }
