@@ -94,6 +94,8 @@ public static class SmashHud
             foreach (GameObject row in turnEntries)
                 if (row != null && row.transform.Find("ContentWrapper") is Transform content)
                     AddPlate(content, "Plate");
+        if (commandMenu != null && commandMenu.GetComponent<SmashCommandDock>() == null)
+            commandMenu.gameObject.AddComponent<SmashCommandDock>();
         if (commandMenu != null)
             foreach (CommandButton command in commandMenu.GetComponentsInChildren<CommandButton>(true))
                 AddPlate(command.transform, "Tile").gameObject.AddComponent<SmashTile>().Command = command;
