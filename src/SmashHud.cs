@@ -94,11 +94,14 @@ public static class SmashHud
             foreach (GameObject row in turnEntries)
                 if (row != null && row.transform.Find("ContentWrapper") is Transform content)
                     AddPlate(content, "Plate");
-        if (commandMenu != null && commandMenu.GetComponent<SmashCommandDock>() == null)
-            commandMenu.gameObject.AddComponent<SmashCommandDock>();
         if (commandMenu != null)
+        {
+            // The commands stand in the lower-right corner, beside the card row.
+            if (commandMenu.GetComponent<SmashCommandDock>() == null)
+                commandMenu.gameObject.AddComponent<SmashCommandDock>();
             foreach (CommandButton command in commandMenu.GetComponentsInChildren<CommandButton>(true))
                 AddPlate(command.transform, "Tile").gameObject.AddComponent<SmashTile>().Command = command;
+        }
     }
 
     /// <summary>A flat dark plate behind the parent's other children, filling it.</summary>
