@@ -11,7 +11,7 @@ namespace Map
     /// mouse pick it. Nodes that can be picked breathe; the one under the keyboard cursor grows and
     /// holds still.
     /// </summary>
-    public class MapNode : MonoBehaviour, IPointerClickHandler, IPointerEnterHandler, IPointerExitHandler
+    public class MapNode : MonoBehaviour, IPointerClickHandler, IPointerDownHandler, IPointerEnterHandler, IPointerExitHandler
     {
         private const float HighlightScale = 1.2f;
         private const float BreathAmount = 0.04f;      // swells up to 1 + 2 × this
@@ -198,6 +198,9 @@ namespace Map
         {
             pointerOver = false;
         }
+
+        // The press picks the node; the click that follows finds the map locked and does nothing.
+        public void OnPointerDown(PointerEventData eventData) => OnPointerClick(eventData);
 
         public void OnPointerClick(PointerEventData eventData)
         {
