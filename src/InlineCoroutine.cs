@@ -5,8 +5,9 @@ using System.Collections.Generic;
 /// Runs a coroutine with its nested coroutines stepped in place. Unity starts a
 /// yielded IEnumerator as a child and resumes the parent a frame later; here a
 /// nested IEnumerator is stepped at once, so a chain of hooks that never waits
-/// finishes in the frame it started. Anything else yielded (null, a wait, a
-/// started Coroutine) is passed out to whoever runs the result.
+/// finishes in the frame it started. Anything else yielded (null, a wait - a
+/// WaitUntil too, though it is an IEnumerator - a started Coroutine) is passed out
+/// to whoever runs the result, so the runner sees what the routine waits on.
 /// </summary>
 public static class InlineCoroutine
 {
@@ -22,7 +23,7 @@ public static class InlineCoroutine
                 stack.Pop();
                 continue;
             }
-            if (top.Current is IEnumerator nested)
+            if (top.Current is IEnumerator nested && !(nested is UnityEngine.CustomYieldInstruction))
             {
                 stack.Push(nested);
                 continue;
