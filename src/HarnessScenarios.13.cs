@@ -566,13 +566,17 @@ public static partial class HarnessScenarios
             }
         }
 
-        // Out of a node's screen and back on the map: Cancel backs out of the inn's options
-        // without resting, Confirm takes what a chest holds.
-        IEnumerator LeaveNodeScreen(bool cancel)
+        // Out of a node's screen and back on the map with Confirm: at the inn the cursor is first
+        // moved up (it wraps) to the last row, moving on without resting; a chest's Confirm takes
+        // what it holds.
+        IEnumerator LeaveNodeScreen(bool moveOn)
         {
+            var screen = EventScreenController.Instance;
+            for (int i = 0; moveOn && i < 8 && screen.SelectedIndex != screen.PackEntries.Count - 1; i++)
+                yield return ctx.Press(KeyBindingManager.GameAction.NavigateUp);
             for (int i = 0; i < 10 && !(HarnessFlows.MapReady() && !Map.MapPlayerTracker.Instance.Locked); i++)
             {
-                yield return ctx.Press(cancel ? KeyBindingManager.GameAction.Cancel : KeyBindingManager.GameAction.Confirm);
+                yield return ctx.Press(KeyBindingManager.GameAction.Confirm);
                 yield return ctx.Wait(0.6f);
             }
             yield return ctx.WaitUntil(() => HarnessFlows.MapReady() && !Map.MapPlayerTracker.Instance.Locked, 20,
