@@ -51,7 +51,13 @@ static class GameRun
         ExecuteEvents.Execute(go, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
     }
 
-    public static void Click(string name) => Click(Find(name));
+    /// Clicks the live object of that name; a button missing from the screen fails the test.
+    public static void Click(string name)
+    {
+        GameObject go = Find(name);
+        Assert.True(go != null, name + " is on screen");
+        Click(go);
+    }
 
     public static void Press(KeyBindingManager.GameAction action, int frames = 6)
     {
@@ -65,12 +71,12 @@ static class GameRun
         return done();
     }
 
-    /// The title's NEW RUN and the ascension pick.
+    /// The title's NEW RUN, through the ascension pick when the profile offers one.
     public static void NewRun()
     {
         Click("Slay Map");
         Frames(2);
-        Click("Level0");
+        if (AscensionPicker.IsOpen) Click("Level0");
     }
 
     /// Boot, NEW RUN, the ascension pick, and the party menu a new run opens on closed: the map.
