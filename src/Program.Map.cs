@@ -44,6 +44,7 @@ public static partial class Program
         tracker.view = view;
 
         BuildFloorCounter(CodeUIBuilder.CreateCanvas(root.transform, "MapHud", 100).transform);
+        BuildKeyItemBar(CodeUIBuilder.CreateCanvas(root.transform, "KeyItemBarCanvas", 20).transform);
         BuildFieldMenuInput(root.transform);
         BuildShopMenu(root.transform);
 
@@ -57,5 +58,28 @@ public static partial class Program
         CodeUIBuilder.Place(prompt.rectTransform, Vector2.zero, Vector2.zero, Vector2.zero, new Vector2(32f, 32f));
         plate.gameObject.AddComponent<FieldMenuButton>();
         return root;
+    }
+
+    /// <summary>
+    /// The key item relic bar in the top-left corner, at (24, -24): a row of 56x56 slots, each a
+    /// backdrop that takes the pointer with the item's icon over it.
+    /// </summary>
+    static void BuildKeyItemBar(Transform canvas)
+    {
+        RectTransform bar = CodeUIBuilder.CreateRect(canvas, "KeyItemBar");
+        CodeUIBuilder.Place(bar, Vector2.up, Vector2.up, new Vector2(24f, -24f), new Vector2(0f, 56f));
+        var row = bar.gameObject.AddComponent<HorizontalLayoutGroup>();
+        row.spacing = 8f;
+        row.childControlWidth = row.childControlHeight = row.childForceExpandWidth = row.childForceExpandHeight = false;
+        Image background = CodeUIBuilder.CreatePanel(null, "KeyItemSlot", Color.white, false, true);
+        background.rectTransform.sizeDelta = new Vector2(56f, 56f);
+        background.gameObject.AddComponent<HoverSelectable>();
+        var slot = background.gameObject.AddComponent<KeyItemBarSlot>();
+        Set(slot, "background", background);
+        Set(slot, "icon", CodeUIBuilder.CreatePanel(background.transform, "Icon", Color.white, true, false));
+        var controller = bar.gameObject.AddComponent<KeyItemBarController>();
+        Set(controller, "slotContainer", bar);
+        Set(controller, "slotPrefab", slot);
+        Prefab(background.gameObject);
     }
 }
