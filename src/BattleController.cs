@@ -1478,9 +1478,21 @@ public class BattleController : MonoBehaviour, IBattleController, IBattleState, 
         {
             if (!unit.RevivePending) continue;
             unit.RevivePending = false;
-            if (unit.IsAlive() && !unit.IsRemovedFromBattle)
-                yield return LuaHookDispatcher.Run("onRevived", unit);
+            if (!unit.IsAlive() || unit.IsRemovedFromBattle) continue;
+            if (unit.IsOffStage && unit is BattleEnemy raised) ReturnToStage(raised);
+            yield return LuaHookDispatcher.Run("onRevived", unit);
         }
+    }
+
+    // A fallen enemy brought back leaves its remains and stands on the stage again.
+    public void ReturnToStage(BattleEnemy enemy)
+    {
+        enemy.MarkOnStage();
+        enemy.ClearRemains();
+        remainsOrder.Remove(enemy);
+        presenter.ClearRemains(enemy, false);
+        presenter.AddUnit(enemy);
+        UpdateForecast();
     }
 
     private IEnumerator HandleActionExecuted(ActionInstance instance, List<BattleUnit> aimedAt)

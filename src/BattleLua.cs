@@ -1048,6 +1048,8 @@ public abstract class BattleLua : ExpeditionLua
 
             float preHP = target.getHP();
             target.heal((int)amountForTarget);
+            if (preHP < 1f && target.getHP() >= 1f && target.Source.IsOffStage && target.Source is BattleEnemy raised)
+                BattleController.Instance.ReturnToStage(raised);
             float healed = target.getHP() - preHP;
             float overheal = Mathf.Max(0f, amountForTarget - healed);
             LogHeal(casterUnit, target.Source, healed, overheal, isCrit, preHP < 1f && target.getHP() >= 1f);

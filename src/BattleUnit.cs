@@ -33,6 +33,7 @@ public abstract class BattleUnit
     public bool IsOffStage { get; private set; }
 
     public void MarkOffStage() => IsOffStage = true;
+    public void MarkOnStage() => IsOffStage = false;
     public bool HasRemains { get; private set; }
     public (int Row, int Column)? RemainsSlot { get; private set; }
 
