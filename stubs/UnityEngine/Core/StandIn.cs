@@ -97,6 +97,7 @@ namespace UnityEngine
         {
             foreach (var go in AllSceneObjects().Where(g => g.transform.parent == null).ToList()) SafeDestroy(go);
             foreach (var go in s_Prefabs.ToList()) SafeDestroy(go);
+            Collider2D.s_Live.Clear();
             s_Behaviours = new List<MonoBehaviour>();
             s_PendingStart = new List<MonoBehaviour>();
             s_DestroyQueue = new List<Object>();
@@ -326,6 +327,7 @@ namespace UnityEngine
             }
             if (b.m_Destroyed || !b.m_Enabled || b.m_EnableCalled || !b.m_GameObject.activeInHierarchy) return;
             b.m_EnableCalled = true;
+            if (b is Collider2D c2d) Collider2D.s_Live.Add(c2d);
             if (b is MonoBehaviour m2) Send(m2, Msgs(m2).onEnable);
         }
 
@@ -333,6 +335,7 @@ namespace UnityEngine
         {
             if (!b.m_EnableCalled) return;
             b.m_EnableCalled = false;
+            if (b is Collider2D c2d) Collider2D.s_Live.Remove(c2d);
             if (b is MonoBehaviour mb) Send(mb, Msgs(mb).onDisable);
         }
 

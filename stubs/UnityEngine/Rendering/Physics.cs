@@ -3,6 +3,7 @@
 // shapes directly. Objects on the "Ignore Raycast" layer are left out, as Unity's default layers do.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -181,6 +182,8 @@ namespace UnityEngine
     {
         public Vector2 offset { get; set; }
         public bool isTrigger { get; set; }
+        // The colliders whose OnEnable has run without a matching OnDisable (the stand-in's life cycle keeps it).
+        internal static readonly HashSet<Collider2D> s_Live = new HashSet<Collider2D>(ReferenceEqualityComparer.Instance);
 
         // The shape in the collider's local space.
         internal virtual bool LocalContains(Vector2 p) => false;
@@ -229,9 +232,32 @@ namespace UnityEngine
         public static Collider2D[] OverlapPointAll(Vector2 point)
         {
             var hits = new List<Collider2D>();
-            foreach (var c in Object.FindObjectsByType<Collider2D>(FindObjectsSortMode.None))
+            foreach (var c in Collider2D.s_Live)
                 if (c.gameObject.layer != LayerMask.IgnoreRaycastLayer && c.OverlapPoint(point)) hits.Add(c);
-            return hits.ToArray();
+            if (hits.Count < 2) return hits.ToArray();
+            // In scene order (roots, then depth first, then component order), as a walk of the scene gives them.
+            var roots = SceneManagement.SceneManager.AllRoots().ToList();
+            return hits.Select(c => (c, path: ScenePath(c, roots))).Where(h => h.path != null)
+                .OrderBy(h => h.path, Comparer<List<int>>.Create(ComparePaths)).Select(h => h.c).ToArray();
+        }
+
+        static List<int> ScenePath(Collider2D c, List<GameObject> roots)
+        {
+            var path = new List<int> { c.m_GameObject.m_Components.IndexOf(c), -1 }; // -1: an object's own components before its children
+            Transform t = c.m_GameObject.m_Transform;
+            for (; t.m_Parent != null; t = t.m_Parent) path.Add(t.m_Parent.m_Children.IndexOf(t));
+            int r = roots.IndexOf(t.m_GameObject);
+            if (r < 0) return null;
+            path.Add(r);
+            path.Reverse();
+            return path;
+        }
+
+        static int ComparePaths(List<int> a, List<int> b)
+        {
+            for (int i = 0; i < a.Count && i < b.Count; i++)
+                if (a[i] != b[i]) return a[i].CompareTo(b[i]);
+            return a.Count.CompareTo(b.Count);
         }
     }
 }
