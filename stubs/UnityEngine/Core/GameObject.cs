@@ -146,9 +146,11 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
+        // Skips objects switched off themselves; a hierarchy hidden by an ancestor above the one
+        // asked is still searched (the field menu fills its cards while it is closed).
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
-            if (!includeInactive && !ActiveChain) return null;
+            if (!includeInactive && !m_ActiveSelf) return null;
             var c = GetComponent(type);
             if (c != null) return c;
             foreach (var child in m_Transform.m_Children.ToArray())
