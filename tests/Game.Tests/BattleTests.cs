@@ -144,6 +144,34 @@ public class BattleTests
         }
     }
 
+    [Fact]
+    public void SpellbladeFollowsAnAttackWithAHitOfHalfTheAttackAndTheTurnEnds()
+    {
+        StartRun();
+        foreach (var m in ExpeditionState.Instance.party.PartyMembers) m.LearnPassive("spellblade");
+        EnterFirstFight();
+        WaitForTurn();
+        var hero = BattleController.Instance.currentUnit;
+        var slime = BattleController.Instance.enemyUnits[0];
+        var core = LuaEnvironment.Instance.CoreScript.Globals.Get("core").Table;
+        var hit = core.Get("checkPhysicalHit");
+        var crit = core.Get("checkCrit");
+        try
+        {
+            // The proc's hit has no action behind it; it must still land and hand the Attack back.
+            LuaEnvironment.Instance.CoreScript.DoString(
+                "core.checkPhysicalHit = function() return true end core.checkCrit = function() return false end");
+            float attack = hero.GetFinalStat("mhandattack");
+            Attack();
+            Assert.Equal(slime.MaxHP - (int)attack - (int)(attack * 0.5f), slime.CurrHP);
+        }
+        finally
+        {
+            core.Set("checkPhysicalHit", hit);
+            core.Set("checkCrit", crit);
+        }
+    }
+
     // ---- as a player ----
 
     static void Attack()
