@@ -118,7 +118,7 @@ public class BattleTests
     [Fact]
     public void AStrikeLandsOnlyWhenTheCoreHitRuleSaysSoAndACritMultipliesItsPower()
     {
-        StartRun();
+        StartRun(seed: Seed);   // a drawn leader's sigil may add to its strike
         EnterFirstFight();
         WaitForTurn();
         var hero = BattleController.Instance.currentUnit;

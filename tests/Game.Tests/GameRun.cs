@@ -28,8 +28,9 @@ static class GameRun
         // The profile is read once a process; each test starts from its own fresh one.
         typeof(ProfileService).GetMethod("ReloadForTests", System.Reflection.BindingFlags.Static |
             System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
-        // A fresh program: the session's auto-battle toggle starts off.
+        // A fresh program: the session's auto-battle toggle starts off, and no seed is pending.
         AutoBattle.Set(false);
+        BootstrapSettings.PendingSeed = null;
         Program.Register();
         StandIn.RunInitializeHooks(typeof(Program).Assembly);
         return StandIn.Run("Game", frames);
@@ -71,19 +72,25 @@ static class GameRun
         return done();
     }
 
-    /// The title's NEW RUN, through the ascension pick when the profile offers one.
-    public static void NewRun()
+    /// A seed on which the lone leader's auto-battle wins every act, whose map has a shop and whose
+    /// leader's Attack has no sigil of its own: the title draws a new seed each run.
+    public const string Seed = "f9f67728-243a-46d4-a97b-84a3e54dfe7a";
+
+    /// The title's NEW RUN, through the ascension pick when the profile offers one; a seed given
+    /// is read when the run's state is reset, frames after the click.
+    public static void NewRun(string seed = null)
     {
         Click("Slay Map");
         Frames(2);
         if (AscensionPicker.IsOpen) Click("Level0");
+        BootstrapSettings.PendingSeed = seed;
     }
 
     /// Boot, NEW RUN, the ascension pick, and the party menu a new run opens on closed: the map.
-    public static void StartRun(System.Collections.Generic.List<string> errors = null)
+    public static void StartRun(System.Collections.Generic.List<string> errors = null, string seed = null)
     {
         Boot(errors: errors);
-        NewRun();
+        NewRun(seed);
         Assert.True(Until(() => FieldMenu.Instance != null && FieldMenu.Instance.gameObject.activeInHierarchy
                                 && Map.MapPlayerTracker.Instance != null));
         Frames(30);

@@ -166,13 +166,7 @@ public class RunTests
     public void ANewRunFromTheTitleGoesThroughEveryKindOfNodeToTheEndOfTheRun()
     {
         var errors = new List<string>();
-        GameRun.StartRun(errors);
-        // The shop is the one room a map may lack: new runs are started until the map has one.
-        for (int tries = 0; !ExpeditionState.Instance.currentSlayMap.nodes.Any(n => n.nodeType == NodeType.Store); tries++)
-        {
-            Assert.True(tries < 15, "no map with a shop");
-            GameRun.StartRun(errors);
-        }
+        GameRun.StartRun(errors, GameRun.Seed);   // a drawn seed may lose a fight or lack a shop
         AutoBattle.Set(true);
 
         var entered = new List<NodeType>();
