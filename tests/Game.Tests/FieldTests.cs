@@ -83,7 +83,7 @@ public class FieldTests
     [Fact]
     public void ShopRefusesWhatCantBePaidThenBuysSellsAndLeaves()
     {
-        StartRun();
+        StartRun(seed: Seed);   // a drawn seed changes the leader and the stock
         var state = ExpeditionState.Instance;
         bool hidden = false;
         ShopMenu.Instance.Hidden += () => hidden = true;
