@@ -1885,6 +1885,7 @@ public class FieldMenu : MonoBehaviour, INavigationRouter
             } else {
                 selectedEntry.partyMember.LearnActive(sigil.SigilId);
             }
+            selectedEntry.partyMember.RecalculateDerivedStats();
         }
 
         if (jobLevelUpPanel != null) {
