@@ -5,8 +5,10 @@ namespace UnityEngine.EventSystems
 {
     /// <summary>
     /// Holds the selection and runs an input module each frame. The event system enabled first
-    /// is the current one.
+    /// is the current one. It runs after the scripts of the default order, so an input module
+    /// that one of them switches on or off in its Update is heeded in the same frame.
     /// </summary>
+    [DefaultExecutionOrder(1)]
     public class EventSystem : UIBehaviour
     {
         static readonly List<EventSystem> s_Enabled = new List<EventSystem>();
