@@ -315,8 +315,16 @@ public sealed class HarnessContext
         if (error == null && HarnessLayoutDump.Enabled) yield return HarnessLayoutDump.Dump(this, OutDir, file);
     }
 
-    /// <summary>The game's database, as the scenarios read it.</summary>
-    public GameDatabase Database => GameDatabase.Instance;
+    /// <summary>The game's database, as the scenarios read it: stood up with the other persistent
+    /// singletons when a scenario reads it before anything has loaded it.</summary>
+    public GameDatabase Database
+    {
+        get
+        {
+            if (GameDatabase.Instance == null) ScreenHost.EnsurePersistentData();
+            return GameDatabase.Instance;
+        }
+    }
 
     public void RecordError(string message)
     {

@@ -1,9 +1,9 @@
--- Blessed on one ally for 3 turns, for 4 MP.
+-- Blessed on one ally until its next Skill, for 4 MP.
 return {
     getCost = function(a) return 4 end,
     onExecute = function(a)
         for t in a:getChosenTargets() do
-            a:applyStatus("blessed", t, a.caster, 3)
+            a:applyStatus("blessed", t, a.caster)
         end
     end
 }

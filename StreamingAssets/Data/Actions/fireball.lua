@@ -1,7 +1,7 @@
--- A magic hit at twice the caster's Attack, for 4 MP, after a wind-up.
+-- A magic hit at twice the caster's Attack, for 8 MP, after a wind-up.
 return {
     sounds = { cast = "battle/fireball", hit = "battle/fire_hit" },
-    getCost = function(a) return 4 end,
+    getCost = function(a) return 8 end,
     getChargeTime = function(a) return 75 end,
     onExecute = function(a)
         local power = 2 * a.caster:getFinalStat("mhandattack")

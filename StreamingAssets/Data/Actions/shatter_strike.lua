@@ -1,6 +1,15 @@
--- A strike at twice the caster's Attack.
+-- Breaks one buff on the target, then strikes it at twice the caster's Attack, or four times
+-- when a buff was broken.
 return {
     onExecute = function(a)
-        coroutine.yield(a:hitAttempt(2 * a.caster:getFinalStat("mhandattack"), { physical = true }, a.caster, a:getChosenTargets()))
+        for t in a:getChosenTargets() do
+            local power = 2 * a.caster:getFinalStat("mhandattack")
+            for buff in t:getBuffs() do
+                coroutine.yield(t:removeStatusBlocking(buff:getId()))
+                power = power * 2
+                break
+            end
+            coroutine.yield(a:hitAttempt(power, { physical = true }, a.caster, { t }))
+        end
     end
 }

@@ -1,8 +1,9 @@
--- Vanished on the caster for 2 turns.
+-- Vanished on the caster until its next turn, and Sharpened for a sure crit on its next hit.
 return {
     onExecute = function(a)
         for t in a:getChosenTargets() do
-            a:applyStatus("vanished", t, a.caster, 2)
+            a:applyStatus("vanished", t, a.caster, 1)
+            a:applyStatus("sharpened", t, a.caster)
         end
     end
 }

@@ -1,8 +1,12 @@
--- Max HP +5.
+-- The first revive of the member in each battle adds 1 to its base Arms, to keep.
 return {
-    onCalculateStat = function(member, stat, self)
-        if stat == "maxhp" then
-            return { flat = 5 }
-        end
+    onApply = function(self)
+        self:registerHook("onRevived")
+    end,
+    onRevived = function(unit, self)
+        if self:GetPassiveBattleVar("used") then return end
+        self:SetPassiveBattleVar("used", true)
+        unit:addBaseStat("arms", 1)
+        self:logNote(unit:getName() .. " comes back for more: Arms +1")
     end
 }

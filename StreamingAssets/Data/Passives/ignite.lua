@@ -1,11 +1,12 @@
--- A magic hit from this member burns the foe for 2 turns.
+-- A magic hit from this member burns the foe for as many turns as the member has Brains.
 return {
     onApply = function(self)
         self:registerHook("onHit")
     end,
     onHit = function(unit, target, damage, isCrit, action, hitType, self)
-        if hitType == "magic" and target:getHP() > 0 then
-            self:applyStatus("burn", target, unit, 2)
+        local brains = math.floor(unit:getFinalStat("brains"))
+        if hitType == "magic" and target:getHP() > 0 and brains > 0 then
+            self:applyStatus("burn", target, unit, brains)
         end
     end
 }

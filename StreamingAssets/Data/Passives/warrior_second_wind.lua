@@ -1,4 +1,5 @@
--- Once a battle, a hit that leaves the member under half HP is answered with a 10 HP heal.
+-- Once a battle, a hit that leaves the member under half HP is answered with a heal of a quarter
+-- of its max HP and 100 readiness.
 return {
     onApply = function(self)
         self:registerHook("onHitTaken")
@@ -6,6 +7,7 @@ return {
     onHitTaken = function(attacker, unit, damage, isCrit, action, hitType, self)
         if self:GetPassiveBattleVar("used") or unit:getHP() < 1 or unit:getHPRatio() >= 0.5 then return end
         self:SetPassiveBattleVar("used", true)
-        coroutine.yield(self:heal(10, unit, { unit }))
+        coroutine.yield(self:heal(math.floor(unit:getMaxHP() * 0.25), unit, { unit }))
+        unit:setRP(unit:getRP() + 100)
     end
 }

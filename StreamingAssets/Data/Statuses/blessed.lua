@@ -1,14 +1,16 @@
--- Attack and Armor +2. One turn of it wears off at the end of each of its bearer's turns.
+-- The next Skill its bearer uses in its turn goes off a second time at the same targets; that
+-- uses it up. A Skill with a cooldown or once a battle goes off once and leaves it up, and so
+-- does a copy fired outside the turn order.
 return {
     onBattleApplyStatus = function(applied, unit, applier, self)
-        self:registerHook("onTurnEnd")
+        self:registerHook("onActionExecuted")
     end,
-    onTurnEnd = function(unit, self)
-        self:decrement()
-    end,
-    onCalculateStat = function(member, stat, self)
-        if stat == "mhandattack" or stat == "armor" then
-            return { flat = 2 }
-        end
+    onActionExecuted = function(action, self)
+        if action:getType() ~= "skill" or action:isImmediate() or action:getCooldown() > 0 or action:getOncePerBattle() then return end
+        local caster = action:getCaster()
+        local targets = {}
+        for t in action:getTargets() do table.insert(targets, t) end
+        caster:removeStatus("blessed")
+        coroutine.yield(self:executeImmediate(caster, action:getId(), targets))
     end
 }

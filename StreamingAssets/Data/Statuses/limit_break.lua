@@ -1,4 +1,4 @@
--- Core stats doubled, and max HP raised as doubled Heart would raise it. One turn of it wears off at the end of each of its bearer's turns.
+-- Core stats doubled, and max HP raised as doubled Heart would raise it. One turn of it wears off at the end of each of its bearer's turns; as the last one does, HP drops to the max it leaves.
 local Core = { arms = true, heart = true, feet = true, brains = true, bones = true, lungs = true }
 
 return {
@@ -6,6 +6,10 @@ return {
         self:registerHook("onTurnEnd")
     end,
     onTurnEnd = function(unit, self)
+        if self:getRemainingTurns() <= 1 then
+            local max = unit:getMaxHP() - 20 * unit:getBaseStat("heart")
+            if unit:getHP() > max then unit:setCurrHP(max) end
+        end
         self:decrement()
     end,
     onCalculateStat = function(member, stat, self)

@@ -1,10 +1,11 @@
--- Out of sight: nothing can aim at its bearer. One turn of it wears off at the end of each of its bearer's turns.
+-- Out of sight: nothing can aim at its bearer. One turn of it wears off as each of its bearer's
+-- turns opens.
 return {
     onBattleApplyStatus = function(applied, unit, applier, self)
         self:SetPassiveBattleVar("hide_targeting", true)
-        self:registerHook("onTurnEnd")
+        self:registerHook("onTurnStart")
     end,
-    onTurnEnd = function(unit, self)
+    onTurnStart = function(unit, self)
         self:decrement()
     end
 }

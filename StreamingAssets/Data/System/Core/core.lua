@@ -90,9 +90,33 @@ end
 function core.getExpForLevel(m, level) return pointsForLevel(level) end
 function core.getExpForNextLevel(m, level) return pointsForLevel(level + 1) - pointsForLevel(level) end
 function core.getLvlForExp(m, exp) return levelForPoints(exp) end
-function core.getJpForLevel(m, level) return pointsForLevel(level) end
-function core.getJpForNextLevel(m, level) return pointsForLevel(level + 1) - pointsForLevel(level) end
-function core.getJlvlForJp(m, jp) return levelForPoints(jp) end
+-- Job levels: each of the first four costs 7 JP more than the one before (0, 14, 35, 63, 98),
+-- then 200 at level 6 and double for each level after. With job mastery on, level 6 (the
+-- mastery level) takes 213 and is the last.
+local function jpForLevel(level)
+    if level <= 5 then
+        return 7 * (level - 1) * (level + 2) / 2
+    end
+    if JobMasteryEnabled() then
+        return 213
+    end
+    return 200 * 2 ^ (level - 6)
+end
+
+function core.getJpForLevel(m, level) return jpForLevel(level) end
+function core.getJpForNextLevel(m, level)
+    if JobMasteryEnabled() and level >= JobMasteryLevel() then
+        return 0
+    end
+    return jpForLevel(level + 1) - jpForLevel(level)
+end
+function core.getJlvlForJp(m, jp)
+    local level = 1
+    while core.getJpForNextLevel(m, level) > 0 and jpForLevel(level + 1) <= jp do
+        level = level + 1
+    end
+    return level
+end
 
 -- Every member in the fight gets the whole reward.
 local function everyoneGets(total, party)
