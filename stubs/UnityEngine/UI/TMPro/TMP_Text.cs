@@ -237,6 +237,13 @@ namespace TMPro
             _awake = true;
             if (_font == null) _font = TMP_Settings.defaultFontAsset;
             if (_material == null && _font != null) _material = _font.material;
+            // A text outside any canvas is drawn in the world by a mesh renderer, which the game
+            // sorts and measures.
+            if (canvas == null && GetComponent<MeshRenderer>() == null)
+            {
+                gameObject.AddComponent<MeshFilter>();
+                gameObject.AddComponent<MeshRenderer>().sharedMaterial = fontSharedMaterial;
+            }
         }
 
         protected override void OnRectTransformDimensionsChange()
@@ -621,6 +628,8 @@ namespace TMPro
                 meshInfo.triangles[t + 5] = v;
             }
             meshInfo.mesh.vertices = meshInfo.vertices;
+            meshInfo.mesh.RecalculateBounds();
+            if (TryGetComponent(out MeshFilter filter)) filter.sharedMesh = meshInfo.mesh;
             info.meshInfo[0] = meshInfo;
         }
     }
