@@ -546,6 +546,7 @@ public abstract class BattleActor : BattleUnitViewBase
 
     public override Sprite GetPortrait(bool idlePose)
     {
+        if (unit is BattlePlayer player && PartyPortraits.For(player.partyMember) is Sprite portrait) return portrait;
         if (idlePose) return GetIdleSprite() ?? (spriteRenderer != null ? spriteRenderer.sprite : null);
         return spriteRenderer != null && spriteRenderer.sprite != null ? spriteRenderer.sprite : GetIdleSprite();
     }
