@@ -88,6 +88,10 @@ public static partial class Program
         partyArea.offsetMax = new Vector2(-20f, -64f);
         RectTransform partyRows = MenuList(partyArea, "List", out ScrollRect partyScroll);
         partyRows.GetComponent<VerticalLayoutGroup>().spacing = 12f;
+        // The rows keep at least the window's height, so hiding the other members for a member
+        // page leaves the raised card (and the party strip laid on it) where it is.
+        partyRows.gameObject.AddComponent<LayoutElement>().minHeight = FieldMenuMainSize.y - 84f;
+        MenuScrollbar(partyScroll);
         var partyList = partyArea.gameObject.AddComponent<FieldMenuPartyList>();
         Set(partyList, "partyEntryPrefab", BuildFieldMenuPartyEntryPrefab());
         partyList.contentArea = partyRows;
@@ -625,6 +629,7 @@ public static partial class Program
         consumableList.offsetMin = Vector2.zero;
         consumableList.offsetMax = new Vector2(-12f, 0f);
         RectTransform consumableRows = MenuList(consumableList, "List", out ScrollRect consumableScroll);
+        MenuScrollbar(consumableScroll);
         RectTransform memberBox = CodeUIBuilder.CreateRect(consumables, "PartyMemberBox");
         memberBox.anchorMin = new Vector2(0.5f, 0f);
         memberBox.anchorMax = Vector2.one;
@@ -646,6 +651,7 @@ public static partial class Program
         equipmentList.offsetMin = Vector2.zero;
         equipmentList.offsetMax = new Vector2(-12f, 0f);
         RectTransform equipmentRows = MenuList(equipmentList, "List", out ScrollRect equipmentScroll);
+        MenuScrollbar(equipmentScroll);
         Image modifierBox = CodeUIBuilder.CreatePanel(equipment, "ModifierTooltipBox", new Color(1f, 1f, 1f, 0.04f), false, false);
         modifierBox.rectTransform.anchorMin = new Vector2(0.5f, 0f);
         modifierBox.rectTransform.anchorMax = Vector2.one;
@@ -664,6 +670,7 @@ public static partial class Program
         RectTransform keyItems = CodeUIBuilder.CreateRect(tabs, "Key Items");
         CodeUIBuilder.Stretch(keyItems);
         RectTransform keyItemRows = MenuList(keyItems, "KeyItemList", out ScrollRect keyItemScroll);
+        MenuScrollbar(keyItemScroll);
 
         Set(items, "consumablesTab", consumables.gameObject);
         Set(items, "equipmentTab", equipment.gameObject);
