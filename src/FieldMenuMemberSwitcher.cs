@@ -108,7 +108,10 @@ public class FieldMenuMemberSwitcher : MonoBehaviour
         foreach (var (member, slot) in slots)
         {
             Image figure = slot.transform.Find("Sprite")?.GetComponent<Image>();
-            if (figure != null) figure.color = member == Current ? Lit : Unlit;
+            if (figure == null) continue;
+            // A member's look follows their job, which may have changed since the strip was built.
+            figure.sprite = PartyArt.IdleSprite(member);
+            figure.color = member == Current ? Lit : Unlit;
         }
 
         gameObject.SetActive(true);
