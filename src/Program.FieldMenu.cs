@@ -472,8 +472,9 @@ public static partial class Program
         TextMeshProUGUI text = MenuText(row.transform, "Name", string.Empty, MenuFontSize, TextAlignmentOptions.Left,
             Vector2.zero, Vector2.one, 80f, 16f);
         row.AddComponent<HoverSelectable>();
-        row.AddComponent<FieldMenuTooltipTarget>();
+        // The slot is the row's hover target, ahead of the tooltip target it fills.
         var entry = row.AddComponent<EquippedEquipmentEntry>();
+        row.AddComponent<FieldMenuTooltipTarget>();
         Set(entry, "nameText", text);
         Set(entry, "iconImage", icon);
         return entry;
