@@ -499,12 +499,15 @@ public static partial class Program
         });
     }
 
-    /// <summary>A derived stat row (DerivedStatEntry): Name and Value under a tooltip.</summary>
+    /// <summary>
+    /// A derived stat row (DerivedStatEntry): Name and Value under a tooltip, tall enough for a
+    /// line at the detail size the entry fixes its labels to.
+    /// </summary>
     static GameObject BuildDerivedStatEntryPrefab()
     {
         return StandIn.CreateUIPrefab("DerivedStatEntry", root =>
         {
-            var (background, name, value, tooltip) = NameValueRow(root, MenuRowHeight, "Value");
+            var (background, name, value, tooltip) = NameValueRow(root, 62f, "Value");
             var entry = root.AddComponent<DerivedStatEntry>();
             Set(entry, "statNameText", name);
             Set(entry, "valueText", value);
