@@ -1,5 +1,5 @@
 -- The battle side of the Ascension layers: Fury on every foe, and a Champion trait on elites
--- and bosses. A burning elite's foes all Burn.
+-- and bosses, but for the Rift's (act 4) own fights. A burning elite's foes all Burn.
 local championTraits = { "asc_vengeful", "asc_spellward", "asc_ironclad", "asc_mana_thief", "resist", "asc_regenerating" }
 
 return {
@@ -17,7 +17,7 @@ return {
                 if kind == "boss" and AscensionHas("furious_bosses") then most = 12 end
                 coroutine.yield(f:applyStatus("asc_fury", foe, foe, rng:nextInt(1, most + 1), true))
             end
-            if kind ~= "normal" and AscensionHas("champions") then
+            if kind ~= "normal" and AscensionHas("champions") and GetCurrentAct() ~= 4 then
                 local trait = championTraits[rng:nextInt(1, #championTraits + 1)]
                 coroutine.yield(f:applyStatus(trait, foe, foe, nil, true))
             end
