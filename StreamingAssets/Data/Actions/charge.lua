@@ -1,6 +1,13 @@
--- A strike at one and a half times the caster's Attack.
+-- After a wind-up, every living ally, the caster too, starts an Attack at the chosen foe (or,
+-- with that foe fallen, at one other foe).
 return {
+    getCost = function(a) return 4 end,
+    getChargeTime = function(a) return 50 end,
     onExecute = function(a)
-        coroutine.yield(a:hitAttempt(1.5 * a.caster:getFinalStat("mhandattack"), { physical = true }, a.caster, a:getChosenTargets()))
+        local target = a:getFirstTarget()
+        if target == nil then return end
+        for ally in a:GetLivingAlliesOf(a.caster) do
+            a:StartChargingAction(ally, "attack", { target })
+        end
     end
 }

@@ -1,8 +1,6 @@
--- After a short wind-up, every living ally, the caster too, starts charging a Jump at the
--- chosen foe.
+-- At once, every living ally, the caster too, starts charging a Jump at the chosen foe.
 return {
     getCost = function(a) return 6 end,
-    getChargeTime = function(a) return 20 end,
     onExecute = function(a)
         local target = a:getFirstTarget()
         for ally in a:GetLivingAlliesOf(a.caster) do

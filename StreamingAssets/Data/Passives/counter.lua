@@ -5,7 +5,7 @@ return {
     end,
     onHitTaken = function(attacker, unit, damage, isCrit, action, hitType, self)
         if hitType == "physical" and attacker and not attacker:equals(unit) and unit:getHP() > 0 then
-            coroutine.yield(self:executeImmediate(unit, "attack", { attacker }))
+            coroutine.yield(self:executeImmediate(unit, "attack", { attacker }, { is_proc = true }))
         end
     end
 }

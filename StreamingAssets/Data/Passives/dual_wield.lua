@@ -1,8 +1,3 @@
--- Attack +2.
-return {
-    onCalculateStat = function(member, stat, self)
-        if stat == "mhandattack" then
-            return { flat = 2 }
-        end
-    end
-}
+-- Attack (and Undying Strike) read this passive and follow up with an Offhand Attack; the
+-- equipment screens let the offhand slot hold a weapon.
+return {}

@@ -1,8 +1,12 @@
--- Attack +2.
+-- At half HP or less, each of the bearer's Attacks is followed by an Undying Strike at the same foe.
 return {
-    onCalculateStat = function(member, stat, self)
-        if stat == "mhandattack" then
-            return { flat = 2 }
-        end
+    onApply = function(self)
+        self:registerHook("onActionExecuted")
+    end,
+    onActionExecuted = function(action, self)
+        local me = action.caster
+        if action:getId() ~= "attack" or me == nil or not me.isAlive then return end
+        if me:getHP() > me:getMaxHP() / 2 then return end
+        coroutine.yield(self:executeImmediate(me, "undying_strike", action:getChosenTargets(), { is_proc = true }))
     end
 }
