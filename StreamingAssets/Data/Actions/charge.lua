@@ -1,8 +1,7 @@
--- After a wind-up, every living ally, the caster too, starts an Attack at the chosen foe (or,
--- with that foe fallen, at one other foe).
+-- Every living ally, the caster too, starts an Attack at the chosen foe (or, with that foe
+-- fallen, at one other foe).
 return {
     getCost = function(a) return 4 end,
-    getChargeTime = function(a) return 50 end,
     onExecute = function(a)
         local target = a:getFirstTarget()
         if target == nil then return end

@@ -1,5 +1,5 @@
--- Attack +50%. Each of its bearer's turns goes to an attack on a random foe, and one turn
--- of it wears off with each.
+-- Attack +50%. Each of its bearer's turns goes to an Attack on a random foe, started as a charge
+-- so it lands (and is recorded) like any other action, and one turn of it wears off with each.
 return {
     onBattleApplyStatus = function(applied, unit, applier, self)
         self:registerHook("onShouldSkipInput")
@@ -7,7 +7,7 @@ return {
     onShouldSkipInput = function(unit, self)
         local foe = self:GetRandomEnemyOf(unit)
         if foe then
-            coroutine.yield(self:executeImmediate(unit, "attack", { foe }))
+            self:StartChargingAction(unit, "attack", { foe })
         end
         self:decrement()
         return true
