@@ -1,10 +1,13 @@
--- A magic hit at twice the caster's Attack, for 4 MP, after a wind-up.
+-- A magic hit at four times the caster's Magic Attack, for 4 MP, after a wind-up.
+local estimates = require("estimates")
+
 return {
+    getTargetTooltip = function(a) return estimates.magic(a, 4) end,
     sounds = { cast = "battle/fireball", hit = "battle/fire_hit" },
     getCost = function(a) return 4 end,
     getChargeTime = function(a) return 75 end,
     onExecute = function(a)
-        local power = 2 * a.caster:getFinalStat("mhandattack")
+        local power = 4 * a.caster:getFinalStat("magicattack")
         coroutine.yield(a:hitAttempt(power, {}, a.caster, a:getChosenTargets()))
     end
 }

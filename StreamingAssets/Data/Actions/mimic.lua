@@ -1,0 +1,10 @@
+-- Stands in for the last action an ally took (passing a turn isn't one); the copy costs nothing.
+return {
+    resolveAction = function(a)
+        local history = a:getActionHistory()
+        for i = #history, 1, -1 do
+            local entry = history[i]
+            if entry.ally and entry.type ~= "consumable" and entry.id ~= "pass_turn" then return entry end
+        end
+    end
+}
