@@ -1,4 +1,4 @@
--- A kick at one and a half times the caster's Attack.
+-- A sweeping kick at every foe in the row aimed at, for one and a half times the caster's Attack.
 local estimates = require("estimates")
 
 return {

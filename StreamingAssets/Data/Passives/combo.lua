@@ -1,11 +1,14 @@
--- Hits 20% harder when the unit's last action was an Attack.
+-- An Attack leaves its user in Combo: the next hit deals 20% more. Any other action ends it.
 return {
     onApply = function(self)
-        self:registerHook("modifyPower")
+        self:registerHook("onActionExecuted")
     end,
-    modifyPower = function(unit, power, self)
-        local last = unit:getLastActionRecord()
-        if last and last.id == "attack" then return power * 1.2 end
-        return power
+    onActionExecuted = function(action, self)
+        local caster = action:getCaster()
+        if action:getId() == "attack" then
+            if not caster:hasStatus("combo") then coroutine.yield(action:applyStatus("combo", caster, caster)) end
+        elseif caster:hasStatus("combo") then
+            caster:removeStatus("combo")
+        end
     end
 }
