@@ -81,5 +81,13 @@ public static partial class Program
         Set(controller, "slotContainer", bar);
         Set(controller, "slotPrefab", slot);
         Prefab(background.gameObject);
+
+        // The slots' tooltip: a 360-wide card, top-left pivot, sized to its text; it hides itself on Awake.
+        Image card = CodeUIBuilder.CreatePanel(canvas, "KeyItemBarTooltip", Color.black);
+        CodeUIBuilder.Place(card.rectTransform, new Vector2(0.5f, 0.5f), Vector2.up, Vector2.zero, new Vector2(360f, 0f));
+        card.gameObject.AddComponent<VerticalLayoutGroup>();
+        card.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+        var tooltipText = CodeUIBuilder.CreateText(card.transform, "Text", "", 24f, Color.white, TMPro.TextAlignmentOptions.TopLeft);
+        Set(card.gameObject.AddComponent<KeyItemBarTooltip>(), "text", tooltipText);
     }
 }

@@ -6,7 +6,8 @@ local function num(x)
     return string.format("%g", math.floor(x * 100 + 0.5) / 100)
 end
 
-local function show(kind, title, steps, damage)
+local function show(kind, title, steps, damage, hits)
+    if hits and hits > 1 then damage = hits .. " x " .. damage end
     local tag = ""
     if AdvancedTooltips() then
         steps[#steps + 1] = "= " .. damage
@@ -37,8 +38,8 @@ local function hooks(a, t, steps, damage, physical)
 end
 
 -- A physical hit at scale x Attack: less the target's Armor, halved when it defends and
--- again when it stands in the back row.
-function estimates.physical(a, scale)
+-- again when it stands in the back row. A move that strikes several times shows "hits x N".
+function estimates.physical(a, scale, hits)
     local steps = {}
     local damage = power(a, steps, scale, "mhandattack", "Attack (3 x Arms)", "physical")
     local t = a:getFirstTarget()
@@ -57,7 +58,7 @@ function estimates.physical(a, scale)
         end
         damage = hooks(a, t, steps, damage, true)
     end
-    return show("physical", "Physical damage", steps, math.max(1, math.floor(damage)))
+    return show("physical", "Physical damage", steps, math.max(1, math.floor(damage)), hits)
 end
 
 -- A magic hit at scale x Magic Attack: times the target's Magic Damage Taken, less its
