@@ -1,5 +1,8 @@
 -- A plain strike at the caster's Attack; a Dual Wielder follows it with an Offhand Attack.
+local estimates = require("estimates")
+
 return {
+    getTargetTooltip = function(a) return estimates.physical(a, 1) end,
     onExecute = function(a)
         local power = a.caster:getFinalStat("mhandattack")
         local targets = a:getChosenTargets()

@@ -1,4 +1,8 @@
--- While the member's Attack is going off, its damage to a foe under 30% HP is doubled.
+-- While its owner's Attack executes, hits on a foe under 30% HP deal double damage.
+local function low(target)
+    return target:getHPPercent() < 0.3
+end
+
 return {
     onApply = function(self)
         self:registerHook("onPreExecute")
@@ -12,9 +16,11 @@ return {
         self:SetPassiveBattleVar("attacking", false)
     end,
     modifyDamageDealt = function(unit, target, damage, isPhysical, self)
-        if self:GetPassiveBattleVar("attacking") == true and target:getHPRatio() < 0.3 then
-            return damage * 2
-        end
+        if self:GetPassiveBattleVar("attacking") == true and low(target) then return damage * 2 end
+        return damage
+    end,
+    previewDamageDealt = function(unit, target, damage, isPhysical, self, preview)
+        if preview ~= nil and preview:getId() == "attack" and low(target) then return damage * 2 end
         return damage
     end
 }
