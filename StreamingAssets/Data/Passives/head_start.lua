@@ -1,9 +1,9 @@
--- Readiness starts a quarter full.
+-- Each battle opens with Haste (4).
 return {
     onApply = function(self)
         self:registerHook("onBattleStart")
     end,
     onBattleStart = function(unit, self)
-        unit:setRP(unit:getRP() + 25)
+        self:applyStatus("haste", unit, unit, 4)
     end
 }

@@ -1,8 +1,11 @@
--- Max HP +5.
+-- A won fight keeps this member's buffs, with their turns left, for the next battle.
 return {
-    onCalculateStat = function(member, stat, self)
-        if stat == "maxhp" then
-            return { flat = 5 }
+    onApply = function(self)
+        self:registerHook("onBattleEnd")
+    end,
+    onBattleEnd = function(unit, victory, self)
+        if victory and not unit.isEnemy then
+            unit:keepBuffsForNextBattle()
         end
     end
 }

@@ -1,8 +1,9 @@
--- Speed +1.
+-- Each battle opens with Resist (2).
 return {
-    onCalculateStat = function(member, stat, self)
-        if stat == "speed" then
-            return { flat = 1 }
-        end
+    onApply = function(self)
+        self:registerHook("onBattleStart")
+    end,
+    onBattleStart = function(unit, self)
+        self:applyStatus("resist", unit, unit, 2)
     end
 }
