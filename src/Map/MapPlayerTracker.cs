@@ -400,9 +400,10 @@ namespace Map
             return MapRules.CanStep(mapManager.CurrentMap, mapNode.Node);
         }
 
-        /// <summary>Whether any node on the map can be picked right now.</summary>
+        /// <summary>Whether any node on the map can be picked right now: none while a loading cover is up
+        /// (a Continue's cover goes up before the old map is torn down and the save applied).</summary>
         public bool IsSelectable()
-            => view != null && view.MapNodes.Any(CanSelectNode);
+            => view != null && FindAnyObjectByType<LoadingScreen>() == null && view.MapNodes.Any(CanSelectNode);
 
         /// <summary>
         /// The reachability step in the map rules - see also <see cref="MapRules.IsReachable"/>.
