@@ -341,9 +341,11 @@ public static partial class Program
         TextMeshProUGUI text = MenuText(plate.transform, "Label", label, 40f, TextAlignmentOptions.Left,
             Vector2.zero, Vector2.one, 56f);
         text.color = Color.white;
-        plate.gameObject.AddComponent<FieldMenuTooltipTarget>().tooltipDescription = tip;
+        // The main button comes before the tooltip, so it is the button's hover target.
         var button = plate.gameObject.AddComponent<HoverButton>();
-        plate.gameObject.AddComponent<FieldMenuMainButton>();
+        var main = plate.gameObject.AddComponent<FieldMenuMainButton>();
+        main.tooltipTarget = plate.gameObject.AddComponent<FieldMenuTooltipTarget>();
+        main.tooltipTarget.tooltipDescription = tip;
         if (click != null)
         {
             // Finds the menu the copy of this button belongs to when it is pressed.
