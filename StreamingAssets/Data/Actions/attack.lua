@@ -1,8 +1,13 @@
--- A plain strike at the caster's Attack; a Dual Wielder follows it with an Offhand Attack.
+-- A plain strike at the caster's Attack, after the weapon's Charge Time (none for most); a Dual
+-- Wielder follows it with an Offhand Attack.
 local estimates = require("estimates")
 
 return {
     getTargetTooltip = function(a) return estimates.physical(a, 1) end,
+    getChargeTime = function(a)
+        local weapon = a:getMainhand()
+        return weapon and weapon.chargeTime or 0
+    end,
     onExecute = function(a)
         local power = a.caster:getFinalStat("mhandattack")
         local targets = a:getChosenTargets()
