@@ -26,6 +26,7 @@ public class FieldMenuMemberSwitcher : MonoBehaviour
     private CanvasGroup group;
     private Image previousKey;
     private Image nextKey;
+    private FieldMenuPartyEntry card;
     private readonly List<(PartyMember member, GameObject slot)> slots = new List<(PartyMember, GameObject)>();
 
     public bool IsShown { get; private set; }
@@ -112,6 +113,7 @@ public class FieldMenuMemberSwitcher : MonoBehaviour
         }
 
         gameObject.SetActive(true);
+        card = selected;
         FitTo(selected);
         RefreshKeys();
         group.alpha = 1f;
@@ -191,7 +193,10 @@ public class FieldMenuMemberSwitcher : MonoBehaviour
 
     private void LateUpdate()
     {
-        if (IsShown) RefreshKeys();
+        if (!IsShown) return;
+        // The card may still be sliding into place: the strip keeps to it.
+        if (card != null) FitTo(card);
+        RefreshKeys();
     }
 
     /// <summary>The ends show the keys of the device in use.</summary>
