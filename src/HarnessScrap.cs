@@ -27,6 +27,7 @@ public static class HarnessScrap
 
     static bool Known(string id)
     {
+        if (GameDatabase.Instance == null) ScreenHost.EnsurePersistentData();
         GameDatabase db = GameDatabase.Instance;
         return !string.IsNullOrEmpty(id) && db != null
             && (db.GetAction(id) != null || db.GetPassive(id) != null || db.GetStatus(id) != null || db.Get<JobJson>(id) != null);

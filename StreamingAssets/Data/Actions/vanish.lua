@@ -2,8 +2,8 @@
 return {
     onExecute = function(a)
         for t in a:getChosenTargets() do
+            a:applyStatus("sharpened", t, a.caster, 1)
             a:applyStatus("vanished", t, a.caster, 1)
-            a:applyStatus("sharpened", t, a.caster)
         end
     end
 }

@@ -25,8 +25,12 @@ return {
             end
         end
         if #stored == 0 then return end
-        action:SetActionBattleVar("stored_in", stored)
-        action:setTargets(kept)
+        if #kept == 0 then
+            action:SetActionBattleVar("skip_execute", true)
+        else
+            action:SetActionBattleVar("stored_in", stored)
+            action:setTargets(kept)
+        end
     end,
     onHit = function(unit, target, damage, isCrit, action, hitType, self)
         if action and action:getId() == "attack" and target:getHP() > 0 then

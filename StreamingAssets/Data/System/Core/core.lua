@@ -92,12 +92,14 @@ function core.getExpForNextLevel(m, level) return pointsForLevel(level + 1) - po
 function core.getLvlForExp(m, exp) return levelForPoints(exp) end
 -- Job levels: each of the first four costs 7 JP more than the one before (0, 14, 35, 63, 98),
 -- then 200 at level 6 and double for each level after. With job mastery on, level 6 (the
--- mastery level) takes 213 and is the last.
+-- mastery level) takes 213 and is the last: the levels past it can't be reached.
 local function jpForLevel(level)
     if level <= 5 then
         return 7 * (level - 1) * (level + 2) / 2
     end
     if JobMasteryEnabled() then
+        -- No total of JP reaches past the mastery level.
+        if level > JobMasteryLevel() then return 2 ^ 31 - 1 end
         return 213
     end
     return 200 * 2 ^ (level - 6)

@@ -1,0 +1,2 @@
+-- A marker on a foe a Spotter has picked out.
+return {}
