@@ -9,8 +9,10 @@ return {
         local options = {}
         for _, choice in ipairs(GetJobMasteryChoices()) do
             local id = choice.id
-            table.insert(options, { text = choice.isNew and (choice.name .. " NEW") or choice.name, job = id,
-                onChoose = function(ev) TakeUpMasteryJob(id) end })
+            -- The new job heads the list.
+            table.insert(options, choice.isNew and 1 or #options + 1,
+                { text = choice.isNew and (choice.name .. " NEW") or choice.name, job = id,
+                  onChoose = function(ev) TakeUpMasteryJob(id) end })
         end
         return options
     end
