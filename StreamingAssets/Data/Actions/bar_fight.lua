@@ -1,8 +1,8 @@
--- Bar Fight on one foe for 2 turns.
+-- Bar Fight on one foe for 3 turns, the caster's own brawl.
 return {
     onExecute = function(a)
         for t in a:getChosenTargets() do
-            a:applyStatus("bar_fight", t, a.caster, 2)
+            a:applyStatus("bar_fight", t, a.caster, 3)
         end
     end
 }

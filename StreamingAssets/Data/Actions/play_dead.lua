@@ -1,8 +1,9 @@
--- Playing Dead on the caster for 2 turns.
+-- Playing Dead on the caster until its next turn; its allies see it fall.
 return {
     onExecute = function(a)
         for t in a:getChosenTargets() do
-            a:applyStatus("playing_dead", t, a.caster, 2)
+            a:applyStatus("playing_dead", t, a.caster, 1)
+            coroutine.yield(t:fakeFall())
         end
     end
 }

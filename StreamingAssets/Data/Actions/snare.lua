@@ -1,8 +1,8 @@
--- Snared on one foe for 2 turns.
+-- Snared on one foe, marking its row.
 return {
     onExecute = function(a)
         for t in a:getChosenTargets() do
-            a:applyStatus("snared", t, a.caster, 2)
+            a:applyStatus("snared", t, a.caster, 3)
         end
     end
 }

@@ -1,8 +1,11 @@
--- Max MP +3.
+-- A Spell cast by a foe, unknown to the member, is learned for the rest of the battle.
 return {
-    onCalculateStat = function(member, stat, self)
-        if stat == "maxmp" then
-            return { flat = 3 }
-        end
+    onApply = function(self)
+        self:registerHook("onEnemyAction")
+    end,
+    onEnemyAction = function(unit, actor, action, self)
+        if action:getType() ~= "spell" or unit:hasAction(action:getId()) then return end
+        unit:addTemporaryAction(action:getId())
+        self:logNote(unit:getName() .. " learns " .. action:getId() .. " for the battle")
     end
 }

@@ -1,10 +1,10 @@
--- Lying still: nothing can aim at its bearer. One turn of it wears off at the end of each of its bearer's turns.
+-- Lying still: nothing can aim at its bearer. It gets up as its next turn opens.
 return {
     onBattleApplyStatus = function(applied, unit, applier, self)
         self:SetPassiveBattleVar("hide_targeting", true)
-        self:registerHook("onTurnEnd")
+        self:registerHook("onTurnStart")
     end,
-    onTurnEnd = function(unit, self)
-        self:decrement()
+    onTurnStart = function(unit, self)
+        unit:removeStatus("playing_dead")
     end
 }

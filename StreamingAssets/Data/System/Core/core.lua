@@ -1,6 +1,15 @@
 -- The game's rules: stats, hits, damage and the level curves.
 local core = {}
 
+-- The weapon in hand adds its power to its wielder's Attack, and each kill notched on it
+-- (Notches) 1 more.
+local function weaponAttack(u)
+    local weapon = u:getMainhand()
+    if not weapon then return 0 end
+    local n = u:GetExpeditionVar("notches_" .. weapon:getId())
+    return weapon.weaponPower + (type(n) == "number" and n or 0)
+end
+
 -- An enemy's stats are the numbers in its file. A party member's core stats are its own,
 -- and its derived stats are worked out from them.
 function core.evaluateStat(u, stat)
@@ -15,7 +24,7 @@ function core.evaluateStat(u, stat)
     elseif stat == "maxmp" then
         return 5 * u:getBaseStat("lungs")
     elseif stat == "mhandattack" then
-        return 3 * u:getBaseStat("arms")
+        return 3 * u:getBaseStat("arms") + weaponAttack(u)
     elseif stat == "magicattack" then
         return u:getBaseStat("brains")
     elseif stat == "armor" then
