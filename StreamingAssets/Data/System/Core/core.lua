@@ -1,6 +1,15 @@
 -- The game's rules: stats, hits, damage and the level curves.
 local core = {}
 
+-- The weapon in hand adds its power to its wielder's Attack, and each kill notched on it
+-- (Notches) 1 more.
+local function weaponAttack(u)
+    local weapon = u:getMainhand()
+    if not weapon then return 0 end
+    local n = u:GetExpeditionVar("notches_" .. weapon:getId())
+    return weapon.weaponPower + (type(n) == "number" and n or 0)
+end
+
 -- An enemy's stats are the numbers in its file. A party member's core stats are its own,
 -- and its derived stats are worked out from them.
 function core.evaluateStat(u, stat)
@@ -15,7 +24,7 @@ function core.evaluateStat(u, stat)
     elseif stat == "maxmp" then
         return 5 * u:getBaseStat("lungs")
     elseif stat == "mhandattack" then
-        return 3 * u:getBaseStat("arms")
+        return 3 * u:getBaseStat("arms") + weaponAttack(u)
     elseif stat == "magicattack" then
         return u:getBaseStat("brains")
     elseif stat == "armor" then
@@ -92,12 +101,14 @@ function core.getExpForNextLevel(m, level) return pointsForLevel(level + 1) - po
 function core.getLvlForExp(m, exp) return levelForPoints(exp) end
 -- Job levels: each of the first four costs 7 JP more than the one before (0, 14, 35, 63, 98),
 -- then 200 at level 6 and double for each level after. With job mastery on, level 6 (the
--- mastery level) takes 213 and is the last.
+-- mastery level) takes 213 and is the last: the levels past it can't be reached.
 local function jpForLevel(level)
     if level <= 5 then
         return 7 * (level - 1) * (level + 2) / 2
     end
     if JobMasteryEnabled() then
+        -- No total of JP reaches past the mastery level.
+        if level > JobMasteryLevel() then return 2 ^ 31 - 1 end
         return 213
     end
     return 200 * 2 ^ (level - 6)
