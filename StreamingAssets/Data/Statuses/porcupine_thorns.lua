@@ -1,12 +1,15 @@
--- Each non-magic hit its bearer takes costs the attacker 25 HP. One turn of it wears off at
--- the end of each of its bearer's turns.
+-- The quills take up to 25 of each physical hit on its bearer and stick them in the attacker.
+-- One turn of it wears off at the end of each of its bearer's turns.
 return {
     onBattleApplyStatus = function(applied, unit, applier, self)
-        self:registerHook("onHitTaken")
+        self:registerHook("calculateDamageTaken")
         self:registerHook("onTurnEnd")
     end,
-    onHitTaken = function(attacker, unit, damage, isCrit, action, hitType, self)
-        if hitType ~= "magic" and attacker.isAlive then attacker:takeDamage(25) end
+    calculateDamageTaken = function(attacker, unit, damage, isPhysical, self)
+        if not isPhysical then return damage end
+        local stuck = math.min(25, damage)
+        attacker:takeDamage(stuck)
+        return damage - stuck
     end,
     onTurnEnd = function(unit, self)
         self:decrement()

@@ -1,15 +1,13 @@
--- A hit that would kill its bearer leaves it at 1 HP with a 360 barrier (the Ember Shell)
--- instead, and uses Rebirth up.
+-- When its bearer falls, it comes back at 1 HP behind the Ember Shell, a 360 barrier, and the
+-- Rebirth is used up.
 return {
     onBattleApplyStatus = function(applied, unit, applier, self)
-        self:registerHook("calculateDamageTaken")
+        self:registerHook("onDeath")
     end,
-    calculateDamageTaken = function(attacker, unit, damage, isPhysical, self)
-        if damage < unit:getHP() + unit:getBarrier() then return damage end
-        unit:setBarrier(0)
-        unit:takeDamage(math.ceil(unit:getHP()) - 1)
+    onDeath = function(unit, self)
+        unit:setHasDied(false)
+        unit:setCurrHP(1)
         unit:addBarrier(360)
         unit:removeStatus("rebirth")
-        return 0
     end
 }
