@@ -237,13 +237,6 @@ namespace TMPro
             _awake = true;
             if (_font == null) _font = TMP_Settings.defaultFontAsset;
             if (_material == null && _font != null) _material = _font.material;
-            // A text outside any canvas is drawn in the world by a mesh renderer, which the game
-            // sorts and measures.
-            if (canvas == null && GetComponent<MeshRenderer>() == null)
-            {
-                gameObject.AddComponent<MeshFilter>();
-                gameObject.AddComponent<MeshRenderer>().sharedMaterial = fontSharedMaterial;
-            }
         }
 
         protected override void OnRectTransformDimensionsChange()
@@ -310,9 +303,10 @@ namespace TMPro
             return new Vector2(preferredWidth, preferredHeight);
         }
 
+        // A text outside any canvas lays out in world units, a tenth of a unit to a point of size.
         private TMP_TextLayout.Settings CurrentSettings(float size) => new TMP_TextLayout.Settings
         {
-            fontSize = size,
+            fontSize = canvas == null ? size * 0.1f : size,
             fontStyle = _style,
             color = color,
             richText = _richText,
@@ -629,6 +623,13 @@ namespace TMPro
             }
             meshInfo.mesh.vertices = meshInfo.vertices;
             meshInfo.mesh.RecalculateBounds();
+            // A text outside any canvas is drawn in the world by a mesh renderer holding its mesh,
+            // which the game sorts and measures.
+            if (canvas == null && GetComponent<MeshRenderer>() == null)
+            {
+                gameObject.AddComponent<MeshFilter>();
+                gameObject.AddComponent<MeshRenderer>().sharedMaterial = fontSharedMaterial;
+            }
             if (TryGetComponent(out MeshFilter filter)) filter.sharedMesh = meshInfo.mesh;
             info.meshInfo[0] = meshInfo;
         }
