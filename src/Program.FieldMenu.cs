@@ -241,7 +241,10 @@ public static partial class Program
         RectTransform subMenu = CodeUIBuilder.CreateRect(side, "EquipmentSubMenu");
         CodeUIBuilder.Stretch(subMenu);
         RectTransform subBox = CodeUIBuilder.CreateRect(subMenu, "SubBox");
-        CodeUIBuilder.Place(subBox, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(-379f, 0f), FieldMenuSideSize);
+        // Over the slots only (the page's top 65%), so the hovered item's tooltip below stays in view.
+        Vector2 subSize = new Vector2(FieldMenuSideSize.x, FieldMenuSideSize.y * 0.65f);
+        CodeUIBuilder.Place(subBox, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
+            new Vector2(-379f, (FieldMenuSideSize.y - subSize.y) / 2f), subSize);
         subBox.gameObject.AddComponent<CanvasRenderer>();
         subBox.gameObject.AddComponent<Image>().color = NesWindow.Fill;
         var submenu = subMenu.gameObject.AddComponent<EquipmentSubmenuPanel>();

@@ -75,7 +75,11 @@ namespace UnityEngine
                 double begin = clock.Elapsed.TotalSeconds;
                 Frame();
                 frames++;
-                int fps = Application.targetFrameRate;
+                // A vSync count paces frames at the screen's refresh over that count and overrides
+                // the target frame rate, as in Unity.
+                int vSync = QualitySettings.vSyncCount;
+                int fps = vSync > 0 ? (int)System.Math.Round(Screen.currentResolution.refreshRateRatio.value / vSync)
+                    : Application.targetFrameRate;
                 if (!Uncapped && fps > 0 && !s_QuitRequested)
                 {
                     double left = begin + 1.0 / fps - clock.Elapsed.TotalSeconds;

@@ -10,7 +10,8 @@ namespace UnityEngine
     {
         // The project draws in linear colour space (its colour code is written for that).
         public static ColorSpace activeColorSpace => ColorSpace.Linear;
-        public static int vSyncCount { get; set; } = 1;
+        // No display waits on a vertical blank until the game asks for one.
+        public static int vSyncCount { get; set; }
         public static int antiAliasing { get; set; }
         public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
     }
