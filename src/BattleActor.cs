@@ -73,7 +73,8 @@ public abstract class BattleActor : BattleUnitViewBase
     private const float IconSpacing = 0.13f;
     private const float IconScale = 0.5f;
     private const float IconFadeSeconds = 0.15f;
-    private const float IconRefreshSeconds = 0.2f;
+    // Every frame: the row follows its unit's content within the frame after it changes.
+    private const float IconRefreshSeconds = 0f;
 
     private static float AnimationSpeed =>
         Mathf.Max(0.01f, MasterSettings.Instance?.gameplayOptions?.animationSpeed ?? 1f);
@@ -763,6 +764,8 @@ public abstract class BattleActor : BattleUnitViewBase
         var shown = new List<StatusInstance>();
         if (layout.Place != FieldStatusPlace.None && unit.CurrHP >= 1f)
         {
+            // The on-hit marker leads the row, as on the HUD's.
+            if (unit.OnHitEffectsMarker != null) shown.Add(unit.OnHitEffectsMarker);
             foreach (StatusInstance s in unit.member.GetAllActiveStatuses())
                 if (s?.Header?.Json != null && s.Header.Json.hidden != true) shown.Add(s);
         }
