@@ -2,14 +2,14 @@
 -- e.hit, e.kill) and says whether the title is earned.
 return {
     mostly_fine = function(e) return e.me.alive and e.me.hp > 0 and e.me.hp < 2 end,
-    brief = function(e) return e.me.startedFight and e.me.turns == 1 end,
+    brief = function(e) return e.me.startedFight and e.me.turns == 1 and e.fight.foeKills >= 2 and e.me.kills == e.fight.foeKills end,
     giant_slayer = function(e) return e.kill.foe and e.fight.kind == 'boss' end,
     elite_hunter = function(e) return e.kill.foe and e.fight.kind == 'elite' end,
     untouched = function(e) return e.me.alive and e.me.turns >= 3 and e.me.hitsTaken == 0 end,
     wall = function(e) return e.me.alive and e.me.hitsTaken >= 8 end,
     medic = function(e) return e.me.healing >= 100 end,
     heavy_hand = function(e) return e.hit.foe and e.hit.targetMaxHp > 0 and e.hit.damage >= e.hit.targetMaxHp / 2 end,
-    overkill = function(e) return e.hit.foe and not e.hit.minion and e.hit.damage >= 3 * math.max(1, e.hit.targetHp) end,
+    overkill = function(e) return e.hit.foe and not e.hit.minion and e.hit.targetHp >= e.hit.targetMaxHp and e.hit.damage >= 3 * math.max(1, e.hit.targetHp) end,
     quick_hands = function(e) return e.me.items >= 3 end,
     slippery = function(e) return e.me.evades >= 3 end,
     rude = function(e) return e.me.interrupts >= 2 end,
