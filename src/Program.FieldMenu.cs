@@ -88,6 +88,10 @@ public static partial class Program
         partyArea.offsetMax = new Vector2(-20f, -64f);
         RectTransform partyRows = MenuList(partyArea, "List", out ScrollRect partyScroll);
         partyRows.GetComponent<VerticalLayoutGroup>().spacing = 12f;
+        // The rows keep at least the window's height, so hiding the other members for a member
+        // page leaves the raised card (and the party strip laid on it) where it is.
+        partyRows.gameObject.AddComponent<LayoutElement>().minHeight = FieldMenuMainSize.y - 84f;
+        MenuScrollbar(partyScroll);
         var partyList = partyArea.gameObject.AddComponent<FieldMenuPartyList>();
         Set(partyList, "partyEntryPrefab", BuildFieldMenuPartyEntryPrefab());
         partyList.contentArea = partyRows;
@@ -341,9 +345,11 @@ public static partial class Program
         TextMeshProUGUI text = MenuText(plate.transform, "Label", label, 40f, TextAlignmentOptions.Left,
             Vector2.zero, Vector2.one, 56f);
         text.color = Color.white;
-        plate.gameObject.AddComponent<FieldMenuTooltipTarget>().tooltipDescription = tip;
+        // The main button comes before the tooltip, so it is the button's hover target.
         var button = plate.gameObject.AddComponent<HoverButton>();
-        plate.gameObject.AddComponent<FieldMenuMainButton>();
+        var main = plate.gameObject.AddComponent<FieldMenuMainButton>();
+        main.tooltipTarget = plate.gameObject.AddComponent<FieldMenuTooltipTarget>();
+        main.tooltipTarget.tooltipDescription = tip;
         if (click != null)
         {
             // Finds the menu the copy of this button belongs to when it is pressed.
@@ -468,8 +474,9 @@ public static partial class Program
         TextMeshProUGUI text = MenuText(row.transform, "Name", string.Empty, MenuFontSize, TextAlignmentOptions.Left,
             Vector2.zero, Vector2.one, 80f, 16f);
         row.AddComponent<HoverSelectable>();
-        row.AddComponent<FieldMenuTooltipTarget>();
+        // The slot is the row's hover target, ahead of the tooltip target it fills.
         var entry = row.AddComponent<EquippedEquipmentEntry>();
+        row.AddComponent<FieldMenuTooltipTarget>();
         Set(entry, "nameText", text);
         Set(entry, "iconImage", icon);
         return entry;
@@ -494,12 +501,15 @@ public static partial class Program
         });
     }
 
-    /// <summary>A derived stat row (DerivedStatEntry): Name and Value under a tooltip.</summary>
+    /// <summary>
+    /// A derived stat row (DerivedStatEntry): Name and Value under a tooltip, tall enough for a
+    /// line at the detail size the entry fixes its labels to.
+    /// </summary>
     static GameObject BuildDerivedStatEntryPrefab()
     {
         return StandIn.CreateUIPrefab("DerivedStatEntry", root =>
         {
-            var (background, name, value, tooltip) = NameValueRow(root, MenuRowHeight, "Value");
+            var (background, name, value, tooltip) = NameValueRow(root, 62f, "Value");
             var entry = root.AddComponent<DerivedStatEntry>();
             Set(entry, "statNameText", name);
             Set(entry, "valueText", value);
@@ -625,6 +635,7 @@ public static partial class Program
         consumableList.offsetMin = Vector2.zero;
         consumableList.offsetMax = new Vector2(-12f, 0f);
         RectTransform consumableRows = MenuList(consumableList, "List", out ScrollRect consumableScroll);
+        MenuScrollbar(consumableScroll);
         RectTransform memberBox = CodeUIBuilder.CreateRect(consumables, "PartyMemberBox");
         memberBox.anchorMin = new Vector2(0.5f, 0f);
         memberBox.anchorMax = Vector2.one;
@@ -646,6 +657,7 @@ public static partial class Program
         equipmentList.offsetMin = Vector2.zero;
         equipmentList.offsetMax = new Vector2(-12f, 0f);
         RectTransform equipmentRows = MenuList(equipmentList, "List", out ScrollRect equipmentScroll);
+        MenuScrollbar(equipmentScroll);
         Image modifierBox = CodeUIBuilder.CreatePanel(equipment, "ModifierTooltipBox", new Color(1f, 1f, 1f, 0.04f), false, false);
         modifierBox.rectTransform.anchorMin = new Vector2(0.5f, 0f);
         modifierBox.rectTransform.anchorMax = Vector2.one;
@@ -664,6 +676,7 @@ public static partial class Program
         RectTransform keyItems = CodeUIBuilder.CreateRect(tabs, "Key Items");
         CodeUIBuilder.Stretch(keyItems);
         RectTransform keyItemRows = MenuList(keyItems, "KeyItemList", out ScrollRect keyItemScroll);
+        MenuScrollbar(keyItemScroll);
 
         Set(items, "consumablesTab", consumables.gameObject);
         Set(items, "equipmentTab", equipment.gameObject);

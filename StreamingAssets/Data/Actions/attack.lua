@@ -1,7 +1,19 @@
--- A plain strike at the caster's Attack.
+-- A plain strike at the caster's Attack, after the weapon's Charge Time (none for most); a Dual
+-- Wielder follows it with an Offhand Attack.
+local estimates = require("estimates")
+
 return {
+    getTargetTooltip = function(a) return estimates.physical(a, 1) end,
+    getChargeTime = function(a)
+        local weapon = a:getMainhand()
+        return weapon and weapon.chargeTime or 0
+    end,
     onExecute = function(a)
         local power = a.caster:getFinalStat("mhandattack")
-        coroutine.yield(a:hitAttempt(power, { physical = true }, a.caster, a:getChosenTargets()))
+        local targets = a:getChosenTargets()
+        coroutine.yield(a:hitAttempt(power, { physical = true }, a.caster, targets))
+        if a.caster:hasPassive("dual_wield") and a.caster.isAlive then
+            coroutine.yield(a:executeImmediate(a.caster, "ohandattack", targets, { is_proc = true }))
+        end
     end
 }
