@@ -1,5 +1,6 @@
 -- A plain strike at the caster's Attack, after the weapon's Charge Time (none for most); a Dual
 -- Wielder follows it with an Offhand Attack.
+local helper = require("helper")
 local estimates = require("estimates")
 
 return {
@@ -11,6 +12,8 @@ return {
     onExecute = function(a)
         local power = a.caster:getFinalStat("mhandattack")
         local targets = a:getChosenTargets()
+        local weapon = a:getMainhand()
+        if weapon and weapon:getSubType() == "bow" then helper.waitForProjectile(a.caster, targets, "arrow") end
         coroutine.yield(a:hitAttempt(power, { physical = true }, a.caster, targets))
         if a.caster:hasPassive("dual_wield") and a.caster.isAlive then
             coroutine.yield(a:executeImmediate(a.caster, "ohandattack", targets, { is_proc = true }))

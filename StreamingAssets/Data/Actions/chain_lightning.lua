@@ -1,5 +1,7 @@
 -- A magic hit at one and a half times the caster's Attack, then arcs at half that into up to
 -- two other living foes, for 5 MP, after a wind-up.
+local helper = require("helper")
+
 return {
     sounds = { cast = "battle/thunder" },
     getCost = function(a) return 5 end,
@@ -7,6 +9,7 @@ return {
     onExecute = function(a)
         local power = 1.5 * a.caster:getFinalStat("mhandattack")
         local first = a:getFirstTarget()
+        helper.waitForProjectile(a.caster, a:getChosenTargets(), "spark")
         coroutine.yield(a:hitAttempt(power, {}, a.caster, a:getChosenTargets()))
         local arcs = {}
         for foe in a:GetLivingEnemiesOf(a.caster) do

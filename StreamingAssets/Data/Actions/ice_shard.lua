@@ -1,4 +1,6 @@
 -- A magic hit at twice the caster's Attack, for 4 MP.
+local helper = require("helper")
+
 return {
     sounds = { cast = "battle/ice" },
     getCost = function(a) return 4 end,
@@ -13,6 +15,7 @@ return {
         return "Damage: " .. math.max(1, math.floor(damage))
     end,
     onExecute = function(a)
+        helper.waitForProjectile(a.caster, a:getChosenTargets(), "ice_shard")
         coroutine.yield(a:hitAttempt(2 * a.caster:getFinalStat("mhandattack"), {}, a.caster, a:getChosenTargets()))
     end
 }

@@ -1,7 +1,10 @@
 -- A shot at the caster's Attack.
+local helper = require("helper")
+
 return {
     getChargeTime = function(a) return 50 end,
     onExecute = function(a)
+        helper.waitForProjectile(a.caster, a:getChosenTargets(), "arrow")
         coroutine.yield(a:hitAttempt(a.caster:getFinalStat("mhandattack"), { physical = true }, a.caster, a:getChosenTargets()))
     end
 }

@@ -1,5 +1,6 @@
 -- After a wind-up, one shot at the caster's Attack for each battle item carried, each at a living
 -- foe picked at random.
+local helper = require("helper")
 local function estimate(a, t)
     local damage = a:getTooltipModifiedPower(a:getCaster():getFinalStat("mhandattack"))
     damage = damage - t:getFinalStat("armor")
@@ -22,6 +23,7 @@ return {
             for t in a:GetLivingEnemiesOf(a.caster) do pool[#pool + 1] = t end
             if #pool == 0 then return end
             local t = pool[rng:nextInt(1, #pool + 1)]
+            helper.waitForProjectile(a.caster, { t }, "arrow")
             coroutine.yield(a:hitAttempt(a.caster:getFinalStat("mhandattack"), { physical = true }, a.caster, { t }))
         end
     end
