@@ -16,6 +16,8 @@ public static class AgentRunControl
     /// the victory loot picker and battle dialogue are switched off. </summary>
     public static void ApplyRules()
     {
+        // The settings stand up with the game's singletons, which the first run may not have yet.
+        ScreenHost.EnsurePersistentData();
         if (MasterSettings.Instance?.gameplayOptions != null)
             JobMastery.ForceEnabled = MasterSettings.Instance.gameplayOptions.jobMastery;
         TutorialTips.ForceEnabled = false;
