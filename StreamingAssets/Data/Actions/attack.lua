@@ -1,5 +1,7 @@
 -- A plain strike at the caster's Attack, after the weapon's Charge Time (none for most); a Dual
--- Wielder follows it with an Offhand Attack, queued after it (at once when out of turn).
+-- Wielder follows it with an Offhand Attack, queued after it (at once when out of turn). A bow's
+-- arrow flies first.
+local helper = require("helper")
 local estimates = require("estimates")
 
 return {
@@ -11,6 +13,8 @@ return {
     onExecute = function(a)
         local power = a.caster:getFinalStat("mhandattack")
         local targets = a:getChosenTargets()
+        local weapon = a:getMainhand()
+        if weapon and weapon:getSubType() == "bow" then helper.waitForProjectile(a.caster, targets, "arrow") end
         coroutine.yield(a:hitAttempt(power, { physical = true }, a.caster, targets))
         if a.caster:hasPassive("dual_wield") and a.caster.isAlive then
             -- Queued to follow this turn's Attack; an out-of-turn Attack (a counter) or one that
