@@ -303,10 +303,21 @@ namespace TMPro
             return new Vector2(preferredWidth, preferredHeight);
         }
 
+        // A text with no canvas above it (enabled or not) is drawn in the world.
+        private bool InWorld
+        {
+            get
+            {
+                for (var t = transform; t != null; t = t.parent)
+                    if (t.GetComponent<Canvas>() != null) return false;
+                return true;
+            }
+        }
+
         // A text outside any canvas lays out in world units, a tenth of a unit to a point of size.
         private TMP_TextLayout.Settings CurrentSettings(float size) => new TMP_TextLayout.Settings
         {
-            fontSize = canvas == null ? size * 0.1f : size,
+            fontSize = InWorld ? size * 0.1f : size,
             fontStyle = _style,
             color = color,
             richText = _richText,
@@ -625,7 +636,7 @@ namespace TMPro
             meshInfo.mesh.RecalculateBounds();
             // A text outside any canvas is drawn in the world by a mesh renderer holding its mesh,
             // which the game sorts and measures.
-            if (canvas == null && GetComponent<MeshRenderer>() == null)
+            if (InWorld && GetComponent<MeshRenderer>() == null)
             {
                 gameObject.AddComponent<MeshFilter>();
                 gameObject.AddComponent<MeshRenderer>().sharedMaterial = fontSharedMaterial;
