@@ -70,6 +70,17 @@ public class BattleEffectIconHoverTarget : MonoBehaviour, IHoverTarget, IPointer
         ActiveTargets.Add(this);
     }
 
+    // Hit-tests the pointer (real or simulated) against the icon's own bounds each frame, as
+    // HoverSelectable polls its rect: over it enters, off it exits.
+    private void Update()
+    {
+        if (CursorModeService.IsKeyboardModeActive || !CursorModeService.PointerPresent) return;
+        Camera cam = BattleStage.Current?.StageCamera ?? Camera.main;
+        bool over = (Object)cam != (Object)null && ContainsWorldPoint(cam.ScreenToWorldPoint(CursorModeService.PointerPosition));
+        if (over && !isHovered) ShowHover(null);
+        else if (!over && isHovered) EndHover();
+    }
+
     private void OnDisable()
     {
         ActiveTargets.Remove(this);
