@@ -226,7 +226,7 @@ public class LuaExecutor : MonoBehaviour
                     // script produced it.
                     if (valToPassBack.Type == DataType.UserData || valToPassBack.Type == DataType.Table)
                     {
-                        valToPassBack = DynValue.FromObject(script, valToPassBack.ToObject());
+                        valToPassBack = ForScript(script, valToPassBack);
                     }
 
                     try
@@ -290,7 +290,7 @@ public class LuaExecutor : MonoBehaviour
 
                         if (resumeVal.Type == DataType.UserData || resumeVal.Type == DataType.Table)
                         {
-                            resumeVal = DynValue.FromObject(script, resumeVal.ToObject());
+                            resumeVal = ForScript(script, resumeVal);
                         }
 
                         try
@@ -343,6 +343,18 @@ public class LuaExecutor : MonoBehaviour
             // Release on normal completion and on early exits.
             LuaCoroutinePool.Release(coro);
         }
+    }
+
+    // FromObject hands a table back as it is, still owned by the script that made it; a table
+    // from another script is copied into this one (its nested tables too).
+    private static DynValue ForScript(Script script, DynValue value)
+    {
+        if (value.Type != DataType.Table || value.Table.OwnerScript == null || value.Table.OwnerScript == script)
+            return DynValue.FromObject(script, value.ToObject());
+        var copy = new Table(script);
+        foreach (var pair in value.Table.Pairs)
+            copy.Set(ForScript(script, pair.Key), ForScript(script, pair.Value));
+        return DynValue.NewTable(copy);
     }
 
     // Describe a position as "script:line", naming it after its
