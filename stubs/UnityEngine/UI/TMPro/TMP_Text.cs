@@ -304,15 +304,7 @@ namespace TMPro
         }
 
         // A text with no canvas above it (enabled or not) is drawn in the world.
-        private bool InWorld
-        {
-            get
-            {
-                for (var t = transform; t != null; t = t.parent)
-                    if (t.GetComponent<Canvas>() != null) return false;
-                return true;
-            }
-        }
+        private bool InWorld => GetComponentInParent<Canvas>(true) == null;
 
         // A text outside any canvas lays out in world units, a tenth of a unit to a point of size.
         private TMP_TextLayout.Settings CurrentSettings(float size) => new TMP_TextLayout.Settings
