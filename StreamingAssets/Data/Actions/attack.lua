@@ -1,5 +1,6 @@
 -- A plain strike at the caster's Attack, after the weapon's Charge Time (none for most); a Dual
--- Wielder follows it with an Offhand Attack. A bow's arrow flies first.
+-- Wielder follows it with an Offhand Attack, queued after it (at once when out of turn). A bow's
+-- arrow flies first.
 local helper = require("helper")
 local estimates = require("estimates")
 
@@ -16,7 +17,13 @@ return {
         if weapon and weapon:getSubType() == "bow" then helper.waitForProjectile(a.caster, targets, "arrow") end
         coroutine.yield(a:hitAttempt(power, { physical = true }, a.caster, targets))
         if a.caster:hasPassive("dual_wield") and a.caster.isAlive then
-            coroutine.yield(a:executeImmediate(a.caster, "ohandattack", targets, { is_proc = true }))
+            -- Queued to follow this turn's Attack; an out-of-turn Attack (a counter) or one that
+            -- asks for it (instant_offhand) swings it at once.
+            if a:isImmediate() or a:GetActionBattleVar("instant_offhand") == true then
+                coroutine.yield(a:executeImmediate(a.caster, "ohandattack", targets, { is_proc = true }))
+            else
+                a:setQueuedAction(a.caster, "ohandattack", targets)
+            end
         end
     end
 }

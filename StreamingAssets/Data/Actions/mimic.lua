@@ -1,10 +1,11 @@
--- Stands in for the last action an ally took (passing a turn isn't one); the copy costs nothing.
+-- Stands in for the last action an ally took (passing a turn isn't one, nor the Offhand Attack
+-- that follows a Dual Wielder's Attack); the copy costs nothing.
 return {
     resolveAction = function(a)
         local history = a:getActionHistory()
         for i = #history, 1, -1 do
             local entry = history[i]
-            if entry.ally and entry.type ~= "consumable" and entry.id ~= "pass_turn" then return entry end
+            if entry.ally and entry.type ~= "consumable" and entry.id ~= "pass_turn" and entry.id ~= "ohandattack" then return entry end
         end
     end
 }

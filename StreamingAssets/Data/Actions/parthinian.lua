@@ -1,9 +1,9 @@
--- An arrow at the caster's Attack, loosed from the back row only.
+-- An arrow at the caster's Attack, loosed from the front row only.
 local helper = require("helper")
 
 return {
     canCast = function(a)
-        return a.caster == nil or a.caster:inBackRow()
+        return a.caster == nil or not a.caster:inBackRow()
     end,
     onExecute = function(a)
         helper.waitForProjectile(a.caster, a:getChosenTargets(), "arrow")

@@ -1,4 +1,4 @@
--- Calls the Wisp to the caster's side for 5 turns, for 4 MP.
+-- Calls the Wisp to an ally's side for 5 turns, for 4 MP.
 return {
     getCost = function(a) return 4 end,
     onExecute = function(a)
