@@ -15,6 +15,8 @@ namespace UnityEngine
         Vector2 m_Pivot;          // in pixels from the rect's bottom-left corner
         float m_PixelsPerUnit;
         Vector4 m_Border;
+        SpriteMeshType m_MeshType;
+        Rect? m_Opaque;           // a Tight sprite's opaque pixels, from the rect's bottom-left corner
 
         Sprite() { }
 
@@ -38,6 +40,7 @@ namespace UnityEngine
                 m_Pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
                 m_PixelsPerUnit = pixelsPerUnit,
                 m_Border = border,
+                m_MeshType = meshType,
             };
         }
 
@@ -49,13 +52,35 @@ namespace UnityEngine
         public float pixelsPerUnit => m_PixelsPerUnit;
         public Vector4 border => m_Border;
 
+        // A Tight sprite's mesh hugs its opaque pixels (the whole rect when it has none or the texture
+        // can't be read); a FullRect sprite's is the rect.
+        Rect OpaqueRect()
+        {
+            var full = new Rect(0, 0, m_Rect.width, m_Rect.height);
+            if (m_MeshType != SpriteMeshType.Tight || m_Texture == null || !m_Texture.isReadable) return full;
+            Color32[] pixels = m_Texture.GetPixels32();
+            int x0 = (int)m_Rect.x, y0 = (int)m_Rect.y, w = (int)m_Rect.width, h = (int)m_Rect.height, tw = m_Texture.width;
+            int minX = w, minY = h, maxX = -1, maxY = -1;
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                    if (pixels[(y0 + y) * tw + x0 + x].a > 0)
+                    {
+                        if (x < minX) minX = x;
+                        if (x > maxX) maxX = x;
+                        if (y < minY) minY = y;
+                        if (y > maxY) maxY = y;
+                    }
+            return maxX < 0 ? full : new Rect(minX, minY, maxX - minX + 1, maxY - minY + 1);
+        }
+
         // Local bounds in world units around the pivot.
         public Bounds bounds
         {
             get
             {
-                var size = new Vector3(m_Rect.width / m_PixelsPerUnit, m_Rect.height / m_PixelsPerUnit, 0f);
-                var center = new Vector3((m_Rect.width * 0.5f - m_Pivot.x) / m_PixelsPerUnit, (m_Rect.height * 0.5f - m_Pivot.y) / m_PixelsPerUnit, 0f);
+                Rect r = m_Opaque ??= OpaqueRect();
+                var size = new Vector3(r.width / m_PixelsPerUnit, r.height / m_PixelsPerUnit, 0f);
+                var center = new Vector3((r.x + r.width * 0.5f - m_Pivot.x) / m_PixelsPerUnit, (r.y + r.height * 0.5f - m_Pivot.y) / m_PixelsPerUnit, 0f);
                 return new Bounds(center, size);
             }
         }
