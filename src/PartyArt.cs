@@ -16,12 +16,20 @@ using UnityEngine;
 /// The folder is <c>Sprites/Battle/Party</c>, or <c>Sprites/Battle/PartyPlush</c> with the
 /// experimental art on. Bodies retired from the folder are drawn as their replacement, listed in
 /// the folder's optional <c>retired.json</c> (<c>{"old": "new"}</c>).
+///
+/// The swing frames (mainhand windup and strike, offhand windup and strike) are drawn wider, the
+/// body centred, and carry the weapon in that hand (<c>Sprites/Battle/Weapons/&lt;weaponId&gt;.png</c>):
+/// raised on the windup, swung on the strike; a bow is drawn on the strike only. A shield swings nothing.
 /// </summary>
 public static class PartyArt
 {
     private const string Folder = "Sprites/Battle/Party";
     private const string PlushFolder = "Sprites/Battle/PartyPlush";
     private const string HatsFolder = "Hats";
+    private const string WeaponsFolder = "Sprites/Battle/Weapons";
+    // Mainhand windup and strike, then the offhand's; these frames are twice as wide.
+    private const int Windup = 4, Strike = 5, OffWindup = 12, OffStrike = 13;
+    private static readonly int[] SwingFrames = { Windup, Strike, OffWindup, OffStrike };
     private const string RetiredFile = "retired.json";
     /// <summary>The job id asking for a body without any hat.</summary>
     private const string Hatless = "__hatless";
@@ -49,6 +57,7 @@ public static class PartyArt
     private static readonly Dictionary<string, string> retired = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     private static readonly Dictionary<string, Body> bodies = new Dictionary<string, Body>(StringComparer.OrdinalIgnoreCase);
     private static readonly Dictionary<string, Hat> hats = new Dictionary<string, Hat>(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, Hat> weapons = new Dictionary<string, Hat>(StringComparer.OrdinalIgnoreCase);
     private static readonly Dictionary<string, Sprite[]> looks = new Dictionary<string, Sprite[]>(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The folder the bodies were read from, under StreamingAssets; null when none was found.</summary>
@@ -71,6 +80,7 @@ public static class PartyArt
         retired.Clear();
         bodies.Clear();
         hats.Clear();
+        weapons.Clear();
         looks.Clear();
         loadedFolder = null;
 
@@ -157,11 +167,12 @@ public static class PartyArt
         string bodyId = BodyId(member);
         if (bodyId == null) return Array.Empty<Sprite>();
         string job = JobOf(member, jobId) ?? Hatless;
-        string key = bodyId + "/" + job;
+        WeaponJson main = SwingWeapon(member.Mainhand), off = SwingWeapon(member.Offhand);
+        string key = bodyId + "/" + job + "/" + main?.id + "/" + off?.id;
         if (looks.TryGetValue(key, out Sprite[] cached)) return cached;
 
         Body body = LoadBody(bodyId);
-        Sprite[] frames = body == null ? Array.Empty<Sprite>() : Combine(bodyId, job, body, job == Hatless ? null : LoadHat(job));
+        Sprite[] frames = body == null ? Array.Empty<Sprite>() : Combine(bodyId, job, body, job == Hatless ? null : LoadHat(job), main, off);
         looks[key] = frames;
         return frames;
     }
@@ -232,30 +243,41 @@ public static class PartyArt
         return hat;
     }
 
-    private static Sprite[] Combine(string bodyId, string job, Body body, Hat hat)
+    private static Sprite[] Combine(string bodyId, string job, Body body, Hat hat, WeaponJson main, WeaponJson off)
     {
         int width = body.CellWidth, height = body.CellHeight, frames = body.Frames;
         Color32[] source = body.Texture.GetPixels32();
         int sourceWidth = body.Texture.width;
         // The bodies' cells are on the sheet's top row; texture rows run from the bottom.
         int sourceTop = body.Texture.height - height;
+        int FrameWidth(int f) => Array.IndexOf(SwingFrames, f) < 0 ? width : width * 2;
+        int sheetWidth = 0;
+        for (int frame = 0; frame < frames; frame++) sheetWidth += FrameWidth(frame);
 
-        var texture = new Texture2D(width * frames, height, TextureFormat.RGBA32, false)
+        var texture = new Texture2D(sheetWidth, height, TextureFormat.RGBA32, false)
         {
             name = "party_" + bodyId + "_" + job,
             filterMode = FilterMode.Point,
             wrapMode = TextureWrapMode.Clamp,
         };
-        var pixels = new Color32[width * frames * height];
-        for (int frame = 0; frame < frames; frame++)
+        var pixels = new Color32[sheetWidth * height];
+        var lefts = new int[frames];
+        for (int frame = 0, left = 0; frame < frames; left += FrameWidth(frame), frame++)
         {
-            var cell = new Color32[width * height];
+            lefts[frame] = left;
+            int w = FrameWidth(frame), margin = (w - width) / 2;
+            var cell = new Color32[w * height];
             for (int row = 0; row < height; row++)
                 for (int col = 0; col < width; col++)
-                    cell[row * width + col] = source[(sourceTop + row) * sourceWidth + frame * width + col];
-            if (hat != null && Array.IndexOf(BareFrames, frame) < 0) DrawHat(cell, width, height, hat);
+                    cell[row * w + margin + col] = source[(sourceTop + row) * sourceWidth + frame * width + col];
+            if (hat != null && Array.IndexOf(BareFrames, frame) < 0) DrawHat(cell, w, height, hat);
+            WeaponJson held = frame == Windup || frame == Strike ? main : frame == OffWindup || frame == OffStrike ? off : null;
+            bool windup = frame == Windup || frame == OffWindup;
+            // Raised behind the body on the windup (a bow isn't), swung out in front on the strike.
+            if (held != null && !(windup && held.subType == "bow"))
+                DrawWeapon(cell, w, height, LoadWeapon(held.id), windup ? margin / 2 : w - margin, windup ? height * 2 / 3 : height / 3);
             for (int row = 0; row < height; row++)
-                Array.Copy(cell, row * width, pixels, row * width * frames + frame * width, width);
+                Array.Copy(cell, row * w, pixels, row * sheetWidth + left, w);
         }
         texture.SetPixels32(pixels);
         texture.Apply(false, false);
@@ -265,7 +287,7 @@ public static class PartyArt
         for (int frame = 0; frame < frames; frame++)
         {
             // Feet on the pivot: the body stands on its slot.
-            sprites[frame] = Sprite.Create(texture, new Rect(frame * width, 0, width, height), new Vector2(0.5f, 0f), pixelsPerUnit);
+            sprites[frame] = Sprite.Create(texture, new Rect(lefts[frame], 0, FrameWidth(frame), height), new Vector2(0.5f, 0f), pixelsPerUnit);
             sprites[frame].name = "party_" + bodyId + "_" + job + "_" + frame;
         }
         return sprites;
@@ -298,6 +320,33 @@ public static class PartyArt
                 if (p.a > 25) cell[y * width + x] = p;
             }
         }
+    }
+
+    /// <summary>The weapon an equipped id names, when it is one (a shield or nothing is null).</summary>
+    private static WeaponJson SwingWeapon(string id) =>
+        string.IsNullOrEmpty(id) || GameDatabase.Instance == null ? null : GameDatabase.Instance.Get<EquipmentJson>(id) as WeaponJson;
+
+    private static Hat LoadWeapon(string weaponId)
+    {
+        if (weapons.TryGetValue(weaponId, out Hat known)) return known;
+        Texture2D texture = LoadTexture(Path.Combine(Application.streamingAssetsPath, WeaponsFolder, weaponId + ".png"), "weapon_" + weaponId);
+        Hat art = texture == null ? null : new Hat { Pixels = texture.GetPixels32(), Width = texture.width, Height = texture.height };
+        weapons[weaponId] = art;
+        return art;
+    }
+
+    /// <summary>Draws the weapon centred on (x, y), kept a texel clear of the frame's sides and top.</summary>
+    private static void DrawWeapon(Color32[] cell, int width, int height, Hat art, int x, int y)
+    {
+        if (art == null) return;
+        int x0 = Mathf.Clamp(x - art.Width / 2, 1, Mathf.Max(1, width - 1 - art.Width));
+        int y0 = Mathf.Clamp(y - art.Height / 2, 0, Mathf.Max(0, height - 1 - art.Height));
+        for (int row = 0; row < art.Height && y0 + row < height - 1; row++)
+            for (int col = 0; col < art.Width && x0 + col < width - 1; col++)
+            {
+                Color32 p = art.Pixels[row * art.Width + col];
+                if (p.a > 25) cell[(y0 + row) * width + x0 + col] = p;
+            }
     }
 
     private static Texture2D LoadTexture(string path, string name)

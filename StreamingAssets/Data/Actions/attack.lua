@@ -13,6 +13,7 @@ return {
         local power = a.caster:getFinalStat("mhandattack")
         local targets = a:getChosenTargets()
         local weapon = a:getMainhand()
+        a.caster:playAnimationForDurationAsync("attack", 0.5)
         if weapon and weapon:getSubType() == "bow" then helper.waitForProjectile(a.caster, targets, "arrow") end
         coroutine.yield(a:hitAttempt(power, { physical = true }, a.caster, targets))
         if a.caster:hasPassive("dual_wield") and a.caster.isAlive then
