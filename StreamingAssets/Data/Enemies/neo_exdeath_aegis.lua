@@ -1,5 +1,9 @@
--- Hurt to half or worse, it winds up Dispel on a member who carries a buff; otherwise a Heavy Blow.
+-- Carries Adaptive Shell. Hurt to half or worse, it winds up Dispel on a member who carries a buff; otherwise a Heavy Blow.
 return {
+    onBattleStart = function(ai)
+        local me = ai:getSelf()
+        coroutine.yield(ai:applyStatus("adaptive_shell", me, me, nil, true))
+    end,
     onEnemyTurn = function(ai)
         local me = ai:getSelf()
         if me:getHPPercent() <= 0.5 then

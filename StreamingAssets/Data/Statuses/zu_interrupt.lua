@@ -1,2 +1,2 @@
--- A mark on a part the Rift called back.
+-- A mark on the Rift's hateful foes: Grand Cross, a part called back, a collapsing core.
 return {}
