@@ -470,6 +470,16 @@ public class Hd2dBattleLook : MonoBehaviour
         Transform menu = view.CommandMenuRoot;
         if (anchor == null || menu == null) return;
         Vector3 screen = UnzoomedScreenPoint(battleCamera, anchor.position);
+        // Kept clear of the screen's right edge, as BattleView keeps it when it shows the menu.
+        if (menu is RectTransform rect)
+        {
+            float scale = rect.TryGetComponent<SmoothScaler>(out var scaler) ? Mathf.Abs(scaler.ShownScale.x) : 1f;
+            Canvas canvas = rect.GetComponentInParent<Canvas>();
+            // In screen pixels, which the push-in doesn't change.
+            float right = screen.x + rect.rect.width * scale * (canvas != null ? canvas.scaleFactor : 1f) * (1f - rect.pivot.x);
+            float maxRight = Screen.width - 0.038f * Screen.height;
+            if (right > maxRight) screen.x -= right - maxRight;
+        }
         Vector3 world = battleCamera.ScreenToWorldPoint(new Vector3(screen.x, screen.y, menu.position.z - battleCamera.transform.position.z));
         menu.position = new Vector3(world.x, world.y, menu.position.z);
     }
