@@ -479,6 +479,13 @@ public class Hd2dBattleLook : MonoBehaviour
             float right = screen.x + rect.rect.width * scale * (canvas != null ? canvas.scaleFactor : 1f) * (1f - rect.pivot.x);
             float maxRight = Screen.width - 0.038f * Screen.height;
             if (right > maxRight) screen.x -= right - maxRight;
+            // And above the party's panel, for a member standing low (the Round Table's fifth).
+            float floor = 0f;
+            foreach (LowerEntryUI entry in view.GetComponentsInChildren<LowerEntryUI>(false))
+                if (entry.transform.parent is RectTransform list && TryViewportRect(list, out Rect panel))
+                    floor = Mathf.Max(floor, panel.yMax * Screen.height + 0.01f * Screen.height);
+            float bottom = screen.y - rect.rect.height * scale * (canvas != null ? canvas.scaleFactor : 1f) * rect.pivot.y;
+            if (bottom < floor) screen.y += floor - bottom;
         }
         Vector3 world = battleCamera.ScreenToWorldPoint(new Vector3(screen.x, screen.y, menu.position.z - battleCamera.transform.position.z));
         menu.position = new Vector3(world.x, world.y, menu.position.z);
