@@ -247,9 +247,14 @@ public abstract class BattleActor : BattleUnitViewBase
             fit.Resize();
     }
 
+    // The feet the status row was last placed by, and how many icon rows it holds.
+    private Vector3 statusFeet;
+    private int statusRows;
+
     private void PlaceStatusAnchor(Vector3 feet)
     {
         if (statusAnchor == null) return;
+        statusFeet = feet;
         FieldStatusLayout layout = Layout;
         if (layout.Place == FieldStatusPlace.OverName)
         {
@@ -258,8 +263,10 @@ public abstract class BattleActor : BattleUnitViewBase
         }
         else
         {
-            // Under the bars, or right under the feet when there are none.
-            float below = underAnchor != null && underAnchor.Find("UnderBar") != null ? 0.12f : 0.04f;
+            // Under the bars, or right under the feet when there are none; lower by the rows
+            // that stack up over the first one.
+            float below = (underAnchor != null && underAnchor.Find("UnderBar") != null ? 0.12f : 0.04f)
+                + Mathf.Max(0, statusRows - 1) * IconSpacing * layout.Scale;
             statusAnchor.localPosition = new Vector3(feet.x, feet.y - below, statusAnchor.localPosition.z);
         }
     }
@@ -783,6 +790,8 @@ public abstract class BattleActor : BattleUnitViewBase
 
         for (int i = 0; i < shown.Count; i++)
             icons.Add(BuildIcon(shown[i], i, layout));
+        statusRows = (shown.Count + layout.PerRow - 1) / layout.PerRow;
+        PlaceStatusAnchor(statusFeet);
         RefreshSortingOrder();
         ApplyIconAlpha();
     }
@@ -794,9 +803,8 @@ public abstract class BattleActor : BattleUnitViewBase
         entry.transform.SetParent(statusAnchor, false);
         int column = index % layout.PerRow, row = index / layout.PerRow;
         float step = IconSpacing * layout.Scale;
-        // Rows grow away from the unit: down under it, up over its name.
-        float rowStep = layout.Place == FieldStatusPlace.OverName ? step : -step;
-        entry.transform.localPosition = new Vector3(column * step - (Mathf.Min(layout.PerRow, 99) - 1) * step * 0.5f, row * rowStep, 0f);
+        // The first row sits on the anchor and later rows stack up over it.
+        entry.transform.localPosition = new Vector3(column * step - (Mathf.Min(layout.PerRow, 99) - 1) * step * 0.5f, row * step, 0f);
         entry.transform.localScale = Vector3.one * IconScale * layout.Scale;
 
         var icon = new GameObject("Icon");
