@@ -16,12 +16,16 @@ public static class SmashHud
     private const string Ring = "ring";
 
     // Party cards along the bottom.
-    private const float CardWidth = 300f;
+    private const float CardWidth = 343.5f;
     private const float CardHeight = 120f;
     private const float CardGap = 12f;
     private const float CardMargin = 24f;
     private const float CardPortrait = 96f;
     private const float CardRow = 27f;
+    // The bars lean: each row stands this share of its rise further right than the one below.
+    private const float CardLean = 0.5f;
+    // The bust is taller than the card, its head over the card's top.
+    private const float CardBust = 150f;
 
     // The charge ring under a foe, and the chip over its head, in world units.
     private const float RingRadius = 0.045f;
@@ -142,14 +146,20 @@ public static class SmashHud
         AddPlate(entry.transform, "Plate");
     }
 
-    /// <summary>One party member's card: its slot in the bottom row and its portrait.</summary>
+    /// <summary>
+    /// One party member's card: its slot in the bottom row (the row ends at the strip's right end,
+    /// so each new card stands there and moves the earlier ones a slot left) and its bust.
+    /// </summary>
     public static void StylePartyEntry(GameObject entry, BattleUnit unit, int index)
     {
         if (entry == null || !(entry.transform is RectTransform card)) return;
-        card.anchorMin = card.anchorMax = new Vector2(0f, 0f);
-        card.pivot = new Vector2(0f, 0f);
+        foreach (Transform other in card.parent)
+            if (other != card && other is RectTransform earlier && other.GetComponent<LowerEntryUI>()?.LinkedUnit is BattlePlayer)
+                earlier.anchoredPosition -= new Vector2(CardWidth + CardGap, 0f);
+        card.anchorMin = card.anchorMax = new Vector2(1f, 0f);
+        card.pivot = new Vector2(1f, 0f);
         card.sizeDelta = new Vector2(CardWidth, CardHeight);
-        card.anchoredPosition = new Vector2(CardMargin + index * (CardWidth + CardGap), CardMargin * 0.5f);
+        card.anchoredPosition = new Vector2(0f, CardMargin * 0.5f);
         if (entry.GetComponent<LayoutElement>() is LayoutElement element) element.ignoreLayout = true;
 
         AddPlate(card, "Plate");
@@ -158,21 +168,29 @@ public static class SmashHud
             ?? CodeUIBuilder.CreatePanel(card, "Portrait", Color.white, false, false);
         portrait.preserveAspect = true;
         portrait.raycastTarget = false;
-        CodeUIBuilder.Place(portrait.rectTransform, Vector2.zero, Vector2.zero, new Vector2(6f, 6f), new Vector2(CardPortrait, CardHeight - 12f));
-        float x = CardPortrait + 12f, width = CardWidth - x - 8f;
+        CodeUIBuilder.Place(portrait.rectTransform, Vector2.zero, Vector2.zero, new Vector2(6f, 2f), new Vector2(CardPortrait, CardBust));
+        float x = CardPortrait + 12f, width = CardWidth - x - 8f - 3f * CardRow * CardLean;
         string[] rows = { "Name", "HP", "MP", "RP" };
         for (int i = 0; i < rows.Length; i++)
-            CodeUIBuilder.Place(entry.transform.Find(rows[i]) as RectTransform, Vector2.zero, Vector2.zero,
-                new Vector2(x, CardHeight - 6f - (i + 1) * CardRow), new Vector2(width, CardRow - 4f));
+        {
+            Transform row = entry.transform.Find(rows[i]);
+            CodeUIBuilder.Place(row as RectTransform, Vector2.zero, Vector2.zero,
+                new Vector2(x + (rows.Length - 1 - i) * CardRow * CardLean, CardHeight - 6f - (i + 1) * CardRow), new Vector2(width, CardRow - 4f));
+            // A bar's trough, fill and CP fill stand on its Track.
+            if (i > 0 && row != null && row.Find("Track") == null)
+            {
+                RectTransform track = CodeUIBuilder.CreateRect(row, "Track");
+                CodeUIBuilder.Stretch(track);
+                track.SetAsFirstSibling();
+                foreach (string part in new[] { "Container", "CpFill", "Fill" })
+                    row.Find(part)?.SetParent(track, false);
+            }
+        }
         if (portrait != null && unit is BattlePlayer player)
         {
-            bool shown = PartyPortraits.Show(portrait, player.partyMember);
-            if (!shown)
-            {
-                Sprite art = BattleStage.ViewFor(unit)?.GetPortrait(true);
-                if (art != null) portrait.sprite = art;
-                portrait.enabled = art != null;
-            }
+            Sprite art = PartyPortraits.BustFor(player.partyMember) ?? BattleStage.ViewFor(unit)?.GetPortrait(true);
+            if (art != null) portrait.sprite = art;
+            portrait.enabled = art != null;
         }
     }
 
