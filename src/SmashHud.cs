@@ -27,6 +27,11 @@ public static class SmashHud
     // The bust is taller than the card, its head over the card's top.
     private const float CardBust = 150f;
 
+    // The NEXT bar along the top, its turn chips, and the info box hung just under it.
+    private const float NextHeight = 96f;
+    private const float NextChip = 220f;
+    private const float InfoGap = 12f;
+
     // The charge ring under a foe, and the chip over its head, in world units.
     private const float RingRadius = 0.045f;
     private const float ChipWidth = 0.22f;
@@ -66,11 +71,38 @@ public static class SmashHud
 
     /// <summary>
     /// Restyles the fight's panels: the foe panel stands down (foes read out under their
-    /// sprites), the party panel becomes the card row along the bottom.
+    /// sprites), the party panel becomes the card row along the bottom, the turn list becomes
+    /// the NEXT bar along the top with the info box under it.
     /// </summary>
     public static void Apply(Transform screenUI, Transform lowerEnemy, Transform lowerParty,
         Transform commandMenu, Transform commandList, GameObject[] turnEntries)
     {
+        if (screenUI?.Find("Left UI") is RectTransform next && next.Find("TurnsList/TurnEntryContainer") is RectTransform chips)
+        {
+            next.anchorMin = new Vector2(0f, 1f);
+            next.anchorMax = next.pivot = new Vector2(1f, 1f);
+            next.sizeDelta = new Vector2(-2f * CardMargin, NextHeight);
+            next.anchoredPosition = new Vector2(-CardMargin, -CardMargin);
+            foreach (LayoutGroup layout in chips.GetComponents<LayoutGroup>())
+                Object.DestroyImmediate(layout);
+            var row = chips.gameObject.AddComponent<HorizontalLayoutGroup>();
+            row.spacing = 6f;
+            row.childControlWidth = row.childControlHeight = row.childForceExpandWidth = row.childForceExpandHeight = false;
+            foreach (RectTransform chip in chips)
+            {
+                chip.sizeDelta = new Vector2(NextChip, chip.sizeDelta.y);
+                if (chip.GetComponent<LayoutElement>() is LayoutElement element) element.preferredWidth = NextChip;
+            }
+        }
+        if (screenUI?.Find("Upper UI") is RectTransform upper && upper.Find("InfoBox") is RectTransform info)
+        {
+            upper.anchoredPosition = new Vector2(upper.anchoredPosition.x, -(CardMargin + NextHeight + InfoGap));
+            info.anchorMin = new Vector2(0f, 1f);
+            info.anchorMax = new Vector2(1f, 1f);
+            info.pivot = new Vector2(0.5f, 1f);
+            info.anchoredPosition = Vector2.zero;
+            if (info.GetComponent<SmashInfoFit>() == null) info.gameObject.AddComponent<SmashInfoFit>();
+        }
         if (lowerEnemy != null)
         {
             // Kept alive, so its rows still carry their bars, but neither drawn nor clicked.
