@@ -33,7 +33,11 @@ public static class SmashHud
     private const float InfoGap = 12f;
 
     // The charge ring under a foe, and the chip over its head, in world units.
-    private const float RingRadius = 0.045f;
+    private const float RingRadius = 0.025f;
+    // A foe's readout under its sprite: its letters' size, and the small gaps between its pieces.
+    private const float FoeEm = 0.04f;
+    private const float FoeGap = 0.008f;
+    private static readonly Color FoeTabColor = new Color32(0x8C, 0x1E, 0x28, 0xFF);
     private const float ChipWidth = 0.22f;
     private const float ChipHeight = 0.05f;
     private const float ChipLift = 0.06f;
@@ -257,18 +261,64 @@ public static class SmashHud
             bar.position = new Vector3(body.center.x, body.max.y + ChipLift, bar.position.z);
             RingTimer.AttachChip(bar, at, ChipWidth, ChipHeight, sortLike);
         }
-        else
+        else if (hpBars?.Text != null && hpBars.Value != null)
         {
-            // Beside the name: the ring stands right of the HP bar's text.
-            if (hpBars?.Text != null)
+            // Under the sprite, one row on a strip: the HP number, the name, then the ring, which
+            // stands a line up, level with the intent tab that names what the foe is charging.
+            float unit = 1f / Mathf.Abs(bar.lossyScale.x), size = FoeEm * unit * 10f, gap = FoeGap * unit;
+            TMP_Text name = hpBars.Text, hp = hpBars.Value;
+            name.fontSize = hp.fontSize = size;
+            name.alignment = TextAlignmentOptions.Center;
+            name.rectTransform.localPosition = Vector3.zero;
+            name.ForceMeshUpdate();
+            Bounds nb = name.textBounds;
+            hp.alignment = TextAlignmentOptions.Right;
+            hp.rectTransform.localPosition = new Vector3(nb.min.x - gap - hp.rectTransform.rect.width * 0.5f, 0f, 0f);
+            float hpWidth = hp.GetPreferredValues(Mathf.CeilToInt(actor?.Unit?.MaxHP ?? 0f).ToString()).x;
+            float radius = RingRadius * unit / 1.12f, tabHalf = size * 0.8f * 0.1f * 0.575f;
+            Vector3 ring = new Vector3(nb.max.x + gap * 0.5f + radius * 1.12f, nb.max.y + gap * 1.5f + tabHalf, 0f);
+            bar.position = name.transform.TransformPoint(ring);
+            var row = RingTimer.AttachRing(bar, at, radius, sortLike);
+            Vector2 plateMin = at.InverseTransformPoint(name.transform.TransformPoint(new Vector3(nb.min.x - 2f * gap - hpWidth, nb.min.y - gap * 0.5f, 0f)));
+            Vector2 plateMax = at.InverseTransformPoint(name.transform.TransformPoint(new Vector3(nb.max.x + gap * 0.5f, nb.max.y + gap * 0.5f, 0f)));
+            row.Plate = Rect.MinMaxRect(plateMin.x, plateMin.y, plateMax.x, plateMax.y);
+
+            // The intent tab: a white copy of the bar's own caption, which stands down.
+            var tab = new GameObject("Intent", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+            tab.gameObject.layer = bar.gameObject.layer;
+            tab.rectTransform.SetParent(bar, false);
+            tab.rectTransform.sizeDelta = new Vector2(0.9f, 0.12f);
+            tab.rectTransform.localPosition = new Vector3(-radius * 1.12f - 0.45f, 0f, 0f);
+            tab.fontSize = size * 0.8f;
+            tab.alignment = TextAlignmentOptions.Right;
+            tab.textWrappingMode = TextWrappingModes.NoWrap;
+            tab.color = Color.white;
+            row.Caption = tab;
+            row.TabColor = FoeTabColor;
+            if (chargeBars.Text != null) chargeBars.Text.enabled = false;
+            if (chargeBars.Value != null) chargeBars.Value.fontSize = size * 0.8f;
+            var readout = bar.parent.gameObject.AddComponent<SmashFoeRow>();
+            readout.Bind(actor?.Unit, bar.gameObject, chargeBars.Text, tab);
+
+            // The see-through copy of the charge bar carries a copy of the ring, at half strength
+            // and over every body.
+            Transform copy = bar.parent.Find(bar.name + "Ghost/Bar");
+            var copyRenderer = copy?.GetComponentInChildren<Renderer>(true);
+            if (copy != null && copy.Find("Ring") == null)
             {
-                hpBars.Text.ForceMeshUpdate();
-                Bounds name = hpBars.Text.textBounds;
-                Vector3 right = hpBars.Text.transform.TransformPoint(new Vector3(name.max.x, name.center.y, 0f));
-                bar.position = new Vector3(right.x + RingRadius * 1.5f, right.y, bar.position.z);
+                var ghost = new GameObject("Ring");
+                ghost.layer = copy.gameObject.layer;
+                ghost.transform.SetParent(copy, false);
+                ghost.AddComponent<MeshFilter>().sharedMesh = at.GetComponent<MeshFilter>().sharedMesh;
+                var ghostRenderer = ghost.AddComponent<MeshRenderer>();
+                ghostRenderer.sharedMaterial = at.GetComponent<MeshRenderer>().sharedMaterial;
+                ghostRenderer.sortingLayerID = at.GetComponent<MeshRenderer>().sortingLayerID;
+                ghostRenderer.sortingOrder = copyRenderer != null ? copyRenderer.sortingOrder : at.GetComponent<MeshRenderer>().sortingOrder;
+                if (ghostRenderer.material != null) ghostRenderer.material.color = new Color(1f, 1f, 1f, UnderBarGhost.Alpha);
             }
-            RingTimer.AttachRing(bar, at, RingRadius, sortLike);
         }
+        else
+            RingTimer.AttachRing(bar, at, RingRadius, sortLike);
         if (chargeBars.Value != null)
         {
             // The countdown stands in the middle of its ring (or chip).
