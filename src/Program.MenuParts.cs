@@ -183,8 +183,9 @@ public static partial class Program
 
     /// <summary>
     /// A member card (FieldMenuPartyEntry): the figure, name, job, level and job level, HP and MP
-    /// and personality, laid out on one row the way the party screens read them; the last quarter
-    /// is left clear for the party strip that member pages lay along its lower right.
+    /// and personality, laid out on one row the way the party screens read them, the personality
+    /// right of the name (the epithet tag fits between them); the last 30% is left clear for the
+    /// party strip (five members wide) that member pages lay along its lower right.
     /// </summary>
     static FieldMenuPartyEntry BuildMemberCard(Transform parent, string name, Vector2 size)
     {
@@ -212,31 +213,31 @@ public static partial class Program
 
         float textLeft = size.y + 16f;
         TextMeshProUGUI nameText = MenuText(card, "Name", string.Empty, 36f, TextAlignmentOptions.Left,
-            new Vector2(0f, 0.66f), new Vector2(0.45f, 1f), textLeft);
+            new Vector2(0f, 0.66f), new Vector2(0.42f, 1f), textLeft);
         TextMeshProUGUI job = MenuText(card, "JobTitle", string.Empty, 28f, TextAlignmentOptions.Left,
-            new Vector2(0f, 0.33f), new Vector2(0.45f, 0.66f), textLeft);
-        TextMeshProUGUI personality = MenuText(card, "Personality", string.Empty, 26f, TextAlignmentOptions.Left,
-            new Vector2(0f, 0f), new Vector2(0.45f, 0.33f), textLeft);
+            new Vector2(0f, 0.33f), new Vector2(0.42f, 0.66f), textLeft);
+        TextMeshProUGUI personality = MenuText(card, "Personality", string.Empty, 26f, TextAlignmentOptions.Right,
+            new Vector2(0.27f, 0.66f), new Vector2(0.42f, 1f), 0f, 12f);
         // The personality takes the pointer, through its selectable, for its tooltip.
         personality.raycastTarget = true;
         personality.gameObject.AddComponent<PartyMemberPersonalityTooltip>();
         personality.gameObject.AddComponent<HoverSelectable>();
 
         TextMeshProUGUI lvlHeader = MenuText(card, "Lvl Header", "LV", 26f, TextAlignmentOptions.Right,
-            new Vector2(0.45f, 0.66f), new Vector2(0.53f, 1f));
+            new Vector2(0.42f, 0.66f), new Vector2(0.49f, 1f));
         TextMeshProUGUI level = MenuText(card, "Lvl", string.Empty, 28f, TextAlignmentOptions.Left,
-            new Vector2(0.53f, 0.66f), new Vector2(0.6f, 1f), 6f);
+            new Vector2(0.49f, 0.66f), new Vector2(0.56f, 1f), 6f);
         TextMeshProUGUI jlHeader = MenuText(card, "JL Header", "JL", 26f, TextAlignmentOptions.Right,
-            new Vector2(0.6f, 0.66f), new Vector2(0.68f, 1f));
+            new Vector2(0.56f, 0.66f), new Vector2(0.63f, 1f));
         TextMeshProUGUI jobLevel = MenuText(card, "JL", string.Empty, 28f, TextAlignmentOptions.Left,
-            new Vector2(0.68f, 0.66f), new Vector2(0.75f, 1f), 6f, 12f);
+            new Vector2(0.63f, 0.66f), new Vector2(0.7f, 1f), 6f, 12f);
         lvlHeader.color = jlHeader.color = NesWindow.Grey;
         // The job title in the blue the jobs list marks the equipped job with.
         job.color = new Color(0.6f, 0.8f, 1f, 1f);
         TextMeshProUGUI hp = MenuText(card, "HP", string.Empty, 28f, TextAlignmentOptions.Right,
-            new Vector2(0.45f, 0.33f), new Vector2(0.75f, 0.66f), 0f, 12f);
+            new Vector2(0.42f, 0.33f), new Vector2(0.7f, 0.66f), 0f, 12f);
         TextMeshProUGUI mp = MenuText(card, "MP", string.Empty, 28f, TextAlignmentOptions.Right,
-            new Vector2(0.45f, 0f), new Vector2(0.75f, 0.33f), 0f, 12f);
+            new Vector2(0.42f, 0f), new Vector2(0.7f, 0.33f), 0f, 12f);
 
         var entry = card.gameObject.AddComponent<FieldMenuPartyEntry>();
         Set(entry, "portraitButtonTransform", portrait);
