@@ -23,7 +23,7 @@ public sealed class HeadlessFieldSessionPhase : AgentPhase, IFramelessPhase
             var s = Session;
             // Changes is part of the signature, so a job change (which spends no points) still
             // redraws.
-            return $"{Name}|{s.StatMember?.Name}|{s.StatMember?.UnspentStatPoints}|{s.Changes}";
+            return $"{Name}|{s.Selected?.Name}|{s.Selected?.UnspentStatPoints}|{s.Changes}";
         }
     }
 
