@@ -169,9 +169,14 @@ namespace UnityEngine
         {
             if (colors == null) throw new ArgumentNullException(nameof(colors));
             CheckBlock(x, y, blockWidth, blockHeight, colors.Length);
+            // Formats that keep the colours as given take whole rows at once.
+            bool asGiven = m_PixelsF == null && format != TextureFormat.RGB24 && format != TextureFormat.R8 && format != TextureFormat.Alpha8;
             for (int row = 0; row < blockHeight; row++)
+            {
+                if (asGiven) { Array.Copy(colors, row * blockWidth, m_Pixels32, (y + row) * m_Width + x, blockWidth); continue; }
                 for (int col = 0; col < blockWidth; col++)
                     Put32((y + row) * m_Width + x + col, colors[row * blockWidth + col]);
+            }
         }
 
         // Reads from RenderTexture.active (or the screen). Nothing is ever drawn there, so the area
