@@ -16,15 +16,28 @@ public static class SmashHud
     private const string Ring = "ring";
 
     // Party cards along the bottom.
-    private const float CardWidth = 300f;
+    private const float CardWidth = 343.5f;
     private const float CardHeight = 120f;
     private const float CardGap = 12f;
     private const float CardMargin = 24f;
     private const float CardPortrait = 96f;
     private const float CardRow = 27f;
+    // The bars lean: each row stands this share of its rise further right than the one below.
+    private const float CardLean = 0.5f;
+    // The bust is taller than the card, its head over the card's top.
+    private const float CardBust = 150f;
+
+    // The NEXT bar along the top, its turn chips, and the info box hung just under it.
+    private const float NextHeight = 96f;
+    private const float NextChip = 220f;
+    private const float InfoGap = 12f;
 
     // The charge ring under a foe, and the chip over its head, in world units.
-    private const float RingRadius = 0.045f;
+    private const float RingRadius = 0.025f;
+    // A foe's readout under its sprite: its letters' size, and the small gaps between its pieces.
+    private const float FoeEm = 0.04f;
+    private const float FoeGap = 0.008f;
+    private static readonly Color FoeTabColor = new Color32(0x8C, 0x1E, 0x28, 0xFF);
     private const float ChipWidth = 0.22f;
     private const float ChipHeight = 0.05f;
     private const float ChipLift = 0.06f;
@@ -62,11 +75,38 @@ public static class SmashHud
 
     /// <summary>
     /// Restyles the fight's panels: the foe panel stands down (foes read out under their
-    /// sprites), the party panel becomes the card row along the bottom.
+    /// sprites), the party panel becomes the card row along the bottom, the turn list becomes
+    /// the NEXT bar along the top with the info box under it.
     /// </summary>
     public static void Apply(Transform screenUI, Transform lowerEnemy, Transform lowerParty,
         Transform commandMenu, Transform commandList, GameObject[] turnEntries)
     {
+        if (screenUI?.Find("Left UI") is RectTransform next && next.Find("TurnsList/TurnEntryContainer") is RectTransform chips)
+        {
+            next.anchorMin = new Vector2(0f, 1f);
+            next.anchorMax = next.pivot = new Vector2(1f, 1f);
+            next.sizeDelta = new Vector2(-2f * CardMargin, NextHeight);
+            next.anchoredPosition = new Vector2(-CardMargin, -CardMargin);
+            foreach (LayoutGroup layout in chips.GetComponents<LayoutGroup>())
+                Object.DestroyImmediate(layout);
+            var row = chips.gameObject.AddComponent<HorizontalLayoutGroup>();
+            row.spacing = 6f;
+            row.childControlWidth = row.childControlHeight = row.childForceExpandWidth = row.childForceExpandHeight = false;
+            foreach (RectTransform chip in chips)
+            {
+                chip.sizeDelta = new Vector2(NextChip, chip.sizeDelta.y);
+                if (chip.GetComponent<LayoutElement>() is LayoutElement element) element.preferredWidth = NextChip;
+            }
+        }
+        if (screenUI?.Find("Upper UI") is RectTransform upper && upper.Find("InfoBox") is RectTransform info)
+        {
+            upper.anchoredPosition = new Vector2(upper.anchoredPosition.x, -(CardMargin + NextHeight + InfoGap));
+            info.anchorMin = new Vector2(0f, 1f);
+            info.anchorMax = new Vector2(1f, 1f);
+            info.pivot = new Vector2(0.5f, 1f);
+            info.anchoredPosition = Vector2.zero;
+            if (info.GetComponent<SmashInfoFit>() == null) info.gameObject.AddComponent<SmashInfoFit>();
+        }
         if (lowerEnemy != null)
         {
             // Kept alive, so its rows still carry their bars, but neither drawn nor clicked.
@@ -142,14 +182,20 @@ public static class SmashHud
         AddPlate(entry.transform, "Plate");
     }
 
-    /// <summary>One party member's card: its slot in the bottom row and its portrait.</summary>
+    /// <summary>
+    /// One party member's card: its slot in the bottom row (the row ends at the strip's right end,
+    /// so each new card stands there and moves the earlier ones a slot left) and its bust.
+    /// </summary>
     public static void StylePartyEntry(GameObject entry, BattleUnit unit, int index)
     {
         if (entry == null || !(entry.transform is RectTransform card)) return;
-        card.anchorMin = card.anchorMax = new Vector2(0f, 0f);
-        card.pivot = new Vector2(0f, 0f);
+        foreach (Transform other in card.parent)
+            if (other != card && other is RectTransform earlier && other.GetComponent<LowerEntryUI>()?.LinkedUnit is BattlePlayer)
+                earlier.anchoredPosition -= new Vector2(CardWidth + CardGap, 0f);
+        card.anchorMin = card.anchorMax = new Vector2(1f, 0f);
+        card.pivot = new Vector2(1f, 0f);
         card.sizeDelta = new Vector2(CardWidth, CardHeight);
-        card.anchoredPosition = new Vector2(CardMargin + index * (CardWidth + CardGap), CardMargin * 0.5f);
+        card.anchoredPosition = new Vector2(0f, CardMargin * 0.5f);
         if (entry.GetComponent<LayoutElement>() is LayoutElement element) element.ignoreLayout = true;
 
         AddPlate(card, "Plate");
@@ -158,21 +204,29 @@ public static class SmashHud
             ?? CodeUIBuilder.CreatePanel(card, "Portrait", Color.white, false, false);
         portrait.preserveAspect = true;
         portrait.raycastTarget = false;
-        CodeUIBuilder.Place(portrait.rectTransform, Vector2.zero, Vector2.zero, new Vector2(6f, 6f), new Vector2(CardPortrait, CardHeight - 12f));
-        float x = CardPortrait + 12f, width = CardWidth - x - 8f;
+        CodeUIBuilder.Place(portrait.rectTransform, Vector2.zero, Vector2.zero, new Vector2(6f, 2f), new Vector2(CardPortrait, CardBust));
+        float x = CardPortrait + 12f, width = CardWidth - x - 8f - 3f * CardRow * CardLean;
         string[] rows = { "Name", "HP", "MP", "RP" };
         for (int i = 0; i < rows.Length; i++)
-            CodeUIBuilder.Place(entry.transform.Find(rows[i]) as RectTransform, Vector2.zero, Vector2.zero,
-                new Vector2(x, CardHeight - 6f - (i + 1) * CardRow), new Vector2(width, CardRow - 4f));
+        {
+            Transform row = entry.transform.Find(rows[i]);
+            CodeUIBuilder.Place(row as RectTransform, Vector2.zero, Vector2.zero,
+                new Vector2(x + (rows.Length - 1 - i) * CardRow * CardLean, CardHeight - 6f - (i + 1) * CardRow), new Vector2(width, CardRow - 4f));
+            // A bar's trough, fill and CP fill stand on its Track.
+            if (i > 0 && row != null && row.Find("Track") == null)
+            {
+                RectTransform track = CodeUIBuilder.CreateRect(row, "Track");
+                CodeUIBuilder.Stretch(track);
+                track.SetAsFirstSibling();
+                foreach (string part in new[] { "Container", "CpFill", "Fill" })
+                    row.Find(part)?.SetParent(track, false);
+            }
+        }
         if (portrait != null && unit is BattlePlayer player)
         {
-            bool shown = PartyPortraits.Show(portrait, player.partyMember);
-            if (!shown)
-            {
-                Sprite art = BattleStage.ViewFor(unit)?.GetPortrait(true);
-                if (art != null) portrait.sprite = art;
-                portrait.enabled = art != null;
-            }
+            Sprite art = PartyPortraits.BustFor(player.partyMember) ?? BattleStage.ViewFor(unit)?.GetPortrait(true);
+            if (art != null) portrait.sprite = art;
+            portrait.enabled = art != null;
         }
     }
 
@@ -207,18 +261,64 @@ public static class SmashHud
             bar.position = new Vector3(body.center.x, body.max.y + ChipLift, bar.position.z);
             RingTimer.AttachChip(bar, at, ChipWidth, ChipHeight, sortLike);
         }
-        else
+        else if (hpBars?.Text != null && hpBars.Value != null)
         {
-            // Beside the name: the ring stands right of the HP bar's text.
-            if (hpBars?.Text != null)
+            // Under the sprite, one row on a strip: the HP number, the name, then the ring, which
+            // stands a line up, level with the intent tab that names what the foe is charging.
+            float unit = 1f / Mathf.Abs(bar.lossyScale.x), size = FoeEm * unit * 10f, gap = FoeGap * unit;
+            TMP_Text name = hpBars.Text, hp = hpBars.Value;
+            name.fontSize = hp.fontSize = size;
+            name.alignment = TextAlignmentOptions.Center;
+            name.rectTransform.localPosition = Vector3.zero;
+            name.ForceMeshUpdate();
+            Bounds nb = name.textBounds;
+            hp.alignment = TextAlignmentOptions.Right;
+            hp.rectTransform.localPosition = new Vector3(nb.min.x - gap - hp.rectTransform.rect.width * 0.5f, 0f, 0f);
+            float hpWidth = hp.GetPreferredValues(Mathf.CeilToInt(actor?.Unit?.MaxHP ?? 0f).ToString()).x;
+            float radius = RingRadius * unit / 1.12f, tabHalf = size * 0.8f * 0.1f * 0.575f;
+            Vector3 ring = new Vector3(nb.max.x + gap * 0.5f + radius * 1.12f, nb.max.y + gap * 1.5f + tabHalf, 0f);
+            bar.position = name.transform.TransformPoint(ring);
+            var row = RingTimer.AttachRing(bar, at, radius, sortLike);
+            Vector2 plateMin = at.InverseTransformPoint(name.transform.TransformPoint(new Vector3(nb.min.x - 2f * gap - hpWidth, nb.min.y - gap * 0.5f, 0f)));
+            Vector2 plateMax = at.InverseTransformPoint(name.transform.TransformPoint(new Vector3(nb.max.x + gap * 0.5f, nb.max.y + gap * 0.5f, 0f)));
+            row.Plate = Rect.MinMaxRect(plateMin.x, plateMin.y, plateMax.x, plateMax.y);
+
+            // The intent tab: a white copy of the bar's own caption, which stands down.
+            var tab = new GameObject("Intent", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+            tab.gameObject.layer = bar.gameObject.layer;
+            tab.rectTransform.SetParent(bar, false);
+            tab.rectTransform.sizeDelta = new Vector2(0.9f, 0.12f);
+            tab.rectTransform.localPosition = new Vector3(-radius * 1.12f - 0.45f, 0f, 0f);
+            tab.fontSize = size * 0.8f;
+            tab.alignment = TextAlignmentOptions.Right;
+            tab.textWrappingMode = TextWrappingModes.NoWrap;
+            tab.color = Color.white;
+            row.Caption = tab;
+            row.TabColor = FoeTabColor;
+            if (chargeBars.Text != null) chargeBars.Text.enabled = false;
+            if (chargeBars.Value != null) chargeBars.Value.fontSize = size * 0.8f;
+            var readout = bar.parent.gameObject.AddComponent<SmashFoeRow>();
+            readout.Bind(actor?.Unit, bar.gameObject, chargeBars.Text, tab);
+
+            // The see-through copy of the charge bar carries a copy of the ring, at half strength
+            // and over every body.
+            Transform copy = bar.parent.Find(bar.name + "Ghost/Bar");
+            var copyRenderer = copy?.GetComponentInChildren<Renderer>(true);
+            if (copy != null && copy.Find("Ring") == null)
             {
-                hpBars.Text.ForceMeshUpdate();
-                Bounds name = hpBars.Text.textBounds;
-                Vector3 right = hpBars.Text.transform.TransformPoint(new Vector3(name.max.x, name.center.y, 0f));
-                bar.position = new Vector3(right.x + RingRadius * 1.5f, right.y, bar.position.z);
+                var ghost = new GameObject("Ring");
+                ghost.layer = copy.gameObject.layer;
+                ghost.transform.SetParent(copy, false);
+                ghost.AddComponent<MeshFilter>().sharedMesh = at.GetComponent<MeshFilter>().sharedMesh;
+                var ghostRenderer = ghost.AddComponent<MeshRenderer>();
+                ghostRenderer.sharedMaterial = at.GetComponent<MeshRenderer>().sharedMaterial;
+                ghostRenderer.sortingLayerID = at.GetComponent<MeshRenderer>().sortingLayerID;
+                ghostRenderer.sortingOrder = copyRenderer != null ? copyRenderer.sortingOrder : at.GetComponent<MeshRenderer>().sortingOrder;
+                if (ghostRenderer.material != null) ghostRenderer.material.color = new Color(1f, 1f, 1f, UnderBarGhost.Alpha);
             }
-            RingTimer.AttachRing(bar, at, RingRadius, sortLike);
         }
+        else
+            RingTimer.AttachRing(bar, at, RingRadius, sortLike);
         if (chargeBars.Value != null)
         {
             // The countdown stands in the middle of its ring (or chip).
