@@ -1,6 +1,7 @@
 // A plain stand-in for Unity's Quaternion and Matrix4x4, written for this game so it runs as a .NET program.
 using System;
 using System.Globalization;
+using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
@@ -163,12 +164,15 @@ namespace UnityEngine
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var r = new Matrix4x4();
+            // The fields in order are the column-major cells, [row + col * 4].
+            ReadOnlySpan<float> x = MemoryMarshal.CreateReadOnlySpan(ref a.m00, 16), y = MemoryMarshal.CreateReadOnlySpan(ref b.m00, 16);
+            Span<float> z = MemoryMarshal.CreateSpan(ref r.m00, 16);
             for (int i = 0; i < 4; i++)
                 for (int j = 0; j < 4; j++)
                 {
                     float s = 0;
-                    for (int k = 0; k < 4; k++) s += a[i, k] * b[k, j];
-                    r[i, j] = s;
+                    for (int k = 0; k < 4; k++) s += x[i + k * 4] * y[k + j * 4];
+                    z[i + j * 4] = s;
                 }
             return r;
         }
@@ -186,19 +190,21 @@ namespace UnityEngine
         {
             get
             {
-                // Gauss-Jordan elimination on a 4x4.
-                float[,] a = new float[4, 8];
-                for (int i = 0; i < 4; i++) { for (int j = 0; j < 4; j++) a[i, j] = this[i, j]; a[i, i + 4] = 1; }
+                // Gauss-Jordan elimination on a 4x4; row r of the table is a[r * 8] to a[r * 8 + 7].
+                Span<float> a = stackalloc float[32];
+                ReadOnlySpan<float> cells = MemoryMarshal.CreateReadOnlySpan(ref m00, 16);
+                for (int i = 0; i < 4; i++) { for (int j = 0; j < 4; j++) a[i * 8 + j] = cells[i + j * 4]; a[i * 8 + i + 4] = 1; }
                 for (int c = 0; c < 4; c++)
                 {
-                    int p = c; for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
-                    if (Math.Abs(a[p, c]) < 1e-12f) return zero;
-                    if (p != c) for (int j = 0; j < 8; j++) { float t = a[c, j]; a[c, j] = a[p, j]; a[p, j] = t; }
-                    float d = a[c, c]; for (int j = 0; j < 8; j++) a[c, j] /= d;
-                    for (int r = 0; r < 4; r++) if (r != c) { float f = a[r, c]; if (f != 0) for (int j = 0; j < 8; j++) a[r, j] -= f * a[c, j]; }
+                    int p = c; for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r * 8 + c]) > Math.Abs(a[p * 8 + c])) p = r;
+                    if (Math.Abs(a[p * 8 + c]) < 1e-12f) return zero;
+                    if (p != c) for (int j = 0; j < 8; j++) { float t = a[c * 8 + j]; a[c * 8 + j] = a[p * 8 + j]; a[p * 8 + j] = t; }
+                    float d = a[c * 8 + c]; for (int j = 0; j < 8; j++) a[c * 8 + j] /= d;
+                    for (int r = 0; r < 4; r++) if (r != c) { float f = a[r * 8 + c]; if (f != 0) for (int j = 0; j < 8; j++) a[r * 8 + j] -= f * a[c * 8 + j]; }
                 }
                 var m = new Matrix4x4();
-                for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) m[i, j] = a[i, j + 4];
+                Span<float> into = MemoryMarshal.CreateSpan(ref m.m00, 16);
+                for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) into[i + j * 4] = a[i * 8 + j + 4];
                 return m;
             }
         }
