@@ -166,14 +166,17 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
+            if (!includeInactive && !ActiveChain) return;
             CollectInChildren(includeInactive, results);
         }
+        // The caller has checked this object's parents, so only its own active flag is left to check.
         void CollectInChildren<T>(bool includeInactive, List<T> results)
         {
-            if (!includeInactive && !ActiveChain) return;
+            if (!includeInactive && (m_Destroyed || !m_ActiveSelf)) return;
             foreach (var c in m_Components) if (c is T t && IsAlive(c)) results.Add(t);
-            foreach (var child in m_Transform.m_Children.ToArray())
-                if (IsAlive(child)) child.m_GameObject.CollectInChildren(includeInactive, results);
+            var children = m_Transform.m_Children;
+            for (int i = 0; i < children.Count; i++)
+                if (IsAlive(children[i])) children[i].m_GameObject.CollectInChildren(includeInactive, results);
         }
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);

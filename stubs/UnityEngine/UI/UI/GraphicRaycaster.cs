@@ -100,13 +100,15 @@ namespace UnityEngine.UI
 
         private static void CollectGraphics(Transform t, List<Graphic> into, bool isCanvasRoot)
         {
-            if (!t.gameObject.activeInHierarchy) return;
+            // Below the canvas the parents are known to be active, so only the object's own flag is left to check.
+            var go = t.gameObject;
+            if (isCanvasRoot ? !go.activeInHierarchy : go.m_Destroyed || !go.m_ActiveSelf) return;
             if (!isCanvasRoot)
             {
                 var nested = t.GetComponent<Canvas>();
                 if (nested != null && nested.enabled) return;
             }
-            foreach (var graphic in t.GetComponents<Graphic>()) into.Add(graphic);
+            foreach (var c in go.m_Components) if (c is Graphic graphic && Object.IsAlive(c)) into.Add(graphic);
             for (int i = 0; i < t.childCount; i++) CollectGraphics(t.GetChild(i), into, false);
         }
     }
