@@ -147,7 +147,7 @@ public class BattleTests
     [Fact]
     public void SpellbladeFollowsAnAttackWithAHitOfHalfTheAttackAndTheTurnEnds()
     {
-        StartRun();
+        StartRun(seed: Seed);   // a drawn leader may fell the slime before the proc is counted
         foreach (var m in ExpeditionState.Instance.party.PartyMembers) m.LearnPassive("spellblade");
         EnterFirstFight();
         WaitForTurn();
