@@ -14,7 +14,7 @@ return {
         if type(stored) == "table" then
             for _, t in ipairs(stored) do table.insert(targets, t) end
         end
-        caster:removeStatus("doublecast")
+        coroutine.yield(caster:removeStatusBlocking("doublecast"))
         coroutine.yield(self:executeImmediate(caster, action:getId(), targets))
     end
 }

@@ -96,6 +96,7 @@ namespace UnityEngine
 
         static void Advance(Coroutine c)
         {
+            IEnumerator pushed = null; // a nested routine entered in this step that has not yielded yet
             while (!c.m_Done)
             {
                 var top = c.m_Stack.Peek();
@@ -107,6 +108,8 @@ namespace UnityEngine
                 {
                     c.m_Stack.Pop();
                     if (c.m_Stack.Count == 0) { Finish(c); ResumeWaiters(c); return; }
+                    // A nested routine that ends without ever yielding hands its parent on a frame later.
+                    if (ReferenceEquals(top, pushed)) { c.m_YieldFrame = Time.frameCount; c.m_YieldedInEndPhase = s_InEndPhase; c.m_Wait = Wait.NextFrame; return; }
                     continue;
                 }
                 object y = top.Current;
@@ -125,7 +128,7 @@ namespace UnityEngine
                     case AsyncOperation op:
                         if (op.isDone) continue;
                         c.m_Wait = Wait.Async; c.m_WaitFor = op; return;
-                    case IEnumerator nested: c.m_Stack.Push(nested); continue;
+                    case IEnumerator nested: c.m_Stack.Push(nested); if (!(nested is CustomYieldInstruction)) pushed = nested; continue;
                     default: c.m_Wait = Wait.NextFrame; return;
                 }
             }
