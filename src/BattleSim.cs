@@ -207,7 +207,7 @@ public static class BattleSim
 
     public static IReadOnlyList<Step> Trace => trace;
 
-    static bool InFight => BattleController.Instance != null;
+    static bool InFight => BattleController.Instance != null && BattleController.Instance.battleInProgress;
 
     /// <summary>Starts <paramref name="routine"/> for <paramref name="owner"/>: in the sim when it
     /// is on for this moment, else on the owner's frames. The result can be yielded to wait for the

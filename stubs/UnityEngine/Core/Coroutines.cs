@@ -17,6 +17,7 @@ namespace UnityEngine
         internal object m_WaitFor;
         internal float m_ResumeAt;
         internal int m_YieldFrame;
+        internal long m_YieldOrder;
         internal bool m_YieldedInEndPhase;
         internal List<Coroutine> m_Waiters;
         internal Coroutine() { }
@@ -76,6 +77,7 @@ namespace UnityEngine
 
         static List<Coroutine> s_Active = new List<Coroutine>();
         static bool s_InEndPhase;
+        static long s_YieldCount;
 
         internal static void Reset() { s_Active = new List<Coroutine>(); s_InEndPhase = false; }
 
@@ -109,11 +111,12 @@ namespace UnityEngine
                     c.m_Stack.Pop();
                     if (c.m_Stack.Count == 0) { Finish(c); ResumeWaiters(c); return; }
                     // A nested routine that ends without ever yielding hands its parent on a frame later.
-                    if (ReferenceEquals(top, pushed)) { c.m_YieldFrame = Time.frameCount; c.m_YieldedInEndPhase = s_InEndPhase; c.m_Wait = Wait.NextFrame; return; }
+                    if (ReferenceEquals(top, pushed)) { c.m_YieldFrame = Time.frameCount; c.m_YieldOrder = ++s_YieldCount; c.m_YieldedInEndPhase = s_InEndPhase; c.m_Wait = Wait.NextFrame; return; }
                     continue;
                 }
                 object y = top.Current;
                 c.m_YieldFrame = Time.frameCount;
+                c.m_YieldOrder = ++s_YieldCount;
                 c.m_YieldedInEndPhase = s_InEndPhase;
                 switch (y)
                 {
@@ -157,7 +160,9 @@ namespace UnityEngine
         internal static void Tick(bool endOfFrame)
         {
             s_InEndPhase = endOfFrame;
+            // Routines go on in the order they began to wait, as a routine started inside another's step waits first.
             var snapshot = s_Active.ToArray();
+            Array.Sort(snapshot, (a, b) => a.m_YieldOrder.CompareTo(b.m_YieldOrder));
             int frame = Time.frameCount;
             foreach (var c in snapshot)
             {
