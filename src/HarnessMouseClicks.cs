@@ -241,6 +241,8 @@ public static class HarnessMouseClicks
     {
         yield return HarnessFlows.StartNewRun(ctx, Seed);
         if (!ctx.Passed) yield break;
+        // A new run starts with the leader alone, so a second member joins for the fight.
+        ExpeditionState.Instance.AddPartyMember(PartyMemberGenerator.CreatePartyMemberWithDefaultStats("wizard"));
         yield return HarnessFlows.EnterFirstBattle(ctx);
         if (!ctx.Passed) yield break;
         yield return HarnessFlows.WaitForPlayerTurn(ctx);
