@@ -42,7 +42,8 @@ public class BattleCommandTests
             Assert.True(Until(() => !bc.AwaitingPlayerChoice, 600));
             Press(Action.ToggleAutoBattle, 1);
             Assert.False(AutoBattle.On);
-            Assert.True(WaitForTurn());
+            // The turn AUTO already took up plays out first: its pick waits a frame on its hooks.
+            Assert.True(Until(() => PlayerTurn && bc.AwaitingPlayerChoice));
 
             // A learned skill (Power Strike), through ABILITY, costs 3 MP.
             float mp = hero.CurrMP;
@@ -103,7 +104,7 @@ public class BattleCommandTests
         Assert.True(WaitForTurn());
         Command("DEF");
         Assert.True(Until(() => !PlayerTurn));
-        Assert.True(hero.IsDefending);
+        Assert.True(Until(() => hero.IsDefending));
     }
 
     [Fact]
