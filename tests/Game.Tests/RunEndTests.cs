@@ -140,7 +140,8 @@ public class RunEndTests
 
         // Two rooms from the dungeon pool, one from the fight pool and one exit, stitched into one map.
         Assert.True(Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Field"
-                                && FloorController.Instance != null && FloorController.Instance.mapRooms.Count == 4));
+                                && FloorController.Instance != null && FloorController.Instance.mapRooms.Count == 4
+                                && FieldSceneLoader.Instance != null && FieldSceneLoader.Instance.IsReady));
         var floor = ExpeditionState.Instance.currentFloor;
         Assert.Equal(2, floor.roomIds.Count(r => r.StartsWith("dungeon_")));
         Assert.Contains("elite_room", floor.roomIds);
