@@ -8,7 +8,9 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => true;
+        // A development build, but for the harness build (its product name ends in "Harness"), which
+        // is built to play as the shipped game does.
+        public static bool isDebugBuild => !Application.productName.EndsWith("Harness", StringComparison.Ordinal);
 
         public static void Log(object message) => Write(LogType.Log, message, null);
         public static void LogWarning(object message) => Write(LogType.Warning, message, null);
