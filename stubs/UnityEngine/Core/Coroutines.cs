@@ -96,6 +96,8 @@ namespace UnityEngine
 
         static void Advance(Coroutine c)
         {
+            // A routine's next step is queued when it yields, so the routines resumed first next frame are those that yielded first.
+            if (s_Active.Remove(c)) s_Active.Add(c);
             while (!c.m_Done)
             {
                 var top = c.m_Stack.Peek();
