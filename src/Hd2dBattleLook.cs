@@ -526,7 +526,8 @@ public class Hd2dBattleLook : MonoBehaviour
             int body = shadow.Actor.spriteRenderer != null ? shadow.Actor.spriteRenderer.sortingOrder : 0;
             shadow.Sync(stage, look.Shadow, shear, squash, body - 2, body - 1);
             if (!shadow.HasGround) continue;
-            float feet = RestViewport(shadow.HomeGround).y;
+            // Where the feet stand on screen: the rest view pushed in about the anchor, as PrepareRender places the battle camera.
+            float feet = ZoomAnchor.y + (RestViewport(shadow.HomeGround).y - ZoomAnchor.y) * Mathf.Max(0.01f, Zoom);
             low = Mathf.Min(low, feet);
             high = Mathf.Max(high, feet);
         }
