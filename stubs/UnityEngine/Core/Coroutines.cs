@@ -160,7 +160,8 @@ namespace UnityEngine
         internal static void Tick(bool endOfFrame)
         {
             s_InEndPhase = endOfFrame;
-            // Routines go on in the order they began to wait, as a routine started inside another's step waits first.
+            // A routine's next step is queued when it yields, so the routines resumed first next frame are those that yielded
+            // first (a routine started inside another's step, and yielding before it, goes on before it).
             var snapshot = s_Active.ToArray();
             Array.Sort(snapshot, (a, b) => a.m_YieldOrder.CompareTo(b.m_YieldOrder));
             int frame = Time.frameCount;
