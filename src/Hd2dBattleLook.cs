@@ -166,7 +166,9 @@ public class Hd2dBattleLook : MonoBehaviour
             var cameraObject = new GameObject("Hd2d Camera");
             cameraObject.transform.SetParent(transform, false);
             environmentCamera = cameraObject.AddComponent<Camera>();
-            cameraObject.AddComponent<Hd2dPostEffect>().Owner = this;
+            Hd2dPostEffect post = cameraObject.AddComponent<Hd2dPostEffect>();
+            post.Owner = this;
+            post.Material = new Material(Shader.Find("Hidden/Hd2d Post")) { name = "HD-2D Post" };
         }
         environmentCamera.enabled = true;
         environmentCamera.orthographic = false;
@@ -288,7 +290,7 @@ public class Hd2dBattleLook : MonoBehaviour
             ZoomTarget = 1f;
             return;
         }
-        ZoomAnchorTarget = home.center;
+        ZoomAnchorTarget = RestViewport(stage.GetHomePosition(unit));
         // A party turn keeps room for the command menu it opens.
         ZoomTarget = CappedZoom(ZoomAnchorTarget, 1f + look.Zoom, HudFreeArea(!unit.IsEnemy));
     }
@@ -378,6 +380,11 @@ public class Hd2dBattleLook : MonoBehaviour
             Vector3 center = restPosition;
             environmentCamera.transform.position = new Vector3(center.x + slide + sway, center.y, center.z - distance);
             environmentCamera.transform.rotation = Quaternion.identity;
+            // The sun keeps its spot on the art: past 16:9 the frame adds bars, not art.
+            Material post = environmentCamera.GetComponent<Hd2dPostEffect>()?.Material;
+            if (post != null && look != null)
+                post.SetVector("_Hd2dSun", new Vector4(0.5f + (look.SunPosition.x - 0.5f) * FrameWidth(aspect),
+                    look.SunPosition.y, look.HasSun ? 1f : 0f, 0f));
         }
     }
 
