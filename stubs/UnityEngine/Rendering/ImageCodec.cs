@@ -5,6 +5,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Runtime.InteropServices;
 using StbImageSharp;
 using StbImageWriteSharp;
@@ -41,23 +42,24 @@ namespace UnityEngine
         static byte[] Encode(Texture2D tex, int quality)
         {
             int w = tex.width, h = tex.height;
-            var pixels = tex.GetPixels32();
+            // Byte formats hand over their own pixels, which are only read here.
+            var pixels = tex.m_PixelsF == null ? tex.m_Pixels32 : tex.GetPixels32();
+            if (quality < 0) return Png(pixels, w, h);
             var bytes = new byte[w * h * 4];
             // A Color32 is its four bytes r, g, b, a.
             for (int y = 0; y < h; y++)
                 MemoryMarshal.AsBytes(pixels.AsSpan((h - 1 - y) * w, w)).CopyTo(bytes.AsSpan(y * w * 4));
             var file = new MemoryStream();
-            if (quality < 0) return Png(bytes, w, h);
             new ImageWriter().WriteJpg(bytes, w, h, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, file, quality);
             return file.ToArray();
         }
 
         // An 8-bit RGBA PNG: each row after a filter byte of 0 (none), deflated by zlib.
-        static byte[] Png(byte[] rgba, int w, int h)
+        static byte[] Png(Color32[] pixels, int w, int h)
         {
             var data = new MemoryStream();
             using (var z = new ZLibStream(data, CompressionLevel.Fastest, true))
-                for (int y = 0; y < h; y++) { z.WriteByte(0); z.Write(rgba, y * w * 4, w * 4); }
+                for (int y = 0; y < h; y++) { z.WriteByte(0); z.Write(MemoryMarshal.AsBytes(pixels.AsSpan((h - 1 - y) * w, w))); }
             var file = new MemoryStream();
             file.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
             Chunk(file, "IHDR", new byte[] { (byte)(w >> 24), (byte)(w >> 16), (byte)(w >> 8), (byte)w,
@@ -67,6 +69,14 @@ namespace UnityEngine
             return file.ToArray();
         }
 
+        // The CRC-32 of each byte value, so a byte costs one look-up rather than eight shifts.
+        static readonly uint[] CrcOfByte = Enumerable.Range(0, 256).Select(n =>
+        {
+            uint c = (uint)n;
+            for (int k = 0; k < 8; k++) c = (c >> 1) ^ (0xEDB88320u & (uint)-(int)(c & 1));
+            return c;
+        }).ToArray();
+
         // A PNG chunk: its length, type and body, and the CRC-32 of type and body.
         static void Chunk(Stream file, string type, byte[] body)
         {
@@ -74,10 +84,7 @@ namespace UnityEngine
                 (byte)body.Length, (byte)type[0], (byte)type[1], (byte)type[2], (byte)type[3] };
             uint crc = 0xFFFFFFFF;
             for (int i = 4; i < head.Length + body.Length; i++)
-            {
-                crc ^= i < head.Length ? head[i] : body[i - head.Length];
-                for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (uint)-(int)(crc & 1));
-            }
+                crc = CrcOfByte[(crc ^ (i < head.Length ? head[i] : body[i - head.Length])) & 0xFF] ^ (crc >> 8);
             crc = ~crc;
             file.Write(head);
             file.Write(body);

@@ -64,7 +64,7 @@ namespace UnityEngine
             if (IsFloat) { m_PixelsF = new Color[w * h]; m_Pixels32 = null; }
             else { m_Pixels32 = new Color32[w * h]; m_PixelsF = null; }
             // A format without alpha reads as opaque.
-            if (format == TextureFormat.RGB24) for (int i = 0; i < m_Pixels32.Length; i++) m_Pixels32[i].a = 255;
+            if (format == TextureFormat.RGB24) Array.Fill(m_Pixels32, new Color32(0, 0, 0, 255));
         }
 
         internal override void Resize(int w, int h)
