@@ -17,6 +17,7 @@ namespace UnityEngine
         internal object m_WaitFor;
         internal float m_ResumeAt;
         internal int m_YieldFrame;
+        internal long m_YieldOrder;
         internal bool m_YieldedInEndPhase;
         internal List<Coroutine> m_Waiters;
         internal Coroutine() { }
@@ -76,6 +77,7 @@ namespace UnityEngine
 
         static List<Coroutine> s_Active = new List<Coroutine>();
         static bool s_InEndPhase;
+        static long s_YieldCount;
 
         internal static void Reset() { s_Active = new List<Coroutine>(); s_InEndPhase = false; }
 
@@ -96,8 +98,7 @@ namespace UnityEngine
 
         static void Advance(Coroutine c)
         {
-            // A routine's next step is queued when it yields, so the routines resumed first next frame are those that yielded first.
-            if (s_Active.Remove(c)) s_Active.Add(c);
+            IEnumerator pushed = null; // a nested routine entered in this step that has not yielded yet
             while (!c.m_Done)
             {
                 var top = c.m_Stack.Peek();
@@ -109,10 +110,13 @@ namespace UnityEngine
                 {
                     c.m_Stack.Pop();
                     if (c.m_Stack.Count == 0) { Finish(c); ResumeWaiters(c); return; }
+                    // A nested routine that ends without ever yielding hands its parent on a frame later.
+                    if (ReferenceEquals(top, pushed)) { c.m_YieldFrame = Time.frameCount; c.m_YieldOrder = ++s_YieldCount; c.m_YieldedInEndPhase = s_InEndPhase; c.m_Wait = Wait.NextFrame; return; }
                     continue;
                 }
                 object y = top.Current;
                 c.m_YieldFrame = Time.frameCount;
+                c.m_YieldOrder = ++s_YieldCount;
                 c.m_YieldedInEndPhase = s_InEndPhase;
                 switch (y)
                 {
@@ -127,7 +131,7 @@ namespace UnityEngine
                     case AsyncOperation op:
                         if (op.isDone) continue;
                         c.m_Wait = Wait.Async; c.m_WaitFor = op; return;
-                    case IEnumerator nested: c.m_Stack.Push(nested); continue;
+                    case IEnumerator nested: c.m_Stack.Push(nested); if (!(nested is CustomYieldInstruction)) pushed = nested; continue;
                     default: c.m_Wait = Wait.NextFrame; return;
                 }
             }
@@ -156,7 +160,10 @@ namespace UnityEngine
         internal static void Tick(bool endOfFrame)
         {
             s_InEndPhase = endOfFrame;
+            // A routine's next step is queued when it yields, so the routines resumed first next frame are those that yielded
+            // first (a routine started inside another's step, and yielding before it, goes on before it).
             var snapshot = s_Active.ToArray();
+            Array.Sort(snapshot, (a, b) => a.m_YieldOrder.CompareTo(b.m_YieldOrder));
             int frame = Time.frameCount;
             foreach (var c in snapshot)
             {
