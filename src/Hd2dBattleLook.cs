@@ -40,6 +40,8 @@ public class Hd2dBattleLook : MonoBehaviour
     private SpriteRenderer backdrop;
     private Camera battleCamera;
     private Camera environmentCamera;
+    // The environment camera's post effect material, which PrepareRender hands the sun.
+    private Material postMaterial;
     private SpriteRenderer set;
     private SpriteRenderer foreground;
     private Hd2dLook look;
@@ -168,7 +170,7 @@ public class Hd2dBattleLook : MonoBehaviour
             environmentCamera = cameraObject.AddComponent<Camera>();
             Hd2dPostEffect post = cameraObject.AddComponent<Hd2dPostEffect>();
             post.Owner = this;
-            post.Material = new Material(Shader.Find("Hidden/Hd2d Post")) { name = "HD-2D Post" };
+            post.Material = postMaterial = new Material(Shader.Find("Hidden/Hd2d Post")) { name = "HD-2D Post" };
         }
         environmentCamera.enabled = true;
         environmentCamera.orthographic = false;
@@ -381,9 +383,8 @@ public class Hd2dBattleLook : MonoBehaviour
             environmentCamera.transform.position = new Vector3(center.x + slide + sway, center.y, center.z - distance);
             environmentCamera.transform.rotation = Quaternion.identity;
             // The sun keeps its spot on the art: past 16:9 the frame adds bars, not art.
-            Material post = environmentCamera.GetComponent<Hd2dPostEffect>()?.Material;
-            if (post != null && look != null)
-                post.SetVector("_Hd2dSun", new Vector4(0.5f + (look.SunPosition.x - 0.5f) * FrameWidth(aspect),
+            if (postMaterial != null && look != null)
+                postMaterial.SetVector("_Hd2dSun", new Vector4(0.5f + (look.SunPosition.x - 0.5f) * FrameWidth(aspect),
                     look.SunPosition.y, look.HasSun ? 1f : 0f, 0f));
         }
     }

@@ -110,11 +110,10 @@ namespace UnityEngine
                 {
                     c.m_Stack.Pop();
                     if (c.m_Stack.Count == 0) { Finish(c); ResumeWaiters(c); return; }
-                    // A nested routine that ends without ever yielding hands its parent on a frame later.
-                    if (ReferenceEquals(top, pushed)) { c.m_YieldFrame = Time.frameCount; c.m_YieldOrder = ++s_YieldCount; c.m_YieldedInEndPhase = s_InEndPhase; c.m_Wait = Wait.NextFrame; return; }
-                    continue;
+                    // A nested routine that ends without ever yielding hands its parent on a frame later, as a null yield does.
+                    if (!ReferenceEquals(top, pushed)) continue;
                 }
-                object y = top.Current;
+                object y = moved ? top.Current : null;
                 c.m_YieldFrame = Time.frameCount;
                 c.m_YieldOrder = ++s_YieldCount;
                 c.m_YieldedInEndPhase = s_InEndPhase;
