@@ -21,14 +21,17 @@ function encounter.bark(unit, text, opts)
     return unit:bark(text, opts)
 end
 
--- Barks one after another; returns how long they show in all.
+-- Barks one after another; returns how long they show in all. A bark goes on the first frame
+-- past its length, up to a frame (a third of a second at most) late, so the next waits that beat.
+local chatterBeat = 1 / 3
 function encounter.chatter(lines)
     local total = 0
-    for _, line in ipairs(lines) do
+    for i, line in ipairs(lines) do
         local opts = {}
         for k, v in pairs(line[3] or {}) do opts[k] = v end
-        opts.delay = (opts.delay or 0) + total
-        total = total + encounter.bark(line[1], line[2], opts)
+        opts.delay = (opts.delay or 0) + total + (i > 1 and chatterBeat or 0)
+        -- A bark's length counts its delay, so it is the new total.
+        total = math.max(total, encounter.bark(line[1], line[2], opts))
     end
     return total
 end
