@@ -57,6 +57,11 @@ namespace UnityEngine
         // An 8-bit RGBA PNG: each row after a filter byte of 0 (none), deflated by zlib.
         static byte[] Png(Color32[] pixels, int w, int h)
         {
+            // An image of one colour (every screenshot here, as nothing is drawn) is deflated once
+            // per size and colour, so a screenshot frame runs no longer than the frames around it.
+            var words = MemoryMarshal.Cast<Color32, uint>(pixels.AsSpan(0, w * h));
+            var one = words.Length > 0 && words.IndexOfAnyExcept(words[0]) < 0 ? (w, h, words[0]) : default;
+            if (one != default && OneColour.TryGetValue(one, out byte[] known)) return (byte[])known.Clone();
             var data = new MemoryStream();
             using (var z = new ZLibStream(data, CompressionLevel.Fastest, true))
                 for (int y = 0; y < h; y++) { z.WriteByte(0); z.Write(MemoryMarshal.AsBytes(pixels.AsSpan((h - 1 - y) * w, w))); }
@@ -66,8 +71,11 @@ namespace UnityEngine
                 (byte)(h >> 24), (byte)(h >> 16), (byte)(h >> 8), (byte)h, 8, 6, 0, 0, 0 });
             Chunk(file, "IDAT", data.ToArray());
             Chunk(file, "IEND", Array.Empty<byte>());
+            if (one != default) OneColour[one] = file.ToArray();
             return file.ToArray();
         }
+
+        static readonly System.Collections.Generic.Dictionary<(int, int, uint), byte[]> OneColour = new System.Collections.Generic.Dictionary<(int, int, uint), byte[]>();
 
         // The CRC-32 of each byte value, so a byte costs one look-up rather than eight shifts.
         static readonly uint[] CrcOfByte = Enumerable.Range(0, 256).Select(n =>
