@@ -116,6 +116,7 @@ namespace UnityEngine
                 object y = moved ? top.Current : null;
                 c.m_YieldFrame = Time.frameCount;
                 c.m_YieldOrder = ++s_YieldCount;
+                c.m_ResumeAt = Time.time;
                 c.m_YieldedInEndPhase = s_InEndPhase;
                 switch (y)
                 {
@@ -159,10 +160,11 @@ namespace UnityEngine
         internal static void Tick(bool endOfFrame)
         {
             s_InEndPhase = endOfFrame;
-            // A routine's next step is queued when it yields, so the routines resumed first next frame are those that yielded
-            // first (a routine started inside another's step, and yielding before it, goes on before it).
+            // A routine's next step is queued when it yields, for the time it is due (a wait for seconds when they are up), so
+            // routines go on in the order they came due, those due together in the order they yielded (a routine started
+            // inside another's step, and yielding before it, goes on before it).
             var snapshot = s_Active.ToArray();
-            Array.Sort(snapshot, (a, b) => a.m_YieldOrder.CompareTo(b.m_YieldOrder));
+            Array.Sort(snapshot, (a, b) => a.m_ResumeAt != b.m_ResumeAt ? a.m_ResumeAt.CompareTo(b.m_ResumeAt) : a.m_YieldOrder.CompareTo(b.m_YieldOrder));
             int frame = Time.frameCount;
             foreach (var c in snapshot)
             {
