@@ -71,6 +71,9 @@ namespace UnityEngine
             }
         }
 
+        // Alive with its own flag on, whatever its parents: for walks that have checked the parents already.
+        internal bool SelfLive => !m_Destroyed && m_ActiveSelf;
+
         public Scene scene => new Scene(m_Transform.root.m_GameObject.m_SceneHandle);
 
         public void SetActive(bool value)
@@ -172,7 +175,7 @@ namespace UnityEngine
         // The caller has checked this object's parents, so only its own active flag is left to check.
         void CollectInChildren<T>(bool includeInactive, List<T> results)
         {
-            if (!includeInactive && (m_Destroyed || !m_ActiveSelf)) return;
+            if (!includeInactive && !SelfLive) return;
             foreach (var c in m_Components) if (c is T t && IsAlive(c)) results.Add(t);
             var children = m_Transform.m_Children;
             for (int i = 0; i < children.Count; i++)

@@ -102,7 +102,7 @@ namespace UnityEngine.UI
         {
             // Below the canvas the parents are known to be active, so only the object's own flag is left to check.
             var go = t.gameObject;
-            if (isCanvasRoot ? !go.activeInHierarchy : go.m_Destroyed || !go.m_ActiveSelf) return;
+            if (isCanvasRoot ? !go.activeInHierarchy : !go.SelfLive) return;
             if (!isCanvasRoot)
             {
                 var nested = t.GetComponent<Canvas>();
