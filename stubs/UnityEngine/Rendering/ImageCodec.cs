@@ -3,6 +3,7 @@
 // platform's zlib (a screenshot in a frame costs milliseconds, as the engine's own does). A texture keeps
 // its bottom row first, a file its top row first, so rows are turned over on the way in and out.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -75,7 +76,7 @@ namespace UnityEngine
             return file.ToArray();
         }
 
-        static readonly System.Collections.Generic.Dictionary<(int, int, uint), byte[]> OneColour = new System.Collections.Generic.Dictionary<(int, int, uint), byte[]>();
+        static readonly Dictionary<(int, int, uint), byte[]> OneColour = new Dictionary<(int, int, uint), byte[]>();
 
         // The CRC-32 of each byte value, so a byte costs one look-up rather than eight shifts.
         static readonly uint[] CrcOfByte = Enumerable.Range(0, 256).Select(n =>
