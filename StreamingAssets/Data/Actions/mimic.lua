@@ -7,5 +7,7 @@ return {
             local entry = history[i]
             if entry.ally and entry.type ~= "consumable" and entry.id ~= "pass_turn" and entry.id ~= "ohandattack" then return entry end
         end
-    end
+    end,
+    -- With nothing to copy (the menu greys it out then, a simulation's random pick may not), the turn simply ends.
+    onExecute = function(a) end
 }
