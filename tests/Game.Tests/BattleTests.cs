@@ -172,6 +172,25 @@ public class BattleTests
         }
     }
 
+    [Fact]
+    public void MimicWithNothingToCopyIsGreyedOutAndPickedAnywayEndsTheTurn()
+    {
+        var errors = new System.Collections.Generic.List<string>();
+        StartRun(errors);
+        EnterFirstFight();
+        WaitForTurn();
+        var bc = BattleController.Instance;
+        var hero = bc.currentUnit;
+        var mimic = hero.GetOrCreateActionInstance("mimic");
+        Assert.False(LuaCombatRules.EvaluateCanCast(hero, mimic));
+
+        // As a batch run's random pick takes it, past the menu: the turn passes and the fight goes on.
+        bc.BeginActionSelection(mimic);
+        Assert.True(Until(() => !PlayerTurn));
+        Assert.True(WaitForTurn());
+        Assert.Empty(errors);
+    }
+
     // ---- as a player ----
 
     static void Attack()
