@@ -29,4 +29,21 @@ public class BattleSimTests
         Assert.Contains(rows.Skip(1), r => r.Split(',')[1] == "True" && int.Parse(r.Split(',')[3]) > 0);
         Assert.All(runner.Results, r => Assert.Equal(r.Victory, r.SurvivingPlayers > 0));
     }
+
+    [Fact]
+    public void TheBatchRunsPartyComesWithTheLevelsAndJobLevelsOfItsFloors()
+    {
+        GameRun.Boot();
+        var runner = new GameObject("HeadlessBattleRunner").AddComponent<HeadlessBattleRunner>();
+        runner.battleCount = 1;
+        runner.useFixedSeed = true;
+        runner.seedValue = 7;
+
+        // The first fight has begun with the floor-nine party and nothing won yet.
+        Assert.True(GameRun.Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
+        var members = ExpeditionState.Instance.party.PartyMembers;
+        Assert.Equal(4, members.Count);
+        Assert.All(members, m => Assert.True(m.Level > 1 && m.currentJob.jobLevel > 1,
+            $"{m.Name}: level {m.Level}, job level {m.currentJob.jobLevel}"));
+    }
 }
