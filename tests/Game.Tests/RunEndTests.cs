@@ -152,17 +152,32 @@ public class RunEndTests
         var player = UnityEngine.Object.FindObjectOfType<RoomPlayerController>();
         Vector2Int Cell() => (Vector2Int)field.collisionTilemap.WorldToCell(player.transform.position);
         int start = field.GetRoomIndexFromMap(Cell());
-        var path = PathToAnotherRoom(field, Cell(), start);
-        Assert.NotNull(path);
-        foreach (Vector2Int step in path)
-        {
-            Vector2Int d = step - Cell();
-            Input.HeldAxes["Horizontal"] = d.x;
-            Input.HeldAxes["Vertical"] = d.y;
-            Assert.True(Until(() => Cell() == step && !player.isMoving, 120), "stuck at " + Cell());
-        }
-        Input.HeldAxes.Clear();
+        Walk(field, player, c => field.GetRoomIndexFromMap(c) != start
+            && field.mapRooms.Any(r => new RectInt(r.x, r.y, r.width, r.height).Contains(c)));
         Assert.NotEqual(start, field.GetRoomIndexFromMap(Cell()));
+
+        // Out through the exit room's door: the floor leads on to the recruit rooms, stitched with their exits,
+        WalkOnto("exit");
+        Assert.Equal("recruit_room", ExpeditionState.Instance.currentFloor.roomIds[0]);
+        Assert.Equal(1, ExpeditionState.Instance.GetExpeditionVars("recruit_room_visits").Number);
+        // whose doors lead on to the next floor.
+        WalkOnto("exit");
+        Assert.Equal(2, ExpeditionState.Instance.currentFloorNumber);
+        Assert.DoesNotContain("recruit_room", ExpeditionState.Instance.currentFloor.roomIds);
+    }
+
+    [Fact]
+    public void TheInnRoomsDoorOpensTheBarAndTheBarsDoorLeadsOnToTheNextFloor()
+    {
+        StartRun();
+        Console("loadroom inn_room");
+        Assert.True(Until(() => FieldSceneLoader.Instance != null && FieldSceneLoader.Instance.IsReady));
+
+        WalkOnto("exit");
+        Assert.NotNull(ExpeditionState.Instance.generatedMap);
+        WalkOnto("bar_exit");
+        Assert.Equal(1, ExpeditionState.Instance.currentFloorNumber);
+        Assert.Equal("_stitched_floor", ExpeditionState.Instance.customEditorMap);
     }
 
     [Fact]
@@ -280,27 +295,44 @@ public class RunEndTests
     static string ConsoleLog() =>
         DebugConsole.Instance.GetComponentsInChildren<TMPro.TMP_Text>().Single(t => t.name == "Log").text;
 
-    /// The cells, in order, from one cell to the nearest walkable cell of another room.
-    static List<Vector2Int> PathToAnotherRoom(FloorController field, Vector2Int from, int room)
+    /// Walks the player onto the room's object of that id and waits for the field it leads to.
+    static void WalkOnto(string objectId)
     {
+        var (field, loader) = (FloorController.Instance, FieldSceneLoader.Instance);
+        Walk(field, UnityEngine.Object.FindObjectOfType<RoomPlayerController>(),
+            c => field.roomObjects.Any(o => o.Header.Id == objectId && o.x == c.x && o.y == c.y));
+        Assert.True(Until(() => FieldSceneLoader.Instance != loader && FieldSceneLoader.Instance != null
+                                && FieldSceneLoader.Instance.IsReady));
+    }
+
+    /// Walks the player, a cell a step, to the nearest open cell that is the goal, around the room's other objects.
+    static void Walk(FloorController field, RoomPlayerController player, Func<Vector2Int, bool> goal)
+    {
+        Vector2Int Cell() => (Vector2Int)field.collisionTilemap.WorldToCell(player.transform.position);
         bool Open(Vector2Int c) => field.groundTilemaps.Any(t => t.HasTile((Vector3Int)c))
-            && !field.collisionTilemaps.Any(t => t.HasTile((Vector3Int)c)) && field.IsCellWalkable(c.x, c.y);
-        var came = new Dictionary<Vector2Int, Vector2Int> { [from] = from };
-        var todo = new Queue<Vector2Int>(new[] { from });
-        while (todo.Count > 0)
+            && !field.collisionTilemaps.Any(t => t.HasTile((Vector3Int)c)) && field.IsCellWalkable(c.x, c.y)
+            && (goal(c) || !field.roomObjects.Any(o => o.x == c.x && o.y == c.y));
+        var came = new Dictionary<Vector2Int, Vector2Int> { [Cell()] = Cell() };
+        var todo = new Queue<Vector2Int>(new[] { Cell() });
+        var path = new List<Vector2Int>();
+        while (todo.Count > 0 && path.Count == 0)
         {
             Vector2Int c = todo.Dequeue();
-            if (field.mapRooms.Select(r => new RectInt(r.x, r.y, r.width, r.height)).ToList()
-                    .FindIndex(r => r.Contains(c)) is int i && i >= 0 && i != room)
-            {
-                var path = new List<Vector2Int>();
-                for (; c != from; c = came[c]) path.Insert(0, c);
-                return path;
-            }
-            foreach (var n in new[] { c + Vector2Int.up, c + Vector2Int.down, c + Vector2Int.left, c + Vector2Int.right })
-                if (!came.ContainsKey(n) && Open(n)) { came[n] = c; todo.Enqueue(n); }
+            if (goal(c))
+                for (; c != came[c]; c = came[c]) path.Insert(0, c);
+            else
+                foreach (var n in new[] { c + Vector2Int.up, c + Vector2Int.down, c + Vector2Int.left, c + Vector2Int.right })
+                    if (!came.ContainsKey(n) && Open(n)) { came[n] = c; todo.Enqueue(n); }
         }
-        return null;
+        Assert.NotEmpty(path);
+        foreach (Vector2Int step in path)
+        {
+            Vector2Int d = step - Cell();
+            Input.HeldAxes["Horizontal"] = d.x;
+            Input.HeldAxes["Vertical"] = d.y;
+            Assert.True(Until(() => Cell() == step && !player.isMoving, 120), "stuck at " + Cell());
+        }
+        Input.HeldAxes.Clear();
     }
 
 }

@@ -1,2 +1,2 @@
--- A quiet room to rest in.
+-- A quiet room at the inn, where jobs can be changed; its door leads down to the bar.
 return {}
