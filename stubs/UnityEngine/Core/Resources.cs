@@ -67,6 +67,15 @@ namespace UnityEngine
             return p;
         }
 
+        // MoonSharp's script loader reads every TextAsset under its scripts folder through this.
+        public static Object[] LoadAll(string path, Type systemTypeInstance)
+        {
+            string prefix = Norm(path) + "/";
+            return s_Objects.Where(p => p.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
+                                        && systemTypeInstance.IsInstanceOfType(p.Value) && Object.IsAlive(p.Value))
+                            .Select(p => p.Value).ToArray();
+        }
+
         internal static IEnumerable<Object> AllRegistered() => s_Objects.Values.Where(o => Object.IsAlive(o) && !(o is GameObject)).ToList();
 
         internal static void ResetAll()

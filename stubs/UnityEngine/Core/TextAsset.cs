@@ -3,4 +3,8 @@
 // finds no scripts there and the game's own script loader serves them.
 namespace UnityEngine
 {
+    public class TextAsset : Object
+    {
+        public string text { get; set; } = "";
+    }
 }
