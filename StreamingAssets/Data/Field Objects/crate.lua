@@ -1,0 +1,2 @@
+-- A crate only stands in the way (blocksMovement); nothing happens when it is touched.
+return {}
