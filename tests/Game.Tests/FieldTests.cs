@@ -132,6 +132,44 @@ public class FieldTests
         Assert.True(ScreenHost.IsFront(GameScreen.Map));
     }
 
+    [Fact]
+    public void TheRecruitRoomsRecruitIsTalkedToAndDeclinedThenTakenAndJoinsTheParty()
+    {
+        StartRun();
+        var party = ExpeditionState.Instance.party.PartyMembers;
+        Console("loadroom recruit_room");
+        Assert.True(GameRun.Until(() => FieldSceneLoader.Instance != null && FieldSceneLoader.Instance.IsReady));
+        var recruit = FloorController.Instance.roomObjects.Single(o => o.Header.Id == "recruit");
+
+        // Up from the spawn (6, 5): one step, then the recruit at (6, 7) stands in the way; Confirm talks.
+        Input.HeldAxes["Vertical"] = 1;
+        GameRun.Frames(60);
+        Input.HeldAxes.Clear();
+        GameRun.Frames(10);
+        Press(KeyBindingManager.GameAction.Confirm, 30);
+        Assert.True(RecruitMenuController.Instance.IsShowing);
+        string offered = RecruitMenu.Instance.GetComponentsInChildren<TMPro.TMP_Text>().First(t => t.name == "Name").text;
+
+        // Declined, the recruit stays; talked to again and taken, the one offered joins and leaves the room.
+        Press(KeyBindingManager.GameAction.Cancel, 30);
+        Assert.Single(party);
+        Assert.Contains(recruit, FloorController.Instance.roomObjects);
+        Press(KeyBindingManager.GameAction.Confirm, 30);
+        Press(KeyBindingManager.GameAction.Confirm, 30);
+        Assert.Equal(2, party.Count);
+        Assert.Equal((offered, (string)recruit.Data["jobId"]), (party[1].Name, party[1].currentJob.jobId));
+        Assert.DoesNotContain(recruit, FloorController.Instance.roomObjects);
+    }
+
     static int Held(string id) =>
         ExpeditionState.Instance.Inventory.GetAll().Where(s => s.itemId == id).Sum(s => s.count);
+
+    /// Runs one line in the developer console, as its start-command list does.
+    static void Console(string line)
+    {
+        var console = DebugConsole.Instance;
+        typeof(DebugConsole).GetField("startCommands", System.Reflection.BindingFlags.Instance |
+            System.Reflection.BindingFlags.NonPublic).SetValue(console, new System.Collections.Generic.List<string> { line });
+        console.RunStartCommands();
+    }
 }
