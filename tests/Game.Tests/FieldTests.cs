@@ -163,13 +163,4 @@ public class FieldTests
 
     static int Held(string id) =>
         ExpeditionState.Instance.Inventory.GetAll().Where(s => s.itemId == id).Sum(s => s.count);
-
-    /// Runs one line in the developer console, as its start-command list does.
-    static void Console(string line)
-    {
-        var console = DebugConsole.Instance;
-        typeof(DebugConsole).GetField("startCommands", System.Reflection.BindingFlags.Instance |
-            System.Reflection.BindingFlags.NonPublic).SetValue(console, new System.Collections.Generic.List<string> { line });
-        console.RunStartCommands();
-    }
 }

@@ -68,6 +68,15 @@ static class GameRun
         Frames(frames);
     }
 
+    /// Runs one line in the developer console, as its start-command list does.
+    public static void Console(string line)
+    {
+        var console = DebugConsole.Instance;
+        typeof(DebugConsole).GetField("startCommands", System.Reflection.BindingFlags.Instance |
+            System.Reflection.BindingFlags.NonPublic).SetValue(console, new System.Collections.Generic.List<string> { line });
+        console.RunStartCommands();
+    }
+
     public static bool Until(System.Func<bool> done, int frames = 3000)
     {
         for (int i = 0; i < frames && !done(); i++) Frames(1);

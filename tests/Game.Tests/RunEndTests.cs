@@ -251,15 +251,6 @@ public class RunEndTests
 
     // ---- as a player ----
 
-    /// Runs one line in the developer console, as its start-command list does.
-    static void Console(string line)
-    {
-        var console = DebugConsole.Instance;
-        typeof(DebugConsole).GetField("startCommands", System.Reflection.BindingFlags.Instance |
-            System.Reflection.BindingFlags.NonPublic).SetValue(console, new List<string> { line });
-        console.RunStartCommands();
-    }
-
     /// Presses a key on the next frame: the console reads its keys straight from the keyboard.
     static void Key(KeyCode key)
     {
