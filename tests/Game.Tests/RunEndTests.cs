@@ -118,18 +118,75 @@ public class RunEndTests
     public void AFightStartedInAFieldRoomOpensEndsAndTheRoomComesBack()
     {
         StartRun();
+        var core = LuaEnvironment.Instance.CoreScript.Globals.Get("core").Table;
+        try
+        {
+            LuaEnvironment.Instance.CoreScript.DoString("core.onRoomCleared = function(room) cleared_room = room end");
+            Console("loadroom elite_room");
+            Assert.True(Until(() => FieldSceneLoader.Instance != null && FieldSceneLoader.Instance.IsReady));
+
+            // The room's foe, an elite of the floor, waits while the player is far off and comes on a cell a step
+            // once they are two cells or less apart.
+            var foe = FloorController.Instance.roomObjects.Single(o => o.isFormation);
+            Assert.Contains(foe.Data["formationId"], new object[] { "storm_eagle", "sting_chameleon", "flame_mammoth" });
+            Walk(Vector2Int.right);
+            Walk(Vector2Int.right);
+            Walk(Vector2Int.right);
+            Assert.Equal((9, 8), (foe.x, foe.y));
+            Walk(Vector2Int.up);
+            Assert.Equal((9, 7), (foe.x, foe.y));
+
+            // Walking into it opens its fight.
+            Walk(Vector2Int.up);
+            Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
+            Assert.Equal(foe.Data["formationId"], ExpeditionState.Instance.currentFormation);
+            Assert.False(GameRun.Find("Field") != null);
+            // While the fight goes on, the room it was met in doesn't count as cleared.
+            GameRun.Frames(60);
+            Assert.True(LuaEnvironment.Instance.CoreScript.Globals.Get("cleared_room").IsNil());
+            foreach (var enemy in BattleController.Instance.enemyUnits.ToList()) BattleController.Instance.KillUnit(enemy);
+
+            // The victory's pages are confirmed; the room is shown again with the player in it, the foe gone, and it
+            // counts as cleared.
+            Assert.True(Until(() => { KeyBindingManager.Instance.InjectPress(Action.Confirm);
+                                      return !ScreenHost.IsOpen(GameScreen.Battle) && GameRun.Find("Field") != null; }));
+            Assert.NotNull(GameRun.Find("Player"));
+            Assert.DoesNotContain(FloorController.Instance.roomObjects, o => o.isFormation);
+            Assert.True(Until(() => LuaEnvironment.Instance.CoreScript.Globals.Get("cleared_room").CastToNumber() == 0));
+        }
+        finally
+        {
+            core.Set("onRoomCleared", MoonSharp.Interpreter.DynValue.Nil);
+            LuaEnvironment.Instance.CoreScript.Globals.Remove("cleared_room");
+        }
+    }
+
+    [Fact]
+    public void SpikesThatAreUpHurtThePartyTimedSpikesGoUpEveryOtherStepAndFoesWalkAroundSpikes()
+    {
+        StartRun();
         Console("loadroom elite_room");
         Assert.True(Until(() => FieldSceneLoader.Instance != null && FieldSceneLoader.Instance.IsReady));
+        var foe = FloorController.Instance.roomObjects.Single(o => o.isFormation);
+        LuaEnvironment.Instance.CoreScript.DoString(
+            "SpawnFieldObject('timed_spikes', 7, 5, '', '', nil) SpawnFieldObject('spikes', 8, 8, '', '', nil)");
+        var party = ExpeditionState.Instance.party.PartyMembers;
+        var full = party.Select(m => m.CurrHP).ToList();
 
-        Console("battle slime_pair");
-        Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
-        Assert.False(GameRun.Find("Field") != null);
-        foreach (var enemy in BattleController.Instance.enemyUnits.ToList()) BattleController.Instance.KillUnit(enemy);
+        // The first step lands on the timed spikes while they are down; the second puts them up, and back on them
+        // each member loses a tenth of their max HP.
+        Walk(Vector2Int.right);
+        Assert.Equal(full, party.Select(m => m.CurrHP).ToList());
+        Walk(Vector2Int.left);
+        Walk(Vector2Int.right);
+        Assert.Equal(party.Select((m, i) => (float)Math.Floor(full[i] - (double)m.GetFinalStat("maxhp") / 10)),
+                     party.Select(m => m.CurrHP));
 
-        // The victory's pages are confirmed; the room is shown again with the player in it.
-        Assert.True(Until(() => { KeyBindingManager.Instance.InjectPress(Action.Confirm);
-                                  return !ScreenHost.IsOpen(GameScreen.Battle) && GameRun.Find("Field") != null; }));
-        Assert.NotNull(GameRun.Find("Player"));
+        // Two cells off the foe, whose way across is spiked, it comes on the other way.
+        Walk(Vector2Int.right);
+        Walk(Vector2Int.up);
+        Walk(Vector2Int.up);
+        Assert.Equal((9, 7), (foe.x, foe.y));
     }
 
     [Fact]
@@ -279,6 +336,21 @@ public class RunEndTests
 
     static string ConsoleLog() =>
         DebugConsole.Instance.GetComponentsInChildren<TMPro.TMP_Text>().Single(t => t.name == "Log").text;
+
+    /// Holds the walk axes until the player has stepped one cell that way, and waits for the step to end (or for the
+    /// field to go, when the step has opened a fight).
+    static void Walk(Vector2Int d)
+    {
+        var field = FloorController.Instance;
+        var player = UnityEngine.Object.FindObjectOfType<RoomPlayerController>();
+        Vector2Int Cell() => (Vector2Int)field.collisionTilemap.WorldToCell(player.transform.position);
+        Vector2Int to = Cell() + d;
+        Input.HeldAxes["Horizontal"] = d.x;
+        Input.HeldAxes["Vertical"] = d.y;
+        Assert.True(Until(() => Cell() == to, 120), "stuck at " + Cell());
+        Input.HeldAxes.Clear();
+        Assert.True(Until(() => !player.isMoving || !player.gameObject.activeInHierarchy, 120));
+    }
 
     /// The cells, in order, from one cell to the nearest walkable cell of another room.
     static List<Vector2Int> PathToAnotherRoom(FloorController field, Vector2Int from, int room)
