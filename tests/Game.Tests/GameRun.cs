@@ -28,9 +28,10 @@ static class GameRun
         // The profile is read once a process; each test starts from its own fresh one.
         typeof(ProfileService).GetMethod("ReloadForTests", System.Reflection.BindingFlags.Static |
             System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
-        // A fresh program: the session's auto-battle toggle starts off, no seed is pending, and
+        // A fresh program: the session's auto-battle toggle starts off, field foes move, no seed is pending, and
         // battles are presented on screen (a batch run cut short leaves its headless presenter).
         AutoBattle.Set(false);
+        FloorController.EnemyMovementEnabled = true;
         BattleController.PresenterOverride = null;
         BootstrapSettings.PendingSeed = null;
         Program.Register();

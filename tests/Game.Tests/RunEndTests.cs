@@ -125,18 +125,14 @@ public class RunEndTests
             Console("loadroom elite_room");
             Assert.True(Until(() => FieldSceneLoader.Instance != null && FieldSceneLoader.Instance.IsReady));
 
-            // The room's foe, an elite of the floor, waits while the player is far off and comes on a cell a step
-            // once they are two cells or less apart.
+            // The room's foe, an elite of the floor, comes on a cell a step, along its longer way first.
             var foe = FloorController.Instance.roomObjects.Single(o => o.isFormation);
             Assert.Contains(foe.Data["formationId"], new object[] { "storm_eagle", "sting_chameleon", "flame_mammoth" });
             Walk(Vector2Int.right);
-            Walk(Vector2Int.right);
-            Walk(Vector2Int.right);
-            Assert.Equal((9, 8), (foe.x, foe.y));
-            Walk(Vector2Int.up);
             Assert.Equal((9, 7), (foe.x, foe.y));
 
-            // Walking into it opens its fight.
+            // Meeting it opens its fight: a step more and it steps onto the player's next cell.
+            Walk(Vector2Int.right);
             Walk(Vector2Int.up);
             Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
             Assert.Equal(foe.Data["formationId"], ExpeditionState.Instance.currentFormation);
@@ -169,24 +165,20 @@ public class RunEndTests
         Assert.True(Until(() => FieldSceneLoader.Instance != null && FieldSceneLoader.Instance.IsReady));
         var foe = FloorController.Instance.roomObjects.Single(o => o.isFormation);
         LuaEnvironment.Instance.CoreScript.DoString(
-            "SpawnFieldObject('timed_spikes', 7, 5, '', '', nil) SpawnFieldObject('spikes', 8, 8, '', '', nil)");
+            "SpawnFieldObject('timed_spikes', 7, 5, '', '', nil) SpawnFieldObject('spikes', 9, 7, '', '', nil)");
         var party = ExpeditionState.Instance.party.PartyMembers;
         var full = party.Select(m => m.CurrHP).ToList();
 
-        // The first step lands on the timed spikes while they are down; the second puts them up, and back on them
-        // each member loses a tenth of their max HP.
+        // The first step lands on the timed spikes while they are down, and the foe, whose longer way is spiked,
+        // comes on the other way; the second puts them up, and back on them each member loses a tenth of their
+        // max HP.
         Walk(Vector2Int.right);
         Assert.Equal(full, party.Select(m => m.CurrHP).ToList());
+        Assert.Equal((8, 8), (foe.x, foe.y));
         Walk(Vector2Int.left);
         Walk(Vector2Int.right);
         Assert.Equal(party.Select((m, i) => (float)Math.Floor(full[i] - (double)m.GetFinalStat("maxhp") / 10)),
                      party.Select(m => m.CurrHP));
-
-        // Two cells off the foe, whose way across is spiked, it comes on the other way.
-        Walk(Vector2Int.right);
-        Walk(Vector2Int.up);
-        Walk(Vector2Int.up);
-        Assert.Equal((9, 7), (foe.x, foe.y));
     }
 
     [Fact]
