@@ -198,26 +198,22 @@ public class RunEndTests
 
         // The player walks, a cell a step, to the nearest cell of another room, past foes held still.
         Console("togglefieldmovement");
-        try
-        {
-            var field = FloorController.Instance;
-            var player = UnityEngine.Object.FindObjectOfType<RoomPlayerController>();
-            Vector2Int Cell() => (Vector2Int)field.collisionTilemap.WorldToCell(player.transform.position);
-            int start = field.GetRoomIndexFromMap(Cell());
-            WalkTo(c => field.GetRoomIndexFromMap(c) != start
-                && field.mapRooms.Any(r => new RectInt(r.x, r.y, r.width, r.height).Contains(c)));
-            Assert.NotEqual(start, field.GetRoomIndexFromMap(Cell()));
+        var field = FloorController.Instance;
+        var player = UnityEngine.Object.FindObjectOfType<RoomPlayerController>();
+        Vector2Int Cell() => (Vector2Int)field.collisionTilemap.WorldToCell(player.transform.position);
+        int start = field.GetRoomIndexFromMap(Cell());
+        WalkTo(c => field.GetRoomIndexFromMap(c) != start
+            && field.mapRooms.Any(r => new RectInt(r.x, r.y, r.width, r.height).Contains(c)));
+        Assert.NotEqual(start, field.GetRoomIndexFromMap(Cell()));
 
-            // Out through the exit room's door: the floor leads on to the recruit rooms, stitched with their exits,
-            WalkOnto("exit");
-            Assert.Equal("recruit_room", ExpeditionState.Instance.currentFloor.roomIds[0]);
-            Assert.Equal(1, ExpeditionState.Instance.GetExpeditionVars("recruit_room_visits").Number);
-            // whose doors lead on to the next floor.
-            WalkOnto("exit");
-            Assert.Equal(2, ExpeditionState.Instance.currentFloorNumber);
-            Assert.DoesNotContain("recruit_room", ExpeditionState.Instance.currentFloor.roomIds);
-        }
-        finally { FloorController.EnemyMovementEnabled = true; }
+        // Out through the exit room's door: the floor leads on to the recruit rooms, stitched with their exits,
+        WalkOnto("exit");
+        Assert.Equal("recruit_room", ExpeditionState.Instance.currentFloor.roomIds[0]);
+        Assert.Equal(1, ExpeditionState.Instance.GetExpeditionVars("recruit_room_visits").Number);
+        // whose doors lead on to the next floor.
+        WalkOnto("exit");
+        Assert.Equal(2, ExpeditionState.Instance.currentFloorNumber);
+        Assert.DoesNotContain("recruit_room", ExpeditionState.Instance.currentFloor.roomIds);
     }
 
     [Fact]
