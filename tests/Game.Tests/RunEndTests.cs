@@ -385,5 +385,4 @@ public class RunEndTests
         foreach (Vector2Int step in path)
             Walk(step - Cell());
     }
-
 }
