@@ -118,18 +118,67 @@ public class RunEndTests
     public void AFightStartedInAFieldRoomOpensEndsAndTheRoomComesBack()
     {
         StartRun();
+        var core = LuaEnvironment.Instance.CoreScript.Globals.Get("core").Table;
+        try
+        {
+            LuaEnvironment.Instance.CoreScript.DoString("core.onRoomCleared = function(room) cleared_room = room end");
+            Console("loadroom elite_room");
+            Assert.True(Until(() => FieldSceneLoader.Instance != null && FieldSceneLoader.Instance.IsReady));
+
+            // The room's foe, an elite of the floor, comes on a cell a step, along its longer way first.
+            var foe = FloorController.Instance.roomObjects.Single(o => o.isFormation);
+            Assert.Contains(foe.Data["formationId"], new object[] { "storm_eagle", "sting_chameleon", "flame_mammoth" });
+            Walk(Vector2Int.right);
+            Assert.Equal((9, 7), (foe.x, foe.y));
+
+            // Meeting it opens its fight: a step more and it steps onto the player's next cell.
+            Walk(Vector2Int.right);
+            Walk(Vector2Int.up);
+            Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
+            Assert.Equal(foe.Data["formationId"], ExpeditionState.Instance.currentFormation);
+            Assert.False(GameRun.Find("Field") != null);
+            // While the fight goes on, the room it was met in doesn't count as cleared.
+            GameRun.Frames(60);
+            Assert.True(LuaEnvironment.Instance.CoreScript.Globals.Get("cleared_room").IsNil());
+            foreach (var enemy in BattleController.Instance.enemyUnits.ToList()) BattleController.Instance.KillUnit(enemy);
+
+            // The victory's pages are confirmed; the room is shown again with the player in it, the foe gone, and it
+            // counts as cleared.
+            Assert.True(Until(() => { KeyBindingManager.Instance.InjectPress(Action.Confirm);
+                                      return !ScreenHost.IsOpen(GameScreen.Battle) && GameRun.Find("Field") != null; }));
+            Assert.NotNull(GameRun.Find("Player"));
+            Assert.DoesNotContain(FloorController.Instance.roomObjects, o => o.isFormation);
+            Assert.True(Until(() => LuaEnvironment.Instance.CoreScript.Globals.Get("cleared_room").CastToNumber() == 0));
+        }
+        finally
+        {
+            core.Set("onRoomCleared", MoonSharp.Interpreter.DynValue.Nil);
+            LuaEnvironment.Instance.CoreScript.Globals.Remove("cleared_room");
+        }
+    }
+
+    [Fact]
+    public void SpikesThatAreUpHurtThePartyTimedSpikesGoUpEveryOtherStepAndFoesWalkAroundSpikes()
+    {
+        StartRun();
         Console("loadroom elite_room");
         Assert.True(Until(() => FieldSceneLoader.Instance != null && FieldSceneLoader.Instance.IsReady));
+        var foe = FloorController.Instance.roomObjects.Single(o => o.isFormation);
+        LuaEnvironment.Instance.CoreScript.DoString(
+            "SpawnFieldObject('timed_spikes', 7, 5, '', '', nil) SpawnFieldObject('spikes', 9, 7, '', '', nil)");
+        var party = ExpeditionState.Instance.party.PartyMembers;
+        var full = party.Select(m => m.CurrHP).ToList();
 
-        Console("battle slime_pair");
-        Assert.True(Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
-        Assert.False(GameRun.Find("Field") != null);
-        foreach (var enemy in BattleController.Instance.enemyUnits.ToList()) BattleController.Instance.KillUnit(enemy);
-
-        // The victory's pages are confirmed; the room is shown again with the player in it.
-        Assert.True(Until(() => { KeyBindingManager.Instance.InjectPress(Action.Confirm);
-                                  return !ScreenHost.IsOpen(GameScreen.Battle) && GameRun.Find("Field") != null; }));
-        Assert.NotNull(GameRun.Find("Player"));
+        // The first step lands on the timed spikes while they are down, and the foe, whose longer way is spiked,
+        // comes on the other way; the second puts them up, and back on them each member loses a tenth of their
+        // max HP.
+        Walk(Vector2Int.right);
+        Assert.Equal(full, party.Select(m => m.CurrHP).ToList());
+        Assert.Equal((8, 8), (foe.x, foe.y));
+        Walk(Vector2Int.left);
+        Walk(Vector2Int.right);
+        Assert.Equal(party.Select((m, i) => (float)Math.Floor(full[i] - (double)m.GetFinalStat("maxhp") / 10)),
+                     party.Select(m => m.CurrHP));
     }
 
     [Fact]
@@ -147,22 +196,38 @@ public class RunEndTests
         Assert.Contains("elite_room", floor.roomIds);
         Assert.Contains("recruit_exit", floor.roomIds);
 
-        // The player walks, a cell a step, to the nearest cell of another room.
+        // The player walks, a cell a step, to the nearest cell of another room, past foes held still.
+        Console("togglefieldmovement");
         var field = FloorController.Instance;
         var player = UnityEngine.Object.FindObjectOfType<RoomPlayerController>();
         Vector2Int Cell() => (Vector2Int)field.collisionTilemap.WorldToCell(player.transform.position);
         int start = field.GetRoomIndexFromMap(Cell());
-        var path = PathToAnotherRoom(field, Cell(), start);
-        Assert.NotNull(path);
-        foreach (Vector2Int step in path)
-        {
-            Vector2Int d = step - Cell();
-            Input.HeldAxes["Horizontal"] = d.x;
-            Input.HeldAxes["Vertical"] = d.y;
-            Assert.True(Until(() => Cell() == step && !player.isMoving, 120), "stuck at " + Cell());
-        }
-        Input.HeldAxes.Clear();
+        WalkTo(c => field.GetRoomIndexFromMap(c) != start
+            && field.mapRooms.Any(r => new RectInt(r.x, r.y, r.width, r.height).Contains(c)));
         Assert.NotEqual(start, field.GetRoomIndexFromMap(Cell()));
+
+        // Out through the exit room's door: the floor leads on to the recruit rooms, stitched with their exits,
+        WalkOnto("exit");
+        Assert.Equal("recruit_room", ExpeditionState.Instance.currentFloor.roomIds[0]);
+        Assert.Equal(1, ExpeditionState.Instance.GetExpeditionVars("recruit_room_visits").Number);
+        // whose doors lead on to the next floor.
+        WalkOnto("exit");
+        Assert.Equal(2, ExpeditionState.Instance.currentFloorNumber);
+        Assert.DoesNotContain("recruit_room", ExpeditionState.Instance.currentFloor.roomIds);
+    }
+
+    [Fact]
+    public void TheInnRoomsDoorOpensTheBarAndTheBarsDoorLeadsOnToTheNextFloor()
+    {
+        StartRun();
+        Console("loadroom inn_room");
+        Assert.True(Until(() => FieldSceneLoader.Instance != null && FieldSceneLoader.Instance.IsReady));
+
+        WalkOnto("exit");
+        Assert.NotNull(ExpeditionState.Instance.generatedMap);
+        WalkOnto("bar_exit");
+        Assert.Equal(1, ExpeditionState.Instance.currentFloorNumber);
+        Assert.Equal("_stitched_floor", ExpeditionState.Instance.customEditorMap);
     }
 
     [Fact]
@@ -251,15 +316,6 @@ public class RunEndTests
 
     // ---- as a player ----
 
-    /// Runs one line in the developer console, as its start-command list does.
-    static void Console(string line)
-    {
-        var console = DebugConsole.Instance;
-        typeof(DebugConsole).GetField("startCommands", System.Reflection.BindingFlags.Instance |
-            System.Reflection.BindingFlags.NonPublic).SetValue(console, new List<string> { line });
-        console.RunStartCommands();
-    }
-
     /// Presses a key on the next frame: the console reads its keys straight from the keyboard.
     static void Key(KeyCode key)
     {
@@ -280,27 +336,53 @@ public class RunEndTests
     static string ConsoleLog() =>
         DebugConsole.Instance.GetComponentsInChildren<TMPro.TMP_Text>().Single(t => t.name == "Log").text;
 
-    /// The cells, in order, from one cell to the nearest walkable cell of another room.
-    static List<Vector2Int> PathToAnotherRoom(FloorController field, Vector2Int from, int room)
+    /// Holds the walk axes until the player has stepped one cell that way, and waits for the step to end (or for the
+    /// field to go, when the step has opened a fight).
+    static void Walk(Vector2Int d)
     {
-        bool Open(Vector2Int c) => field.groundTilemaps.Any(t => t.HasTile((Vector3Int)c))
-            && !field.collisionTilemaps.Any(t => t.HasTile((Vector3Int)c)) && field.IsCellWalkable(c.x, c.y);
-        var came = new Dictionary<Vector2Int, Vector2Int> { [from] = from };
-        var todo = new Queue<Vector2Int>(new[] { from });
-        while (todo.Count > 0)
-        {
-            Vector2Int c = todo.Dequeue();
-            if (field.mapRooms.Select(r => new RectInt(r.x, r.y, r.width, r.height)).ToList()
-                    .FindIndex(r => r.Contains(c)) is int i && i >= 0 && i != room)
-            {
-                var path = new List<Vector2Int>();
-                for (; c != from; c = came[c]) path.Insert(0, c);
-                return path;
-            }
-            foreach (var n in new[] { c + Vector2Int.up, c + Vector2Int.down, c + Vector2Int.left, c + Vector2Int.right })
-                if (!came.ContainsKey(n) && Open(n)) { came[n] = c; todo.Enqueue(n); }
-        }
-        return null;
+        var field = FloorController.Instance;
+        var player = UnityEngine.Object.FindObjectOfType<RoomPlayerController>();
+        Vector2Int Cell() => (Vector2Int)field.collisionTilemap.WorldToCell(player.transform.position);
+        Vector2Int to = Cell() + d;
+        Input.HeldAxes["Horizontal"] = d.x;
+        Input.HeldAxes["Vertical"] = d.y;
+        Assert.True(Until(() => Cell() == to, 120), "stuck at " + Cell());
+        Input.HeldAxes.Clear();
+        Assert.True(Until(() => !player.isMoving || !player.gameObject.activeInHierarchy, 120));
     }
 
+    /// Walks the player onto the room's object of that id and waits for the field it leads to.
+    static void WalkOnto(string objectId)
+    {
+        var (field, loader) = (FloorController.Instance, FieldSceneLoader.Instance);
+        WalkTo(c => field.roomObjects.Any(o => o.Header.Id == objectId && o.x == c.x && o.y == c.y));
+        Assert.True(Until(() => FieldSceneLoader.Instance != loader && FieldSceneLoader.Instance != null
+                                && FieldSceneLoader.Instance.IsReady));
+    }
+
+    /// Walks the player, a cell a step, to the nearest open cell that is the goal, around the room's other objects.
+    static void WalkTo(Func<Vector2Int, bool> goal)
+    {
+        var field = FloorController.Instance;
+        var player = UnityEngine.Object.FindObjectOfType<RoomPlayerController>();
+        Vector2Int Cell() => (Vector2Int)field.collisionTilemap.WorldToCell(player.transform.position);
+        bool Open(Vector2Int c) => field.groundTilemaps.Any(t => t.HasTile((Vector3Int)c))
+            && !field.collisionTilemaps.Any(t => t.HasTile((Vector3Int)c)) && field.IsCellWalkable(c.x, c.y)
+            && (goal(c) || !field.roomObjects.Any(o => o.x == c.x && o.y == c.y));
+        var came = new Dictionary<Vector2Int, Vector2Int> { [Cell()] = Cell() };
+        var todo = new Queue<Vector2Int>(new[] { Cell() });
+        var path = new List<Vector2Int>();
+        while (todo.Count > 0 && path.Count == 0)
+        {
+            Vector2Int c = todo.Dequeue();
+            if (goal(c))
+                for (; c != came[c]; c = came[c]) path.Insert(0, c);
+            else
+                foreach (var n in new[] { c + Vector2Int.up, c + Vector2Int.down, c + Vector2Int.left, c + Vector2Int.right })
+                    if (!came.ContainsKey(n) && Open(n)) { came[n] = c; todo.Enqueue(n); }
+        }
+        Assert.NotEmpty(path);
+        foreach (Vector2Int step in path)
+            Walk(step - Cell());
+    }
 }
