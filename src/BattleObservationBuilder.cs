@@ -96,10 +96,10 @@ public static class BattleObservationBuilder
         // With no current unit the action list stays empty rather than failing.
         if (bc.currentUnit != null)
         {
-            // Actions still cooling down are left out, so every listed option has Cooldown 0 or
-            // below.
+            // Actions still cooling down or refused by their canCast are left out, so every listed
+            // option has Cooldown 0 or below.
             obs.AvailableActions = bc.currentUnit.ActiveActions.Values
-                .Where(a => a.currentCooldown <= 0)
+                .Where(a => a.currentCooldown <= 0 && LuaCombatRules.EvaluateCanCast(bc.currentUnit, a))
                 .Select(a => new ActionOption
                 {
                     ActionId = a.Id,
@@ -127,9 +127,9 @@ public static class BattleObservationBuilder
         if (bc.currentAction != null)
         {
             obs.PendingActionId = bc.currentAction.Id;
-            // Only alive, selectable roster units that the pending action's targeting accepts as a
-            // hover target are offered.
-            obs.ValidTargets = BattleTargeting.AllAliveSelectable(bc.Roster)
+            // Only the battle's target candidates for the pending action that its targeting accepts
+            // as a hover target are offered.
+            obs.ValidTargets = bc.GetTargetCandidates(bc.currentAction)
                 .Where(u => bc.IsValidHoverTarget(u, bc.currentAction.Targeting))
                 .Select(u => new TargetOption
                 {

@@ -382,8 +382,9 @@ public class RandomBattlePolicy : IBattlePolicy
     public IEnumerator ChooseAction(IBattleState bc, BattleObservation observation, Action<ActionInstance> submit)
     {
         var unit = bc.currentUnit;
-        // A cooldown of zero or less counts as ready.
-        var cooledDown = unit.ActiveActions.Values.Where(a => a.currentCooldown <= 0).ToList();
+        // A cooldown of zero or less counts as ready; the action's canCast must also allow it, as in
+        // the command menu.
+        var cooledDown = unit.ActiveActions.Values.Where(a => a.currentCooldown <= 0 && LuaCombatRules.EvaluateCanCast(unit, a)).ToList();
         if (cooledDown.Count == 0)
         {
             // No usable action: submit nothing, and the turn stalls.
@@ -398,11 +399,11 @@ public class RandomBattlePolicy : IBattlePolicy
 
     public IEnumerator ChooseTarget(IBattleState bc, BattleObservation observation, Action<BattleUnit> submit)
     {
-        // Pick from the living, selectable units that the battle accepts as valid targets for the
-        // current action.
+        // Pick from the battle's own target candidates for the current action (remains for Corpse,
+        // the dead too for the dead-inclusive rules) that it accepts as valid targets.
         var action = bc.currentAction;
         if (action == null) { submit(null); yield break; }
-        var valid = BattleTargeting.AllAliveSelectable(bc.Roster)
+        var valid = bc.GetTargetCandidates(action)
             .Where(u => bc.IsValidHoverTarget(u, action.Targeting)).ToList();
         // With no valid target, null is submitted and the driver keeps asking while target
         // selection stays open.

@@ -21,5 +21,6 @@ public interface IBattleState
     Queue<ActionInstance> chargeQueue { get; }
     IReadOnlyList<BattleUnit> Roster { get; }
 
+    List<BattleUnit> GetTargetCandidates(ActionInstance action);
     bool IsValidHoverTarget(BattleUnit unit, TargetingRule rule);
 }

@@ -69,17 +69,17 @@ public class RemoteBattlePolicy : IBattlePolicy, IDisposable
         yield return RequestResponse(observation, r => response = r);
 
         ActionInstance chosen = null;
-        // An action counts only if the current unit has that id and its cooldown is zero or less.
-        // This is the same test the fallback uses.
+        // An action counts only if the current unit has that id, its cooldown is zero or less and its
+        // canCast allows it. This is the same test the fallback uses.
         if (response != null && !string.IsNullOrEmpty(response.ActionId))
             if (bc.currentUnit.ActiveActions.TryGetValue(response.ActionId, out var candidate) &&
-                candidate.currentCooldown <= 0)
+                candidate.currentCooldown <= 0 && LuaCombatRules.EvaluateCanCast(bc.currentUnit, candidate))
                 chosen = candidate;
 
         // If no action is usable, chosen stays null and null is submitted.
         if (chosen == null)
         {
-            var usable = bc.currentUnit.ActiveActions.Values.Where(a => a.currentCooldown <= 0).ToList();
+            var usable = bc.currentUnit.ActiveActions.Values.Where(a => a.currentCooldown <= 0 && LuaCombatRules.EvaluateCanCast(bc.currentUnit, a)).ToList();
             if (usable.Count > 0)
             {
                 chosen = usable[fallbackRng.Next(usable.Count)];
@@ -96,16 +96,16 @@ public class RemoteBattlePolicy : IBattlePolicy, IDisposable
         yield return RequestResponse(observation, r => response = r);
 
         BattleUnit chosen = null;
-        // The target must be alive and selectable, match the sent id, and pass the hover check for
-        // the current action's targeting.
+        // The target must be one of the battle's candidates for the current action, match the sent
+        // id, and pass the hover check for the action's targeting.
         if (response != null)
-            chosen = BattleTargeting.AllAliveSelectable(bc.Roster).FirstOrDefault(u =>
+            chosen = bc.GetTargetCandidates(bc.currentAction).FirstOrDefault(u =>
                 u.UnitID == response.TargetUnitId && bc.IsValidHoverTarget(u, bc.currentAction.Targeting));
 
         // If no unit qualifies, null is submitted.
         if (chosen == null)
         {
-            var valid = BattleTargeting.AllAliveSelectable(bc.Roster).Where(u => bc.IsValidHoverTarget(u, bc.currentAction.Targeting)).ToList();
+            var valid = bc.GetTargetCandidates(bc.currentAction).Where(u => bc.IsValidHoverTarget(u, bc.currentAction.Targeting)).ToList();
             if (valid.Count > 0)
             {
                 chosen = valid[fallbackRng.Next(valid.Count)];
