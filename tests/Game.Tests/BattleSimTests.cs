@@ -46,4 +46,27 @@ public class BattleSimTests
         Assert.All(members, m => Assert.True(m.Level > 1 && m.currentJob.jobLevel > 1,
             $"{m.Name}: level {m.Level}, job level {m.currentJob.jobLevel}"));
     }
+
+    [Fact]
+    public void ABatchFightBurstsTheCorpseOnTheFieldWithCorpseExplosionAndEnds()
+    {
+        GameRun.Boot();
+        // The singletons the runner stands up, on a seeded run's streams: the same party, jobs and
+        // sigils each time, and the same fight.
+        ScreenHost.EnsurePersistentData();
+        ExpeditionRNG.Initialize("corpse-explosion");
+        var runner = new GameObject("HeadlessBattleRunner").AddComponent<HeadlessBattleRunner>();
+        runner.battleCount = 1;
+        runner.useFixedSeed = true;
+        runner.seedValue = 7;
+        Assert.True(GameRun.Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
+
+        // One member falls and lies there; the others know Corpse Explosion, castable only while a
+        // corpse lies and aimed only at one. The policy picks it and aims it at the body.
+        GameRun.Console("killmember 0");
+        var bursts = BattleController.Instance.playerUnits.Where(p => p.IsAlive())
+            .Select(p => p.GetOrCreateActionInstance("corpse_explosion")).ToList();
+        Assert.True(GameRun.Until(() => runner.IsDone, 100000));
+        Assert.Contains(bursts, a => a.castsThisBattle > 0);
+    }
 }
