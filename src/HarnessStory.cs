@@ -451,7 +451,11 @@ public static class HarnessStory
         StorySwitch.SetEnabled(false);
         Story.ForceEnabled = true;
         var fightLines = new List<string>();
-        yield return HarnessFlows.FightHeadless(ctx, "four_soldiers_two_bulldogs", 20f, fightLines);
+        // Headless as the game's own runner fights: the headless presenter stands in for the
+        // display. Without it the fight is on the battle screen, where a fall or a win is told.
+        BattleController.PresenterOverride = new HeadlessBattlePresenter();
+        try { yield return HarnessFlows.FightHeadless(ctx, "four_soldiers_two_bulldogs", 20f, fightLines); }
+        finally { BattleController.PresenterOverride = null; }
         ctx.Check(Narrator.LinesSaid == said && !NarratorStrip.IsBusy, "a headless fight says nothing, even with the story forced on", Narrator.LastLineId);
         Story.ForceEnabled = null;
     }
