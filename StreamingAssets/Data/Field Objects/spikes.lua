@@ -1,17 +1,5 @@
--- While up (isOn), a step onto the spikes costs every living party member a tenth of their max HP;
--- with non-lethal field damage a member is left at 1 HP. Foes walk around them while they are up.
+-- While up (isOn), a step onto the spikes costs every living party member a tenth of their max HP
+-- (spike_damage). Foes walk around them while they are up.
 return {
-    onPlayerCollide = function(self)
-        if not self:GetObjectVar("isOn") then return end
-        self:triggerDamageFx()
-        local nonLethal = self:isFieldDamageNonLethal()
-        for _, member in ipairs(GetParty()) do
-            local hp = member:getCurrHP()
-            if hp > 0 then
-                local newHp = math.floor(hp - member:getFinalStat("maxhp") / 10)
-                if nonLethal and newHp < 1 then newHp = 1 end
-                member:setCurrHP(math.max(0, newHp))
-            end
-        end
-    end
+    onPlayerCollide = require("spike_damage")
 }

@@ -1,6 +1,6 @@
 -- Up and down in turn every interval steps the player takes (frame 1 up, frame 0 down). While up (isOn),
--- a step onto them costs every living party member a tenth of their max HP; with non-lethal field
--- damage a member is left at 1 HP. Foes walk around them while they are up.
+-- a step onto them costs every living party member a tenth of their max HP (spike_damage). Foes walk
+-- around them while they are up.
 return {
     onObjectLoad = function(self)
         self:SetSpriteFrame(self:GetObjectVar("isOn") and 1 or 0)
@@ -14,17 +14,5 @@ return {
             self:SetSpriteFrame(on and 1 or 0)
         end
     end,
-    onPlayerCollide = function(self)
-        if not self:GetObjectVar("isOn") then return end
-        self:triggerDamageFx()
-        local nonLethal = self:isFieldDamageNonLethal()
-        for _, member in ipairs(GetParty()) do
-            local hp = member:getCurrHP()
-            if hp > 0 then
-                local newHp = math.floor(hp - member:getFinalStat("maxhp") / 10)
-                if nonLethal and newHp < 1 then newHp = 1 end
-                member:setCurrHP(math.max(0, newHp))
-            end
-        end
-    end
+    onPlayerCollide = require("spike_damage")
 }
