@@ -245,7 +245,7 @@ public class PartyMenuTests
     {
         Assert.True(Until(() => TutorialTips.CurrentTipId == tipId, 600), "tip " + tipId + " (showing " + TutorialTips.CurrentTipId + ")");
         Press(KeyBindingManager.GameAction.Cancel, 30);
-        Assert.False(TutorialTips.IsShowing);
+        Assert.NotEqual(tipId, TutorialTips.CurrentTipId);   // the next tip may already be up
     }
 
     /// Opens the party menu, its Jobs page on the leader, and clicks the job's card.
