@@ -16,9 +16,10 @@ using UnityEngine;
 /// tell when they have all come to rest.
 ///
 /// The stepping follows the engine's coroutine rules: a routine runs to its first yield inside
-/// Start; a yielded IEnumerator runs at once, nested, and its parent goes on the moment it ends; a
-/// yielded routine is waited for, and one that has already ended lets the parent go on at once; a
-/// WaitUntil or WaitWhile lets it go on at once when its condition allows, and holds it until then.
+/// Start; a yielded IEnumerator runs at once, nested, and its parent goes on the moment it ends, a
+/// step later when it ends without ever yielding; a yielded routine is waited for, and one that has
+/// already ended lets the parent go on at once; a WaitUntil or WaitWhile lets it go on at once when
+/// its condition allows, and holds it until then.
 /// Waits for time (WaitForSeconds, WaitForSecondsRealtime, WaitForEndOfFrame), a bare yield and
 /// anything else take one step, since the sim has no clock. Each step that moves something counts
 /// a tick.
@@ -68,6 +69,7 @@ public static class BattleSim
         public void Advance()
         {
             Waiting = null;
+            IEnumerator pushed = null; // a nested enumerator entered in this step that has not yielded yet
             while (stack.Count > 0)
             {
                 IEnumerator top = stack[stack.Count - 1];
@@ -88,6 +90,9 @@ public static class BattleSim
                 if (!moved)
                 {
                     stack.RemoveAt(stack.Count - 1);
+                    // As on the engine, a nested enumerator that ends without ever yielding hands
+                    // its parent on a step later, as a bare yield does.
+                    if (stack.Count > 0 && ReferenceEquals(top, pushed)) return;
                     continue;
                 }
                 object yielded = top.Current;
@@ -116,6 +121,7 @@ public static class BattleSim
                         return;
                     case IEnumerator nested:
                         stack.Add(nested);
+                        pushed = nested;
                         continue;
                     default:
                         Waiting = yielded;
@@ -284,15 +290,15 @@ public static class BattleSim
         return ticks;
     }
 
-    // One step: every routine that can move moves once, in the order they were started. Routines
-    // started during the step already ran their first stretch and wait for the next one.
+    // One step: every routine that can move moves once, in the order they last yielded, as on the
+    // engine: one that moves, or looks at its condition again, goes behind the rest, and behind
+    // those started during its stretch. Routines started during the step already ran their first
+    // stretch and wait for the next one.
     static bool Tick()
     {
         bool moved = false;
-        int count = live.Count;
-        for (int i = 0; i < count && i < live.Count; i++)
+        foreach (Routine r in live.ToArray())
         {
-            Routine r = live[i];
             if (r.Done) continue;
             // As on the engine, a routine ends with its owner or when the owner's object is
             // switched off.
@@ -301,9 +307,14 @@ public static class BattleSim
                 r.Finish();
                 continue;
             }
-            if (r.Blocked) continue;
-            Move(r);
-            moved = true;
+            if (!r.Blocked)
+            {
+                Move(r);
+                moved = true;
+            }
+            else if (r.Waiting is Routine) continue;
+            live.Remove(r);
+            live.Add(r);
         }
         live.RemoveAll(r => r.Done);
         return moved;

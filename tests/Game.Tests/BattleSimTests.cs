@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -68,5 +69,39 @@ public class BattleSimTests
             .Select(p => p.GetOrCreateActionInstance("corpse_explosion")).ToList();
         Assert.True(GameRun.Until(() => runner.IsDone, 100000));
         Assert.Contains(bursts, a => a.castsThisBattle > 0);
+    }
+
+    [Fact]
+    public void AJumpAtTheJumperHimselfComesDownInTheSimAsOnFrames()
+    {
+        // Jump takes its status off without waiting and lands at once: on frames the removal's
+        // empty hook costs it a frame, so the jumper is still up out of reach as he comes down.
+        GameRun.StartRun(seed: GameRun.Seed);
+        GameRun.EnterFirstFight();
+        var landings = new List<string>();
+        try
+        {
+            foreach (bool sim in new[] { false, true })
+            {
+                Assert.True(GameRun.WaitForTurn());
+                BattleSim.Active = sim;
+                var bc = BattleController.Instance;
+                var hero = bc.currentUnit;
+                int logged = BattleLog.Entries.Count;
+                bc.BeginActionSelection(hero.GetOrCreateActionInstance("jump"));
+                bc.ConfirmSelectedTarget(hero);
+                List<string> Since() => BattleLog.Entries.Skip(logged)
+                    .Select(e => System.Text.RegularExpressions.Regex.Replace(e.Text, "<.*?>", "")).ToList();
+                Assert.True(GameRun.Until(() => Since().Any(l => l.EndsWith("unleashes Jump"))));
+                GameRun.Frames(10);
+                landings.Add(string.Join(" / ", Since().SkipWhile(l => !l.EndsWith("unleashes Jump")).Take(3)));
+            }
+        }
+        finally
+        {
+            BattleSim.Active = false;
+            BattleSim.Clear();
+        }
+        Assert.Equal(landings[0], landings[1]);
     }
 }
