@@ -89,6 +89,7 @@ public class BattleSimTests
                 var hero = bc.currentUnit;
                 int logged = BattleLog.Entries.Count;
                 bc.BeginActionSelection(hero.GetOrCreateActionInstance("jump"));
+                GameRun.Frames(5);
                 bc.ConfirmSelectedTarget(hero);
                 List<string> Since() => BattleLog.Entries.Skip(logged)
                     .Select(e => System.Text.RegularExpressions.Regex.Replace(e.Text, "<.*?>", "")).ToList();
