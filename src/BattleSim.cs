@@ -69,7 +69,7 @@ public static class BattleSim
         public void Advance()
         {
             Waiting = null;
-            IEnumerator pushed = null; // a nested enumerator entered in this step that has not yielded yet
+            IEnumerator pushed = null; // the nested enumerator last entered in this step
             while (stack.Count > 0)
             {
                 IEnumerator top = stack[stack.Count - 1];

@@ -16,10 +16,7 @@ public class BattleSimTests
         GameRun.Boot();
         string csv = Path.Combine(Path.GetTempPath(), "game-tests", Path.GetRandomFileName(), "sim.csv");
         // As -rjBattleSim 3 -rjBattleSimSeed 7 -rjBattleSimOut <csv> sets it up, minus the quit.
-        var runner = new GameObject("HeadlessBattleRunner").AddComponent<HeadlessBattleRunner>();
-        runner.battleCount = 3;
-        runner.useFixedSeed = true;
-        runner.seedValue = 7;
+        var runner = SeededRunner(3);
         runner.outputPath = csv;
 
         Assert.True(GameRun.Until(() => runner.IsDone, 200000));
@@ -35,10 +32,7 @@ public class BattleSimTests
     public void TheBatchRunsPartyComesWithTheLevelsAndJobLevelsOfItsFloors()
     {
         GameRun.Boot();
-        var runner = new GameObject("HeadlessBattleRunner").AddComponent<HeadlessBattleRunner>();
-        runner.battleCount = 1;
-        runner.useFixedSeed = true;
-        runner.seedValue = 7;
+        var runner = SeededRunner(1);
 
         // The first fight has begun with the floor-nine party and nothing won yet.
         Assert.True(GameRun.Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
@@ -56,10 +50,7 @@ public class BattleSimTests
         // sigils each time, and the same fight.
         ScreenHost.EnsurePersistentData();
         ExpeditionRNG.Initialize("corpse-explosion");
-        var runner = new GameObject("HeadlessBattleRunner").AddComponent<HeadlessBattleRunner>();
-        runner.battleCount = 1;
-        runner.useFixedSeed = true;
-        runner.seedValue = 7;
+        var runner = SeededRunner(1);
         Assert.True(GameRun.Until(() => BattleController.Instance != null && BattleController.Instance.battleInProgress));
 
         // One member falls and lies there; the others know Corpse Explosion, castable only while a
@@ -92,7 +83,7 @@ public class BattleSimTests
                 GameRun.Frames(5);
                 bc.ConfirmSelectedTarget(hero);
                 List<string> Since() => BattleLog.Entries.Skip(logged)
-                    .Select(e => System.Text.RegularExpressions.Regex.Replace(e.Text, "<.*?>", "")).ToList();
+                    .Select(e => AgentDescribe.Plain(e.Text)).ToList();
                 Assert.True(GameRun.Until(() => Since().Any(l => l.EndsWith("unleashes Jump"))));
                 GameRun.Frames(10);
                 landings.Add(string.Join(" / ", Since().SkipWhile(l => !l.EndsWith("unleashes Jump")).Take(3)));
@@ -104,5 +95,15 @@ public class BattleSimTests
             BattleSim.Clear();
         }
         Assert.Equal(landings[0], landings[1]);
+    }
+
+    /// A batch runner on seed 7, as -rjBattleSim <battles> -rjBattleSimSeed 7 sets it up.
+    static HeadlessBattleRunner SeededRunner(int battles)
+    {
+        var runner = new GameObject("HeadlessBattleRunner").AddComponent<HeadlessBattleRunner>();
+        runner.battleCount = battles;
+        runner.useFixedSeed = true;
+        runner.seedValue = 7;
+        return runner;
     }
 }
