@@ -140,6 +140,10 @@ public class RunEndTests
             // While the fight goes on, the room it was met in doesn't count as cleared.
             GameRun.Frames(60);
             Assert.True(LuaEnvironment.Instance.CoreScript.Globals.Get("cleared_room").IsNil());
+            // The party's turn is passed on DEF, and the foe falls outside it.
+            Assert.True(GameRun.WaitForTurn());
+            GameRun.Command("DEF");
+            Assert.True(Until(() => !GameRun.PlayerTurn));
             foreach (var enemy in BattleController.Instance.enemyUnits.ToList()) BattleController.Instance.KillUnit(enemy);
 
             // The victory's pages are confirmed; the room is shown again with the player in it, the foe gone, and it
