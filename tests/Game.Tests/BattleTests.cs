@@ -116,7 +116,7 @@ public class BattleTests
     }
 
     [Fact]
-    public void AStrikeLandsOnlyWhenTheCoreHitRuleSaysSoAndACritMultipliesItsPower()
+    public void AStrikeLandsOnlyWhenTheCoreHitRuleSaysSoACritMultipliesItsPowerAndMagicEvadeDodgesSpells()
     {
         StartRun(seed: Seed);   // a drawn leader's sigil may add to its strike
         EnterFirstFight();
@@ -136,6 +136,10 @@ public class BattleTests
                 "core.checkPhysicalHit = function() return true end core.checkCrit = function() return true end");
             Attack();
             Assert.Equal(slime.MaxHP - (int)(hero.GetFinalStat("mhandattack") * hero.GetFinalStat("critstrength")), slime.CurrHP);
+
+            // A spell rolls against the target's magic evade, a percent: at 100 it never lands.
+            slime.AddBattleModifier("magicevade", 100f, StatModifierType.Flat, "test");
+            Assert.False(LuaCombatRules.CheckMagicHit(BattleUnitLua.For(hero), BattleUnitLua.For(slime)));
         }
         finally
         {

@@ -54,6 +54,11 @@ function core.checkPhysicalHit(attacker, target)
     return not rng:pseudoHit("evade", target:getFinalStat("physicalevade") / 100, target)
 end
 
+-- A spell lands unless the target evades it; magicevade is a percent.
+function core.checkMagicHit(attacker, target)
+    return not rng:pseudoHit("magicevade", target:getFinalStat("magicevade") / 100, target)
+end
+
 -- critchance is a percent.
 function core.checkCrit(attacker, target)
     return rng:pseudoCrit(attacker:getFinalStat("critchance") / 100, attacker)
