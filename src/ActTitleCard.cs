@@ -143,10 +143,11 @@ public sealed class ActTitleCard : MonoBehaviour
 
         // The map's own lock state is saved so Close restores it, rather than always unlocking.
         Map.MapPlayerTracker map = Map.MapPlayerTracker.Instance;
+        bool alreadyLocked = lockedMap;
         lockedMap = map != null;
         if (lockedMap)
         {
-            mapWasLocked = map.Locked;
+            if (!alreadyLocked) mapWasLocked = map.Locked;
             map.Locked = true;
         }
     }
