@@ -319,8 +319,11 @@ public class BattleUnitBars
             rpValueText.text = instantEnemyTurn
                 ? ""
                 : (showTicks ? CalculateReadinessTicksRemaining() : Mathf.Max(0, Mathf.FloorToInt(unit.Rp))).ToString();
-            SetBarFill(cpFill != null ? cpFill : rpFill, cpFiller ?? rpFiller, 0f);
-            SetCpBarColor(colors.skillBarColor);
+            if (cpFill != rpFill)
+            {
+                SetBarFill(cpFill != null ? cpFill : rpFill, cpFiller ?? rpFiller, 0f);
+                SetCpBarColor(colors.skillBarColor);
+            }
             return;
         }
 
