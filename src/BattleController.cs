@@ -2241,6 +2241,7 @@ public class BattleController : MonoBehaviour, IBattleController, IBattleState, 
         allUnits.Clear(); playerUnits.Clear(); enemyUnits.Clear();
 
         crowdControlEndedAt.Clear();
+        fellThisBattle.Clear();
         actionHistory.Clear();
         chargesStarting.Clear();
         continuedTurnUnit = null;
