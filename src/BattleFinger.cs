@@ -99,6 +99,7 @@ public class BattleFinger : MonoBehaviour {
         lineFromTop = fromTop;
         lineToRoot = toRoot;
         lineToTop = toTop;
+        loopAnchor = null;
         // Line mode persists once started. Nothing shown clears line, so later frames keep
         // redrawing it.
         StartLine(pixel);
@@ -119,6 +120,7 @@ public class BattleFinger : MonoBehaviour {
         // The line takes over the finger image's colour and replaces the image itself.
         if (fingerImage != null) fingerImage.enabled = false;
 
+        if (line != null) Destroy(line.gameObject);
         GameObject go = new GameObject("IntentLine", typeof(RectTransform));
         RectTransform rt = (RectTransform)go.transform;
         rt.SetParent(transform, false);
