@@ -32,6 +32,7 @@ public class BattleFingersManager : MonoBehaviour {
     private readonly List<BattleFinger> activeFingers = new List<BattleFinger>();
     private BattleFinger inspectFinger;
     private BattleFinger pushedFinger;
+    private BattleFinger worldCursorFinger;
 
     public readonly static Color EnemyIntentColor = new Color(0.75f, 0.25f, 0.25f);
     private const float FallbackGamePixel = 0.01f;
@@ -213,6 +214,7 @@ public class BattleFingersManager : MonoBehaviour {
 
         inspectFinger = null;
         pushedFinger = null;
+        worldCursorFinger = null;
     }
 
     /// <summary>
@@ -235,27 +237,29 @@ public class BattleFingersManager : MonoBehaviour {
         activeFingers.Remove(finger);
         if (finger == inspectFinger) inspectFinger = null;
         if (finger == pushedFinger) pushedFinger = null;
+        if (finger == worldCursorFinger) worldCursorFinger = null;
         Destroy(finger.gameObject);
     }
 
     public void GreyOutAllExcept(BattleFinger keepActive) {
         foreach (var finger in activeFingers) {
-            // This throws if the list holds a destroyed finger, because Unity's null check isn't
-            // made here.
-            finger.SetGreyedOut(finger != keepActive);
+            // Destroyed fingers left in the list are skipped by Unity's null check.
+            if (finger != null)
+                finger.SetGreyedOut(finger != keepActive);
         }
     }
 
     public void UpdateWorldFinger(Vector3 worldPosition) {
-        // Index 0 is reused as the world cursor. Any existing finger at index 0 is moved here
-        // instead of a new one being made.
-        if (activeFingers.Count == 0) {
+        // One dedicated finger is reused as the world cursor. An existing cursor finger is moved
+        // here instead of a new one being made.
+        if (worldCursorFinger == null) {
             GameObject fingerGO = Instantiate(worldFingerPrefab, worldFingerRoot);
             BattleFinger finger = fingerGO.GetComponent<BattleFinger>();
             activeFingers.Add(finger);
+            worldCursorFinger = finger;
         }
 
-        BattleFinger worldFinger = activeFingers[0];
+        BattleFinger worldFinger = worldCursorFinger;
 
         worldFinger.transform.position = worldPosition;
 
