@@ -583,7 +583,7 @@ public abstract class BattleLua : ExpeditionLua
             bool derivedMissHit = false;
             bool didHitCheck = false;
             bool isSweepTarget = false;
-            if (killLast && !killLast && targetable && targetAlive)
+            if (killLast && targetable && targetAlive)
             {
                 List<BattleUnitLua> liveEnemies = target.Source.IsEnemy
                     ? BattleController.Instance.enemyUnits.Where(u => u.IsAlive() && IsTargetable(u)).Cast<BattleUnit>().Select(ToLua).ToList()
