@@ -198,7 +198,7 @@ public static class BattleTargeting
             case TargetingRule.AllFrontRow:
             case TargetingRule.RandomEnemy:
             case TargetingRule.OptionalEnemy:
-                return unit.IsEnemy;
+                return unit.IsEnemy && unit.IsAlive();
             case TargetingRule.Ally:
             case TargetingRule.AllyIncludingDead:
             case TargetingRule.Allies:
@@ -206,13 +206,13 @@ public static class BattleTargeting
             case TargetingRule.RandomAlly:
             case TargetingRule.OptionalAlly:
             case TargetingRule.OptionalIncludingDead:
-                return !unit.IsEnemy;
+                return !unit.IsEnemy && (unit.IsAlive() || IncludesDead(rule));
             case TargetingRule.AllyOther:
             case TargetingRule.AlliesOther:
             case TargetingRule.RandomAllyOther:
-                return !unit.IsEnemy && unit != currentUnit;
+                return !unit.IsEnemy && unit != currentUnit && unit.IsAlive();
             case TargetingRule.Other:
-                return unit != currentUnit;
+                return unit != currentUnit && unit.IsAlive();
             case TargetingRule.OtherIncludingDeadAllies:
                 // A living unit of either side or a dead ally passes; a dead enemy never does.
                 return unit != currentUnit && (!unit.IsEnemy || unit.IsAlive());
@@ -351,7 +351,7 @@ public static class BattleTargeting
                 return allAlive.FindAll(u => !u.IsEnemy);
             case TargetingRule.AlliesIncludingDead:
                 // Dead allies are included here, but hide_targeting still removes them.
-                return All(roster).FindAll(u => !u.IsEnemy && IsSelectable(u));
+                return All(roster).FindAll(u => !u.IsEnemy && !u.IsRemovedFromBattle && IsSelectable(u));
             case TargetingRule.AllyIncludingDead:
                 // A single pick: only the hovered unit is highlighted, even if it is dead.
                 return new List<BattleUnit> { unit };
