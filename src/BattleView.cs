@@ -1039,6 +1039,7 @@ public class BattleView : MonoBehaviour, IBattleHud
             int remaining = xpGain, pos = startXpInLevel, next = xpToNext, lvl = startLevel;
             while (remaining > 0)
             {
+                if (next - pos <= 0) break; // max level
                 int give = Mathf.Min(next - pos, remaining);
                 xpChunks.Add(give);
                 remaining -= give; pos += give;
