@@ -782,7 +782,15 @@ public class MultiTargetPrompt : MonoBehaviour
         var action = CurrentToggleableAction();
         var hovered = action != null ? HoveredUnit() : null;
         // Changed only on a mismatch, to avoid toggling activity every frame.
-        if (root != null && root.activeSelf != (hovered != null))
+        if (root == gameObject)
+        {
+            // Deactivating this object would stop Update, so only the icon is toggled.
+            if (promptIcon != null && promptIcon.enabled != (hovered != null))
+            {
+                promptIcon.enabled = hovered != null;
+            }
+        }
+        else if (root != null && root.activeSelf != (hovered != null))
         {
             root.SetActive(hovered != null);
         }
