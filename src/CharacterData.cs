@@ -246,6 +246,8 @@ public abstract class BaseMember
         // ApplyDiminishingReturnsScaling also writes the new resistance back, so each landed
         // crowd-control status changes the next one. A result of 0 or less counts as a resist and
         // the status is never added.
+        bool hadResist = ccResist.TryGetValue(inst.Header.Json.id, out var priorResist);
+        bool drScaled = false;
         if (ApplyCCDiminishingReturns && inst.RemainingTurns.HasValue && inst.RemainingTurns.Value > 0
             && StatusUsesDiminishingReturns(inst.Header.Json.id))
         {
@@ -257,6 +259,7 @@ public abstract class BaseMember
                 yield break;
             }
             inst.RemainingTurns = turns;
+            drScaled = true;
         }
 
         bool cancel = false;
@@ -273,6 +276,11 @@ public abstract class BaseMember
 
         if (cancel)
         {
+            if (drScaled)
+            {
+                if (hadResist) ccResist[inst.Header.Json.id] = priorResist;
+                else ccResist.Remove(inst.Header.Json.id);
+            }
             BattleLog.StatusResisted(inst, target);
             yield return LuaHookDispatcher.Run("onImmunity", new object[] { target, applier, inst });
             yield break;
