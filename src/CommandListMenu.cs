@@ -59,9 +59,9 @@ public class CommandListMenu : MonoBehaviour
         if (nav != null)
         {
             // The caller's hover targets are copied before they are replaced, so Hide can restore
-            // them. Opening again without a Hide in between overwrites this copy with the list's
-            // own targets.
-            savedNavTargets = new List<MonoBehaviour>(nav.HoverTargets);
+            // them. Opening again without a Hide in between keeps the copy taken first.
+            if (savedNavTargets == null)
+                savedNavTargets = new List<MonoBehaviour>(nav.HoverTargets);
 
             List<MonoBehaviour> listTargets = new();
             listTargets.AddRange(spawnedAbilityEntries.Cast<MonoBehaviour>());
