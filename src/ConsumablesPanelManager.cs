@@ -407,12 +407,14 @@ public class ConsumablesPanelManager : MonoBehaviour
             yield break;
         }
 
+        isUsingItem = true;
         bool valid = true;
         yield return ValidateUse(selectedConsumableHeader, target, ok => valid = ok);
         // An item without a field effect function is rejected here even when validation passes, so
         // nothing is consumed.
         if (!valid || !CanApply(selectedConsumableHeader))
         {
+            isUsingItem = false;
             yield break;
         }
 
