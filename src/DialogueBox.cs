@@ -107,8 +107,9 @@ public class DialogueBox : MonoBehaviour
     {
         currentIndex = index;
         lastSelectedIndex = index;
-        callback?.Invoke(index);
+        Action<int> cb = callback;
         Hide();
+        cb?.Invoke(index);
     }
 
     private void HandleOptionInput()
@@ -223,8 +224,9 @@ public class DialogueBox : MonoBehaviour
         if (advance)
         {
             // -1 tells the callback the box was dismissed without choosing an option.
-            callback?.Invoke(-1);
+            Action<int> cb = callback;
             Hide();
+            cb?.Invoke(-1);
         }
     }
 
