@@ -228,7 +228,14 @@ public class EquipmentPanel : FieldMenuSubPanelLeft
              item.chanceOnHitActions == null &&
              item.actives == null))
         {
-            HideModifiers();
+            if (item != null && item == lockedItem)
+            {
+                isOverrideActive = false;
+                isOverrideFromSubmenu = false;
+                tooltipTextDisplayer.DisplayTextImmediately("");
+            }
+            else
+                HideModifiers();
             return;
         }
 
