@@ -27,8 +27,12 @@ public static class EventPools
         }
 
         string json = File.ReadAllText(jsonPath);
-        Pools = JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(json)
+        Dictionary<string, List<string>> loaded = JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(json)
                 ?? new Dictionary<string, List<string>>();
+        // Keys are lower-cased to match lookups.
+        Pools = new Dictionary<string, List<string>>();
+        foreach (KeyValuePair<string, List<string>> entry in loaded)
+            Pools[entry.Key.ToLowerInvariant()] = entry.Value;
 
         // event_pools.lua overrides pools by id; pools it doesn't mention survive.
         string luaPath = Path.Combine(Application.dataPath, "StreamingAssets/Data/event_pools.lua");

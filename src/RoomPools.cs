@@ -29,9 +29,10 @@ public static class RoomPools
 
         // Load JSON base
         var jsonData = JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(File.ReadAllText(jsonPath));
-        // JSON keys are kept with their own casing, but lookups lower-case the id, so keys from
-        // JSON with capitals are never found.
-        Pools = jsonData ?? new Dictionary<string, List<string>>();
+        // Keys are lower-cased to match lookups.
+        Pools = new Dictionary<string, List<string>>();
+        foreach (var entry in jsonData ?? new Dictionary<string, List<string>>())
+            Pools[entry.Key.ToLowerInvariant()] = entry.Value;
 
         // The "dungeon_pools" key is a list of pool ids, not a room pool, so it is moved into
         // DungeonPools and taken out of Pools.
