@@ -47,10 +47,10 @@ public class FallingBlocksTransition : ScreenTransitionBase
                 rowIndices.Add(r);
                 img.texture = tex;
 
-                // UV for this block, top-y flipped
+                // UV for this block, bottom-up like its position
                 img.uvRect = new Rect(
                     (float)c / cols,
-                    (float)(rows - 1 - r) / rows,
+                    (float)r / rows,
                     1f / cols,
                     1f / rows);
 

@@ -151,7 +151,7 @@ public class GlassBreakTransition : ScreenTransitionBase
                 RawImage img = obj.GetComponent<RawImage>();
                 shards.Add(img);
                 img.texture = tex;
-                img.uvRect = new Rect((float)c / cols, (float)(rows - 1 - r) / rows, 1f / cols, 1f / rows);
+                img.uvRect = new Rect((float)c / cols, (float)r / rows, 1f / cols, 1f / rows);
 
                 RectTransform rt = obj.GetComponent<RectTransform>();
                 rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
