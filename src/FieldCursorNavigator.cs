@@ -364,6 +364,12 @@ public class FieldCursorNavigator : MonoBehaviour
         if (obj == null) return;
         FocusFrame frame = Current;
         frame.hoverObjects.Remove(obj);
+        if ((object)frame.currentHover == obj)
+        {
+            Unhover(frame.currentHover);
+            frame.currentHover = null;
+            frame.currentIndex = -1;
+        }
         // Cached targets are matched by reference to the removed object.
         frame.targets.RemoveAll(t => (object)t.target == (object)(obj as IHoverTarget));
     }

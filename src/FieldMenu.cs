@@ -298,12 +298,14 @@ public class FieldMenu : MonoBehaviour, INavigationRouter
         if (cursorNavigator != null && postVictoryContinueButton != null)
         {
             var btn = postVictoryContinueButton.GetComponent<PostVictoryContinueButton>();
+            // Read before the removal, which drops the navigator's hover on the button.
+            bool wasHovered = cursorNavigator.CurrentHover == (UnityEngine.Object)btn;
             if (btn != null)
             {
                 cursorNavigator.RemoveHoverTarget(btn);
             }
 
-            if (cursorNavigator.CurrentHover == (UnityEngine.Object)btn)
+            if (wasHovered)
             {
                 cursorNavigator.ClearHover();
             }
