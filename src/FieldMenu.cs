@@ -1049,7 +1049,7 @@ public class FieldMenu : MonoBehaviour, INavigationRouter
 
     public void CycleToUnit(PartyMember partyMember) {
         var entries = partyList.GetEntries();
-        if (entries.Count <= 1) return;
+        if (entries.Count == 0) return;
 
         for (int i = 0; i < entries.Count; i++)
         {
@@ -1816,6 +1816,8 @@ public class FieldMenu : MonoBehaviour, INavigationRouter
     public void RefreshPartyList()
     {
         StopAllCoroutines();
+        isTransitioning = false;
+        IsHoverBlocked = false;
         partyList.Refresh();
         HideMemberSwitcher();
         selectedEntry = null;
