@@ -148,7 +148,7 @@ public class FieldMenuPartyList : MonoBehaviour
         for (int i = 0; i < entries.Count; i++)
         {
             entries[i].transform.SetSiblingIndex(i);
-            entries[i].transform.position = GetTargetPosition(i);
+            entries[i].GetComponent<RectTransform>().anchoredPosition = GetTargetPosition(i);
         }
 
         // Force layout update
