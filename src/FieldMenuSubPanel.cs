@@ -59,6 +59,7 @@ public abstract class FieldMenuSubPanel : MonoBehaviour
         // so OnEnable doesn't capture a stale position
         rt.anchoredPosition = start;
         gameObject.SetActive(true);
+        isAnimating = true;
 
         // This is set when the loop starts, so IsSliding turns true at once.
         slideEndsAt = Time.unscaledTime + Wait.Duration(animationDuration);
@@ -74,12 +75,14 @@ public abstract class FieldMenuSubPanel : MonoBehaviour
 
         // Force position one final time after loop
         rt.anchoredPosition = end;
+        isAnimating = false;
     }
 
     protected IEnumerator AnimatePanelOut(Vector2 start, Vector2 end)
     {
         RectTransform rt = (RectTransform)transform;
 
+        isAnimating = true;
         slideEndsAt = Time.unscaledTime + Wait.Duration(animationDuration);
         float t = 0f;
         while (t < 1f)
@@ -92,6 +95,7 @@ public abstract class FieldMenuSubPanel : MonoBehaviour
 
 
         // The panel deactivates only after reaching the off-screen point.
+        isAnimating = false;
         gameObject.SetActive(false);
     }
 }
