@@ -108,19 +108,27 @@ public class FieldSceneLoader : MonoBehaviour
         InitializationFailed = false;
         InitializationFailureReason = null;
 
-        var initRoutine = InitializeCore();
-        while (true)
+        var routines = new Stack<IEnumerator>();
+        routines.Push(InitializeCore());
+        IEnumerator pushed = null;
+        while (routines.Count > 0)
         {
             object current;
             try
             {
                 // MoveNext and Current are called inside try/catch because C# forbids yield return
-                // inside a try that has a catch. An exception thrown by InitializeCore ends the
-                // loop and becomes a recorded failure instead of silently stopping the coroutine.
-                if (!initRoutine.MoveNext())
-                    break;
-
-                current = initRoutine.Current;
+                // inside a try that has a catch. An exception thrown by InitializeCore or a nested
+                // routine it yields ends the loop and becomes a recorded failure instead of
+                // silently stopping the coroutine.
+                if (!routines.Peek().MoveNext())
+                {
+                    // As in the coroutine runner, a nested routine that ends without ever yielding
+                    // hands its parent on a frame later.
+                    if (!ReferenceEquals(routines.Pop(), pushed)) continue;
+                    current = null;
+                }
+                else
+                    current = routines.Peek().Current;
             }
             catch (Exception ex)
             {
@@ -128,6 +136,15 @@ public class FieldSceneLoader : MonoBehaviour
                 break;
             }
 
+            // Waits such as WaitUntil are IEnumerators too; they go to the runner like any yield.
+            if (current is IEnumerator nested && !(nested is CustomYieldInstruction))
+            {
+                routines.Push(nested);
+                pushed = nested;
+                continue;
+            }
+
+            pushed = null;
             yield return current;
         }
 
@@ -696,7 +713,7 @@ public class FieldSceneLoader : MonoBehaviour
         {
             // With a multi-room editor floor every doorway is opened at once, because all rooms
             // are on one map.
-            if (!string.IsNullOrEmpty(state.customEditorMap) && roomFloor.roomIds.Count > 1)
+            if (!string.IsNullOrEmpty(state.customEditorMap) && roomFloor.roomIds != null && roomFloor.roomIds.Count > 1)
             {
                 for (int roomIdx = 0; roomIdx < roomFloor.entryPoints.Count; roomIdx++)
                 {
