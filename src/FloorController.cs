@@ -250,19 +250,27 @@ public class FloorController : MonoBehaviour
         }
 
         // Block moves into cells held by objects that are not moving away
-        foreach (var (obj, tx, ty) in moves)
+        bool blockedChanged = true;
+        while (blockedChanged)
         {
-            if (!initialWalkable[obj])
-                continue;
-
-            var other = roomObjects.FirstOrDefault(o => o.x == tx && o.y == ty);
-            if (other != null)
+            blockedChanged = false;
+            foreach (var (obj, tx, ty) in moves)
             {
-                // A move into an occupied cell is allowed only if the occupant also has an
-                // approved move this step. This lets a line of groups advance together, but a
-                // stationary or blocked occupant stops it.
-                if (!targetLookup.ContainsKey(other) || !initialWalkable[other])
-                    initialWalkable[obj] = false;
+                if (!initialWalkable[obj])
+                    continue;
+
+                var other = roomObjects.FirstOrDefault(o => o.x == tx && o.y == ty);
+                if (other != null)
+                {
+                    // A move into an occupied cell is allowed only if the occupant also has an
+                    // approved move this step. This lets a line of groups advance together, but a
+                    // stationary or blocked occupant stops it.
+                    if (!targetLookup.ContainsKey(other) || !initialWalkable[other])
+                    {
+                        initialWalkable[obj] = false;
+                        blockedChanged = true;
+                    }
+                }
             }
         }
 
@@ -275,7 +283,7 @@ public class FloorController : MonoBehaviour
             // After a formation moves, every other object on its new cell gets onFormationCollide,
             // with the formation as the argument.
             if (kv.Key.isFormation){ // fire hook for formations
-                foreach (var o in roomObjects)
+                foreach (var o in roomObjects.ToList())
                 {
                     if (o == kv.Key)
                         continue;
@@ -681,7 +689,7 @@ public class FloorController : MonoBehaviour
             if (player != null && groundTilemap != null)
             {
                 var cell = groundTilemap.WorldToCell(player.transform.position);
-                int roomIndex = FogOfWarController.Instance != null ? FogOfWarController.Instance.GetRoomIndex(new Vector2Int(cell.x, cell.y)) : 0;
+                int roomIndex = mapRooms != null && mapRooms.Count > 0 ? GetRoomIndexFromMap(new Vector2Int(cell.x, cell.y)) : 0;
                 roomsToCheck.Add(roomIndex);
             }
             else
