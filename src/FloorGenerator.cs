@@ -202,7 +202,7 @@ public static class FloorGenerator {
 
             // The first room has no parent. Its entry is the room centre, and its exit fields are
             // placeholders that only keep the lists aligned.
-            if (i == 0) {
+            if (floor.roomIds.Count == 1) {
                 floor.parentIndices.Add(-1);
                 floor.entryPoints.Add(new Vector2Int(w / 2, h / 2));
                 floor.exitPoints.Add(Vector2Int.zero);
@@ -211,7 +211,7 @@ public static class FloorGenerator {
             }
 
             // Each room links to the room just before it, so BuildFloor always produces a chain.
-            int parent = i - 1;
+            int parent = floor.roomIds.Count - 2;
             floor.parentIndices.Add(parent);
 
             List<Anchor> parentAnchors = available[parent];
@@ -302,7 +302,7 @@ public static class FloorGenerator {
 
             // The room's remaining anchors replace its copy, so the anchor used as an entry cannot
             // also become this room's exit to the next room.
-            available[i] = childAnchors;
+            available[available.Count - 1] = childAnchors;
         }
 
         return floor;
@@ -838,8 +838,8 @@ public static class FloorGenerator {
                         }
 
                         // For anchored links the room may be re-parented, but only next to a room
-                        // without anchors. The entry remains the anchor cell p, so entryPoints is
-                        // not overwritten here.
+                        // without anchors. The entry remains the anchor cell p, stored here in
+                        // global coordinates.
                         if (!placed && hasAnchoredLink) {
                             if (FindAdjacentAvoidingAnchors(w, h, ownRects, i, anchored, p, out int att, out Facing ead, out Vector2Int etr, out Vector2Int erxx)) {
                                 cursor = etr;
@@ -851,6 +851,7 @@ public static class FloorGenerator {
                                 floor.exitDirections[i] = dir;
                                 floor.exitPoints[i] = parentExit;
                                 placed = true;
+                                floor.entryPoints[i] = p + cursor;
                                 usedGap = true;
                                 MapGenerationDebugLogger.Log($"Room '{floor.roomIds[i]}' anchored gap placement: parent={parent}, dir={dir}, offset={FormatVec(cursor)}, exit={FormatVec(parentExit)}.");
                             }
@@ -942,10 +943,6 @@ public static class FloorGenerator {
         for (int i = 1; i < floor.roomIds.Count; i++) {
             ClearCollisionAt(floor.exitPoints[i]);
             ClearCollisionAt(floor.entryPoints[i]);
-        }
-        foreach (var conn in floor.extraConnections) {
-            ClearCollisionAt(conn.fromExit);
-            ClearCollisionAt(conn.toEntry);
         }
         // Create links between rooms that are positioned exactly adjacent but
         // do not already touch. This opens free passage between those rooms.
@@ -1040,6 +1037,10 @@ public static class FloorGenerator {
             }
         }
 
+        foreach (var conn in floor.extraConnections) {
+            ClearCollisionAt(conn.fromExit);
+            ClearCollisionAt(conn.toEntry);
+        }
         // Assign unique doorways to anchors, reusing entry/exit/extra link slots in order.
         if (anchorList != null) {
             // Anchors are given in each room's unrotated local frame, so they get the same
