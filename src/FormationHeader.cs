@@ -7,7 +7,7 @@ using UnityEngine;
 /// </summary>
 public class FormationHeader : BaseHeader<FormationJson>
 {
-    public DynValue OnBattleStart => Table.Get("onBattleStart");
+    public DynValue OnBattleStart => Table?.Get("onBattleStart") ?? DynValue.Nil;
     
     public FormationHeader(FormationJson json, Script script, Table table)
         : base(json, script, table)
