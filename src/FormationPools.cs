@@ -127,6 +127,7 @@ public static class FormationPools
                     {
                         ActRosters[kvp.Key] = new List<string>(entry.formations);
                     }
+                    if (kvp.Key.StartsWith("act") && kvp.Key != ElitePoolKey && kvp.Key != BossPoolKey) continue;
                 }
 
                 // Elite and Boss pools are handled separately (flat list)
