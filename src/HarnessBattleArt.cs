@@ -362,6 +362,7 @@ public static class HarnessBattleArt
         foreach (string file in Directory.GetFiles(FolkDir, "*.png"))
         {
             string id = Path.GetFileNameWithoutExtension(file);
+            if (!folk.Contains(id.ToLowerInvariant())) { continue; }
             // A redraw with no rip of that id is still checked in full. It is only noted as a
             // reason.
             if (!File.Exists(Path.Combine(enemies, id + ".png")))
