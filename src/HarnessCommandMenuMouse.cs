@@ -45,13 +45,12 @@ public static class HarnessCommandMenuMouse
 
         IEnumerator BackOut()
         {
-            // Target selection is backed out with Cancel first; the menu is then reset to its
-            // stateless state in every case.
-            if (bc.IsTargetSelecting)
+            // Cancel is sent first in every case, backing out of target selection or the list;
+            // the menu is then reset to its stateless state in every case.
             {
                 yield return ctx.Press(KeyBindingManager.GameAction.Cancel, 3);
-                yield return ctx.WaitUntil(() => !bc.IsTargetSelecting, 5f,
-                                           "the target cursor backs out");
+                yield return ctx.WaitUntil(() => !bc.IsTargetSelecting && !view.IsCommandListMenuShowing, 5f,
+                                           "the right-click backs out");
             }
             yield return ctx.Frames(2);
             menu.ReturnToStateless();
