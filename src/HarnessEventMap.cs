@@ -118,7 +118,7 @@ public static class HarnessEventMap
         // A fixed pause after the map reports closed: the later checks read IsTakingInput and the
         // layout, which may only settle once the close has run its course.
         yield return ctx.Wait(0.4f); // let the close finish
-        ctx.Check(screen.IsTakingInput && !screen.IsListLayout && screen.SelectedIndex == selected,
+        ctx.Check(screen.IsTakingInput && screen.IsListLayout == listBefore && screen.SelectedIndex == selected,
             "and doesn't choose the highlighted option",
             $"list layout {screen.IsListLayout}, row {screen.SelectedIndex}");
 
