@@ -151,7 +151,7 @@ public static class HarnessGuardianBondRot
         // A static class cannot run coroutines, so the routine runs on the BattleController and
         // Track flips the flag when it ends.
         bc.StartCoroutine(Track(routine, () => done = true));
-        yield return ctx.WaitUntil(() => done, seconds, name, passOnTimeout: true);
+        yield return ctx.WaitUntil(() => done, seconds, name, passOnTimeout: false);
     }
 
     static IEnumerator Track(IEnumerator routine, System.Action onDone)
