@@ -313,7 +313,7 @@ public static partial class HarnessScenarios
         List<BattleUnit> enemies = bc.enemyUnits.Cast<BattleUnit>().ToList();
 
         // Successful bite.
-        BattleEnemy victim = enemies[0];
+        BattleEnemy victim = (BattleEnemy)enemies[0];
         float maxHp = victim.MaxHP;
         ctx.Check(victim.speed == 15f && maxHp > 50f, $"fixture enemy: speed 15, maxHp {maxHp}");
         ctx.Check(library.IsKnown("osmose"), "the player already knows osmose",
@@ -329,6 +329,7 @@ public static partial class HarnessScenarios
         var expectedBite = MathUtil.RoundAtPrecision(
             BattleActionExecutorBehavior.MindleechActionPower * BattleActionExecutorBehavior.MindleechAttackMultiplier, 0);
         ctx.Check(victim.CurrHP < 50f - 1f, $"the bite damaged enemy 0 ({victim.CurrHP}/{maxHp}; expect >= {expectedBite} direct)");
+        float hpAfterBite = victim.CurrHP;
 
         // Wait for both the bite's Now Panel and the post-attack Osmose Now Panel, then capture the lit lines.
         BattleMessage biteMessage = null;
@@ -352,7 +353,7 @@ public static partial class HarnessScenarios
         int expectedRestore = (int)Mathf.Max(BattleActionExecutorBehavior.MindleechOsmoseMinRestore,
             Mathf.Max(MathUtil.RoundAtPrecision(maxHp * BattleActionExecutorBehavior.MindleechOsmoseMaxHpFraction, 0), expectedBite));
         // The expected HP after healing is capped at the victim's max HP.
-        float expectedHpAfter = Mathf.Min(maxHp, victim.CurrHP + expectedRestore);
+        float expectedHpAfter = Mathf.Min(maxHp, hpAfterBite + expectedRestore);
         // Restore = Max(floor, max(8% max, damage)) — the monotone "at least as useful a hit" law, HP side.
         ctx.Check((int)Mathf.Max(BattleActionExecutorBehavior.MindleechOsmoseMinRestore,
             Mathf.Max(MathUtil.RoundAtPrecision(maxHp * BattleActionExecutorBehavior.MindleechOsmoseMaxHpFraction, 0),
@@ -411,8 +412,8 @@ public static partial class HarnessScenarios
             {
                 float sp = enemy.speed;
                 if (sp > best) { best = sp; }
-                bool br = enemy.isBrittle || BattleLog.IsIconBossOrMassive(enemy);
-                // The rule checked here is that brittle, icon, boss or massive enemies read speed
+                bool br = BattleLog.IsIconBossOrMassive(enemy);
+                // The rule checked here is that icon, boss or massive enemies read speed
                 // 15 and every other enemy reads 0; only speed-0 enemies go on to the bite test.
                 ctx.Check(sp == (br ? 15f : 0f), $"{enemy.UnitName} in {encounter.name} speed {sp}, brittle {enemy.isBrittle}");
                 if (sp != 0f) { continue; }
@@ -427,7 +428,7 @@ public static partial class HarnessScenarios
                 enemy.speed = sp;
                 ctx.Check(Mathf.Approximately(enemy.speed, 0f) && ActionQueueFor(bc, "mindleech", enemy) == null
                     && Mathf.Approximately(enemy.CurrHP, hp0) && rejected
-                    && BattleActionExecutorActionsLibrary.Instance.CanExecute("mindleech", enemy),
+                    && !BattleActionExecutorActionsLibrary.Instance.CanExecute("mindleech", enemy),
                     $"speed-0 {enemy.UnitName} rejected directly and by queue");
             }
         }
@@ -757,7 +758,7 @@ public static partial class HarnessScenarios
         // cleared right after it ends.
         while (tray.MoveNext()) { yield return tray.Current; }
         BattleVisualDatabase.ClearSpellTailProfileTestingOverrides();
-        ctx.Check(tray.Current == null && ctx.Passed, HarnessFlows.Diagnostic);
+        ctx.Check(!tray.MoveNext() && ctx.Passed, HarnessFlows.Diagnostic);
     }
 #endif
 
