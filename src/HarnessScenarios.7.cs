@@ -180,12 +180,12 @@ public static partial class HarnessScenarios
     internal static bool MapNodeBattleOver() => HarnessFlows.BattleOver() || BattleView.Instance.IsVictoryScreenShowing;
 
     /// <summary>
-    /// The object cast tests only the reference, not Unity's destroyed state.
+    /// Unity's overloaded equality treats a missing or destroyed Canvas as absent.
     /// </summary>
     internal static bool IsRaised(FieldMenuPartyEntry e)
     {
         Canvas canvas = e.GetComponent<Canvas>();
-        return (object)canvas != null && canvas.overrideSorting;
+        return canvas != null && canvas.overrideSorting;
     }
 
     internal static string DescribeHover(MonoBehaviour mb)
