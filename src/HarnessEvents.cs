@@ -992,7 +992,7 @@ public static class HarnessEvents
         {
             // Put the layout back only when this run changed it. It runs even after an early
             // `yield break`.
-            if (handheld && MasterSettings.Instance != null) MasterSettings.Instance.gameplayOptions.uiLayout = layout;
+            if (handheld && layout != null && MasterSettings.Instance != null) MasterSettings.Instance.gameplayOptions.uiLayout = layout;
         }
     }
 
@@ -1115,7 +1115,7 @@ public static class HarnessEvents
         }
         finally
         {
-            if (handheld && MasterSettings.Instance != null) MasterSettings.Instance.gameplayOptions.uiLayout = layout;
+            if (handheld && layout != null && MasterSettings.Instance != null) MasterSettings.Instance.gameplayOptions.uiLayout = layout;
             // Tooltips are restored whichever layout was used.
             if (MasterSettings.Instance != null) MasterSettings.Instance.gameplayOptions.advancedTooltips = advanced;
         }

@@ -17,8 +17,8 @@ public static class HarnessHandheldTipRecruit
         // Forced on for the whole scenario; the finally block turns it off on every exit,
         // including early yield breaks.
         MetaProgression.ForceActive = true;
-        // Stays null if the options are missing, and the finally block writes back whatever was
-        // read here.
+        // Stays null until it is read below (or if the options are missing), and the finally block
+        // writes it back only once it was read.
         string layout = null;
         try
         {
@@ -39,7 +39,7 @@ public static class HarnessHandheldTipRecruit
         finally
         {
             GameplayOptions layoutOptions = MasterSettings.Instance?.gameplayOptions;
-            if (layoutOptions != null) layoutOptions.uiLayout = layout;
+            if (layoutOptions != null && layout != null) layoutOptions.uiLayout = layout;
             // Null hands tip enabling back to the game's own setting after the scenario forced it
             // on and off.
             TutorialTips.ForceEnabled = null;

@@ -427,7 +427,7 @@ public static class HarnessKeywordTooltips
         finally
         {
             // Shared profile save: never leave the handheld layout on for whatever scenario runs next.
-            if (handheld && MasterSettings.Instance != null)
+            if (handheld && layout != null && MasterSettings.Instance != null)
             {
                 // Puts back the saved layout even when the scenario ends early through yield break
                 // or an exception.
@@ -669,7 +669,7 @@ public static class HarnessKeywordTooltips
         }
         finally
         {
-            if (handheld && MasterSettings.Instance != null)
+            if (handheld && layout != null && MasterSettings.Instance != null)
             {
                 MasterSettings.Instance.gameplayOptions.uiLayout = layout;
             }
@@ -812,7 +812,7 @@ public static class HarnessKeywordTooltips
         }
         finally
         {
-            if (handheld && MasterSettings.Instance != null)
+            if (handheld && layout != null && MasterSettings.Instance != null)
             {
                 MasterSettings.Instance.gameplayOptions.uiLayout = layout;
             }

@@ -31,7 +31,7 @@ public static partial class HarnessMemberPages
     static IEnumerator Run(HarnessContext ctx, bool handheld)
     {
         // Holds the layout found at the start. It is null until the handheld branch reads it, and
-        // the finally block writes back only in that pass.
+        // the finally block writes back only once that branch has read it.
         string layout = null;
         try
         {
@@ -69,7 +69,7 @@ public static partial class HarnessMemberPages
         finally
         {
             // Put back the layout the run found.
-            if (handheld && MasterSettings.Instance != null)
+            if (handheld && layout != null && MasterSettings.Instance != null)
             {
                 MasterSettings.Instance.gameplayOptions.uiLayout = layout;
             }

@@ -28,9 +28,10 @@ public static class HarnessUiStyle
     /// </summary>
     private static IEnumerator Run(HarnessContext ctx, bool handheld)
     {
-        // Stays null until Handheld runs, and the finally block only writes it back when handheld
-        // is true, so the desktop pass never touches uiLayout.
+        // Stays null until Handheld runs, and the finally block only writes it back once Handheld
+        // has kept it, so the desktop pass never touches uiLayout.
         string layout = null;
+        bool kept = false;
         try
         {
             yield return HarnessFlows.StartNewRun(ctx, Seed);
@@ -43,7 +44,7 @@ public static class HarnessUiStyle
             {
                 // The lambda hands the old layout out of the nested coroutine, since an iterator
                 // can't return a value or take an out parameter.
-                yield return Handheld(ctx, (value) => layout = value);
+                yield return Handheld(ctx, (value) => { layout = value; kept = true; });
                 if (!ctx.Passed) yield break;
             }
 
@@ -65,7 +66,7 @@ public static class HarnessUiStyle
         {
             // The null test covers a teardown where the settings object is already gone. Sharpness
             // in FontSharpnessScenario is restored the same way.
-            if (handheld && MasterSettings.Instance != null)
+            if (kept && MasterSettings.Instance != null)
                 MasterSettings.Instance.gameplayOptions.uiLayout = layout;
         }
     }
