@@ -210,9 +210,13 @@ public class HeadlessBattleRunner : MonoBehaviour
         {
             if (transform.parent == null)
             {
-                // DontDestroyOnLoad only works on root objects, so a parented runner is not marked
-                // and may be lost when the scene loads.
+                // DontDestroyOnLoad only works on root objects, so a parented runner marks its
+                // root instead.
                 DontDestroyOnLoad(gameObject);           // survive the scene switch below
+            }
+            else
+            {
+                DontDestroyOnLoad(transform.root.gameObject);
             }
             SceneManager.LoadScene("Game");
             float bootTimeout = Time.realtimeSinceStartup + 10f;
@@ -342,7 +346,7 @@ public class HeadlessBattleRunner : MonoBehaviour
         {
             // Fields are not quoted, so a formation id with a comma would shift the columns of its
             // row.
-            sb.AppendLine($"{r.BattleIndex},{r.Victory},{r.FormationId},{r.SurvivingPlayers},{r.PartyHpFraction:F3},{r.ElapsedRealSeconds:F3}");
+            sb.AppendLine(FormattableString.Invariant($"{r.BattleIndex},{r.Victory},{r.FormationId},{r.SurvivingPlayers},{r.PartyHpFraction:F3},{r.ElapsedRealSeconds:F3}"));
         }
 
         string dir = System.IO.Path.GetDirectoryName(path);
