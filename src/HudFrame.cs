@@ -46,7 +46,7 @@ public sealed class HudFrame
         // canvas scale; the 0.0001 floor avoids division by zero.
         image.pixelsPerUnitMultiplier = 1f / Mathf.Max(0.0001f, UnitsPerPixel * unit);
         if (Capsule)
-            (image.GetComponent<HudCapsuleFit>() ?? image.gameObject.AddComponent<HudCapsuleFit>()).Bind(this);
+            GetOrAdd<HudCapsuleFit>(image.gameObject).Bind(this);
         // Re-applying with a zero shadow removes a shadow left by an earlier apply.
         if (Shadow != default) AddShadow(image);
         else RemoveShadow(image.transform);
@@ -99,7 +99,7 @@ public sealed class HudFrame
         s.type = Image.Type.Sliced;
         s.pixelsPerUnitMultiplier = image.pixelsPerUnitMultiplier;
         s.color = ShadowColor;
-        (s.GetComponent<HudFollow>() ?? s.gameObject.AddComponent<HudFollow>()).Bind((RectTransform)image.transform, Shadow);
+        GetOrAdd<HudFollow>(s.gameObject).Bind((RectTransform)image.transform, Shadow);
     }
 
     static void RemoveShadow(Transform t)
@@ -107,6 +107,12 @@ public sealed class HudFrame
         var shadow = t.parent != null ? t.parent.Find(t.name + ShadowSuffix) : null;
         // Destroy is deferred to the end of the frame, so the old shadow still draws once.
         if (shadow != null) Object.Destroy(shadow.gameObject);
+    }
+
+    static T GetOrAdd<T>(GameObject go) where T : Component
+    {
+        var c = go.GetComponent<T>();
+        return c != null ? c : go.AddComponent<T>();
     }
 
 }
