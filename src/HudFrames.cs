@@ -60,7 +60,7 @@ public static class HudFrames
             // The spec lists slices as top, right, bottom, left; Unity borders take left, bottom,
             // right, top, hence the reordering.
             Vector4 s = slice != null && slice.Count >= 4
-                ? new Vector4((float)slice[0], (float)slice[3], (float)slice[2], (float)slice[1]) // l b r t
+                ? new Vector4((float)slice[3], (float)slice[2], (float)slice[1], (float)slice[0]) // l b r t
                 : Vector4.zero;
             f.Sprite = pack.LoadSprite((string)spec["sprite"], s,
                                        spec["pixel"] != null && (bool)spec["pixel"]);
@@ -144,7 +144,7 @@ public static class HudFrames
                 float cov = Mathf.Clamp01(dist + 0.5f);
                 if (cov <= 0f) { px[y * w + x] = Color.clear; continue; }
                 // v is 1 at the top row and 0 at the bottom, so fill2 is the top colour.
-                float v = 1f - (y + 0.5f) / h;
+                float v = (y + 0.5f) / h;
                 Color c = gradient ? Color.Lerp(fill, fill2, v) : fill;
                 if (borderPx > 0f && dist < borderPx + 0.5f)
                     c = Color.Lerp(border, c, Mathf.Clamp01(dist - borderPx + 0.5f));
@@ -204,7 +204,7 @@ public static class HudFrames
                                        Mathf.Min(fy, h - fy));
                 float cov = Mathf.Clamp01(dist + 0.5f);
                 if (cov <= 0f) { px[y * w + x] = Color.clear; continue; }
-                Color c = Color.Lerp(fill, fill2, 1f - fy / h);
+                Color c = Color.Lerp(fill, fill2, fy / h);
                 if (borderPx > 0f && dist < borderPx + 0.5f)
                     c = Color.Lerp(border, c, Mathf.Clamp01(dist - borderPx + 0.5f));
                 c.a *= cov;
