@@ -28,8 +28,9 @@ public class LuaEnemyBehaviorExecutor : LuaExecutor
         var script = fn.Function.OwnerScript;
         var contextDyn = DynValue.FromObject(script, context);
 
-        // onComplete is never invoked on this path.
+        // onComplete is invoked once the Lua turn has run.
         yield return RunLua(fn, script, null, null, contextDyn);
+        onComplete?.Invoke();
     }
     
     public IEnumerator RunOnLoad(BattleEnemy enemy)
