@@ -652,9 +652,9 @@ public class LuaEnvironment {
 	            var item = GameDatabase.Instance.Get<ItemJson>(id);
 	            int price = item != null ? item.buyPrice : 0;
 	            int variance = Mathf.Max(0, item != null ? item.buyPriceVariance : 0);
-	            // With no variance, the base price is returned without going through the passive
+	            // With no variance, the base price goes straight through the passive
 	            // shop-price hook.
-	            if (variance <= 0) return Mathf.Max(0, price);
+	            if (variance <= 0) return LuaPassiveHooks.ModifyShopPrice(Mathf.Max(0, price));
 	            // The roll falls between -variance and +variance inclusive. For example, a price
 	            // of 100 with variance 10 gives 90 to 110 before the hook runs.
 	            int roll = ExpeditionRNG.NextInt(ExpeditionRNG.RNGType.General, -variance, variance + 1);
