@@ -15,11 +15,17 @@ public static class LuaLevelingRules
     /// </summary>
     private static Script Script => LuaEnvironment.Instance.CoreScript;
 
+    private static DynValue GetCoreEntry(string name)
+    {
+        DynValue core = Script.Globals.Get("core");
+        return core.Type == DataType.Table ? core.Table.Get(name) : DynValue.Nil;
+    }
+
     public static int GetExpForLevel(PartyMember member, int level)
     {
         // A missing core table or a non-function entry yields 0 rather than an error, so a script
         // without this handler reads as a flat curve.
-        DynValue fn = Script.Globals.Get("core").Table.Get("getExpForLevel");
+        DynValue fn = GetCoreEntry("getExpForLevel");
         if (fn.Type != DataType.Function)
             return 0;
 
@@ -45,7 +51,7 @@ public static class LuaLevelingRules
     /// </summary>
     public static int GetExpForNextLevel(PartyMember member, int level)
     {
-        DynValue fn = Script.Globals.Get("core").Table.Get("getExpForNextLevel");
+        DynValue fn = GetCoreEntry("getExpForNextLevel");
         if (fn.Type != DataType.Function)
             return 0;
 
@@ -69,7 +75,7 @@ public static class LuaLevelingRules
     /// </summary>
     public static int GetJpForLevel(PartyMember member, int level)
     {
-        DynValue fn = Script.Globals.Get("core").Table.Get("getJpForLevel");
+        DynValue fn = GetCoreEntry("getJpForLevel");
         if (fn.Type != DataType.Function)
             return 0;
 
@@ -88,7 +94,7 @@ public static class LuaLevelingRules
 
     public static int GetJpForNextLevel(PartyMember member, int level)
     {
-        DynValue fn = Script.Globals.Get("core").Table.Get("getJpForNextLevel");
+        DynValue fn = GetCoreEntry("getJpForNextLevel");
         if (fn.Type != DataType.Function)
             return 0;
 
@@ -112,7 +118,7 @@ public static class LuaLevelingRules
     /// </summary>
     public static int GetJlvlForJp(PartyMember member, int jp)
     {
-        DynValue fn = Script.Globals.Get("core").Table.Get("getJlvlForJp");
+        DynValue fn = GetCoreEntry("getJlvlForJp");
         if (fn.Type != DataType.Function)
             return 0;
 
@@ -132,7 +138,7 @@ public static class LuaLevelingRules
 
     public static int GetLvlForExp(PartyMember member, int exp)
     {
-        DynValue fn = Script.Globals.Get("core").Table.Get("getLvlForExp");
+        DynValue fn = GetCoreEntry("getLvlForExp");
         if (fn.Type != DataType.Function)
             return 0;
 
@@ -156,7 +162,7 @@ public static class LuaLevelingRules
     /// </summary>
     public static void OnLevelUp(PartyMember member, int newLevel)
     {
-        DynValue fn = Script.Globals.Get("core").Table.Get("onLevelUp");
+        DynValue fn = GetCoreEntry("onLevelUp");
         if (fn.Type != DataType.Function)
             return;
 
@@ -174,7 +180,7 @@ public static class LuaLevelingRules
 
     public static void OnJobLevelUp(PartyMember member, int newLevel)
     {
-        DynValue fn = Script.Globals.Get("core").Table.Get("onJobLevelUp");
+        DynValue fn = GetCoreEntry("onJobLevelUp");
         if (fn.Type != DataType.Function)
             return;
 
@@ -197,7 +203,7 @@ public static class LuaLevelingRules
     {
         var shares = new List<(PartyMember, int)>();
         // Unlike the curve lookups, a Lua error here is not caught and propagates to the caller.
-        DynValue fn = Script.Globals.Get("core").Table.Get("distributeExp");
+        DynValue fn = GetCoreEntry("distributeExp");
         if (fn.Type != DataType.Function)
             return shares;
 
@@ -232,7 +238,7 @@ public static class LuaLevelingRules
     public static List<(PartyMember member, int amount)> DistributeJp(int totalJp, List<PartyMember> party, PartyMember lastHit = null)
     {
         var shares = new List<(PartyMember, int)>();
-        DynValue fn = Script.Globals.Get("core").Table.Get("distributeJp");
+        DynValue fn = GetCoreEntry("distributeJp");
         if (fn.Type != DataType.Function)
             return shares;
 
