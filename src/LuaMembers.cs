@@ -348,7 +348,7 @@ public class PartyMemberLua : UnitMemberLua
         {
             return false;
         }
-        if (partyMember.AllKnownPassives.TryGetValue(passiveId, out var existing) && existing.isActive)
+        if (partyMember.AllKnownPassives.TryGetValue(passiveId, out var existing) && (existing.isActive || existing.learned))
         {
             return false;
         }
