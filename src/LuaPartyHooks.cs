@@ -11,16 +11,15 @@ public static class LuaPartyHooks
     public static IEnumerator OnRecruit(PartyMember member)
     {
         DynValue hookFunc = LuaEnvironment.Instance.CoreScript.Globals.Get("core").Table.Get("onRecruit");
-        // When no onRecruit function is defined, this exits early, so the stat recalculation and
-        // the HP/MP refill below are skipped as well.
-        if (hookFunc.Type != DataType.Function) yield break;
-
+        // When no onRecruit function is defined, only the hook call is skipped; the stat
+        // recalculation and the HP/MP refill below still run.
         Script script = LuaEnvironment.Instance.CoreScript;
         DynValue memberValue = DynValue.FromObject(script, new PartyMemberLua(member));
 
         // Yielding here waits for the hook to finish, so anything it changes on the member is in
         // place before stats are recalculated.
-        yield return LuaExecutor.Instance.RunLua(hookFunc, script, null, null, memberValue);
+        if (hookFunc.Type == DataType.Function)
+            yield return LuaExecutor.Instance.RunLua(hookFunc, script, null, null, memberValue);
 
         // Ensure derived stats are updated and full HP/MP are set after the recruit hook executes
         member.RecalculateDerivedStats();
