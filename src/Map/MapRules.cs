@@ -145,9 +145,9 @@ namespace Map
             if (map?.path == null || map.path.Count == 0 || node == null) return;
             Node current = map.GetNode(map.path.Last());
             if (current == null) return;
-            // This mirrors IsReachable: an edge step is free, and any other accepted step must be
-            // the boots jump.
-            if (current.outgoing.Any(point => point.Equals(node.point))) return;
+            // This mirrors CanStep: an edge step or re-entering the current store is free, and any
+            // other accepted step must be the boots jump.
+            if (IsCurrentStore(map, node) || current.outgoing.Any(point => point.Equals(node.point))) return;
 
             ExpeditionState.Instance?.TryConsumeCounter("winged_boots_charges");
         }
