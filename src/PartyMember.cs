@@ -710,10 +710,10 @@ public class PartyMember : BaseMember
 
         if (existing != null)
         {
-            // Re-unlocking can mark a permanent job temporary but never the reverse; it still
+            // Re-unlocking can mark a temporary job permanent but never the reverse; it still
             // returns false, and the hook does not fire.
-            if (temporary && !existing.isTemporary)
-                existing.isTemporary = true;
+            if (!temporary && existing.isTemporary)
+                existing.isTemporary = false;
 
             return false;
         }
