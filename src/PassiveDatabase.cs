@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using MoonSharp.Interpreter;
 
@@ -103,7 +104,7 @@ public class PassiveDatabase : LuaAssetDatabase<PassiveJson, PassiveHeader>
 
                         // The value is parsed from its string form, so numeric strings count too;
                         // values that fail to parse are skipped.
-                        if (float.TryParse(pair.Value.ToString(), out float value))
+                        if (float.TryParse(pair.Value.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float value))
                         {
                             // Any string key other than "flat" or "multiplier" is treated as
                             // Percent. Matching is case-sensitive.
