@@ -51,7 +51,7 @@ public class PassiveListEntry : MonoBehaviour, IHoverTarget, IPointerClickHandle
             nameText.text = header?.Json.displayName ?? $"[{passive.passiveId}]";
 
         if (tooltipTarget != null)
-            tooltipTarget.tooltipDescription = header.GetDescription(new PassiveLua(instance));
+            tooltipTarget.tooltipDescription = header?.GetDescription(new PassiveLua(instance)) ?? string.Empty;
 
         UpdateVisual();
     }
