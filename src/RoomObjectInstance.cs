@@ -18,7 +18,7 @@ public class RoomObjectInstance
 
     private Facing _facing;
 
-    public Vector3Int Cell { get; }
+    public Vector3Int Cell => new Vector3Int(x, y, 0);
 
     /// <summary>
     /// -1 means no room has been assigned yet.
