@@ -33,7 +33,7 @@ public class RoomPlayerController : MonoBehaviour
     {
         // Keeps an animator assigned in the inspector; otherwise uses the required component on
         // this object.
-        animator = animator ?? GetComponent<SpriteAnimator>();
+        if (animator == null) animator = GetComponent<SpriteAnimator>();
         _sr = animator.GetComponent<SpriteRenderer>();
 
         // Set initial sprite
