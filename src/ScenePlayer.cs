@@ -93,7 +93,15 @@ public sealed class ScenePlayer : MonoBehaviour
             instance.Build();
         }
 
-        instance.StartCoroutine(instance.Run(id, pick, done));
+        instance.StartCoroutine(instance.RunWhenFree(id, pick, done));
+    }
+
+    // One scene holds the stage at a time; a later one waits for it to be free.
+    IEnumerator RunWhenFree(string id, Story.ScenePick pick, System.Action done)
+    {
+        while (playing) yield return null;
+        IEnumerator run = Run(id, pick, done);
+        while (run.MoveNext()) yield return run.Current;
     }
 
     void OnDestroy()
