@@ -41,9 +41,8 @@ public abstract class ScopedAssetRegistry<T>
 
     public bool Contains(string id)
     {
-        // Always prefixes the scope, so ids that are already scoped are prefixed a second time
-        // here.
-        return registry.ContainsKey(GetScopedId(id));
+        // Resolves the key the same way as Get, so scoped and bare ids are both found.
+        return registry.ContainsKey(KeyFor(id));
     }
 
     public IEnumerable<T> All => registry.Values;
