@@ -238,9 +238,18 @@ public sealed class ScreenHost : MonoBehaviour
     // hidden ones included.
     var scene = gameObject.scene;
     foreach (var root in os.adopted)
-      if (root != null && root.scene == scene && root.transform.parent == null) Destroy(root);
+      if (root != null && root.scene == scene && root.transform.parent == null)
+      {
+        // Marked unowned so a sweep before the frame ends does not adopt the dying object.
+        unowned.Add(root);
+        Destroy(root);
+      }
 
-    if (os.root != null) Destroy(os.root);
+    if (os.root != null)
+    {
+      unowned.Add(os.root);
+      Destroy(os.root);
+    }
   }
 
   /// Brings an open screen forward without rebuilding it. No-op for screens
