@@ -157,7 +157,7 @@ public sealed class ShopStock
         // the first match goes.
         RemoveAt(index, itemId);
 
-        if (shopObject != null)
+        if (shopObject != null && !usesFloorItems)
         {
             // Writes the live lists into Data, so later changes to items and prices also show up
             // there.
@@ -205,8 +205,9 @@ public sealed class ShopStock
         }
         else
         {
-            // The result is not checked, so selling an item that is not held still pays its
-            // sellPrice.
+            // An item that is not held pays nothing.
+            if (!expedition.Inventory.GetAll().Any(slot => slot != null && slot.itemId == itemId && slot.count > 0))
+                return false;
             expedition.Inventory.Remove(itemId, 1);
         }
 
@@ -214,7 +215,7 @@ public sealed class ShopStock
         return true;
     }
 
-    /// <summary>The shop object's own stored stock, else the floor's stock. The result is
+    /// <summary>The shop object's own stored stock, else the floor's stock. Own stock is
     /// written back to the object's Data.</summary>
     private List<string> GetOrRollShopItems(out bool floorItems, out List<int> rolledPrices)
     {
@@ -259,7 +260,7 @@ public sealed class ShopStock
             rolledPrices = RollPrices(stocked);
         }
 
-        if (shopObject != null)
+        if (shopObject != null && !floorItems)
         {
             shopObject.Data["shopItems"] = stocked;
             shopObject.Data["shopItemPrices"] = rolledPrices;
