@@ -370,10 +370,11 @@ public static class SimpleMapGenerator
                     ExpeditionRNG.NextInt(ExpeditionRNG.RNGType.Map, 1, height - 1)
                 );
             }
-            // Squads only need an empty floor tile. Unlike crates, they may sit next to an exit or
-            // the spawn.
+            // Squads only need an empty floor tile other than the spawn. Unlike crates, they may
+            // sit next to an exit or the spawn.
             while (!map.floors[pos.x, pos.y]
-                   || map.objects.Exists(o => o.x == pos.x && o.y == -pos.y));
+                   || map.objects.Exists(o => o.x == pos.x && o.y == -pos.y)
+                   || pos == new Vector2Int(map.playerSpawn.x, -map.playerSpawn.y));
 
             var formationChoice = FormationPools.GetRandomAct1Formation(roomNumber);
             var formationId = formationChoice.formationId;
