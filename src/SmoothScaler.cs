@@ -105,7 +105,12 @@ public class SmoothScaler : MonoBehaviour
             if (showOnAwake)
                 Show();
             else
+            {
+                // Left active, so the object's other components still wake and start; the zero
+                // target keeps it counted as closed until Show.
+                targetScale = Vector3.zero;
                 gameObject.SetActive(true);
+            }
         }
     }
     public void SetSpring(float damping, float squash)
