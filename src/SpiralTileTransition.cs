@@ -104,6 +104,7 @@ public class SpiralTileTransition : ScreenTransitionBase, IReversibleTransitionE
         // The grid is not clamped, so an empty or zero-size canvas gives no cells and this divides
         // by zero. The loop below then places nothing.
         float waitPerTile = duration / cells.Count;
+        float owed = 0f;
 
         Vector2 center = canvasSize * 0.5f;
 
@@ -121,7 +122,12 @@ public class SpiralTileTransition : ScreenTransitionBase, IReversibleTransitionE
             float y = c.y * tileSize + tileSize / 2f - center.y;
             rt.anchoredPosition = new Vector2(x, y);
             go.GetComponent<Image>().color = Color.black;
-            yield return new WaitForSeconds(waitPerTile);
+            owed += waitPerTile;
+            while (owed > 0f)
+            {
+                yield return null;
+                owed -= Time.deltaTime;
+            }
         }
 
         // One final frame rendered so it's seen fully black, then clean up.
@@ -168,6 +174,7 @@ public class SpiralTileTransition : ScreenTransitionBase, IReversibleTransitionE
 
         List<Vector2Int> cells = BuildSpiral(cols, rows);
         float waitPerTile = duration / cells.Count;
+        float owed = 0f;
 
         Vector2 center = canvasSize * 0.5f;
         // Spawn all tiles first, so the screen starts out fully black.
@@ -189,7 +196,12 @@ public class SpiralTileTransition : ScreenTransitionBase, IReversibleTransitionE
         for (int i = _tiles.Count - 1; i >= 0; i--)
         {
             Destroy(_tiles[i]);
-            yield return new WaitForSeconds(waitPerTile);
+            owed += waitPerTile;
+            while (owed > 0f)
+            {
+                yield return null;
+                owed -= Time.deltaTime;
+            }
         }
         _tiles.Clear();
         yield return null;
