@@ -115,14 +115,14 @@ public static class SpriteSheetLibrary
             list.AddRange(slicedSprites);
         }
 
-        // Re-sorts every key, including ones filled by earlier calls, by the trailing number of
-        // each sprite name. The sort is stable, so frames with equal numbers keep insertion order;
-        // with several files per key (goblin_001, goblin_002) their frames share numbers 0..n and
-        // end up interleaved by frame index.
+        // Re-sorts every key, including ones filled by earlier calls, by source sheet name and then
+        // by the trailing number of each sprite name, so with several files per key (goblin_001,
+        // goblin_002) each sheet's frames stay together in frame order.
         foreach (var key in targetDict.Keys.ToList())
         {
             targetDict[key] = targetDict[key]
-                .OrderBy(s => GetFrameNumber(s.name))
+                .OrderBy(s => s.name.Substring(0, Math.Max(0, s.name.LastIndexOf('_'))), StringComparer.Ordinal)
+                .ThenBy(s => GetFrameNumber(s.name))
                 .ToList();
         }
     }
