@@ -104,8 +104,9 @@ public class StartScreen : MonoBehaviour
         if (!replaces) return false;
         // Opens the pack screen.
         packScreen = UiHost.Current.OpenScreen("title", null, 10);
-        // If the pack screen fails to open, this returns false while the ladder stays hidden;
-        // callers then go on to build cursor navigation over hidden buttons.
+        // If the pack screen fails to open, the ladder is shown again and this returns false;
+        // callers then go on to build cursor navigation over the visible buttons.
+        if (packScreen == null) SetLadderShown(true);
         return packScreen != null;
     }
 
