@@ -58,7 +58,7 @@ public class PassiveInstance
     }
 
     /// <summary>
-    /// Calls the backing Lua passive's applyFieldModifiers(self) function, if it has one.
+    /// Calls the backing Lua passive's applyFieldModifiers(self, member) function, if it has one.
     /// </summary>
     public void ApplyFieldModifiers(PartyMember member)
     {
@@ -66,9 +66,8 @@ public class PassiveInstance
         DynValue hook = header?.Table?.Get("applyFieldModifiers");
         if (hook == null || hook.Type != DataType.Function) return;
         PassiveLua self = new PassiveLua(this);
-        // Returns silently when the passive has no header or no applyFieldModifiers function. The
-        // member argument is not passed to Lua; only this passive's wrapper is.
-        header.Script.Call(hook, new object[] { self });
+        // Returns silently when the passive has no header or no applyFieldModifiers function.
+        header.Script.Call(hook, new object[] { self, new PartyMemberLua(member) });
     }
 
     public PassiveHeader GetHeader()

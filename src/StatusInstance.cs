@@ -86,7 +86,7 @@ public class StatusInstance
         if (function != null && function.Type == DataType.Function)
         {
             var statusLua = new StatusLua(this);
-            Header.Script.Call(function, statusLua);
+            Header.Script.Call(function, statusLua, new PartyMemberLua(member));
         }
     }
 }
