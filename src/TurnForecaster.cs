@@ -517,8 +517,8 @@ public class TurnForecaster
                 continue;
             }
 
-            // When enemy starts are hidden, only a pending enemy charge can still produce a
-            // visible event.
+            // When enemy starts are hidden, only a pending enemy charge or remaining crowd-control
+            // turns can still produce a visible event.
             if (unit.IsEnemy)
             {
                 if (!hideEnemyStarts)
@@ -528,6 +528,11 @@ public class TurnForecaster
 
                 // Hidden enemy starts are ready-state events. Charge completions remain visible.
                 if (unit.IsCharging && unit.PendingCharge != null)
+                {
+                    return true;
+                }
+
+                if (ccTurnsRemaining != null && ccTurnsRemaining.TryGetValue(unit, out int enemyTurnsRemaining) && enemyTurnsRemaining > 0)
                 {
                     return true;
                 }
