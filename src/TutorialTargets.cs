@@ -42,9 +42,8 @@ public static class TutorialTargets
         foreach (string term in id.Split('+'))
         {
             Action<List<Rect>> resolve;
-            // Resolve looks up the whole trimmed term, so a term carrying an "@" projection finds
-            // no resolver here and contributes nothing.
-            if (!Resolvers.TryGetValue(term.Trim(), out resolve)) continue;
+            // Only the part before the first "@" names the resolver, matching IsKnown.
+            if (!Resolvers.TryGetValue(term.Split('@')[0].Trim(), out resolve)) continue;
             // A throwing resolver leaves in place any rects it had already added before throwing,
             // and the remaining terms still run.
             try { resolve(into); }
