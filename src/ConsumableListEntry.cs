@@ -55,7 +55,7 @@ public class ConsumableListEntry : MonoBehaviour, IHoverTarget
         TooltipDescription = json != null && !string.IsNullOrWhiteSpace(json.description)
             ? KeywordGlossary.Highlight(json.description.Trim()) : string.Empty;
 
-        if (button == null) button = GetComponent<HoverButton>() ?? gameObject.AddComponent<HoverButton>();
+        if (button == null && !TryGetComponent(out button)) button = gameObject.AddComponent<HoverButton>();
         button.transition = Selectable.Transition.None;
         button.onClick.RemoveListener(Pick);
         button.onClick.AddListener(Pick);

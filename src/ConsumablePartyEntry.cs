@@ -39,7 +39,7 @@ public class ConsumablePartyEntry : MonoBehaviour, IHoverTarget
             if (mpText != null) mpText.text = $"MP {Mathf.CeilToInt(member.CurrMP)}/{Mathf.CeilToInt(member.GetFinalStat("maxmp"))}";
         }
 
-        if (button == null) button = GetComponent<HoverButton>() ?? gameObject.AddComponent<HoverButton>();
+        if (button == null && !TryGetComponent(out button)) button = gameObject.AddComponent<HoverButton>();
         button.transition = Selectable.Transition.None;
         button.onClick.RemoveListener(Use);
         button.onClick.AddListener(Use);

@@ -580,8 +580,8 @@ public class FieldMenu : MonoBehaviour, INavigationRouter
             GameObject selected = EventSystem.current.currentSelectedGameObject;
             if (selected != null)
             {
-                current = selected.GetComponent<FieldMenuPartyEntry>() ??
-                          selected.GetComponentInParent<FieldMenuPartyEntry>();
+                if (!selected.TryGetComponent(out current))
+                    current = selected.GetComponentInParent<FieldMenuPartyEntry>();
             }
         }
 

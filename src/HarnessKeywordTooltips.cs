@@ -505,7 +505,9 @@ public static class HarnessKeywordTooltips
         {
             // The hover target may be the entry's own component or another component on its
             // object. Both are tried.
-            var entry = (nav.CurrentHover as Component)?.GetComponent<BattleAbilityListMenuEntry>() ?? nav.CurrentHover as BattleAbilityListMenuEntry;
+            BattleAbilityListMenuEntry entry = null;
+            if (!(nav.CurrentHover is Component hovered && hovered.TryGetComponent(out entry)))
+                entry = nav.CurrentHover as BattleAbilityListMenuEntry;
             // ReferenceEquals skips Unity's overloaded null check, so a destroyed entry still gets
             // through to the Id read.
             if (ReferenceEquals(entry, null))

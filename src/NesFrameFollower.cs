@@ -27,7 +27,7 @@ public class NesFrameFollower : MonoBehaviour
     public static void Attach(RectTransform frame, RectTransform panel, float outset)
     {
         if (frame == null || panel == null) return;
-        var follower = frame.GetComponent<NesFrameFollower>() ?? frame.gameObject.AddComponent<NesFrameFollower>();
+        if (!frame.TryGetComponent(out NesFrameFollower follower)) follower = frame.gameObject.AddComponent<NesFrameFollower>();
         follower.frame = frame;
         follower.panel = panel;
         follower.outset = outset;

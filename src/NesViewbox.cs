@@ -21,11 +21,11 @@ public class NesViewbox : MonoBehaviour
     public static void Attach(RectTransform container, RectTransform window, float inset, bool twoCard)
     {
         if (container == null || window == null) return;
-        var viewbox = container.GetComponent<NesViewbox>() ?? container.gameObject.AddComponent<NesViewbox>();
+        if (!container.TryGetComponent(out NesViewbox viewbox)) viewbox = container.gameObject.AddComponent<NesViewbox>();
         viewbox.window = window;
         viewbox.inset = inset;
         viewbox.twoCard = twoCard;
-        viewbox.mask = container.GetComponent<RectMask2D>() ?? container.gameObject.AddComponent<RectMask2D>();
+        viewbox.mask = container.TryGetComponent(out RectMask2D mask) ? mask : container.gameObject.AddComponent<RectMask2D>();
         viewbox.Clip();
     }
 

@@ -131,8 +131,8 @@ public static class PackBattleHud
     /// off the object being active, so SetActive(false) would leave them running under the pack.</summary>
     private static void Hide(RectTransform rt)
     {
-        // GetComponent is checked first so a second call reuses the same CanvasGroup.
-        var cg = rt.GetComponent<CanvasGroup>() ?? rt.gameObject.AddComponent<CanvasGroup>();
+        // An existing CanvasGroup is taken first so a second call reuses the same CanvasGroup.
+        if (!rt.TryGetComponent(out CanvasGroup cg)) cg = rt.gameObject.AddComponent<CanvasGroup>();
         cg.alpha = 0f; cg.interactable = false; cg.blocksRaycasts = false;
     }
 
@@ -236,7 +236,7 @@ public static class PackBattleHud
 
     private static void StyleTurnEntry(TurnEntry entry, JObject spec, Vector2 size)
     {
-        var layout = entry.GetComponent<LayoutElement>() ?? entry.gameObject.AddComponent<LayoutElement>();
+        if (!entry.TryGetComponent(out LayoutElement layout)) layout = entry.gameObject.AddComponent<LayoutElement>();
         layout.preferredWidth = layout.minWidth = size.x;
         layout.preferredHeight = layout.minHeight = size.y;
         // Min and preferred are both set to the spec size, and flexible is set to 0, so the group
@@ -467,9 +467,8 @@ public static class PackBattleHud
     {
         var root = (RectTransform)entry.transform;
         var size = Vec(spec["size"], new Vector2(300, 60));
-        // The ?? relies on GetComponent returning a real null when nothing is found. If the entry
-        // is rebuilt, it reuses an existing LayoutElement instead of adding a second one.
-        var layout = entry.GetComponent<LayoutElement>() ?? entry.AddComponent<LayoutElement>();
+        // If the entry is rebuilt, it reuses an existing LayoutElement instead of adding a second one.
+        if (!entry.TryGetComponent(out LayoutElement layout)) layout = entry.AddComponent<LayoutElement>();
         layout.preferredWidth = layout.minWidth = size.x;
         layout.preferredHeight = layout.minHeight = size.y;
         layout.flexibleWidth = layout.flexibleHeight = 0;

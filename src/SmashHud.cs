@@ -110,7 +110,7 @@ public static class SmashHud
         if (lowerEnemy != null)
         {
             // Kept alive, so its rows still carry their bars, but neither drawn nor clicked.
-            var group = lowerEnemy.GetComponent<CanvasGroup>() ?? lowerEnemy.gameObject.AddComponent<CanvasGroup>();
+            if (!lowerEnemy.TryGetComponent(out CanvasGroup group)) group = lowerEnemy.gameObject.AddComponent<CanvasGroup>();
             group.alpha = 0f;
             group.blocksRaycasts = false;
             group.interactable = false;
@@ -176,7 +176,7 @@ public static class SmashHud
     public static void StyleEnemyEntry(GameObject entry, BattleUnit unit)
     {
         if (entry == null) return;
-        var group = entry.GetComponent<CanvasGroup>() ?? entry.AddComponent<CanvasGroup>();
+        if (!entry.TryGetComponent(out CanvasGroup group)) group = entry.AddComponent<CanvasGroup>();
         group.blocksRaycasts = false;
         group.interactable = false;
         AddPlate(entry.transform, "Plate");
@@ -200,8 +200,8 @@ public static class SmashHud
 
         AddPlate(card, "Plate");
         // The card: the portrait at its left, the name and the HP, MP and RP bars stacked beside it.
-        Image portrait = entry.transform.Find("Portrait")?.GetComponent<Image>()
-            ?? CodeUIBuilder.CreatePanel(card, "Portrait", Color.white, false, false);
+        Image portrait = entry.transform.Find("Portrait") is Transform found && found.TryGetComponent(out Image image) ? image
+            : CodeUIBuilder.CreatePanel(card, "Portrait", Color.white, false, false);
         portrait.preserveAspect = true;
         portrait.raycastTarget = false;
         CodeUIBuilder.Place(portrait.rectTransform, Vector2.zero, Vector2.zero, new Vector2(6f, 2f), new Vector2(CardPortrait, CardBust));

@@ -84,7 +84,10 @@ public sealed class UiFrameApi
     {
         // The CanvasGroup is added on first use and reused afterwards. Its alpha also applies to
         // every child of the frame.
-        CanvasGroup group = Frame.GetComponent<CanvasGroup>() ?? Frame.gameObject.AddComponent<CanvasGroup>();
+        if (!Frame.TryGetComponent(out CanvasGroup group))
+        {
+            group = Frame.gameObject.AddComponent<CanvasGroup>();
+        }
         group.alpha = a;
     }
 

@@ -309,7 +309,7 @@ public sealed class UiHost
 
         if (owner != null)
         {
-            UiOwnerLink link = owner.GetComponent<UiOwnerLink>() ?? owner.gameObject.AddComponent<UiOwnerLink>();
+            if (!owner.TryGetComponent(out UiOwnerLink link)) link = owner.gameObject.AddComponent<UiOwnerLink>();
             link.Screens.Add(canvas.gameObject);
         }
 
@@ -421,7 +421,7 @@ public sealed class UiHost
 
         if (def.Attr("alpha") is { } alpha && float.TryParse(alpha, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out float a1))
-            (go.GetComponent<CanvasGroup>() ?? go.AddComponent<CanvasGroup>()).alpha = a1;
+            (go.TryGetComponent(out CanvasGroup group) ? group : go.AddComponent<CanvasGroup>()).alpha = a1;
         if (def.Attr("scale") is { } scale && float.TryParse(scale, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out float s1))
             go.transform.localScale = new Vector3(s1, s1, 1f);

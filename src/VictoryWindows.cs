@@ -37,7 +37,7 @@ public class VictoryWindows : MonoBehaviour
     public static void Build(RectTransform victory)
     {
         if (victory == null) return;
-        var windows = victory.GetComponent<VictoryWindows>() ?? victory.gameObject.AddComponent<VictoryWindows>();
+        if (!victory.TryGetComponent(out VictoryWindows windows)) windows = victory.gameObject.AddComponent<VictoryWindows>();
         windows.totals = victory.Find("Totals") as RectTransform;
         windows.party = victory.Find("Party panel") as RectTransform;
         windows.items = victory.Find("Item Panel") as RectTransform;
