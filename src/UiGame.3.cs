@@ -611,13 +611,14 @@ public static partial class UiGame
                 if (PackMenuScreen.JobNotesSign == 0) JobChange.NoteRankCount(member, count);
                 return null;
             }
+            int notesSign = PackMenuScreen.JobNotesSign;
             PackMenuScreen.JobNotesSign = (int)PackMenuScreen.Note.Off;
             int shortfall = JobChange.Shortfall(member, ids, affordability, true);
             var levelSet = levels.Type == DataType.Table ? LevelSetTable(levels.Table) : null;
             var noun = ids.Length == 1 ? "" : "s";
             var frame = JobChange.ReferenceFrame(Searcher, member, ids);
             PackMenuScreen.ClassTargetPreview = PartyClassDisplay.WorldPreview(member,
-                (PackMenuScreen.JobNotesSign & (int)PackMenuScreen.Note.Money) != 0 ? JobChange.MoneyNote(member, ids, count, affordability, "The") : null,
+                (notesSign & (int)PackMenuScreen.Note.Money) != 0 ? JobChange.MoneyNote(member, ids, count, affordability, "The") : null,
                 count == 0 ? null : $"Being {count} job{noun} burns 2 AP per battle (10\u2009MP)",
                 affordability < 0 ? null : shortfall > 0 ? $"NEED MORE JP — {affordability}/{count}" : $"Changing jobs: {count}/10 per battle",
                 altJobs: JobChange.JobIds(frame), altJob: member.ResolveJob(member.currentJob?.jobId),
