@@ -86,6 +86,11 @@ public sealed class UiDef
         // template.
         merged.Attrs.Remove("inherits");
         merged.Attrs.Remove("virtual");
+        if (!Attrs.ContainsKey("name"))
+        {
+            merged.Attrs.Remove("name");
+        }
+
         return merged;
     }
 
