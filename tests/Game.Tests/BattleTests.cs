@@ -78,6 +78,27 @@ public class BattleTests
     }
 
     [Fact]
+    public void AFightWonAtTheLevelCapShowsItsVictoryWithTheExpBarFull()
+    {
+        StartRun();
+        var core = LuaEnvironment.Instance.CoreScript.Globals.Get("core").Table;
+        var next = core.Get("getExpForNextLevel");
+        try
+        {
+            // A curve whose first level is its last: no EXP leads anywhere.
+            LuaEnvironment.Instance.CoreScript.DoString("core.getExpForNextLevel = function() return 0 end");
+            EnterFirstFight();
+            while (WaitForTurn()) Attack();
+
+            Assert.True(Until(() => BattleView.Instance.IsVictoryScreenShowing));
+            Frames(180);   // past the bars' fill
+            var row = UnityEngine.Object.FindObjectsByType<VictoryPartyEntry>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single();
+            Assert.Contains(row.GetComponentsInChildren<TMPro.TMP_Text>(true), t => t.text == "MAX");
+        }
+        finally { core.Set("getExpForNextLevel", next); }
+    }
+
+    [Fact]
     public void RetryFromThePauseMenuRestartsTheFightAsItWasEntered()
     {
         StartRun();
