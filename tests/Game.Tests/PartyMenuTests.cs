@@ -102,6 +102,28 @@ public class PartyMenuTests
     }
 
     [Fact]
+    public void ADoubleClickOnTheMemberPickedUsesOnePotion()
+    {
+        StartRun();
+        PartyMember leader = ExpeditionState.Instance.party.PartyMembers[0];
+        ExpeditionState.Instance.Inventory.Add("consumable:potion", 2);
+        leader.CurrHP = 1;
+
+        Press(KeyBindingManager.GameAction.FieldMenu, 30);
+        Click("Items");
+        Frames(30);
+        Click(Live<ConsumableListEntry>().Single(e => e.ItemSlot.itemId == "consumable:potion").gameObject);
+        Frames(5);
+        GameObject member = Live<ConsumablePartyEntry>().Single(e => e.Member == leader).gameObject;
+        Click(member);
+        Click(member);
+        Frames(30);
+
+        Assert.Equal(11, leader.CurrHP);
+        Assert.Equal(1, ExpeditionState.Instance.Inventory.GetAll().Where(s => s.itemId == "consumable:potion").Sum(s => s.count));
+    }
+
+    [Fact]
     public void ThePartyMenuTipShowsOnTheMainPageOnceAndIsClosedByThePlayer()
     {
         // Tips on, and the profile kept, as in the plain game.
