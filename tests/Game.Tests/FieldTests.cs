@@ -108,6 +108,9 @@ public class FieldTests
         GameRun.Click(Row(id).gameObject);
         Assert.Equal(5 + sellPrice, state.Gold);
         Assert.Equal(0, Held(id));
+        // The last one gone, selling it again pays nothing.
+        ShopMenu.Instance.TrySellItem(id);
+        Assert.Equal(5 + sellPrice, state.Gold);
 
         GameRun.Click("EXIT");
         Assert.True(hidden);
