@@ -164,6 +164,26 @@ public class FieldTests
         Assert.DoesNotContain(recruit, FloorController.Instance.roomObjects);
     }
 
+    [Fact]
+    public void ABandFollowingOneThatIsHeldBackStaysOffItsCell()
+    {
+        StartRun();
+        Console("loadroom recruit_room");
+        Assert.True(GameRun.Until(() => FieldSceneLoader.Instance != null && FieldSceneLoader.Instance.IsReady));
+        var field = FloorController.Instance;
+        string formation = GameDatabase.Instance.FormationDb.All.First().Id;
+
+        // West of the spawn (6, 5) on its row: a crate at (4, 5) holds back the band at (3, 5); the
+        // band at (2, 5) steps toward it and the one at (1, 5) toward that one, listed first.
+        var last = field.SpawnFormation(formation, 1, 5, fieldMovementOverride: "chaser");
+        var middle = field.SpawnFormation(formation, 2, 5, fieldMovementOverride: "chaser");
+        var front = field.SpawnFormation(formation, 3, 5, fieldMovementOverride: "chaser");
+        field.SpawnFieldObject(new FieldObjectSpawnJson { fieldObjectId = "crate", x = 4, y = 5 });
+        field.OnPlayerStep(new Vector2Int(6, 5));
+
+        Assert.Equal(new[] { (1, 5), (2, 5), (3, 5) }, new[] { (last.x, last.y), (middle.x, middle.y), (front.x, front.y) });
+    }
+
     static int Held(string id) =>
         ExpeditionState.Instance.Inventory.GetAll().Where(s => s.itemId == id).Sum(s => s.count);
 }
