@@ -270,6 +270,22 @@ public class RunEndTests
     }
 
     [Fact]
+    public void TwoScenesAskedForTogetherPlayOneAfterTheOtherAndLeaveTheMapFree()
+    {
+        StartRun();
+        var played = new System.Collections.Generic.List<string>();
+        ScenePlayer.Play("leaving_eden", () => played.Add("leaving_eden"));
+        ScenePlayer.Play("ark_descends", () => played.Add("ark_descends"));
+        Assert.Equal("leaving_eden", ScenePlayer.CurrentScene);
+
+        // The second waits for the stage; once both are read through, the map takes the player again.
+        Assert.True(Until(() => { KeyBindingManager.Instance.InjectPress(Action.Confirm);
+                                  return played.Count == 2 && !ScenePlayer.IsPlaying; }));
+        Assert.Equal(new[] { "leaving_eden", "ark_descends" }, played);
+        Assert.False(Map.MapPlayerTracker.Instance.Locked);
+    }
+
+    [Fact]
     public void TheConsoleOpensOnItsKeyAndItsCommandsSetGoldGiveItemsRecruitHealAndOpenAnEvent()
     {
         StartRun();
