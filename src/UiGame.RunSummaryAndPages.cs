@@ -590,7 +590,7 @@ public static partial class UiGame
         ["CycleEpithet"] = (Func<int, bool>)(i => Epithets.CyclePinned(Member(i))),
         ["Keywords"] = (Func<string, Table>)(text => KeywordsTable(s, text)),
         ["Columns"] = (Func<DynValue, int>)(rail => UiHost.GridColumns(1f, rail.CastToNumber() == 1 ? UiHost.EquipPreviewNarrow : UiHost.EquipPreviewWide)),
-#if false // written against PackMenuScreen, LevelSet, GameRules.RaiseTarget, SignedRankCount, JobChange, LevelSetTable, Searcher, PartyClassDisplay, PartyMember.ResolveJob, MasteryRail and ItemService, which this game does not have; the Gear and Preview entries after this block, on the GearTable and PreviewTable of UiGame.4.cs, are the ones built
+#if false // written against PackMenuScreen, LevelSet, GameRules.RaiseTarget, SignedRankCount, JobChange, LevelSetTable, Searcher, PartyClassDisplay, PartyMember.ResolveJob, MasteryRail and ItemService, which this game does not have; the Gear and Preview entries after this block, on the GearTable and PreviewTable of UiGame.MemberPages.cs, are the ones built
         ["Gear"] = (Func<string, DynValue, DynValue>)((itemId, levels) =>
         {
             PackMenuScreen.PreviewRaised = new LevelSet(itemId, GameRules.RaiseTarget(itemId, levels.CastToNumber() ?? 0));
