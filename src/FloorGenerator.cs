@@ -841,11 +841,11 @@ public static class FloorGenerator {
                         // without anchors. The entry remains the anchor cell p, stored here in
                         // global coordinates.
                         if (!placed && hasAnchoredLink) {
-                            if (FindAdjacentAvoidingAnchors(w, h, ownRects, i, anchored, p, out int att, out Facing ead, out Vector2Int etr, out Vector2Int erxx)) {
-                                cursor = etr;
-                                parent = att;
-                                dir = ead;
-                                parentExit = erxx;
+                            if (FindAdjacentAvoidingAnchors(w, h, ownRects, i, anchored, p, out int anchorParent, out Facing anchorDir, out Vector2Int anchorOffset, out Vector2Int anchorExit)) {
+                                cursor = anchorOffset;
+                                parent = anchorParent;
+                                dir = anchorDir;
+                                parentExit = anchorExit;
                                 connect = parentExit + ExitDirVector(dir);
                                 floor.parentIndices[i] = parent;
                                 floor.exitDirections[i] = dir;

@@ -746,11 +746,11 @@ public static class HarnessKeywordTooltips
 
             // Relic A: the slot's list holds the Poison Orb.
             HarnessFlows.Click(EquipmentPanel.Instance.relicADisplay.gameObject);
-            yield return ctx.WaitUntil(() => UnitequippedPotion() != null, 3f, "the relic slot lists the Poison Orb");
+            yield return ctx.WaitUntil(() => PoisonOrbEntry() != null, 3f, "the relic slot lists the Poison Orb");
             if (!ctx.Passed) yield break;
             yield return ctx.Wait(0.5f);
 
-            FieldCursorNavigator.Instance.ForceHover(HoverTargetUtils.GetHoverTarget(UnitequippedPotion().gameObject), true);
+            FieldCursorNavigator.Instance.ForceHover(HoverTargetUtils.GetHoverTarget(PoisonOrbEntry().gameObject), true);
             yield return ctx.Wait(0.6f);
             var panel = EquipmentPanel.Instance;
             var equipText = typeof(EquipmentPanel).GetField("tooltipTextDisplayer", BindingFlags.Instance | BindingFlags.NonPublic)
@@ -801,10 +801,10 @@ public static class HarnessKeywordTooltips
             if (!ctx.Passed) yield break;
             yield return ctx.Wait(0.8f);
             HarnessFlows.Click(EquipmentPanel.Instance.relicADisplay.gameObject);
-            yield return ctx.WaitUntil(() => UnitequippedPotion() != null, 3f, "reopened: clicking the relic slot still lists the Poison Orb");
+            yield return ctx.WaitUntil(() => PoisonOrbEntry() != null, 3f, "reopened: clicking the relic slot still lists the Poison Orb");
             if (!ctx.Passed) yield break;
             yield return ctx.Wait(0.5f);
-            FieldCursorNavigator.Instance.ForceHover(HoverTargetUtils.GetHoverTarget(UnitequippedPotion().gameObject), true);
+            FieldCursorNavigator.Instance.ForceHover(HoverTargetUtils.GetHoverTarget(PoisonOrbEntry().gameObject), true);
             yield return ctx.Wait(0.6f);
             // This reuses the equipText from the first opening. It assumes EquipmentPanel keeps
             // the same displayer across a reopen.
@@ -822,7 +822,7 @@ public static class HarnessKeywordTooltips
     }
 
     /// <summary>The Poison Orb entry in the just-opened equip list.</summary>
-    internal static UnequippedEquipmentEntry UnitequippedPotion()
+    internal static UnequippedEquipmentEntry PoisonOrbEntry()
     {
         var panel = EquipmentSubmenuPanel.Instance;
         if (panel == null)

@@ -38,7 +38,7 @@ public static partial class HarnessScenarios
 		// wizard's values are reused in Actives, Jobs and the sigil pick.
 		string fireballTime = ScaledChargeTime(wizard, 75f, "spellchargespeed").ToString();
 		string mindBlastTime = ScaledChargeTime(wizard, 10f, "spellchargespeed").ToString();
-		string balkfishTime = ScaledChargeTime(wizard, 40f, "spellchargespeed").ToString();
+		string chainLightningTime = ScaledChargeTime(wizard, 40f, "spellchargespeed").ToString();
 		float skillTime = LuaCombatRules.GetChargeTime(ActionInstance.FromAbility(
 			GameDatabase.Instance.GetAction("wyvern_stab"), rowan));
 		// Wyvern Stab's charge is timed from the weapon. A zero or negative charge means the
@@ -81,7 +81,7 @@ public static partial class HarnessScenarios
 		CheckRow(sigilRows, "Fireball", fireballTime, "JOBS");
 		// Chain Lightning is not learned by the wizard, yet the Jobs list still has to show its
 		// scaled charge.
-		CheckRow(sigilRows, "Chain Lightning", balkfishTime, "JOBS (not learned)");
+		CheckRow(sigilRows, "Chain Lightning", chainLightningTime, "JOBS (not learned)");
 		CheckRow(sigilRows, "Combust", "", "JOBS");
 		CheckRow(sigilRows, "Spellblade", "", "JOBS (passive)");
 		yield return ctx.Screenshot("jobs_wizard");
@@ -204,7 +204,7 @@ public static partial class HarnessScenarios
 		List<Component> sigilEntries = battleMenu2.GetPanel<SigilPanel>(FieldMenu.FieldMenuState.PickSigil)
 			.GetComponentsInChildren<SigilEntry>().Cast<Component>().ToList();
 		CheckRow(sigilEntries, "Fireball", fireballTime, "sigil pick");
-		CheckRow(sigilEntries, "Chain Lightning", balkfishTime, "sigil pick");
+		CheckRow(sigilEntries, "Chain Lightning", chainLightningTime, "sigil pick");
 		CheckRow(sigilEntries, "Combust", "", "sigil pick");
 		CheckRow(sigilEntries, "Spellblade", "", "sigil pick (passive)");
 		yield return ctx.Screenshot("sigil_pick");

@@ -223,10 +223,10 @@ public static class HarnessSigilBatchD
         // Marked immediate, the out-of-turn path, which should leave damage single and the
         // blessing in place on the Guardian.
         yield return Use(gUnit, "earthquake", goblins, true);
-        var okeqC = goblins.Select(g => (g, before[g] - g.CurrHP, Expect(g))).ToList();
-        ctx.Check(okeqC.All(q => Mathf.Abs(q.Item2 - q.Item3) < 1.01f) && Has(gUnit, "blessed"),
+        var immediateQuake = goblins.Select(g => (g, before[g] - g.CurrHP, Expect(g))).ToList();
+        ctx.Check(immediateQuake.All(q => Mathf.Abs(q.Item2 - q.Item3) < 1.01f) && Has(gUnit, "blessed"),
             "an out-of-turn copy neither doubles nor spends the blessing",
-            string.Join(", ", okeqC.Select(q => $"{q.Item1.UnitName} -{q.Item2} (want {q.Item3})")) + $"; blessed {Has(gUnit, "blessed")}");
+            string.Join(", ", immediateQuake.Select(q => $"{q.Item1.UnitName} -{q.Item2} (want {q.Item3})")) + $"; blessed {Has(gUnit, "blessed")}");
 
         // Spent: the next Skill doubles, and the blessing is gone.
         before = goblins.ToDictionary(g => g, g => g.CurrHP);
@@ -234,10 +234,10 @@ public static class HarnessSigilBatchD
         // hence 2 x Expect and a tolerance of about 1 per hit.
         yield return Use(gUnit, "earthquake", goblins, false);
         yield return ctx.Wait(0.5f);
-        var okeq3 = goblins.Select(g => (g, before[g] - g.CurrHP, 2 * Expect(g))).ToList();
-        ctx.Check(okeq3.All(q => Mathf.Abs(q.Item2 - q.Item3) < 2.01f) && !Has(gUnit, "blessed"),
+        var inTurnQuake = goblins.Select(g => (g, before[g] - g.CurrHP, 2 * Expect(g))).ToList();
+        ctx.Check(inTurnQuake.All(q => Mathf.Abs(q.Item2 - q.Item3) < 2.01f) && !Has(gUnit, "blessed"),
             "Bless: the next Skill (Earthquake) goes off twice and the blessing is spent",
-            string.Join(", ", okeq3.Select(q => $"{q.Item1.UnitName} -{q.Item2} (want {q.Item3})")) + $"; blessed {Has(gUnit, "blessed")}");
+            string.Join(", ", inTurnQuake.Select(q => $"{q.Item1.UnitName} -{q.Item2} (want {q.Item3})")) + $"; blessed {Has(gUnit, "blessed")}");
 
         // Roundhouse kicks the front row back; a Blessed Reckoning aimed at the kicked
         // goblins then lands on the row as it stands.

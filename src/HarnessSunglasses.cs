@@ -93,7 +93,7 @@ public static class HarnessSunglasses
         string chargeLog = "";
         float physicalWith = caster.GetFinalStat("outgoingphysicaldamagepercent");
         float magicWith = caster.GetFinalStat("outgoingmagicdamagepercent");
-        IEnumerator CharageParked(BattleUnit unit, string actionId, BattleUnit target)
+        IEnumerator ChargeParked(BattleUnit unit, string actionId, BattleUnit target)
         {
             // Clears any earlier charge so the wait below sees this action become pending, not a
             // leftover one.
@@ -115,7 +115,7 @@ public static class HarnessSunglasses
         var damagePercents = typeof(BattleController).GetMethod("UpdateForecast",
             BindingFlags.NonPublic | BindingFlags.Instance);
 
-        yield return CharageParked(goblin, "fira", caster);
+        yield return ChargeParked(goblin, "fira", caster);
         if (!ctx.Passed) yield break;
         var firing = parked;
         // The log must hide both the action name and the target, so "Fira" must not appear
@@ -143,7 +143,7 @@ public static class HarnessSunglasses
         ctx.Check(entry != null && entry.ActionText.text == "???",
             "the turn list shows the goblin's charge as ???", $"{(entry == null ? "no entry for it" : entry.ActionText.text)}; goblin #{goblin.UnitID}; list: {DescribeTurnList()}");
 
-        yield return CharageParked(caster, "cure", otherPlayer);
+        yield return ChargeParked(caster, "cure", otherPlayer);
         if (!ctx.Passed) yield break;
         ctx.Check(chargeLog.Contains("Cure"), "a party member's charge is still named in the log", chargeLog);
         ctx.Check(fingers.ShowIntent(otherPlayer, parked) != null,

@@ -349,14 +349,14 @@ public class TurnEntry : MonoBehaviour, IHoverTarget, IPointerClickHandler, IPoi
         // A missing settings object counts as readinessMax 0, giving zero readiness left.
         float readiness = Mathf.Max(
             (MasterSettings.Instance?.internalSettings?.readinessMax ?? 0f) - liveUnit.Rp, 0f);
-        float readyiness = UiStatPoll.Speed(liveUnit);
+        float readinessSpeed = UiStatPoll.Speed(liveUnit);
         int timelineTicks = 0;
         if (liveUnit.IsCharging && liveUnit.PendingCharge != null) {
             float cast = Mathf.Max(UiStatPoll.ChargeTime(liveUnit.PendingCharge) - liveUnit.Cp, 0f);
             float castSpeed = UiStatPoll.ChargeSpeed(liveUnit, liveUnit.PendingCharge);
             timelineTicks = CalculateTickCost(cast, castSpeed);
         }
-        int readinessTicks = CalculateTickCost(readiness, readyiness);
+        int readinessTicks = CalculateTickCost(readiness, readinessSpeed);
         // A unit still charging must finish its charge and then refill readiness, so both costs
         // add up.
         if (timelineTicks > 0) {

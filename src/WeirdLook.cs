@@ -451,9 +451,9 @@ public sealed class WeirdLook : MonoBehaviour
             }
             /// The overhead readouts, at the window's top-right corner.
             Vector2? preview = Boxes.ScreenTopRight(member, PreviewInset, PreviewLift);
-            if(view is BattleActor showning && preview != null)
-                showning.OverheadOverride = ScreenToWorld(cam, preview.Value,
-                    showning.transform.position.z);
+            if(view is BattleActor actor && preview != null)
+                actor.OverheadOverride = ScreenToWorld(cam, preview.Value,
+                    actor.transform.position.z);
             /// The scripted move's line ends just above the window.
             Vector2? mark = Boxes.ScreenTop(member, LineEndLift);
             if(view is BattleActor marked && mark != null)
