@@ -21,14 +21,14 @@ public static class CursorModeService {
     public static bool UsingController { get; private set; }
 
     // A real gamepad at rest drifts past the system-wide axis threshold, so
-    // sharing that constant let idle drift read as fresh activity (#3163).
+    // sharing that constant let idle drift read as fresh activity.
     private const float ControllerAxisDeadzone = 0.35f;
 
     // --- detection ---
 
     /// <summary>
     /// When set, the mouse watcher follows the simulated pointer instead of
-    /// the physical mouse. See #3038.
+    /// the physical mouse.
     /// </summary>
     internal static bool WatchSimulatedPointerForTest;
 
@@ -189,7 +189,6 @@ public static class CursorModeService {
 
     /// <summary>
     /// Attaches the mouse-movement watcher. UI scenes (e.g. Title) call this early in Start().
-    /// See #1197.
     /// </summary>
     public static void Initialize() {
         EnsureWatcher();
@@ -346,7 +345,7 @@ public static class CursorModeService {
             return;
         }
 
-        // A held keyboard key hands control back from the controller (#3427).
+        // A held keyboard key hands control back from the controller.
         if ((Input.anyKey && AnyKeyboardKeyHeld())
             || SimulatedInput.AnyKeyboardKeyHeld()) {
             UsingController = false;
@@ -368,7 +367,6 @@ public static class CursorModeService {
     /// <summary>
     /// Explicitly request mouse mode (e.g. from menu close). Stops the
     /// mouse-move watcher as well. Ignored while keyboard mode suppresses it.
-    /// See #1199.
     /// </summary>
     public static void RequestMouseMode() {
         EnsureWatcher();

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using Map;
 
 /// <summary>
-/// The first-time-wearing-gear tip (#121). It fires from where the equip first happens - after a
+/// The first-time-wearing-gear tip. It fires from where the equip first happens - after a
 /// fight on the map or from the chest - so each test goes through one of those and checks the tip
 /// that follows. The first case stops in the middle of the lesson to drive the menu itself - the
 /// buttons locked, the Equip page, the slot panel - and finishes by putting the piece on, which

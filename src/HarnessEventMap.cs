@@ -5,7 +5,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
-/// AES-67. An event's MAP plate brings the expedition map up over the event — the same pan, the same
+/// An event's MAP plate brings the expedition map up over the event — the same pan, the same
 /// close; the event waits under it, its choice where it was — and BACK or the event moving on puts the
 /// map away without taking a choice.
 /// </summary>

@@ -433,7 +433,7 @@ public static class HarnessSmashHud
             yield return ctx.Screenshot("foe_row_back_row_off");
 
             // Back Row Bars on: each readout gets a second copy, drawn as if the
-            // model weren't in the way, at half strength (PLAN 90), the ring
+            // model weren't in the way, at half strength, the ring
             // above every body.
             UnderBarGhost.SetShown(true);
             // On the frame a plate surfaces the plate's own readout is off for a
