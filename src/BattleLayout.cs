@@ -15,15 +15,15 @@ public static class BattleLayout
     public const int DefaultEnemyGridRows = 3;
 
     // Grid size for enemy positioning. The formation's Lua chooses its roster grid.
-    public static int EnemyGridCols { get; private set; } = 2;
-    public static int EnemyGridRows { get; private set; } = 3;
+    public static int EnemyGridCols { get; private set; } = DefaultEnemyGridCols;
+    public static int EnemyGridRows { get; private set; } = DefaultEnemyGridRows;
 
     public static void UseEnemyGrid(int columns, int rows)
     {
         // Non-positive sizes fall back to the 2 by 3 default, so the slot maths never divides by
         // or multiplies with 0.
-        EnemyGridCols = columns > 0 ? columns : 2;
-        EnemyGridRows = rows > 0 ? rows : 3;
+        EnemyGridCols = columns > 0 ? columns : DefaultEnemyGridCols;
+        EnemyGridRows = rows > 0 ? rows : DefaultEnemyGridRows;
     }
 
     // Fixed spacing between adjacent slots.

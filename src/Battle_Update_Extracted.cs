@@ -559,7 +559,7 @@ public class InfoBoxController : MonoBehaviour
 // can be revealed progressively, and an arrow head at its far end.
 public class IntentLineGraphic : UnityEngine.UI.MaskableGraphic
 {
-    static readonly Color Rim = new Color(0f, 0f, 0f, 0.95f);
+    static readonly Color Rim = new Color(0f, 0f, 0f, RimAlpha);
 
     Color mainColor = Color.white;
     Color dashColor = Color.grey;

@@ -278,7 +278,7 @@ public class ControlsPage : MonoBehaviour, ISettingsPage
         SetHint(previous == key ? null : RowLabel(cell.Action) + ": " + KeyName(key));
     }
 
-    private static int OtherKeySlot(int slot) { return slot == 0 ? 1 : 0; }
+    private static int OtherKeySlot(int slot) { return slot == KeyBindingManager.KeySlot ? KeyBindingManager.AltKeySlot : KeyBindingManager.KeySlot; }
 
     private static string ConflictWith(BindingCell cell, KeyCode key)
     {
@@ -294,15 +294,15 @@ public class ControlsPage : MonoBehaviour, ISettingsPage
         KeyBindingManager manager = KeyBindingManager.Instance;
         // Slot 2 is the controller column and slots 0 and 1 are the key columns; conflicts are
         // only looked for within the same kind.
-        bool controller = cellSlot == 2;
+        bool controller = cellSlot == KeyBindingManager.ControllerSlot;
         foreach (var (action, label) in Rows)
         {
-            for (int slot = 0; slot <= 2; slot++)
+            for (int slot = 0; slot <= KeyBindingManager.ControllerSlot; slot++)
             {
                 if (action == cellAction && slot == cellSlot) continue;
                 // Only actions listed in Rows are searched, so a conflict with an action not shown
                 // on this page is never reported.
-                if ((slot == 2) != controller) continue;
+                if ((slot == KeyBindingManager.ControllerSlot) != controller) continue;
                 if (manager.GetKey(action, slot) != key) continue;
 
                 // The same action on its other key column is no conflict.
@@ -413,12 +413,12 @@ public class ControlsPage : MonoBehaviour, ISettingsPage
             CodeUIBuilder.Place(rowLabel.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f),
                 new Vector2(0f, y), new Vector2(LabelWidth, RowHeight));
 
-            for (int slot = 0; slot <= 2; slot++)
+            for (int slot = 0; slot <= KeyBindingManager.ControllerSlot; slot++)
             {
                 // Navigation actions show a fixed "Stick / D-pad" label in the controller column
                 // and get no cell, so nothing can be bound there; Confirm and Cancel still get a
                 // controller cell.
-                bool controllerNA = slot == 2 && System.Array.IndexOf(NeedsAKey, action) >= 0
+                bool controllerNA = slot == KeyBindingManager.ControllerSlot && System.Array.IndexOf(NeedsAKey, action) >= 0
                                     && action != KeyBindingManager.GameAction.Confirm
                                     && action != KeyBindingManager.GameAction.Cancel;
                 // Cells sit 5 below the row top, so a 48 cell is centred in a 58 row.
@@ -472,7 +472,7 @@ public class ControlsPage : MonoBehaviour, ISettingsPage
     /// <summary>
     /// Column x for slot 0, 1 and 2 is 430, 670 and 910; the 20 matches CellGap.
     /// </summary>
-    private static float CellX(int slot) { return LabelWidth + slot * (CellWidth + 20f); }
+    private static float CellX(int slot) { return LabelWidth + slot * (CellWidth + CellGap); }
 
     /// <summary>
     /// Defaults go straight away rather than asking again.
@@ -557,7 +557,7 @@ public class ControlsPage : MonoBehaviour, ISettingsPage
 
         public KeyBindingManager.GameAction Action { get; private set; }
         public int Slot { get; private set; }
-        public bool IsController => Slot == 2;
+        public bool IsController => Slot == KeyBindingManager.ControllerSlot;
 
         private ControlsPage page;
         private Image background;

@@ -202,7 +202,7 @@ public class KeyBindingManager
     public void SetKey(GameAction action, int slot, KeyCode key)
     {
         // Only slots 0 to 2 are valid; anything else is silently ignored.
-        if (slot < 0 || slot > 2) return;
+        if (slot < 0 || slot > ControllerSlot) return;
         // Cloned so the stored array is replaced rather than mutated, keeping baseBindings and any
         // caller-held array unaffected.
         KeyCode[] keys = (KeyCode[]) GetKeys(action).Clone();
@@ -219,7 +219,7 @@ public class KeyBindingManager
     {
         KeyCode[] existing = GetKeys(action);
         // Gamepad slot carried over; missing one becomes None.
-        bindings[action] = new KeyCode[]{ primary, secondary, existing.Length > 2 ? existing[2] : KeyCode.None };
+        bindings[action] = new KeyCode[]{ primary, secondary, existing.Length > ControllerSlot ? existing[ControllerSlot] : KeyCode.None };
         SaveOverrides();
     }
 

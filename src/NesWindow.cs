@@ -289,7 +289,7 @@ public static class NesWindow
     /// Indents a label's rendered text from its rect's edges without moving the rect, by widening
     /// the text's margins.
     /// </summary>
-    public static void Indent(Transform label, float left = 16f, float right = 0f)
+    public static void Indent(Transform label, float left = IndentWidth, float right = 0f)
     {
         var linework = label != null ? label.GetComponent<TMP_Text>() : null;
         if (linework == null)

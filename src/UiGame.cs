@@ -206,7 +206,7 @@ public static partial class UiGame
         // yet, echoes the name back, so the instruction text still reads sensibly.
         if (!Enum.TryParse(action, true, out KeyBindingManager.GameAction a)) return action;
         if (KeyBindingManager.Instance == null) return action;
-        return ControlsPage.KeyName(KeyBindingManager.Instance.GetKey(a, 0));
+        return ControlsPage.KeyName(KeyBindingManager.Instance.GetKey(a, KeyBindingManager.KeySlot));
     }
 
     /// <summary>The party members, in cursor order.</summary>

@@ -37,7 +37,7 @@ public sealed class UiKeyCapture : MonoBehaviour
         KeyBindingManager.GameAction a;
         // Slots 0 and 1 are keyboard keys, slot 2 a pad button; an unknown action or other slot is
         // ignored silently.
-        if (!Enum.TryParse(action, true, out a) || slot < 0 || slot > 2) return;
+        if (!Enum.TryParse(action, true, out a) || slot < 0 || slot > KeyBindingManager.ControllerSlot) return;
 
         if (instance == null)
         {
@@ -57,7 +57,7 @@ public sealed class UiKeyCapture : MonoBehaviour
         instance.deadline = Time.unscaledTime + 6f;
 
         KeyBindingManager.BeginCapture();
-        Say(slot == 2 ? "Press a button  -  Esc to keep the old one" : "Press a key  -  Esc to keep the old one, Backspace to clear", false);
+        Say(slot == KeyBindingManager.ControllerSlot ? "Press a button  -  Esc to keep the old one" : "Press a key  -  Esc to keep the old one, Backspace to clear", false);
     }
 
     private void End()
@@ -80,7 +80,7 @@ public sealed class UiKeyCapture : MonoBehaviour
         // Nothing is read on the frame capture began.
         if (!waiting || Time.frameCount == startedFrame) return;
 
-        bool pad = Slot == 2;
+        bool pad = Slot == KeyBindingManager.ControllerSlot;
         KeyCode? pressed = ControlsPage.ReadPress(pad);
 
         if (pressed == KeyCode.Escape)
@@ -118,7 +118,7 @@ public sealed class UiKeyCapture : MonoBehaviour
         string actionName = ControlsPage.Rows.FirstOrDefault(r => r.Item1 == Action).Item2 ?? Action.ToString();
         string what = actionName;
         // For the pad slot this checks keyboard slot 0.
-        int other = Slot == 0 ? 1 : 0;
+        int other = Slot == KeyBindingManager.KeySlot ? KeyBindingManager.AltKeySlot : KeyBindingManager.KeySlot;
         if (key == KeyCode.None && Array.IndexOf(ControlsPage.NeedsAKey, Action) >= 0 && bindings.GetKey(Action, other) == KeyCode.None)
         {
             UiSounds.Error();

@@ -116,8 +116,8 @@ public sealed class WeirdPartyBoxes : MonoBehaviour
         box.Rect.gameObject.AddComponent<WeirdBoxPointer>().Unit = unit;
 
         box.Hover = CodeUIBuilder.CreatePanel(box.Rect, "Hover", HoverColor, true, false);
-        box.Hover.rectTransform.offsetMin = new Vector2(8f, 8f);
-        box.Hover.rectTransform.offsetMax = new Vector2(-8f, -8f);
+        box.Hover.rectTransform.offsetMin = new Vector2(HoverInset, HoverInset);
+        box.Hover.rectTransform.offsetMax = new Vector2(-HoverInset, -HoverInset);
         // This must run after the panel is created. A hover panel drawn later would tint over the
         // name and counters.
         box.Hover.rectTransform.SetAsFirstSibling();   // behind everything the box carries
