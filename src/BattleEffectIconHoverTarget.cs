@@ -27,20 +27,20 @@ public class BattleEffectIconHoverTarget : MonoBehaviour, IHoverTarget, IPointer
     private Collider2D iconCollider;
 
     /// <summary>
-    /// Casts to Object so a destroyed icon counts as not hovered.
+    /// Unity's null check makes a destroyed icon count as not hovered.
     /// </summary>
-    public static bool IsAnyIconHovered => (Object)hoveredTarget != (Object)null && hoveredTarget.isHovered;
+    public static bool IsAnyIconHovered => hoveredTarget != null && hoveredTarget.isHovered;
     public bool HasStatus => status?.Header?.Json != null;
     public bool IsHovered => isHovered;
 
     public bool ContainsWorldPoint(Vector2 point)
     {
-        if ((Object)iconCollider == (Object)null)
+        if (iconCollider == null)
         {
             // Cached lazily so hit-testing works even if called before Awake.
             iconCollider = GetComponent<Collider2D>();
         }
-        return (Object)iconCollider != (Object)null && iconCollider.OverlapPoint(point);
+        return iconCollider != null && iconCollider.OverlapPoint(point);
     }
 
     public StatusInstance Status => status;
@@ -76,7 +76,7 @@ public class BattleEffectIconHoverTarget : MonoBehaviour, IHoverTarget, IPointer
     {
         if (CursorModeService.IsKeyboardModeActive || !CursorModeService.PointerPresent) return;
         Camera cam = BattleStage.Current?.StageCamera ?? Camera.main;
-        bool over = (Object)cam != (Object)null && ContainsWorldPoint(cam.ScreenToWorldPoint(CursorModeService.PointerPosition));
+        bool over = cam != null && ContainsWorldPoint(cam.ScreenToWorldPoint(CursorModeService.PointerPosition));
         if (over && !isHovered) ShowHover(null);
         else if (!over && isHovered) EndHover();
     }
@@ -92,7 +92,7 @@ public class BattleEffectIconHoverTarget : MonoBehaviour, IHoverTarget, IPointer
     {
         // A non-box Collider2D gives null here, and a BoxCollider2D is added beside it.
         BoxCollider2D collider = GetComponent<Collider2D>() as BoxCollider2D;
-        if ((Object)collider == (Object)null)
+        if (collider == null)
         {
             collider = gameObject.AddComponent<BoxCollider2D>();
         }
@@ -104,7 +104,7 @@ public class BattleEffectIconHoverTarget : MonoBehaviour, IHoverTarget, IPointer
 
     private Transform GetOrCreateFingerAnchor()
     {
-        if ((Object)fingerAnchor != (Object)null)
+        if (fingerAnchor != null)
         {
             return fingerAnchor;
         }
@@ -132,7 +132,7 @@ public class BattleEffectIconHoverTarget : MonoBehaviour, IHoverTarget, IPointer
     /// </summary>
     public static void ClearActiveHover()
     {
-        if ((Object)hoveredTarget == (Object)null)
+        if (hoveredTarget == null)
         {
             // A destroyed target compares equal to null; drop the stale reference.
             hoveredTarget = null;
@@ -153,7 +153,7 @@ public class BattleEffectIconHoverTarget : MonoBehaviour, IHoverTarget, IPointer
         }
 
         BattleEffectIconHoverTarget target = GetHoveredTarget(eventData);
-        if ((Object)target == (Object)null)
+        if (target == null)
         {
             return false;
         }
@@ -167,7 +167,7 @@ public class BattleEffectIconHoverTarget : MonoBehaviour, IHoverTarget, IPointer
     /// </summary>
     public static bool IsPointerOverAnyIcon(PointerEventData eventData)
     {
-        return (Object)GetHoveredTarget(eventData) != (Object)null;
+        return GetHoveredTarget(eventData) != null;
     }
 
     private static BattleEffectIconHoverTarget GetHoveredTarget(PointerEventData eventData)
@@ -179,7 +179,7 @@ public class BattleEffectIconHoverTarget : MonoBehaviour, IHoverTarget, IPointer
 
         // Falls back to the main camera when the event carries none, as in a synthetic re-check.
         Camera cam = eventData.enterEventCamera ?? eventData.pressEventCamera ?? Camera.main;
-        if ((Object)cam == (Object)null)
+        if (cam == null)
         {
             return null;
         }
@@ -191,13 +191,13 @@ public class BattleEffectIconHoverTarget : MonoBehaviour, IHoverTarget, IPointer
         foreach (BattleEffectIconHoverTarget target in ActiveTargets)
         {
             // Skips destroyed entries and icons disabled without OnDisable running yet.
-            if ((Object)target == (Object)null || !target.isActiveAndEnabled)
+            if (target == null || !target.isActiveAndEnabled)
             {
                 continue;
             }
 
             Collider2D collider = target.GetComponent<Collider2D>();
-            if ((Object)collider != (Object)null && collider.OverlapPoint(point2D))
+            if (collider != null && collider.OverlapPoint(point2D))
             {
                 return target;
             }
@@ -221,7 +221,7 @@ public class BattleEffectIconHoverTarget : MonoBehaviour, IHoverTarget, IPointer
 
     private void EndHover()
     {
-        bool wasActiveOwner = (Object)hoveredTarget == (Object)this;
+        bool wasActiveOwner = hoveredTarget == this;
         // Clearing a non-owner only resets its flag; the shared UI belongs to the owner.
         if (!isHovered && !wasActiveOwner)
         {
@@ -271,7 +271,7 @@ public class BattleEffectIconHoverTarget : MonoBehaviour, IHoverTarget, IPointer
         }
 
         // Ends the previous owner first so its finger and message don't stay up.
-        if ((Object)hoveredTarget != (Object)null && (Object)hoveredTarget != (Object)this)
+        if (hoveredTarget != null && hoveredTarget != this)
         {
             hoveredTarget.EndHover();
         }
@@ -296,7 +296,7 @@ public class BattleEffectIconHoverTarget : MonoBehaviour, IHoverTarget, IPointer
 
         // Point a finger at the hovered icon; it clears on exit.
         BattleFingersManager fingers = BattleFingersManager.Instance;
-        if ((Object)fingers != (Object)null)
+        if (fingers != null)
         {
             // Cleared before showing, so only this icon's finger remains.
             fingers.ClearAllFingers();
@@ -308,7 +308,7 @@ public class BattleEffectIconHoverTarget : MonoBehaviour, IHoverTarget, IPointer
     {
         BattleController controller = BattleController.Instance;
         // Player turn means a turn is in progress and the current unit is not an enemy.
-        return (Object)controller != (Object)null
+        return controller != null
             && controller.isTakingTurn
             && controller.currentUnit != null
             && !controller.currentUnit.IsEnemy;

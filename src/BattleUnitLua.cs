@@ -63,7 +63,7 @@ public class BattleUnitLua : BattleLua
     {
         // No guard for a zero MaxHP, unlike getHPRatio, which uses the final maxhp stat and
         // returns 0 in that case.
-        return ((float)Source.CurrHP / Source.MaxHP);
+        return (Source.CurrHP / Source.MaxHP);
     }
 
     public float getRP() => Source.Rp;

@@ -123,9 +123,9 @@ public static class HarnessEquipLesson
         ctx.Check(HarnessFlows.HoverName() == "Equip", "the cursor waits on EQUIP", HarnessFlows.HoverName());
         // EQUIP's label colour is the reference for a live button. Every greyed page has to differ
         // from it, whatever the exact grey is.
-        var liveLabel = ((Graphic)HarnessFlows.MainButton(menu, "Equip").GetComponentInChildren<TMP_Text>(true)).color;
-        ctx.Check(Pages.All(n => ((Graphic)HarnessFlows.MainButton(menu, n).GetComponentInChildren<TMP_Text>(true)).color != liveLabel),
-                  "the greyed pages read grey", $"{((Graphic)HarnessFlows.MainButton(menu, "Status").GetComponentInChildren<TMP_Text>(true)).color} vs {liveLabel}");
+        var liveLabel = HarnessFlows.MainButton(menu, "Equip").GetComponentInChildren<TMP_Text>(true).color;
+        ctx.Check(Pages.All(n => HarnessFlows.MainButton(menu, n).GetComponentInChildren<TMP_Text>(true).color != liveLabel),
+                  "the greyed pages read grey", $"{HarnessFlows.MainButton(menu, "Status").GetComponentInChildren<TMP_Text>(true).color} vs {liveLabel}");
         ctx.Check(LessonGuide.ArrowCount > 0 && (LessonGuide.CurrentTarget?.StartsWith("menu_equip") ?? false),
                   "an arrow points at EQUIP", $"{LessonGuide.ArrowCount} on {LessonGuide.CurrentTarget}");
         yield return ctx.Screenshot("equip_lesson_menu");
@@ -186,7 +186,7 @@ public static class HarnessEquipLesson
         // Unlocking is checked two ways, as clickable again and as not painted in the lesson's
         // grey.
         ctx.Check(Pages.All(n => HarnessFlows.MainButton(menu, n).GetComponent<Selectable>().interactable)
-                  && Pages.All(n => ((Graphic)HarnessFlows.MainButton(menu, n).GetComponentInChildren<TMP_Text>(true)).color != new Color(0.45f, 0.45f, 0.45f, 1f)),
+                  && Pages.All(n => HarnessFlows.MainButton(menu, n).GetComponentInChildren<TMP_Text>(true).color != new Color(0.45f, 0.45f, 0.45f, 1f)),
                   "the pages come back, no longer grey",
                   string.Join(", ", Pages.Concat(new[] { "Equip", "Exit" }).Select(n => $"{n}:{HarnessFlows.MainButton(menu, n)?.GetComponent<Selectable>()?.interactable}")));
 
@@ -335,7 +335,7 @@ public static class HarnessEquipLesson
     {
         var equipment = GameDatabase.Instance.Get(id) as EquipmentJson;
         if (equipment == null) return false;
-        var job = member.currentJob?.GetHeader() as JobJson;
+        var job = member.currentJob?.GetHeader();
         // With no job header, the job's rule counts as a pass. The passive hooks get the job's
         // verdict and have the final say.
         return LuaPassiveHooks.CanEquip(member, equipment, job == null || job.CanEquip(equipment));

@@ -55,7 +55,7 @@ public sealed class HeadlessBattleStage : MonoBehaviour, IBattleStage
 
             var slot = BattleLayout.GetSlotPosition(view.unit);
             var horizontal = view.unit.IsEnemy ? -IntroOffset : IntroOffset;
-            view.transform.localPosition = (Vector2)new Vector2(slot.x + horizontal, slot.y);
+            view.transform.localPosition = new Vector2(slot.x + horizontal, slot.y);
         }
     }
 
@@ -125,7 +125,7 @@ public sealed class HeadlessBattleStage : MonoBehaviour, IBattleStage
         var container = unit.IsEnemy ? enemyContainer : playerContainer;
         var slot = BattleLayout.GetSlotPosition(unit);
         // Without a container the slot is returned as a world position unchanged.
-        return container != null ? container.TransformPoint((Vector2)slot) : (Vector3)slot;
+        return container != null ? container.TransformPoint(slot) : (Vector3)slot;
     }
 
     public IEnumerator PlayIntro()
@@ -157,7 +157,7 @@ public sealed class HeadlessBattleStage : MonoBehaviour, IBattleStage
         {
             if (view == null) continue;
             if (!BattleStage.ShouldIgnoreSnap(view.unit))
-                view.transform.localPosition = (Vector2)BattleLayout.GetSlotPosition(view.unit);
+                view.transform.localPosition = BattleLayout.GetSlotPosition(view.unit);
             // Only active party views can start the pose coroutine; enemies and hidden views are
             // skipped.
             if (!view.unit.IsEnemy && view.isActiveAndEnabled && view.gameObject.activeInHierarchy)
@@ -168,7 +168,7 @@ public sealed class HeadlessBattleStage : MonoBehaviour, IBattleStage
     public void SnapHome(BattleUnit unit)
     {
         if (views.TryGetValue(unit, out var view) && view != null && !BattleStage.ShouldIgnoreSnap(unit))
-            view.transform.localPosition = (Vector2)BattleLayout.GetSlotPosition(unit);
+            view.transform.localPosition = BattleLayout.GetSlotPosition(unit);
     }
 
     public IEnumerator PlayDeath(BattleUnit unit)
@@ -217,7 +217,7 @@ public sealed class HeadlessBattleStage : MonoBehaviour, IBattleStage
     public void MoveRemains(BattleUnit unit)
     {
         if (unit != null && remainsMap.TryGetValue(unit, out var view) && view != null)
-            view.transform.localPosition = (Vector2)BattleLayout.GetSlotPosition(unit);
+            view.transform.localPosition = BattleLayout.GetSlotPosition(unit);
     }
 
     public void ClearRemains(BattleUnit unit, bool burst)

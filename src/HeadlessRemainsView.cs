@@ -10,7 +10,7 @@ public sealed class HeadlessRemainsView : BattleUnitViewBase
     public void Build(BattleUnit fallen)
     {
         Bind(fallen);
-        transform.localPosition = (Vector2)BattleLayout.GetSlotPosition(fallen);
+        transform.localPosition = BattleLayout.GetSlotPosition(fallen);
     }
 
     public override Transform GetAnchor(BattleAnchor anchor) => transform;

@@ -29,7 +29,7 @@ public sealed class HeadlessUnitView : BattleUnitViewBase
     public void Build(BattleUnit battleUnit)
     {
         Bind(battleUnit);
-        transform.localPosition = (Vector2)BattleLayout.GetSlotPosition(battleUnit);
+        transform.localPosition = BattleLayout.GetSlotPosition(battleUnit);
     }
 
     public override Transform GetAnchor(BattleAnchor anchor) => transform;
@@ -202,7 +202,7 @@ public sealed class HeadlessUnitView : BattleUnitViewBase
     {
         var finalPos = BattleLayout.GetSlotPosition(unit);
         var horizontal = unit.IsEnemy ? -OffScreenOffset : OffScreenOffset;
-        transform.localPosition = (Vector2)(finalPos + new Vector2(horizontal * offset, 0f));
+        transform.localPosition = finalPos + new Vector2(horizontal * offset, 0f);
 
         var movesBefore = MovesStarted;
         yield return MoveLocal(finalPos, duration);
@@ -210,7 +210,7 @@ public sealed class HeadlessUnitView : BattleUnitViewBase
         // Snaps home only if no other move started during the slide, so a later move is not
         // overridden.
         if (this != null && MovesStarted == movesBefore + 1)
-            transform.localPosition = (Vector2)finalPos;
+            transform.localPosition = finalPos;
     }
 
     [Serializable]

@@ -431,7 +431,7 @@ public class PassiveLua : BattleLua
     }
     public BattleUnitLua getOwner()
     {
-        BaseMember owner = this.instance.Owner as BaseMember;
+        BaseMember owner = this.instance.Owner;
         if (owner == null || BattleController.Instance == null)
         {
             return null;

@@ -204,7 +204,7 @@ public sealed class WeirdPartyBoxes : MonoBehaviour
         // The readiness maximum is floored at 1 so the division below never uses zero. If no
         // settings are loaded it falls back to 100.
         float readinessMax = MasterSettings.Instance != null && MasterSettings.Instance.internalSettings != null
-            ? Mathf.Max(1f, (float)MasterSettings.Instance.internalSettings.readinessMax) : 100f;
+            ? Mathf.Max(1f, MasterSettings.Instance.internalSettings.readinessMax) : 100f;
         var warned = stage != null ? stage.WarnedRows : null;
         bool refreshIcons = Time.unscaledTime >= nextIcons;
         // Status icons are refreshed at most four times a second rather than every frame.
