@@ -78,8 +78,7 @@ public static class CodeUIBuilder
     /// whether it catches the pointer.</summary>
     public static Image CreatePanel(Transform parent, string name, Color color, bool raycast)
     {
-        var image = CreatePanel(parent, name, color, true, raycast);
-        return image;
+        return CreatePanel(parent, name, color, true, raycast);
     }
 
     /// <summary>A text in the default font; it takes no raycasts.</summary>

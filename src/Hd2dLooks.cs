@@ -219,7 +219,6 @@ public static class Hd2dLooks
         }
         if (n == 0) return new Color(0.8f, 0.85f, 0.9f);
 
-        var wash = Color.Lerp(new Color((float)(r / n / 255), (float)(g / n / 255), (float)(b / n / 255)), Color.white, 0.33f);
-        return wash;
+        return Color.Lerp(new Color((float)(r / n / 255), (float)(g / n / 255), (float)(b / n / 255)), Color.white, 0.33f);
     }
 }

@@ -111,8 +111,7 @@ public class RoomObjectLua : RoomLua {
 
     static PartyMember PrepareRecruit(string jobId) {
         // Create and return the party member
-        var member = PartyMemberGenerator.CreateRecruitAtCurrentProgress(jobId);
-        return member;
+        return PartyMemberGenerator.CreateRecruitAtCurrentProgress(jobId);
     }
 
     /// <summary>
@@ -295,8 +294,7 @@ public class RoomObjectLua : RoomLua {
         var callArgs = new List<DynValue> { DynValue.FromObject(script, this) };
         if (args != null) callArgs.AddRange(args);
         try {
-            var result = script.Call(fn, callArgs.ToArray());
-            return result;
+            return script.Call(fn, callArgs.ToArray());
         } catch (ScriptRuntimeException ex) {
             Debug.LogError($"[RoomObjectLua] CallHook {hookName} error: {ex.DecoratedMessage}");
             return DynValue.Nil;
