@@ -47,11 +47,9 @@ public static class HarnessCommandMenuMouse
         {
             // Cancel is sent first in every case, backing out of target selection or the list;
             // the menu is then reset to its stateless state in every case.
-            {
-                yield return ctx.Press(KeyBindingManager.GameAction.Cancel, 3);
-                yield return ctx.WaitUntil(() => !bc.IsTargetSelecting && !view.IsCommandListMenuShowing, 5f,
-                                           "the right-click backs out");
-            }
+            yield return ctx.Press(KeyBindingManager.GameAction.Cancel, 3);
+            yield return ctx.WaitUntil(() => !bc.IsTargetSelecting && !view.IsCommandListMenuShowing, 5f,
+                                       "the right-click backs out");
             yield return ctx.Frames(2);
             menu.ReturnToStateless();
             yield return ctx.Wait(0.3f);
