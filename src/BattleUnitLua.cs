@@ -1253,7 +1253,7 @@ public class BattleUnitLua : BattleLua
         float value = (float)(t.Get("value")?.CastToNumber() ?? 0);
         string typeStr = t.Get("type")?.CastToString()?.ToLowerInvariant() ?? "flat";
         string source = t.Get("source")?.CastToString() ?? "lua";
-        bool showText = t.Get("showText")?.CastToBool() ?? true;
+        bool showText = t.Get("showText").IsNil() || t.Get("showText").CastToBool();
         // Cap enforcement is the default. Lua calls must explicitly
         // opt in to bypassing the cap.
         bool applyAtLimit = t.Get("applyAtLimit")?.CastToBool() ?? false;

@@ -19,6 +19,8 @@ public class BattleTests
             var hero = ExpeditionState.Instance.party.PartyMembers.First();
             hero.Exp = 10;
             Assert.Equal(2, hero.currentJob.jobLevel);
+            // A passive's stat modifier that doesn't ask for silence is shown in the log.
+            foreach (var m in ExpeditionState.Instance.party.PartyMembers) m.LearnPassive("raging_momentum");
             EnterFirstFight();
             var party = ExpeditionState.Instance.party.PartyMembers.ToList();
             int gold = ExpeditionState.Instance.Gold;
@@ -34,6 +36,7 @@ public class BattleTests
             }
             // A slime pays 10 EXP, 10 JP and 10 gold; the drop waits in the loot picker.
             Assert.True(Until(() => VictoryLootPicker.Active != null));
+            Assert.Contains(BattleLog.Entries, e => e.Kind == BattleLog.Kind.Status && e.Text.Contains(" gets +1 "));
             Assert.Equal(exp.Select(e => e + 10), party.Select(m => m.Exp));
             Assert.Equal(jp.Select(p => p + 10), party.Select(m => m.currentJob.jobPoints));
             Assert.Equal(gold + 10, ExpeditionState.Instance.Gold);
