@@ -484,6 +484,8 @@ public class BattleController : MonoBehaviour, IBattleController, IBattleState, 
             .ToList();
         queueEntries.Sort((a, b) =>
         {
+            // A unit put back at the front by a free action or a refunded turn stays first.
+            if ((a.unit == queuedFirst) != (b.unit == queuedFirst)) return a.unit == queuedFirst ? -1 : 1;
             int compareResult = CompareReadyUnits(a.unit, b.unit);
             if (compareResult != 0) return compareResult;
             // Full ties on readiness, stalling, side, column and UnitID cannot happen between
@@ -494,6 +496,7 @@ public class BattleController : MonoBehaviour, IBattleController, IBattleState, 
         // The queue is rebuilt rather than reordered in place, because Queue<T> cannot be sorted;
         // anything holding the old queue instance will not see later changes.
         readyQueue = new Queue<BattleUnit>(queueEntries.Select(entry => entry.unit));
+        queuedFirst = null;
     }
 
     private void SortChargeQueue()
@@ -519,6 +522,7 @@ public class BattleController : MonoBehaviour, IBattleController, IBattleState, 
 
     private void AddToFrontOfReadyQueue(BattleUnit unit)
     {
+        queuedFirst = unit;
         List<BattleUnit> newList = new List<BattleUnit> { unit };
         newList.AddRange(readyQueue.Where(u => u != unit));
         readyQueue = new Queue<BattleUnit>(newList);
@@ -3216,6 +3220,7 @@ public class BattleController : MonoBehaviour, IBattleController, IBattleState, 
     // Derived arrangement of allUnits; computed after a formation is set.
     private readonly List<BattleUnit> roster = new List<BattleUnit>();
     public Queue<BattleUnit> readyQueue = new Queue<BattleUnit>();
+    private BattleUnit queuedFirst;   // sorted ahead of the others until its turn is taken
     public Queue<ActionInstance> chargeQueue = new Queue<ActionInstance>();
     private readonly Dictionary<BattleUnit, int> crowdControlEndedAt = new();
     private readonly List<BattleUnit> chargesStarting = new();

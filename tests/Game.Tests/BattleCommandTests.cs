@@ -67,6 +67,7 @@ public class BattleCommandTests
         StartRun();
         // As the party would stand after a potion was picked up.
         ExpeditionState.Instance.Inventory.Add("consumable:potion", 1);
+        ExpeditionState.Instance.AddKeyItem("packed_breakfast");
         EnterFirstFight();
         Assert.True(WaitForTurn());
         var bc = BattleController.Instance;
@@ -90,7 +91,10 @@ public class BattleCommandTests
         GameRun.Click("ResumeButton");
         Assert.True(Until(() => !BattlePauseMenu.IsUp && PlayerTurn));
 
-        // ITEM: the potion heals the hero and leaves the bag.
+        // ITEM: the potion heals the hero and leaves the bag; with the Packed Breakfast the first item
+        // takes no turn, so the hero goes again before the slime that is ready with it.
+        bc.enemyUnits[0].Rp = MasterSettings.Instance.internalSettings.readinessMax;
+        bc.readyQueue.Enqueue(bc.enemyUnits[0]);
         hero.CurrHP -= 5;
         float hp = hero.CurrHP;
         Command("ITEM");
@@ -102,6 +106,8 @@ public class BattleCommandTests
 
         // DEF: the hero guards until its next turn.
         Assert.True(WaitForTurn());
+        Assert.Equal(hero, bc.currentUnit);
+        Assert.Contains(bc.enemyUnits[0], bc.readyQueue);
         Command("DEF");
         Assert.True(Until(() => !PlayerTurn));
         Assert.True(Until(() => hero.IsDefending));
